@@ -1,0 +1,11 @@
+using DRWPF.BaseClasses;
+
+namespace DRWPF.SydeRio
+{
+    /// <summary>
+    /// Has no members.
+    /// </summary>
+    class UndoData_DocSettings
+    {
+    }
+}

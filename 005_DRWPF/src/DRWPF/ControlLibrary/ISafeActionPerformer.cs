@@ -1,0 +1,7 @@
+namespace DRWPF.ControlLibrary
+{
+    public interface ISafeActionPerformer
+    {
+        void EndSafeAction_ToDo();
+    }
+}

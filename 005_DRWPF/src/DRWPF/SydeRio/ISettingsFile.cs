@@ -1,0 +1,7 @@
+namespace DRWPF.SydeRio
+{
+    public interface ISettingsFile:IDeepCloneable
+    {
+        bool GetSimpleSetting(ushort key);
+    }
+}

@@ -1,0 +1,10 @@
+namespace DRWPF.SydeRio
+{
+    /// <summary>
+    /// Holds no members; it is only an empty type.
+    /// </summary>
+    public class IYesNoMessageBoxContent
+    {
+
+    }
+}

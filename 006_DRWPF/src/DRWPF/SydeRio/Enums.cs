@@ -1,0 +1,722 @@
+namespace DRWPF.SydeRio
+{
+    using System;
+    using System.Runtime.CompilerServices;
+
+    public enum ActionPerformedType_Stem
+    {
+        Extended,
+        TailAttachmentPos_YOffset
+    }
+
+    /// <summary>
+    /// Values are implicit from New = 0 up to ShowMetronome. Inserting a member there renumbers
+    /// every later one in that run.
+    /// </summary>
+    public enum ActionType
+    {
+        New,
+        Open,
+        Save,
+        Publish,
+        ImportTemplate,
+        ExportMIDI,
+        ExportMIDILoop,
+        MassUndoRedo,
+        MassUndoRedo_Var,
+        Undo,
+        Redo,
+        Cut,
+        Copy,
+        Paste,
+        Delete,
+        BarNumbering,
+        AddBars,
+        AddStave,
+        AddStave_Piano,
+        AddSection,
+        AddSectionBasedOnThisSection,
+        AddDrumKey,
+        DeleteSection,
+        RenameReorderSections,
+        AddMark_NoteAssociated,
+        AddMark_Standalone,
+        AddMark_Clef,
+        AddMark_KS,
+        AddMark_Barline,
+        AddText,
+        ChangeText,
+        ChangeTimeSig,
+        GoToBar,
+        ZoomIn,
+        ZoomOut,
+        ShowGuides,
+        GuidesFollowCursor,
+        Hide_Show_StaveEditors,
+        ChangeLoadedSection,
+        ChangeOptions_Program,
+        ChangeOptions_VoiceAndStave,
+        ChangeVoiceGroup,
+        AddVoice,
+        DeleteVoice,
+        DeleteStave,
+        RefreshDevices,
+        ChangePlaybackDevice,
+        Play,
+        StopPlayback,
+        ChangeGuidePrecision,
+        Tuplet,
+        ForceSplit,
+        BisectTuplet,
+        StemDirection,
+        MoveVertically,
+        Roll,
+        AddGraceNote,
+        ChangeNotehead,
+        PublishVisibility,
+        BraceOrBracketBars,
+        AddNote,
+        SelectMusObj,
+        SelectBar,
+        RenameStave,
+        RenameVoice,
+        Scroll_Horiz,
+        Scroll_Vert,
+        ChangeLicense,
+        ResizeWindow,
+        ShowMetronome,
+        /// <summary>
+        /// The T_ members start at 0x2710 = 10000 and count on, so T_Open = 10001. Additions before
+        /// this line leave them unchanged.
+        /// </summary>
+        T_New = 0x2710,
+        T_Open,
+        T_Save,
+        T_SaveQuick,
+        T_Check,
+        T_ImportTemplate,
+        T_ExportTemplate,
+        T_AddViewPage,
+        T_DeletePage,
+        T_ChangeUnits,
+        T_Tags,
+        T_CentreWithinPage,
+        T_CentreWithinMargins,
+        T_AlignBaselines,
+        T_AlignTops,
+        T_AlignBottoms,
+        T_AlignHorizontally,
+        T_Help,
+        T_CheckForUpdates,
+        T_ReportBug,
+        T_About,
+        T_SelectTemplateField,
+        T_AddTemplateField,
+        T_DeleteTemplateField,
+        T_Bold,
+        T_Italicise,
+        T_Underline,
+        T_SetFontSize,
+        T_ChangeFont_TemplateItem,
+        T_ChangeFont_TextMark,
+        T_SetX,
+        T_SetY,
+        T_DragTemplateField,
+        T_SetDefaultText,
+        T_ChangeTemplateName,
+        T_SetNoteSize,
+        T_SetMusicOnThisPage,
+        T_SetPageHeight,
+        T_SetPageWidth,
+        T_SetPageSizeToPredefined,
+        T_SetSpacing_Subrows,
+        T_SetSpacing_Rows,
+        T_SetSpacing_Sections,
+        T_SetMargins_Top,
+        T_SetMargins_TopBelowText,
+        T_SetMargins_Left,
+        T_SetMargins_Right,
+        T_SetMargins_BottomBelowText,
+        T_SetMargins_Bottom,
+        T_ResizeWindow
+    }
+
+    /// <summary>
+    /// Numbering differs from AutoArrangeDirection: AlwaysUp is 3 but UpOnly is 1, so a cast
+    /// between the two changes meaning.
+    /// </summary>
+    public enum ArrangeDirection_Mark : byte
+    {
+        DockOrDontMove = 0,
+        NoteheadEnd = 1,
+        StemEnd = 2,
+        AlwaysUp = 3,
+        AlwaysDown = 4,
+        AlwaysLeft = 5,
+        AlwaysRight = 6
+    }
+
+    public enum AutoArrangeDirection
+    {
+        DontMove,
+        UpOnly,
+        DownOnly,
+        LeftOnly,
+        RightOnly
+    }
+
+    public enum BeamingRule : byte
+    {
+        Standard = 0,
+        BeamOverRests = 1
+    }
+
+    public enum BeatPickerModeLocation : byte
+    {
+        BeforeLeftOfBar0 = 0,
+        RightOfHeader = 1,
+        LeftOfRightBarline = 2,
+        AfterRightOfLastBar = 3
+    }
+
+    public enum CloneType : byte
+    {
+        None = 0,
+        DeepAndParentless = 1,
+        ShallowAndParentless = 2
+    }
+
+    /// <summary>
+    /// CurlyBraces and SquareBrackets use the same bits, 0x2 and 0x4, as in StaveGroup.
+    /// </summary>
+    [Flags]
+    public enum ConnectBarlineOption : byte
+    {
+        None = 0x0,
+        AllStaves = 0x1,
+        CurlyBraces = 0x2,
+        SquareBrackets = 0x4
+    }
+
+    public enum CopyRule : byte
+    {
+        NotCopyable = 0,
+        Item_IfAlone = 1,
+        Item = 2,
+        Item_WithParents = 3,
+        Attribute = 4
+    }
+
+    /// <summary>
+    /// DoDraw is the empty set, so HasFlag(DoDraw) is true for every value. Test for drawing by
+    /// comparing with DoDraw.
+    /// </summary>
+    [Flags]
+    public enum DontDraw_Reasons : byte
+    {
+        DoDraw = 0x0,
+        NeverDraw = 0x1,
+        DontPublish = 0x2,
+        DontDraw_VisibleOnlyMarkExistsInBar = 0x4,
+        HideDoubledDotDur = 0x8,
+        SLInvisiblePubDecide = 0x10,
+        HiddenBySettings = 0x20,
+        DontPublish_SetByUser = 0x40
+    }
+
+    /// <summary>
+    /// Plain values are the note's denominator, 1 to 32. Dotted values add 100, so a_WholeDot =
+    /// 0x65 = 101 and b_MinimDot = 0x66 = 102. The letter prefix sorts names from longest to
+    /// shortest.
+    /// </summary>
+    public enum DurationLengthType : byte
+    {
+        a_WholeDot = 0x65,
+        a_Whole = 1,
+        b_MinimDot = 0x66,
+        b_Minim = 2,
+        c_Quarter = 4,
+        d_Eighth = 8,
+        e_Sixteenth = 0x10,
+        f_ThirtySecond = 0x20,
+        g_None = 0
+    }
+
+    public enum DurationType : byte
+    {
+        Real = 0,
+        Tuplet = 1
+    }
+
+    public enum ForceSplitOption : byte
+    {
+        None,
+        ForceSplit,
+        CompoundTime
+    }
+
+    /// <summary>
+    /// Values 0 to 7 equal the number of sharps (G_e = 1). From F_d = 8 the number of flats is the
+    /// value minus 7, so CFlat_aFlat = 14 has 7.
+    /// </summary>
+    public enum KeySigType
+    {
+        C_a,
+        G_e,
+        D_b,
+        A_fSharp,
+        E_cSharp,
+        B_gSharp,
+        FSharp_dSharp,
+        CSharp_aSharp,
+        F_d,
+        BFlat_g,
+        EFlat_c,
+        AFlat_f,
+        DFlat_bFlat,
+        GFlat_eFlat,
+        CFlat_aFlat
+    }
+
+    /// <summary>
+    /// Left and Right have the same values as in Side.
+    /// </summary>
+    public enum LeftOrRight : byte
+    {
+        Left = 0,
+        Right = 1
+    }
+
+    /// <summary>
+    /// Values are implicit from None = 0, so inserting a member renumbers every mark after it.
+    /// </summary>
+    public enum MarkType
+    {
+        None,
+        TimeSig,
+        Dot_dur,
+        HiHatOpen,
+        HiHatHalfOpen,
+        HiHatClose,
+        Tie,
+        Slur,
+        Barline_Normal,
+        Barline_Last,
+        Barline_Repeat_BackAndForward,
+        Barline_Repeat_Back,
+        Barline_Repeat_Forward,
+        Barline_Double,
+        Barline_Double_Striped,
+        Barline_Striped,
+        LedgerLines,
+        ClefAlto,
+        ClefBass,
+        ClefBass8H,
+        ClefBass8L,
+        ClefBass15H,
+        ClefBass15L,
+        ClefNeutral1,
+        ClefNeutral2,
+        ClefTAB,
+        ClefTreble,
+        ClefTreble8H,
+        ClefTreble8L,
+        ClefTreble15H,
+        ClefTreble15L,
+        Accent,
+        Crescendo,
+        Decrescendo,
+        GhostBracketsL,
+        GhostBracketsR,
+        GhostBrackets_Square_L,
+        GhostBrackets_Square_R,
+        AntiAccent,
+        Staccato,
+        Staccatissimo,
+        MarcatoStrong,
+        Tenuto,
+        SnapPizzicato,
+        Fermata,
+        BreathMark,
+        Caesura,
+        StickingL,
+        StickingR,
+        RimShot,
+        CrossStick,
+        Square,
+        Square_Small,
+        PedalDown,
+        PedalUp,
+        BowUpward,
+        BowDownward,
+        Sharp,
+        SharpDouble,
+        Flat,
+        FlatDouble,
+        Natural,
+        KeySignature,
+        MordentUpper,
+        MordentLower,
+        Gruppetto,
+        Volta_Standard,
+        Volta_OpenEnded,
+        TupBracketTop,
+        TupBracketBottom,
+        TupText_Top,
+        TupText_Bottom,
+        RepeatBar,
+        Repeat2Bars,
+        MultiMeasuredRest,
+        Coda,
+        CodaB4Beat1,
+        Segno,
+        DoNotDropLine,
+        DropLine,
+        None_Spacer,
+        MIDI,
+        LyricalDash
+    }
+
+    public enum NoteDisplacement : byte
+    {
+        Unmoved = 0,
+        Displaced = 1,
+        DisplacedBack = 2
+    }
+
+    /// <summary>
+    /// NonLastPages | LastPage = 3 covers every page.
+    /// </summary>
+    [Flags]
+    public enum PageType_Alt : byte
+    {
+        None = 0x0,
+        NonLastPages = 0x1,
+        LastPage = 0x2
+    }
+
+    public enum QuantiseMethod
+    {
+        None,
+        Shorten,
+        Round
+    }
+
+    public enum RepositionTemplateTitles : byte
+    {
+        MarginEdge = 0,
+        PageEdge = 1,
+        DontReposition = 2
+    }
+
+    /// <summary>
+    /// A value may combine lists, for example Static | Dynamic = 3. None is 0.
+    /// </summary>
+    [Flags]
+    public enum SafeActionList : byte
+    {
+        None = 0x0,
+        Static = 0x1,
+        Dynamic = 0x2,
+        LastMinute = 0x4
+    }
+
+    public enum SafeActionTasks : byte
+    {
+        RefreshLeftBarline = 0,
+        SetRightBarlineBasedOnKS = 1,
+        GNNumbers_Refresh = 2,
+        RefreshInvisibleStuffForDrumKey = 3
+    }
+
+    /// <summary>
+    /// NoneInProgress is 0, so an unassigned field of this type reads as NoneInProgress.
+    /// </summary>
+    public enum SafeActionType
+    {
+        NoneInProgress,
+        InitialLoad,
+        Unspecified,
+        InternalOnly,
+        StartMidiInput,
+        Settings_Change_Metronome,
+        Settings_Change_Publish,
+        Settings_Change_Voice,
+        Settings_Change_VoiceGroup,
+        Settings_Change_Vol,
+        Settings_Change_Doc,
+        Settings_Change_Simple,
+        Settings_Change_Control,
+        SimplifyTies,
+        Cut,
+        Copy,
+        Paste,
+        LoadFileCallback,
+        Tie_AddOrRemove,
+        Slur_AddOrRemove,
+        Slur_OffsetLeftOrRight,
+        TieOrSlurAboveOrBelow,
+        IncludeInScoreChange,
+        TieOrslur_Generate,
+        SimpleMark_AddOrRemove,
+        Volta_Add,
+        Barline_Change,
+        Roll_AddOrRemove,
+        Textmark_Add,
+        Textmark_SetText,
+        Textmark_SetText_End,
+        SlurBracketOrCres_Add,
+        Fermata_Add,
+        StandaloneMark_Add,
+        Clef_Add,
+        KeySig_Add,
+        Delete_Mass,
+        Delete_MusObj,
+        Delete_Voice,
+        Delete_Stave,
+        Delete_Bar,
+        ClearBar,
+        Zoom,
+        AddRest,
+        AddNote,
+        AddNotes,
+        AddBars,
+        AddVoice,
+        AddStave,
+        AddStave_Piano,
+        RenameReorderStaves,
+        BraceStave,
+        UpOrDown_Start,
+        UpOrDown_Drag,
+        UpOrDown_End,
+        Tuplet_ChangeTuplet,
+        Tuplet_ChangeTupletToDefault,
+        Tuplet_Bisect,
+        Tuplet_SplitInto,
+        Tuplet_ForceSplit,
+        Tuplet_ForceBeam,
+        AddGraceNote,
+        StemDir,
+        ChangeSymbol,
+        ChangeTS,
+        Midi_Entry_MsgIn,
+        Midi_Import_FromFile,
+        Midi_Import_FromRec,
+        Import_MusicXML,
+        Midi_CalibrateInput,
+        Midi_Playback_StartSpecialMode,
+        Midi_Playback_StopSpecialMode,
+        Midi_Export_Loop,
+        Midi_Playback_PlayLoop,
+        Midi_EndInput,
+        SetDocument,
+        SetDocument_FromNDW,
+        SetDocument_Empty,
+        Document_CopyBlank,
+        Document_AddCoda,
+        Document_DeleteSection,
+        Document_SetSection,
+        Document_RenameAndReshuffleSections,
+        Document_AddSection,
+        Document_Import,
+        ClearToolTip,
+        BeatPicking_NoDocChange,
+        Mouse_ChangeGuide,
+        AddRangingMark,
+        Ignorable,
+        Undo,
+        Redo,
+        Stave_ChangeMusicianName,
+        Voice_ChangeVoiceName,
+        SelectingAutoItems,
+        RefreshBarNumbering,
+        ImportTemplate,
+        Publish,
+        Shutdown,
+        SplitStave,
+        EditMidiMarkData,
+        EditPauseDuration
+    }
+
+    public enum SectionType : byte
+    {
+        Music,
+        DrumKey
+    }
+
+    public enum Side : byte
+    {
+        Left = 0,
+        Right = 1,
+        Bottom = 2,
+        Top = 3
+    }
+
+    /// <summary>
+    /// OneGroup has no counterpart in ConnectBarlineOption, and IndividualStaves shares bit 0x1
+    /// with that enum's AllStaves.
+    /// </summary>
+    [Flags]
+    public enum StaveGroup : byte
+    {
+        None = 0x0,
+        IndividualStaves = 0x1,
+        CurlyBraces = 0x2,
+        SquareBrackets = 0x4,
+        OneGroup = 0x8
+    }
+
+    /// <summary>
+    /// All = -1 sets every bit of the short, so it contains Normal, Drum and any bit added later.
+    /// </summary>
+    [Flags]
+    public enum StaveType : short
+    {
+        None = 0,
+        Normal = 1 << 0,
+        Drum = 1 << 1,
+        All = -1
+    }
+
+    public enum StemDirection : byte
+    {
+        Up = 0,
+        Down = 1
+    }
+
+    public enum Strictness
+    {
+        None,
+        Loose,
+        Strict
+    }
+
+    /// <summary>
+    /// Noteheads come in threes (o, o_2, o_1), followed by rests from Rest1 to Rest32. None is 0.
+    /// </summary>
+    public enum Symbol
+    {
+        None,
+        o,
+        o_2,
+        o_1,
+        x,
+        x_2,
+        x_1,
+        triangle,
+        triangle_2,
+        triangle_1,
+        Rest1,
+        Rest2,
+        Rest4,
+        Rest8,
+        Rest16,
+        Rest32
+    }
+
+    public enum SymbolFamily
+    {
+        Round,
+        X,
+        Percussion,
+        Rest
+    }
+
+    public enum TailConnectedLineState : byte
+    {
+        Invisible = 0,
+        Connect = 1,
+        PartialR2L = 2,
+        PartialL2R = 3
+    }
+
+    public delegate void AOIRecalc_EventHandler(EventArgs_AOIsNeedRecalculating e);
+
+    /// <summary>
+    /// T_ tails other than T_Connected are 100 plus the denominator: T_None = 100, T_Eighth = 108,
+    /// T_Sixteenth = 0x74 = 116, T_ThirtySecond = 0x84 = 132. Roll values reuse the plain
+    /// denominators 8, 16 and 32.
+    /// </summary>
+    public enum TailType
+    {
+        T_Connected = 0,
+        T_None = 100,
+        T_Eighth = 108,
+        T_Sixteenth = 0x74,
+        T_ThirtySecond = 0x84,
+        Roll_Eighth = 8,     // Don't change these values. extra != actual place
+        Roll_Sixteenth = 16, // Don't change these values. extra != actual place
+        Roll_ThirtySecond = 32, // Don't change these values. extra != actual place
+        Roll_Buzz = 200, // Don't change these values. extra != actual place
+        Roll_None = 1,      // Don't change these values. extra != actual place
+        FlamStrike = 2      // Don't change these values. extra != actual place
+    }
+
+    /// <summary>
+    /// Above and Below have the same values, 1 and 2, as in AboveBelowNoRestriction.
+    /// </summary>
+    public enum AboveBelowAuto : byte
+    {
+        Auto = 0,
+        Above = 1,
+        Below = 2
+    }
+
+    public enum AboveBelowNoRestriction : byte
+    {
+        NoRestriction = 0,
+        Above = 1,
+        Below = 2
+    }
+
+    public enum TextMarkType : byte
+    {
+        Free = 0,
+        Offsetting = 1,
+        Volta = 2,
+        Free_Centred = 3,
+        Lyrical = 4
+    }
+
+    public enum TMAttribute : byte
+    {
+        None = 0,
+        IsBarNumber = 0b1
+    }
+
+    /// <summary>
+    /// Legal is zero, the absence of both problem bits, and Other | ClefOrKeySigMove = 3 reports
+    /// both at once.
+    /// </summary>
+    [Flags]
+    public enum TupletChangeLegality
+    {
+        Legal = 0b0,
+        Other = 0b1,
+        ClefOrKeySigMove = 0b10
+    }
+
+    /// <summary>
+    /// Values 0 to 4 run Bar, Voice, Musician, Section, Document. The remaining levels sit apart
+    /// from 100 upward, with 0x65 = 101, 0x66 = 102 and 0x67 = 103.
+    /// </summary>
+    public enum UndoLevel : byte
+    {
+        Bar = 0,
+        Voice = 1,
+        Musician = 2,
+        Section = 3,
+        Document = 4,
+        NotUndoable = 100,
+        SectionSwitched = 0x65,
+        DocSettings_DontAffectDocContents = 0x66,
+        ControlSettings = 0x67
+    }
+
+    public enum UpdateType
+    {
+        AllDependents,
+        NoneRelated,
+        AllButAutoAlignAOIs
+    }
+}

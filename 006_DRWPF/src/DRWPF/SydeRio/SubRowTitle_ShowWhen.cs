@@ -1,0 +1,13 @@
+namespace DRWPF.SydeRio
+{
+    /// <summary>
+    /// Members are implicit 0 to 3, so inserting one renumbers those after it.
+    /// </summary>
+    public enum SubRowTitle_ShowWhen : byte
+    {
+        Never,
+        EveryRow,
+        StartOfEachPageAndStartOfSection,
+        StartOfSection
+    }
+}
