@@ -27,13 +27,11 @@ namespace InstallHelper1
                 {
                     throw new ArgumentException("No argument");
                 }
-                // Any first argument seven characters long takes this branch, whatever its
-                // letters, so a mistyped "install" still installs.
-                if (args[0].Equals("install", StringComparison.OrdinalIgnoreCase) || args[0].Length == "install".Length)
+                if (args[0].Equals("install", StringComparison.OrdinalIgnoreCase))
                 {
                     Install();
                 }
-                else if (args[0].Equals("uninstall", StringComparison.OrdinalIgnoreCase) || args[0].Length == "uninstall".Length)
+                else if (args[0].Equals("uninstall", StringComparison.OrdinalIgnoreCase))
                 {
                     Uninstall();
                 }

@@ -1,0 +1,11 @@
+using System.Windows;
+
+namespace FenvaRo
+{
+    /// <summary>
+    /// The program's start.
+    /// </summary>
+    public partial class App : Application
+    {
+    }
+}
