@@ -1,4 +1,6 @@
 using System.Collections.Concurrent;
+using System;
+using System.Threading.Tasks;
 
 namespace ST.HighLevel;
 

@@ -1,4 +1,6 @@
 using DRWPF.SydeRio;
+using System;
+using System.Threading.Tasks;
 
 namespace ST.HighLevel;
 

@@ -1,4 +1,5 @@
 using ST;
+using System;
 
 namespace ST.HighLevel;
 

@@ -1,6 +1,7 @@
 using DRWPF.SydeRio;
 using ST.HighLevel;
 using Microsoft.Win32;
+using System;
 
 namespace ST.Settings;
 

@@ -1,5 +1,6 @@
 using DRWPF.SydeRio;
 using Version = AppAndSiteShared.Version;
+using System;
 
 namespace ST.Web;
 

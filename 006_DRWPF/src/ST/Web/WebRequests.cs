@@ -1,5 +1,11 @@
 using System.Net;
 using System.Text;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net.Http;
+using System.Threading;
+using System.Threading.Tasks;
 
 namespace ST.Web;
 
