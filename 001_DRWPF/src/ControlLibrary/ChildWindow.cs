@@ -1,0 +1,112 @@
+using System;
+using System.ComponentModel;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
+
+namespace DRWPF.ControlLibrary
+{
+	/// <summary>
+	/// A Silverlight-style child window for WPF: shown without blocking over the main window, closed
+	/// by setting DialogResult, and pressing Enter presses the button a subclass registers as OK.
+	/// </summary>
+	public class ChildWindow : Window
+	{
+		private bool? dialogResult;
+
+		/// <summary>
+		/// True from Show until the window has closed.
+		/// </summary>
+		public bool IsOpen { get; private set; }
+
+		/// <summary>
+		/// Setting it closes the window, as in Silverlight; it may also be set on a window that was
+		/// never shown (an auto-answered dialog), which then only records the result.
+		/// </summary>
+		public new bool? DialogResult
+		{
+			get { return dialogResult; }
+			set
+			{
+				dialogResult = value;
+				if (IsOpen)
+					Close();
+			}
+		}
+
+		/// <summary>
+		/// The button Enter presses; null when Enter should do nothing.
+		/// </summary>
+		protected virtual Button RegistedOKButton
+		{
+			get { return null; }
+		}
+
+		/// <summary>
+		/// What pressing the registered OK button does.
+		/// </summary>
+		protected virtual Action PressOKButtonAction
+		{
+			get { return null; }
+		}
+
+		public ChildWindow()
+		{
+			WindowStartupLocation = WindowStartupLocation.CenterOwner;
+			SizeToContent = SizeToContent.WidthAndHeight;
+			ResizeMode = ResizeMode.NoResize;
+			ShowInTaskbar = false;
+			SetResourceReference(StyleProperty, "style_childWindow");
+		}
+
+		public new void Show()
+		{
+			if (Owner == null && Application.Current != null && Application.Current.MainWindow != this && Application.Current.MainWindow.IsLoaded)
+				Owner = Application.Current.MainWindow;
+			IsOpen = true;
+			base.Show();
+		}
+
+		/// <summary>
+		/// Shows this window through ChildWindowHelper, which calls onClose once it has closed (or at
+		/// once, for a dialog answered without being shown).
+		/// </summary>
+		public void Show(Action onClose)
+		{
+			ChildWindowHelper.Show(this, onClose);
+		}
+
+		protected override void OnPreviewKeyDown(KeyEventArgs e)
+		{
+			base.OnPreviewKeyDown(e);
+			if (e.Key == Key.Enter && !e.Handled)
+			{
+				Button ok = RegistedOKButton;
+				if (ok != null && ok.IsEnabled && ok.IsVisible && PressOKButtonAction != null)
+				{
+					e.Handled = true;
+					PressOKButtonAction();
+				}
+			}
+			else if (e.Key == Key.Escape && !e.Handled)
+			{
+				e.Handled = true;
+				DialogResult = false;
+			}
+		}
+
+		protected override void OnClosing(CancelEventArgs e)
+		{
+			base.OnClosing(e);
+			if (!e.Cancel)
+				IsOpen = false;
+		}
+
+		protected override void OnClosed(EventArgs e)
+		{
+			IsOpen = false;
+			base.OnClosed(e);
+			Owner?.Activate();
+		}
+	}
+}
