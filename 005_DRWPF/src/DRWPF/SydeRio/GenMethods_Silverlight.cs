@@ -125,5 +125,17 @@ namespace DRWPF.SydeRio
                 return (mouseOver as DependencyObject).GetFirstParentOfType<T>();
             }
         #endregion
+
+        /// <summary>
+        /// An open dialog for project files on the file system.
+        /// </summary>
+        public static Microsoft.Win32.OpenFileDialog GenerateOpenFileDialog_FileSys()
+        {
+            var ofd = new Microsoft.Win32.OpenFileDialog();
+            ofd.DefaultExt = DRWPF.HighLevel.IOManager.ProjectFileExtension;
+            ofd.Filter = DRWPF.HighLevel.IOManager.ProjectFileFilter;
+            ofd.Multiselect = false;
+            return ofd;
+        }
     }
 }

@@ -18,6 +18,11 @@ namespace DRWPF.SydeRio
 
         private const int noPassesPostDeserialisation = 3;
 
+        /// <summary>
+        /// The project file format this program writes, and the newest it reads.
+        /// </summary>
+        public const int ProjectFileVersion = 4;
+
         public readonly Deserialiser SModel = new Deserialiser();
 
         public readonly SuppressionStateHolder AssignNewUIDs = new SuppressionStateHolder(false);
@@ -71,7 +76,7 @@ namespace DRWPF.SydeRio
                     }
                     // Accepted versions are 1 to 4; anything higher is reported as a newer format,
                     // zero or negative as unreadable.
-                    if (num > 4)
+                    if (num > ProjectFileVersion)
                     {
                         failedMessage = "This file was created with a newer version of Pritezo and so cannot be opened.";
                         return null;
@@ -102,6 +107,40 @@ namespace DRWPF.SydeRio
                         return null;
                     }
             }
+        }
+
+        /// <summary>
+        /// Reads a project file like the 3-argument overload; isRedirected tells that the read ended
+        /// in failedMessage instead of a document.
+        /// </summary>
+        public Document_Silverlight ReadProjectFile(Stream source, Action<int, string> stepChangedCallback, out string failedMessage, out bool isRedirected)
+        {
+            Document_Silverlight doc = ReadProjectFile(source, stepChangedCallback, out failedMessage);
+            isRedirected = failedMessage != null;
+            return doc;
+        }
+
+        /// <summary>
+        /// Writes a project file as ReadProjectFile reads it: the Int32 format version, then the
+        /// protobuf body of the document.
+        /// </summary>
+        public static void WriteProjectFile(Deserialiser sModel, Document_Silverlight doc, Stream dest)
+        {
+            BinaryWriter binaryWriter = new BinaryWriter(dest);
+            binaryWriter.Write(ProjectFileVersion);
+            binaryWriter.Flush();
+            sModel.Serialise(doc, dest);
+        }
+
+        /// <summary>
+        /// The current session's document as a project file, positioned at its start.
+        /// </summary>
+        public static MemoryStream GetSaveFile(Deserialiser sModel)
+        {
+            MemoryStream ms = new MemoryStream();
+            WriteProjectFile(sModel, Session.SessionCurrent.Doc, ms);
+            ms.Position = 0;
+            return ms;
         }
 
         private void LoadProject_UpdateBusyMessage(Action<int, string> call, int stepStarting, int noSteps)
