@@ -50,6 +50,12 @@ namespace DRWPF.HighLevel
 
                     instance.Register<ST.ControlLibrary.IChildWindowManager>(new ControlLibrary.ChildWindowManager());
 
+                    instance.Register<ST.Web.IMessagesFetcher>(new ST.Web.MessagesFetcher(authManager, errorLogger));
+                    instance.Register<ST.Web.IUpdateManager>(new UpdateManager(apiProvider,
+                        instance.GetManager<ST.HighLevel.IAppSettingsManager>(),
+                        instance.GetManager<ST.ControlLibrary.IChildWindowManager>(),
+                        webAddresses));
+
                     // Registered last because it depends on the authorisation manager created
                     // above.
                     instance.Register<ST.Web.IAuthorisedAPIProvider>(new ST.Web.AuthorisedAPIProvider(

@@ -1,5 +1,11 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
 using System.Net;
+using System.Net.Http;
 using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
 
 namespace ST.Web;
 
@@ -15,7 +21,33 @@ public static class WebRequests
 	/// A single client is shared; its DefaultRequestHeaders are mutated by GetAsync, which is only
 	/// sound while the semaphore is held.
 	/// </summary>
-	private static readonly HttpClient httpClient = new HttpClient {Timeout = TimeSpan.FromSeconds(30)};
+	private static readonly HttpClient httpClient = new HttpClient(new ServiceAddressHandler()) {Timeout = TimeSpan.FromSeconds(30)};
+
+	/// <summary>
+	/// The one setting that points the service at another machine, e.g. http://127.0.0.1:5123/ for
+	/// the stand-in product server. Unset, requests go to the addresses the callers give.
+	/// </summary>
+	public const string ServiceAddressVariable = "FENVARO_SERVICE_ADDRESS";
+
+	/// <summary>
+	/// Every request of the shared client passes here: with the setting present, its scheme, host
+	/// and port replace the request's, keeping the path and query.
+	/// </summary>
+	private sealed class ServiceAddressHandler : DelegatingHandler
+	{
+		public ServiceAddressHandler() : base(new HttpClientHandler()) { }
+
+		protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+		{
+			var setting = Environment.GetEnvironmentVariable(ServiceAddressVariable);
+			if (!string.IsNullOrEmpty(setting))
+			{
+				var service = new Uri(setting);
+				request.RequestUri = new UriBuilder(request.RequestUri) { Scheme = service.Scheme, Host = service.Host, Port = service.Port }.Uri;
+			}
+			return base.SendAsync(request, cancellationToken);
+		}
+	}
 
 	//NOT SURE THIS IS A GOOD IDEA...
 

@@ -1,0 +1,27 @@
+using System;
+using System.Threading;
+
+namespace ST.HighLevel
+{
+    /// <summary>
+    /// The first running instance of the program is the master: it is the one that creates the
+    /// named system-wide mutex, whose handle it keeps until it is disposed or exits. Instances
+    /// started while a handle is open are slaves.
+    /// </summary>
+    public sealed class MasterSlaveInstanceAllocator : IMasterSlaveInstanceAllocator, IDisposable
+    {
+        private const string MutexName = @"Global\Pritezo_MasterInstance";
+
+        private readonly Mutex mutex;
+
+        public bool IsMasterProcess { get; }
+
+        public MasterSlaveInstanceAllocator()
+        {
+            mutex = new Mutex(false, MutexName, out bool createdNew);
+            IsMasterProcess = createdNew;
+        }
+
+        public void Dispose() => mutex.Dispose();
+    }
+}
