@@ -1,6 +1,5 @@
 using DRWPF.SydeRio;
 using DRWPF.HighLevel;
-using Sanford.Threading;
 using System;
 using System.Collections.Generic;
 using System.Linq;

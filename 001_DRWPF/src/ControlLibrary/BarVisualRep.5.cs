@@ -24,7 +24,6 @@ namespace DRWPF.ControlLibrary
     using static DRWPF.Singleton;
     using static DRWPF.Windows.ActiveDocument;
     using static DRWPF.Windows.BuildString.BuildStringAttrib;
-    using static Sanford.Multimedia.Midi.MidiEvent;
     using static System.Math;
     using static System.Windows.HorizontalAlignment;
     using static System.Windows.Visibility;

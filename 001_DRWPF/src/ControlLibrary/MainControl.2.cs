@@ -9,8 +9,6 @@ using DRWPF.Properties;
 using DRWPF.Windows;
 using PdfSharp.Xps;
 using ProtoBuf;
-using Sanford.Multimedia.Timers;
-using Sanford.Threading;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;

@@ -11,8 +11,6 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using WPFToolkit.Extended.Command;
-using WPFToolkit.Extended.Input;
 
 namespace DRWPF.ControlLibrary
 {

@@ -16,7 +16,6 @@ using CustomArgs = DRWPF.ControlLibrary.RoutedEventArgsCustom<DRWPF.ControlLibra
 using DRWPF.Resources;
 using ST;
 using static ST.CtrlLibraryHelper;
-using Sanford.Threading;
 
 namespace DRWPF.HighLevel
 {

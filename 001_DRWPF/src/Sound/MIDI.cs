@@ -1,4 +1,3 @@
-using Sanford.Multimedia.Timers;
 using S = Sanford.Multimedia.Midi;
 using System;
 using DRWPF.ControlLibrary;
