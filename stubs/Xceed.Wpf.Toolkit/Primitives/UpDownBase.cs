@@ -52,7 +52,7 @@ namespace Xceed.Wpf.Toolkit.Primitives
             {
                 case Key.Up: CommitText(); Step(true); e.Handled = true; break;
                 case Key.Down: CommitText(); Step(false); e.Handled = true; break;
-                case Key.Enter: CommitText(); e.Handled = true; break;
+                case Key.Enter: CommitText(); break;
             }
         }
 
