@@ -7,7 +7,7 @@ namespace DRWPF.SydeRio
     {
         private CompareByBeatEtc comparer = new CompareByBeatEtc();
 
-        public void Add(T item)
+        public override void Add(T item)
         {
 
             // Locks the collection itself; other writers must take the same lock for this to

@@ -8,7 +8,7 @@ namespace DRWPF.SydeRio
     /// A set built on SortedDictionary with null values; Add throws on a duplicate key as the
     /// dictionary does.
     /// </summary>
-    public class SortedSetEmulator<T> : SortedDictionary<T, object>, IEnumerable<T>
+    public partial class SortedSetEmulator<T> : SortedDictionary<T, object>, IEnumerable<T>
     {
         public SortedSetEmulator() { }
         public SortedSetEmulator(IComparer<T> comparer) : base(comparer) { }
