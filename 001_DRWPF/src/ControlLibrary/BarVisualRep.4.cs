@@ -232,7 +232,7 @@ namespace DRWPF.ControlLibrary
             m.ParentContainer = null;
 
             // Clears the computed X, since the child no longer belongs to a bar.
-            m.SetPosXCalc((FS_Double?)null);
+            m.SetPosXCalc((XPosCalculator2)null);
             if (control != null)
             {
                 control.LayoutRoot.RemoveChild(m);

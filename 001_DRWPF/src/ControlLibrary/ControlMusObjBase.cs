@@ -187,7 +187,7 @@ namespace DRWPF.ControlLibrary
             // Show AOI for currently focused object
             //
             if ((M.IsFocussed == State_Focus.ActivatedAndFocussed) &&
-                (M.IsSelectable != IsSelectable_Reasons.NoReason) &&
+                (M.IsSelectable != Selectability.None) &&
                 (ControlSettings.S.GetSimpleSetting(SimpleSettingsTypes.ShowObjectsAOI)))
             {
                 // The outline is drawn only for a focused, selectable object, and only while the

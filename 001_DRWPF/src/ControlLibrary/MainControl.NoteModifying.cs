@@ -162,7 +162,7 @@ namespace DRWPF.ControlLibrary
 
 			// Items that may not be deleted and locked items are filtered out here, so DeleteItems
 			// is told to skip its own check.
-			DeleteItems(marksAndNotes.Where(a => Legal2Delete(a)).Where(a => a.VR.IsSelectable != UIStatus.Locked).ToArray(), false);
+			DeleteItems(marksAndNotes.Where(a => Legal2Delete(a)).Where(a => a.VR.IsSelectable != Selectability.None).ToArray(), false);
 
 			//Last bar clear cleanup
 			if (extraCleanupIfLastBar && b.PrevBar == null && b.NextBar == null)

@@ -4,6 +4,7 @@ using AppAndSiteShared;
 using ST.ControlLibrary;
 using ST.HighLevel;
 using DRWPF.SydeRio;
+using Constants = DRWPF.SydeRio.Constants;
 using DRWPF.ControlLibrary;
 using static DRWPF.ControlLibrary.ComplementarinessMethods;
 

@@ -166,7 +166,7 @@ namespace DRWPF.ControlLibrary
 
             if (this.MusicRepresentation != null)
             {
-                MRGeneric.MarkTypeChanged += new ValueChangedEventHandler<MarkType>(MusicRepresentation_MarkTypeChanged);
+                MRGeneric.MarkTypeChanged += new EventHandler<EventArgs_Generic<MarkType>>(MusicRepresentation_MarkTypeChanged);
             }
         }
 
@@ -175,7 +175,7 @@ namespace DRWPF.ControlLibrary
             base.UnSubscribeFromMusicRepresentation();
 
             if (this.MusicRepresentation != null)
-                MRGeneric.MarkTypeChanged -= new ValueChangedEventHandler<MarkType>(MusicRepresentation_MarkTypeChanged);
+                MRGeneric.MarkTypeChanged -= new EventHandler<EventArgs_Generic<MarkType>>(MusicRepresentation_MarkTypeChanged);
         }
 
 
