@@ -1,10 +1,9 @@
 namespace AppAndSiteShared.Messaging
 {
-    /// <summary>
-    /// One decoded block of a server message (text or image); MessageDecoder returns them in
-    /// order.
-    /// </summary>
-    public interface IMessageComponent
-    {
-    }
+	/// <summary>
+	/// One decoded block of a server message: a line of text or an image (MessageDecoder.TryRead).
+	/// </summary>
+	public interface IMessageComponent
+	{
+	}
 }
