@@ -8,10 +8,10 @@ namespace DRWPF.ControlLibrary
         /// <summary>
         /// Split the note or rest at the chosen place, or insert the mark later.
         /// </summary>
-        public const ushort SplitPrevious = Messages.MsgKey_MoveMarkOrSplitNoteType;
+        public const ushort SplitPrevious = 5; // Messages.MsgKey_MoveMarkOrSplitNoteType
         /// <summary>
         /// Add a section for the coda just added.
         /// </summary>
-        public const ushort CopyAndSwitchToCoda = Messages.MsgKey_AddCodaAfterCodaMarkAdded;
+        public const ushort CopyAndSwitchToCoda = 17; // Messages.MsgKey_AddCodaAfterCodaMarkAdded
     }
 }

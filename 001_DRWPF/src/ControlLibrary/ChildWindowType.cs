@@ -6,6 +6,6 @@ namespace DRWPF.ControlLibrary
     /// </summary>
     public static class ChildWindowType
     {
-        public const ushort DRWPF_ConfirmAgreeTOS = Messages.MsgKey_AgreeToNewEULA;
+        public const ushort DRWPF_ConfirmAgreeTOS = 28; // Messages.MsgKey_AgreeToNewEULA
     }
 }

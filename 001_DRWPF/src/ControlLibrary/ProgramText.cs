@@ -6,8 +6,8 @@ namespace DRWPF.ControlLibrary
     /// </summary>
     public enum ProgramText : ushort
     {
-        NoValidBarsToPick = Messages.MsgKey_NoLegalBeatPickerPos,
-        ActionMayTakeAFewMinutes = Messages.MsgKey_CreateVeryLongMidiFile,
-        ActionCannotBeUndone = Messages.MsgKey_DeleteBar
+        NoValidBarsToPick = 13, // Messages.MsgKey_NoLegalBeatPickerPos
+        ActionMayTakeAFewMinutes = 23, // Messages.MsgKey_CreateVeryLongMidiFile
+        ActionCannotBeUndone = 9 // Messages.MsgKey_DeleteBar
     }
 }

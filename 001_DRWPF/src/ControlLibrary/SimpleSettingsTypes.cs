@@ -13,6 +13,6 @@ namespace DRWPF.ControlLibrary
         /// The box drawn around the focused item is the colour-blind mode setting of the options
         /// window.
         /// </summary>
-        public const ushort ShowObjectsAOI = Messages.MsgKey_ColourBlindModeOn;
+        public const ushort ShowObjectsAOI = 33; // Messages.MsgKey_ColourBlindModeOn
     }
 }
