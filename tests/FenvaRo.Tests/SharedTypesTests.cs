@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Diagnostics;
 using DRWPF.SydeRio;
 using Xunit;
 
@@ -37,6 +38,14 @@ namespace FenvaRo.Tests
             PointInt p = PointInt.FromString(new PointInt(-12, 340).ToString());
             Assert.Equal(-12, p.X);
             Assert.Equal(340, p.Y);
+        }
+
+        [Fact]
+        public void ProductVersion_IsTheProgramFilesVersion_AndLite()
+        {
+            string fileVersion = FileVersionInfo.GetVersionInfo(typeof(Constants).Assembly.Location).ProductVersion;
+            Assert.Equal(fileVersion, Constants.ProductVersion.ToString());
+            Assert.True(Constants.ProductVersion.IsLite);
         }
 
         [Fact]

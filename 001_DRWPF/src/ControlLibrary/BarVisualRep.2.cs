@@ -373,7 +373,7 @@ namespace DRWPF.ControlLibrary
                     {
                         // Over a mark, the guide tracks only when the mark can be selected and is
                         // not standalone; over a text mark it never tracks.
-                        mouseActuallyOverThisParticularGuide = cmo.M.IsSelectable != IsSelectableResult.None && (cmo.M.MusicRepresentation as Mark).Marktype.IsStandalone() == false;
+                        mouseActuallyOverThisParticularGuide = cmo.M.IsSelectable != Selectability.None && (cmo.M.MusicRepresentation as Mark).Marktype.IsStandalone() == false;
                     }
                 }
             }
