@@ -278,6 +278,60 @@ namespace DRWPF.SydeRio
             return newBc.b.parentVoice.ParentMuso.Music.Select(c => c.Bars[newBc.b.BarNumber]).ToArray();
         }
 
+        /// <summary>
+        /// Whether a mark put at beat in these bars splits a note or rest, and where it goes if it
+        /// does not: the first beat from there that is legal for a splitting mark in every bar,
+        /// or beat 1 of the next bar when that is the end of the bar. A mark that splits nothing,
+        /// or a beat legal in every bar, gives Yes; otherwise the user's stored answer to the split
+        /// question, or Asking when there is none.
+        /// </summary>
+        internal static void AddStandaloneMark_DetermineSplitParameter(MarkType mt, float beat, IEnumerable<Bar> barsToAddTo,
+            out float beatToFallOnIfNotSplitting, out int barNoIfNotSplitting, out YesNoWindowResponse splitPrevNoteOrRest)
+        {
+            Bar[] bars = barsToAddTo.ToArray();
+            barNoIfNotSplitting = bars[0].BarNumber;
+            beatToFallOnIfNotSplitting = beat;
+            if (!mt.IsSplittingMark())
+            {
+                splitPrevNoteOrRest = YesNoWindowResponse.Yes;
+                return;
+            }
+
+            // A beat legal in one bar may fall inside a note of another, so move on until every
+            // bar allows it; the end of the bar is always legal.
+            bool moved;
+            do
+            {
+                moved = false;
+                foreach (Bar b in bars)
+                {
+                    float nextLegalBeat;
+                    if (!b.BeatIsLegalForSplittingTypeMark(beatToFallOnIfNotSplitting, false, out nextLegalBeat))
+                    {
+                        beatToFallOnIfNotSplitting = nextLegalBeat;
+                        moved = true;
+                    }
+                }
+            } while (moved);
+
+            if (GenMethods.BeatEquals(beatToFallOnIfNotSplitting, beat))
+            {
+                splitPrevNoteOrRest = YesNoWindowResponse.Yes;
+                return;
+            }
+            if (GenMethods.BeatLargerThanOrEqual(beatToFallOnIfNotSplitting, bars[0].TimeSig.TimingBreaks.Last()))
+            {
+                barNoIfNotSplitting = bars[0].BarNumber + 1;
+                beatToFallOnIfNotSplitting = 1;
+            }
+
+            YesNoWindowResponse stored;
+            if (ControlSettings.S.DoWithoutAsking_YesNo.TryGetValue(Messages.MsgKey_MoveMarkOrSplitNoteType, out stored) && (stored == YesNoWindowResponse.Yes || stored == YesNoWindowResponse.No))
+                splitPrevNoteOrRest = stored;
+            else
+                splitPrevNoteOrRest = YesNoWindowResponse.Asking;
+        }
+
         internal static void AddKSOrClef_DetermineSplitParameter(MarkType mt, Bar b, int barNo, float beat,
             out float beatToFallOnIfNotSplitting, out YesNoWindowResponse splitPrevNoteOrRest, out int barNoIfNotSplitting, out bool legalToMoveMark)
         {

@@ -20,6 +20,21 @@ namespace DRWPF.SydeRio
         private List<int> cachedRBarlineMinPositions = new List<int>();
         private List<int> cachedLBarlineMinPositions = new List<int>();
         private XPosCalcSuppressions sups = new XPosCalcSuppressions();
+        private int forceStretchTo;
+        /// <summary>
+        /// The least position of the shared right barline: publishing stretches the bars of a row
+        /// with it so the row fills its width. Setting it re-synchronises every calculator.
+        /// </summary>
+        public int ForceStretchTo
+        {
+            get { return forceStretchTo; }
+            set
+            {
+                forceStretchTo = value;
+                Synchronise(null);
+            }
+        }
+
         public XPosCalc2SyncHelper(int minDistanceBtweenQuarters)
         {
             this.minDistBtweenQuarters = minDistanceBtweenQuarters;
@@ -124,7 +139,7 @@ namespace DRWPF.SydeRio
                 int indx_ic = synced.IndexOf(itemChanged);
                 UpdateCached_R(itemChanged, indx_ic);
             }
-            int newMax = cachedRBarlineMinPositions.Max();
+            int newMax = Math.Max(cachedRBarlineMinPositions.Max(), forceStretchTo);
 
             if (newMax == currentRBarlinePosition && itemChanged != null)
             {

@@ -418,6 +418,14 @@ namespace DRWPF.ControlLibrary
                 return true;
         }
 
+        /// <summary>
+        /// RequestMeasurePermission on the current session's helper.
+        /// </summary>
+        public static bool RequestMeasurePermission_Static(FrameworkElement c, bool measureTrueArrangeFalse)
+        {
+            return Session.SessionCurrent.SafeActionHelper_Global.RequestMeasurePermission(c, measureTrueArrangeFalse);
+        }
+
         private void DoBarToDos(ref BarVisualRep[] bs)
         {
             // get a set of all bars, so we can check muso dependent marks

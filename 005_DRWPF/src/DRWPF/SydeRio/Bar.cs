@@ -1033,6 +1033,41 @@ namespace DRWPF.SydeRio
 		}
 
 		/// <summary>
+		/// Removes a clef. With retainPitches the music it governed keeps its pitches under the
+		/// clef in force once it is gone: its lines move by the difference of the two clefs.
+		/// </summary>
+		public void RemoveClefAndRetainPitches(Mark clef2Remove, bool transposeRests, bool retainPitches)
+		{
+			if (retainPitches)
+			{
+				Mark clefInForceAfter = this.GetPrevClef(clef2Remove.beat, clef2Remove, false);
+				int noLines2Increment = PitchMethods.Transpose_NoLinesToIncrement(clef2Remove, clefInForceAfter);
+				this.RetainPitches_Clef(clef2Remove, transposeRests, noLines2Increment, null);
+			}
+			this.RemoveMark(clef2Remove, true);
+		}
+
+		/// <summary>
+		/// Removes a key signature. With retainPitches the notes it governed keep their pitches
+		/// under the key signature in force once it is gone (accidentals are added where needed).
+		/// </summary>
+		public void RemoveKSAndRetainPitches(KeySignature KS2Remove, bool retainPitches)
+		{
+			// The map is taken while the key signature still stands, as AddKSAndRetainPitches
+			// does before adding one.
+			Tuple<MusObj_NoteType, Pitch>[] transposedMap = retainPitches && this.Legal2AddAccidentalsToBar()
+				? this.GetRetainPitchesMap(KS2Remove, false)
+				: null;
+
+			this.RemoveMark(KS2Remove, true);
+
+			if ((transposedMap != null) && transposedMap.Any())
+			{
+				SetPitches(transposedMap);
+			}
+		}
+
+		/// <summary>
 		/// Add ('overrides') a mark from another bar. This will mutate the mark (for simplicity)
 		/// </summary>
 		internal void AddMark(Bar copyAllMarkTypesFrom, bool disposeItemsNotCopied, bool splitNotesIfMarkIsSplittingType)

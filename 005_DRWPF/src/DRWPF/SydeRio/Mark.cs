@@ -176,6 +176,18 @@ namespace DRWPF.SydeRio {
 			set { midiData_Int = value; }
 		}
 
+		/// <summary>
+		/// The MIDI value of a mark that uses MIDI data (for example the tempo denominator of a
+		/// fermata); null when none is set.
+		/// </summary>
+		public int? GetMidiDataRaw() {
+			return midiData_Int;
+		}
+
+		public void SetMidiMarkMessage(int? midiData) {
+			midiData_Int = midiData;
+		}
+
 		public Mark() { }
 
 		/// <summary>

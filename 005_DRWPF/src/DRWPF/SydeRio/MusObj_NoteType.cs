@@ -25,6 +25,19 @@ namespace DRWPF.SydeRio
 
         protected Symbol _symbolType;
 
+        /// <summary>
+        /// The tuplet this note or rest is in (GetTupType).
+        /// </summary>
+        public TupletType TupType => GetTupType();
+
+        /// <summary>
+        /// The sounding pitch, from the line, the clef and key signature in force and any accidental.
+        /// </summary>
+        public Pitch GetPitch()
+        {
+            return PitchMethods.GetPitch(this);
+        }
+
 
         #region Represents and Event Handler
 

@@ -286,6 +286,27 @@ namespace DRWPF.SydeRio
 		{
 			return GetAllVoices_Ienum().ToArray();
 		}
+
+		/// <summary>
+		/// The lowest MIDI channel that no voice of this section uses, leaving out the drum channel
+		/// 9, with no instrument. When every channel is taken, channel 0 is shared and the
+		/// instrument of its first voice is returned, so the new voice sounds as the channel does.
+		/// </summary>
+		public void GetFreeMidiChannel(out byte channel, out DRWPF.Sound.GeneralMidiInstrument? inst)
+		{
+			var used = new HashSet<byte>(GetAllVoices_Ienum().Select(a => a.GetVoiceSettings().MidiChannel));
+			for (byte c = 0; c < 16; c++)
+			{
+				if (c != 9 && !used.Contains(c))
+				{
+					channel = c;
+					inst = null;
+					return;
+				}
+			}
+			channel = 0;
+			inst = GetAllVoices_Ienum().Select(a => a.GetVoiceSettings()).First(a => a.MidiChannel == 0).MidiInstrument;
+		}
 		#endregion
 
 		/// <summary>

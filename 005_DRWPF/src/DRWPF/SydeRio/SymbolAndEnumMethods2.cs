@@ -7,6 +7,15 @@ namespace DRWPF.SydeRio
     public static class SymbolAndEnumMethods2
     {
         /// <summary>
+        /// True in the modes whose properties include NormalMode (no picker, playback, text
+        /// editing or busy state under way).
+        /// </summary>
+        public static bool IsNormalMode(ST.ControlLibrary.ProgMode mode)
+        {
+            return mode.Properties().HasFlag(DRWPF.ControlLibrary.ProgModeProperty.NormalMode);
+        }
+
+        /// <summary>
         /// Splits a duration into legal durations, greedily taking the largest one that fits.
         /// Example for a rest of 1.75: 1.5 then 0.25. Rests are limited to the listed values, so
         /// larger rests take several pieces.

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using DRWPF.TableFiles;
 using System.Linq.Expressions;
@@ -12,7 +13,7 @@ namespace DRWPF.SydeRio
     /// through TextChanged inside one undo action of the parent bar.
     /// </summary>
     [ProtoContract]
-    public class TextMark : MusObj_MarkType, IDisposable
+    public class TextMark : MusObj_MarkType, IDisposable, ISyncable<string>
     {
         /// <summary>
         /// Raised only from the Text setter, and only while a handler is attached. DeepClone clears
@@ -233,6 +234,48 @@ namespace DRWPF.SydeRio
         private void Ser_HookupSync()
         {
         }
+
+        #region Sync
+        /// <summary>
+        /// Links this text with its copies in the other voices of the musician, so an edit of one
+        /// reaches them all; null when the text stands alone.
+        /// </summary>
+        public ControlLibrary.SyncHelper<TextMark, string> syncBuddy;
+
+        /// <summary>
+        /// Links the given texts so that they keep one text.
+        /// </summary>
+        public static void Sync(IEnumerable<TextMark> tms)
+        {
+            var helper = new ControlLibrary.SyncHelper<TextMark, string>(true);
+            foreach (TextMark tm in tms)
+            {
+                helper.Add(tm);
+                tm.syncBuddy = helper;
+            }
+        }
+
+        event EventHandler<EventArgs_ChangedGeneric<string>> ISyncable<string>.SyncDataChanged
+        {
+            add { TextChanged += value; }
+            remove { TextChanged -= value; }
+        }
+
+        string ISyncable<string>.GetSyncData()
+        {
+            return Text;
+        }
+
+        void ISyncable<string>.ChangeSyncData(string newVal)
+        {
+            Text = newVal;
+        }
+
+        void ISyncable<string>.NotifySyncBuddyDisposed()
+        {
+            syncBuddy = null;
+        }
+        #endregion
 
         protected override bool GetIsHideModeExemptOverride()
         {
