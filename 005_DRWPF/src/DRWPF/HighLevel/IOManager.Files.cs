@@ -21,9 +21,14 @@ namespace DRWPF.HighLevel {
         public IBubbleGetParent MainPage_Bubbler { get; set; }
 
         /// <summary>
-        /// The main page's busy indicator, which long tasks run behind.
+        /// The main page's busy indicator, which long tasks run behind. It is held as an object so
+        /// that an IOManager can be made where WPF cannot load.
         /// </summary>
-        public BusyIndicator2 BusyIndicator1 { get; set; }
+        public BusyIndicator2 BusyIndicator1 {
+            get { return (BusyIndicator2)busyIndicator1; }
+            set { busyIndicator1 = value; }
+        }
+        private object busyIndicator1;
 
         public static SaveFileDialog GetSaveFileDialog() {
             return new SaveFileDialog();

@@ -18,7 +18,21 @@ namespace DRWPF.SydeRio
         /// </summary>
         public static Session SessionCurrent;
 
-        public readonly SafeActionHelper SafeActionHelper_Global;
+        SafeActionHelper _safeActionHelper_Global;
+        /// <summary>
+        /// Made on first use: it keeps WPF elements to re-measure, which a session that only
+        /// reads or writes files never needs.
+        /// </summary>
+        public SafeActionHelper SafeActionHelper_Global
+        {
+            get
+            {
+                if (_safeActionHelper_Global == null)
+                    _safeActionHelper_Global = new SafeActionHelper(this);
+                return _safeActionHelper_Global;
+            }
+        }
+
         public readonly SafeActionHelperSafetyNet SafeActionHelper_SafetyNet;
         public readonly Serialisation Serialiser;
         public readonly CopyHelper CopyHelper_Global;
@@ -44,7 +58,6 @@ namespace DRWPF.SydeRio
         {
             DRWPFTrueTemplateEditorFalse = drwpfTrueTemplateEditorFalse;
             SafeActionHelper_SafetyNet = new SafeActionHelperSafetyNet(this);
-            SafeActionHelper_Global = new SafeActionHelper(this);
             Serialiser = new Serialisation(this);
             CopyHelper_Global = new CopyHelper(this);
             IO = new IOManager();
