@@ -334,6 +334,91 @@ namespace DRWPF.SydeRio
 		#endregion //Item Fetching
 
 		#region Item Modification
+		#region Bar Addition
+		/// <summary>
+		/// Inserts noBars bars before bar insertAt (at the end when insertAt is the number of bars)
+		/// in every voice, in the time signature ts, or the one of the bar before (the first bar
+		/// when inserting at the start). Bars appended at the end take over the closing barline.
+		/// loc, where the user picked, is already reflected in insertAt.
+		/// </summary>
+		public void AddBars(int noBars, int insertAt, TimeSignature? ts, BeatPickerModeLocation loc = BeatPickerModeLocation.LeftOfRightBarline)
+		{
+			if (noBars <= 0)
+				return;
+
+			Voice[] voices = GetAllVoices();
+			bool appendedAtEnd = insertAt == voices[0].Bars.Count;
+			if (appendedAtEnd && voices[0].Bars[insertAt - 1].GetRightBarline().Marktype == DefLastBarlineType)
+			{
+				ChangeBarlineOrCreate(insertAt - 1, LeftOrRight.Right, MarkType.BarLine);
+			}
+
+			// The sync helpers are keyed by bar number, so the keys from insertAt on move up first.
+			ShiftSyncKeysForward(insertAt, noBars);
+
+			var newBars = new List<Bar>(noBars * voices.Length);
+			foreach (Voice v in voices)
+			{
+				TimeSignature newTS = ts ?? v.Bars[insertAt == 0 ? 0 : insertAt - 1].TimeSig;
+				Bar prev = insertAt == 0 ? null : v.Bars[insertAt - 1];
+				Bar next = appendedAtEnd ? null : v.Bars[insertAt];
+
+				bool suppressSnapShot = v.Bars.EventSuppressed;
+				v.Bars.SuppressEvents(true);
+				for (int i = 0; i < noBars; i++)
+				{
+					Bar b = new Bar(insertAt + i, newTS, v);
+					v.Bars.Insert(insertAt + i, b);
+					if (prev != null)
+						prev.SetNextBar(b);
+					prev = b;
+					newBars.Add(b);
+				}
+				prev.SetNextBar(next);
+				// Every later bar moves up by the number inserted.
+				for (int j = insertAt + noBars; j < v.Bars.Count; j++)
+				{
+					v.Bars[j].SetBarNo(j, false);
+				}
+				v.Bars.SuppressEvents(suppressSnapShot);
+			}
+
+			// As GenerateVoice makes its bars: calculator, visual representation, key signatures,
+			// then barlines.
+			foreach (Bar b in newBars)
+			{
+				Voice v = b.parentVoice;
+				v.ParentMuso.SetupXPosCalculator(v.VoiceGroup, v, b.BarNumber);
+				GR.BarVRGenerator(this, b);
+				b.KeySigManager.Setup();
+				b.GenerateBarlines(b.NextBar == null);
+			}
+			// A bar whose time signature now differs from the one before it shows it.
+			foreach (Bar b in newBars.Concat(newBars.Where(a => a.NextBar != null && a.NextBar.BarNumber == insertAt + noBars).Select(a => a.NextBar)))
+			{
+				b.VR.RefreshTimeSignatureMark();
+			}
+
+			RefreshVoltas_BarAdded(noBars, insertAt);
+			RefreshBarNumbers();
+		}
+
+		/// <summary>
+		/// Moves every sync key from barNo on up by noBars, leaving those bar numbers free.
+		/// </summary>
+		protected void ShiftSyncKeysForward(int barNo, int noBars)
+		{
+			// Keys are moved in descending order, so each target key is already free when it is
+			// added.
+			foreach (int k in Syncs.Keys.Where(a => a >= barNo).OrderByDescending(a => a).ToArray())
+			{
+				XPosCalc2SyncHelper val = Syncs[k];
+				Syncs.Remove(k);
+				Syncs.Add(k + noBars, val);
+			}
+		}
+		#endregion
+
 		#region Bar Deletion/Loss
 		public void RemoveBars(Bar[] barsToChange)
 		{
