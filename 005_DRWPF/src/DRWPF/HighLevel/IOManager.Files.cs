@@ -21,9 +21,14 @@ namespace DRWPF.HighLevel {
         public IBubbleGetParent MainPage_Bubbler { get; set; }
 
         /// <summary>
-        /// The main page's busy indicator, which long tasks run behind.
+        /// The main page's busy indicator, which long tasks run behind. It is held as an object so
+        /// that an IOManager can be made where WPF cannot load.
         /// </summary>
-        public BusyIndicator2 BusyIndicator1 { get; set; }
+        public BusyIndicator2 BusyIndicator1 {
+            get { return (BusyIndicator2)busyIndicator1; }
+            set { busyIndicator1 = value; }
+        }
+        private object busyIndicator1;
 
         public static SaveFileDialog GetSaveFileDialog() {
             return new SaveFileDialog();
@@ -107,8 +112,8 @@ namespace DRWPF.HighLevel {
         }
 
         /// <summary>
-        /// Asks for a project file and hands its bytes to the callback, which shows its busy
-        /// indicator first.
+        /// Asks for a project file and hands its bytes to the callback, behind the callback's busy
+        /// indicator when it has one.
         /// </summary>
         public void OpenProject(ILoadFileCallback callback) {
             OpenFileDialog ofd = GenMethods_Silverlight.GenerateOpenFileDialog_FileSys();
@@ -123,7 +128,12 @@ namespace DRWPF.HighLevel {
                     return;
                 }
                 callback.BusyIndicatorAboutToShow_Load();
-                callback.LoadFileCallback(projBinary, Path.GetFileNameWithoutExtension(filePath), filePath);
+                Action load = () => callback.LoadFileCallback(projBinary, Path.GetFileNameWithoutExtension(filePath), filePath);
+                BusyIndicator2 busy = callback.BusyIndic;
+                if (busy != null)
+                    busy.DoWork(load, Messages.BusyMsg_LoadingDoc, true, null);
+                else
+                    load();
             }
         }
 
