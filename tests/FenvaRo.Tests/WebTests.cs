@@ -1,0 +1,138 @@
+extern alias server;
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Reflection;
+using System.Threading.Tasks;
+using AppAndSiteShared.ApiV2;
+using AppAndSiteShared.Messaging;
+using DRWPF.SydeRio;
+using DRWPF.Web;
+using Microsoft.Win32;
+using ST.ControlLibrary;
+using ST.HighLevel;
+using ST.Settings;
+using ST.Web;
+using Xunit;
+using Server = server::ProductServer.Server;
+using S = server::AppAndSiteShared.Messaging;
+using Version = AppAndSiteShared.Version;
+
+namespace FenvaRo.Tests
+{
+    /// <summary>
+    /// The program's web client against the stand-in product server on a free loopback port; the
+    /// service-address setting points WebRequests at it. In the registry collection, since the
+    /// setting is process-wide and one test reads the AppID the install helper writes.
+    /// </summary>
+    [Collection("registry")]
+    public class WebTests : IDisposable
+    {
+        static readonly Version Running = Version.Parse("1.3.0.3");
+        readonly Server server = new Server(Server.FreePort());
+        readonly APIProvider api = new APIProvider(Guid.NewGuid(), Running);
+
+        public WebTests() => Environment.SetEnvironmentVariable(WebRequests.ServiceAddressVariable, server.BaseAddress);
+
+        public void Dispose() => server.Dispose();
+
+        static void PointAtNothing() =>
+            Environment.SetEnvironmentVariable(WebRequests.ServiceAddressVariable, "http://127.0.0.1:" + Server.FreePort() + "/");
+
+        [Fact]
+        public async Task ServerMessages_AreFetchedByTheMasterOnly_DecodedAndShownAsTheRecordAllows()
+        {
+            S.ApplicationMessageInfo Message(string text, short times, short days) => new S.ApplicationMessageInfo
+            {
+                uid = Guid.NewGuid(), showNoTimes = times, daysBetweenRepeatShows = days,
+                msg = new S.ApplicationMessage(text, new[] { new S.ApplicationMessageButtonInformation(S.ApplicationMessageButtonInformation.ButtonAction.CloseMessage, "OK") }),
+            };
+            server.Messages.Add(Message("# News\nTwice, any day", 2, 0));
+            server.Messages.Add(Message("![](https://elsewhere.example/a.png)", 5, 0));
+            server.Messages.Add(Message("Once a week", 3, 7));
+
+            var windows = new FakeWindows();
+            var log = new FakeLogger();
+            string records = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + "/shown");
+            using (var master = new MasterSlaveInstanceAllocator())
+            using (var slave = new MasterSlaveInstanceAllocator())
+            {
+                Assert.True(master.IsMasterProcess);
+                Assert.False(slave.IsMasterProcess);
+                Assert.Empty(await new MessagesFetcher(new AuthorisationManager_Lite(api, slave), log).FetchMessages());
+
+                var show = new StartupShowMessagesFromServer(new MessagesFetcher(new AuthorisationManager_Lite(api, master), log), windows, log, records);
+                for (int run = 0; run < 3; run++)
+                    await show.Run();
+            }
+
+            Assert.Equal(new[] { "# News\nTwice, any day", "Once a week", "# News\nTwice, any day" }, windows.Shown.ConvertAll(m => m.text.Replace(Environment.NewLine, "\n")));
+            Assert.Equal(3, log.Short.FindAll(s => s.Contains("pritezo.example")).Count);
+        }
+
+        [Fact]
+        public async Task UpdateInfo_OffersANewerVersionOnlyAsAManualDownload()
+        {
+            var (ok, response) = await api.GetUpdateInfoAsync(false);
+            Assert.True(ok);
+            Assert.Equal(AppAndSiteShared.ApiV2.Updates.RequestResponseCode.NoUpdateAvailable, response.Value.RequestResponse);
+
+            server.OfferedVersion = server::AppAndSiteShared.Version.Parse("1.4.1.0");
+            (ok, response) = await api.GetUpdateInfoAsync(false);
+            Assert.True(ok);
+            Assert.Equal(AppAndSiteShared.ApiV2.Updates.RequestResponseCode.ManualDownload, response.Value.RequestResponse);
+            Assert.Equal(Server.DownloadAddressBase + "Pritezo-Lite-1.4.0.0.exe", response.Value.ManualDownloadURL);
+
+            PointAtNothing();
+            Assert.False((await api.GetUpdateInfoAsync(false)).requestOK);
+        }
+
+        [Fact]
+        public async Task ErrorReport_ReachesTheServer()
+        {
+            Assert.True(await api.ReportError("report 1"));
+            Assert.Equal(new[] { "report 1" }, server.ErrorReports);
+        }
+
+        [Fact]
+        public async Task Activation_IsRefused()
+        {
+            var (response, token) = await api.TryActivateAsync("user@example.com", "password", Guid.NewGuid().ToString());
+            Assert.Equal(ActivationResponse.ServiceUnavailable, response);
+            Assert.Null(token);
+            Assert.NotEqual(AuthenticationResult.AuthenticationResultCode.Success, (await api.TryStartSessionAsync("password")).ResultCode);
+        }
+
+        [Fact]
+        public void ApplicationID_IsTheOneTheInstallHelperWrote()
+        {
+            Assembly.Load("InstallHelper1").EntryPoint.Invoke(null, new object[] { new[] { "install" } });
+            using (RegistryKey k = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Pritezo"))
+                Assert.Equal(new Guid((string)k.GetValue("AppID")), new WindowsRegistrySettingsManager(new FakeLogger()).GetApplicationID(false));
+        }
+
+        class FakeWindows : IChildWindowManager
+        {
+            public readonly List<ApplicationMessage> Shown = new List<ApplicationMessage>();
+            public readonly List<ushort> Asked = new List<ushort>();
+            public readonly List<string> Told = new List<string>();
+            public YesNoWindowResponse Answer = YesNoWindowResponse.No;
+
+            public Task ShowMessageFromServerAsync(ApplicationMessage msg, string id) { Shown.Add(msg); return Task.CompletedTask; }
+            public Task<YesNoWindowResponse> ShowYesNoWindowAsync(ushort messageID, string id) { Asked.Add(messageID); return Task.FromResult(Answer); }
+            public Task ShowMessageWindowAsync(string title, string content, string id) { Told.Add(content); return Task.CompletedTask; }
+            public Task ShowMessageWindowAsync(string title, string content, string url, string linkText, string id) => ShowMessageWindowAsync(title, content, id);
+            public void ShowMessageWindow(string title, string content) => Told.Add(content);
+            public void ShowMessageWindow(string title, string content, Action onClose) => Told.Add(content);
+        }
+
+        class FakeLogger : IErrorLogger
+        {
+            public readonly List<string> Short = new List<string>();
+            public void LogError_NonFatal_Async_Short(string shortMessage, Exception ex, bool send) { lock (Short) Short.Add(shortMessage); }
+            public void LogError_NonFatal_Async(Exception e, bool send = true, string extraInfo = null, string msgOverrideOrNull = null) => throw e;
+            public void LogError_NonFatal(Exception e, bool notifyUser, bool send = true, string extraInfo = null, string msgOverrideOrNull = null, ProgMode? modeOnCrash = null, SafeActionType[] actionLog = null, string docOutlineIfAsync = null, ActionType[] actionLog_TemplateIfAsync = null) => throw e;
+            public bool LogError_Syncronous(bool fatal, Exception e, bool send, string extraInfo) => throw e;
+        }
+    }
+}
