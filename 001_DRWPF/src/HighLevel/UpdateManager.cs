@@ -35,12 +35,13 @@ namespace DRWPF.HighLevel
             switch (result)
             {
                 case GetUpdateResult.OK_UpdateAvailable_Manual:
-                    // The update question can be answered once for good ("don't ask again"); when
-                    // forced, the confirmation that always asks is shown instead.
-                    ushort messageID = forceNotifyOfDownload ? Messages.MsgKey_ConfirmUpdatePritezoNow : Messages.MsgKey_UpdatePritezo;
-                    YesNoWindowResponse answer = await childWindowManager.ShowYesNoWindowAsync(messageID, CallerID).ConfigureAwait(true);
                     await appSettingsManager.IncrementNumberOfUpdateNotifications_ASync().ConfigureAwait(true);
-                    if (answer == YesNoWindowResponse.Yes)
+                    // The update question can be answered once for good ("don't ask again"); when
+                    // forced, the download is announced with its link whatever that answer was.
+                    if (forceNotifyOfDownload)
+                        await childWindowManager.ShowMessageWindowAsync("", Messages.CheckingForUpdates_MoreRecentVersionAvailable,
+                            downloadAddress, Messages.CheckingForUpdates_MoreRecentVersionAvailable_LinkText, CallerID).ConfigureAwait(true);
+                    else if (await childWindowManager.ShowYesNoWindowAsync(Messages.MsgKey_UpdatePritezo, CallerID).ConfigureAwait(true) == YesNoWindowResponse.Yes)
                         GeneralMethods.OpenWebAddress(downloadAddress, true);
                     break;
                 case GetUpdateResult.OK_NoUpdate:

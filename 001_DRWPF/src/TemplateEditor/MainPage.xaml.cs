@@ -144,7 +144,7 @@ namespace DRWPF.TemplateEditor
 
 		private void MenuItem_CheckForUpdates_Click(object sender, RoutedEventArgs e)
 		{
-
+			RegisteredManagers.instance.GetManager<global::ST.Web.IUpdateManager>().CheckForUpdatesAsync(true, true);
 		}
 		private void MenuItem_About_Click(object sender, RoutedEventArgs e)
 		{
