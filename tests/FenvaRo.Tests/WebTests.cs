@@ -32,9 +32,15 @@ namespace FenvaRo.Tests
         readonly Server server = new Server(Server.FreePort());
         readonly APIProvider api = new APIProvider(Guid.NewGuid(), Running);
 
+        readonly string setting = Environment.GetEnvironmentVariable(WebRequests.ServiceAddressVariable);
+
         public WebTests() => Environment.SetEnvironmentVariable(WebRequests.ServiceAddressVariable, server.BaseAddress);
 
-        public void Dispose() => server.Dispose();
+        public void Dispose()
+        {
+            Environment.SetEnvironmentVariable(WebRequests.ServiceAddressVariable, setting);
+            server.Dispose();
+        }
 
         static void PointAtNothing() =>
             Environment.SetEnvironmentVariable(WebRequests.ServiceAddressVariable, "http://127.0.0.1:" + Server.FreePort() + "/");
