@@ -10,7 +10,7 @@ using ST.HighLevel;
 
 namespace DRWPF.HighLevel {
     /// <summary>A Singleton Class. <br/>A 'helper' that deals with piece-specific high-level threading, disposing, and tasks related to all classes.</summary> 
-    public class IOManager {
+    public partial class IOManager {
 
         /// <summary>
         /// Fire-and-forget. The caller gets no completion signal, and the worker is disposed only
