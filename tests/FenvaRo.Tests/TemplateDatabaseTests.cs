@@ -41,7 +41,7 @@ namespace FenvaRo.Tests
         public void NewDatabase_HoldsTheTagsTheCodeNames_AndABuiltInTemplate()
         {
             string[] autoTags = { "Diff First Page", "Title Page", "Diff Even/Odd Pages", "All Pages Identical", "Landscape", "Portrait", "Wide", "Tall",
-                "A4", "Very Small Notes", "Small Notes", "Medium-Sized Notes", "Large Notes", "Very Large Notes" };
+                "A4", "Letter", "Very Small Notes", "Small Notes", "Medium-Sized Notes", "Large Notes", "Very Large Notes" };
             Assert.Empty(autoTags.Except(EntityQueries.GetTags(true).Select(a => a.HumanReadableName)));
             Assert.True(File.Exists(Path.Combine(folder, "db")));
             Assert.Contains(EntityQueries.GetTags(false), a => a.Family == 1);

@@ -29,7 +29,8 @@ CREATE TABLE TemplateByTag (
 CREATE INDEX IX_TemplateByTag_TemplateID ON TemplateByTag (TemplateID);
 
 -- Family is ST.Web.TemplateTagFamily: 0 Other, 1 Formality, 2 Paper_Size, 3 Notation_Size.
--- Automated tags are the ones PubBridge.AddAutoTags sets; their names must match it.
+-- Automated tags are the ones PubBridge.AddAutoTags sets; their names must match it (the paper
+-- sizes those of GenMethods.PaperSize_FromPixels).
 INSERT INTO Tag (ID, HumanReadableName, Automated, Family) VALUES
     (1, 'Formal', 0, 1),
     (2, 'Informal', 0, 1),
@@ -41,11 +42,8 @@ INSERT INTO Tag (ID, HumanReadableName, Automated, Family) VALUES
     (21, 'Portrait', 1, 2),
     (22, 'Wide', 1, 2),
     (23, 'Tall', 1, 2),
-    (24, 'A3', 1, 2),
-    (25, 'A4', 1, 2),
-    (26, 'A5', 1, 2),
-    (27, 'Letter', 1, 2),
-    (28, 'Legal', 1, 2),
+    (24, 'A4', 1, 2),
+    (25, 'Letter', 1, 2),
     (30, 'Very Small Notes', 1, 3),
     (31, 'Small Notes', 1, 3),
     (32, 'Medium-Sized Notes', 1, 3),
@@ -65,6 +63,6 @@ INSERT INTO Template (ID, TemplateName, XML, AuthorID, DateModified, Icon, Previ
     0);
 
 -- Its auto tags: All Pages Identical, Portrait, A4, Medium-Sized Notes.
-INSERT INTO TemplateByTag (TemplateID, TagID) VALUES (1, 13), (1, 21), (1, 25), (1, 32);
+INSERT INTO TemplateByTag (TemplateID, TagID) VALUES (1, 13), (1, 21), (1, 24), (1, 32);
 
 PRAGMA user_version = 1;
