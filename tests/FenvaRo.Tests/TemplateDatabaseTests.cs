@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using DRWPF.Templates;
 using FenvaRo.Data;
 using Xunit;
 
@@ -101,6 +102,24 @@ namespace FenvaRo.Tests
             Assert.Null(EntityQueries.GetTemplateXML(ID));
             Assert.Empty(EntityQueries.GetTemplateByTags(new[] { ID }));
             Assert.False(EntityQueries.DeleteTemplate(ID));
+        }
+
+        [Fact]
+        public void TemplateFile_ForImportIsRead_AndOneWithBadXmlThrows()
+        {
+            string file = Path.Combine(folder, "t.xml");
+            Directory.CreateDirectory(folder);
+            File.WriteAllText(file, "<ExportedTemplate xmlns=\"http://schemas.datacontract.org/2004/07/DRWPF.Templates\"><AuthorID>" + other + "</AuthorID>"
+                + "<ForcesOverwriteUponImport>true</ForcesOverwriteUponImport><ReadOnly>true</ReadOnly><Tags xmlns:a=\"http://schemas.microsoft.com/2003/10/Serialization/Arrays\">"
+                + "<a:string>Formal</a:string></Tags><XML>&lt;Template/&gt;</XML></ExportedTemplate>");
+            ExportedTemplate read = ExportedTemplate.Deserialise(file);
+            Assert.Equal("<Template/>", read.XML);
+            Assert.Equal(other, read.AuthorID);
+            Assert.True(read.ReadOnly && read.ForcesOverwriteUponImport);
+            Assert.Equal(new[] { "Formal" }, read.GetTags());
+
+            File.WriteAllText(file, "<ExportedTemplate><XML>");
+            Assert.ThrowsAny<Exception>(() => ExportedTemplate.Deserialise(file));
         }
     }
 }
