@@ -83,7 +83,7 @@ namespace DRWPF.SydeRio
             return null;
         }
         
-        public static Path GeneratePath(Geometry data, Color? colour)
+        public static Path GeneratePath(this Geometry data, Color? colour)
         {
             var ret = new Path();
             ret.Data = data;

@@ -26,7 +26,7 @@ namespace DRWPF.SydeRio
         /// plain base, for example 3/2 and 1 both give Rest4, so the caller has to add the dot. Any
         /// other length throws, including 0 and the dotted whole-note value 8.
         /// </summary>
-        public static Symbol Duration2RestSymbol(float tupDuration)
+        public static Symbol Duration2RestSymbol(this float tupDuration)
         {
             // BeatsEqual rather than == is used here so float values built up by arithmetic still
             // match.
@@ -80,7 +80,7 @@ namespace DRWPF.SydeRio
             }
         }
 
-        public static List<Symbol> Duration2RestSymbol_safe(float tupRestDuration, bool onlyReturnFirstVal, out List<float> matchingTupDurations)
+        public static List<Symbol> Duration2RestSymbol_safe(this float tupRestDuration, bool onlyReturnFirstVal, out List<float> matchingTupDurations)
         {
             List<Symbol> resultList = new List<Symbol>();
             matchingTupDurations = new List<float>();

@@ -1,0 +1,51 @@
+using System;
+
+namespace DRWPF.SydeRio
+{
+    /// <summary>
+    /// GenMethods helpers on the program's own integer and float rectangles, points and sizes.
+    /// </summary>
+    public static partial class GenMethods
+    {
+        /// <summary> r shifted right and down by the given amounts. </summary>
+        public static RectangleInt MoveRectangle(this RectangleInt r, int moveRight, int moveDown)
+        {
+            return new RectangleInt(r.X + moveRight, r.Y + moveDown, r.Width, r.Height);
+        }
+
+        /// <summary> r with its top-left corner put at (left, top). </summary>
+        public static RectangleInt MoveRectangle(int left, int top, RectangleInt r)
+        {
+            return new RectangleInt(left, top, r.Width, r.Height);
+        }
+
+        /// <summary> r with its top-left corner put at (left, top). </summary>
+        public static RectangleF MoveRectangle(float left, float top, RectangleF r)
+        {
+            return new RectangleF(left, top, r.Width, r.Height);
+        }
+
+        /// <summary> True when the two share some horizontal span; touching edges do not count. </summary>
+        public static bool OverlapsHorizontally(RectangleInt one, RectangleInt two)
+        {
+            return one.Left < two.Right && two.Left < one.Right;
+        }
+
+        /// <summary> p moved the least distance that puts it inside bounds (edges included). </summary>
+        public static PointInt MoveWithinBoundaries(RectangleInt bounds, PointInt p)
+        {
+            return new PointInt(Math.Min(Math.Max(p.X, bounds.Left), bounds.Right), Math.Min(Math.Max(p.Y, bounds.Top), bounds.Bottom));
+        }
+
+        /// <summary>
+        /// The paper name for a page canvas of that many pixels at 96 dpi, either way round: "A4"
+        /// (210 x 297 mm) or "Letter" (8.5 x 11 in). Null for any other size.
+        /// </summary>
+        public static string PaperSize_FromPixels(SizeInt canvasSize)
+        {
+            if (canvasSize.EqualsOrEqualsRotated(new SizeInt(794, 1123))) return "A4";
+            if (canvasSize.EqualsOrEqualsRotated(new SizeInt(816, 1056))) return "Letter";
+            return null;
+        }
+    }
+}
