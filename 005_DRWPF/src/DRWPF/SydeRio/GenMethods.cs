@@ -223,35 +223,41 @@ namespace DRWPF.SydeRio
         /// The item whose value is smallest (the first one on a tie), not the value itself.
         /// Throws on an empty sequence. Not an extension, so Linq's Min keeps its meaning.
         /// </summary>
-        public static T Min<T, S>(IEnumerable<T> items, Func<T, S> value) where S : IComparable<S>
+        public static T Min<T, S>(IEnumerable<T> items, Func<T, S> value)
         {
             return Min(a => true, items, value);
         }
 
         /// <summary> As Min, among the items that pass criteria only. </summary>
-        public static T Min<T, S>(Func<T, bool> criteria, IEnumerable<T> items, Func<T, S> value) where S : IComparable<S>
+        public static T Min<T, S>(Func<T, bool> criteria, IEnumerable<T> items, Func<T, S> value)
         {
             return Best(criteria, items, value, -1, true);
         }
 
         /// <summary> The item whose value is largest (the first one on a tie). Throws on an empty sequence. </summary>
-        public static T Max<T, S>(IEnumerable<T> items, Func<T, S> value) where S : IComparable<S>
+        public static T Max<T, S>(IEnumerable<T> items, Func<T, S> value)
         {
             return Max(a => true, items, value);
         }
 
-        public static T Max<T, S>(Func<T, bool> criteria, IEnumerable<T> items, Func<T, S> value) where S : IComparable<S>
+        public static T Max<T, S>(Func<T, bool> criteria, IEnumerable<T> items, Func<T, S> value)
         {
             return Best(criteria, items, value, 1, true);
         }
 
         /// <summary> As Min, but null (default) when no item passes criteria. </summary>
-        public static T Min_Safe<T, S>(this IEnumerable<T> items, Func<T, bool> criteria, Func<T, S> value) where S : IComparable<S>
+        public static T Min_Safe<T, S>(this IEnumerable<T> items, Func<T, bool> criteria, Func<T, S> value)
         {
             return Best(criteria, items, value, -1, false);
         }
 
-        public static T Max_Safe<T, S>(this IEnumerable<T> items, Func<T, bool> criteria, Func<T, S> value) where S : IComparable<S>
+        /// <summary> Min_Safe with Min's order of arguments. </summary>
+        public static T MinOrNull<T, S>(Func<T, bool> criteria, IEnumerable<T> items, Func<T, S> value)
+        {
+            return Best(criteria, items, value, -1, false);
+        }
+
+        public static T Max_Safe<T, S>(this IEnumerable<T> items, Func<T, bool> criteria, Func<T, S> value)
         {
             return Best(criteria, items, value, 1, false);
         }
@@ -263,8 +269,9 @@ namespace DRWPF.SydeRio
         }
 
         /// <summary> sign -1 finds the smallest value, 1 the largest. </summary>
-        private static T Best<T, S>(Func<T, bool> criteria, IEnumerable<T> items, Func<T, S> value, int sign, bool throwIfNone) where S : IComparable<S>
+        private static T Best<T, S>(Func<T, bool> criteria, IEnumerable<T> items, Func<T, S> value, int sign, bool throwIfNone)
         {
+            var comparer = Comparer<S>.Default;
             bool found = false;
             T best = default(T);
             S bestVal = default(S);
@@ -272,7 +279,7 @@ namespace DRWPF.SydeRio
             {
                 if (!criteria(item)) continue;
                 S val = value(item);
-                if (!found || Math.Sign(val.CompareTo(bestVal)) == sign)
+                if (!found || Math.Sign(comparer.Compare(val, bestVal)) == sign)
                 {
                     best = item; bestVal = val; found = true;
                 }
@@ -282,27 +289,29 @@ namespace DRWPF.SydeRio
         }
 
         /// <summary> Index of the item whose value is smallest (the first on a tie), or -1 when empty. </summary>
-        public static int Min_Pos<T, S>(this IEnumerable<T> items, Func<T, S> value) where S : IComparable<S>
+        public static int Min_Pos<T, S>(this IEnumerable<T> items, Func<T, S> value)
         {
+            var comparer = Comparer<S>.Default;
             int i = 0, pos = -1;
             S min = default(S);
             foreach (var item in items)
             {
                 S val = value(item);
-                if (pos == -1 || val.CompareTo(min) < 0) { pos = i; min = val; }
+                if (pos == -1 || comparer.Compare(val, min) < 0) { pos = i; min = val; }
                 i++;
             }
             return pos;
         }
 
         /// <summary> Index of the largest item among those that pass criteria (the first on a tie), or -1. </summary>
-        public static int Max_Pos<T>(this IEnumerable<T> items, Func<T, bool> criteria) where T : IComparable<T>
+        public static int Max_Pos<T>(this IEnumerable<T> items, Func<T, bool> criteria)
         {
+            var comparer = Comparer<T>.Default;
             int i = 0, pos = -1;
             T max = default(T);
             foreach (var item in items)
             {
-                if (criteria(item) && (pos == -1 || item.CompareTo(max) > 0)) { pos = i; max = item; }
+                if (criteria(item) && (pos == -1 || comparer.Compare(item, max) > 0)) { pos = i; max = item; }
                 i++;
             }
             return pos;
