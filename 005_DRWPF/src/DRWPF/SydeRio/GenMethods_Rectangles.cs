@@ -38,13 +38,15 @@ namespace DRWPF.SydeRio
         }
 
         /// <summary>
-        /// The paper name for a page canvas of that many pixels at 96 dpi, either way round: "A4"
-        /// (210 x 297 mm) or "Letter" (8.5 x 11 in). Null for any other size.
+        /// The paper name for a page canvas of that shape, either way round: "A4" (210 x 297 mm)
+        /// or "Letter" (8.5 x 11 in). Only the ratio of the sides counts, since canvases are
+        /// scaled with the zoom. Null for any other shape.
         /// </summary>
         public static string PaperSize_FromPixels(SizeInt canvasSize)
         {
-            if (canvasSize.EqualsOrEqualsRotated(new SizeInt(794, 1123))) return "A4";
-            if (canvasSize.EqualsOrEqualsRotated(new SizeInt(816, 1056))) return "Letter";
+            double ratio = (double)Math.Max(canvasSize.Width, canvasSize.Height) / Math.Min(canvasSize.Width, canvasSize.Height);
+            if (Math.Abs(ratio - 297.0 / 210.0) < 0.01) return "A4";
+            if (Math.Abs(ratio - 11.0 / 8.5) < 0.01) return "Letter";
             return null;
         }
     }
