@@ -40,7 +40,8 @@ namespace DRWPF.SydeRio
         /// <summary>
         /// The paper name for a page canvas of that shape, either way round: "A4" (210 x 297 mm)
         /// or "Letter" (8.5 x 11 in). Only the ratio of the sides counts, since canvases are
-        /// scaled with the zoom. Null for any other shape.
+        /// scaled with the zoom, so every A-series page (same ratio) reads as A4. Null for any
+        /// other shape.
         /// </summary>
         public static string PaperSize_FromPixels(SizeInt canvasSize)
         {
