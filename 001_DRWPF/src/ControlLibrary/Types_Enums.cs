@@ -20,6 +20,9 @@ namespace DRWPF.ControlLibrary
 		Individual = 1,
 		AllOfSameNumber_SameMusicianOnly = 2,
 		AllOfSameNumber = 3,
+		// Other spellings of members above; each takes that member's value.
+		None = Off,
+		BarPickerMode_DoNothing = Off
 	}
     public enum BeatPickerMode
 	{
@@ -29,6 +32,9 @@ namespace DRWPF.ControlLibrary
 		Beats_InvisibleBeatPicker = 3,
 		StartAndEndOfBars_BeforeAndAfterBarlines = 4,
 		StartAndEndOfBars_BarlinePicking = 5,
+		// Other spellings of members above; each takes that member's value.
+		None = Off,
+		BeatPicker_DoNothing = Off
 	}
     public enum Draggability
     {
@@ -64,14 +70,17 @@ namespace DRWPF.ControlLibrary
 		/// <summary>
 		/// -1 sets every bit, covering flags added later too.
 		/// </summary>
-		All = -1
+		All = -1,
+		Seperators = 0b0001_0000,
+		PZWithSeperators = 0b0010_0000
 	}
     public enum ShowGuidesType : byte
 	{
 		OneTuplet,
 		TwoTuplets,
 		Bar,
-		All
+		All,
+		Nothing
 	}
     public enum StartAction
     {
@@ -95,7 +104,8 @@ namespace DRWPF.ControlLibrary
         /// <summary>
         /// The value 2 is not used.
         /// </summary>
-        EditPause = 3
+        EditPause = 3,
+        General = 4
     }
     /// <summary>
     /// Stored as short; explicit values keep the numbering fixed.

@@ -1510,6 +1510,9 @@ namespace DRWPF.SydeRio
             Tail    = 16 ,
             Text    = 32 ,
             GraceNote = 64 ,
+            AttackPlateue = 128,
+            FOr8AndHyphen = 256,
+            Verse = 512
         }
         #endregion ;
     }

@@ -565,7 +565,9 @@ namespace DRWPF.SydeRio
                 a4_16,
                 a3_16,
                 a2_16,
-                a1_16
+                a1_16,
+                // Other spellings of members above; each takes that member's value.
+                C = CommonTime
             }
     }
 }

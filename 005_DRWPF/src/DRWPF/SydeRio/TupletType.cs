@@ -202,7 +202,13 @@ namespace DRWPF.SydeRio
             Whole9,
             Half9,
             Quarter9,
-            Eighth9
+            Eighth9,
+            Hemi5,
+            Quaver2_nonTup,
+            nonTuplet,
+            // Other spellings of members above; each takes that member's value.
+            Quaver2 = Eighth2,
+            NONE = None
         }
 
         /// <summary>

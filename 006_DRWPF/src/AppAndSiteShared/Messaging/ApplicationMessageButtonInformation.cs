@@ -118,6 +118,9 @@ namespace AppAndSiteShared.Messaging
             ClosePritezo = 2,
 
             Link = 3,
+            ConnectServer = 4,
+            // Other spellings of members above; each takes that member's value.
+            WebLink = Link
         }
 
 

@@ -14,6 +14,12 @@ namespace DRWPF.Sound
         /// <summary>
         /// FunctioningOK is 0b101, LookedFor plus Connected, with no error bits set.
         /// </summary>
-        FunctioningOK = LookedFor | Connected
+        FunctioningOK = LookedFor | Connected,
+        None = 0,
+        // Other spellings of members above; each takes that member's value.
+        ConnectionGood = Connected,
+        FlawedDevice = MidiConnectionError,
+        Initialized = LookedFor,
+        ConnectionFailed = SendMessageErrorInProgress
     }
 }

@@ -21,6 +21,18 @@ namespace DRWPF.Sound
         Whistle,
         Cuíca,
         FX,
-        Metronome
+        Metronome,
+        // Other spellings of members above; each takes that member's value.
+        RegularWoodblock = Wood,
+        FloorTom = LowTom,
+        RegularHihat = HiHat,
+        RegularTom = MidTom,
+        CrashCymbal = Crash,
+        Surprise = FXCymbal,
+        ShakerTambourineCowbell = ShakeyPercussion,
+        Bells = Metal,
+        OtherDrums = Handdrum,
+        Cuica = Cuíca,
+        Effect = FX
     }
 }

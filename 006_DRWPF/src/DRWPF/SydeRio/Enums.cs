@@ -138,7 +138,8 @@ namespace DRWPF.SydeRio
         T_SetMargins_Right,
         T_SetMargins_BottomBelowText,
         T_SetMargins_Bottom,
-        T_ResizeWindow
+        T_ResizeWindow,
+        EventFunction
     }
 
     /// <summary>
@@ -153,7 +154,19 @@ namespace DRWPF.SydeRio
         AlwaysUp = 3,
         AlwaysDown = 4,
         AlwaysLeft = 5,
-        AlwaysRight = 6
+        AlwaysRight = 6,
+        // Other spellings of members above; each takes that member's value.
+        AnchorAtNoteStart = NoteheadEnd,
+        AnchorAtStemEnd = StemEnd,
+        NoteNormalDirection = AlwaysUp,
+        NoteReversedDirection = AlwaysDown,
+        DefaultAtStaff_Horiz = DockOrDontMove,
+        DefaultAboveAndOffStem = AlwaysUp,
+        DefaultBelowAndOffStem = AlwaysDown,
+        DefaultBelow_Horiz = AlwaysDown,
+        DefaultAbove_Horiz = AlwaysUp,
+        DefaultAtStaffButOffStem = StemEnd,
+        DefaultAtStaff = DockOrDontMove
     }
 
     public enum AutoArrangeDirection
@@ -162,13 +175,42 @@ namespace DRWPF.SydeRio
         UpOnly,
         DownOnly,
         LeftOnly,
-        RightOnly
+        RightOnly,
+        Free,
+        AutoArrangeDirDefault,
+        Next,
+        Prev,
+        Since_Start,
+        Undefined_UserSpecified,
+        OnStaff_Horiz,
+        Split,
+        OnStaff,
+        BelowAndOffStem,
+        AboveAndOffStem,
+        // Other spellings of members above; each takes that member's value.
+        Up = UpOnly,
+        Down = DownOnly,
+        None = DontMove,
+        down = DownOnly,
+        up = UpOnly,
+        none = DontMove,
+        left = LeftOnly,
+        right = RightOnly,
+        Above = UpOnly,
+        Below = DownOnly,
+        Left = LeftOnly,
+        Right = RightOnly
     }
 
     public enum BeamingRule : byte
     {
         Standard = 0,
-        BeamOverRests = 1
+        BeamOverRests = 1,
+        SOS_NOBEAM = 2,
+        Single_Beat = 3,
+        SplitByMusObjects = 4,
+        // Other spellings of members above; each takes that member's value.
+        Default = Standard
     }
 
     public enum BeatPickerModeLocation : byte
@@ -176,7 +218,13 @@ namespace DRWPF.SydeRio
         BeforeLeftOfBar0 = 0,
         RightOfHeader = 1,
         LeftOfRightBarline = 2,
-        AfterRightOfLastBar = 3
+        AfterRightOfLastBar = 3,
+        EndOfBar = 4,
+        StartOfNextBar = 5,
+        StartOfFirstThirdOfFirstBar = 6,
+        StartOfThirdOfFirstBar = 7,
+        Before = 8,
+        After = 9
     }
 
     public enum CloneType : byte
@@ -195,7 +243,12 @@ namespace DRWPF.SydeRio
         None = 0x0,
         AllStaves = 0x1,
         CurlyBraces = 0x2,
-        SquareBrackets = 0x4
+        SquareBrackets = 0x4,
+        // Other spellings of members above; each takes that member's value.
+        All = AllStaves,
+        Curly = CurlyBraces,
+        Brace = SquareBrackets,
+        Connected = AllStaves
     }
 
     public enum CopyRule : byte
@@ -204,7 +257,26 @@ namespace DRWPF.SydeRio
         Item_IfAlone = 1,
         Item = 2,
         Item_WithParents = 3,
-        Attribute = 4
+        Attribute = 4,
+        Permitted = 5,
+        MusObject = 6,
+        EnforceSelfStemDirection = 7,
+        Strict = 8,
+        NotesOnly = 9,
+        SameBeat = 10,
+        Similar = 11,
+        Loose = 12,
+        StandardExcDoc = 13,
+        clone = 14,
+        StandardSingle = 15,
+        // Other spellings of members above; each takes that member's value.
+        DoNotCopy = NotCopyable,
+        MustCopyAlone = Item_IfAlone,
+        MustCopyWithOthers = Item,
+        CopyWithOthers = Item,
+        MustCopyWithParents = Item_WithParents,
+        CopyModifications = Attribute,
+        Parent = Item_WithParents
     }
 
     /// <summary>
@@ -221,7 +293,29 @@ namespace DRWPF.SydeRio
         HideDoubledDotDur = 0x8,
         SLInvisiblePubDecide = 0x10,
         HiddenBySettings = 0x20,
-        DontPublish_SetByUser = 0x40
+        DontPublish_SetByUser = 0x40,
+        AutoHidden = 0x80,
+        // Other spellings of members above; each takes that member's value.
+        Publish = DontPublish_SetByUser,
+        NatNotesDisabled_LedgerLines = HiddenBySettings,
+        Ledger_Prev_Curr_Or_Next_Voice_NatNotClicked = HiddenBySettings,
+        StemsDisabled_MiddleStavelineStem = HiddenBySettings,
+        Hidden = AutoHidden,
+        InvisibleInWriting_TimeSigOrBarline = AutoHidden,
+        Hidden_HelperNote = HiddenBySettings,
+        Visibility = NeverDraw,
+        User_HideStem = HiddenBySettings,
+        Drawable = DoDraw,
+        Locked = NeverDraw,
+        ChordHidden = DontPublish_SetByUser,
+        Bar_BeatOutsideOfTimeSigEndOfBar = AutoHidden,
+        SameAsPreviousKS = AutoHidden,
+        HideMode = AutoHidden,
+        DotOnLowerLine = HideDoubledDotDur,
+        PageStart = AutoHidden,
+        Sim = DontPublish,
+        ChopCut = SLInvisiblePubDecide,
+        RestOut = DontPublish_SetByUser
     }
 
     /// <summary>
@@ -239,20 +333,61 @@ namespace DRWPF.SydeRio
         d_Eighth = 8,
         e_Sixteenth = 0x10,
         f_ThirtySecond = 0x20,
-        g_None = 0
+        g_None = 0,
+        // Other spellings of members above; each takes that member's value.
+        Eighth = d_Eighth,
+        WholeDot = a_WholeDot,
+        Whole = a_Whole,
+        MinimDot = b_MinimDot,
+        Minim = b_Minim,
+        Quarter = c_Quarter,
+        Sixteenth = e_Sixteenth,
+        ThirtySecond = f_ThirtySecond,
+        DottedWhole = a_WholeDot,
+        DottedHalf = b_MinimDot,
+        Half = b_Minim,
+        Thirtysecond = f_ThirtySecond,
+        NONE = g_None,
+        EIGHTH = d_Eighth,
+        SIXTEENTH = e_Sixteenth,
+        THIRTYSECOND = f_ThirtySecond,
+        QUARTER = c_Quarter,
+        WHOLE = a_Whole,
+        HALF = b_Minim,
+        quarterDuration = c_Quarter,
+        _5film_idx_dur_Semiquaver = e_Sixteenth,
+        Semiquaver = e_Sixteenth
     }
 
     public enum DurationType : byte
     {
         Real = 0,
-        Tuplet = 1
+        Tuplet = 1,
+        // Other spellings of members above; each takes that member's value.
+        AppearanceDuration = Real,
+        Act = Real
     }
 
     public enum ForceSplitOption : byte
     {
         None,
         ForceSplit,
-        CompoundTime
+        CompoundTime,
+        Invisible,
+        Visible,
+        AllowDivide,
+        NeverBreak,
+        Default,
+        ForceSplitOK,
+        // Other spellings of members above; each takes that member's value.
+        FORCE_SPLIT = ForceSplit,
+        DONT_FORCE_SPLIT = None,
+        Yes = ForceSplit,
+        On = ForceSplit,
+        Off = None,
+        MustForceSplit = ForceSplit,
+        ForceSplitNO = None,
+        none = None
     }
 
     /// <summary>
@@ -275,7 +410,30 @@ namespace DRWPF.SydeRio
         AFlat_f,
         DFlat_bFlat,
         GFlat_eFlat,
-        CFlat_aFlat
+        CFlat_aFlat,
+        Sharps,
+        NoClef,
+        // Other spellings of members above; each takes that member's value.
+        ksC = C_a,
+        ksG = G_e,
+        ksD = D_b,
+        ksDsCs = CSharp_aSharp,
+        ksas = A_fSharp,
+        ksEs = E_cSharp,
+        ksBs = B_gSharp,
+        ksFs = FSharp_dSharp,
+        ksFb = F_d,
+        ksCb = CFlat_aFlat,
+        ksGb = GFlat_eFlat,
+        ksDb = DFlat_bFlat,
+        ksAf = AFlat_f,
+        ksEb = EFlat_c,
+        ksBb = BFlat_g,
+        KSPosTwo = D_b,
+        Cmaj0B0H = C_a,
+        C_major = C_a,
+        CMajor = C_a,
+        CSharpMaj = CSharp_aSharp
     }
 
     /// <summary>
@@ -284,7 +442,10 @@ namespace DRWPF.SydeRio
     public enum LeftOrRight : byte
     {
         Left = 0,
-        Right = 1
+        Right = 1,
+        LeftTuplet = 2,
+        // Other spellings of members above; each takes that member's value.
+        left = Left
     }
 
     /// <summary>
@@ -388,7 +549,6 @@ namespace DRWPF.SydeRio
         Shifter_Jump,
         StopLetRing,
         Pedal_ClearedByEnd,
-        Mark0,
         ScaleOffA,
         ScaleOffAHigh2,
         ScaleOffALow2,
@@ -573,6 +733,16 @@ namespace DRWPF.SydeRio
         DFine,
         Cres_aLine,
         Clef,
+        Text,
+        VoltaEnd,
+        DynamicMark_p,
+        DynamicMark_mf,
+        DynamicMark_f,
+        DynamicMark_ff,
+        Unknown,
+        DropStaveFromBar,
+        BarlineConnectPrev,
+        TimeSigChange,
         // Other spellings of members above; each takes that member's value.
         Clef_TrebleStave = ClefTreble,
         Mordent = MordentUpper,
@@ -584,6 +754,7 @@ namespace DRWPF.SydeRio
         Clef_Treble = ClefTreble,
         KEYSIG = KeySignature,
         TimeSignature = TimeSig,
+        Mark0 = None,
         Pedal = PedalDown,
         Pedal_Release = PedalUp,
         BarlineDouble = Barline_Double,
@@ -650,14 +821,23 @@ namespace DRWPF.SydeRio
         flat2 = FlatDouble,
         sharp2 = SharpDouble,
         BarlineRepeatEnd = Barline_Repeat_Back,
-        MultimeasureRest_aBar = MultiMeasuredRest
+        MultimeasureRest_aBar = MultiMeasuredRest,
+        Symbol_DotDuration = Dot_dur,
+        TIME_SIGNATURE = TimeSig,
+        KEY_SIGNATURE = KeySignature,
+        TimeSigSign = TimeSig,
+        BARLINE_NORMAL = Barline_Normal
     }
 
     public enum NoteDisplacement : byte
     {
         Unmoved = 0,
         Displaced = 1,
-        DisplacedBack = 2
+        DisplacedBack = 2,
+        Both = 3,
+        // Other spellings of members above; each takes that member's value.
+        None = Unmoved,
+        Forwards = Displaced
     }
 
     /// <summary>
@@ -668,21 +848,30 @@ namespace DRWPF.SydeRio
     {
         None = 0x0,
         NonLastPages = 0x1,
-        LastPage = 0x2
+        LastPage = 0x2,
+        Tall = 0x4
     }
 
     public enum QuantiseMethod
     {
         None,
         Shorten,
-        Round
+        Round,
+        Undefined,
+        Fail,
+        Approximate,
+        Drop,
+        WhenAdded
     }
 
     public enum RepositionTemplateTitles : byte
     {
         MarginEdge = 0,
         PageEdge = 1,
-        DontReposition = 2
+        DontReposition = 2,
+        // Other spellings of members above; each takes that member's value.
+        DoNotReposition = DontReposition,
+        WithinPageMargins = MarginEdge
     }
 
     /// <summary>
@@ -694,7 +883,11 @@ namespace DRWPF.SydeRio
         None = 0x0,
         Static = 0x1,
         Dynamic = 0x2,
-        LastMinute = 0x4
+        LastMinute = 0x4,
+        // Other spellings of members above; each takes that member's value.
+        RegisteredForEndedNotification_Dynamic = Dynamic,
+        RegisteredForEndedNotification_LastMinuteEntries = LastMinute,
+        RegisteredForNotification_Static = Static
     }
 
     public enum SafeActionTasks : byte
@@ -702,7 +895,15 @@ namespace DRWPF.SydeRio
         RefreshLeftBarline = 0,
         SetRightBarlineBasedOnKS = 1,
         GNNumbers_Refresh = 2,
-        RefreshInvisibleStuffForDrumKey = 3
+        RefreshInvisibleStuffForDrumKey = 3,
+        UpdateSectionUI = 4,
+        Perform_BarOnlyUpdate = 5,
+        // Other spellings of members above; each takes that member's value.
+        UpdateLeftBarline = RefreshLeftBarline,
+        UpdateRightBarline = SetRightBarlineBasedOnKS,
+        UpdateGrace_Order = GNNumbers_Refresh,
+        UpdateDrumkeyVisibilityTriggersOnBarCompleted = RefreshInvisibleStuffForDrumKey,
+        RefreshInvisibleBarlinesForDrumKey = RefreshInvisibleStuffForDrumKey
     }
 
     /// <summary>
@@ -922,6 +1123,15 @@ namespace DRWPF.SydeRio
         change_RE_or_PC_no,
         ChangeData_Text,
         MISCELLANEOUS_02,
+        AddManual_AddTiesSlurs,
+        AddManual_AddSlurs,
+        AddBarSA_SafeAction,
+        InvalidateExtents,
+        FrontEnd_UnloadSectionInPreparation,
+        FrontEnd_LoadDefaultSectionInAfterMaths,
+        FrontEnd_ZoomChanged,
+        AddMusician,
+        BarRefreshEvts,
         // Other spellings of members above; each takes that member's value.
         StemDirection = StemDir,
         AddCoda = Document_AddCoda,
@@ -935,7 +1145,16 @@ namespace DRWPF.SydeRio
     public enum SectionType : byte
     {
         Music,
-        DrumKey
+        DrumKey,
+        HdAndFt,
+        Opera,
+        // Other spellings of members above; each takes that member's value.
+        Normal = Music,
+        DRDrumsLayout = DrumKey,
+        Musica = Music,
+        Key = DrumKey,
+        Notation = Music,
+        Percussion = DrumKey
     }
 
     public enum Side : byte
@@ -943,7 +1162,13 @@ namespace DRWPF.SydeRio
         Left = 0,
         Right = 1,
         Bottom = 2,
-        Top = 3
+        Top = 3,
+        // Other spellings of members above; each takes that member's value.
+        L = Left,
+        R = Right,
+        Btm = Bottom,
+        LEFT = Left,
+        RIGHT = Right
     }
 
     /// <summary>
@@ -957,7 +1182,13 @@ namespace DRWPF.SydeRio
         IndividualStaves = 0x1,
         CurlyBraces = 0x2,
         SquareBrackets = 0x4,
-        OneGroup = 0x8
+        OneGroup = 0x8,
+        // Other spellings of members above; each takes that member's value.
+        All = IndividualStaves,
+        Curly = CurlyBraces,
+        Brace = SquareBrackets,
+        TopOnly = OneGroup,
+        NoneSpecial = None
     }
 
     /// <summary>
@@ -969,20 +1200,40 @@ namespace DRWPF.SydeRio
         None = 0,
         Normal = 1 << 0,
         Drum = 1 << 1,
-        All = -1
+        All = -1,
+        // Other spellings of members above; each takes that member's value.
+        TrebleOrBass = Normal,
+        Pitched = Normal,
+        Single = Normal
     }
 
     public enum StemDirection : byte
     {
         Up = 0,
-        Down = 1
+        Down = 1,
+        None = 2,
+        DontCare = 3,
+        Auto = 4,
+        // Other spellings of members above; each takes that member's value.
+        StemDirUp = Up,
+        up = Up,
+        UP = Up
     }
 
     public enum Strictness
     {
         None,
         Loose,
-        Strict
+        Strict,
+        LegalToGenerate,
+        MustBeTechnicallyTiedDirectly,
+        NeedNotBeTechnicallyTie,
+        External,
+        IsTechnicalTie,
+        ignoreExistingAccidental,
+        // Other spellings of members above; each takes that member's value.
+        Ignore = None,
+        Lax = Loose
     }
 
     /// <summary>
@@ -1005,7 +1256,56 @@ namespace DRWPF.SydeRio
         Rest4,
         Rest8,
         Rest16,
-        Rest32
+        Rest32,
+        WholeNote,
+        HalfNote,
+        Rest,
+        NoteOrChordOrRest,
+        Quaver,
+        NoteBeamedQuaver,
+        RestQuaver,
+        NoteGraceQuaver,
+        Crotchet,
+        NoteBeamedCrotchet,
+        RestCrotchet,
+        Minim,
+        NoteBeamedMinim,
+        RestMinim,
+        Semibreve,
+        Breve,
+        Semiquaver,
+        RestSemiquaver,
+        RestSemibreve,
+        Circle,
+        X,
+        Plus,
+        Sustain2,
+        Sustain1,
+        Sustain0,
+        BreveRest,
+        Eighth_Note_Empty_noDot_noStem,
+        NoteheadRound,
+        NoteheadX,
+        NoteheadTriangle,
+        NoteheadWhole,
+        NoteheadHalf,
+        AllBreve,
+        CrotchetRest,
+        NoteCrotchet,
+        SemiBreveRest,
+        NoteMinim,
+        MinimRest,
+        Semi_Breve,
+        SemiQuaver,
+        Semi_BreveRest,
+        Long_Rest,
+        Brevis,
+        Rest_Breve,
+        Rest_Long,
+        rest_whole,
+        rest_half,
+        // Other spellings of members above; each takes that member's value.
+        none = None
     }
 
     public enum SymbolFamily
@@ -1021,7 +1321,15 @@ namespace DRWPF.SydeRio
         Invisible = 0,
         Connect = 1,
         PartialR2L = 2,
-        PartialL2R = 3
+        PartialL2R = 3,
+        UniConnLine = 4,
+        StraightConnLine = 5,
+        StraightHookLine = 6,
+        Joiner = 7,
+        Splitter = 8,
+        NonCapped = 9,
+        // Other spellings of members above; each takes that member's value.
+        None = Invisible
     }
 
     public delegate void AOIRecalc_EventHandler(EventArgs_AOIsNeedRecalculating e);
@@ -1043,7 +1351,42 @@ namespace DRWPF.SydeRio
         Roll_ThirtySecond = 32, // Don't change these values. extra != actual place
         Roll_Buzz = 200, // Don't change these values. extra != actual place
         Roll_None = 1,      // Don't change these values. extra != actual place
-        FlamStrike = 2      // Don't change these values. extra != actual place
+        FlamStrike = 2,      // Don't change these values. extra != actual place
+        Undefined = 201,
+        On32CancellationState = 202,
+        Clipping32LevelsState = 203,
+        Normal = 204,
+        ConnectionOnlyDueToFlam = 205,
+        ConnectionOnlyDueToRoll = 206,
+        Left = 207,
+        T_notWH = 208,
+        T_packed = 209,
+        Roll = 210,
+        Nothing = 211,
+        FalgOrTail = 212,
+        BeamContinuation = 213,
+        BeamStart = 214,
+        upAndDown = 215,
+        diag8ths_Down = 216,
+        // Other spellings of members above; each takes that member's value.
+        Buzz = Roll_Buzz,
+        None = T_None,
+        none = T_None,
+        AutoConnection = T_Connected,
+        NoConnection = T_None,
+        Flam = FlamStrike,
+        Eighth = T_Eighth,
+        Sixteenth = T_Sixteenth,
+        ThirtySecond = T_ThirtySecond,
+        T_none = T_None,
+        T_connected = T_Connected,
+        T_flam_beam = FlamStrike,
+        T_roll_T_8th = Roll_Eighth,
+        T_roll_T_16th = Roll_Sixteenth,
+        T_roll_T_32nd = Roll_ThirtySecond,
+        T_eighth = T_Eighth,
+        T_sixteenth = T_Sixteenth,
+        T_thirtysecond = T_ThirtySecond
     }
 
     /// <summary>
@@ -1053,7 +1396,10 @@ namespace DRWPF.SydeRio
     {
         Auto = 0,
         Above = 1,
-        Below = 2
+        Below = 2,
+        // Other spellings of members above; each takes that member's value.
+        PreferAbove = Above,
+        PreferBelow = Below
     }
 
     public enum AboveBelowNoRestriction : byte
@@ -1069,13 +1415,37 @@ namespace DRWPF.SydeRio
         Offsetting = 1,
         Volta = 2,
         Free_Centred = 3,
-        Lyrical = 4
+        Lyrical = 4,
+        Circled = 5,
+        TrillLine = 6,
+        blank = 7,
+        smartTempo = 8,
+        multiMeasureRest = 9,
+        Right = 10,
+        Tie_Text = 11,
+        Tuplet_TextNumber = 12,
+        VerticalLine = 13,
+        // Other spellings of members above; each takes that member's value.
+        Normal = Free,
+        VoltaBracket = Volta,
+        LyricExtensionText = Lyrical,
+        general = Free,
+        TEXT = Free,
+        NormalText = Free,
+        FreeText = Free,
+        Text = Free,
+        Lyrics = Lyrical
     }
 
     public enum TMAttribute : byte
     {
         None = 0,
-        IsBarNumber = 0b1
+        IsBarNumber = 0b1,
+        ChordText_Autogen = 2,
+        Voltas = 3,
+        forceThisTextAsBarNumber = 4,
+        // Other spellings of members above; each takes that member's value.
+        AutoBarNumber = IsBarNumber
     }
 
     /// <summary>
@@ -1087,7 +1457,10 @@ namespace DRWPF.SydeRio
     {
         Legal = 0b0,
         Other = 0b1,
-        ClefOrKeySigMove = 0b10
+        ClefOrKeySigMove = 0b10,
+        // Other spellings of members above; each takes that member's value.
+        Success = Legal,
+        error_containsClefsEtcAndCouldntRebaseTuplets = ClefOrKeySigMove
     }
 
     /// <summary>
@@ -1165,13 +1538,40 @@ namespace DRWPF.SydeRio
         GlobalSettings = Musician,
         TIEDACCIDENTALDURETC = Document,
         High = Bar,
-        c_03_Diff_Doc_Diff_Bar_Contents = Bar
+        c_03_Diff_Doc_Diff_Bar_Contents = Bar,
+        EverythingSectionLevel = Section,
+        EverythingDocLevel = Document,
+        nil = Bar
     }
 
     public enum UpdateType
     {
         AllDependents,
         NoneRelated,
-        AllButAutoAlignAOIs
+        AllButAutoAlignAOIs,
+        PartialRebeam,
+        ActionFinished,
+        External_Begin_End,
+        Internal,
+        ToHost_ForceMoveChildren,
+        ToHost,
+        UserAlterViewableData_NoFlowChange,
+        All_MutuallyDependant_Only,
+        UserMeasured,
+        File_IO,
+        Visual,
+        Partial,
+        ConstantOverXAxis,
+        ExitCommit,
+        CleanupBITX_Suppress,
+        MarkSymbolXYAbsBITX_Suppress,
+        Stealth,
+        WhileDrag,
+        Final,
+        // Other spellings of members above; each takes that member's value.
+        NoDependants = NoneRelated,
+        All = AllDependents,
+        None = NoneRelated,
+        Full = AllDependents
     }
 }

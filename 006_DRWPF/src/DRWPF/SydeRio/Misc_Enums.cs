@@ -24,6 +24,25 @@ namespace DRWPF.SydeRio
         Voice_CopyIntoSameMuso,
         Voice_CopyIntoNewMuso,
         Publish,
-        BlankSection
+        BlankSection,
+        XamlPublication,
+        CrossDocCopyPaste,
+        NewUndoBase_NewEXstingStaveAdded,
+        NewStaveType,
+        IntraSesssion_UndoSystem,
+        OGTfile_MUSELEM,
+        OGTfile,
+        Undo,
+        ReloadedFromFile,
+        PureDeserialise,
+        CopyPaste,
+        UNDOSNAPSHOT,
+        FOREXPORT,
+        DURATECALC,
+        ALL,
+        CLIPBOARD,
+        // Other spellings of members above; each takes that member's value.
+        Unknown = None,
+        other = None
     }
 }

@@ -22,7 +22,9 @@ namespace DRWPF.SydeRio
         /// <summary>
         /// This aliases a, so converting 11 to a name may give either one.
         /// </summary>
-        LowestPitchPossible = HighestPitchPossible + 11
+        LowestPitchPossible = HighestPitchPossible + 11,
+        // Other spellings of members above; each takes that member's value.
+        g_1Sharp = gSharp
     }
 
     /// <summary>
@@ -209,6 +211,20 @@ namespace DRWPF.SydeRio
         /// <summary>
         /// _m2_gSharp = 144, so this is 155.
         /// </summary>
-        LowestPitchPossible = _m2_gSharp + 11
+        LowestPitchPossible = _m2_gSharp + 11,
+        // Other spellings of members above; each takes that member's value.
+        m = MiddleC_DRWPF,
+        a4 = _4_a,
+        gSharp4 = _4_gSharp,
+        b4 = _4_b,
+        bFlat4 = _4_aSharp,
+        c4 = _4_c,
+        cSharp4 = _4_cSharp,
+        d4 = _4_d,
+        e4 = _4_e,
+        eFlat4 = _4_dSharp,
+        f4 = _4_f,
+        fSharp4 = _4_fSharp,
+        g4 = _4_g
     }
 }

@@ -8,6 +8,13 @@ namespace DRWPF.SydeRio
         Never,
         EveryRow,
         StartOfEachPageAndStartOfSection,
-        StartOfSection
+        StartOfSection,
+        FirstTimelessStave,
+        PianoStaffLabel,
+        EndOfLineOrSection,
+        // Other spellings of members above; each takes that member's value.
+        Always = EveryRow,
+        None = Never,
+        StartOfSectionOnly = StartOfSection
     }
 }

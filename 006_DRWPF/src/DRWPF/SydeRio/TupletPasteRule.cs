@@ -7,6 +7,12 @@ namespace DRWPF.SydeRio
     {
         None,
         Full,
-        BeamOverRests
+        BeamOverRests,
+        NothingToDo,
+        ShouldBeOrdinary,
+        MustMatch,
+        CreateNoCollide,
+        CreateWithCollide,
+        Default
     }
 }

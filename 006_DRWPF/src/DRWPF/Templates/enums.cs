@@ -28,6 +28,13 @@ namespace DRWPF.Templates
         FirstPage = 0,
         EvenPages = 1,
         OddPages = 2,
+        // Other spellings of members above; each takes that member's value.
+        FIRSTPAGE = FirstPage,
+        ODDPAGE = OddPages,
+        EVENPAGE = EvenPages,
+        First = FirstPage,
+        Odd = OddPages,
+        Even = EvenPages
     }
 
     /// <summary>
@@ -39,6 +46,10 @@ namespace DRWPF.Templates
         /// Pixels is first, so it is the default value.
         /// </summary>
         Pixels, Inches, Millimeters,
+        // Other spellings of members above; each takes that member's value.
+        pixels = Pixels,
+        inches = Inches,
+        mm = Millimeters
     }
 
     #endregion Template enums

@@ -52,6 +52,23 @@ namespace ST.ControlLibrary
         TextEdit_MusObj = 6,
         TextEdit_TextBox = 7,
         Busy = 8,
+        ViewingClosed = 9,
+        MarkModifyingNoPreSel = 10,
+        MarkModifyingWithPreSel = 11,
+        Write = 12,
+        // Other spellings of members above; each takes that member's value.
+        Undefined = None,
+        Playing = Playback,
+        VoiceStaveEditingNames = TextEdit_TextBox,
+        BeatSel = BeatPicker,
+        BarPicking_PasteAndReplaceClick = BarPicker,
+        SelectMusObjs = MusObjSel,
+        SelectBars = BarSel,
+        NormalMode = None,
+        Selecting = MusObjSel,
+        Normal = None,
+        BarSelecting = BarSel,
+        DefaultMode = None
     }
 
     /// <summary>
@@ -66,5 +83,11 @@ namespace ST.ControlLibrary
         Yes = 1,
         No = 2,
         Cancel = 3,
+        // Other spellings of members above; each takes that member's value.
+        Undefined = Ask,
+        YesClicked = Yes,
+        NoClicked = No,
+        CancelClicked = Cancel,
+        Asking = Ask
     }
 }

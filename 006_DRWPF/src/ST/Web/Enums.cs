@@ -64,6 +64,11 @@ namespace ST.Web
         /// 256
         /// </summary>
         QuotaFull = 0x100,
+        // Other spellings of members above; each takes that member's value.
+        failure = UnexpectedIssue,
+        success = SubmittedOK,
+        NAMEALREADYEXISTS = NameAlreadyExistsAndOverWriteOff,
+        TemplateCode = XMLIllegal
     }
 
     #endregion User enums

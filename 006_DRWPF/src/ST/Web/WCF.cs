@@ -46,6 +46,10 @@ namespace ST.Web
         /// Warning is a distinct value from PublishedOK.
         /// </summary>
         Warning=6,
+        COMMERCIAL_USAGE_DENIED = 7,
+        // Other spellings of members above; each takes that member's value.
+        NotEnoughPageTemplatesForContent = MusicDoesntFit,
+        SizeTooSmallToPrintSingleElement = TemplateTooSmall
     }
 
     public enum FileServiceResult : byte
