@@ -146,11 +146,11 @@ namespace DRWPF.ControlLibrary
                 }
                 else if (durChoices.Any())
                 {
-                    tag = durChoices[0].ToString();
+                    tag = durChoices[0].ToDeclaredName();
                 }
                 else
                 {
-                    tag = DurationLengthType.Eighth.ToString();
+                    tag = DurationLengthType.Eighth.ToDeclaredName();
                 }
 
                 comboBox_SplitTupletInto.SelectedItem = ControlHelperMethods.Items_ComboBox_FirstByNameOrDefault(comboBox_SplitTupletInto, tag);

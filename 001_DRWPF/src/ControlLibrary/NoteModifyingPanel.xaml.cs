@@ -400,7 +400,7 @@ namespace DRWPF.ControlLibrary
                     newTag = "ManyTuplets";
                 else
                 {
-                    newTag = item2modify_Notes[0].Item2.GetTupType().ToTupletType().ToString();
+                    newTag = item2modify_Notes[0].Item2.GetTupType().ToTupletType().ToDeclaredName();
                     // A tuplet that isn't automatic but maps to no preset type is shown as
                     // "CustomTuplet".
                     if (newTag.Equals("None")) newTag = "CustomTuplet";

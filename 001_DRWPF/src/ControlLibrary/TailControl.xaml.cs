@@ -181,12 +181,12 @@ namespace DRWPF.ControlLibrary
             {
                 // StemDir and TailType use ToString, so enum states become their names;
                 // AssocTailType and Duration need string states or become null.
-                TailControl.SetStemDirectionState(this, state.ToString());
+                TailControl.SetStemDirectionState(this, ((Enum)state).ToDeclaredName());
                 return;
             }
             else if (fam == VR_StateFamily.TailType)
             {
-                TailControl.SetTailTypeState(this, state.ToString());
+                TailControl.SetTailTypeState(this, ((Enum)state).ToDeclaredName());
                 return;
             }
 

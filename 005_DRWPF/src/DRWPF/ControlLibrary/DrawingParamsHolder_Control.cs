@@ -224,7 +224,7 @@ namespace DRWPF.ControlLibrary
         {
             // upAndDown has no image of its own and uses the downward eighth-note tail image.
             if (t_type == TailType.upAndDown) {t_type = TailType.diag8ths_Down;}
-            var key = t_type.ToString() + (isGraceNoteSize ? "_grace" : "");
+            var key = t_type.ToDeclaredName() + (isGraceNoteSize ? "_grace" : "");
             return GetImageInfo(key, relevantModifyingStates, isGraceNoteSize);
         }
 
@@ -259,19 +259,20 @@ namespace DRWPF.ControlLibrary
         public ImageInfo_Control GetImageInfo(TextMarkType s, bool isGraceNoteSize)
         {
             // Text mark images live under keys prefixed with "TextMark_".
-            string key = GetKey("TextMark_"+s.ToString(), isGraceNoteSize);
+            string key = GetKey("TextMark_"+s.ToDeclaredName(), isGraceNoteSize);
             return GetImageInfo_NoModifiers(key, isGraceNoteSize);
         }
 
         private string GetKey(object o, bool isGraceNoteSize)
         {
+            string name = o is Enum ? ((Enum)o).ToDeclaredName() : o.ToString();
             if (!isGraceNoteSize)
             {
-                return o.ToString();
+                return name;
             }
             else
             {
-                return o.ToString() + "_grace";
+                return name + "_grace";
             }
 
         }      

@@ -88,7 +88,7 @@ namespace DRWPF.ControlLibrary
                 // For this family the state must be a Tuple<MarkType, bool>. Only the MarkType is
                 // used, and its enum name becomes MarkTypeState.
                 var tup = state as Tuple<MarkType, bool>;
-                MarkControl_Ranging.SetMarkTypeState(this, tup.Item1.ToString()); 
+                MarkControl_Ranging.SetMarkTypeState(this, tup.Item1.ToDeclaredName()); 
             }
             else
             {

@@ -25,7 +25,7 @@ namespace DRWPF.ControlLibrary
         {
             // The key is the enum name, plus "_Conn" when the mark is joined to a barline, so each
             // connected form needs its own stored path.
-            string key = s.ToString() + (connectedBarline?"_Conn":"");
+            string key = s.ToDeclaredName() + (connectedBarline?"_Conn":"");
 
             // A mark related to NONE draws no geometry at all.
             Geometry newpath = s.MarkTypesAreRelated(MarkType.NONE) ? null : PAC_Base.GetPathByKey(key);

@@ -411,8 +411,6 @@ namespace DRWPF.SydeRio
         DFlat_bFlat,
         GFlat_eFlat,
         CFlat_aFlat,
-        Sharps,
-        NoClef,
         // Other spellings of members above; each takes that member's value.
         ksC = C_a,
         ksG = G_e,
@@ -433,7 +431,11 @@ namespace DRWPF.SydeRio
         Cmaj0B0H = C_a,
         C_major = C_a,
         CMajor = C_a,
-        CSharpMaj = CSharp_aSharp
+        CSharpMaj = CSharp_aSharp,
+        // Sharps is the placeholder passed for marks that are not key signatures, and NoClef the
+        // key with no accidentals; neither is a key of its own, so the key picker lists neither.
+        Sharps = C_a,
+        NoClef = C_a
     }
 
     /// <summary>

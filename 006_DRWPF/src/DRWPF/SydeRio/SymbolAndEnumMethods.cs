@@ -12,13 +12,42 @@ namespace DRWPF.SydeRio
         //this is not guaranteed to remain effective in future compilations.
         public static T[] GetEnumValues<T>() where T : struct, IConvertible
         {
-            return Enum.GetValues(typeof(T)).Cast<T>().ToArray<T>();
+            return Enum.GetValues(typeof(T)).Cast<T>().Distinct().ToArray<T>();
         }
 
         public static string[] GetEnumStrings<T>()
         {
             var fieldInfo = typeof(T).GetFields(System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public);
             return (from field in fieldInfo where field.IsLiteral select field.Name).ToArray();
+        }
+
+        private static readonly Dictionary<Enum, string> declaredNames = new Dictionary<Enum, string>();
+
+        /// <summary>
+        /// The first name declared for the value. Where an enum gives a value other spellings as
+        /// well, ToString may return any of them, so keys and state names are built from this one.
+        /// A value with no name of its own (a combination of flags) gives ToString's text.
+        /// </summary>
+        public static string ToDeclaredName(this Enum e)
+        {
+            lock (declaredNames)
+            {
+                string name;
+                if (!declaredNames.TryGetValue(e, out name))
+                {
+                    name = e.ToString();
+                    foreach (var field in e.GetType().GetFields(System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public))
+                    {
+                        if (e.Equals(field.GetValue(null)))
+                        {
+                            name = field.Name;
+                            break;
+                        }
+                    }
+                    declaredNames.Add(e, name);
+                }
+                return name;
+            }
         }
 
         /// <summary>
@@ -1259,11 +1288,13 @@ namespace DRWPF.SydeRio
         public static List<MarkType> GetMarkTypesBarlineTypes()
         {
             List<MarkType> result = new List<MarkType>();
-            foreach (MarkType mt1 in Enum.GetValues(typeof(MarkType)).Cast<MarkType>())
+            foreach (string name in Enum.GetNames(typeof(MarkType)))
             {
                 // Found by enum name prefix, so a new barline type has to keep the Barline_ prefix
-                // or it will be missed.
-                if (mt1.ToString().StartsWith("barline", StringComparison.OrdinalIgnoreCase))
+                // or it will be missed. Names rather than values are read, because a value with
+                // other spellings may print as any of them; each value is listed once.
+                MarkType mt1 = (MarkType)Enum.Parse(typeof(MarkType), name);
+                if (name.StartsWith("barline", StringComparison.OrdinalIgnoreCase) && !result.Contains(mt1))
                 {
                     result.Add(mt1);
                 }
@@ -1274,7 +1305,7 @@ namespace DRWPF.SydeRio
 
         public static MarkType[] GetMarkTypesClefTypes()
         {
-            return Enum.GetValues(typeof(MarkType)).Cast<MarkType>().Where(a => a.IsClef()).ToArray();
+            return Enum.GetValues(typeof(MarkType)).Cast<MarkType>().Distinct().Where(a => a.IsClef()).ToArray();
         }
 
         /// <summary>
@@ -1394,7 +1425,7 @@ namespace DRWPF.SydeRio
 
                 // Any unlisted type shows its raw enum name.
                 default:
-                    return mt.ToString();
+                    return mt.ToDeclaredName();
             }
         }
 
