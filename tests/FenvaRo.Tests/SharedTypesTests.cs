@@ -41,6 +41,25 @@ namespace FenvaRo.Tests
         }
 
         [Fact]
+        public void ObservableCollection2_SuppressedEventsSkipOnlyTheSuppressable()
+        {
+            var c = new ObservableCollection2<string>();
+            var always = new List<string>();
+            var suppressable = new List<string>();
+            c.CollectionChanged2 += (s, e) => always.Add(e.Action + ":" + string.Join(",", e.NewItems) + "/" + string.Join(",", e.OldItems));
+            c.CollectionChanged_Suppressable += (s, e) => suppressable.Add(e.Action.ToString());
+
+            c.SuppressEvents(true);
+            c.Add("a");
+            c.SuppressEvents(false);
+            c.AddRange(new[] { "b" });
+            c.Clear();
+
+            Assert.Equal(new[] { "Add:a/", "Add:b/", "Reset:/a,b" }, always);
+            Assert.Equal(new[] { "Add", "Reset" }, suppressable);
+        }
+
+        [Fact]
         public void ProductVersion_IsTheProgramFilesVersion_AndLite()
         {
             string fileVersion = FileVersionInfo.GetVersionInfo(typeof(Constants).Assembly.Location).ProductVersion;

@@ -1,5 +1,5 @@
 using System;
-using System.Reflection;
+using System.Diagnostics;
 
 namespace DRWPF.SydeRio
 {
@@ -10,12 +10,11 @@ namespace DRWPF.SydeRio
     {
         /// <summary>
         /// The version this build reports to the server and compares against licence changes. It
-        /// is the assembly's product version (the Version property in FenvaRo.csproj, "a.b.p.B"
-        /// with p = 1 for pro), the same text ST.WCF.WebAddresses.ProductVersion reads from the
-        /// program file.
+        /// is the program file's product version (the Version property in FenvaRo.csproj,
+        /// "a.b.p.B" with p = 1 for pro), read the way ST.WCF.WebAddresses.ProductVersion reads it.
         /// </summary>
         public static readonly AppAndSiteShared.Version ProductVersion = AppAndSiteShared.Version.Parse(
-            typeof(Constants).Assembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>().InformationalVersion);
+            FileVersionInfo.GetVersionInfo(typeof(Constants).Assembly.Location).ProductVersion);
 
         /// <summary>
         /// File name of the error log, in the app's folder under the user's application data.
