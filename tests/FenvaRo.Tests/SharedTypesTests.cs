@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Linq;
 using DRWPF.SydeRio;
 using Xunit;
 
@@ -29,7 +30,7 @@ namespace FenvaRo.Tests
             Assert.False(bar.Equals(otherSection, UndoLevel.Section));
             Assert.True(bar.Equals(otherSection, UndoLevel.Document));
             Assert.False(bar.Equals(otherBar));
-            Assert.Single(new[] { bar, bar, otherBar }, a => a.Equals(otherBar));
+            Assert.Equal(2, new[] { bar, bar, otherBar }.Distinct().Count());
         }
 
         [Fact]
