@@ -114,7 +114,7 @@ namespace DRWPF.ControlLibrary
             // Items are kept in auto-arrange priority order; later steps assume an item only
             // avoids the items already arranged before it.
             items = visualReps.OrderBy(
-                a => a.MusicRepresentation, DRShared.Comparers.AAPComparer).ToArray();
+                a => a.MusicRepresentation, Comparers.AAPComparer).ToArray();
             if (immovables == null)
             {
                 // Empty rather than null, so the Concat in
@@ -489,7 +489,7 @@ namespace DRWPF.ControlLibrary
                 SetGuideOffsetHorizontally(null);
             }
             
-            if (items.All(a => a.MusicRepresentation is DRShared.Rest))
+            if (items.All(a => a.MusicRepresentation is Rest))
             {
                 return;
             }
@@ -521,7 +521,7 @@ namespace DRWPF.ControlLibrary
                 noteDispls = GetNoteDisplacements();
                 // Stem value 0 aligns to the right; any other value aligns to the left.
                 alignDir = (byte)items[0].StemDir == 0 ? LeftOrRight.Right : LeftOrRight.Left;
-                if (DRShared.SymbolAndEnumMethods.StalkShouldBeInvisible(noteHead.MRGeneric.SymbolType))
+                if (SymbolAndEnumMethods.StalkShouldBeInvisible(noteHead.MRGeneric.SymbolType))
                 {
                     xPos = noteHead.StemDir == StemDirection.Up ? noteHead.AreaOfInfluence.Left : noteHead.AreaOfInfluence.Right;
                 }

@@ -38,7 +38,7 @@ namespace DRWPF.ControlLibrary
     /// <summary>
     /// The VR (visual representation) of a complete bar of music
     /// </summary>
-    public partial class BarVisualRep : SafeActionObjectDud, ISafeActionPerformer, DRShared.IProtoSerialisable_HeirachialPostMod_BottomUp
+    public partial class BarVisualRep : SafeActionObjectDud, ISafeActionPerformer, IProtoSerialisable_HeirachialPostMod_BottomUp
     {
         private List<StemGroup<MusObjPlaceHolder_Stem>> GetStemsGrouped_GuideNotes(float tupStartsOn, bool gracenotes)
         {
@@ -540,8 +540,8 @@ namespace DRWPF.ControlLibrary
             // A dotted length is 1.5 times its plain value, so multiplying by 0.6666667 gives the
             // undotted length; e.g. a dotted 8th of 0.75 becomes 0.5. Dots must not change the
             // beam level.
-            if (DRShared.Bar.SeeIfNoteNeeds2BDotted(dur1)) dur1 = 0.6666667f * dur1;
-            if (DRShared.Bar.SeeIfNoteNeeds2BDotted(dur2)) dur2 = 0.6666667f * dur2;
+            if (Bar.SeeIfNoteNeeds2BDotted(dur1)) dur1 = 0.6666667f * dur1;
+            if (Bar.SeeIfNoteNeeds2BDotted(dur2)) dur2 = 0.6666667f * dur2;
             float uni = 0.5f * no8thsPerBeat;
             // Gives how many of the smallest 8th unit fit in the note; e.g. with no8thsPerBeat 2,
             // uni is 1, so a 0.25 note gives 4 and a 0.5 note gives 2. The cast to byte wraps any
@@ -581,8 +581,8 @@ namespace DRWPF.ControlLibrary
             // round to nearest 1/1000 (sometimes 2 triplet 8th notes add to make 2.000000001)
             dur1 = (float)Math.Round((double)dur1, 3);
             dur2 = (float)Math.Round((double)dur2, 3);
-            if (DRShared.Bar.SeeIfNoteNeeds2BDotted(dur1)) dur1 = 0.6666667f * dur1;
-            if (DRShared.Bar.SeeIfNoteNeeds2BDotted(dur2)) dur2 = 0.6666667f * dur2;
+            if (Bar.SeeIfNoteNeeds2BDotted(dur1)) dur1 = 0.6666667f * dur1;
+            if (Bar.SeeIfNoteNeeds2BDotted(dur2)) dur2 = 0.6666667f * dur2;
             float uni = 0.5f * no8thsPerBeat;
             // A zero duration divides to infinity, matches no level below, and ends as hsim 0.
             var gt8th_left = uni / dur1;

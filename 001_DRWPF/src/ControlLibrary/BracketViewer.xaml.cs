@@ -1,9 +1,10 @@
 using System;
 using System.Windows.Controls;
+using DRWPF.SydeRio;
 
 namespace DRWPF.ControlLibrary
 {
-    public partial class BracketViewer : UserControl, IRecyclable<DRShared.Pair_Range_int>
+    public partial class BracketViewer : UserControl, IRecyclable<Pair_Range_int>
     {
         /// <summary>
         /// Setting either stave line re-runs Refresh, so Height follows the staff layout without an
@@ -133,12 +134,12 @@ namespace DRWPF.ControlLibrary
         }
 
         #region Implement IRecyclable
-        void IRecyclable<DRShared.Pair_Range_int>.Attach_Override(DRShared.Pair_Range_int content)
+        void IRecyclable<Pair_Range_int>.Attach_Override(Pair_Range_int content)
         {
             
         }
 
-        void IRecyclable<DRShared.Pair_Range_int>.Detach_Override()
+        void IRecyclable<Pair_Range_int>.Detach_Override()
         {
          
         }

@@ -9,6 +9,7 @@ using Xceed.Wpf.Toolkit;
 using System;
 using System.Linq;
 using Xceed.Wpf.Toolkit.Primitives;
+using DRWPF.SydeRio;
 
 
 namespace DRWPF.ControlLibrary
@@ -91,7 +92,7 @@ namespace DRWPF.ControlLibrary
 
         void DoAndCompleteWork()
         {
-            if (DRShared.Session.SessionCurrent == null)
+            if (Session.SessionCurrent == null)
                 return;
 
             performingAction = true;

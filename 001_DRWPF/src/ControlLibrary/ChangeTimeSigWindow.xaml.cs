@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
+using DRWPF.SydeRio;
 
 namespace DRWPF.ControlLibrary
 {
@@ -11,7 +12,7 @@ namespace DRWPF.ControlLibrary
 
         protected override Action PressOKButtonAction => () => OKButton_Click(OKButton, null);
 
-        public DRShared.TimeSignature[] OriginalTS
+        public TimeSignature[] OriginalTS
         {
             get { return originalTS; }
             set
@@ -22,8 +23,8 @@ namespace DRWPF.ControlLibrary
                 timeSigPicked1.SetTimeSig(value.First());
             }
         }
-        DRShared.TimeSignature[] originalTS;
-        public DRShared.TimeSignature finalTS;
+        TimeSignature[] originalTS;
+        public TimeSignature finalTS;
 
         public ChangeTimeSigWindow()
         {
@@ -34,7 +35,7 @@ namespace DRWPF.ControlLibrary
         {
             // When the picked bar length differs from any musician's current one, the change must
             // apply to everyone, so the checkbox is forced on and locked.
-            var allSameTs = originalTS.All(a => DRShared.GenMethods.BeatEquals(timeSigPicked1.GetTimeSig().noQuartersPerBar, a.noQuartersPerBar));
+            var allSameTs = originalTS.All(a => GenMethods.BeatEquals(timeSigPicked1.GetTimeSig().noQuartersPerBar, a.noQuartersPerBar));
             checkbox_ApplyToAllMusicians.IsEnabled = allSameTs;
             if (!allSameTs)
                 checkbox_ApplyToAllMusicians.IsChecked = true;

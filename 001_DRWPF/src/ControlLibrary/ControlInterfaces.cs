@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using DRWPF.SydeRio;
 
 namespace DRWPF.ControlLibrary;
 
@@ -29,15 +30,15 @@ public interface IRangingControl
 {
 	bool IsInModeThatRanges { get; }
 
-	System.Collections.Generic.List<DRShared.XPosCalculator2> PosXSubscribedTo { get; }
+	System.Collections.Generic.List<XPosCalculator2> PosXSubscribedTo { get; }
 
 	BarVisualRep ParentContainer { get; }
 
-	DRShared.IMusObjPlaceHolder MusicRepresentation { get; }
+	IMusObjPlaceHolder MusicRepresentation { get; }
 
 	void CalcAOI_Request(bool requireRenderPass);
 
-	DRShared.XPosCalculator2[] GetPosXToSubscribeTo();
+	XPosCalculator2[] GetPosXToSubscribeTo();
 }
 
 public interface IRecyclable<TContents>

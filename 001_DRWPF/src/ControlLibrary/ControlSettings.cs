@@ -6,6 +6,7 @@ using System.Windows.Media.Animation;
 using DRWPF.SydeRio;
 using DRWPF.WCF;
 using System.Linq;
+using DRWPF.HighLevel;
 
 #endregion //Using Directives
 

@@ -9,6 +9,7 @@ using System.Windows.Ink;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
+using Publisher.ControlLibrary;
 
 namespace DRWPF.ControlLibrary
 {

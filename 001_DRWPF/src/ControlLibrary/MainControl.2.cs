@@ -29,7 +29,7 @@ using System.Xml.Serialization;
 
 namespace DRWPF.ControlLibrary
 {
-	public partial class MainControl : Panel, ICustomRoutedEventBubbler<RoutedEventArgsCustom<IBubbleGetParent, ActionRequest>>, IBubbleGetParent, DRShared.IDocumentComponentSurrogate, ISafeActionObject
+	public partial class MainControl : Panel, ICustomRoutedEventBubbler<RoutedEventArgsCustom<IBubbleGetParent, ActionRequest>>, IBubbleGetParent, IDocumentComponentSurrogate, ISafeActionObject
 	{
 		private Size MeasureOverride_Sub(Size availableSize)
 		{
@@ -581,7 +581,7 @@ namespace DRWPF.ControlLibrary
 			SetSection(Session.SessionCurrent.Doc.Sections[sectIndex]);
 		}
 
-		public void SetSection(Section sect)
+		public void SetSection(DRWPF.SydeRio.Section sect)
 		{
 			// Choosing the current section again does nothing and records no undo state.
 			if (sect != Session.SessionCurrent.LoadedSection)
@@ -593,7 +593,7 @@ namespace DRWPF.ControlLibrary
 			}
 		}
 
-		public void SetSection_Unsafe(DRShared.Section sect)
+		public void SetSection_Unsafe(DRWPF.SydeRio.Section sect)
 		{
 			// Handlers are taken off the old section before LoadedSection changes and put on the
 			// new one after, so events never reach the wrong section.

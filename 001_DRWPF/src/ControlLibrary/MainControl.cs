@@ -8,7 +8,7 @@ namespace DRWPF.ControlLibrary
     using System.Windows.Controls.Primitives;
     using System.Windows.Input;
     using System.Windows.Media;
-    using DRShared;
+    using DRWPF.SydeRio;
     using DRWPF.HighLevel;
     using Microsoft.VisualBasic;
     using PAC = DRWPF.PermanentAppConstants;
@@ -513,7 +513,7 @@ namespace DRWPF.ControlLibrary
         }
 
         public Musician_Silverlight[] AddMusicians_US(byte noMusicians, int noVoices, int noBarsIfFirstEver, 
-            DRShared.TimeSignature.TSType tsTypeIfFirstEver, DRShared.MarkType?[] overrideClef_OnlyIfFirstEver)
+            TimeSignature.TSType tsTypeIfFirstEver, MarkType?[] overrideClef_OnlyIfFirstEver)
         {
             var ret = new Musician_Silverlight[noMusicians];
             // With a clef array given, it must hold at least noMusicians entries; each musician's

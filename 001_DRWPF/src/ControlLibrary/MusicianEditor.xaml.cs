@@ -174,7 +174,7 @@ namespace DRWPF.ControlLibrary
 		public void EndSafeAction_ToDo() { }
 
 
-		DRShared.IDocumentComponent IDocumentComponentSurrogate.MusicRepresentation
+		IDocumentComponent IDocumentComponentSurrogate.MusicRepresentation
 		{ get { return _M; } }
 
 		#endregion Svc Surrogate Implementations

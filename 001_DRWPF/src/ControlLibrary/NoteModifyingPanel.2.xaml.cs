@@ -428,7 +428,7 @@ namespace DRWPF.ControlLibrary
             RollFromMusObj(stems);
         }
 
-        private List<DRShared.Stem> GetStems(bool includeGnotes)
+        private List<Stem> GetStems(bool includeGnotes)
         {
             var returnMe = activatedStems.Select(a => a.MRGeneric as Stem).ToList();
 
@@ -440,7 +440,7 @@ namespace DRWPF.ControlLibrary
             return returnMe;
         }
 
-        private void RollFromMusObj(List<DRShared.Stem> stems)
+        private void RollFromMusObj(List<Stem> stems)
         {
             var tails = stems.SelectMany(a => a.GetAllTails<Tail>().Where(b => Tail.TailTypeIsRoll(b.TType))).ToArray();
 

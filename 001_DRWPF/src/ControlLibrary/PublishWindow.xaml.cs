@@ -20,7 +20,7 @@ namespace DRWPF.ControlLibrary
 {
 	public partial class PublishWindow : ChildWindow
 	{
-        DRShared.Settings_Publish sp;
+        Settings_Publish sp;
         List<PublishWindow_SectionItem> sectionItems;
         public bool templateFieldsTitleAdded = false;
 

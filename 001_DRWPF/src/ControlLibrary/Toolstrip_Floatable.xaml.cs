@@ -5,6 +5,7 @@ namespace DRWPF.ControlLibrary
     using System.Linq;
     using System.Windows;
     using System.Windows.Controls;
+    using DRWPF.SydeRio;
 
     /// <summary>
     /// Interaction logic for Toolstrip_Floatable.xaml
@@ -41,7 +42,7 @@ namespace DRWPF.ControlLibrary
             canvas_float.Children.Remove(toolstrip_playback);
             canvas_float.Children.Remove(this.toolstrip_pauses);
 
-            DRShared.GenMethods.ForEach(Windows, a => a.SetupManager());
+            GenMethods.ForEach(Windows, a => a.SetupManager());
         }
         /// <summary>
         /// A docked marks toolbar goes to the stack panel or the layout root depending on its pin
@@ -151,7 +152,7 @@ namespace DRWPF.ControlLibrary
                 // of the other window and keeps the closest candidate position across all others.
                 // With no other visible floating window, min_dist stays infinite and nothing
                 // moves.
-                double dist1_TopRight = DRShared.GenMethods.Distance_Pythagoras(formX, formBottom, mX, mY);
+                double dist1_TopRight = GenMethods.Distance_Pythagoras(formX, formBottom, mX, mY);
                 if (dist1_TopRight < min_dist)
                 {
                     min_dist = dist1_TopRight;
@@ -159,7 +160,7 @@ namespace DRWPF.ControlLibrary
                     minX = mX;
                 }
 
-                double dist2_BottomRight = DRShared.GenMethods.Distance_Pythagoras(formX, formY, mX, mBottom);
+                double dist2_BottomRight = GenMethods.Distance_Pythagoras(formX, formY, mX, mBottom);
                 if (dist2_BottomRight < min_dist)
                 {
                     min_dist = dist2_BottomRight;
@@ -167,7 +168,7 @@ namespace DRWPF.ControlLibrary
                     minX = mX;
                 }
 
-                double dist3_TopLeft = DRShared.GenMethods.Distance_Pythagoras(formX, formBottom, mR, mBottom);
+                double dist3_TopLeft = GenMethods.Distance_Pythagoras(formX, formBottom, mR, mBottom);
                 if (dist3_TopLeft < min_dist)
                 {
                     min_dist = dist3_TopLeft;
@@ -175,7 +176,7 @@ namespace DRWPF.ControlLibrary
                     minX = mR;
                 }
 
-                double dist4_TopRight = DRShared.GenMethods.Distance_Pythagoras(formRight, formBottom, mX, mBottom);
+                double dist4_TopRight = GenMethods.Distance_Pythagoras(formRight, formBottom, mX, mBottom);
                 if (dist4_TopRight < min_dist)
                 {
                     min_dist = dist4_TopRight;

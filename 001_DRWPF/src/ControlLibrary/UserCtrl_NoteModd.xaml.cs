@@ -299,15 +299,15 @@ namespace DRWPF.ControlLibrary
             MarkType mark = (MarkType)Enum.Parse(typeof(MarkType), markName, false);
             // One button covers two dynamics, so pressing p also handles mf, and pressing f also
             // handles ff.
-            if (mark == DRShared.MarkType.DynamicMark_p)
+            if (mark == MarkType.DynamicMark_p)
             {  //Remove mf too
-                Mark2MusObj_SubMethod(DRShared.MarkType.DynamicMark_p);
-                Mark2MusObj_SubMethod(DRShared.MarkType.DynamicMark_mf);
+                Mark2MusObj_SubMethod(MarkType.DynamicMark_p);
+                Mark2MusObj_SubMethod(MarkType.DynamicMark_mf);
             }
-            else if (mark == DRShared.MarkType.DynamicMark_f)
+            else if (mark == MarkType.DynamicMark_f)
             {  //Remove ff too
-                Mark2MusObj_SubMethod(DRShared.MarkType.DynamicMark_f);
-                Mark2MusObj_SubMethod(DRShared.MarkType.DynamicMark_ff);
+                Mark2MusObj_SubMethod(MarkType.DynamicMark_f);
+                Mark2MusObj_SubMethod(MarkType.DynamicMark_ff);
             }
             else
                 Mark2MusObj_SubMethod(mark);

@@ -1,6 +1,6 @@
 namespace DRWPF.ControlLibrary
 {
-    using DRShared;
+    using DRWPF.SydeRio;
     using ProtoBuf;
     using Sanford.Multimedia.Midi;
     using System;
@@ -23,7 +23,7 @@ namespace DRWPF.ControlLibrary
         // NON-SERIALISED
         public VirtualisedPanel_Voice Control;
 
-        DRShared.Voice _music;
+        Voice _music;
 
         float _lineZeroPos = 0f;
 
@@ -49,7 +49,7 @@ namespace DRWPF.ControlLibrary
         bool guideNoteRestrictionsInvalid = true;
 
 
-        public DRShared.Voice Music
+        public Voice Music
         {
             get
             {

@@ -3,6 +3,7 @@ namespace DRWPF.ControlLibrary
     using System;
     using System.Windows;
     using System.Windows.Controls;
+    using DRWPF.SydeRio;
 
     public partial class Window_GoToBar : ChildWindow
     {
@@ -28,7 +29,7 @@ namespace DRWPF.ControlLibrary
 
             // Labels come from the first voice of the first part, so the index chosen maps onto
             // that voice's bars.
-            var barList = DRShared.Session.SessionCurrent.LoadedSection.Music[0].Music[0].Bars;
+            var barList = Session.SessionCurrent.LoadedSection.Music[0].Music[0].Bars;
 
             string[] printedBars = new string[barList.Count];
 

@@ -17,6 +17,7 @@ using DRWPF.Resources;
 using ST;
 using static ST.CtrlLibraryHelper;
 using Sanford.Threading;
+using MenuItem = System.Windows.Controls.MenuItem;
 
 namespace DRWPF.HighLevel
 {

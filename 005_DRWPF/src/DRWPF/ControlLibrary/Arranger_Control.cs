@@ -1052,7 +1052,7 @@ namespace DRWPF.ControlLibrary
                     ret = 0;
                 }
             }
-            else if (obj is MusObj && (obj as MusObj).Type == MusObjType.Verse)
+            else if (obj is MusObj && (obj as MusObj).Type == MusObj.MusObjType.Verse)
             {
                 ret = 0;
             }

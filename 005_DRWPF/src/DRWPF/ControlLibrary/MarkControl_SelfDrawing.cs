@@ -88,9 +88,9 @@ namespace DRWPF.ControlLibrary
             MRGenericMarktype = m.Marktype;
 
             //Specialised Marks
-            if (m is DRShared.KeySignature)
+            if (m is KeySignature)
             {
-                MRKeySignature = m as DRShared.KeySignature;
+                MRKeySignature = m as KeySignature;
             }
             else if (MRGenericMarktype == MarkType.TIMESIG)
             {

@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using ST.SydeRio;
+using DRWPF.SydeRio;
 namespace DRWPF.SydeRio
 {
     /// <summary>

@@ -1,7 +1,8 @@
 using System;
 using System.Linq;
 using DRWPF.HighLevel;
-using ST.SydeRio;
+using DRWPF.SydeRio;
+using ST.DRShared;
 
 namespace DRWPF.SydeRio
 {

@@ -1,5 +1,5 @@
 using DRWPF.HighLevel;
-using ST.SydeRio;
+using DRWPF.SydeRio;
 
 namespace DRWPF.SydeRio
 {

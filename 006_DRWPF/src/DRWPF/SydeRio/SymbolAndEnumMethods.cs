@@ -1,7 +1,8 @@
 using System.Collections.Generic;
 using System.Linq;
 using System;
-using ST.SydeRio;
+using DRWPF.SydeRio;
+using ST.DRShared;
 
 namespace DRWPF.SydeRio
 {

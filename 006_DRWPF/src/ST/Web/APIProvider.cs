@@ -7,7 +7,7 @@ using System.Threading.Tasks;
 using AppAndSiteShared;
 using AppAndSiteShared.ApiV2;
 using System.Windows;
-using static AppAndSiteShared.ApiV2.Constants;
+using static AppAndSiteShared.ApiV2.Updates.Constants;
 using AppAndSiteShared.ApiV2.Updates;
 using System.Globalization;
 
