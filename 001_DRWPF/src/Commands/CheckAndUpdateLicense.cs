@@ -4,7 +4,6 @@ using System.ComponentModel;
 using System.Threading.Tasks;
 using ST.HighLevel;
 using ST.Commands;
-using ST.AsyncToSync;
 
 namespace DRWPF.Commands;
 

@@ -4,7 +4,6 @@ using System;
 using System.Linq;
 using System.Windows;
 using System.Windows.Input;
-using ST.AsyncToSync;
 using ST.Commands;
 using ST.HighLevel;
 

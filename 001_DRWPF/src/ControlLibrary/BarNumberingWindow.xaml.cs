@@ -3,7 +3,6 @@ using System.Windows;
 using System.Windows.Controls;
 using DRWPF.SydeRio;
 using DRWPF.HighLevel;
-using DRWPF.SydeRio.SavingLoading;
 
 namespace DRWPF.ControlLibrary
 {

@@ -6,7 +6,6 @@ using System.Windows;
 using System.Windows.Input;
 
 using DRWPF.SydeRio;
-using DRWPF.MultiSelection;
 
 namespace DRWPF.ControlLibrary
 {

@@ -1,6 +1,5 @@
 using DRWPF.SydeRio;
 using DRWPF.HighLevel;
-using Sanford.Threading;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -8,7 +7,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Xml.Serialization;
-using DRWPF.Windows;
 using ProtoBuf;
 
 namespace DRWPF.ControlLibrary

@@ -1,7 +1,5 @@
 using DRWPF.ControlLibrary;
 using DRWPF.SydeRio;
-using DRWPF.Settings;
-using DRWPF.Windows;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -11,29 +9,11 @@ using System.Windows.Controls;
 namespace DRWPF.ControlLibrary
 {
     using System.Xml.Schema;
-    using static Check_XSD;
-    using static DRChordQuality.Dimension;
-    using static DRWPF.ControlLibrary.ControlsLibrary;
-    using static DRWPF.ControlLibrary.ObjectExtensions;
     using static DRWPF.SydeRio.GenMethods;
-    using static DRWPF.SydeRio.SafeActions.ForBoth;
-    using static DRWPF.SydeRio.SafeActions.ForVR_BarVisualRep;
-    using static DRWPF.SydeRio.ScaleStuff.ScaleStatics;
-    using static DRWPF.ProtobufWithEvents.ProtobufBase;
-    using static DRWPF.ProtobufWithEvents.ProtobufClasses;
-    using static DRWPF.Singleton;
-    using static DRWPF.Windows.ActiveDocument;
-    using static DRWPF.Windows.BuildString.BuildStringAttrib;
-    using static Sanford.Multimedia.Midi.MidiEvent;
     using static System.Math;
     using static System.Windows.HorizontalAlignment;
     using static System.Windows.Visibility;
-    using static XmlMarshal.XMLFunctions.FacadeLayerTwoLinq;
-    using static Virtual_Orchestra.Helpers.VirtOrch;
 
-    using BarDoc = DRWPF.XSD.BarDoc;
-    using d = DRWPF.SydeRio._DRShared_v1_2__TestClass;
-    using KeySymList = System.Collections.Generic.List<ObjectExtensions.DTD_Element_KeySym>;
 
     /// <summary>
     /// The VR (visual representation) of a complete bar of music

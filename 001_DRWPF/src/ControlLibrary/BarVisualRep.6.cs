@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
 using DRWPF.HighLevel;
-using DRWPF.Dispatching;
 namespace DRWPF.ControlLibrary
 {
     public partial class BarVisualRep : SafeActionObjectDud, ISafeActionPerformer, IProtoSerialisable_HeirachialPostMod_BottomUp, IDocumentComponentSurrogate

@@ -1,5 +1,4 @@
 using DRWPF.HighLevel;
-using Sanford;
 using System.Windows;
 using System.Windows.Controls;
 using System.Collections.Generic;

@@ -7,7 +7,6 @@ using DRWPF.SydeRio;
 using DRWPF.WCF;
 
 #if !SILVERLIGHT
-using MellaBex;
 #endif
 #endregion //Using Directives
 

@@ -7,7 +7,6 @@ using DRWPF.SydeRio;
 using DRWPF.HighLevel;
 using DRWPF.ControlLibrary;
 using System.Windows.Input;
-using DRWPF.Interface;
 #endregion //Using Directives
 
 namespace DRWPF.ControlLibrary

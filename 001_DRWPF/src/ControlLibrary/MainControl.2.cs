@@ -1,16 +1,7 @@
 using DRWPF.SydeRio;
-using DRWPF.SydeRio.HelperClasses;
-using DRWPF.HelperClasses;
 using DRWPF.HighLevel;
-using DRWPF.Interfaces;
-using DRWPF.Interfaces.Undo;
-using DRWPF.LowLevel;
-using DRWPF.Properties;
-using DRWPF.Windows;
 using PdfSharp.Xps;
 using ProtoBuf;
-using Sanford.Multimedia.Timers;
-using Sanford.Threading;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;

@@ -1,18 +1,13 @@
-using DRWPF.ControlLibrary.PageResources;
 using DRWPF.SydeRio;
-using DRWPF.SydeRio.MIDI;
 using ProtoBuf;
 using Sanford.Multimedia.Midi;
 using ST;
-using ST.Library.UI.NodeEditor;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using WPFToolkit.Extended.Command;
-using WPFToolkit.Extended.Input;
 
 namespace DRWPF.ControlLibrary
 {

@@ -11,9 +11,6 @@ namespace DRWPF.ControlLibrary
     using DRWPF.SydeRio;
     using DRWPF.HighLevel;
     using Microsoft.VisualBasic;
-    using PAC = DRWPF.PermanentAppConstants;
-    using kbm = DRWPF.KeyboardManager;
-    using ToolBarDelegateDict = System.Collections.Generic.Dictionary<ST.ControlLibrary.EnumBlob<ST.ControlLibrary.ToolBarButType>, System.Action>;
     using ST.ControlLibrary;
     using ST.HighLevel;
     using DRWPF.Sound;

@@ -1,4 +1,3 @@
-using DRWPF.Windows;
 using System;
 using System.Windows;
 using System.Windows.Controls;

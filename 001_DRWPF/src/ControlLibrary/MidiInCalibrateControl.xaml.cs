@@ -3,7 +3,6 @@ using System.Windows.Controls;
 using System.Windows;
 using ST.ControlLibrary;
 using DRWPF.HighLevel;
-using DRWPF.LowLevel;
 using DRWPF.SydeRio;
 
 namespace DRWPF.ControlLibrary

@@ -10,7 +10,6 @@ using DRWPF.SydeRio;
 using DRWPF.Sound;
 using DRWPF.HighLevel;
 using ST.ControlLibrary;
-using DRWPF.SydeRio.GenMethods_Various;
 using ST;
 
 

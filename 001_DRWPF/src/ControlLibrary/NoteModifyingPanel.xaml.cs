@@ -6,8 +6,6 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 
 using DRWPF.SydeRio;
-using DRWPF.SydeRio.AutomationEvent;
-using DRWPF.Properties;
 
 namespace DRWPF.ControlLibrary
 {

@@ -1,5 +1,4 @@
 using DRWPF.SydeRio;
-using DynamicRendering;
 using Sanford.Multimedia.Midi;
 using System.Windows;
 using System.Windows.Controls;

@@ -1,8 +1,6 @@
 using DRWPF.SydeRio;
 using DRWPF.HighLevel;
 using DRWPF.WCF;
-using PDFExportCOMServer;
-using SharedHelper_v2;
 using ST.Web;
 using System;
 using System.Collections.Generic;

@@ -3,7 +3,6 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using DRWPF.SydeRio;
-using ST.Cobra;
 
 namespace DRWPF.ControlLibrary
 {

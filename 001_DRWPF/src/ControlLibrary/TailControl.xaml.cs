@@ -4,9 +4,7 @@ using System.Windows.Controls;
 using System.Windows.Ink;
 using System.Windows.Media.Animation;
 using System.Windows.Shapes;
-using DRWPF.CommonResourcesLib;
 using DRWPF.SydeRio;
-using DRWPF.SydeRio.RecentFeatures;
 
 namespace DRWPF.ControlLibrary
 {

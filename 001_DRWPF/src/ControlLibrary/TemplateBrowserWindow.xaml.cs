@@ -1,7 +1,6 @@
 using System;
 using System.Windows;
 using System.Windows.Controls;
-using DRWPF.SydeRio.RecentFeatures;
 using ST.Web;
 
 namespace DRWPF.ControlLibrary

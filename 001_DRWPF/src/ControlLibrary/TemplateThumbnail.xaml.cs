@@ -2,8 +2,6 @@ using System.IO;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media.Imaging;
-using DRWPF.SydeRio.RecentFeatures;
-using ST.Cobra;
 using ST.Web;
 
 namespace DRWPF.ControlLibrary

@@ -1,7 +1,6 @@
 using System;
 using System.Windows;
 using System.Windows.Controls;
-using DRWPF.Windows;
 using DRWPF.SydeRio;
 using ST.Web;
 using System.Collections.Generic;

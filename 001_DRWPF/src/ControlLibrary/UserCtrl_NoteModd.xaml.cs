@@ -5,10 +5,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using DRWPF.SydeRio;
-using DRWPF.ErrorChecking;
 using DRWPF.HighLevel;
-using DRWPF.ModalStuff;
-using DRWPF.ModalStuff.XamlMarkupEnablingClasses;
 
 namespace DRWPF.ControlLibrary
 {

@@ -1,4 +1,3 @@
-using Drumulator.Utility;
 using DRWPF.SydeRio;
 using System;
 using System.Collections.Generic;

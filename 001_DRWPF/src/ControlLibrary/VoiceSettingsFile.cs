@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
 
-using ST = Sanford.Threading;
 using DRWPF.Sound;
 using DRWPF.SydeRio;
 

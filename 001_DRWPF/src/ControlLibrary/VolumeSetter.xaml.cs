@@ -3,9 +3,6 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System;
 using DRWPF.HighLevel;
-using DRWPF.AL;
-using DRWPF.Audio;
-using DRWPF.LowLevel;
 
 namespace DRWPF.ControlLibrary
 {

@@ -3,7 +3,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Media.Animation;
-using DRWPF.LowLevel;
 using DRWPF.HighLevel;
 using DRWPF.SydeRio;
 

@@ -2,10 +2,8 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Ink;
 using System.Windows.Media.Animation;
-using DRWPF.LowLevel;
 using DRWPF.HighLevel;
 using DRWPF.SydeRio;
-using DRWPF.LowLevel.Encoding;
 using DRWPF.ControlLibrary;
 using ST.ControlLibrary;
 

@@ -2,7 +2,6 @@ using System;
 using DRWPF.Templates;
 using System.Xml.Serialization;
 using ST.Web;
-using DRWPF.Properties;
 using DRWPF.SydeRio;
 
 namespace DRWPF.Data

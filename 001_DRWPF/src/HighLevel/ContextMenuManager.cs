@@ -9,14 +9,8 @@ using DRWPF.Commands;
 using Microsoft.VisualBasic.FileIO;
 using ST.ControlLibrary;
 using DRWPF.ControlLibrary;
-using static DRWPF.ControlLibrary.ComplementarinessMethods;
-using DRWPF.SydeRio.CtrlInterfaces;
-using SPB_EventArgs = DRWPF.ControlLibrary.SafePanelButtonState.EventArgs;
 using CustomArgs = DRWPF.ControlLibrary.RoutedEventArgsCustom<DRWPF.ControlLibrary.MainControl, DRWPF.ControlLibrary.ActionRequest>;
-using DRWPF.Resources;
 using ST;
-using static ST.CtrlLibraryHelper;
-using Sanford.Threading;
 using MenuItem = System.Windows.Controls.MenuItem;
 
 namespace DRWPF.HighLevel

@@ -7,8 +7,6 @@ using DRWPF.SydeRio;
 using ST;
 using ST.ControlLibrary;
 using DRWPF.ControlLibrary;
-using DRWPF.ControlLibrary.CustomRichTextBoxRuleBase;
-using static DRWPF.ControlLibrary.ComplementarinessMethods;
 
 namespace DRWPF.HighLevel
 {

@@ -5,7 +5,6 @@ using ST.ControlLibrary;
 using ST.HighLevel;
 using DRWPF.SydeRio;
 using DRWPF.ControlLibrary;
-using static DRWPF.ControlLibrary.ComplementarinessMethods;
 
 namespace DRWPF.HighLevel
 {

@@ -1,6 +1,5 @@
 using DRWPF.ControlLibrary;
 using DRWPF.SydeRio;
-using DRWPF.TransferModes;
 using DRWPF.WCF;
 using ST.ControlLibrary;
 using System;

@@ -1,4 +1,3 @@
-using Sanford.Multimedia.Timers;
 using S = Sanford.Multimedia.Midi;
 using System;
 using DRWPF.ControlLibrary;
@@ -11,7 +10,6 @@ using System.Threading;
 using System.Runtime.CompilerServices;
 using DRWPF.Sound;
 using System.IO;
-using DRWPF.LowLevel;
 using System.Diagnostics.CodeAnalysis;
 
 namespace DRWPF.Sound

@@ -1,6 +1,4 @@
 using Sanford.Multimedia.Midi;
-using Sanford.Multimedia.Midi.Builder;
-using Sanford.Multimedia.Timers;
 
 namespace DRWPF.Sound {
     /// <summary>

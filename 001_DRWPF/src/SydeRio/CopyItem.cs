@@ -5,9 +5,7 @@ using System.Linq;
 using ProtoBuf; // for ProtoContract, ProtoMember
 using System.Windows; // for Point etc.
 using System.Windows.Media; // for TranslateTransform, and Point et al
-using ST; using ST.Library_UI.UndoFramework;
-using MusicalObjectModels.Silverlight;
-using MusicalObjectModels;
+using ST;
 using ST.ControlLibrary;
 
 namespace DRWPF.SydeRio

@@ -7,7 +7,6 @@ using ST;
 using ProtoBuf.Meta;
 using System.IO;
 using System.Xml.Serialization;
-using MusicalObjectModels;
 
 namespace DRWPF.SydeRio
 {

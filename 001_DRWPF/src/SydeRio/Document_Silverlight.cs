@@ -1,4 +1,3 @@
-using MusicalObjectModels.Silverlight;
 using ProtoBuf;
 using ST;
 using ST.ControlLibrary;
@@ -6,8 +5,6 @@ using System;
 using System.Collections.Generic;
 using System.Windows; // for Point etc.
 using System.Windows.Media; // for TranslateTransform, and Point et al
-using MusicalObjectModels;
-using ST.Library_UI.UndoFramework;
 using System.Linq;
 using DRWPF.HighLevel;
 using DRWPF.ControlLibrary;

@@ -1,4 +1,3 @@
-using DRWPF.BaseClasses;
 
 namespace DRWPF.SydeRio
 {

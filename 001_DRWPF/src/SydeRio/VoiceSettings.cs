@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using DRWPF.Sound;
-using DRWPF.View.Canvas;
-using DRWPF.ViewModel;
 using ProtoBuf;
 using ST = DRWPF.SydeRio.SymbolAndEnumMethods;
 

@@ -1,7 +1,3 @@
-using DRWPF.Assets;
-using DRWPF.Layout;
-using DRWPF.Layout.BarBarlineObject;
-using DRWPF.ViewModel;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -7,7 +7,6 @@ using System.Windows;
 using System.Windows.Media;
 using DRWPF.ControlLibrary;
 using DRWPF.SydeRio;
-using DRWPF.FeatureCollections;
 using DRWPF.Templates;
 using ST.Web;
 

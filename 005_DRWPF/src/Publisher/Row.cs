@@ -9,8 +9,6 @@ namespace Publisher
     using DRWPF;
     using System.Windows;
     using DRWPF.ControlLibrary;
-    using SLExtensionMethods;
-    using MenuLibrary;
     using DRWPF.Templates;
 
     /// <summary>

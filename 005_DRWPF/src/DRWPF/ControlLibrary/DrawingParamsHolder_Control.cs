@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Globalization;
 using System.Windows.Media;
-using DRWPF.SydeRio.EventHandlers;
 using System.Windows;
 using DRWPF.SydeRio;
 using Publisher.ControlLibrary;

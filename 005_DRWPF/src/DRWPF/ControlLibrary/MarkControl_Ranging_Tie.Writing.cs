@@ -3,9 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using DRWPF.SydeRio;
 using System.Windows;
-using DRWPF.Staff;
 using System.Windows.Media;
-using DRWPF.Bezier;
 using System.Drawing;
 using static DRWPF.SydeRio.GenMethods;
 

@@ -1,10 +1,7 @@
 using DRWPF.ControlLibrary;
 using DRWPF.SydeRio;
-using DRWPF.SydeRio.Dependencies;
-using DRWPF.ViewModel;
 using System.Linq;
 using System.Windows;
-using static DRWPF.ViewModel.ScoreViewData;
 
 namespace DRWPF.ControlLibrary
 {

@@ -1,8 +1,6 @@
 using System;
 using DRWPF.SydeRio;
 using ProtoBuf;
-using DRWPF.Menus.Generic;
-using DRWPF.Windows;
 using System.Windows.Controls;
 
 namespace DRWPF.ControlLibrary

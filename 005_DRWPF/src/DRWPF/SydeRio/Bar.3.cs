@@ -4,7 +4,6 @@ namespace DRWPF.SydeRio
     using System;
     using DRWPF.ControlLibrary;
     using System.Collections.Generic;
-    using SQPlayer;
     using System.Windows;
     using System.Linq;
     using ProtoBuf;

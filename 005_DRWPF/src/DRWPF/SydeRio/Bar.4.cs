@@ -3,14 +3,9 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using DRWPF.ControlLibrary;
-using DRWPF.SydeRio_Rendering;
 using ProtoBuf;
-using DRWPF.VisualElement;
 using System.Printing;
-using DRWPF.Windows;
-using static DRWPF.ControlLibrary.SelectableUIElement;
 using System.Windows;
-using DRWPF.XProtectionTools.Forms;
 
 
 namespace DRWPF.SydeRio

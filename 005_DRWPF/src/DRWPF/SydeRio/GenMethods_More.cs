@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
 using DRWPF.HighLevel;
-using DRWPF._Resources;
 using System.Windows.Controls;
 
 namespace DRWPF.SydeRio

@@ -5,12 +5,7 @@ using System.Windows.Shapes;
 using System.ComponentModel;
 using System.Windows.Controls;
 using DRWPF;
-using DRWPF._Resources;
-using DRWPF.UIControls;
-using SilverlightAnimation;
 using System.Windows.Input;
-using Music_Printer;
-using DRWPF.Windows;
 
 namespace DRWPF.SydeRio
 {

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using DRWPF.HighLevel;
-using DRWPF.UI_Context;
 
 namespace DRWPF.SydeRio
 {

@@ -1,12 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using DRWPF.SydeRio.DataMethodsAndProps;
 using ProtoBuf;
-using ST.Library.Data;
 using ST.DRShared;
-using ST.Library.Data.Extras;
-using ST.Library.Data.Progression;
 using DRWPF.ControlLibrary;
 
 namespace DRWPF.SydeRio

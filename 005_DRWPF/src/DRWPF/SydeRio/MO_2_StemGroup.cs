@@ -1,4 +1,3 @@
-using DRWPF.VelnoLio_Bass;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -3,13 +3,7 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
 using DRWPF.ControlLibrary;
-using DRWPF.SydeRio.DataMethodsAndProps;
 using ProtoBuf;
-using ST.Library.Data;
-using ST.Library.Data.Extras;
-using ST.Library.Data.Progression;
-using ST.Library.Drawing;
-using ST.Library.UI.Undo;
 
 namespace DRWPF.SydeRio
 {

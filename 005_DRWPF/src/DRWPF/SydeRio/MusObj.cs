@@ -1,12 +1,10 @@
 using System;
-using ST = DRWPF.Windows.SilverlightBridging;
 using System.Linq ;
 using Drawing = System.Drawing;
 using System.Collections.Generic;
 using System.Windows.Media;
 using ProtoBuf;
 using DRWPF.ControlLibrary;
-using DRWPF.DRSerialisation;
 
 namespace DRWPF.SydeRio
 {

@@ -1,10 +1,4 @@
-using DRWPF.VelnoLio_Bass;
 using DRWPF.SydeRio;
-using DRWPF.SydeRio.Enums;
-using DRWPF.SydeRio.HelperClasses;
-using DRWPF.SydeRio.Interfaces;
-using DRWPF.SydeRio.Interfaces.Interfaces;
-using DRWPF.The_22_SniffingClasses;
 using ProtoBuf;
 using System;
 using System.Collections.Generic;

@@ -6,23 +6,10 @@ using System.Linq;
 using ProtoBuf;
 
 using DRWPF.ControlLibrary; //bubble to parent
-using DRWPF.HL; //bubble to parent
-using DRWPF.HighLevel.SharedDat; // bubble to parent
-using DRWPF.ControlLibrary.Multipage_Code; // bubble to parent
-using DRWPF.Menus; // bubble to parent
-using DRWPF.Menus.Extras; // bubble to parent
-using DRWPF.Menus.Styles; // bubble to parent
-
-using DRWPF.Initiaisation;
 
 
-using GenericExtensions;
-using DRWPF.VisualRepresentations;
+
 using DRWPF.HighLevel;
-using DRWPF.SydeRio.Data_and_Settings;
-using DRWPF.SydeRio.UserSettings_Stuff;
-using DRWPF.SydeRio.MusicFont_Info;
-using DRWPF.SydeRio.MusicFont_Info.NoteReliantSymbolInfo;
 
 namespace DRWPF.SydeRio
 {

@@ -1,9 +1,3 @@
-using DRWPF.VelnoLio.TheStringsOrganised;
-using DRWPF.VelnoLio_Bass;
-using DRWPF.SydeRio.Enums;
-using DRWPF.SydeRio.Interfaces;
-using DRWPF.SydeRio.Interfaces.Interfaces;
-using DRWPF.The_20_SniffingClasses;
 using ProtoBuf;
 using System;
 using System.Collections.Generic;

@@ -1,4 +1,3 @@
-using DRWPF.SydeRio.Enums;
 using System.Collections.Generic;
 using System.Linq;
 

@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using DRWPF.TableFiles;
 using System.Linq.Expressions;
 
 using ProtoBuf;

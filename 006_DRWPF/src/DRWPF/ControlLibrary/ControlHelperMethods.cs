@@ -9,7 +9,6 @@ using System.Windows.Controls;
 using System.Windows.Documents;
 
 using DRWPF.SydeRio;
-using static DRWPF.SydeRio.DebugTools;
 using System.Xml.Linq;
 using System.Windows.Input;
 

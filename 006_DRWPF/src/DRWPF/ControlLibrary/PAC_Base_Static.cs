@@ -3,12 +3,7 @@ using System.Collections.Concurrent;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
-using DRWPF.ControlLibrary.Controls.PathControlBuilding;
-using DRWPF.SydeRio.Sizing;
-using DRWPF.UI;
-using static DRWPF.SydeRio.SydeRio;
 using static DRWPF.SydeRio.GenMethods;
-using static ST.Library.UI.STFunctions.CustomMethods;
 using Colors = System.Windows.Media.Colors;
 using Path = System.Windows.Shapes.Path;
 

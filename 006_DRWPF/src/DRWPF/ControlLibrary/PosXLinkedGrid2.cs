@@ -2,8 +2,6 @@ using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Controls;
 using DRWPF.SydeRio;
-using DRWPF.UI;
-using ST.Library.UI.ModernUI.View;
 
 namespace DRWPF.ControlLibrary
 {

@@ -1,4 +1,3 @@
-using DRWPF.DRLogic;
 using DRWPF.SydeRio;
 using System.Windows.Markup;
 

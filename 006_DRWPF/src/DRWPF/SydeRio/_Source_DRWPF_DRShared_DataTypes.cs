@@ -4,7 +4,6 @@ using System.Runtime.Serialization.Json;
 using System.Drawing.Imaging;
 using DRWPF.SydeRio;
 
-using static DRWPF.SydeRio.DebugTools;
 
 namespace DRWPF.SydeRio
 {

@@ -1,7 +1,6 @@
 using System.Xml.Serialization;
 using System.Runtime.Serialization.Json;
 using System.Drawing.Imaging;
-using static DRWPF.SydeRio.DebugTools;
 
 using static DRWPF.SydeRio.GenMethods;
 

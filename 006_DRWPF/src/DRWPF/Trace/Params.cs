@@ -1,6 +1,4 @@
-using LibBriveVia;
 
-using LibDRWPF;
 
 using System;
 

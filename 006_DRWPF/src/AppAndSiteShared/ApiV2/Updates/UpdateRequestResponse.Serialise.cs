@@ -1,5 +1,3 @@
-using AppAndSiteShared.BeatPositions;
-using LibDRWPF.UpdateNotifs;
 using System;
 using System.IO;
 using System.Linq;
