@@ -252,7 +252,7 @@ namespace ST.Web
             return (result.statusCode, null);
         }
 
-        public async Task<(bool success, UpdateRequestResponse? response)> 
+        public async Task<(bool requestOK, UpdateRequestResponse? response)> 
             GetUpdateInfoAsync(bool includeBinaryIfAvailable)
         {
             try
