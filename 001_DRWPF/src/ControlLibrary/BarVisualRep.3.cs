@@ -83,7 +83,7 @@ namespace DRWPF.ControlLibrary
         VR_Notehead GenerateEmptyNoteheadControl(float beat, LocationY locLineOverriden, StemDirection sd, Symbol s
             , float dur_tup)
         {
-            s = s.Duration2NoteSymbol_Tup(dur_tup);
+            s = SymbolAndEnumMethods2.Duration2NoteSymbol_Tup(dur_tup, s);
 
             // The caller's line is always replaced by the line computed for this beat, so a
             // default LocationY is acceptable.

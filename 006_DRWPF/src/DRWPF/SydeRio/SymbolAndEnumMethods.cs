@@ -27,7 +27,7 @@ namespace DRWPF.SydeRio
         /// plain base, for example 3/2 and 1 both give Rest4, so the caller has to add the dot. Any
         /// other length throws, including 0 and the dotted whole-note value 8.
         /// </summary>
-        public static Symbol Duration2RestSymbol(float tupDuration)
+        public static Symbol Duration2RestSymbol(this float tupDuration)
         {
             // BeatsEqual rather than == is used here so float values built up by arithmetic still
             // match.
@@ -81,7 +81,7 @@ namespace DRWPF.SydeRio
             }
         }
 
-        public static List<Symbol> Duration2RestSymbol_safe(float tupRestDuration, bool onlyReturnFirstVal, out List<float> matchingTupDurations)
+        public static List<Symbol> Duration2RestSymbol_safe(this float tupRestDuration, bool onlyReturnFirstVal, out List<float> matchingTupDurations)
         {
             List<Symbol> resultList = new List<Symbol>();
             matchingTupDurations = new List<float>();
@@ -117,7 +117,7 @@ namespace DRWPF.SydeRio
         /// triangle) and anything else take defDur instead. The dot then multiplies the result by
         /// 1.5, for example a dotted Rest4 gives 1.5 and a dotted o_2 gives 3.
         /// </summary>
-        public static float Symbol2Duration_NoteOrRestOnly(Symbol symb, float defDur, bool dotted)
+        public static float Symbol2Duration_NoteOrRestOnly(this Symbol symb, float defDur, bool dotted)
         {
             float dur;
             switch (symb)
@@ -167,7 +167,7 @@ namespace DRWPF.SydeRio
         /// Covers every Symbol this method knows. A new Symbol value throws until a case is added
         /// for it here, and the same applies in IsRest.
         /// </summary>
-        public static bool ShouldHaveAStalk(Symbol symbol)
+        public static bool ShouldHaveAStalk(this Symbol symbol)
         {
             bool result = true;
             switch (symbol)
@@ -222,7 +222,7 @@ namespace DRWPF.SydeRio
         /// Whole notes keep a stalk (ShouldHaveAStalk returns true for them) but it is drawn
         /// hidden. That keeps stalk-based layout the same for every note.
         /// </summary>
-        public static bool StalkShouldBeInvisible(Symbol symbol)
+        public static bool StalkShouldBeInvisible(this Symbol symbol)
         {
             return symbol.IsWholeNote();
         }
@@ -721,7 +721,7 @@ namespace DRWPF.SydeRio
                 || m.IsAccidental() || ToMarkClass(MarkType.CrossStick) == markClass);
         }
 
-        public static bool MarkTypeMustBelongToSelectedMusObj(MarkType marktype)
+        public static bool MarkTypeMustBelongToSelectedMusObj(this MarkType marktype)
         {
             var markTypeClass = marktype.ToMarkClass();
 
@@ -1413,7 +1413,7 @@ namespace DRWPF.SydeRio
         /// </summary>
         public static string ToHumanReadableString(this Pitch p)
         {
-            var simplePitch = p.Pitch2SimplePitch();
+            var simplePitch = PitchMethods_Base.Pitch2SimplePitch(p);
             string simplePitchStr;
             // These two pitches are set directly instead of going through the generic spacing and
             // capitalisation steps below.
