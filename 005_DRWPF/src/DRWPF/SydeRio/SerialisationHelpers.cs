@@ -260,10 +260,10 @@ namespace DRWPF.SydeRio
     public class SerialiserHelper_MarkList
     {
         public ObservableCollection2_BeatSorted<Mark> _mark;
-        [ProtoMember(5, DataFormat = DataFormat.Default, Options = MemberSerializationOptions.AsReference)]
+        [ProtoMember(5, DataFormat = DataFormat.Default, AsReference = true)]
         public TextMark[] TextMark;
 
-        [ProtoMember(1, DataFormat = DataFormat.Default, Options = MemberSerializationOptions.AsReference)]
+        [ProtoMember(1, DataFormat = DataFormat.Default, AsReference = true)]
         public ObservableCollection2_BeatSorted<Mark> Mark
         {
             get
@@ -276,10 +276,10 @@ namespace DRWPF.SydeRio
             }
         }
 
-        [ProtoMember(2, DataFormat = DataFormat.Default, Options = MemberSerializationOptions.AsReference)]
+        [ProtoMember(2, DataFormat = DataFormat.Default, AsReference = true)]
         public KeySignature[] KSs { get; set; }
 
-        [ProtoMember(4, DataFormat = DataFormat.Default, Options = MemberSerializationOptions.AsReference)]
+        [ProtoMember(4, DataFormat = DataFormat.Default, AsReference = true)]
         public Mark_Ranging[] Ranging { get; set; }
         
         [ProtoMember(6)]
@@ -417,7 +417,7 @@ namespace DRWPF.SydeRio
     public class SerialiserHelper_NoteList
     {
         public ObservableCollection2_BeatSorted<Notehead> _notes;
-        [ProtoMember(1, DataFormat = DataFormat.Default, Options = MemberSerializationOptions.AsReference)]
+        [ProtoMember(1, DataFormat = DataFormat.Default, AsReference = true)]
         public ObservableCollection2_BeatSorted<Notehead> Notes
         {
             get
@@ -430,16 +430,16 @@ namespace DRWPF.SydeRio
             }
         }
 
-        [ProtoMember(2, DataFormat = DataFormat.Default, Options = MemberSerializationOptions.AsReference)]
+        [ProtoMember(2, DataFormat = DataFormat.Default, AsReference = true)]
         public ObservableCollection2_BeatSorted<Rest> Rests { get; set; }
 
-        [ProtoMember(3, DataFormat = DataFormat.Default, Options = MemberSerializationOptions.AsReference)]
+        [ProtoMember(3, DataFormat = DataFormat.Default, AsReference = true)]
         public ObservableCollection2_BeatSorted<Stem> Stems { get; set; }
 
-        [ProtoMember(4, DataFormat = DataFormat.Default, Options = MemberSerializationOptions.AsReference)]
+        [ProtoMember(4, DataFormat = DataFormat.Default, AsReference = true)]
         public ObservableCollection2_BeatSorted<Tail> Tails { get; set; }
 
-        [ProtoMember(5, DataFormat = DataFormat.Default, Options = MemberSerializationOptions.AsReference)]
+        [ProtoMember(5, DataFormat = DataFormat.Default, AsReference = true)]
         public ObservableCollection2_BeatSorted<Notehead_Grace> GraceNotes { get; set; }
 
 /// <summary>
