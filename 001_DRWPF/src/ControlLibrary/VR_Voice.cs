@@ -18,7 +18,7 @@ namespace DRWPF.ControlLibrary
     /// safe action runs.
     /// </summary>
     [ProtoContract]
-    public class VR_Voice : SafeActionObjectDud, IDocumentComponentSurrogate, ISafeActionPerformer, ISafeActionObject
+    public partial class VR_Voice : SafeActionObjectDud, IDocumentComponentSurrogate, ISafeActionPerformer, ISafeActionObject
     {
         // NON-SERIALISED
         public VirtualisedPanel_Voice Control;

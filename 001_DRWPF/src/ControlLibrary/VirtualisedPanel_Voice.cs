@@ -14,7 +14,7 @@ using System.Runtime.CompilerServices;
 
 namespace DRWPF.ControlLibrary
 {
-    public class VirtualisedPanel_Voice : Panel, IRecyclable<VR_Voice>
+    public partial class VirtualisedPanel_Voice : Panel, IRecyclable<VR_Voice>
     {
         private const double ColourblindOverhang = 7.0709999084472654;
 

@@ -12,7 +12,7 @@ namespace DRWPF.SydeRio
     /// section's list is its musician number, which is -1 when detached.
     /// </summary>
     [ProtoContract()]
-    public class Musician_Silverlight : IProtoSerialisable_HeirachialPostMod_BottomUp, IProtoSerialisable_HeirachialPostMod, IDocumentComponent, IBubbleGetParent
+    public partial class Musician_Silverlight : IProtoSerialisable_HeirachialPostMod_BottomUp, IProtoSerialisable_HeirachialPostMod, IDocumentComponent, IBubbleGetParent
     {
         private string _name;
         private List<Voice> _music;

@@ -10,7 +10,7 @@ namespace DRWPF.SydeRio
     /// cumulative offset at b, plus the relative right width of the previous occupied beat when b
     /// has no offset key of its own.
     /// </summary>
-    public class XPosCalculator2: IDisposable
+    public partial class XPosCalculator2: IDisposable
     {
         CompoundCounter_Int2 offset;
         /// <summary>
