@@ -9,5 +9,6 @@ namespace DRWPF.HighLevel {
         /// Called before the busy indicator appears for a load.
         /// </summary>
         void BusyIndicatorAboutToShow_Load();
+        DRWPF.ControlLibrary.BusyIndicator2 BusyIndic { get; }
     }
 }

@@ -67,11 +67,11 @@ namespace DRWPF.ControlLibrary
     /// </summary>
     public class SafeActionObjectDud : ISafeActionObject
     {
-        public SafeActionList? HeldInList
+        public SafeActionList HeldInList
         {
             get => _heldInList; set => _heldInList = value;
         }
-        SafeActionList? _heldInList;
+        SafeActionList _heldInList;
     }
     #endregion
 
