@@ -1,10 +1,7 @@
-using DRWPF.ControlLibrary.PageResources;
 using DRWPF.SydeRio;
-using DRWPF.SydeRio.MIDI;
 using ProtoBuf;
 using Sanford.Multimedia.Midi;
 using ST;
-using ST.Library.UI.NodeEditor;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,7 +1,8 @@
 using System.Collections.Generic;
 using System.Linq;
 using System;
-using ST.SydeRio;
+using DRWPF.SydeRio;
+using ST.DRShared;
 
 namespace DRWPF.SydeRio
 {
@@ -145,7 +146,7 @@ namespace DRWPF.SydeRio
         /// triangle) and anything else take defDur instead. The dot then multiplies the result by
         /// 1.5, for example a dotted Rest4 gives 1.5 and a dotted o_2 gives 3.
         /// </summary>
-        public static float Symbol2Duration_NoteOrRestOnly(Symbol symb, float defDur, bool dotted)
+        public static float Symbol2Duration_NoteOrRestOnly(this Symbol symb, float defDur, bool dotted)
         {
             float dur;
             switch (symb)
@@ -195,7 +196,7 @@ namespace DRWPF.SydeRio
         /// Covers every Symbol this method knows. A new Symbol value throws until a case is added
         /// for it here, and the same applies in IsRest.
         /// </summary>
-        public static bool ShouldHaveAStalk(Symbol symbol)
+        public static bool ShouldHaveAStalk(this Symbol symbol)
         {
             bool result = true;
             switch (symbol)
@@ -250,7 +251,7 @@ namespace DRWPF.SydeRio
         /// Whole notes keep a stalk (ShouldHaveAStalk returns true for them) but it is drawn
         /// hidden. That keeps stalk-based layout the same for every note.
         /// </summary>
-        public static bool StalkShouldBeInvisible(Symbol symbol)
+        public static bool StalkShouldBeInvisible(this Symbol symbol)
         {
             return symbol.IsWholeNote();
         }
@@ -749,7 +750,7 @@ namespace DRWPF.SydeRio
                 || m.IsAccidental() || ToMarkClass(MarkType.CrossStick) == markClass);
         }
 
-        public static bool MarkTypeMustBelongToSelectedMusObj(MarkType marktype)
+        public static bool MarkTypeMustBelongToSelectedMusObj(this MarkType marktype)
         {
             var markTypeClass = marktype.ToMarkClass();
 
@@ -1443,7 +1444,7 @@ namespace DRWPF.SydeRio
         /// </summary>
         public static string ToHumanReadableString(this Pitch p)
         {
-            var simplePitch = p.Pitch2SimplePitch();
+            var simplePitch = PitchMethods_Base.Pitch2SimplePitch(p);
             string simplePitchStr;
             // These two pitches are set directly instead of going through the generic spacing and
             // capitalisation steps below.

@@ -4,7 +4,6 @@ using System.Runtime.Serialization.Json;
 using System.Drawing.Imaging;
 using DRWPF.SydeRio;
 
-using static DRWPF.SydeRio.DebugTools;
 
 namespace DRWPF.SydeRio
 {
@@ -68,11 +67,11 @@ namespace DRWPF.ControlLibrary
     /// </summary>
     public class SafeActionObjectDud : ISafeActionObject
     {
-        public SafeActionList? HeldInList
+        public SafeActionList HeldInList
         {
             get => _heldInList; set => _heldInList = value;
         }
-        SafeActionList? _heldInList;
+        SafeActionList _heldInList;
     }
     #endregion
 
