@@ -112,8 +112,8 @@ namespace DRWPF.HighLevel {
         }
 
         /// <summary>
-        /// Asks for a project file and hands its bytes to the callback, behind the callback's busy
-        /// indicator when it has one.
+        /// Asks for a project file and hands its bytes to the callback, which shows its busy
+        /// indicator first.
         /// </summary>
         public void OpenProject(ILoadFileCallback callback) {
             OpenFileDialog ofd = GenMethods_Silverlight.GenerateOpenFileDialog_FileSys();
@@ -128,12 +128,7 @@ namespace DRWPF.HighLevel {
                     return;
                 }
                 callback.BusyIndicatorAboutToShow_Load();
-                Action load = () => callback.LoadFileCallback(projBinary, Path.GetFileNameWithoutExtension(filePath), filePath);
-                BusyIndicator2 busy = callback.BusyIndic;
-                if (busy != null)
-                    busy.DoWork(load, Messages.BusyMsg_LoadingDoc, true, null);
-                else
-                    load();
+                callback.LoadFileCallback(projBinary, Path.GetFileNameWithoutExtension(filePath), filePath);
             }
         }
 
