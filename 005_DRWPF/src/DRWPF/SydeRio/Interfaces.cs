@@ -54,6 +54,8 @@ namespace DRWPF.SydeRio {
         bool IsDisposed { get; }
         AutoArrangeDirection AutoArrangeDir { get; }
         int UID { get; }
+        event EventHandler<EventArgs_ChangedGeneric<float>> BeatChanged;
+        event EventHandler<EventArgs_Generic<StemDirection>> StemDirectionChanged;
     }
 
     public interface IMusObjPlaceHolder_NoteType : IMusObjPlaceHolder {

@@ -626,6 +626,22 @@ namespace DRWPF.SydeRio {
 						return PitchMethods.PitchesMatch_Ties(parL, parR); }
 			return false; }
 
+		/// <summary>
+		/// The voice's arrange settings changed: the direction and line limits are worked out again
+		/// from them.
+		/// </summary>
+		public void NotifyVoiceSettingsChanged(VoiceSettings vs) {
+			SetAutoArrangeDirAndMaxMinLines(this, vs, ParentBar.parentVoice.ParentMuso.Settings);
+		}
+
+		/// <summary>
+		/// A standalone mark (one no note carries) whose beat lies beyond the end of its bar, as
+		/// after the bar was shortened.
+		/// </summary>
+		public bool EventMarkCannotBeLocatedWithinThisBar {
+			get { return Marktype.IsStandalone() && GenMethods.BeatLargerThan(beat, ParentBar.TimeSig.EndOfBar); }
+		}
+
 		public static void SetAutoArrangeDirAndMaxMinLines(Mark m) { SetAutoArrangeDirAndMaxMinLines(m, m.ParentBar.parentVoice.settings, m.ParentBar.parentVoice.ParentMuso.Settings); }
 		public static void SetAutoArrangeDirAndMaxMinLines(Mark m, VoiceSettings vs, MusoSettings ms) {
 			var aad = GetDefaultAAD(m.Marktype, m.StemDirection, vs, ms);

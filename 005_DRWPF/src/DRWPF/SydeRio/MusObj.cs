@@ -880,7 +880,15 @@ namespace DRWPF.SydeRio
                 // if we are updating the depedents this will also need to be updated
                 if ( changed )
                     this.SetAOI( updateDependentsAOIs? UpdateType.Full : UpdateType.Partial);
+
+            if ( changed && StemDirectionChanged != null)
+                StemDirectionChanged ( this , new EventArgs_Generic<StemDirection>( newSD ) ) ;
         }
+
+        /// <summary>
+        /// Raised once this object's stem direction has changed, with the new direction.
+        /// </summary>
+        public event EventHandler<EventArgs_Generic<StemDirection>> StemDirectionChanged;
 
         internal virtual void SetLine(sbyte addThisManyLines, UpdateType u, bool updateAOI, bool updateDependentsAOIs)
         {

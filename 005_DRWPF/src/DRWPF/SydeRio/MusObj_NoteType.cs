@@ -53,6 +53,14 @@ namespace DRWPF.SydeRio
 
 
         /// <summary>
+        /// Whether other starts while this object sounds.
+        /// </summary>
+        public bool RegionOverlaps(MusObj_NoteType other)
+        {
+            return TraversesOverBeat(other.beat, true);
+        }
+
+        /// <summary>
         /// Returns whether this object sounds over the given beat
         /// </summary>
         public bool TraversesOverBeat(float theBeat, bool firstBeatInclusive)
