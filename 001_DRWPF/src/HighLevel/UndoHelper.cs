@@ -417,7 +417,7 @@ namespace DRWPF.HighLevel
         /// redo steps stale. Starting at notUndoable instead switches off listening for the
         /// duration.
         /// </summary>
-        public static bool StartUndoState(UndoLevel ul, SafeActionType? sat_SpecifyToForceLog)
+        public static bool StartUndoState(UndoLevel ul, SafeActionType? sat_SpecifyToForceLog = null)
         {
             if (IgnorePublicMethods)
             {
@@ -1147,7 +1147,7 @@ namespace DRWPF.HighLevel
                     {
                         //It's not actually voices. Not sure why I called them this. It's actually bars
                         Bar b = Session.SessionCurrent.Doc.GetBar(op.loc);
-                        b.Dispose_Prep();
+                        b.Dispose_Prep(false);
                     }
                 }
 

@@ -279,7 +279,7 @@ namespace DRWPF.SydeRio
 					}
 					else
 					{
-						GetSession().RegisterUID(voiceNumber);
+						this.GetSession().RegisterUID(voiceNumber);
 					}
 				}
 			}
@@ -759,14 +759,14 @@ namespace DRWPF.SydeRio
 			{
 				if (kvp.Key is Mark_Ranging)
 				{
-					((kvp.Key as Mark_Ranging).SetTM(tmLeft, LeftOrRight.Left, false, true, false));
+					(kvp.Key as Mark_Ranging).SetTM(tmLeft, LeftOrRight.Left, false, true, false);
 				}
 			}
 			foreach (KeyValuePair<MusObj_MarkType, Bar> kvp in returnV)
 			{
 				if (kvp.Key is Mark_Ranging)
 				{
-					((kvp.Key as Mark_Ranging).SetTM(tmRight, LeftOrRight.Right, false, true, false));
+					(kvp.Key as Mark_Ranging).SetTM(tmRight, LeftOrRight.Right, false, true, false);
 				}
 			}
 			// All generated pieces are made mutually dependent so that they are handled as one

@@ -1008,7 +1008,7 @@ namespace DRWPF.SydeRio
 					// that object lies in this bar. Otherwise the bound runs to the end of the
 					// bar.
 					float maxBeat = (transposedMap[0].Item1.ParentBar == this) ? transposedMap[0].Item1.beat : float.PositiveInfinity;
-					var onSameBeat = MyNotes.FindAll_BeatBetweenExclusive(KS2Add.beat, maxBeat);
+					IEnumerable<MusObj_NoteType> onSameBeat = MyNotes.FindAll_BeatBetweenExclusive(KS2Add.beat, maxBeat);
 					// ^ Use MaxBeat as maxBeat to stop music from replacing other notes in the bar that shouldn't be replaced
 
 					// V THIS DOESNT NEED TO BE AN IMPORTANT EXTENSION BECAUSE THERE MUST BE A CLEF (AND ITS GR NOTE IS SAME SYMBOL) THAT CAN
@@ -1023,12 +1023,12 @@ namespace DRWPF.SydeRio
 					} // ?(uses transposedMap as determiner of objects to be replaced and which are treated as tone modifiers)
 					// The objects between the key signature and that bound take the pitch of the
 					// note that was split.
-					this.SetPitches(onSameBeat.Select((a) => (new Tuple<MusObj_NoteType, Pitch>(a, splitNotePitch))).ToArray());
+					SetPitches(onSameBeat.Select((a) => (new Tuple<MusObj_NoteType, Pitch>(a, splitNotePitch))).ToArray());
 				}
 
 				// The retained-pitch map is applied after the key signature is in place. Applying
 				// it before would let the new key signature alter the transposed notes.
-				this.SetPitches(transposedMap);
+				SetPitches(transposedMap);
 			}
 		}
 
