@@ -11,7 +11,7 @@ namespace DRWPF.SydeRio
 {
     public static class Automation
     {
-        public static Notehead AddNote(Bar curBar, float currBeat, sbyte currLine, Symbol s, ActionRequestType? selectToMakeNonAutomaticallyGeneratedOrNull)
+        public static Notehead AddNote(Bar curBar, float currBeat, sbyte currLine, Symbol s, ActionRequestType? selectToMakeNonAutomaticallyGeneratedOrNull = null)
         {
             curBar.VR.StartSafeAction(UndoLevel.FollowSafeActions, SafeActionType.AddAuto_AddNote);
             StemDirection sd = curBar.GetStemDirection(curBar.VR.GetTupletType(currBeat));
@@ -48,7 +48,7 @@ namespace DRWPF.SydeRio
             return newNs;
         }
 
-        public static Rest AddRest(Bar curBar, float currBeat, sbyte currLine, ActionRequestType? selectToMakeNonAutomaticallyGeneratedOrNull)
+        public static Rest AddRest(Bar curBar, float currBeat, sbyte currLine, ActionRequestType? selectToMakeNonAutomaticallyGeneratedOrNull = null)
         {
             curBar.VR.StartSafeAction(UndoLevel.FollowSafeActions, SafeActionType.AddAuto_AddRest);
             StemDirection sd = curBar.GetStemDirection(curBar.VR.GetTupletType(currBeat));

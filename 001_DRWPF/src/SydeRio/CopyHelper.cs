@@ -224,7 +224,7 @@ namespace DRWPF.SydeRio
                     CopyItem parentR = madeSimplified[((Mark_Ranging)cur).GetParent_RightMost().UID];
                     // Every CopyItem, attributes included, takes the next UCID. IDs stay unique
                     // within one clipboard, and ClearClipboard starts them again at 0.
-                    newMade = new CopyItem(startingBar: firstBar, startingBeat: firstBeat, startingVoice: topVoice, itemOriginal: cur, ucid_parentL: parentL, ucid_parentR: parentR, ucid: nextUCID); nextUCID++;
+                    newMade = new CopyItem(firstBar, firstBeat, topVoice, cur, parentL, parentR, nextUCID); nextUCID++;
                 }
                 else if (cur is Notehead_Grace)
                 {
@@ -239,7 +239,7 @@ namespace DRWPF.SydeRio
                 }
                 else
                 {
-                    newMade = new CopyItem(startingBar: firstBar, startingBeat: firstBeat, startingVoice: topVoice, itemOriginal: cur, ucid_parentL: null, ucid_parentR: null, ucid: nextUCID);
+                    newMade = new CopyItem(firstBar, firstBeat, topVoice, cur, null, null, nextUCID);
                     nextUCID++;
                 }
 
@@ -247,7 +247,7 @@ namespace DRWPF.SydeRio
 
                 foreach (MusObj attribute in Copy_GetAttributes(cur))
                 {
-                    CopyItem att = new CopyItem(startingBar: firstBar, startingBeat: firstBeat, startingVoice: topVoice, itemOriginal: attribute, ucid_parentL: newMade, ucid_parentR: null, ucid: nextUCID);
+                    CopyItem att = new CopyItem(firstBar, firstBeat, topVoice, attribute, newMade, null, nextUCID);
                     nextUCID++;
                     newMade.Attributes.Add(att);
                 }
@@ -452,7 +452,7 @@ namespace DRWPF.SydeRio
                 if (addResult)
                 {
                     //variable to be set
-                    BarVisualRep.PerformASafeAction(made, a => a.ParentBar.VR, a => a.Text = String.Copy(textMarkPh.Text), UndoLevel.UndoNothing, type: SafeActionType.FlagAsUnsafe);
+                    BarVisualRep.PerformASafeAction(made, a => a.ParentBar.VR, a => a.Text = String.Copy(textMarkPh.Text), UndoLevel.UndoNothing, sat: SafeActionType.FlagAsUnsafe);
                 }
             }
 

@@ -238,7 +238,7 @@ namespace DRWPF.ControlLibrary
         /// The key built by GetKey is thrown away, so knownKeyBase must already hold any "_grace"
         /// suffix.
         /// </summary>
-        public ImageInfo_Control GetImageInfo_NoModifiers(string knownKeyBase, bool isGraceNoteSize)
+        public ImageInfo_Control GetImageInfo_NoModifiers(string knownKeyBase, bool isGraceNoteSize = false)
         {
             GetKey(knownKeyBase, isGraceNoteSize);
             return Images[knownKeyBase]["CatchAll"];
@@ -503,7 +503,7 @@ namespace DRWPF.ControlLibrary
             return new Typeface(fontPicked.Family, fontPicked.Style, fontPicked.Weight, new FontStretch());
         }
 
-        internal Rectangle_ControlAOI GetTextAOI(string text, bool isGraceNoteSized, bool largeFont, bool textmarkTrueTextBlockFalse) {
+        internal Rectangle_ControlAOI GetTextAOI(string text, bool isGraceNoteSized, bool largeFont, bool textmarkTrueTextBlockFalse = true) {
 			Typeface typefaceUsed; float fontSizeUsed; FormattedText measureUsed;
 			this.SetFormattedText(text, largeFont, isGraceNoteSized, out typefaceUsed, out fontSizeUsed, out measureUsed);
 			return GetTextAOI_Sub(measureUsed, textmarkTrueTextBlockFalse, fontSizeUsed);

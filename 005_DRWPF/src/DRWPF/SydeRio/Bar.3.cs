@@ -244,7 +244,7 @@ namespace DRWPF.SydeRio
 
             return ms;
         }
-        public Mark GetPrevClef(float onOrBeforeBeat, MusObj mustNotMatch, bool manualTrueFastFalse)
+        public Mark GetPrevClef(float onOrBeforeBeat, MusObj mustNotMatch = null, bool manualTrueFastFalse = false)
         {
             Mark ms = GetPrevClef_ThisBarOnly(onOrBeforeBeat, mustNotMatch, manualTrueFastFalse);
             if (ms == null)
@@ -265,7 +265,7 @@ namespace DRWPF.SydeRio
 
             return ms;
         }
-        public Mark GetPrevClef_Exclusive(float beforeBeat, MusObj mustNotMatch, bool manualTrueFastFalse)
+        public Mark GetPrevClef_Exclusive(float beforeBeat, MusObj mustNotMatch = null, bool manualTrueFastFalse = false)
         {
             Mark ms = GetPrevClef_Exclusive_ThisBarOnly(beforeBeat, mustNotMatch, manualTrueFastFalse);
             if (ms == null)
@@ -339,7 +339,7 @@ namespace DRWPF.SydeRio
             }
             return GetPrevKS(beforeItem.beat, mustNotMatch);
         }
-        public KeySignature GetPrevKS(float onOrBeforeBeat, KeySignature mustNotMatch)
+        public KeySignature GetPrevKS(float onOrBeforeBeat, KeySignature mustNotMatch = null)
         {
             // Beats at or before 1 are clamped to 1 so key signatures placed before the first note
             // are still found.

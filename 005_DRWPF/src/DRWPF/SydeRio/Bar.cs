@@ -1155,7 +1155,7 @@ namespace DRWPF.SydeRio
 			return (succ);
 		}
 
-		public bool AddMark(Mark mark2Add, bool splitNotesIfSplittingType)
+		public bool AddMark(Mark mark2Add, bool splitNotesIfSplittingType = true)
 		{
             bool retVal = true;
 			Rest ifAutoRest_ChangeMarkTypeTo_ObjectRef = null;

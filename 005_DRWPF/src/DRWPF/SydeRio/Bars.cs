@@ -163,7 +163,7 @@ namespace DRWPF.SydeRio
             }
             if (safeAction) { VR.EndSafeAction(); }
         }
-        public void RemoveMark(Mark removeAllInstancsOfMe, bool disposeItem)
+        public void RemoveMark(Mark removeAllInstancsOfMe, bool disposeItem = true)
         {
             if (MyMarks.RemoveAll(removeAllInstancsOfMe, disposeItem) == true)
             {

@@ -816,7 +816,7 @@ namespace DRWPF.SydeRio
 
         #region Property Setters ;
 
-        public void SetBeat ( float value, bool shiftBeatToIfMatching, UpdateType u )
+        public void SetBeat ( float value, bool shiftBeatToIfMatching, UpdateType u = UpdateType.Full )
         {
             // When shiftBeatToIfMatching is true a start past beat_to is allowed, because a
             // zero-length range has its end moved after the start.
@@ -983,7 +983,7 @@ namespace DRWPF.SydeRio
 
         public void SetDontDraw_NeverDraw ( bool val ) { SetDontDraw_SingleFlag ( DontDraw_Reasons.NeverDraw , val , false , UpdateType.Partial );}
 
-        public void SetDontDraw_AllFlags ( DontDraw_Reasons allFlags, bool forceNotifyVR, UpdateType updatedeps)
+        public void SetDontDraw_AllFlags ( DontDraw_Reasons allFlags, bool forceNotifyVR, UpdateType updatedeps = UpdateType.Full)
         {
             var d = allFlags.GetNames ();
 

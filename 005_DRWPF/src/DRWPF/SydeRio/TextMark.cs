@@ -44,7 +44,7 @@ namespace DRWPF.SydeRio
                     // handler creates no undo step. ParentBar must be set by then.
                     if (this.TextChanged != null)
                     {
-                        this.ParentBar.VR.StartSafeAction(UndoLevel.High, pSafeActionType: SafeActionType.ChangeData_Text);
+                        this.ParentBar.VR.StartSafeAction(UndoLevel.High, sat: SafeActionType.ChangeData_Text);
 
                         // Checked again after StartSafeAction, so the event is raised only if a
                         // handler is still attached at that point.
