@@ -7,12 +7,12 @@ namespace DRWPF.SydeRio
     public static class SymbolAndEnumMethods2
     {
         /// <summary>
-        /// True in the modes whose properties include NormalMode (no picker, playback, text
-        /// editing or busy state under way).
+        /// True in normal mode, the mode ModeManager returns to when a mode ends (no selection,
+        /// picker, playback, text editing or busy state under way).
         /// </summary>
         public static bool IsNormalMode(ST.ControlLibrary.ProgMode mode)
         {
-            return mode.Properties().HasFlag(DRWPF.ControlLibrary.ProgModeProperty.NormalMode);
+            return mode == ST.ControlLibrary.ProgMode.NormalMode;
         }
 
         /// <summary>
