@@ -95,6 +95,14 @@ namespace DRWPF.SydeRio
         {
             return lineZeroPos + (line * P.distBetweenLines + allowMovement) * zoom;
         }
+
+        /// <summary>
+        /// Line2YPos with the parameter names the panels give them.
+        /// </summary>
+        public float Line2YPos(int linezero, sbyte line, float offset, float scale)
+        {
+            return Line2YPos((float)linezero, line, offset, scale);
+        }
         #endregion
 
         #region MIDI
