@@ -327,7 +327,7 @@ namespace DRWPF.SydeRio
 
             return ms;
         }
-        public KeySignature GetPrevKS(Mark beforeItem, KeySignature mustNotMatch)
+        public KeySignature GetPrevKS(Mark beforeItem, KeySignature mustNotMatch = null)
         {
             // A clef at or past the bar end, within 0.0011 of a beat, belongs visually to the next
             // bar, so the key signature is looked up from the start of that bar.

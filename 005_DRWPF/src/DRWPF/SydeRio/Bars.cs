@@ -141,7 +141,7 @@ namespace DRWPF.SydeRio
         }
         #endregion
 
-        internal void RemoveMarkAndAllMutuals(MusObj_MarkType asMR, bool safeAction)
+        internal void RemoveMarkAndAllMutuals(MusObj_MarkType asMR, bool safeAction = true)
         {
             // One safe action wraps all mutual dependants, which may sit in other bars or layers,
             // so they are changed together; each is removed through its own parent bar.
@@ -203,7 +203,7 @@ namespace DRWPF.SydeRio
                 removeAllInstancsOfMe.OnRemoveFromParentBarCompleted(this);
             }
         }
-        public void RemoveTextMark(TextMark removeAllInstancsOfMe, bool disposeItem)
+        public void RemoveTextMark(TextMark removeAllInstancsOfMe, bool disposeItem = true)
         {
             if (MyMarks.RemoveAll(removeAllInstancsOfMe, disposeItem) == true)
             {
@@ -366,7 +366,7 @@ namespace DRWPF.SydeRio
             // The same task may be queued several times with different data; it is listed once.
             return SafeActionToDos.Select(a => a.Key).Distinct();
         }
-        public void RequestActionOnSafeActionCompleted(SafeActionTasks task, object assocData, UndoLevel? ul)
+        public void RequestActionOnSafeActionCompleted(SafeActionTasks task, object assocData = null, UndoLevel? ul = null)
         {
             // Adding inside a safe action ties the queued task to the undo level given; with no VR
             // the task is still queued but no safe action is opened.

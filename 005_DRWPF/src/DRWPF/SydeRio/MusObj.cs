@@ -126,7 +126,7 @@ namespace DRWPF.SydeRio
             _AutoArrangeDir = AutoArrangeDirection.None ;
         }
 
-        protected void MusObj_common ( float timing , MusObj parentNote )
+        protected void MusObj_common ( float timing , MusObj parentNote = null )
         { this.MusObj_common ( timing , timing , parentNote ) ; }
 
         protected void MusObj_common ( float timing , MusObj [ ] parentNotes , bool makeThisAOIDependentOnParent)
@@ -847,7 +847,7 @@ namespace DRWPF.SydeRio
         public void SetStemDir(StemDirection newSD)
         { SetStemDir(newSD, true, true, true, UpdateType.Full); }
 
-        internal virtual void SetStemDir( StemDirection newSD, bool setSDOfDependants, bool updateThisAOI, bool updateDependentsAOIs, UpdateType uForAOIAndSD)
+        internal virtual void SetStemDir( StemDirection newSD, bool setSDOfDependants, bool updateThisAOI, bool updateDependentsAOIs = false, UpdateType uForAOIAndSD = UpdateType.Full)
         {
             var changed = ! ( _stemDirection == newSD) ;
 
@@ -898,7 +898,7 @@ namespace DRWPF.SydeRio
         public virtual void SetLine ( sbyte newLine )
         { this.SetLine ( newLine , true , true, UpdateType.Full) ; }
 
-        internal virtual void SetLine ( sbyte newLine , bool updateThisAOI , bool updateDependentsAOIs , UpdateType u)
+        internal virtual void SetLine ( sbyte newLine , bool updateThisAOI , bool updateDependentsAOIs , UpdateType u = UpdateType.Full)
         {
             // The line change is worked out as a difference so dependants move by the same number
             // of lines and keep their offset from this object; sbyte arithmetic wraps outside -128
@@ -998,7 +998,7 @@ namespace DRWPF.SydeRio
             }
         }
 
-        public void SetDontDraw_SingleFlag ( DontDraw_Reasons singleFlagToSet, bool setTo, bool forceNotifyVR, UpdateType updatedeps)
+        public void SetDontDraw_SingleFlag ( DontDraw_Reasons singleFlagToSet, bool setTo, bool forceNotifyVR = false, UpdateType updatedeps = UpdateType.Full)
         {
             // ChordHidden is ignored on objects that are locked or auto-hidden, so chord hiding
             // cannot override those states.

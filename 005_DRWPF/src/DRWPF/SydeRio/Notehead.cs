@@ -18,7 +18,7 @@ namespace DRWPF.SydeRio
         /// cached pitch was computed in.
         /// </summary>
         private int pitch_Cached_Version = 0;
-        private Pitch _pitch_Cached = null;
+        private Pitch _pitch_Cached;
 
         /// <summary>
         /// This null-checks _assosGraceNotes on Get and creates a list on Add only.
