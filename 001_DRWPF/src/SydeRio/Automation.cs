@@ -383,7 +383,7 @@ namespace DRWPF.SydeRio
                 {
                     // The key signature goes into every voice of the musician at the same bar and
                     // beat, so married voices stay in agreement.
-                    var retval = v.Bars[barNo].VR.GenerateKS(mt, beat, false, Session.SessionCurrent.Doc.S.retainPitches_AlsoMoveRests, splitPrevNoteOrRest);
+                    v.Bars[barNo].VR.GenerateKS(mt, beat, false, Session.SessionCurrent.Doc.S.retainPitches_AlsoMoveRests, splitPrevNoteOrRest);
                 }
                 Session.SessionCurrent.SafeActionHelper_Global.DeRegisterSafeAction(safeactionset);
             }
@@ -603,7 +603,7 @@ namespace DRWPF.SydeRio
                             // that links and dashes never cross voices.
                             var inOtherVoice = last.syncBuddy == null ? last : last.syncBuddy.Items.First(a => a.ParentBar.parentVoice == cur.ParentBar.parentVoice);
                             // Link the lyric dependents, together with their textmarks, and add a dependency on the new one
-                            MusObj_MarkType.MakeMutuallyDependent(inOtherVoice.GetMutualAOIDependants_MarkType_All().Concat(cur), true, true);
+                            MusObj_MarkType.MakeMutuallyDependent(inOtherVoice.GetMutualAOIDependants_MarkType_All().Concat(new MusObj_MarkType[] { cur }), true, true);
 
                             if (dashToTms)
                             {
@@ -768,7 +768,7 @@ namespace DRWPF.SydeRio
                                 // Reflicker is actually pretty minor because the changes aren't vertical, but we want to be sure it's definitely up
                                 // to date, or we'll get a crash/clicking on the note silently fails during the next repaint -
                                 cur.ParentBar.RemoveNote(cur, true, false);
-                                cur.ParentBar.AddNote(cur);
+                                cur.ParentBar.AddNote(cur, false);
                                 cur.VR.ParentContainer.RefreshSplitInto(oldTT);
                             }
                         }
@@ -1008,7 +1008,7 @@ namespace DRWPF.SydeRio
         #region Articulation
         public static Tail AddOrChangeRoll(TailType tt, Stem s, bool addOnly_DoNothingIfRollAlreadyExists)
         {
-            var tails = s.GetAllTails().Where(a => Tail.TailTypeIsRoll(a.TType)).ToArray();
+            var tails = s.GetAllTails<Tail>().Where(a => Tail.TailTypeIsRoll(a.TType)).ToArray();
             Tail returnval = null;
             s.ParentBar.VR.StartSafeAction(UndoLevel.FollowSafeActions, SafeActionType.AllOptions_AddRoll);
             if (tails.Any())

@@ -209,7 +209,7 @@ namespace DRWPF.SydeRio
         /// Builds the group from a named Type. Type.None is rejected because it has no fixed
         /// parameters.
         /// </summary>
-        public TupletType(TupletType.Type groupingType, float startBeat, ForceSplitOption forceTupSplit, BeamingRule beamingRule = 0)
+        public TupletType(TupletType.Type groupingType, float startBeat, ForceSplitOption forceTupSplit = ForceSplitOption.None, BeamingRule beamingRule = 0)
         {
             if (groupingType == Type.None)
             {
