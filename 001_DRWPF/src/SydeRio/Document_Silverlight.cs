@@ -406,7 +406,7 @@ namespace DRWPF.SydeRio
             if (rs.Any())
             {
                 b.VR.StartSafeAction(UndoLevel.SilentLittleHelpers, SafeActionType.Document);
-                rs.ForEach(r => r.SetLine(r.ParentBar.parentVoice.DefaultLine_Rests, apply: true, somethingHappenedTriggerChainEvent: UpdateType.PartialRebeam));
+                rs.ForEach(r => r.SetLine(r.ParentBar.parentVoice.DefaultLine_Rests, true, true, UpdateType.PartialRebeam));
                 b.VR.EndSafeAction();
             }
         }

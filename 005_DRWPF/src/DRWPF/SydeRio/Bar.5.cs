@@ -642,7 +642,7 @@ namespace DRWPF.SydeRio
         /// Retains pitches after a clef change. Must be called after changing the parent of a clef - assumes parentage has been correctly updated (and is already correct when changing the clef itself - because original poorly written code bears the responsibility of not changing the parents when the clef itself is changed).
         /// </summary>
         /// <param name="fromClef"></param> Specify a clef based on its location in an object - ahead of then knowing its tone value etc. which this method uses in calculations (and whether to set if there are no other clefs on that line
-        public void RetainPitches_Clef(Mark fromClef, bool transposeRests, int noLines2Increment, MusObj[] excludedFromTransposition)
+        public void RetainPitches_Clef(Mark fromClef, bool transposeRests, int noLines2Increment, MusObj[] excludedFromTransposition = null)
         {
             Mark nextClef = GetNextClef(fromClef.beat, null, false);
             Func<Bar, bool> isLastBar = a => nextClef == null ? a.NextBar == null : a == nextClef.ParentBar;

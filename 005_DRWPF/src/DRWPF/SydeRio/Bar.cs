@@ -761,7 +761,7 @@ namespace DRWPF.SydeRio
                             // and the beat's tuplet-limited duration calls for a dot.
                             if (GenMethods.FindAll_AssumeMatchingAreTogether_Linear(this.MyNotes.Notes, (a) => (a.beat == note2Add.beat)).Count >= 2)
                             {
-                                if (SeeIfNoteNeeds2BDotted(this.GetBeatTupDuration_TupletLimited(note2Add.beat, DurationType.Tuplet), note2Add))
+                                if (SeeIfNoteNeeds2BDotted(this.GetBeatTupDuration_TupletLimited(note2Add.beat, DurationType.Tuplet, note2Add is Rest), note2Add))
                                 {
                                     Mark newDot = new Mark(MarkType.PositiveDot, note2Add.line, note2Add.beat, note2Add.beat, note2Add, this.GetSession());
                                     this.AddMark(newDot, false);

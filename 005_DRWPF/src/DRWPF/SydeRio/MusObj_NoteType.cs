@@ -175,7 +175,7 @@ namespace DRWPF.SydeRio
 
             GenMethods.ForEach(AOIDeps_Stems, a => a.NotifyParentSymbolChanged());
             
-            if (!SymbolAndEnumMethods.Symbol2Duration_NoteOrRestOnly(SymbolType, 1f).BeatEquals(SymbolAndEnumMethods.Symbol2Duration_NoteOrRestOnly(oldSymb, 1f)))
+            if (!SymbolAndEnumMethods.Symbol2Duration_NoteOrRestOnly(SymbolType, 1f, false).BeatEquals(SymbolAndEnumMethods.Symbol2Duration_NoteOrRestOnly(oldSymb, 1f, false)))
             {
                 // A change in duration removes every following dot. Each DeepDispose is expected
                 // to clear isDotted once the last dot is gone. If no dot mark exists while

@@ -69,7 +69,7 @@ namespace DRWPF.SydeRio
             SetLine(newLine, updateAOI, updateDependentsAOIs, u);
         }
 
-        internal override void SetLine(sbyte newLine, bool updateThisAOI, bool updateDependentsAOIs, UpdateType u)
+        internal override void SetLine(sbyte newLine, bool updateThisAOI, bool updateDependentsAOIs, UpdateType u = UpdateType.Full)
         {
             sbyte origVal = this.line;
             // The original line is captured before the base call so the bar can be told where the

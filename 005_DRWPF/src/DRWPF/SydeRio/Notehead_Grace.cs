@@ -74,7 +74,7 @@ namespace DRWPF.SydeRio
             SetLine(newLine, updateAOI, updateDependentsAOIs, u);
 
         }
-        internal override void SetLine(sbyte newLine, bool updateThisAOI, bool updateDependentsAOIs, UpdateType u)
+        internal override void SetLine(sbyte newLine, bool updateThisAOI, bool updateDependentsAOIs, UpdateType u = UpdateType.Full)
         {
             sbyte origVal = this.line;
             base.SetLine(newLine, updateThisAOI, updateDependentsAOIs, u);
