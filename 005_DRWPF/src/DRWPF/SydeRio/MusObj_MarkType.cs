@@ -109,7 +109,7 @@ namespace DRWPF.SydeRio
             var rtn = GetMutualAOIDependants_MarkType_All();
 
             if (this is Mark && ((Mark)this).Marktype.MarkTypesAreRelated(MarkType.DCAlFine))
-                rtn = rtn.Concat(ParentBar.parentVoice.GetVoltas_Continous(ParentBar, onlyVoltasInSameSubRow: onlyVoltasInSameSubRow, includeThis: true).SelectMany(a => a.GetMutualAOIDependants_MarkType_All())).Distinct();
+                rtn = rtn.Concat(ParentBar.parentVoice.GetVoltas_Continous(ParentBar, onlyVoltasInSameSubRow, true).SelectMany(a => a.GetMutualAOIDependants_MarkType_All())).Distinct();
 
             return rtn;
         }

@@ -138,7 +138,7 @@ namespace DRWPF.SydeRio
             }
             else
             {
-                allPitches = PitchMethods_Base.GetPitchesAll_CMaj().ToArray();
+                allPitches = PitchMethods_Base.GetPitchesAll_CMaj(false).ToArray();
             }
 
             // BinarySearch needs allPitches sorted in ascending order. A negative index means the
