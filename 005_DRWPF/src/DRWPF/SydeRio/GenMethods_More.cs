@@ -188,7 +188,7 @@ public static class GenMethods_More
             return list.OrderBy(a => a.beat).ThenBy(a => a.GnOrder).ToArray();
         }
 
-        public static Stem[] OrderByBeatAndParentAAP(IEnumerable<Stem> list)
+        public static Stem[] OrderByBeatAndParentAAP(this IEnumerable<Stem> list)
         {
             // Negated so that higher AutoArrangePriority sorts first among equal beat and GnOrder.
             return list.OrderBy(a => a.beat).ThenBy(a => a.GnOrder).ThenBy(a => -a.ParentNote.AutoArrangePriority).ToArray();

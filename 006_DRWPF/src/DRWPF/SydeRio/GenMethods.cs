@@ -410,7 +410,7 @@ namespace DRWPF.SydeRio
             return enumType.GetEnumValues().Cast<int>().ToArray();
         }
 
-        public static string[] ReadAllLines(string string2split)
+        public static string[] ReadAllLines(this string string2split)
         {
             return ReadAllLines(StringSplitOptions.None, string2split);
         }
