@@ -283,8 +283,8 @@ namespace DRWPF.SydeRio
                 // When some noteheads on the beat are hidden and some are not, only the visible
                 // ones decide the stem and mark parent. When all are hidden, all are used.
                 Notehead[] marksOrStemsOnNotes = nhsOnBeat.Select(a => a.DontDraw).Distinct().Count() == 1 ? nhsOnBeat : nhsOnBeat.Where(a => !a.DontDraw).ToArray(); // Ignore top/bottom note which is now invisible so won't take part in any stem parenting calculations.
-                var nhBottom = marksOrStemsOnNotes.Min(a => a.line);
-                var nhTop = marksOrStemsOnNotes.Max(a => a.line);
+                var nhBottom = GenMethods.Min<Notehead, sbyte>(marksOrStemsOnNotes, a => a.line);
+                var nhTop = GenMethods.Max<Notehead, sbyte>(marksOrStemsOnNotes, a => a.line);
                 int heightBefore = 0;
                 if (alreadyExistingOnBeat != null)
                 {
@@ -295,7 +295,7 @@ namespace DRWPF.SydeRio
                     Session s = this.GetSession();
                     // The stem height is the default height plus one line distance for each line
                     // between the lowest and highest visible heads.
-                    alreadyExistingOnBeat.Height = (int)Math.Round(s.P.GetStemHeight_def() + s.P.distBetweenLines * (nhTop.line - nhBottom.line));
+                    alreadyExistingOnBeat.Height = (int)Math.Round(s.P.GetStemHeight_def(false) + s.P.distBetweenLines * (nhTop.line - nhBottom.line));
                     alreadyExistingOnBeat.VR.suppressAOIRequestsAndCalcs.RollBack();
                 }
                 // An up stem, or shared marks on an up stem, attach to the top head, and otherwise
@@ -309,7 +309,7 @@ namespace DRWPF.SydeRio
                 if (alreadyExistingOnBeat != null && par != alreadyExistingOnBeat.Parent)
                 {
                     shownAOIRecalcInGrandparent = true;
-                    alreadyExistingOnBeat.SetParent(par, actionIsBeingRolledBack: true, setCollParents: true);
+                    alreadyExistingOnBeat.SetParent(par, true, true);
                 }
                 else
                     shownAOIRecalcInGrandparent = false;
