@@ -159,7 +159,7 @@ namespace DRWPF.SydeRio
             if (addRestsList.Count > 1)
                 AddRests(addRestsList.SubArray_Ienum(0, addRestsList.Count - 2).ToArray());
             if (addRestsList.Any())
-                AddNote<object>(addRestsList.Last(), AddXPosIfColl: false);
+                AddNote<object>(addRestsList.Last(), false, true, null);
         }
 
         public static float SplitNotesAndRests_CalcMaxAllowedDurTup(MusObj_NoteType noteOrRest)
@@ -211,7 +211,7 @@ namespace DRWPF.SydeRio
             }
             // This is the real length of the shortened note or rest, and the first rest added by
             // the split starts right after it.
-            double correctDuration_real = TupletType.TupletDuration2RealDuration(correDur, tuplet, noteComingBeforeStart: true);
+            double correctDuration_real = TupletType.TupletDuration2RealDuration(correDur, tuplet, true);
             var firstRestIsFlat = note is Rest;
 
             // Split
@@ -236,14 +236,14 @@ namespace DRWPF.SydeRio
                     durToAdd -= restLengthTup;
                     // The advance for the next rest uses the tuplet duration of the rest just
                     // created. After the first pass every following rest is treated as flat.
-                    correctDuration_real = TupletType.TupletDuration2RealDuration_Double(restLengthTup, tuplet, noteComingBeforeStart: true);
+                    correctDuration_real = TupletType.TupletDuration2RealDuration_Double(restLengthTup, tuplet, true);
                     firstRestIsFlat = true;
                 }
             }
             return restsToAdd;
         }
 
-        public bool TupletIsAuto(TupletType tt) => tt.Equals(this.TimeSig.ToTupletType(tt.timingStartOn, parentVoice.settings, false), specifyAutoManuallyAdded: false);
+        public bool TupletIsAuto(TupletType tt) => tt.Equals(this.TimeSig.ToTupletType(tt.timingStartOn, parentVoice.settings, false), false, true, false);
         private float RealDuration2TupletDuration(float durReal, MusObj m) => TupletType.RealDuration2TupletDuration(durReal, GetTupletAtMusobj(m));
 
         public bool CheckLegalToChangeTupType(TupletType currTupletType, TupletType newType)
