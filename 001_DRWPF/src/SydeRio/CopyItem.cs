@@ -141,7 +141,7 @@ namespace DRWPF.SydeRio
                 }
                 else if(allToBePasteInThisBar.Any(
                             a =>
-                            a.Item1.Item.TupType.Equals(Item.TupType, allowInexactBeats: false, allowInexactSymbolType:true, allowGroupedNotesToBeInexact:false)
+                            a.Item1.Item.TupType.Equals(Item.TupType, false, true, false)
                             && !GenMethods.BeatEquals(a.Item1.Item.beat, Item.beat)
                         ))
                 {
