@@ -1033,6 +1033,15 @@ namespace DRWPF.SydeRio
 		}
 
 		/// <summary>
+		/// Cuts note short at beat: a note on the same line with the same stem and symbol is put at
+		/// beat, so the original ends there and the new note sounds on. Returns the new note.
+		/// </summary>
+		public Notehead SplitNote(Notehead note, float beat)
+		{
+			return this.VR.RequestNote_Unsafe(beat, note.line, note.StemDirection, note.SymbolType);
+		}
+
+		/// <summary>
 		/// Removes a clef. With retainPitches the music it governed keeps its pitches under the
 		/// clef in force once it is gone: its lines move by the difference of the two clefs.
 		/// </summary>
