@@ -197,7 +197,7 @@ namespace DRWPF.ControlLibrary
             EndSafeAction();
         }
 
-        void AddObj(VR_MusObj m, bool generateControl)
+        void AddObj(VR_MusObj m, bool generateControl = true)
         {   
             _kids.Add(m);
             // The position is only recalculated when it differs from the bar's own.

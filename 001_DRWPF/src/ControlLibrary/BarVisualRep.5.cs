@@ -187,7 +187,7 @@ namespace DRWPF.ControlLibrary
                                                               a as MusObjPlaceHolder_Tail,
                                                               b.PosX);
 
-                            AddObj(new_VR_Tail, addToView: true);
+                            AddObj(new_VR_Tail, true);
                         }
                     }
                 }

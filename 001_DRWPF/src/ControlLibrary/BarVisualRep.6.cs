@@ -9,7 +9,7 @@ namespace DRWPF.ControlLibrary
 {
     public partial class BarVisualRep : SafeActionObjectDud, ISafeActionPerformer, IProtoSerialisable_HeirachialPostMod_BottomUp, IDocumentComponentSurrogate
     {
-        public void StartSafeAction(UndoLevel? ul, SafeActionType sat=SafeActionType.AutomatedSafeAction)
+        public void StartSafeAction(UndoLevel? ul = null, SafeActionType sat=SafeActionType.AutomatedSafeAction)
         {
             // Starts nest. Each one must be matched by EndSafeAction, which decrements and
             // deregisters.

@@ -10,7 +10,7 @@ namespace DRWPF.ControlLibrary
         #region MusObj Events
         public void NotifyObjectAdded<T>(MusObj m, T extraInfo)
         {
-            this.StartSafeAction(setsDocumentDirty: UndoLevel.None, SafeActionType.NotifyObjectAdded);
+            this.StartSafeAction(UndoLevel.None, SafeActionType.NotifyObjectAdded);
             {
 
                 // A visual is built only for an object that has none yet. An object that already
@@ -67,7 +67,7 @@ namespace DRWPF.ControlLibrary
 
         public void RefreshTimeSignatureMark()
         {
-            StartSafeAction(setsDocumentDirty: UndoLevel.None, SafeActionType.SetTimeSignature);
+            StartSafeAction(UndoLevel.None, SafeActionType.SetTimeSignature);
             // The mark is suppressed only when a previous bar exists and has an equal time
             // signature, so the first bar always shows its mark.
             bool suppressHasPrevClefMark = this.b.PrevBar != null && b.PrevBar.TimeSig.Equals(b.TimeSig);
@@ -105,7 +105,7 @@ namespace DRWPF.ControlLibrary
         {
             TimeSignature ts_old = this.b.TimeSig;
 
-            this.StartSafeAction(setsDocumentDirty: UndoLevel.None, SafeActionType.SetTimeSignature);
+            this.StartSafeAction(UndoLevel.None, SafeActionType.SetTimeSignature);
 
             // Every step below runs only when the metre really differs. An equal signature leaves
             // the bar untouched, apart from the safe-action bracket.
