@@ -380,7 +380,7 @@ namespace DRWPF.HighLevel
         /// recording that is already open. The return value is true only when this call started it.
         /// </summary>
         public static bool StartUndoState_IfLegal(UndoLevel ul, IEnumerable<LocationDoc_Doc> Items2AddToUndo,
-            bool automaticallyAddRelevantBars, SafeActionType? sat_SpecifyToForceLog)
+            bool automaticallyAddRelevantBars = false, SafeActionType? sat_SpecifyToForceLog = null)
         {
             if (IgnorePublicMethods)
             {
