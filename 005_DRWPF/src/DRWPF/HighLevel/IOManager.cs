@@ -56,6 +56,14 @@ namespace DRWPF.HighLevel {
             Application.Current.Dispatcher.BeginInvoke(todo);
         }
         
+        /// <summary>
+        /// The app settings file, beside the error log in the app's folder under the user's
+        /// application data.
+        /// </summary>
+        public static string GetAppSettingsFileLocation() {
+            return Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + @"\Pritezo\AppSettings";
+        }
+
         #region IApplicationIdentity
 
         public Guid GetApplicationID() {
