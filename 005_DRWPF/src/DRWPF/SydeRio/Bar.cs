@@ -708,7 +708,7 @@ namespace DRWPF.SydeRio
                             // and the beat's tuplet-limited duration calls for a dot.
                             if (GenMethods.FindAll_AssumeMatchingAreTogether_Linear(this.MyNotes.Notes, (a) => (a.beat == note2Add.beat)).Count >= 2)
                             {
-                                if (SeeIfNoteNeeds2BDotted(this.GetBeatTupDuration_TupletLimited(note2Add.beat, DurationType.Tuplet), note2Add))
+                                if (SeeIfNoteNeeds2BDotted(this.GetBeatTupDuration_TupletLimited(note2Add.beat, DurationType.Tuplet, note2Add is Rest), note2Add))
                                 {
                                     Mark newDot = new Mark(MarkType.PositiveDot, note2Add.line, note2Add.beat, note2Add.beat, note2Add, this.GetSession());
                                     this.AddMark(newDot, false);
@@ -955,7 +955,7 @@ namespace DRWPF.SydeRio
 					// that object lies in this bar. Otherwise the bound runs to the end of the
 					// bar.
 					float maxBeat = (transposedMap[0].Item1.ParentBar == this) ? transposedMap[0].Item1.beat : float.PositiveInfinity;
-					var onSameBeat = MyNotes.FindAll_BeatBetweenExclusive(KS2Add.beat, maxBeat);
+					IEnumerable<MusObj_NoteType> onSameBeat = MyNotes.FindAll_BeatBetweenExclusive(KS2Add.beat, maxBeat);
 					// ^ Use MaxBeat as maxBeat to stop music from replacing other notes in the bar that shouldn't be replaced
 
 					// V THIS DOESNT NEED TO BE AN IMPORTANT EXTENSION BECAUSE THERE MUST BE A CLEF (AND ITS GR NOTE IS SAME SYMBOL) THAT CAN
@@ -970,13 +970,22 @@ namespace DRWPF.SydeRio
 					} // ?(uses transposedMap as determiner of objects to be replaced and which are treated as tone modifiers)
 					// The objects between the key signature and that bound take the pitch of the
 					// note that was split.
-					this.SetPitches(onSameBeat.Select((a) => (new Tuple<MusObj_NoteType, Pitch>(a, splitNotePitch))).ToArray());
+					SetPitches(onSameBeat.Select((a) => (new Tuple<MusObj_NoteType, Pitch>(a, splitNotePitch))).ToArray());
 				}
 
 				// The retained-pitch map is applied after the key signature is in place. Applying
 				// it before would let the new key signature alter the transposed notes.
-				this.SetPitches(transposedMap);
+				SetPitches(transposedMap);
 			}
+		}
+
+		/// <summary>
+		/// Cuts note short at beat: a note on the same line with the same stem and symbol is put at
+		/// beat, so the original ends there and the new note sounds on. Returns the new note.
+		/// </summary>
+		public Notehead SplitNote(Notehead note, float beat)
+		{
+			return this.VR.RequestNote_Unsafe(beat, note.line, note.StemDirection, note.SymbolType);
 		}
 
 		/// <summary>
@@ -1102,7 +1111,7 @@ namespace DRWPF.SydeRio
 			return (succ);
 		}
 
-		public bool AddMark(Mark mark2Add, bool splitNotesIfSplittingType)
+		public bool AddMark(Mark mark2Add, bool splitNotesIfSplittingType = true)
 		{
             bool retVal = true;
 			Rest ifAutoRest_ChangeMarkTypeTo_ObjectRef = null;

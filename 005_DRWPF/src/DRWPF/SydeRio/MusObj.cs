@@ -124,7 +124,7 @@ namespace DRWPF.SydeRio
             _AutoArrangeDir = AutoArrangeDirection.None ;
         }
 
-        protected void MusObj_common ( float timing , MusObj parentNote )
+        protected void MusObj_common ( float timing , MusObj parentNote = null )
         { this.MusObj_common ( timing , timing , parentNote ) ; }
 
         protected void MusObj_common ( float timing , MusObj [ ] parentNotes , bool makeThisAOIDependentOnParent)
@@ -814,7 +814,7 @@ namespace DRWPF.SydeRio
 
         #region Property Setters ;
 
-        public void SetBeat ( float value, bool shiftBeatToIfMatching, UpdateType u )
+        public void SetBeat ( float value, bool shiftBeatToIfMatching, UpdateType u = UpdateType.Full )
         {
             // When shiftBeatToIfMatching is true a start past beat_to is allowed, because a
             // zero-length range has its end moved after the start.
@@ -845,7 +845,7 @@ namespace DRWPF.SydeRio
         public void SetStemDir(StemDirection newSD)
         { SetStemDir(newSD, true, true, true, UpdateType.Full); }
 
-        internal virtual void SetStemDir( StemDirection newSD, bool setSDOfDependants, bool updateThisAOI, bool updateDependentsAOIs, UpdateType uForAOIAndSD)
+        internal virtual void SetStemDir( StemDirection newSD, bool setSDOfDependants, bool updateThisAOI, bool updateDependentsAOIs = false, UpdateType uForAOIAndSD = UpdateType.Full)
         {
             var changed = ! ( _stemDirection == newSD) ;
 
@@ -878,7 +878,15 @@ namespace DRWPF.SydeRio
                 // if we are updating the depedents this will also need to be updated
                 if ( changed )
                     this.SetAOI( updateDependentsAOIs? UpdateType.Full : UpdateType.Partial);
+
+            if ( changed && StemDirectionChanged != null)
+                StemDirectionChanged ( this , new EventArgs_Generic<StemDirection>( newSD ) ) ;
         }
+
+        /// <summary>
+        /// Raised once this object's stem direction has changed, with the new direction.
+        /// </summary>
+        public event EventHandler<EventArgs_Generic<StemDirection>> StemDirectionChanged;
 
         internal virtual void SetLine(sbyte addThisManyLines, UpdateType u, bool updateAOI, bool updateDependentsAOIs)
         {
@@ -888,7 +896,7 @@ namespace DRWPF.SydeRio
         public virtual void SetLine ( sbyte newLine )
         { this.SetLine ( newLine , true , true, UpdateType.Full) ; }
 
-        internal virtual void SetLine ( sbyte newLine , bool updateThisAOI , bool updateDependentsAOIs , UpdateType u)
+        internal virtual void SetLine ( sbyte newLine , bool updateThisAOI , bool updateDependentsAOIs , UpdateType u = UpdateType.Full)
         {
             // The line change is worked out as a difference so dependants move by the same number
             // of lines and keep their offset from this object; sbyte arithmetic wraps outside -128
@@ -973,7 +981,7 @@ namespace DRWPF.SydeRio
 
         public void SetDontDraw_NeverDraw ( bool val ) { SetDontDraw_SingleFlag ( DontDraw_Reasons.NeverDraw , val , false , UpdateType.Partial );}
 
-        public void SetDontDraw_AllFlags ( DontDraw_Reasons allFlags, bool forceNotifyVR, UpdateType updatedeps)
+        public void SetDontDraw_AllFlags ( DontDraw_Reasons allFlags, bool forceNotifyVR, UpdateType updatedeps = UpdateType.Full)
         {
             var d = allFlags.GetNames ();
 
@@ -988,7 +996,7 @@ namespace DRWPF.SydeRio
             }
         }
 
-        public void SetDontDraw_SingleFlag ( DontDraw_Reasons singleFlagToSet, bool setTo, bool forceNotifyVR, UpdateType updatedeps)
+        public void SetDontDraw_SingleFlag ( DontDraw_Reasons singleFlagToSet, bool setTo, bool forceNotifyVR = false, UpdateType updatedeps = UpdateType.Full)
         {
             // ChordHidden is ignored on objects that are locked or auto-hidden, so chord hiding
             // cannot override those states.
