@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using ProtoBuf;
-using static DRWPF.Authorisation.Global;
 
 namespace ST.Web
 {
