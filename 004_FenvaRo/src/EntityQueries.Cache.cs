@@ -12,7 +12,7 @@ namespace FenvaRo
     /// <summary>
     /// The template database's rows as the types DRWPF works with (PubBridge, TemplateView).
     /// </summary>
-    static partial class EntityQueries
+    public static partial class EntityQueries
     {
         /// <summary>
         /// The ID of this installation, the author of the templates made here.

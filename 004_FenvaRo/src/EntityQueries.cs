@@ -10,7 +10,7 @@ namespace FenvaRo
     /// Queries on the local template database (FenvaRo.Data.Database). Rows are read into the
     /// entities of Database.Designer.cs; EntityQueries.Cache.cs hands them on as DRWPF's types.
     /// </summary>
-    static partial class EntityQueries
+    public static partial class EntityQueries
     {
         /// <summary>
         /// Null when no template has this ID.
@@ -43,7 +43,7 @@ namespace FenvaRo
         /// <summary>
         /// The rows of those of the IDs that exist, in no particular order.
         /// </summary>
-        internal static Template_DB[] GetTemplates_DB(long[] IDs)
+        public static Template_DB[] GetTemplates_DB(long[] IDs)
         {
             using (var db = Database.Open())
             {
@@ -53,7 +53,7 @@ namespace FenvaRo
             }
         }
 
-        internal static Template_DB[] GetTemplates_DBByAuthor(Guid authorID)
+        public static Template_DB[] GetTemplates_DBByAuthor(Guid authorID)
         {
             using (var db = Database.Open())
             {
@@ -63,7 +63,7 @@ namespace FenvaRo
             }
         }
 
-        internal static Tag[] GetTags(bool autoTagsToo)
+        public static Tag[] GetTags(bool autoTagsToo)
         {
             using (var db = Database.Open())
             {
@@ -73,7 +73,7 @@ namespace FenvaRo
             }
         }
 
-        internal static Tag[] GetTagsOfTemplate(long templateID)
+        public static Tag[] GetTagsOfTemplate(long templateID)
         {
             using (var db = Database.Open())
             {
@@ -86,7 +86,7 @@ namespace FenvaRo
         /// <summary>
         /// The tag rows of the templates given.
         /// </summary>
-        internal static TemplateByTag[] GetTemplateByTags(long[] templateIDs)
+        public static TemplateByTag[] GetTemplateByTags(long[] templateIDs)
         {
             using (var db = Database.Open())
             {
@@ -105,7 +105,7 @@ namespace FenvaRo
         /// template; either way its tags become tagIds. previews are the first, even and odd page.
         /// Returns the template's ID.
         /// </summary>
-        internal static long SaveOrUpdateTemplate_DB(string xml, long[] tagIds, string name, byte[] icon, byte[][] previews, bool deleteable, Guid authorID)
+        public static long SaveOrUpdateTemplate_DB(string xml, long[] tagIds, string name, byte[] icon, byte[][] previews, bool deleteable, Guid authorID)
         {
             using (var db = Database.Open())
             using (var transaction = db.BeginTransaction())
@@ -150,7 +150,7 @@ namespace FenvaRo
         /// ordered by name. A null text or null tags does not filter. Without includePublic only
         /// the templates of ownAuthorID are searched.
         /// </summary>
-        internal static long[] SearchForTemplates(string text, long[] tags, bool includePublic, Guid ownAuthorID)
+        public static long[] SearchForTemplates(string text, long[] tags, bool includePublic, Guid ownAuthorID)
         {
             using (var db = Database.Open())
             {

@@ -10,12 +10,13 @@ namespace FenvaRo.Data
     /// (the install helper's uninstall deletes it from there). A new file is given its schema and
     /// seed data (the embedded Database.sql) on first use.
     /// </summary>
-    internal static class Database
+    public static class Database
     {
         /// <summary>
-        /// The folder holding the database file. Tests point it at a temporary folder.
+        /// The folder holding the database file. Tests point it at a temporary folder (public, as Mono
+        /// cannot check friend assemblies of this one: its ThemeInfo attribute needs WPF).
         /// </summary>
-        internal static string Folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Pritezo");
+        public static string Folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Pritezo");
         private const string fileName = "db";
         private static readonly object lockObj = new object();
         private static bool providerSet;

@@ -6,9 +6,10 @@ namespace DRWPF.Templates
 {
     /// <summary>
     /// A template file as exported for import elsewhere: the template's XML, its author, the names
-    /// of its tags and how an import is to treat it. The file is this class as DataContract XML.
+    /// of its tags and how an import is to treat it. The file is this class as DataContract XML, in a
+    /// fixed namespace, so files stay readable wherever the class moves.
     /// </summary>
-    [DataContract]
+    [DataContract(Namespace = "http://schemas.datacontract.org/2004/07/DRWPF.Templates")]
     public class ExportedTemplate
     {
         [DataMember]
