@@ -57,7 +57,7 @@ namespace FenvaRo
         {
             using (var db = Database.Open())
             {
-                var command = Database.Command(db, "SELECT * FROM Template WHERE AuthorID = $author ORDER BY TemplateName");
+                var command = Database.Command(db, "SELECT * FROM Template WHERE AuthorID = $author ORDER BY TemplateName COLLATE NOCASE");
                 command.Parameters.AddWithValue("$author", authorID);
                 return ReadTemplates(command);
             }
@@ -157,7 +157,7 @@ namespace FenvaRo
                 var command = Database.Command(db, null);
                 command.CommandText = "SELECT ID FROM Template WHERE ($text IS NULL OR instr(lower(TemplateName), lower($text)) > 0) AND ($public OR AuthorID = $author)"
                     + (tags == null ? "" : " AND ID IN (SELECT TemplateID FROM TemplateByTag WHERE TagID IN (" + AddParameters(command, tags) + "))")
-                    + " ORDER BY TemplateName, ID";
+                    + " ORDER BY TemplateName COLLATE NOCASE, ID";
                 command.Parameters.AddWithValue("$text", (object)text ?? DBNull.Value);
                 command.Parameters.AddWithValue("$public", includePublic);
                 command.Parameters.AddWithValue("$author", ownAuthorID);
