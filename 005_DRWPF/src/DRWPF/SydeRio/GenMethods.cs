@@ -177,6 +177,12 @@ namespace DRWPF.SydeRio
             foreach (var item in items) act(item);
         }
 
+        /// <summary> Appends the items at the end, in order. </summary>
+        public static void AddRange<T>(this LinkedList<T> list, IEnumerable<T> items)
+        {
+            foreach (var item in items) list.AddLast(item);
+        }
+
         /// <summary> Runs act on each item straight away, like ForEach. </summary>
         public static void Do<T>(this IEnumerable<T> items, Action<T> act)
         {

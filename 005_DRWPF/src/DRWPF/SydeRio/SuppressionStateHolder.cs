@@ -33,5 +33,16 @@ namespace DRWPF.SydeRio
                 this.Pop();
             }
         }
+
+        /// <summary>
+        /// As RollBack_Safe(); an empty stack means a push and its rollback got out of step, which
+        /// is traced when reportIfEmpty.
+        /// </summary>
+        public void RollBack_Safe(bool reportIfEmpty)
+        {
+            if (!this.Any() && reportIfEmpty)
+                System.Diagnostics.Trace.TraceWarning("SuppressionStateHolder: rollback without a matching push");
+            RollBack_Safe();
+        }
     }
 }

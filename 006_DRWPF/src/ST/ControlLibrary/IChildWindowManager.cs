@@ -65,9 +65,9 @@ namespace ST.ControlLibrary
         SelectMusObjs = MusObjSel,
         SelectBars = BarSel,
         NormalMode = None,
-        Selecting = MusObjSel,
+        Selecting = BeatPicker,
         Normal = None,
-        BarSelecting = BarSel,
+        BarSelecting = BarPicker,
         DefaultMode = None
     }
 
