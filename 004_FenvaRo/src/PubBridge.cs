@@ -10,6 +10,7 @@ using FenvaRo.Data;
 using ST.HighLevel;
 using ST.Settings;
 using ST.Web;
+using RegisteredManagers = DRWPF.HighLevel.RegisteredManagers;
 
 namespace FenvaRo
 {

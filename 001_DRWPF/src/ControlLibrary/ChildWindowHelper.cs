@@ -8,6 +8,7 @@ using System.Windows;
 using ST.ControlLibrary;
 using DRWPF.HighLevel;
 using ST.HighLevel;
+using RegisteredManagers = DRWPF.HighLevel.RegisteredManagers;
 
 namespace DRWPF.ControlLibrary
 {

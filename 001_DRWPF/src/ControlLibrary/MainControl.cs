@@ -16,6 +16,7 @@ namespace DRWPF.ControlLibrary
     using DRWPF.Sound;
     using ControlLibrary;
     using RoutedEventArgsCustom = RoutedEventArgsCustom<IBubbleGetParent, ActionRequest>;
+    using RegisteredManagers = DRWPF.HighLevel.RegisteredManagers;
     public partial class MainControl : Panel, ICustomRoutedEventBubbler<RoutedEventArgsCustom>, IBubbleGetParent, IDocumentComponentSurrogate, ISafeActionObject
     {
         private const double scrollBarThickness = 20;

@@ -16,6 +16,7 @@ using DRWPF.HighLevel;
 
 using System.Linq;
 using System.Windows.Automation.Peers;
+using MenuItemAutomationPeer = DRWPF.ControlLibrary.AutomationPeers.MenuItemAutomationPeer;
 
 
 namespace DRWPF.ControlLibrary

@@ -11,6 +11,7 @@ using System.Windows.Threading;
 using DRWPF.SydeRio;
 using DRWPF.HighLevel;
 using DRWPF.ControlLibrary;
+using RegisteredManagers = DRWPF.HighLevel.RegisteredManagers;
 
 namespace DRWPF.Sound
 {

@@ -279,7 +279,7 @@ namespace DRWPF.SydeRio
 					}
 					else
 					{
-						GetSession().RegisterUID(voiceNumber);
+						this.GetSession().RegisterUID(voiceNumber);
 					}
 				}
 			}

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using static DRWPF.SydeRio.GenMethods;
 
 namespace DRWPF.SydeRio
 {
@@ -251,11 +250,11 @@ namespace DRWPF.SydeRio
                 CalculateHighestLowestLegalLine(new Pair_Range_float(1, TimeSig.EndOfBar));
                 HighestLowestLegalIsInvalid = false;
             }
-            if (BeatSmallerThan(beat, 1))
+            if (GenMethods.BeatSmallerThan(beat, 1))
                 beat = 1;
             // The more permissive of the guide limit and the cached bar limit wins.
             return Math.Max(parentVoice.VR_Display.GetGuideNoteHighestAllowedLine(sd),
-                _highestLegalLine.Last(a => BeatSmallerThanOrEqual(a.Key, beat)).Value);
+                _highestLegalLine.Last(a => GenMethods.BeatSmallerThanOrEqual(a.Key, beat)).Value);
         }
 
         internal sbyte GetLowestLegalLine(float beat)
@@ -265,10 +264,10 @@ namespace DRWPF.SydeRio
                 CalculateHighestLowestLegalLine(new Pair_Range_float(1, TimeSig.EndOfBar));
                 HighestLowestLegalIsInvalid = false;
             }
-            if (BeatSmallerThan(beat, 1))
+            if (GenMethods.BeatSmallerThan(beat, 1))
                 beat = 1;
             return Math.Min(parentVoice.VR_Display.GetGuideNoteLowestAllowedLine(),
-                _lowestLegalLine.Last(a => BeatSmallerThanOrEqual(a.Key, beat)).Value);
+                _lowestLegalLine.Last(a => GenMethods.BeatSmallerThanOrEqual(a.Key, beat)).Value);
         }
 
         /// <summary>
@@ -285,11 +284,11 @@ namespace DRWPF.SydeRio
             }
             var interestingBeats = new List<float>();
             float firstKey;
-            if (BeatSmallerThanOrEqual(between.From, 1))
+            if (GenMethods.BeatSmallerThanOrEqual(between.From, 1))
                 interestingBeats.Add(firstKey = 1);
             else
                 firstKey = between.From;
-            int c = MyMarks.Marks.IndexOf(a => BeatLargerThanOrEqual(a.beat, firstKey));
+            int c = MyMarks.Marks.IndexOf(a => GenMethods.BeatLargerThanOrEqual(a.beat, firstKey));
             while (true)
             {
                 // The search resumes at c, so marks before firstKey are skipped. If the first
