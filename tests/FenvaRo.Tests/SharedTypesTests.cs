@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Linq;
 using DRWPF.SydeRio;
 using Xunit;
 
@@ -29,7 +30,7 @@ namespace FenvaRo.Tests
             Assert.False(bar.Equals(otherSection, UndoLevel.Section));
             Assert.True(bar.Equals(otherSection, UndoLevel.Document));
             Assert.False(bar.Equals(otherBar));
-            Assert.Single(new[] { bar, bar, otherBar }, a => a.Equals(otherBar));
+            Assert.Equal(2, new[] { bar, bar, otherBar }.Distinct().Count());
         }
 
         [Fact]
@@ -38,6 +39,25 @@ namespace FenvaRo.Tests
             PointInt p = PointInt.FromString(new PointInt(-12, 340).ToString());
             Assert.Equal(-12, p.X);
             Assert.Equal(340, p.Y);
+        }
+
+        [Fact]
+        public void ObservableCollection2_SuppressedEventsSkipOnlyTheSuppressable()
+        {
+            var c = new ObservableCollection2<string>();
+            var always = new List<string>();
+            var suppressable = new List<string>();
+            c.CollectionChanged2 += (s, e) => always.Add(e.Action + ":" + string.Join(",", e.NewItems) + "/" + string.Join(",", e.OldItems));
+            c.CollectionChanged_Suppressable += (s, e) => suppressable.Add(e.Action.ToString());
+
+            c.SuppressEvents(true);
+            c.Add("a");
+            c.SuppressEvents(false);
+            c.AddRange(new[] { "b" });
+            c.Clear();
+
+            Assert.Equal(new[] { "Add:a/", "Add:b/", "Reset:/a,b" }, always);
+            Assert.Equal(new[] { "Add", "Reset" }, suppressable);
         }
 
         [Fact]

@@ -223,7 +223,7 @@ namespace DRWPF.ControlLibrary
         {
             // upAndDown has no image of its own and uses the downward eighth-note tail image.
             if (t_type == TailType.upAndDown) {t_type = TailType.diag8ths_Down;}
-            var key = t_type.ToString() + (isGraceNoteSize ? "_grace" : "");
+            var key = t_type.ToDeclaredName() + (isGraceNoteSize ? "_grace" : "");
             return GetImageInfo(key, relevantModifyingStates, isGraceNoteSize);
         }
 
@@ -237,7 +237,7 @@ namespace DRWPF.ControlLibrary
         /// The key built by GetKey is thrown away, so knownKeyBase must already hold any "_grace"
         /// suffix.
         /// </summary>
-        public ImageInfo_Control GetImageInfo_NoModifiers(string knownKeyBase, bool isGraceNoteSize)
+        public ImageInfo_Control GetImageInfo_NoModifiers(string knownKeyBase, bool isGraceNoteSize = false)
         {
             GetKey(knownKeyBase, isGraceNoteSize);
             return Images[knownKeyBase]["CatchAll"];
@@ -258,19 +258,20 @@ namespace DRWPF.ControlLibrary
         public ImageInfo_Control GetImageInfo(TextMarkType s, bool isGraceNoteSize)
         {
             // Text mark images live under keys prefixed with "TextMark_".
-            string key = GetKey("TextMark_"+s.ToString(), isGraceNoteSize);
+            string key = GetKey("TextMark_"+s.ToDeclaredName(), isGraceNoteSize);
             return GetImageInfo_NoModifiers(key, isGraceNoteSize);
         }
 
         private string GetKey(object o, bool isGraceNoteSize)
         {
+            string name = o is Enum ? ((Enum)o).ToDeclaredName() : o.ToString();
             if (!isGraceNoteSize)
             {
-                return o.ToString();
+                return name;
             }
             else
             {
-                return o.ToString() + "_grace";
+                return name + "_grace";
             }
 
         }      
@@ -502,7 +503,7 @@ namespace DRWPF.ControlLibrary
             return new Typeface(fontPicked.Family, fontPicked.Style, fontPicked.Weight, new FontStretch());
         }
 
-        internal Rectangle_ControlAOI GetTextAOI(string text, bool isGraceNoteSized, bool largeFont, bool textmarkTrueTextBlockFalse) {
+        internal Rectangle_ControlAOI GetTextAOI(string text, bool isGraceNoteSized, bool largeFont, bool textmarkTrueTextBlockFalse = true) {
 			Typeface typefaceUsed; float fontSizeUsed; FormattedText measureUsed;
 			this.SetFormattedText(text, largeFont, isGraceNoteSized, out typefaceUsed, out fontSizeUsed, out measureUsed);
 			return GetTextAOI_Sub(measureUsed, textmarkTrueTextBlockFalse, fontSizeUsed);

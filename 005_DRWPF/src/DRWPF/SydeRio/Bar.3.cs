@@ -243,7 +243,7 @@ namespace DRWPF.SydeRio
 
             return ms;
         }
-        public Mark GetPrevClef(float onOrBeforeBeat, MusObj mustNotMatch, bool manualTrueFastFalse)
+        public Mark GetPrevClef(float onOrBeforeBeat, MusObj mustNotMatch = null, bool manualTrueFastFalse = false)
         {
             Mark ms = GetPrevClef_ThisBarOnly(onOrBeforeBeat, mustNotMatch, manualTrueFastFalse);
             if (ms == null)
@@ -264,7 +264,7 @@ namespace DRWPF.SydeRio
 
             return ms;
         }
-        public Mark GetPrevClef_Exclusive(float beforeBeat, MusObj mustNotMatch, bool manualTrueFastFalse)
+        public Mark GetPrevClef_Exclusive(float beforeBeat, MusObj mustNotMatch = null, bool manualTrueFastFalse = false)
         {
             Mark ms = GetPrevClef_Exclusive_ThisBarOnly(beforeBeat, mustNotMatch, manualTrueFastFalse);
             if (ms == null)
@@ -326,7 +326,7 @@ namespace DRWPF.SydeRio
 
             return ms;
         }
-        public KeySignature GetPrevKS(Mark beforeItem, KeySignature mustNotMatch)
+        public KeySignature GetPrevKS(Mark beforeItem, KeySignature mustNotMatch = null)
         {
             // A clef at or past the bar end, within 0.0011 of a beat, belongs visually to the next
             // bar, so the key signature is looked up from the start of that bar.
@@ -338,7 +338,7 @@ namespace DRWPF.SydeRio
             }
             return GetPrevKS(beforeItem.beat, mustNotMatch);
         }
-        public KeySignature GetPrevKS(float onOrBeforeBeat, KeySignature mustNotMatch)
+        public KeySignature GetPrevKS(float onOrBeforeBeat, KeySignature mustNotMatch = null)
         {
             // Beats at or before 1 are clamped to 1 so key signatures placed before the first note
             // are still found.

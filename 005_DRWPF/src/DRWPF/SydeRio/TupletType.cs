@@ -202,14 +202,20 @@ namespace DRWPF.SydeRio
             Whole9,
             Half9,
             Quarter9,
-            Eighth9
+            Eighth9,
+            Hemi5,
+            Quaver2_nonTup,
+            nonTuplet,
+            // Other spellings of members above; each takes that member's value.
+            Quaver2 = Eighth2,
+            NONE = None
         }
 
         /// <summary>
         /// Builds the group from a named Type. Type.None is rejected because it has no fixed
         /// parameters.
         /// </summary>
-        public TupletType(TupletType.Type groupingType, float startBeat, ForceSplitOption forceTupSplit, BeamingRule beamingRule = 0)
+        public TupletType(TupletType.Type groupingType, float startBeat, ForceSplitOption forceTupSplit = ForceSplitOption.None, BeamingRule beamingRule = 0)
         {
             if (groupingType == Type.None)
             {
