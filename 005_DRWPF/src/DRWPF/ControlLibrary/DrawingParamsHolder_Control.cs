@@ -457,7 +457,7 @@ namespace DRWPF.ControlLibrary
 				str = "_";
 			}
 
-			var splitStr = str.Split("\r\n"); //If text begins or ends with a new-line, the FormattedText constructor doesn't appropriately create extra lines.To get around this, we replace new-line spaces with space characters.
+			var splitStr = str.Split(new[] { "\r\n" }, StringSplitOptions.None); //If text begins or ends with a new-line, the FormattedText constructor doesn't appropriately create extra lines.To get around this, we replace new-line spaces with space characters.
 			Font_SL fontPicked;
 			for (int i = 0; i < splitStr.Length; i++) {
 				// Empty lines get a placeholder so that leading or trailing line breaks still add

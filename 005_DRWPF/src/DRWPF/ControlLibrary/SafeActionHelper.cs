@@ -79,7 +79,7 @@ namespace DRWPF.ControlLibrary
             RegisterSafeAction(carryingOutSafeActions, UndoLevel.NoUndoStateCreateOrAdd);
         }
 
-        public void RegisterSafeAction(ISafeActionObject carryingOutSafeActions, UndoLevel? ul, SafeActionType sat = SafeActionType.NotSet)
+        public void RegisterSafeAction(ISafeActionObject carryingOutSafeActions, UndoLevel? ul = null, SafeActionType sat = SafeActionType.NotSet)
         {
             lock (this)
             {

@@ -101,8 +101,8 @@ namespace DRWPF.SydeRio
 
 
         /// <summary>
-        /// Groups each mark with its mutual dependants. res holds lists, so res.Contains(t)
-        /// compares an item with a list and finds no match. Each mark therefore gets its own group.
+        /// Groups each mark with its mutual dependants; a mark already in a group is not grouped
+        /// again.
         /// </summary>
         internal List<List<MusObj_MarkType>> GetMutualDependantGroups()
         {
@@ -110,7 +110,7 @@ namespace DRWPF.SydeRio
 
             foreach (MusObj_MarkType t in this)
             {
-                if (!res.Contains(t))
+                if (!res.Any(g => g.Contains(t)))
                 {
                     List<MusObj_MarkType> lst = new List<MusObj_MarkType>(t.GetMutualAOIDependants_MarkType());
                     lst.Add(t);

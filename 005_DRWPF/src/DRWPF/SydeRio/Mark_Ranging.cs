@@ -322,7 +322,7 @@ namespace DRWPF.SydeRio
         /// <summary>
         /// Sets one end marker. A null tm only clears that side.
         /// </summary>
-        public void SetTM(TextMark tm, LeftOrRight whichSide, bool makeMutuallyDependent, bool copyStemdirToTM, bool updateTextmarkAOI)
+        public void SetTM(TextMark tm, LeftOrRight whichSide, bool makeMutuallyDependent = false, bool copyStemdirToTM = true, bool updateTextmarkAOI = false)
         {
             if (whichSide == LeftOrRight.Left)
                 tmLeft = tm;
