@@ -76,12 +76,12 @@ namespace DRWPF.ControlLibrary
 
             if (!suppressHasPrevClefMark && m0 == null)
             {
-                Mark newmark = new Mark(b.TimeSig, dbg_session: this.GetSession());
-                this.b.AddMark(newmark, updateDisplayIsNeeded: false);
+                Mark newmark = new Mark(b.TimeSig, this.GetSession());
+                this.b.AddMark(newmark, false);
             }
             else if (suppressHasPrevClefMark && m0 != null)
             {
-                b.RemoveMark(m0, updateDisplayIsNeeded: true);
+                b.RemoveMark(m0, true);
             }
 
             // The next bar's mark depends on this bar's metre, so it is re-checked here. It is
@@ -139,7 +139,7 @@ namespace DRWPF.ControlLibrary
                     foreach (Mark mm in this.b.MyMarks.Marks.Where(a => a.EventMarkCannotBeLocatedWithinThisBar).ToArray())
                     {
                         // Just set it to the end of the bar because we need to repaint no matter what, and there's no rule about where else it belongs because the next bar's pitches could have changed too.
-                        mm.SetBeat(newTS.EndOfBar, updateDisplayIsNeeded: true);
+                        mm.SetBeat(newTS.EndOfBar, false);
                     }
                 }
             }
@@ -171,7 +171,7 @@ namespace DRWPF.ControlLibrary
             Mark ml = this.b.MyMarks.Marks.LastOrDefault(a => SymbolAndEnumMethods.IsClef(a.Marktype) && a.beat.BeatLargerThan(notBeyondEndBar));
             // Only the last clef past that point is moved. Any earlier clefs keep their beats.
             if (ml != null)
-                ml.SetBeat(notBeyondEndBar, updateDisplayIsNeeded: true);
+                ml.SetBeat(notBeyondEndBar, false);
 
             // As for the KS things get more complex since one cannot just halve the pitches!
             if (this.b.NextBar != null && !this.b.NextBar.MyMarks.Marks.Any(a => a.Marktype == MarkType.KEY_SIGNATURE && a.beat.BeatSmallerThanOrEqual(1f)))
@@ -183,7 +183,7 @@ namespace DRWPF.ControlLibrary
                     // is removed from this bar, and both calls keep the written pitches rather
                     // than the line positions.
                     KeySignature newKS = mk.DeepClone() as KeySignature;
-                    newKS.SetBeat(0.2f, updateDisplayIsNeeded: true);
+                    newKS.SetBeat(0.2f, false);
                     this.b.RemoveKSAndRetainPitches(mk as KeySignature, false);
                     this.b.NextBar.AddKSAndRetainPitches(newKS, false, false);
                 }
