@@ -118,6 +118,8 @@ namespace FenvaRo
 		}
 
 		#region ILoadFileCallback
+		public BusyIndicator2 BusyIndic { get { return Busy; } }
+
 		public void BusyIndicatorAboutToShow_Load()
 		{
 		}
