@@ -1,12 +1,5 @@
 using DRWPF.SydeRio;
-using DRWPF.SydeRio.HelperClasses;
-using DRWPF.HelperClasses;
 using DRWPF.HighLevel;
-using DRWPF.Interfaces;
-using DRWPF.Interfaces.Undo;
-using DRWPF.LowLevel;
-using DRWPF.Properties;
-using DRWPF.Windows;
 using PdfSharp.Xps;
 using ProtoBuf;
 using System;
@@ -27,7 +20,7 @@ using System.Xml.Serialization;
 
 namespace DRWPF.ControlLibrary
 {
-	public partial class MainControl : Panel, ICustomRoutedEventBubbler<RoutedEventArgsCustom<IBubbleGetParent, ActionRequest>>, IBubbleGetParent, DRShared.IDocumentComponentSurrogate, ISafeActionObject
+	public partial class MainControl : Panel, ICustomRoutedEventBubbler<RoutedEventArgsCustom<IBubbleGetParent, ActionRequest>>, IBubbleGetParent, IDocumentComponentSurrogate, ISafeActionObject
 	{
 		private Size MeasureOverride_Sub(Size availableSize)
 		{
@@ -579,7 +572,7 @@ namespace DRWPF.ControlLibrary
 			SetSection(Session.SessionCurrent.Doc.Sections[sectIndex]);
 		}
 
-		public void SetSection(Section sect)
+		public void SetSection(DRWPF.SydeRio.Section sect)
 		{
 			// Choosing the current section again does nothing and records no undo state.
 			if (sect != Session.SessionCurrent.LoadedSection)
@@ -591,7 +584,7 @@ namespace DRWPF.ControlLibrary
 			}
 		}
 
-		public void SetSection_Unsafe(DRShared.Section sect)
+		public void SetSection_Unsafe(DRWPF.SydeRio.Section sect)
 		{
 			// Handlers are taken off the old section before LoadedSection changes and put on the
 			// new one after, so events never reach the wrong section.

@@ -1,6 +1,5 @@
 using DRWPF.ControlLibrary;
 using DRWPF.SydeRio;
-using DRWPF.TransferModes;
 using DRWPF.WCF;
 using ST.ControlLibrary;
 using System;
@@ -8,6 +7,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
+using ST.HighLevel;
 
 namespace DRWPF.HighLevel
 {

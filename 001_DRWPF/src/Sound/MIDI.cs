@@ -10,7 +10,6 @@ using System.Threading;
 using System.Runtime.CompilerServices;
 using DRWPF.Sound;
 using System.IO;
-using DRWPF.LowLevel;
 using System.Diagnostics.CodeAnalysis;
 
 namespace DRWPF.Sound

@@ -1,12 +1,10 @@
 using System;
-using ST = DRWPF.Windows.SilverlightBridging;
 using System.Linq ;
 using Drawing = System.Drawing;
 using System.Collections.Generic;
 using System.Windows.Media;
 using ProtoBuf;
 using DRWPF.ControlLibrary;
-using DRWPF.DRSerialisation;
 
 namespace DRWPF.SydeRio
 {
@@ -1518,6 +1516,9 @@ namespace DRWPF.SydeRio
             Tail    = 16 ,
             Text    = 32 ,
             GraceNote = 64 ,
+            AttackPlateue = 128,
+            FOr8AndHyphen = 256,
+            Verse = 512
         }
         #endregion ;
     }

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using DRWPF.TableFiles;
 using System.Linq.Expressions;
 
 using ProtoBuf;
