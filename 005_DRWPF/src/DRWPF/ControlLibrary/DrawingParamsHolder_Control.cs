@@ -243,7 +243,7 @@ namespace DRWPF.ControlLibrary
             return Images[knownKeyBase]["CatchAll"];
         }
 
-        public ImageInfo_Control GetImageInfo(MarkType s, bool isGraceNoteSize, string[] relevantModifyingStates)
+        public ImageInfo_Control GetImageInfo(MarkType s, bool isGraceNoteSize, params string[] relevantModifyingStates)
         {
             string key = GetKey(s, isGraceNoteSize);
             return GetImageInfo(key, relevantModifyingStates,isGraceNoteSize);
