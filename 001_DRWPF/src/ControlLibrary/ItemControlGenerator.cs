@@ -26,7 +26,7 @@ namespace DRWPF.ControlLibrary
         private readonly List<TClass> givenContainer = new List<TClass>();
         public bool RecordItemsGivenContainer = true;
 
-        public ItemControlGenerator(System.Action<KeyValuePair<TClass, TControl>> DoWhenItemRecycledOrNull)
+        public ItemControlGenerator(System.Action<KeyValuePair<TClass, TControl>> DoWhenItemRecycledOrNull = null)
         {
             OnItemRecycled = DoWhenItemRecycledOrNull;
         }
