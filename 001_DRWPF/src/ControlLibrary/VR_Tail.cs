@@ -102,7 +102,7 @@ namespace DRWPF.ControlLibrary
                 _State_Duration = value;
                 if (this.LoadComplete)
                 {
-                    this.RefreshStateAndAOI(forceAOIUpdate:true);
+                    this.RefreshStateAndAOI(true);
                 }
             }
         }
@@ -121,7 +121,7 @@ namespace DRWPF.ControlLibrary
 
                 if (LoadComplete)
                 {
-                    RefreshStateAndAOI(forceAOIUpdate: true);
+                    RefreshStateAndAOI(true);
                 }
             }
         }
@@ -270,7 +270,7 @@ namespace DRWPF.ControlLibrary
                     ActionRequestType.GenericFunc
                     , args);
                 RequestAct(
-                    act: req,
+                    req,
                     true
                     );
             }
@@ -493,8 +493,8 @@ namespace DRWPF.ControlLibrary
             this.Width = newW;
             //Bounds
             AreaOfInfluenceDouble = new Rectangle_ControlAOI(
-                bounds: DRWPF.SydeRio.GenMethods.ExpandRectangle(AreaOfInfluenceDouble.Bounds, newW, AreaOfInfluenceDouble.Bounds.Height)
-                , aoi: DRWPF.SydeRio.GenMethods.ExpandRectangle(AreaOfInfluenceDouble.AOI, newW, AreaOfInfluenceDouble.AOI.Height)
+                DRWPF.SydeRio.GenMethods.ExpandRectangle(AreaOfInfluenceDouble.Bounds, newW, AreaOfInfluenceDouble.Bounds.Height)
+                , DRWPF.SydeRio.GenMethods.ExpandRectangle(AreaOfInfluenceDouble.AOI, newW, AreaOfInfluenceDouble.AOI.Height)
                 );
             Recalc_AOI_Groups();
             suppressAOIRequestsAndCalcs.RollBack();
@@ -504,7 +504,7 @@ namespace DRWPF.ControlLibrary
         {
             if (this.LoadComplete)
             {
-                this.RefreshStateAndAOI(forceAOIUpdate: true);
+                this.RefreshStateAndAOI(true);
             }
         }
 
@@ -545,7 +545,7 @@ namespace DRWPF.ControlLibrary
                 Width = imageInfo.BoundsWidth;
             }
 
-            this.RefreshStateAndAOI(forceAOIUpdate:true);
+            this.RefreshStateAndAOI(true);
             TailTypeChangeSetup(nonRollTailIfRollOrNullForAuto:null);
         }
 
