@@ -33,6 +33,20 @@ namespace DRWPF.ControlLibrary
         }
 
         /// <summary>
+        /// GetAllDeps for a visual representation, whose dependants are visual representations of
+        /// any kind.
+        /// </summary>
+        public static List<VR_MusObj> GetAllDeps(this VR_MusObj me, Func<VR_MusObj, IEnumerable<VR_MusObj>> getDependants)
+        {
+            return GetAllDeps<VR_MusObj>(me, getDependants);
+        }
+
+        public static void TrickleDown(this VR_MusObj me, Action<VR_MusObj> act, Func<VR_MusObj, IEnumerable<VR_MusObj>> getDependants)
+        {
+            TrickleDown<VR_MusObj>(me, act, getDependants);
+        }
+
+        /// <summary>
         /// Does act to me and then to every dependant below me.
         /// </summary>
         public static void TrickleDown<T>(this T me, Action<T> act, Func<T, IEnumerable<T>> getDependants)
