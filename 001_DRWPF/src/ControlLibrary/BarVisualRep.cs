@@ -404,7 +404,7 @@ public partial class BarVisualRep : SafeActionObjectDud, IProtoSerialisable_Heir
     public void ChangeTupletForceSplit(TupletType currTupletType, bool newForceSplit)
     {
         StartSafeAction(UndoLevel.NoUndo, SafeActionType.NOTE_ModifyForceSplit);
-        Bar[] marriedBars = b.parentVoice.ParentMuso.GetMarriedBars(b);
+        Bar[] marriedBars = b.parentVoice.ParentMuso.GetMarriedBars(b).ToArray();
         foreach (Bar bar in marriedBars) bar.VR.ChangeTupletForceSplit_ThisBarOnly(currTupletType, newForceSplit);
         EndSafeAction();
     }
@@ -427,7 +427,7 @@ public partial class BarVisualRep : SafeActionObjectDud, IProtoSerialisable_Heir
     public void ChangeTupletBeamingRule(TupletType currTupletType, BeamingRule newRule)
     {
         StartSafeAction(UndoLevel.NoUndo, SafeActionType.NOTE_ModifyBeamingRule);
-        Bar[] marriedBars = b.parentVoice.ParentMuso.GetMarriedBars(b);
+        Bar[] marriedBars = b.parentVoice.ParentMuso.GetMarriedBars(b).ToArray();
         foreach (Bar bar in marriedBars) bar.VR.ChangeTupletBeamingRule_ThisBarOnly(currTupletType, newRule);
         EndSafeAction();
     }
