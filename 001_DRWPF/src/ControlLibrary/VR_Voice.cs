@@ -410,7 +410,7 @@ namespace DRWPF.ControlLibrary
             // so the EnsureSendOutBound has no idea about the VerticalOffset, etc. :)
             bottom = Math.Max(bottom, this.Line2YPos(this._music.StaveLine_Bottom, 0) + (from) / 2.0);
         }
-        public float Line2YPos(sbyte lineNo, float yOffset)
+        public float Line2YPos(sbyte lineNo, float yOffset = 0)
         {
             return this.GetSession().Line2YPos(this._lineZeroPos, lineNo, yOffset, (float)Zoom);
         }

@@ -1484,7 +1484,7 @@ namespace DRWPF.ControlLibrary
                 {
                     switch (actionRequest.ActionType)
                     {
-                        case ActionType.EventFunction:
+                        case ActionRequestType.GenericFunc:
                             {
                                 (actionRequest.AssociatedData as Action<VR_MusObj>)(this);
                                 break;
