@@ -182,6 +182,22 @@ namespace DRWPF.ControlLibrary
             return retVal;
         }
 
+        /// <summary>
+        /// ModeManager starts text editing of this mark: its control lets the text box take clicks.
+        /// </summary>
+        internal void StartTextEditMode_CallFromModeManagerOnly()
+        {
+            ControlGeneric.NotifyTextEditModeStarted();
+        }
+
+        /// <summary>
+        /// ModeManager ended text editing of this mark: its control covers the text box again.
+        /// </summary>
+        internal void NotifyTextEditModeCompleted()
+        {
+            ControlGeneric.NotifyTextEditModeEnded();
+        }
+
         private void cont_GotFocus(object sender, RoutedEventArgs e)
         {
 
