@@ -339,8 +339,8 @@ namespace DRWPF.ControlLibrary
                     stem = nt.AOIDeps_Stems.FirstOrDefault();
                     if (stem != null)
                     {
-                        b.RemoveNote(stem,convUGtoUgWhite:false);
-                        stem.SetParent(null);
+                        b.RemoveNote(stem, false, false);
+                        stem.SetParent(null, false);
                     }
 
                     // Marks that must belong to the selected object, tremolo-related marks and G8
