@@ -452,7 +452,7 @@ namespace DRWPF.ControlLibrary
             {
                 if (stemdetails is Stem stemSur)
                 {
-                    returnval = new Tail(stemSur, tt: newTT);
+                    returnval = new Tail(stemSur, newTT);
                 }
                 else
                 {

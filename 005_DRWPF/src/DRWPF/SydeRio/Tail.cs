@@ -156,6 +156,14 @@ namespace DRWPF.SydeRio
         }
 
 
+        /// <summary>
+        /// A connected tail between a left and a right stem.
+        /// </summary>
+        public Tail(TailConnectedLineState TailConnLineState8th, TailConnectedLineState TailConnLineState16th, TailConnectedLineState TailConnLineState32nd, Stem stemLeft, Stem stemRight)
+            : this(TailConnLineState8th, TailConnLineState16th, TailConnLineState32nd, new Stem[] { stemLeft, stemRight })
+        {
+        }
+
         public Tail(TailConnectedLineState TailConnLineState8th, TailConnectedLineState TailConnLineState16th, TailConnectedLineState TailConnLineState32nd, Stem[] associatedStems)
         {
             MusObj_Initial(associatedStems[0].ParentBar.GetSession());
