@@ -94,6 +94,20 @@ namespace FenvaRo.Tests
         }
 
         [Fact]
+        public async Task StartupUpdateCheck_AsksOnlyWhenTheLastCheckIsADayOld()
+        {
+            var settings = new FakeSettings();
+            var updates = new FakeUpdates();
+            var check = new StartupUpdateCheck_Lite(updates, settings, new FakeScheduler());
+            await check.Run();
+            settings.LastChecked = DateTime.Now.AddHours(-23);
+            await check.Run();
+            settings.LastChecked = DateTime.Now.AddHours(-25);
+            await check.Run();
+            Assert.Equal(new[] { "False False", "False False" }, updates.Checks);
+        }
+
+        [Fact]
         public async Task ErrorReport_ReachesTheServer()
         {
             Assert.True(await api.ReportError("report 1"));
@@ -130,6 +144,34 @@ namespace FenvaRo.Tests
             public Task ShowMessageWindowAsync(string title, string content, string url, string linkText, string id) => ShowMessageWindowAsync(title, content, id);
             public void ShowMessageWindow(string title, string content) => Told.Add(content);
             public void ShowMessageWindow(string title, string content, Action onClose) => Told.Add(content);
+        }
+
+        class FakeUpdates : IUpdateManager
+        {
+            public readonly List<string> Checks = new List<string>();
+            public Task CheckForUpdatesAsync(bool notify, bool force) { Checks.Add(notify + " " + force); return Task.CompletedTask; }
+        }
+
+        class FakeScheduler : ISafeActionAwareScheduler
+        {
+            public Task ScheduleForIdle_UIThread(Func<Task> t) => t();
+            public Task<T> ScheduleForIdle_UIThread<T>(Func<Task<T>> t) => t();
+            public void ScheduleForIdle_UIThread(Action t, bool startsSafeAction) => t();
+            public void ScheduleShutdown() => throw new InvalidOperationException();
+        }
+
+        class FakeSettings : IAppSettingsManager
+        {
+            public DateTime LastChecked;
+            public int Notifications;
+            public Task<DateTime> GetUpdateLastChecked() => Task.FromResult(LastChecked);
+            public Task SetUpdateLastChecked(DateTime d) { LastChecked = d; return Task.CompletedTask; }
+            public Task<int> GetNumberOfUpdateNotifications() => Task.FromResult(Notifications);
+            public Task SetNumberOfUpdateNotifications_ASync(int n) { Notifications = n; return Task.CompletedTask; }
+            public Task IncrementNumberOfUpdateNotifications_ASync() { Notifications++; return Task.CompletedTask; }
+            public Task<bool> GetRecentlyUpdatedOrInstalled() => Task.FromResult(false);
+            public Task<Version> GetLastKnownVersion() => Task.FromResult(Running);
+            public Task UpdateLastKnownVersion_ASync() => Task.CompletedTask;
         }
 
         class FakeLogger : IErrorLogger
