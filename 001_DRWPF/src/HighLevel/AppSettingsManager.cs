@@ -8,7 +8,6 @@ using ST.ControlLibrary;
 using ST.HighLevel;
 using DRWPF.ControlLibrary;
 using DRWPF.SydeRio;
-using static DRWPF.ControlLibrary.ComplementarinessMethods;
 
 namespace DRWPF.HighLevel
 {

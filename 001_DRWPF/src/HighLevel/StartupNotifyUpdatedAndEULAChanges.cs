@@ -6,7 +6,6 @@ using ST.HighLevel;
 using DRWPF.SydeRio;
 using Constants = DRWPF.SydeRio.Constants;
 using DRWPF.ControlLibrary;
-using static DRWPF.ControlLibrary.ComplementarinessMethods;
 
 namespace DRWPF.HighLevel
 {
