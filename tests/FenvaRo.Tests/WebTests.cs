@@ -108,10 +108,14 @@ namespace FenvaRo.Tests
         }
 
         [Fact]
-        public async Task ErrorReport_ReachesTheServer()
+        public async Task ErrorReport_ReachesTheServer_AndThrowsWhenItIsDown()
         {
             Assert.True(await api.ReportError("report 1"));
             Assert.Equal(new[] { "report 1" }, server.ErrorReports);
+
+            // ErrorLogger appends the report to its log file on this exception.
+            PointAtNothing();
+            await Assert.ThrowsAsync<System.Net.Http.HttpRequestException>(() => api.ReportError("report 2"));
         }
 
         [Fact]
