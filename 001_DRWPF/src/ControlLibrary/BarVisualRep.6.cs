@@ -4,12 +4,11 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
 using DRWPF.HighLevel;
-using DRWPF.Dispatching;
 namespace DRWPF.ControlLibrary
 {
     public partial class BarVisualRep : SafeActionObjectDud, ISafeActionPerformer, IProtoSerialisable_HeirachialPostMod_BottomUp, IDocumentComponentSurrogate
     {
-        public void StartSafeAction(UndoLevel? ul, SafeActionType sat=SafeActionType.AutomatedSafeAction)
+        public void StartSafeAction(UndoLevel? ul = null, SafeActionType sat=SafeActionType.AutomatedSafeAction)
         {
             // Starts nest. Each one must be matched by EndSafeAction, which decrements and
             // deregisters.

@@ -1,5 +1,4 @@
 using DRWPF.HighLevel;
-using Sanford;
 using System.Windows;
 using System.Windows.Controls;
 using System.Collections.Generic;
@@ -9,6 +8,7 @@ using Xceed.Wpf.Toolkit;
 using System;
 using System.Linq;
 using Xceed.Wpf.Toolkit.Primitives;
+using DRWPF.SydeRio;
 
 
 namespace DRWPF.ControlLibrary
@@ -91,7 +91,7 @@ namespace DRWPF.ControlLibrary
 
         void DoAndCompleteWork()
         {
-            if (DRShared.Session.SessionCurrent == null)
+            if (Session.SessionCurrent == null)
                 return;
 
             performingAction = true;

@@ -10,7 +10,6 @@ using DRWPF.SydeRio;
 using DRWPF.Sound;
 using DRWPF.HighLevel;
 using ST.ControlLibrary;
-using DRWPF.SydeRio.GenMethods_Various;
 using ST;
 
 
@@ -174,7 +173,7 @@ namespace DRWPF.ControlLibrary
 		public void EndSafeAction_ToDo() { }
 
 
-		DRShared.IDocumentComponent IDocumentComponentSurrogate.MusicRepresentation
+		IDocumentComponent IDocumentComponentSurrogate.MusicRepresentation
 		{ get { return _M; } }
 
 		#endregion Svc Surrogate Implementations

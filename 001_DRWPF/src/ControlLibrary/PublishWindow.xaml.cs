@@ -1,8 +1,6 @@
 using DRWPF.SydeRio;
 using DRWPF.HighLevel;
 using DRWPF.WCF;
-using PDFExportCOMServer;
-using SharedHelper_v2;
 using ST.Web;
 using System;
 using System.Collections.Generic;
@@ -20,7 +18,7 @@ namespace DRWPF.ControlLibrary
 {
 	public partial class PublishWindow : ChildWindow
 	{
-        DRShared.Settings_Publish sp;
+        Settings_Publish sp;
         List<PublishWindow_SectionItem> sectionItems;
         public bool templateFieldsTitleAdded = false;
 

@@ -4,9 +4,7 @@ using System.Windows.Controls;
 using System.Windows.Ink;
 using System.Windows.Media.Animation;
 using System.Windows.Shapes;
-using DRWPF.CommonResourcesLib;
 using DRWPF.SydeRio;
-using DRWPF.SydeRio.RecentFeatures;
 
 namespace DRWPF.ControlLibrary
 {
@@ -181,12 +179,12 @@ namespace DRWPF.ControlLibrary
             {
                 // StemDir and TailType use ToString, so enum states become their names;
                 // AssocTailType and Duration need string states or become null.
-                TailControl.SetStemDirectionState(this, state.ToString());
+                TailControl.SetStemDirectionState(this, ((Enum)state).ToDeclaredName());
                 return;
             }
             else if (fam == VR_StateFamily.TailType)
             {
-                TailControl.SetTailTypeState(this, state.ToString());
+                TailControl.SetTailTypeState(this, ((Enum)state).ToDeclaredName());
                 return;
             }
 

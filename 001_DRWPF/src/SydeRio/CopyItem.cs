@@ -5,9 +5,7 @@ using System.Linq;
 using ProtoBuf; // for ProtoContract, ProtoMember
 using System.Windows; // for Point etc.
 using System.Windows.Media; // for TranslateTransform, and Point et al
-using ST; using ST.Library_UI.UndoFramework;
-using MusicalObjectModels.Silverlight;
-using MusicalObjectModels;
+using ST;
 using ST.ControlLibrary;
 
 namespace DRWPF.SydeRio
@@ -141,7 +139,7 @@ namespace DRWPF.SydeRio
                 }
                 else if(allToBePasteInThisBar.Any(
                             a =>
-                            a.Item1.Item.TupType.Equals(Item.TupType, allowInexactBeats: false, allowInexactSymbolType:true, allowGroupedNotesToBeInexact:false)
+                            a.Item1.Item.TupType.Equals(Item.TupType, false, true, false)
                             && !GenMethods.BeatEquals(a.Item1.Item.beat, Item.beat)
                         ))
                 {

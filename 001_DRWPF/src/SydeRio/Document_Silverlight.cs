@@ -1,4 +1,3 @@
-using MusicalObjectModels.Silverlight;
 using ProtoBuf;
 using ST;
 using ST.ControlLibrary;
@@ -6,8 +5,6 @@ using System;
 using System.Collections.Generic;
 using System.Windows; // for Point etc.
 using System.Windows.Media; // for TranslateTransform, and Point et al
-using MusicalObjectModels;
-using ST.Library_UI.UndoFramework;
 using System.Linq;
 using DRWPF.HighLevel;
 using DRWPF.ControlLibrary;
@@ -406,7 +403,7 @@ namespace DRWPF.SydeRio
             if (rs.Any())
             {
                 b.VR.StartSafeAction(UndoLevel.SilentLittleHelpers, SafeActionType.Document);
-                rs.ForEach(r => r.SetLine(r.ParentBar.parentVoice.DefaultLine_Rests, apply: true, somethingHappenedTriggerChainEvent: UpdateType.PartialRebeam));
+                rs.ForEach(r => r.SetLine(r.ParentBar.parentVoice.DefaultLine_Rests, true, true, UpdateType.PartialRebeam));
                 b.VR.EndSafeAction();
             }
         }

@@ -4,7 +4,6 @@ namespace DRWPF.SydeRio
     using System;
     using DRWPF.ControlLibrary;
     using System.Collections.Generic;
-    using SQPlayer;
     using System.Windows;
     using System.Linq;
     using ProtoBuf;
@@ -244,7 +243,7 @@ namespace DRWPF.SydeRio
 
             return ms;
         }
-        public Mark GetPrevClef(float onOrBeforeBeat, MusObj mustNotMatch, bool manualTrueFastFalse)
+        public Mark GetPrevClef(float onOrBeforeBeat, MusObj mustNotMatch = null, bool manualTrueFastFalse = false)
         {
             Mark ms = GetPrevClef_ThisBarOnly(onOrBeforeBeat, mustNotMatch, manualTrueFastFalse);
             if (ms == null)
@@ -265,7 +264,7 @@ namespace DRWPF.SydeRio
 
             return ms;
         }
-        public Mark GetPrevClef_Exclusive(float beforeBeat, MusObj mustNotMatch, bool manualTrueFastFalse)
+        public Mark GetPrevClef_Exclusive(float beforeBeat, MusObj mustNotMatch = null, bool manualTrueFastFalse = false)
         {
             Mark ms = GetPrevClef_Exclusive_ThisBarOnly(beforeBeat, mustNotMatch, manualTrueFastFalse);
             if (ms == null)
@@ -327,7 +326,7 @@ namespace DRWPF.SydeRio
 
             return ms;
         }
-        public KeySignature GetPrevKS(Mark beforeItem, KeySignature mustNotMatch)
+        public KeySignature GetPrevKS(Mark beforeItem, KeySignature mustNotMatch = null)
         {
             // A clef at or past the bar end, within 0.0011 of a beat, belongs visually to the next
             // bar, so the key signature is looked up from the start of that bar.
@@ -339,7 +338,7 @@ namespace DRWPF.SydeRio
             }
             return GetPrevKS(beforeItem.beat, mustNotMatch);
         }
-        public KeySignature GetPrevKS(float onOrBeforeBeat, KeySignature mustNotMatch)
+        public KeySignature GetPrevKS(float onOrBeforeBeat, KeySignature mustNotMatch = null)
         {
             // Beats at or before 1 are clamped to 1 so key signatures placed before the first note
             // are still found.

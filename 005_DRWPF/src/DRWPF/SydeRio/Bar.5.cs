@@ -159,7 +159,7 @@ namespace DRWPF.SydeRio
             if (addRestsList.Count > 1)
                 AddRests(addRestsList.SubArray_Ienum(0, addRestsList.Count - 2).ToArray());
             if (addRestsList.Any())
-                AddNote<object>(addRestsList.Last(), AddXPosIfColl: false);
+                AddNote<object>(addRestsList.Last(), false, true, null);
         }
 
         public static float SplitNotesAndRests_CalcMaxAllowedDurTup(MusObj_NoteType noteOrRest)
@@ -211,7 +211,7 @@ namespace DRWPF.SydeRio
             }
             // This is the real length of the shortened note or rest, and the first rest added by
             // the split starts right after it.
-            double correctDuration_real = TupletType.TupletDuration2RealDuration(correDur, tuplet, noteComingBeforeStart: true);
+            double correctDuration_real = TupletType.TupletDuration2RealDuration(correDur, tuplet, true);
             var firstRestIsFlat = note is Rest;
 
             // Split
@@ -236,14 +236,14 @@ namespace DRWPF.SydeRio
                     durToAdd -= restLengthTup;
                     // The advance for the next rest uses the tuplet duration of the rest just
                     // created. After the first pass every following rest is treated as flat.
-                    correctDuration_real = TupletType.TupletDuration2RealDuration_Double(restLengthTup, tuplet, noteComingBeforeStart: true);
+                    correctDuration_real = TupletType.TupletDuration2RealDuration_Double(restLengthTup, tuplet, true);
                     firstRestIsFlat = true;
                 }
             }
             return restsToAdd;
         }
 
-        public bool TupletIsAuto(TupletType tt) => tt.Equals(this.TimeSig.ToTupletType(tt.timingStartOn, parentVoice.settings, false), specifyAutoManuallyAdded: false);
+        public bool TupletIsAuto(TupletType tt) => tt.Equals(this.TimeSig.ToTupletType(tt.timingStartOn, parentVoice.settings, false), false, true, false);
         private float RealDuration2TupletDuration(float durReal, MusObj m) => TupletType.RealDuration2TupletDuration(durReal, GetTupletAtMusobj(m));
 
         public bool CheckLegalToChangeTupType(TupletType currTupletType, TupletType newType)
@@ -283,8 +283,8 @@ namespace DRWPF.SydeRio
                 // When some noteheads on the beat are hidden and some are not, only the visible
                 // ones decide the stem and mark parent. When all are hidden, all are used.
                 Notehead[] marksOrStemsOnNotes = nhsOnBeat.Select(a => a.DontDraw).Distinct().Count() == 1 ? nhsOnBeat : nhsOnBeat.Where(a => !a.DontDraw).ToArray(); // Ignore top/bottom note which is now invisible so won't take part in any stem parenting calculations.
-                var nhBottom = marksOrStemsOnNotes.Min(a => a.line);
-                var nhTop = marksOrStemsOnNotes.Max(a => a.line);
+                var nhBottom = GenMethods.Min<Notehead, sbyte>(marksOrStemsOnNotes, a => a.line);
+                var nhTop = GenMethods.Max<Notehead, sbyte>(marksOrStemsOnNotes, a => a.line);
                 int heightBefore = 0;
                 if (alreadyExistingOnBeat != null)
                 {
@@ -295,7 +295,7 @@ namespace DRWPF.SydeRio
                     Session s = this.GetSession();
                     // The stem height is the default height plus one line distance for each line
                     // between the lowest and highest visible heads.
-                    alreadyExistingOnBeat.Height = (int)Math.Round(s.P.GetStemHeight_def() + s.P.distBetweenLines * (nhTop.line - nhBottom.line));
+                    alreadyExistingOnBeat.Height = (int)Math.Round(s.P.GetStemHeight_def(false) + s.P.distBetweenLines * (nhTop.line - nhBottom.line));
                     alreadyExistingOnBeat.VR.suppressAOIRequestsAndCalcs.RollBack();
                 }
                 // An up stem, or shared marks on an up stem, attach to the top head, and otherwise
@@ -309,7 +309,7 @@ namespace DRWPF.SydeRio
                 if (alreadyExistingOnBeat != null && par != alreadyExistingOnBeat.Parent)
                 {
                     shownAOIRecalcInGrandparent = true;
-                    alreadyExistingOnBeat.SetParent(par, actionIsBeingRolledBack: true, setCollParents: true);
+                    alreadyExistingOnBeat.SetParent(par, true, true);
                 }
                 else
                     shownAOIRecalcInGrandparent = false;
@@ -642,7 +642,7 @@ namespace DRWPF.SydeRio
         /// Retains pitches after a clef change. Must be called after changing the parent of a clef - assumes parentage has been correctly updated (and is already correct when changing the clef itself - because original poorly written code bears the responsibility of not changing the parents when the clef itself is changed).
         /// </summary>
         /// <param name="fromClef"></param> Specify a clef based on its location in an object - ahead of then knowing its tone value etc. which this method uses in calculations (and whether to set if there are no other clefs on that line
-        public void RetainPitches_Clef(Mark fromClef, bool transposeRests, int noLines2Increment, MusObj[] excludedFromTransposition)
+        public void RetainPitches_Clef(Mark fromClef, bool transposeRests, int noLines2Increment, MusObj[] excludedFromTransposition = null)
         {
             Mark nextClef = GetNextClef(fromClef.beat, null, false);
             Func<Bar, bool> isLastBar = a => nextClef == null ? a.NextBar == null : a == nextClef.ParentBar;

@@ -18,7 +18,7 @@ namespace DRWPF.SydeRio
         /// cached pitch was computed in.
         /// </summary>
         private int pitch_Cached_Version = 0;
-        private Pitch _pitch_Cached = null;
+        private Pitch _pitch_Cached;
 
         /// <summary>
         /// This null-checks _assosGraceNotes on Get and creates a list on Add only.
@@ -69,7 +69,7 @@ namespace DRWPF.SydeRio
             SetLine(newLine, updateAOI, updateDependentsAOIs, u);
         }
 
-        internal override void SetLine(sbyte newLine, bool updateThisAOI, bool updateDependentsAOIs, UpdateType u)
+        internal override void SetLine(sbyte newLine, bool updateThisAOI, bool updateDependentsAOIs, UpdateType u = UpdateType.Full)
         {
             sbyte origVal = this.line;
             // The original line is captured before the base call so the bar can be told where the

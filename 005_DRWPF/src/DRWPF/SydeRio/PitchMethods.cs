@@ -1,7 +1,8 @@
 using System;
 using System.Linq;
 using DRWPF.HighLevel;
-using ST.SydeRio;
+using DRWPF.SydeRio;
+using ST.DRShared;
 
 namespace DRWPF.SydeRio
 {
@@ -138,7 +139,7 @@ namespace DRWPF.SydeRio
             }
             else
             {
-                allPitches = PitchMethods_Base.GetPitchesAll_CMaj().ToArray();
+                allPitches = PitchMethods_Base.GetPitchesAll_CMaj(false).ToArray();
             }
 
             // BinarySearch needs allPitches sorted in ascending order. A negative index means the

@@ -138,7 +138,8 @@ namespace DRWPF.SydeRio
         T_SetMargins_Right,
         T_SetMargins_BottomBelowText,
         T_SetMargins_Bottom,
-        T_ResizeWindow
+        T_ResizeWindow,
+        EventFunction
     }
 
     /// <summary>
@@ -153,7 +154,19 @@ namespace DRWPF.SydeRio
         AlwaysUp = 3,
         AlwaysDown = 4,
         AlwaysLeft = 5,
-        AlwaysRight = 6
+        AlwaysRight = 6,
+        // Other spellings of members above; each takes that member's value.
+        AnchorAtNoteStart = NoteheadEnd,
+        AnchorAtStemEnd = StemEnd,
+        NoteNormalDirection = AlwaysUp,
+        NoteReversedDirection = AlwaysDown,
+        DefaultAtStaff_Horiz = DockOrDontMove,
+        DefaultAboveAndOffStem = AlwaysUp,
+        DefaultBelowAndOffStem = AlwaysDown,
+        DefaultBelow_Horiz = AlwaysDown,
+        DefaultAbove_Horiz = AlwaysUp,
+        DefaultAtStaffButOffStem = StemEnd,
+        DefaultAtStaff = DockOrDontMove
     }
 
     public enum AutoArrangeDirection
@@ -162,13 +175,42 @@ namespace DRWPF.SydeRio
         UpOnly,
         DownOnly,
         LeftOnly,
-        RightOnly
+        RightOnly,
+        Free,
+        AutoArrangeDirDefault,
+        Next,
+        Prev,
+        Since_Start,
+        Undefined_UserSpecified,
+        OnStaff_Horiz,
+        Split,
+        OnStaff,
+        BelowAndOffStem,
+        AboveAndOffStem,
+        // Other spellings of members above; each takes that member's value.
+        Up = UpOnly,
+        Down = DownOnly,
+        None = DontMove,
+        down = DownOnly,
+        up = UpOnly,
+        none = DontMove,
+        left = LeftOnly,
+        right = RightOnly,
+        Above = UpOnly,
+        Below = DownOnly,
+        Left = LeftOnly,
+        Right = RightOnly
     }
 
     public enum BeamingRule : byte
     {
         Standard = 0,
-        BeamOverRests = 1
+        BeamOverRests = 1,
+        SOS_NOBEAM = 2,
+        Single_Beat = 3,
+        SplitByMusObjects = 4,
+        // Other spellings of members above; each takes that member's value.
+        Default = Standard
     }
 
     public enum BeatPickerModeLocation : byte
@@ -176,7 +218,13 @@ namespace DRWPF.SydeRio
         BeforeLeftOfBar0 = 0,
         RightOfHeader = 1,
         LeftOfRightBarline = 2,
-        AfterRightOfLastBar = 3
+        AfterRightOfLastBar = 3,
+        EndOfBar = 4,
+        StartOfNextBar = 5,
+        StartOfFirstThirdOfFirstBar = 6,
+        StartOfThirdOfFirstBar = 7,
+        Before = 8,
+        After = 9
     }
 
     public enum CloneType : byte
@@ -195,7 +243,12 @@ namespace DRWPF.SydeRio
         None = 0x0,
         AllStaves = 0x1,
         CurlyBraces = 0x2,
-        SquareBrackets = 0x4
+        SquareBrackets = 0x4,
+        // Other spellings of members above; each takes that member's value.
+        All = AllStaves,
+        Curly = CurlyBraces,
+        Brace = SquareBrackets,
+        Connected = AllStaves
     }
 
     public enum CopyRule : byte
@@ -204,7 +257,26 @@ namespace DRWPF.SydeRio
         Item_IfAlone = 1,
         Item = 2,
         Item_WithParents = 3,
-        Attribute = 4
+        Attribute = 4,
+        Permitted = 5,
+        MusObject = 6,
+        EnforceSelfStemDirection = 7,
+        Strict = 8,
+        NotesOnly = 9,
+        SameBeat = 10,
+        Similar = 11,
+        Loose = 12,
+        StandardExcDoc = 13,
+        clone = 14,
+        StandardSingle = 15,
+        // Other spellings of members above; each takes that member's value.
+        DoNotCopy = NotCopyable,
+        MustCopyAlone = Item_IfAlone,
+        MustCopyWithOthers = Item,
+        CopyWithOthers = Item,
+        MustCopyWithParents = Item_WithParents,
+        CopyModifications = Attribute,
+        Parent = Item_WithParents
     }
 
     /// <summary>
@@ -221,7 +293,29 @@ namespace DRWPF.SydeRio
         HideDoubledDotDur = 0x8,
         SLInvisiblePubDecide = 0x10,
         HiddenBySettings = 0x20,
-        DontPublish_SetByUser = 0x40
+        DontPublish_SetByUser = 0x40,
+        AutoHidden = 0x80,
+        // Other spellings of members above; each takes that member's value.
+        Publish = DontPublish_SetByUser,
+        NatNotesDisabled_LedgerLines = HiddenBySettings,
+        Ledger_Prev_Curr_Or_Next_Voice_NatNotClicked = HiddenBySettings,
+        StemsDisabled_MiddleStavelineStem = HiddenBySettings,
+        Hidden = AutoHidden,
+        InvisibleInWriting_TimeSigOrBarline = AutoHidden,
+        Hidden_HelperNote = HiddenBySettings,
+        Visibility = NeverDraw,
+        User_HideStem = HiddenBySettings,
+        Drawable = DoDraw,
+        Locked = NeverDraw,
+        ChordHidden = DontPublish_SetByUser,
+        Bar_BeatOutsideOfTimeSigEndOfBar = AutoHidden,
+        SameAsPreviousKS = AutoHidden,
+        HideMode = AutoHidden,
+        DotOnLowerLine = HideDoubledDotDur,
+        PageStart = AutoHidden,
+        Sim = DontPublish,
+        ChopCut = SLInvisiblePubDecide,
+        RestOut = DontPublish_SetByUser
     }
 
     /// <summary>
@@ -239,20 +333,61 @@ namespace DRWPF.SydeRio
         d_Eighth = 8,
         e_Sixteenth = 0x10,
         f_ThirtySecond = 0x20,
-        g_None = 0
+        g_None = 0,
+        // Other spellings of members above; each takes that member's value.
+        Eighth = d_Eighth,
+        WholeDot = a_WholeDot,
+        Whole = a_Whole,
+        MinimDot = b_MinimDot,
+        Minim = b_Minim,
+        Quarter = c_Quarter,
+        Sixteenth = e_Sixteenth,
+        ThirtySecond = f_ThirtySecond,
+        DottedWhole = a_WholeDot,
+        DottedHalf = b_MinimDot,
+        Half = b_Minim,
+        Thirtysecond = f_ThirtySecond,
+        NONE = g_None,
+        EIGHTH = d_Eighth,
+        SIXTEENTH = e_Sixteenth,
+        THIRTYSECOND = f_ThirtySecond,
+        QUARTER = c_Quarter,
+        WHOLE = a_Whole,
+        HALF = b_Minim,
+        quarterDuration = c_Quarter,
+        _5film_idx_dur_Semiquaver = e_Sixteenth,
+        Semiquaver = e_Sixteenth
     }
 
     public enum DurationType : byte
     {
         Real = 0,
-        Tuplet = 1
+        Tuplet = 1,
+        // Other spellings of members above; each takes that member's value.
+        AppearanceDuration = Real,
+        Act = Real
     }
 
     public enum ForceSplitOption : byte
     {
         None,
         ForceSplit,
-        CompoundTime
+        CompoundTime,
+        Invisible,
+        Visible,
+        AllowDivide,
+        NeverBreak,
+        Default,
+        ForceSplitOK,
+        // Other spellings of members above; each takes that member's value.
+        FORCE_SPLIT = ForceSplit,
+        DONT_FORCE_SPLIT = None,
+        Yes = ForceSplit,
+        On = ForceSplit,
+        Off = None,
+        MustForceSplit = ForceSplit,
+        ForceSplitNO = None,
+        none = None
     }
 
     /// <summary>
@@ -275,7 +410,32 @@ namespace DRWPF.SydeRio
         AFlat_f,
         DFlat_bFlat,
         GFlat_eFlat,
-        CFlat_aFlat
+        CFlat_aFlat,
+        // Other spellings of members above; each takes that member's value.
+        ksC = C_a,
+        ksG = G_e,
+        ksD = D_b,
+        ksDsCs = CSharp_aSharp,
+        ksas = A_fSharp,
+        ksEs = E_cSharp,
+        ksBs = B_gSharp,
+        ksFs = FSharp_dSharp,
+        ksFb = F_d,
+        ksCb = CFlat_aFlat,
+        ksGb = GFlat_eFlat,
+        ksDb = DFlat_bFlat,
+        ksAf = AFlat_f,
+        ksEb = EFlat_c,
+        ksBb = BFlat_g,
+        KSPosTwo = D_b,
+        Cmaj0B0H = C_a,
+        C_major = C_a,
+        CMajor = C_a,
+        CSharpMaj = CSharp_aSharp,
+        // Sharps is the placeholder passed for marks that are not key signatures, and NoClef the
+        // key with no accidentals; neither is a key of its own, so the key picker lists neither.
+        Sharps = C_a,
+        NoClef = C_a
     }
 
     /// <summary>
@@ -284,7 +444,10 @@ namespace DRWPF.SydeRio
     public enum LeftOrRight : byte
     {
         Left = 0,
-        Right = 1
+        Right = 1,
+        LeftTuplet = 2,
+        // Other spellings of members above; each takes that member's value.
+        left = Left
     }
 
     /// <summary>
@@ -374,14 +537,309 @@ namespace DRWPF.SydeRio
         DropLine,
         None_Spacer,
         MIDI,
-        LyricalDash
+        LyricalDash,
+        DSCoda,
+        Label_PlayOptional,
+        Label_FineOptional,
+        LegatoBowSlur,
+        Label_DalSegno,
+        Label_PlayOnceOnly,
+        ScaleOffDLow,
+        ScaleOffDHigh,
+        Accent3,
+        RepeatBarAlternate,
+        Shifter_Jump,
+        StopLetRing,
+        Pedal_ClearedByEnd,
+        ScaleOffA,
+        ScaleOffAHigh2,
+        ScaleOffALow2,
+        ScaleOffBLow,
+        ScaleOffGLow3,
+        Fermata_Dot,
+        Semicolon,
+        WIGGLY_GLISS,
+        AttackPlateau7_,
+        AttackPlateau6_,
+        AttackPlateau5_,
+        AttackPlateau4_,
+        AttackPlateau3_,
+        TrillOn,
+        Shifter_UpDown8,
+        Shifter_UpDown8_BlackDashed,
+        Label_DalSegnoFine,
+        HideFromWeb,
+        ShowOnWeb,
+        Label_ToCoda,
+        Label_Coda,
+        Label_DaCapoFine,
+        Label_PlayFromCoda,
+        WIGGLY_GLISS_UP,
+        WIGGLY_GLISS_DOWN,
+        DS_AlCodaOpt,
+        BarlineEnd_Volta,
+        ToCoda,
+        TextmarkSpacer,
+        VerticalLine,
+        Accidental_Quarter,
+        Accidental_MirroredFlat,
+        Accidental_MirroredFlat_Frenchified,
+        Accidental_QuarterToneFlatLow,
+        CrescendoArrowheadEnd_,
+        DecrescendoArrowheadEnd_,
+        CrescendoArrowEnd_Noarrowhead,
+        DecrescendoArrowEnd_Noarrowhead,
+        Shifter_UpUp8,
+        Shifter_DownDown8,
+        Shifter_Up8,
+        Shifter_Down8,
+        EndOfSystem,
+        Accent5,
+        Clef_DrumStave,
+        VoltaStart,
+        RepeatBarMark,
+        LineArrow,
+        Tuplet,
+        GuitString,
+        BeginOfTuplSweep_Above,
+        InvertTuplSweep_Above,
+        InvertTuplSweep_Below,
+        Percussion_heel_accident,
+        Arpeggiate,
+        Shifter_UpUp8_Dashed,
+        Shifter_DownDown8_Dashed,
+        Shifter_UpDown8_RetainPitchClass,
+        Shifter_UpDown8_IndigoDashed,
+        Shifter_DownUp8,
+        PullOff,
+        HammerON,
+        VoltaBrackSnip,
+        Plainsymbol,
+        Fine,
+        Volta,
+        Phrase,
+        LedgerLine_Below,
+        Comment,
+        TempoText,
+        FermataTempoChange,
+        MetronomeMarking,
+        RepEndFwd,
+        Slash,
+        TextMarkDash,
+        FortePlus,
+        FortissimoPlus,
+        TrillBarAbove,
+        TrillBarBelow,
+        CircledX,
+        MordentDouble,
+        MordentDoubleInverted,
+        TurnInverted,
+        Plus,
+        StaccatoWedge,
+        StaccatoStrokePlusLigBelow,
+        StaccatoStrokePlusLigAbove,
+        ARPEGGIOBRACKET,
+        ARPEGGIOARROW,
+        REST,
+        SwellHairpin,
+        RepeatBracket,
+        DimLineArrow,
+        b_drum_notesize_and_unbeamedrests,
+        BeginOfTuplSweep_Below,
+        EndOfMultiMeasureRestSign,
+        TrebleClefSign,
+        BassClef18LSign,
+        BassClef17LSign,
+        BassClef19LSign,
+        BassClef20LSign,
+        BassClef21LSign,
+        AltoClef22LSign,
+        TenorClef23LSign,
+        AltoClef21LSign,
+        TenorClef24LSign,
+        TenorClef26LSign,
+        AltoClef24LSign,
+        AltoClef23LSign,
+        TenorClef28LSign,
+        Percussion_toe_accident,
+        _7_Dynamic_ppm,
+        Arpeggiate_Down,
+        Bend_QuarterTone,
+        Bend_Half,
+        BendAndRelease,
+        Bend_Whole,
+        Bend_ThreeQuarterTone,
+        Slide,
+        NTrm,
+        G8,
+        DaCapo,
+        DALFines,
+        ClefKey,
+        Volta_ENDING,
+        SLUR_START_furhterInfo_BRACKET,
+        SLUR_START_furhterInfo_LINE,
+        DIM_START,
+        Trill,
+        SlurBracket,
+        DotsLeft,
+        _8va,
+        Accent4,
+        BarLine_Leading,
+        DoublebarLine_Leading,
+        Clef_Tenor,
+        Voicelabel,
+        VOLTA,
+        NOTESTEM_UPDOWN,
+        NOTESTEM_DOWNUP,
+        CURVEDSTEM,
+        STRAIGHTSTEM,
+        UNDULATINGARROW,
+        GLISSANDO,
+        Dynamic,
+        TUPLET_STARTTEXT,
+        TUPLET_ENDTEXT,
+        MMRB,
+        b_line,
+        b_drum_notesize,
+        f_above_and_below_chording_line,
+        b_bcVerticalNormalSpaced,
+        b_trill,
+        b_trMordentUp,
+        b_trMordentDown,
+        b_mordentDown,
+        b_mordentUp,
+        f_piano_pedal_change_Pedal,
+        b_bcVerticalCloseNoInterveningSpaces,
+        b_brithFlat,
+        b_brithSharp,
+        c_bracket,
+        b_SplLayoutDupl_area_leadin,
+        b_SplLayoutDupl_clef_leadin,
+        b_topAlignedNaturalSwell,
+        b_topAlignedCrescendoAndDecrescendo,
+        b_dairesisonupperelement,
+        b_invtrillsharp,
+        b_trillnatur,
+        b_invtrillnatur,
+        ModulationMark,
+        TimeSig_Mensural_3Proportion,
+        TimeSig_Mensural_3Proportion_CutC,
+        Modulation_Metric_NotaPrimam,
+        ModulationMark_Hyper,
+        ModulationMark_Super,
+        NumberedTimeSig,
+        Spacer1,
+        DCAlFine,
+        BarlineDottedDouble,
+        VoltaBrack,
+        DFine,
+        Cres_aLine,
+        Clef,
+        Text,
+        VoltaEnd,
+        DynamicMark_p,
+        DynamicMark_mf,
+        DynamicMark_f,
+        DynamicMark_ff,
+        Unknown,
+        DropStaveFromBar,
+        BarlineConnectPrev,
+        TimeSigChange,
+        // Other spellings of members above; each takes that member's value.
+        Clef_TrebleStave = ClefTreble,
+        Mordent = MordentUpper,
+        CrescendoBegin_ = Crescendo,
+        Clef_BassMarking = ClefBass,
+        Augmentation_Dot = Dot_dur,
+        DecrescendoBegin_ = Decrescendo,
+        KS = KeySignature,
+        Clef_Treble = ClefTreble,
+        KEYSIG = KeySignature,
+        TimeSignature = TimeSig,
+        Mark0 = None,
+        Pedal = PedalDown,
+        Pedal_Release = PedalUp,
+        BarlineDouble = Barline_Double,
+        LedgerLine = LedgerLines,
+        MMR = MultiMeasuredRest,
+        Clef_Alto = ClefAlto,
+        Clef_Bass = ClefBass,
+        Accidental_Flat = Flat,
+        Accidental_Natural = Natural,
+        Accidental_Sharp = Sharp,
+        Accidental_SharpSharp = SharpDouble,
+        BarLine_Standard = Barline_Normal,
+        none = None,
+        Dot = Dot_dur,
+        BarLine = Barline_Normal,
+        Key = KeySignature,
+        Accidental_DoubleFlat = FlatDouble,
+        flat = Flat,
+        sharp = Sharp,
+        BarlineFinal = Barline_Last,
+        NormalBarline = Barline_Normal,
+        RepeatBarLine_End = Barline_Repeat_Back,
+        TieFromThis = Tie,
+        MordentInverted = MordentLower,
+        Turn = Gruppetto,
+        DownBow = BowDownward,
+        UpBow = BowUpward,
+        Single = Barline_Normal,
+        Striped = Barline_Striped,
+        Double_Striped = Barline_Double_Striped,
+        TIMESIG = TimeSig,
+        CrescendoHairpin = Crescendo,
+        DecrescendoHairpin = Decrescendo,
+        NoteDot = Dot_dur,
+        FlatAccidental = Flat,
+        DoubleFlatAccidental = FlatDouble,
+        SharpAccidental = Sharp,
+        KeySignatureSign = KeySignature,
+        natural = Natural,
+        FinalBarline = Barline_Last,
+        BassClef_F = ClefBass,
+        RepStartFwd = Barline_Repeat_Forward,
+        fermata = Fermata,
+        DoublebarLine = Barline_Double,
+        RepeatBarLine_Start = Barline_Repeat_Forward,
+        SlurFromThis = Slur,
+        Clef_G = ClefTreble,
+        Clef_F = ClefBass,
+        Barline_Final = Barline_Last,
+        Alto_Clef = ClefAlto,
+        Last = Barline_Last,
+        RepeatBackAndForward = Barline_Repeat_BackAndForward,
+        RepeatBack = Barline_Repeat_Back,
+        RepeatForward = Barline_Repeat_Forward,
+        Double = Barline_Double,
+        Sharps = Sharp,
+        Flats = Flat,
+        LEDGER_LINES = LedgerLines,
+        NONE = None,
+        barline = Barline_Normal,
+        PositiveDot = Dot_dur,
+        Hairpin_Diminuendo = Decrescendo,
+        DotFollowing = Dot_dur,
+        flat2 = FlatDouble,
+        sharp2 = SharpDouble,
+        BarlineRepeatEnd = Barline_Repeat_Back,
+        MultimeasureRest_aBar = MultiMeasuredRest,
+        Symbol_DotDuration = Dot_dur,
+        TIME_SIGNATURE = TimeSig,
+        KEY_SIGNATURE = KeySignature,
+        TimeSigSign = TimeSig,
+        BARLINE_NORMAL = Barline_Normal
     }
 
     public enum NoteDisplacement : byte
     {
         Unmoved = 0,
         Displaced = 1,
-        DisplacedBack = 2
+        DisplacedBack = 2,
+        Both = 3,
+        // Other spellings of members above; each takes that member's value.
+        None = Unmoved,
+        Forwards = Displaced
     }
 
     /// <summary>
@@ -392,21 +850,30 @@ namespace DRWPF.SydeRio
     {
         None = 0x0,
         NonLastPages = 0x1,
-        LastPage = 0x2
+        LastPage = 0x2,
+        Tall = 0x4
     }
 
     public enum QuantiseMethod
     {
         None,
         Shorten,
-        Round
+        Round,
+        Undefined,
+        Fail,
+        Approximate,
+        Drop,
+        WhenAdded
     }
 
     public enum RepositionTemplateTitles : byte
     {
         MarginEdge = 0,
         PageEdge = 1,
-        DontReposition = 2
+        DontReposition = 2,
+        // Other spellings of members above; each takes that member's value.
+        DoNotReposition = DontReposition,
+        WithinPageMargins = MarginEdge
     }
 
     /// <summary>
@@ -418,7 +885,11 @@ namespace DRWPF.SydeRio
         None = 0x0,
         Static = 0x1,
         Dynamic = 0x2,
-        LastMinute = 0x4
+        LastMinute = 0x4,
+        // Other spellings of members above; each takes that member's value.
+        RegisteredForEndedNotification_Dynamic = Dynamic,
+        RegisteredForEndedNotification_LastMinuteEntries = LastMinute,
+        RegisteredForNotification_Static = Static
     }
 
     public enum SafeActionTasks : byte
@@ -426,7 +897,15 @@ namespace DRWPF.SydeRio
         RefreshLeftBarline = 0,
         SetRightBarlineBasedOnKS = 1,
         GNNumbers_Refresh = 2,
-        RefreshInvisibleStuffForDrumKey = 3
+        RefreshInvisibleStuffForDrumKey = 3,
+        UpdateSectionUI = 4,
+        Perform_BarOnlyUpdate = 5,
+        // Other spellings of members above; each takes that member's value.
+        UpdateLeftBarline = RefreshLeftBarline,
+        UpdateRightBarline = SetRightBarlineBasedOnKS,
+        UpdateGrace_Order = GNNumbers_Refresh,
+        UpdateDrumkeyVisibilityTriggersOnBarCompleted = RefreshInvisibleStuffForDrumKey,
+        RefreshInvisibleBarlinesForDrumKey = RefreshInvisibleStuffForDrumKey
     }
 
     /// <summary>
@@ -535,13 +1014,149 @@ namespace DRWPF.SydeRio
         Shutdown,
         SplitStave,
         EditMidiMarkData,
-        EditPauseDuration
+        EditPauseDuration,
+        DestructiveChanges,
+        AdjustBarLength,
+        Creation,
+        Normal,
+        AllOptions_SettingsChange,
+        XML_PostDeserialisationCleaning,
+        SectionDeleteViaControl,
+        ChangeNote2Yield,
+        MakeUndoable,
+        Document,
+        UserAction,
+        Default,
+        NoteheadChanged,
+        EditNotes,
+        AutomatedSafeAction,
+        SetTimeSignature,
+        NOTE_ModifyBeamingRule,
+        Busy_No_Undo,
+        NewSection,
+        SectionChangeViaControl,
+        BarTimeSignature,
+        Helper_AutoUndo,
+        GenericMUmake_SA32,
+        RemoveBars,
+        AddMarkEvent,
+        MusicianEditor_AddVoice,
+        StaveNameTextBoxUndoWrapper,
+        MusicianEditor_Delete,
+        RollStemChanged,
+        PublishSettings,
+        MoveVisualRepDown_End,
+        SetVoice,
+        VoiceSetting,
+        OtherUIEvent_Undoable,
+        AddAuto_AddRest,
+        AddAuto_AddTextMark_Auto,
+        GenerateSection,
+        Type2_NoRedraw,
+        ApplySpecialOptions,
+        InsertVoolumeMarkings,
+        NotSet,
+        GenNonDataEvent_Start,
+        GenNonDataEventContinuing,
+        SafeActionType_ChangeClef,
+        ChangeBarNumbering,
+        EDIT_EditMidiData,
+        Misc_LineChanged,
+        Misc_SupressUndo,
+        Add_Mark,
+        Add_TextMark,
+        Add_UpdateUndo,
+        Add_QuanitizeUndo,
+        Add_NoteFromEmpty,
+        NotifyObjectAdded,
+        LineZeroInvalidation,
+        SetBarToDefaultSplitting,
+        NOTE_ModifyTupletTypeOneBarOnly,
+        NOTE_ModifyForceSplit,
+        SimpleReDraw_Level2,
+        UndoableAction_DefaultRetainLock,
+        SetSig_KeySig_Clef,
+        SetFermata,
+        Mouse_MoveOver,
+        AddRemMark,
+        NewDocumentDoNotAddToUndo,
+        AddCrescDim,
+        Automation_ToMusician_AddedSlurred,
+        Automation_ToMusician_AddedTextMark,
+        Automation_ToMusician_ChangedBarline,
+        BarlineStuffAndSpacing,
+        SingularActionOrFinalInSeries,
+        StartPlaybackModeSA_SafeAction,
+        CancelPlaybackModeSA_SafeAction,
+        RemoveBarSA_SafeAction,
+        NoActivityIndependent,
+        TupForceSplitChanged,
+        TupSplitChanged,
+        TupLevelBisect,
+        SetSymbolFromNoteModifyingPanel,
+        Stem,
+        TupletChoice,
+        MoveVisualRepDown,
+        ChangeLine,
+        DeleteMusicItemUpdateDR,
+        ToggleMarkOnNote,
+        DuringUI_FiringEvent_Undoable,
+        AddAuto_AddNote,
+        AddAuto_AddMultipleInput,
+        AllOptions_AddClef,
+        AllOptions_AddKeySig,
+        AllOptions_AddMark_All,
+        AllOptions_ImposeSymbols,
+        AllOptions_Articulation,
+        AddManual_ApplyMark,
+        AllOptions_AddRoll,
+        AllOptions_PublishLock,
+        AllOptions_Cut,
+        FlagAsUnsafe,
+        EditMarkings,
+        RecalculateAOIs,
+        FinalStaticUpdate,
+        InitialStaticUpdate,
+        VeryInitialStaticUpdate,
+        MoveUpDown,
+        NoGraphicalUpdate,
+        UpdateVisualsOnly,
+        change_Safe_Type,
+        change_RE_or_PC_no,
+        ChangeData_Text,
+        MISCELLANEOUS_02,
+        AddManual_AddTiesSlurs,
+        AddManual_AddSlurs,
+        AddBarSA_SafeAction,
+        InvalidateExtents,
+        FrontEnd_UnloadSectionInPreparation,
+        FrontEnd_LoadDefaultSectionInAfterMaths,
+        FrontEnd_ZoomChanged,
+        AddMusician,
+        BarRefreshEvts,
+        // Other spellings of members above; each takes that member's value.
+        StemDirection = StemDir,
+        AddCoda = Document_AddCoda,
+        AddGrace = AddGraceNote,
+        DeleteVoice = Delete_Voice,
+        Unknown = Unspecified,
+        MassDelete = Delete_Mass,
+        TUPLET_bisect = Tuplet_Bisect
     }
 
     public enum SectionType : byte
     {
         Music,
-        DrumKey
+        DrumKey,
+        HdAndFt,
+        Opera,
+        // Other spellings of members above; each takes that member's value.
+        Normal = Music,
+        DRDrumsLayout = DrumKey,
+        Musica = Music,
+        Key = DrumKey,
+        Notation = Music,
+        Percussion = DrumKey
     }
 
     public enum Side : byte
@@ -549,7 +1164,13 @@ namespace DRWPF.SydeRio
         Left = 0,
         Right = 1,
         Bottom = 2,
-        Top = 3
+        Top = 3,
+        // Other spellings of members above; each takes that member's value.
+        L = Left,
+        R = Right,
+        Btm = Bottom,
+        LEFT = Left,
+        RIGHT = Right
     }
 
     /// <summary>
@@ -563,7 +1184,13 @@ namespace DRWPF.SydeRio
         IndividualStaves = 0x1,
         CurlyBraces = 0x2,
         SquareBrackets = 0x4,
-        OneGroup = 0x8
+        OneGroup = 0x8,
+        // Other spellings of members above; each takes that member's value.
+        All = IndividualStaves,
+        Curly = CurlyBraces,
+        Brace = SquareBrackets,
+        TopOnly = OneGroup,
+        NoneSpecial = None
     }
 
     /// <summary>
@@ -575,20 +1202,40 @@ namespace DRWPF.SydeRio
         None = 0,
         Normal = 1 << 0,
         Drum = 1 << 1,
-        All = -1
+        All = -1,
+        // Other spellings of members above; each takes that member's value.
+        TrebleOrBass = Normal,
+        Pitched = Normal,
+        Single = Normal
     }
 
     public enum StemDirection : byte
     {
         Up = 0,
-        Down = 1
+        Down = 1,
+        None = 2,
+        DontCare = 3,
+        Auto = 4,
+        // Other spellings of members above; each takes that member's value.
+        StemDirUp = Up,
+        up = Up,
+        UP = Up
     }
 
     public enum Strictness
     {
         None,
         Loose,
-        Strict
+        Strict,
+        LegalToGenerate,
+        MustBeTechnicallyTiedDirectly,
+        NeedNotBeTechnicallyTie,
+        External,
+        IsTechnicalTie,
+        ignoreExistingAccidental,
+        // Other spellings of members above; each takes that member's value.
+        Ignore = None,
+        Lax = Loose
     }
 
     /// <summary>
@@ -611,7 +1258,56 @@ namespace DRWPF.SydeRio
         Rest4,
         Rest8,
         Rest16,
-        Rest32
+        Rest32,
+        WholeNote,
+        HalfNote,
+        Rest,
+        NoteOrChordOrRest,
+        Quaver,
+        NoteBeamedQuaver,
+        RestQuaver,
+        NoteGraceQuaver,
+        Crotchet,
+        NoteBeamedCrotchet,
+        RestCrotchet,
+        Minim,
+        NoteBeamedMinim,
+        RestMinim,
+        Semibreve,
+        Breve,
+        Semiquaver,
+        RestSemiquaver,
+        RestSemibreve,
+        Circle,
+        X,
+        Plus,
+        Sustain2,
+        Sustain1,
+        Sustain0,
+        BreveRest,
+        Eighth_Note_Empty_noDot_noStem,
+        NoteheadRound,
+        NoteheadX,
+        NoteheadTriangle,
+        NoteheadWhole,
+        NoteheadHalf,
+        AllBreve,
+        CrotchetRest,
+        NoteCrotchet,
+        SemiBreveRest,
+        NoteMinim,
+        MinimRest,
+        Semi_Breve,
+        SemiQuaver,
+        Semi_BreveRest,
+        Long_Rest,
+        Brevis,
+        Rest_Breve,
+        Rest_Long,
+        rest_whole,
+        rest_half,
+        // Other spellings of members above; each takes that member's value.
+        none = None
     }
 
     public enum SymbolFamily
@@ -627,7 +1323,15 @@ namespace DRWPF.SydeRio
         Invisible = 0,
         Connect = 1,
         PartialR2L = 2,
-        PartialL2R = 3
+        PartialL2R = 3,
+        UniConnLine = 4,
+        StraightConnLine = 5,
+        StraightHookLine = 6,
+        Joiner = 7,
+        Splitter = 8,
+        NonCapped = 9,
+        // Other spellings of members above; each takes that member's value.
+        None = Invisible
     }
 
     public delegate void AOIRecalc_EventHandler(EventArgs_AOIsNeedRecalculating e);
@@ -649,7 +1353,42 @@ namespace DRWPF.SydeRio
         Roll_ThirtySecond = 32, // Don't change these values. extra != actual place
         Roll_Buzz = 200, // Don't change these values. extra != actual place
         Roll_None = 1,      // Don't change these values. extra != actual place
-        FlamStrike = 2      // Don't change these values. extra != actual place
+        FlamStrike = 2,      // Don't change these values. extra != actual place
+        Undefined = 201,
+        On32CancellationState = 202,
+        Clipping32LevelsState = 203,
+        Normal = 204,
+        ConnectionOnlyDueToFlam = 205,
+        ConnectionOnlyDueToRoll = 206,
+        Left = 207,
+        T_notWH = 208,
+        T_packed = 209,
+        Roll = 210,
+        Nothing = 211,
+        FalgOrTail = 212,
+        BeamContinuation = 213,
+        BeamStart = 214,
+        upAndDown = 215,
+        diag8ths_Down = 216,
+        // Other spellings of members above; each takes that member's value.
+        Buzz = Roll_Buzz,
+        None = T_None,
+        none = T_None,
+        AutoConnection = T_Connected,
+        NoConnection = T_None,
+        Flam = FlamStrike,
+        Eighth = T_Eighth,
+        Sixteenth = T_Sixteenth,
+        ThirtySecond = T_ThirtySecond,
+        T_none = T_None,
+        T_connected = T_Connected,
+        T_flam_beam = FlamStrike,
+        T_roll_T_8th = Roll_Eighth,
+        T_roll_T_16th = Roll_Sixteenth,
+        T_roll_T_32nd = Roll_ThirtySecond,
+        T_eighth = T_Eighth,
+        T_sixteenth = T_Sixteenth,
+        T_thirtysecond = T_ThirtySecond
     }
 
     /// <summary>
@@ -659,7 +1398,10 @@ namespace DRWPF.SydeRio
     {
         Auto = 0,
         Above = 1,
-        Below = 2
+        Below = 2,
+        // Other spellings of members above; each takes that member's value.
+        PreferAbove = Above,
+        PreferBelow = Below
     }
 
     public enum AboveBelowNoRestriction : byte
@@ -675,13 +1417,37 @@ namespace DRWPF.SydeRio
         Offsetting = 1,
         Volta = 2,
         Free_Centred = 3,
-        Lyrical = 4
+        Lyrical = 4,
+        Circled = 5,
+        TrillLine = 6,
+        blank = 7,
+        smartTempo = 8,
+        multiMeasureRest = 9,
+        Right = 10,
+        Tie_Text = 11,
+        Tuplet_TextNumber = 12,
+        VerticalLine = 13,
+        // Other spellings of members above; each takes that member's value.
+        Normal = Free,
+        VoltaBracket = Volta,
+        LyricExtensionText = Lyrical,
+        general = Free,
+        TEXT = Free,
+        NormalText = Free,
+        FreeText = Free,
+        Text = Free,
+        Lyrics = Lyrical
     }
 
     public enum TMAttribute : byte
     {
         None = 0,
-        IsBarNumber = 0b1
+        IsBarNumber = 0b1,
+        ChordText_Autogen = 2,
+        Voltas = 3,
+        forceThisTextAsBarNumber = 4,
+        // Other spellings of members above; each takes that member's value.
+        AutoBarNumber = IsBarNumber
     }
 
     /// <summary>
@@ -693,7 +1459,10 @@ namespace DRWPF.SydeRio
     {
         Legal = 0b0,
         Other = 0b1,
-        ClefOrKeySigMove = 0b10
+        ClefOrKeySigMove = 0b10,
+        // Other spellings of members above; each takes that member's value.
+        Success = Legal,
+        error_containsClefsEtcAndCouldntRebaseTuplets = ClefOrKeySigMove
     }
 
     /// <summary>
@@ -710,13 +1479,101 @@ namespace DRWPF.SydeRio
         NotUndoable = 100,
         SectionSwitched = 0x65,
         DocSettings_DontAffectDocContents = 0x66,
-        ControlSettings = 0x67
+        ControlSettings = 0x67,
+        // Other names the code uses for the levels above; each takes that level's value.
+        vVoice = Bar,
+        notUndoable = NotUndoable,
+        vDocument = Document,
+        FollowSafeActions = Bar,
+        vControlSettings = ControlSettings,
+        Original = Bar,
+        NoUndo = NotUndoable,
+        vMuso = Voice,
+        LocationDoc_Sect = Section,
+        DSississeppi = NotUndoable,
+        vSection = Section,
+        vMuso2 = Musician,
+        vUserPrefSwitch = SectionSwitched,
+        vDocSettings = DocSettings_DontAffectDocContents,
+        Default = Bar,
+        NoteAttsEdited = Bar,
+        Undo5 = Bar,
+        Unlimited = Bar,
+        None = NotUndoable,
+        FullUndo = Bar,
+        Normal = Bar,
+        Zero = Bar,
+        NonRegisteredSafeAction = NotUndoable,
+        UndoNothing = NotUndoable,
+        _100 = NotUndoable,
+        L100 = NotUndoable,
+        LocalProgress_Start = Bar,
+        SilentLittleHelpers = Bar,
+        LocationDoc_Line = Voice,
+        Hugest = Document,
+        RecalcRelatedObjs = NotUndoable,
+        Hundred = NotUndoable,
+        One = Voice,
+        PerSection = Section,
+        NoteLevel = Voice,
+        BarLevel = Bar,
+        NoUndoStateCreateOrAdd = NotUndoable,
+        NonAOIPostmodification = Bar,
+        _0_DontCreateUndoUnit = Bar,
+        L0 = Bar,
+        ExecuteRedoLevel_Level1 = NotUndoable,
+        ManualUndo_NothingToDo = NotUndoable,
+        LocalProgress_End_IfPrevNotEqualNowItem = NotUndoable,
+        DoNotAddToUndo = NotUndoable,
+        DoNothing = NotUndoable,
+        Musician_CreationOrDeletionOrInterpolation = Musician,
+        TopLevel_WholeDocument = Document,
+        SelectionChange = NotUndoable,
+        IndupSafeAction = Document,
+        DeRegister = NotUndoable,
+        PerSong = Document,
+        MusicianLevel = Musician,
+        LocationDoc_Doc = Musician,
+        ResultOfAlternativeSmallerActions = Bar,
+        no = NotUndoable,
+        GlobalList = Bar,
+        GlobalSettings = Musician,
+        TIEDACCIDENTALDURETC = Document,
+        High = Bar,
+        c_03_Diff_Doc_Diff_Bar_Contents = Bar,
+        EverythingSectionLevel = Section,
+        EverythingDocLevel = Document,
+        nil = Bar
     }
 
     public enum UpdateType
     {
         AllDependents,
         NoneRelated,
-        AllButAutoAlignAOIs
+        AllButAutoAlignAOIs,
+        PartialRebeam,
+        ActionFinished,
+        External_Begin_End,
+        Internal,
+        ToHost_ForceMoveChildren,
+        ToHost,
+        UserAlterViewableData_NoFlowChange,
+        All_MutuallyDependant_Only,
+        UserMeasured,
+        File_IO,
+        Visual,
+        Partial,
+        ConstantOverXAxis,
+        ExitCommit,
+        CleanupBITX_Suppress,
+        MarkSymbolXYAbsBITX_Suppress,
+        Stealth,
+        WhileDrag,
+        Final,
+        // Other spellings of members above; each takes that member's value.
+        NoDependants = NoneRelated,
+        All = AllDependents,
+        None = NoneRelated,
+        Full = AllDependents
     }
 }

@@ -1,7 +1,8 @@
 using System.Collections.Generic;
 using System.Linq;
 using System;
-using ST.SydeRio;
+using DRWPF.SydeRio;
+using ST.DRShared;
 
 namespace DRWPF.SydeRio
 {
@@ -12,13 +13,42 @@ namespace DRWPF.SydeRio
         //this is not guaranteed to remain effective in future compilations.
         public static T[] GetEnumValues<T>() where T : struct, IConvertible
         {
-            return Enum.GetValues(typeof(T)).Cast<T>().ToArray<T>();
+            return Enum.GetValues(typeof(T)).Cast<T>().Distinct().ToArray<T>();
         }
 
         public static string[] GetEnumStrings<T>()
         {
             var fieldInfo = typeof(T).GetFields(System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public);
             return (from field in fieldInfo where field.IsLiteral select field.Name).ToArray();
+        }
+
+        private static readonly Dictionary<Enum, string> declaredNames = new Dictionary<Enum, string>();
+
+        /// <summary>
+        /// The first name declared for the value. Where an enum gives a value other spellings as
+        /// well, ToString may return any of them, so keys and state names are built from this one.
+        /// A value with no name of its own (a combination of flags) gives ToString's text.
+        /// </summary>
+        public static string ToDeclaredName(this Enum e)
+        {
+            lock (declaredNames)
+            {
+                string name;
+                if (!declaredNames.TryGetValue(e, out name))
+                {
+                    name = e.ToString();
+                    foreach (var field in e.GetType().GetFields(System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public))
+                    {
+                        if (e.Equals(field.GetValue(null)))
+                        {
+                            name = field.Name;
+                            break;
+                        }
+                    }
+                    declaredNames.Add(e, name);
+                }
+                return name;
+            }
         }
 
         /// <summary>
@@ -116,7 +146,7 @@ namespace DRWPF.SydeRio
         /// triangle) and anything else take defDur instead. The dot then multiplies the result by
         /// 1.5, for example a dotted Rest4 gives 1.5 and a dotted o_2 gives 3.
         /// </summary>
-        public static float Symbol2Duration_NoteOrRestOnly(Symbol symb, float defDur, bool dotted)
+        public static float Symbol2Duration_NoteOrRestOnly(this Symbol symb, float defDur, bool dotted)
         {
             float dur;
             switch (symb)
@@ -166,7 +196,7 @@ namespace DRWPF.SydeRio
         /// Covers every Symbol this method knows. A new Symbol value throws until a case is added
         /// for it here, and the same applies in IsRest.
         /// </summary>
-        public static bool ShouldHaveAStalk(Symbol symbol)
+        public static bool ShouldHaveAStalk(this Symbol symbol)
         {
             bool result = true;
             switch (symbol)
@@ -221,7 +251,7 @@ namespace DRWPF.SydeRio
         /// Whole notes keep a stalk (ShouldHaveAStalk returns true for them) but it is drawn
         /// hidden. That keeps stalk-based layout the same for every note.
         /// </summary>
-        public static bool StalkShouldBeInvisible(Symbol symbol)
+        public static bool StalkShouldBeInvisible(this Symbol symbol)
         {
             return symbol.IsWholeNote();
         }
@@ -720,7 +750,7 @@ namespace DRWPF.SydeRio
                 || m.IsAccidental() || ToMarkClass(MarkType.CrossStick) == markClass);
         }
 
-        public static bool MarkTypeMustBelongToSelectedMusObj(MarkType marktype)
+        public static bool MarkTypeMustBelongToSelectedMusObj(this MarkType marktype)
         {
             var markTypeClass = marktype.ToMarkClass();
 
@@ -1259,11 +1289,13 @@ namespace DRWPF.SydeRio
         public static List<MarkType> GetMarkTypesBarlineTypes()
         {
             List<MarkType> result = new List<MarkType>();
-            foreach (MarkType mt1 in Enum.GetValues(typeof(MarkType)).Cast<MarkType>())
+            foreach (string name in Enum.GetNames(typeof(MarkType)))
             {
                 // Found by enum name prefix, so a new barline type has to keep the Barline_ prefix
-                // or it will be missed.
-                if (mt1.ToString().StartsWith("barline", StringComparison.OrdinalIgnoreCase))
+                // or it will be missed. Names rather than values are read, because a value with
+                // other spellings may print as any of them; each value is listed once.
+                MarkType mt1 = (MarkType)Enum.Parse(typeof(MarkType), name);
+                if (name.StartsWith("barline", StringComparison.OrdinalIgnoreCase) && !result.Contains(mt1))
                 {
                     result.Add(mt1);
                 }
@@ -1274,7 +1306,7 @@ namespace DRWPF.SydeRio
 
         public static MarkType[] GetMarkTypesClefTypes()
         {
-            return Enum.GetValues(typeof(MarkType)).Cast<MarkType>().Where(a => a.IsClef()).ToArray();
+            return Enum.GetValues(typeof(MarkType)).Cast<MarkType>().Distinct().Where(a => a.IsClef()).ToArray();
         }
 
         /// <summary>
@@ -1394,7 +1426,7 @@ namespace DRWPF.SydeRio
 
                 // Any unlisted type shows its raw enum name.
                 default:
-                    return mt.ToString();
+                    return mt.ToDeclaredName();
             }
         }
 
@@ -1412,7 +1444,7 @@ namespace DRWPF.SydeRio
         /// </summary>
         public static string ToHumanReadableString(this Pitch p)
         {
-            var simplePitch = p.Pitch2SimplePitch();
+            var simplePitch = PitchMethods_Base.Pitch2SimplePitch(p);
             string simplePitchStr;
             // These two pitches are set directly instead of going through the generic spacing and
             // capitalisation steps below.
