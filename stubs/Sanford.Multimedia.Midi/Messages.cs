@@ -9,6 +9,9 @@ namespace Sanford.Multimedia.Midi
     {
         /// <summary>Writes the message as it stands in a MIDI file, without its delta time.</summary>
         internal abstract void Write(Stream s);
+
+        /// <summary>Orders messages at the same moment: note-offs (50) before the rest (100), note-ons (200) last.</summary>
+        public virtual short SubSortOrder => 100;
     }
 
     public enum ChannelCommand
@@ -44,6 +47,8 @@ namespace Sanford.Multimedia.Midi
 
         /// <summary>A note-on with velocity 0 also ends a note.</summary>
         public bool CommandIsNoteOff => Command == ChannelCommand.NoteOff || (Command == ChannelCommand.NoteOn && Data2 == 0);
+
+        public override short SubSortOrder => CommandIsNoteOff ? (short)50 : Command == ChannelCommand.NoteOn ? (short)200 : (short)100;
 
         public override int Message => ((int)Command | MidiChannel) | (Data1 << 8) | (Data2 << 16);
 

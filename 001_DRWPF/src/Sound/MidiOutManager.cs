@@ -22,7 +22,7 @@ namespace DRWPF.Sound
     {
         private const bool TimerCallsBackToUIThread = false;
 
-        private readonly IErrorLogger errorLogger = RegisteredManagers.GetErrorLogger();
+        private readonly IErrorLogger errorLogger = DRWPF.HighLevel.RegisteredManagers.GetErrorLogger();
 
         private JavaLoadedStatus deviceStat;
         private HighResTimer timer;
@@ -64,7 +64,7 @@ namespace DRWPF.Sound
                 }
                 catch (Exception ex)
                 {
-                    errorLogger.LogError_NonFatal(ex);
+                    errorLogger.LogError_NonFatal(ex, false);
                 }
             }
         }
@@ -196,7 +196,7 @@ namespace DRWPF.Sound
                     //alter device listing
                     deviceStat |= addToStatus;
 
-                    errorLogger.LogError_NonFatal_Async(ex, sendError, msg: msg);
+                    errorLogger.LogError_NonFatal_Async(ex, sendError, msgOverrideOrNull: msg);
 
                     if (IsPlaying)
                     {
@@ -209,12 +209,12 @@ namespace DRWPF.Sound
                     {//display msg
                         if (MainControl.mc == null)
                         {
-                            Action a = new Action(() => ChildWindowHelper.ShowMessageWindow(msg: msg));
+                            Action a = new Action(() => ChildWindowHelper.ShowMessageWindow("MIDI", msg));
                             BeginInvoke(a);
                         }
                         else
                         {
-                            ChildWindowHelper.ShowMessageWindow(msg: msg);
+                            ChildWindowHelper.ShowMessageWindow("MIDI", msg);
                         }
                     }
                 }
@@ -326,7 +326,7 @@ namespace DRWPF.Sound
                 //notify user
                 if (notifyuserOfResult)
                 {
-                    var aTestStopMeDebugging = new MessageWindow(msg: resultMsg);
+                    var aTestStopMeDebugging = new MessageWindow("MIDI", resultMsg);
                     ChildWindowHelper.Show(aTestStopMeDebugging, "RefreshDevices");
                 }
             }
@@ -361,7 +361,7 @@ namespace DRWPF.Sound
                     testStopHereDebugging = false;
                     if (!initialSetup)
                     {
-                        msg = new MessageWindow(msg: "Could not connect to MIDI device.\nPlease select another device to enable playback");
+                        msg = new MessageWindow("MIDI", "Could not connect to MIDI device.\nPlease select another device to enable playback");
                     }
                 }
                 else if (checkIsConnected && !deviceStat.HasFlag(JavaLoadedStatus.ConnectionGood))
@@ -377,7 +377,7 @@ namespace DRWPF.Sound
                     testStopHereDebugging = false;
                     if (!initialSetup)
                     {
-                        msg = new MessageWindow(msg: "MIDI device is disconnected or malfunctioning.\nRefresh devices and try again");
+                        msg = new MessageWindow("MIDI", "MIDI device is disconnected or malfunctioning.\nRefresh devices and try again");
                     }
                 }
                 else 
@@ -504,7 +504,7 @@ namespace DRWPF.Sound
                 catch (Exception ex)
                 {
                     Stop(true);
-                    errorLogger.LogError_NonFatal(ex);
+                    errorLogger.LogError_NonFatal(ex, false);
                 }
             }
         }
@@ -774,7 +774,7 @@ namespace DRWPF.Sound
                 }
                 catch (Exception ex)
                 {
-                    errorLogger.LogError_NonFatal(ex);
+                    errorLogger.LogError_NonFatal(ex, false);
                 }
                 finally
                 {
@@ -921,7 +921,7 @@ namespace DRWPF.Sound
                     if (i > 100)
                     {//too frustrated, too tired 
                         Stop(true);
-                        errorLogger.LogError_NonFatal(null, false, false, msg: "waiting on Bg thread exceeded max duration to wait");
+                        errorLogger.LogError_NonFatal(null, false, false, msgOverrideOrNull: "waiting on Bg thread exceeded max duration to wait");
                         break;
                     }
 
