@@ -201,7 +201,8 @@ namespace DRWPF.Sound
             }
 
             Notehead nh = m as Notehead;
-            if (nh == null || nh.GetTiedTo(Strictness.Ignore).Any(a => a.IsBefore(nh)))
+            // A note tied from an earlier note of this track sounds as part of that note.
+            if (nh == null || nh.GetTiedTo(Strictness.Ignore).Any(a => a.IsBefore(nh) && notes.FindIndex(0, index, n => n.M == a) >= 0))
             {
                 return -1;
             }
@@ -641,7 +642,7 @@ namespace DRWPF.Sound
 
         private static bool HoldsVolta(Bar b)
         {
-            return b.MyMarks.Marks.Any(a => SymbolAndEnumMethods.MarkTypesAreRelated(a.Marktype, MarkType.Volta))
+            return b.MyMarks.Marks.Any(a => a.Marktype == MarkType.Volta_Standard || a.Marktype == MarkType.Volta_OpenEnded)
                 || b.MyMarks.TextMarks.Any(a => a.TMType == TextMarkType.VoltaBracket);
         }
 
