@@ -38,6 +38,8 @@ namespace DRWPF.Sound
         private List<float> barStarts;
         /// <summary>Added to the positions above to give those of the current pass.</summary>
         private float passOffset;
+        /// <summary>Where the current pass starts: the start position, or a loop's first bar.</summary>
+        private float passStart;
         private float endOfBarBeingWritten;
 
         /// <summary>
@@ -85,6 +87,7 @@ namespace DRWPF.Sound
             marks = marks.OrderBy(a => a.BeatsSincePlaybackStart).ToList();
 
             passOffset = -startFrom_sinceStartOfTrack;
+            passStart = 0;
         }
 
         /// <summary>
@@ -96,10 +99,12 @@ namespace DRWPF.Sound
             if (fromStartOfFirstBar)
             {
                 passOffset = 0;
+                passStart = 1;
                 return 0;
             }
 
             passOffset = -startFrom_sinceStartOfTrack;
+            passStart = 0;
             int i = notes.FindIndex(a => a.BeatsSincePlaybackStart.BeatLargerThanOrEqual(startFrom_sinceStartOfTrack));
             return i < 0 ? notes.Count : i;
         }
@@ -342,11 +347,11 @@ namespace DRWPF.Sound
         }
 
         /// <summary>
-        /// The voice's volume (from its settings), written at the start when incStart.
+        /// The voice's volume (from its settings), written at the start of the pass when incStart.
         /// </summary>
         internal void WriteVolume(TimeSpan time, float from, float to, Action<TimeSpan, float, ChannelMessage> write, bool multipleMsgsPerVolchange, bool writeTimingAsTrackTicks, bool incStart)
         {
-            if (incStart)
+            if (incStart && from.BeatSmallerThanOrEqual(passStart))
             {
                 write(time, from, new ChannelMessage(ChannelCommand.Controller, Channel, Controller_Volume, V.settings.Volume_MidiRange, true));
             }
