@@ -48,6 +48,26 @@ namespace Publisher.ControlLibrary {
         }
         
         /// <summary>
+        ///   Looks up a localized resource of type System.Byte[].
+        /// </summary>
+        internal static byte[] grab {
+            get {
+                object obj = ResourceManager.GetObject("grab", resourceCulture);
+                return ((byte[])(obj));
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized resource of type System.Byte[].
+        /// </summary>
+        internal static byte[] grabbing {
+            get {
+                object obj = ResourceManager.GetObject("grabbing", resourceCulture);
+                return ((byte[])(obj));
+            }
+        }
+        
+        /// <summary>
         ///   Looks up a localized string similar to Image can&apos;t be displayed.
         /// </summary>
         internal static string ControlImageInfo {
