@@ -16,7 +16,7 @@ namespace DRWPF.ControlLibrary
     using DRWPF.Sound;
     using ControlLibrary;
     using RoutedEventArgsCustom = RoutedEventArgsCustom<IBubbleGetParent, ActionRequest>;
-    public partial class MainControl : Panel, ICustomRoutedEventBubbler<RoutedEventArgsCustom>, IBubbleGetParent, IDocumentComponentSurrogate, ISafeActionObject
+    public partial class MainControl : Panel, ICustomRoutedEventBubbler<RoutedEventArgsCustom<IBubbleGetParent, ActionRequest>>, IBubbleGetParent, IDocumentComponentSurrogate, ISafeActionObject
     {
         private const double scrollBarThickness = 20;
 

@@ -334,7 +334,7 @@ namespace DRWPF.ControlLibrary
         {
             if (!suppressAllTupletFromMusObjMethods)
             {
-                button_bisectTuplet.IsEnabled = Item2modify_Notes.Any(a => BarVisualRep.Legal2BisectTuplet(a.Item2));
+                button_bisectTuplet.IsEnabled = item2modify_Notes.Any(a => BarVisualRep.Legal2BisectTuplet(a.Item2));
             }
         }
 

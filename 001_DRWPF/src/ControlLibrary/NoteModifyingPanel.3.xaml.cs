@@ -27,7 +27,7 @@ namespace DRWPF.ControlLibrary
             editBar.Items.Add(MakeButton("Cut", Button_Toolstrip_Cut_Click));
             editBar.Items.Add(MakeButton("Copy", Button_Toolstrip_Copy_Click));
             editBar.Items.Add(MakeButton("Paste", Button_Toolstrip_Paste_Click));
-            editBar.Items.Add(MakeButton("Delete", button_delete_Click));
+            editBar.Items.Add(button_delete = MakeButton("Delete", button_delete_Click));
             LayoutRoot.ToolBars.Add(editBar);
 
             ToolBar viewBar = new ToolBar();
@@ -39,22 +39,24 @@ namespace DRWPF.ControlLibrary
             LayoutRoot.ToolBars.Add(viewBar);
 
             ToolBar noteBar = new ToolBar();
-            noteBar.Items.Add(MakeCheckToggle("Force Split", checkBox_forceSplit_CheckChanged));
+            noteBar.Items.Add(checkBox_forceSplit = MakeCheckToggle("Force Split", checkBox_forceSplit_CheckChanged));
             noteBar.Items.Add(MakeCheckToggle("Force Beam", checkBox_forceBeam_CheckChanged));
-            noteBar.Items.Add(MakeButton("Bisect Tuplet", BisectTuplet2MusObj));
-            noteBar.Items.Add(MakeCheckToggle("Stem", checkBox_Stem_CheckedChanged));
-            noteBar.Items.Add(MakeButton("Move Up", ButtonMoveUp_Click));
-            noteBar.Items.Add(MakeButton("Move Down", ButtonMoveDown_Click));
+            noteBar.Items.Add(button_bisectTuplet = MakeButton("Bisect Tuplet", BisectTuplet2MusObj));
+            noteBar.Items.Add(checkBox_Stem = MakeCheckToggle("Stem", checkBox_Stem_CheckedChanged));
+            noteBar.Items.Add(ButtonMoveUp = MakeButton("Move Up", ButtonMoveUp_Click));
+            noteBar.Items.Add(ButtonMoveDown = MakeButton("Move Down", ButtonMoveDown_Click));
             LayoutRoot.ToolBars.Add(noteBar);
 
             ToolBar markBar = new ToolBar();
             ComboBox comboBox1 = new ComboBox();
+            comboBox_Symbol = comboBox1;
             comboBox1.SelectionChanged += new SelectionChangedEventHandler(comboBox1_SelectionChanged);
             markBar.Items.Add(comboBox1);
             ComboBox comboBox_Roll = new ComboBox();
+            this.comboBox_Roll = comboBox_Roll;
             comboBox_Roll.SelectionChanged += new SelectionChangedEventHandler(comboBox_Roll_SelectionChanged);
             markBar.Items.Add(comboBox_Roll);
-            markBar.Items.Add(MakeButton("Add Grace", button_AddGrace_Click));
+            markBar.Items.Add(button_AddGrace = MakeButton("Add Grace", button_AddGrace_Click));
             LayoutRoot.ToolBars.Add(markBar);
 
             ToolBar staveBar = new ToolBar();

@@ -20,7 +20,7 @@ namespace DRWPF.ControlLibrary
             InitializeComponent();
         }
 
-        protected override void OnVisualParentChanged(DependencyObject oldParent)
+        protected new void OnVisualParentChanged(DependencyObject oldParent)
         {
             base.OnVisualParentChanged(oldParent);
         }

@@ -36,5 +36,19 @@ namespace DRWPF.ControlLibrary
         public void EnsureDefocusAction()
         {
         }
+
+        /// <summary>
+        /// Moves keyboard focus into the wrapped control, the first child that takes it.
+        /// </summary>
+        public void ForceFocus()
+        {
+            foreach (UIElement child in Children)
+            {
+                if (child.Focus())
+                {
+                    return;
+                }
+            }
+        }
     }
 }

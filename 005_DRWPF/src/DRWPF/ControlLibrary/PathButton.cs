@@ -28,7 +28,7 @@ namespace DRWPF.ControlLibrary
     //        Stretch="Uniform"
     //        Fill="#FFF9F9F9"/>
 
-    public static class PathButton // had to make it static to use the weird XAML syntax with the dots because the parameter always has to be a UIelement
+    public static partial class PathButton // had to make it static to use the weird XAML syntax with the dots because the parameter always has to be a UIelement
     {
         // For classes that do basic path buttons
         //
