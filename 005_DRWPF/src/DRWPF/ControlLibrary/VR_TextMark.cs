@@ -412,28 +412,5 @@ namespace DRWPF.ControlLibrary
 
             return keepSpacers;
         }
-
-        #region text edit mode
-        /// <summary>
-        /// The mode manager has put this mark into text editing: its text box takes clicks and
-        /// keys.
-        /// </summary>
-        public void StartTextEditMode_CallFromModeManagerOnly()
-        {
-            ControlGeneric?.NotifyTextEditModeStarted();
-        }
-
-        /// <summary>
-        /// Text editing has ended: the text box's text is kept and the box is covered again.
-        /// </summary>
-        public void NotifyTextEditModeCompleted()
-        {
-            if (ControlGeneric != null)
-            {
-                NotifyTextChanged();
-                ControlGeneric.NotifyTextEditModeEnded();
-            }
-        }
-        #endregion
     }
 }
