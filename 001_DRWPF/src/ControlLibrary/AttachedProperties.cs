@@ -96,7 +96,7 @@ namespace DRWPF.ControlLibrary
 			d.SetValue(SafeActionTypeProperty, safetype);
 			try
 			{
-				if (d as MenuItem != null)
+				if (d as System.Windows.Controls.MenuItem != null)
 				{
 					// Default removes the icon. Any other value looks up a path whose key is the
 					// enum name, for example "Warning" for a value named Warning. The geometry is
@@ -107,7 +107,7 @@ namespace DRWPF.ControlLibrary
 						{
 							Data = PAC_Base.GetPathByKey(safetype.ToString()).Clone()
 						};
-					(d as MenuItem).Icon = iconpath;
+					(d as System.Windows.Controls.MenuItem).Icon = iconpath;
 				}
 			}
 			catch(Exception ex)
@@ -203,12 +203,12 @@ namespace DRWPF.ControlLibrary
 				// WPF does not show tooltips on disabled elements by default, so without this the
 				// notice would never appear.
 				fe.SetValue(ToolTipService.ShowOnDisabledProperty, true);
-				var mi = (d as MenuItem);
+				var mi = (d as System.Windows.Controls.MenuItem);
 				if (mi != null)
 				{
 					// This takes the shortcut column of the menu item, so any gesture text already
 					// set is overwritten by "(Pro)".
-					mi.SetValue(MenuItem.InputGestureTextProperty, "(Pro)");
+					mi.SetValue(System.Windows.Controls.MenuItem.InputGestureTextProperty, "(Pro)");
 				}
 			}
 		}

@@ -3,6 +3,7 @@ namespace DRWPF.ControlLibrary
     using System.Linq;
     using System.Windows;
     using DRWPF.SydeRio;
+    using DRWPF.HighLevel;
 
     /// <summary>
     /// The zoom ladder, the editor lookup and the bubbling link to the page that hosts the control.
@@ -24,6 +25,30 @@ namespace DRWPF.ControlLibrary
         public MusicianEditor GetMusoEditor(Musician_Silverlight muso)
         {
             return generator_editors.RealisedItems.FirstOrDefault(a => a.Key == muso).Value;
+        }
+
+        /// <summary>
+        /// Scrolls the music so the bar (by number) is at the left edge of the view. selectBar
+        /// (Go To Bar) also selects that bar in every voice; playback scrolls without selecting.
+        /// </summary>
+        public void ScrollToBar(int barNumber, bool selectBar)
+        {
+            Voice[] voices = Session.SessionCurrent.LoadedSection.GetAllVoices().ToArray();
+            sb_Horiz.Value = voices[0].VR_Display.LeftPositions_LastCalculated.ElementAt(barNumber);
+            if (selectBar)
+                ModeManager.SetSelected_Bar(voices.Select(a => a.VR_Display.GetItemsAsBar().ElementAt(barNumber).VR));
+        }
+
+        private bool StartBarPickerMode(BarPickerMode newMode, bool multipleClicksAllowed)
+        {
+            // Without a level given, the mode's end is recorded at the level it falls back on
+            // when none was set.
+            return StartBarPickerMode(newMode, multipleClicksAllowed, UndoLevel.DSississeppi);
+        }
+
+        private bool StartBeatPickerMode(BeatPickerMode bpm)
+        {
+            return StartBeatPickerMode(bpm, false);
         }
 
         /// <summary>

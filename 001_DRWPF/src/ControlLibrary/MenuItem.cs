@@ -59,6 +59,8 @@ namespace DRWPF.ControlLibrary
         const double LeftIconHeightDefault = 22;
         const double LeftIconWidthDefault = 17;
 
+        static ST.HighLevel.IErrorLogger ErrorLogger => DRWPF.HighLevel.RegisteredManagers.GetErrorLogger();
+
         const double LeftCheckboxWidthDefault = 25;
         const double LeftCheckboxHeightDefault = 25;
 

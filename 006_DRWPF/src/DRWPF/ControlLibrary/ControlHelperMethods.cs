@@ -125,11 +125,11 @@ namespace DRWPF.ControlLibrary
 
         }
 
-        public static List<MenuItem> GetAllChildMenuItems(this Menu m)
+        public static List<System.Windows.Controls.MenuItem> GetAllChildMenuItems(this Menu m)
         {
             // Walks nested MenuItem.Items from the Menu. The cast to Menu is reached only for the
             // root, because every deeper node is a MenuItem.
-            var r = m.GetAllDeps<Control>(c => ((c as MenuItem)?.Items ?? ((Menu)c).Items).OfType<MenuItem>()).Cast<MenuItem>().ToList();
+            var r = m.GetAllDeps<Control>(c => ((c as System.Windows.Controls.MenuItem)?.Items ?? ((Menu)c).Items).OfType<System.Windows.Controls.MenuItem>()).Cast<System.Windows.Controls.MenuItem>().ToList();
             return r;
         }
 
