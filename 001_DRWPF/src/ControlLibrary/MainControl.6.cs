@@ -27,7 +27,7 @@ namespace DRWPF.ControlLibrary
             if (!legalBars.Any())
             {
                 ConfirmationWindow w =new ConfirmationWindow((ushort) ProgramText.NoValidBarsToPick);  
-                w.Show("StartBarPickerMode_Range");
+                ChildWindowHelper.Show(w, "StartBarPickerMode_Range");
                 return;}
 
             if (minLegalFragments == null)
@@ -339,7 +339,7 @@ namespace DRWPF.ControlLibrary
             catch (Exception e)
             {
                 EmergencyNotifyOfLayoutIssue();
-                errorLogger?.LogError_NonFatal_Async_Short("Crash in PlaybackMode_setCurrOver_BarCallback", e);
+                errorLogger?.LogError_NonFatal_Async_Short("Crash in PlaybackMode_setCurrOver_BarCallback", e, true);
             }
         }
 

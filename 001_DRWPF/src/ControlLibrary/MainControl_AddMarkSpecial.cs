@@ -491,7 +491,7 @@ namespace DRWPF.ControlLibrary
             // The refresh starts one bar before the volta, clamped at 0, so a volta ending just
             // before it is updated too. For example, bars 5 to 7 refresh from 4 to 7.
             int v1from = barNoL == 0 ? 0 : barNoL - 1;
-            Session.SessionCurrent.LoadedSection.RefreshVoltas(new int[] { v1from, barTo });
+            Session.SessionCurrent.LoadedSection.RefreshVoltas(new int[] { v1from, barTo }, false);
         }
     }
 }

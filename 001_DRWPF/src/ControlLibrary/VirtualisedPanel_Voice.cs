@@ -422,7 +422,7 @@ namespace DRWPF.ControlLibrary
                 var offsetwidth = rightOfLastBar - 1 - leftp;
                 for (sbyte i = 0; i < staffLines.Length; i++)
                 {
-                    var ss = this.VR.Line2YPos(ix);
+                    var ss = this.VR.Line2YPos((sbyte)ix);
                     Rectangle element = this.staffLines[i];
                     // Each line is centred on its y position by subtracting half its measured
                     // height.

@@ -868,10 +868,10 @@ namespace DRWPF.ControlLibrary
 
             
             ErrorLogger.LogError_NonFatal_OBSELETE(
-                ex: ex, 
-                showMessageBox: true, 
-                log2disk: true, 
-                customMessage: sb.ToString()
+                e: ex, 
+                notifyUser: true, 
+                sendTrueSaveFalse: false, 
+                extraInfo: sb.ToString()
 
 
                   );
