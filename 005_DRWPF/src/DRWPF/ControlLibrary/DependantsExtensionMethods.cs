@@ -7,7 +7,7 @@ namespace DRWPF.ControlLibrary
     /// Walks a tree of dependants given by a function from an item to its direct dependants: a
     /// notehead's marks and stems, a menu's items.
     /// </summary>
-    public static class DependantsExtensionMethods
+    public static partial class DependantsExtensionMethods
     {
         /// <summary>
         /// Every dependant below me, breadth first, each once; me itself is not included.
@@ -30,20 +30,6 @@ namespace DRWPF.ControlLibrary
                 }
             }
             return all;
-        }
-
-        /// <summary>
-        /// GetAllDeps for a visual representation, whose dependants are visual representations of
-        /// any kind.
-        /// </summary>
-        public static List<VR_MusObj> GetAllDeps(this VR_MusObj me, Func<VR_MusObj, IEnumerable<VR_MusObj>> getDependants)
-        {
-            return GetAllDeps<VR_MusObj>(me, getDependants);
-        }
-
-        public static void TrickleDown(this VR_MusObj me, Action<VR_MusObj> act, Func<VR_MusObj, IEnumerable<VR_MusObj>> getDependants)
-        {
-            TrickleDown<VR_MusObj>(me, act, getDependants);
         }
 
         /// <summary>
