@@ -5,6 +5,7 @@ using DRWPF.ControlLibrary;
 using DRWPF.HighLevel;
 using DRWPF.Sound;
 using DRWPF.SydeRio;
+using DRWPF.Templates;
 using Microsoft.Win32;
 using ST.Web;
 using MenuItem = DRWPF.ControlLibrary.MenuItem;

@@ -21,6 +21,40 @@ namespace DRWPF.WCF
         /// These ProtoMember numbers identify fields in saved settings files, so changing one stops
         /// existing files from reading that value back.
         /// </summary>
+        /// <summary>
+        /// Protobuf starts from the defaults and fills in what the file holds.
+        /// </summary>
+        public ControlSettingsFile() : this(null)
+        {
+        }
+
+        /// <summary>
+        /// A copy of the given settings, or the defaults (nothing remembered, transitions on, one
+        /// tuplet of guides) when null.
+        /// </summary>
+        public ControlSettingsFile(ControlSettingsFile copyFromOrNull)
+        {
+            DoWithoutAsking_YesNo = new Dictionary<ushort, YesNoWindowResponse>();
+            DoWithoutAsking_Confirm = new Dictionary<ushort, bool>();
+            YesNoMessageBox_OptionalExtraCheckboxDef = new Dictionary<ushort, bool>();
+            SimpleOptions_PRIVATE = new Dictionary<ushort, bool>();
+            ShowGuides = default_performance_alwaysShowAllGuides;
+            performance_useTransitions = default_performance_useTransitions;
+            if (copyFromOrNull != null)
+            {
+                var copy = (ControlSettingsFile)copyFromOrNull.DeepClone();
+                DoWithoutAsking_YesNo = copy.DoWithoutAsking_YesNo;
+                DoWithoutAsking_Confirm = copy.DoWithoutAsking_Confirm;
+                YesNoMessageBox_OptionalExtraCheckboxDef = copy.YesNoMessageBox_OptionalExtraCheckboxDef;
+                SimpleOptions_PRIVATE = copy.SimpleOptions_PRIVATE;
+                _useLowCPUOptions = copy._useLowCPUOptions;
+                ShowGuides = copy.ShowGuides;
+                performance_useTransitions = copy.performance_useTransitions;
+                AllowGuidesOnSameLineAsNoteheads = copy.AllowGuidesOnSameLineAsNoteheads;
+                Ser_Midi_MiddleC = copy.Ser_Midi_MiddleC;
+            }
+        }
+
         [ProtoMember(1)]
         public Dictionary<ushort, YesNoWindowResponse> DoWithoutAsking_YesNo;
         [ProtoMember(2)]
