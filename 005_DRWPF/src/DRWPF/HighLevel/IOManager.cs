@@ -67,8 +67,7 @@ namespace DRWPF.HighLevel {
         #region IApplicationIdentity
 
         public Guid GetApplicationID() {
-            // This always throws, so callers must not rely on an application ID from here.
-            throw new NotSupportedException();
+            return RegisteredManagers.instance.GetManager<IPublisherBridge>().GetApplicationID();
         }
 
         
