@@ -49,23 +49,6 @@ public interface IRecyclable<TContents>
 }
 
 /// <summary>
-/// Thin wrappers so that callers use Attach and Detach instead of the override methods (ported
-/// from the 005 copy of IRecyclable, which is left out).
-/// </summary>
-public static class IRecyclable_ExtensionMethods
-{
-	public static void Attach<TContents>(this IRecyclable<TContents> me, TContents content)
-	{
-		me.Attach_Override(content);
-	}
-
-	public static void Detach<TContents>(this IRecyclable<TContents> me)
-	{
-		me.Detach_Override();
-	}
-}
-
-/// <summary>
 /// NotifyPersistsAfterDocumentCleared says whether the notifiee stays registered after the document
 /// is cleared.
 /// </summary>
