@@ -17,7 +17,7 @@ namespace DRWPF.ControlLibrary
     using ControlLibrary;
     using RoutedEventArgsCustom = RoutedEventArgsCustom<IBubbleGetParent, ActionRequest>;
     using RegisteredManagers = DRWPF.HighLevel.RegisteredManagers;
-    public partial class MainControl : Panel, ICustomRoutedEventBubbler<RoutedEventArgsCustom>, IBubbleGetParent, IDocumentComponentSurrogate, ISafeActionObject
+    public partial class MainControl : Panel, ICustomRoutedEventBubbler<RoutedEventArgsCustom<IBubbleGetParent, ActionRequest>>, IBubbleGetParent, IDocumentComponentSurrogate, ISafeActionObject
     {
         private const double scrollBarThickness = 20;
 
