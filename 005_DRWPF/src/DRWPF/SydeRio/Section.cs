@@ -1754,6 +1754,14 @@ namespace DRWPF.SydeRio
 			CalcBracketWidth_Sub(1, out offsetCurlyBy, out sqWidth);
 
 		}
+
+		/// <summary>
+		/// The width the brackets take at this zoom, and how far the curly brace sits right of them.
+		/// </summary>
+		public double CalcBracketWidth(double zoom, out double offsetCurlyBy)
+		{
+			return CalcBracketWidth_Sub(zoom, out offsetCurlyBy, out double sqWidth);
+		}
 		private double CalcBracketWidth_Sub(double zoom, out double offsetCurlyBy, out double sqWidth)
 		{
 			bool sqExist, curlyExist, pianoExist, overlap;
