@@ -73,7 +73,7 @@ namespace DRWPF.ControlLibrary
                 // Clears the shared mouse-over only when it points at this bar, so another bar's
                 // hover is left alone.
                 if (b != null) if (BarVisualRep.HasMouseOver != null) if (BarVisualRep.HasMouseOver.Item1 == b)
-                            BarVisualRep.SetMouseOver(null);
+                            BarVisualRep.SetMouseOver(null, 0f);
                 beatPickerForGuidesIsOn = false;
             }
         }
