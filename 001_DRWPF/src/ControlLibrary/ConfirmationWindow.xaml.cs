@@ -30,10 +30,17 @@ namespace DRWPF.ControlLibrary
 		}
 
 		public ConfirmationWindow(ushort msgID)
+			: this(Messages.MessageDetails_Confirmation[msgID])
+		{
+			this.msgID = msgID;
+		}
+
+		/// <summary>
+		/// Shows the given details (a changed copy of a Messages entry); the caller sets msgID.
+		/// </summary>
+		public ConfirmationWindow(MessageBoxDetail_Confirm details)
 		{
 			InitializeComponent();
-			this.msgID = msgID;
-			MessageBoxDetail_Confirm details = Messages.MessageDetails_Confirmation[msgID];
 			Title = details.Title ?? "";
 			ContentPres.Content = details.Content;
 			if (details.OK_Content != null)

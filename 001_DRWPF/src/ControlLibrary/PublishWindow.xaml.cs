@@ -16,11 +16,12 @@ using Xceed.Wpf.Toolkit.Primitives;
 
 namespace DRWPF.ControlLibrary
 {
-	public partial class PublishWindow : ChildWindow
+	public partial class PublishWindow : ChildWindow, ISafeActionObject
 	{
         Settings_Publish sp;
         List<PublishWindow_SectionItem> sectionItems;
         public bool templateFieldsTitleAdded = false;
+        public SafeActionList HeldInList { get; set; }
 
 		public PublishWindow()
 		{

@@ -107,13 +107,13 @@ namespace Publisher
         /// </summary>
         protected override System.Windows.Size ArrangeOverride(System.Windows.Size finalSize)
         {
-            double top = 0;
+            double subRowTop = 0;
             foreach (SubRowControl src in subRowPanels)
             {
-                src.Arrange(new Rect(MusicRepresentation.MarginL, top, src.DesiredSize.Width, src.DesiredSize.Height));
+                src.Arrange(new Rect(MusicRepresentation.MarginL, subRowTop, src.DesiredSize.Width, src.DesiredSize.Height));
                 // ActualHeight only holds the arranged height after Arrange, so the next stave
                 // starts below this one plus the gap.
-                top += src.ActualHeight + MusicRepresentation.distanceBetweenSubRows;
+                subRowTop += src.ActualHeight + MusicRepresentation.distanceBetweenSubRows;
             }
             Arrange_Barlines();
             if (brackets.Any())
