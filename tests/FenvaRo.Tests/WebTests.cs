@@ -74,6 +74,7 @@ namespace FenvaRo.Tests
 
             Assert.Equal(new[] { "# News\nTwice, any day", "Once a week", "# News\nTwice, any day" }, windows.Shown.ConvertAll(m => m.text.Replace(Environment.NewLine, "\n")));
             Assert.Equal(3, log.Short.FindAll(s => s.Contains("pritezo.example")).Count);
+            Directory.Delete(Path.GetDirectoryName(records), true);
         }
 
         [Fact]
@@ -138,16 +139,13 @@ namespace FenvaRo.Tests
         class FakeWindows : IChildWindowManager
         {
             public readonly List<ApplicationMessage> Shown = new List<ApplicationMessage>();
-            public readonly List<ushort> Asked = new List<ushort>();
-            public readonly List<string> Told = new List<string>();
-            public YesNoWindowResponse Answer = YesNoWindowResponse.No;
 
             public Task ShowMessageFromServerAsync(ApplicationMessage msg, string id) { Shown.Add(msg); return Task.CompletedTask; }
-            public Task<YesNoWindowResponse> ShowYesNoWindowAsync(ushort messageID, string id) { Asked.Add(messageID); return Task.FromResult(Answer); }
-            public Task ShowMessageWindowAsync(string title, string content, string id) { Told.Add(content); return Task.CompletedTask; }
-            public Task ShowMessageWindowAsync(string title, string content, string url, string linkText, string id) => ShowMessageWindowAsync(title, content, id);
-            public void ShowMessageWindow(string title, string content) => Told.Add(content);
-            public void ShowMessageWindow(string title, string content, Action onClose) => Told.Add(content);
+            public Task<YesNoWindowResponse> ShowYesNoWindowAsync(ushort messageID, string id) => throw new NotSupportedException();
+            public Task ShowMessageWindowAsync(string title, string content, string id) => throw new NotSupportedException();
+            public Task ShowMessageWindowAsync(string title, string content, string url, string linkText, string id) => throw new NotSupportedException();
+            public void ShowMessageWindow(string title, string content) => throw new NotSupportedException();
+            public void ShowMessageWindow(string title, string content, Action onClose) => throw new NotSupportedException();
         }
 
         class FakeUpdates : IUpdateManager
@@ -167,15 +165,14 @@ namespace FenvaRo.Tests
         class FakeSettings : IAppSettingsManager
         {
             public DateTime LastChecked;
-            public int Notifications;
             public Task<DateTime> GetUpdateLastChecked() => Task.FromResult(LastChecked);
             public Task SetUpdateLastChecked(DateTime d) { LastChecked = d; return Task.CompletedTask; }
-            public Task<int> GetNumberOfUpdateNotifications() => Task.FromResult(Notifications);
-            public Task SetNumberOfUpdateNotifications_ASync(int n) { Notifications = n; return Task.CompletedTask; }
-            public Task IncrementNumberOfUpdateNotifications_ASync() { Notifications++; return Task.CompletedTask; }
-            public Task<bool> GetRecentlyUpdatedOrInstalled() => Task.FromResult(false);
-            public Task<Version> GetLastKnownVersion() => Task.FromResult(Running);
-            public Task UpdateLastKnownVersion_ASync() => Task.CompletedTask;
+            public Task<int> GetNumberOfUpdateNotifications() => throw new NotSupportedException();
+            public Task SetNumberOfUpdateNotifications_ASync(int n) => throw new NotSupportedException();
+            public Task IncrementNumberOfUpdateNotifications_ASync() => throw new NotSupportedException();
+            public Task<bool> GetRecentlyUpdatedOrInstalled() => throw new NotSupportedException();
+            public Task<Version> GetLastKnownVersion() => throw new NotSupportedException();
+            public Task UpdateLastKnownVersion_ASync() => throw new NotSupportedException();
         }
 
         class FakeLogger : IErrorLogger
