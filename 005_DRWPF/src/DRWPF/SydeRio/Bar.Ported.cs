@@ -89,7 +89,7 @@ namespace DRWPF.SydeRio
                 }
                 foreach (var tt in newTups)
                 {
-                    SetStemDirs(tt);
+                    NotifyStemDirChanged(tt);
                 }
             }
             return newTups;
@@ -111,7 +111,7 @@ namespace DRWPF.SydeRio
             }
             foreach (var tt in newTups)
             {
-                SetStemDirs(tt);
+                NotifyStemDirChanged(tt);
             }
         }
 
@@ -293,7 +293,7 @@ namespace DRWPF.SydeRio
             {
                 // The search resumes at c, so marks before firstKey are skipped. If the first
                 // search found nothing, c is -1 here.
-                c = MyMarks.Marks.IndexOf(a => a is KeySignature || SymbolAndEnumMethods.IsClef(a.Marktype), c);
+                c = GenMethods.IndexOf(MyMarks.Marks, a => a is KeySignature || SymbolAndEnumMethods.IsClef(a.Marktype), c);
                 if (c <= -1) break;
                 var m = MyMarks.Marks[c];
                 interestingBeats.Add(m.beat);
@@ -318,7 +318,7 @@ namespace DRWPF.SydeRio
         /// to keep existing durations are appended to notesCreatedToRetainDurs, and the list of new
         /// notes is returned.
         /// </summary>
-        internal static List<Notehead> GenerateNotes(Bar startBar, float startAt, float totalDuration_Tup, sbyte line, DurationLengthType minNoteDur_Std, DurationLengthType minNoteDur_Tuplets, ref List<Notehead> notesCreatedToRetainDurs, QuantiseMethod howToDealWithBadDurs = QuantiseMethod.automatic, bool retainExistingNoteDurations = true)
+        internal static List<Notehead> GenerateNotes(Bar startBar, float startAt, float totalDuration_Tup, sbyte line, DurationLengthType minNoteDur_Std, DurationLengthType minNoteDur_Tuplets, ref List<Notehead> notesCreatedToRetainDurs, QuantiseMethod howToDealWithBadDurs = QuantiseMethod.Undefined, bool retainExistingNoteDurations = true)
         {
             //convert generated rests into notes, but retain note heads that existed previously
             Bar curB = startBar;
@@ -388,7 +388,7 @@ namespace DRWPF.SydeRio
                         // The end is forced only when it is not the tuplet end, the last note
                         // would overrun it, and nothing else already sits between the note start
                         // and the target.
-                        if (!GenMethods.BeatEquals(desiredEndOfLastNote, tup.End) && GenMethods.BeatLargerThan(curB.GetBeatDuration(lastNoteAdded.beat, tup, DurationType.realDur, false) + lastNoteAdded.beat, desiredEndOfLastNote) && !curB.NoteOrRestBetween_ExclusiveFrom(lastNoteAdded.beat, desiredEndOfLastNote))
+                        if (!GenMethods.BeatEquals(desiredEndOfLastNote, tup.End) && GenMethods.BeatLargerThan(curB.GetBeatDuration(lastNoteAdded.beat, tup, DurationType.Real, false) + lastNoteAdded.beat, desiredEndOfLastNote) && !curB.NoteOrRestBetween_ExclusiveFrom(lastNoteAdded.beat, desiredEndOfLastNote))
                         {
                             // A rest requested at the target end cuts the last note short there.
                             // The rests between the two beats are then turned into notes below.
@@ -443,7 +443,7 @@ namespace DRWPF.SydeRio
                 }
             }
 
-            Notehead curN = curB.VR.RequestNote_Unsafe(curR.beat, line, sd);
+            Notehead curN = curB.VR.RequestNote_Unsafe(curR.beat, line, sd, curB.VR.DefSymbol);
             if (curN != null)
             {
                 made.Add(curN);

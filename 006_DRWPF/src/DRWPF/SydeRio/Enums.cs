@@ -1134,6 +1134,7 @@ namespace DRWPF.SydeRio
         FrontEnd_ZoomChanged,
         AddMusician,
         BarRefreshEvts,
+        preMultiUpdateOperation,
         // Other spellings of members above; each takes that member's value.
         StemDirection = StemDir,
         AddCoda = Document_AddCoda,
