@@ -246,10 +246,6 @@ namespace DRWPF.SydeRio
         public bool TupletIsAuto(TupletType tt) => tt.Equals(this.TimeSig.ToTupletType(tt.timingStartOn, parentVoice.settings, false), false, true, false);
         private float RealDuration2TupletDuration(float durReal, MusObj m) => TupletType.RealDuration2TupletDuration(durReal, GetTupletAtMusobj(m));
 
-        public bool CheckLegalToChangeTupType(TupletType currTupletType, TupletType newType)
-        {
-            return true;
-        }
         public void ShortenNote(MusObj_NoteType m, float newDurTup)
         {
             var noteEndReal = m.beat + TupletType.TupletDuration2RealDuration(newDurTup, GetTupletAtBeat(m.beat), true);

@@ -475,5 +475,62 @@ namespace DRWPF.SydeRio
             return ChangeTupType_Sub(oldOnBeat, split, beaming, newType, changeMusObjs, out tupletsRemoved);
 
         }
-    }
+    
+        #region CheckLegalToChangeTupType (ported from 001 Bars.cs)
+        public TupletChangeLegality CheckLegalToChangeTupType(TupletType currTupletType, TupletType newType)
+        {
+            //note - tuplet may occupy more than one bar, hence the need to match on the timingsBeat
+            if (GetTupletAtBeat(currTupletType.timingStartOn).Equals(currTupletType, false, true, false))
+            {
+                // The changed tuplet must still end within the bar's last timing break. Otherwise
+                // the accels error result is returned.
+                if (GenMethods.BeatSmallerThanOrEqual(currTupletType.timingStartOn + newType.TotalLengthReal, TimeSig.TimingBreaks.Last()))
+                {
+                    TupletType[] curTTAffected;
+                    // This call passes false for changeMusObjs, so it only works out the tuplets
+                    // the change would produce.
+                    var newTTs = ChangeTupType_Sub(currTupletType, currTupletType.forceSplit, currTupletType.BeamingRequested, newType, false, out curTTAffected);
+                    var legalTimingsInNewtup = newTTs.SelectMany(a => a.GetLegalTimings_Real(false)).ToArray();
+                    float endOfTuplets = newTTs.Last().timingStartOn + newTTs.Last().TotalLengthReal;
+
+                    //check keysigs changes
+                    if (KeySigManager.GetAllKS().Select(a => a.Value.Beat_NotShifted).Where(a => GenMethods.BeatLargerThanOrEqual(a, newType.timingStartOn) && GenMethods.BeatSmallerThanOrEqual(a, endOfTuplets)).Any(beatNotShifted => !legalTimingsInNewtup.Contains(beatNotShifted, Comparers.BeatComparer)))
+                    {
+                        return TupletChangeLegality.timingChangeKeySigErr;
+                    }
+
+                    // With only one stave, marks shared across staves cannot conflict, so the
+                    // checks below are skipped.
+                    if (GetParentSection().Music.Count == 1 && parentVoice.ParentMuso.Music.Count == 1)
+                        return TupletChangeLegality.legal;//highly unlikley edge case, but timing changes will affect all staves if there is only one stave.
+
+                    //check accels/rallys.
+                    var appearInEveryStave = MyMarks.Marks.Where((a) => SymbolAndEnumMethods.ShouldAppearInEveryStave(a.Marktype)).ToArray();
+                    var checkWhole = CheckLegalToChangeTupType_Sub(newTTs, legalTimingsInNewtup, appearInEveryStave);
+
+                    if (checkWhole != TupletChangeLegality.legal) return checkWhole;
+                    var appearInEveryStave_thisMusoOnly = MyMarks.Marks.Where((a) => SymbolAndEnumMethods.ShouldAppearInEveryStave_OfThisMusoOnly(a.Marktype)).ToArray();
+                    return CheckLegalToChangeTupType_Sub(newTTs, legalTimingsInNewtup, appearInEveryStave_thisMusoOnly);
+                }
+            }
+            return TupletChangeLegality.timingChangeAccelsErr;
+        }
+
+        /// <summary>
+        /// The result is illegal if any mark that starts or ends inside a new tuplet would not land
+        /// on one of that tuplet's legal timings.
+        /// </summary>
+        private static TupletChangeLegality CheckLegalToChangeTupType_Sub(List<TupletType> newTTs, float[] legalTimingsInNewtup, Mark[] appearInEveryStave)
+        {
+            var overDurs = appearInEveryStave.Where((a) => newTTs.Any((tt) => tt.TraversesOverBeat(a.Beat_NotShifted, true)));
+            var overDurs2 = appearInEveryStave.Where((a) => newTTs.Any((tt) => tt.TraversesOverBeat(a.beat_to, true)));
+            var allDurBeats = overDurs.Select(a => a.Beat_NotShifted).Distinct(Comparers.BeatComparer);
+            var allDurBeats2 = overDurs2.Select(a => a.beat_to).Distinct(Comparers.BeatComparer);
+            var addRemoveRhythmicTiming = ((allDurBeats.Any(a => !legalTimingsInNewtup.Contains(a, Comparers.BeatComparer)))
+                                            ||
+                                             (allDurBeats2.Any(a => !legalTimingsInNewtup.Contains(a, Comparers.BeatComparer))));
+            return addRemoveRhythmicTiming ? TupletChangeLegality.timingChangeAccelsErr : TupletChangeLegality.legal;
+        }
+        #endregion
+}
 }

@@ -1463,7 +1463,10 @@ namespace DRWPF.SydeRio
         ClefOrKeySigMove = 0b10,
         // Other spellings of members above; each takes that member's value.
         Success = Legal,
-        error_containsClefsEtcAndCouldntRebaseTuplets = ClefOrKeySigMove
+        error_containsClefsEtcAndCouldntRebaseTuplets = ClefOrKeySigMove,
+        legal = Legal,
+        timingChangeKeySigErr = ClefOrKeySigMove,
+        timingChangeAccelsErr = Other
     }
 
     /// <summary>
