@@ -1134,6 +1134,7 @@ namespace DRWPF.SydeRio
         FrontEnd_ZoomChanged,
         AddMusician,
         BarRefreshEvts,
+        preMultiUpdateOperation,
         // Other spellings of members above; each takes that member's value.
         StemDirection = StemDir,
         AddCoda = Document_AddCoda,
@@ -1462,7 +1463,10 @@ namespace DRWPF.SydeRio
         ClefOrKeySigMove = 0b10,
         // Other spellings of members above; each takes that member's value.
         Success = Legal,
-        error_containsClefsEtcAndCouldntRebaseTuplets = ClefOrKeySigMove
+        error_containsClefsEtcAndCouldntRebaseTuplets = ClefOrKeySigMove,
+        legal = Legal,
+        timingChangeKeySigErr = ClefOrKeySigMove,
+        timingChangeAccelsErr = Other
     }
 
     /// <summary>
