@@ -701,7 +701,9 @@ namespace DRWPF.Sound
                 Bar b = v.Bars[barNo];
                 foreach (Mark m in b.MyMarks.Marks.OrderBy(a => a.beat))
                 {
-                    float pos = barStart + m.beat + offset;
+                    // A standalone mark may sit just before its beat so marks of several staves
+                    // don't overlap (BarVisualRep.GenerateStandaloneMark); it acts on the beat.
+                    float pos = barStart + m.beat + (m.IsStandalone_BeatShifted() ? 0.0011000001f : 0) + offset;
                     if (m.Marktype == MarkType.MetronomeMarking)
                     {
                         int? t = GetTempo(m);
