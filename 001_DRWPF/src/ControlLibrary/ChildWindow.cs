@@ -30,7 +30,11 @@ namespace DRWPF.ControlLibrary
 			{
 				dialogResult = value;
 				if (IsOpen)
+				{
+					closingByDialogResult = true;
 					Close();
+					closingByDialogResult = false;
+				}
 			}
 		}
 
@@ -49,6 +53,14 @@ namespace DRWPF.ControlLibrary
 		{
 			get { return null; }
 		}
+
+		/// <summary>
+		/// Stands for the window's close box: while it is disabled, neither the close box nor Escape
+		/// closes the window; only setting DialogResult does.
+		/// </summary>
+		protected Button CloseButton { get; } = new Button();
+
+		private bool closingByDialogResult;
 
 		public ChildWindow()
 		{
@@ -88,7 +100,7 @@ namespace DRWPF.ControlLibrary
 					PressOKButtonAction();
 				}
 			}
-			else if (e.Key == Key.Escape && !e.Handled)
+			else if (e.Key == Key.Escape && !e.Handled && CloseButton.IsEnabled)
 			{
 				e.Handled = true;
 				DialogResult = false;
@@ -98,6 +110,8 @@ namespace DRWPF.ControlLibrary
 		protected override void OnClosing(CancelEventArgs e)
 		{
 			base.OnClosing(e);
+			if (!closingByDialogResult && !CloseButton.IsEnabled)
+				e.Cancel = true;
 			if (!e.Cancel)
 				IsOpen = false;
 		}
