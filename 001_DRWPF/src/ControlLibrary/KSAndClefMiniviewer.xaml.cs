@@ -23,7 +23,7 @@ namespace DRWPF.ControlLibrary
         public void SetKeySig(KeySigType mt)
         {
             sbyte b = Mark.MarkType2Line_Default(MarkType.KEYSIG, AutoArrangeDirection.AutoArrangeDirDefault);
-            KeySignature ks = new KeySignature(scale: 1, t: mt, sessionCurr: Session.SessionCurrent);
+            KeySignature ks = new KeySignature(1, mt, Session.SessionCurrent);
             Session.SessionCurrent.DeregisterUID(ks.UID); //needs to be in a SessionCurrent as it's not encased in a ChordRest
             ks.RefreshLines_Override(MarkType.KEYSIG, b, null);
             this.kSViewer.SetKSType(ks, null, MarkType.KEYSIG, b);

@@ -33,7 +33,7 @@ namespace DRWPF.ControlLibrary {
                 if (_positionOverride != value) {
                     _positionOverride = value;
                     path_Tie.PlaceAboveNotehead = PositionAboveNote;
-                    CalcAOI_Request();
+                    CalcAOI_Request(true);
                 }
             }
         }
@@ -46,7 +46,7 @@ namespace DRWPF.ControlLibrary {
             get => _yOffsetRight;
             set {
                 _yOffsetRight = value;
-                CalcAOI_Request();
+                CalcAOI_Request(true);
             }
         }
 
@@ -92,8 +92,8 @@ namespace DRWPF.ControlLibrary {
                 leftDockY = PositionAboveNote ? parL.VR.AreaOfInfluence.Top : parL.VR.AreaOfInfluence.Bottom;
             } else {
                 var arrangeAgainst = GetArrangeAgainst_Slurs(parL).Select(a => a.VR).ToArray();
-                var arr = new Arranger_Parent(arrangeAgainst);
-                leftDockY = arr.AutoArrangeNoteOrMark_Vertical_singular(this, parL.VR, AddAOI_Group_XRelatives: 0, PositionAboveNote ? AutoArrangeDirection.Up : AutoArrangeDirection.Down);
+                var arr = new Arranger_Parent(arrangeAgainst, new VR_MusObj[0]);
+                leftDockY = arr.AutoArrangeNoteOrMark_Vertical_singular(this, parL.VR, 0, PositionAboveNote ? AutoArrangeDirection.Up : AutoArrangeDirection.Down);
                 if (PositionAboveNote) {
                     // When placed above, the arranger's result is the mark's top, so the group
                     // height is added to reach the docking edge.
@@ -111,11 +111,11 @@ namespace DRWPF.ControlLibrary {
                 rightDockY = GetSession().Line2YPos(0, parR.line, allowMovement: direction * parR.VR.ShiftUpTotal, 1);
             } else {
                 var arrangeAgainst = GetArrangeAgainst_Slurs(parR).Select(a => a.VR).ToArray();
-                var arr = new Arranger_Parent(arrangeAgainst);
+                var arr = new Arranger_Parent(arrangeAgainst, new VR_MusObj[0]);
                 var thingBeingArranged = new RectangleInt((int)Math.Floor(CalcLeft(parL)), AreaOfInfluence.Y, AreaOfInfluence.Width, AreaOfInfluence.Height);
                 // The right end is arranged as a box starting at the mark's computed left, using
                 // the mark's current y and size.
-                rightDockY = arr.AutoArrangeNoteOrMark_Vertical_singular(this, thingBeingArranged, AddAOI_Group_YRelatives_ForNextArrange: AreaOfInfluence_Group_YOffsetSuitable.Height, parR.VR, AddAOI_Group_XRelatives: 0, PositionAboveNote ? AutoArrangeDirection.Up : AutoArrangeDirection.Down);
+                rightDockY = arr.AutoArrangeNoteOrMark_Vertical_singular(this, thingBeingArranged, AreaOfInfluence_Group_YOffsetSuitable.Height, parR.VR, 0, PositionAboveNote ? AutoArrangeDirection.Up : AutoArrangeDirection.Down);
                 if (PositionAboveNote) {
                     rightDockY += AreaOfInfluence_Group_YOffsetSuitable.Height;
                 }

@@ -71,6 +71,29 @@ namespace DRWPF.ControlLibrary
             }
         }
 
+        /// <summary>
+        /// One handler per control, so the same delegate can be taken off the calculators again.
+        /// </summary>
+        private static readonly System.Runtime.CompilerServices.ConditionalWeakTable<IRangingControl, AOIRecalc_EventHandler> handlers
+            = new System.Runtime.CompilerServices.ConditionalWeakTable<IRangingControl, AOIRecalc_EventHandler>();
+
+        private static AOIRecalc_EventHandler Handler(IRangingControl control)
+        {
+            return handlers.GetValue(control, c => e => c.posX_KeyXValChanged(e));
+        }
+
+        public static void SetupPosXEvents(this IRangingControl control, XPosCalculator2 x)
+        {
+            x.KeyXValChanged += Handler(control);
+            control.PosXSubscribedTo.Add(x);
+        }
+
+        public static void RemovePosXEvents(this IRangingControl control, XPosCalculator2 x)
+        {
+            x.KeyXValChanged -= Handler(control);
+            control.PosXSubscribedTo.Remove(x);
+        }
+
         public static void RemovePosXEvents(this IRangingControl control)
         {
             // ToArray takes a copy because removal alters PosXSubscribedTo during the loop.
