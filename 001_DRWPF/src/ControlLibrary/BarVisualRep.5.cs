@@ -29,7 +29,7 @@ namespace DRWPF.ControlLibrary
             MusObjPlaceHolder_Stem[] arrayStems = 
                 (from a in empties_stems
                  where a.MusicRepresentation.IsGraceNoteSize == gracenotes
-                 where GetTupletType(a.MusicRepresentation.beat).Equals(tt, type: false, line_dur: true, dot: false)
+                 where GetTupletType(a.MusicRepresentation.beat).Equals(tt, false, true, false)
                  where !((a.MusicRepresentation as IMusObjPlaceHolder_NoteType).SymbolType == Symbol.Eighth_Note_Empty_noDot_noStem)
                  select a.MusicRepresentation as MusObjPlaceHolder_Stem).OrderBy(a => a.GetBeat()).ToArray();
 
@@ -130,7 +130,7 @@ namespace DRWPF.ControlLibrary
                 // A tail joining two stems in this group is found once from each stem; Distinct
                 // keeps one entry per tail.
                 existingStandardTails = existingStandardTails.Distinct().ToList();
-                existingStandardTails.ForEach(a => a.Item1.suppressAOIRequestsAndCalcs.Suppress = true);
+                existingStandardTails.ForEach(a => a.Item1.VR.suppressAOIRequestsAndCalcs.Suppress = true);
 
                 // A single stem, or stems that all fall on the same beat, get a flag instead of a
                 // joined beam.
@@ -182,7 +182,7 @@ namespace DRWPF.ControlLibrary
                         foreach (var k in stemDetails) (k.Stemm as Stem).UpdateAOIDependantRollTailType();
                 }
 
-                existingStandardTails.ForEach(a => a.Item1.suppressAOIRequestsAndCalcs.Suppress = false);
+                existingStandardTails.ForEach(a => a.Item1.VR.suppressAOIRequestsAndCalcs.Suppress = false);
                 for (int i = 0; i < stemDetails.Count; i++)
                 {
                     // save time - clean up anything that's been updated

@@ -458,7 +458,7 @@ namespace DRWPF.ControlLibrary
                     // LedgerLines_PerformRequests_Sub ignores null.
                     Notehead highest = heads.Min_Safe(a => !a.IsDisposed, a => a.line);
                     Notehead lowest = heads.Max_Safe(a => !a.IsDisposed, a => a.line);
-                    foreach (Mark m in heads.Where(a => !a.IsDisposed && a != highest && a != lowest).Select(a => ((INoteheadOrGracenote)a).AOIDeps_Marks.FirstOrDefault(x => x.Marktype == MarkType.LedgerLine || x.Marktype == MarkType.LedgerLine_Below)).Where(a => a!=null).ToArray())
+                    foreach (Mark m in heads.Where(a => !a.IsDisposed && a != highest && a != lowest).Select(a => a.AOIDeps_Marks.FirstOrDefault(x => x.Marktype == MarkType.LedgerLine || x.Marktype == MarkType.LedgerLine_Below)).Where(a => a!=null).ToArray())
                     {
                         m.DeepDispose();
                     }

@@ -30,6 +30,18 @@ namespace DRWPF.ControlLibrary
             parent.aoiDeps.Add(this); //Must have this so that we can add a horizontal deps to DrawingParamsHolder_Control.SpacingMax  - which should only appear when all of the Stems within a InBeam nHV have dropped below the 'bottom' line
             IsAOIChild = true;
         }
+        /// <summary>
+        /// A joined tail (a beam) from the left stem to the right one.
+        /// </summary>
+        public MusObjPlaceHolder_Tail(TailConnectedLineState a8th, TailConnectedLineState a16th, TailConnectedLineState a32nd, MusObjPlaceHolder_Stem parentLeft, MusObjPlaceHolder_Stem parentRight)
+            : this(TailType.T_connected, parentLeft)
+        {
+            ParentRight = parentRight;
+            TailConnectedLineState8th = a8th;
+            TailConnectedLineState16th = a16th;
+            TailConnectedLineState32nd = a32nd;
+            parentRight.aoiDeps.Add(this);
+        }
         #region IMT_TailExtension Members
 
         private TailType _tType;
