@@ -302,7 +302,7 @@ namespace FenvaRo
                 string reasonMessagePostProcess = null;
                 Publisher.Publisher pub = new Publisher.Publisher(xml, progressCallbackOrNull, RegisteredManagers.instance.GetManager<IErrorLogger>());
                 byte[][] output;
-                result = pub.Publish(serialisedDoc, Publisher.FileFormat.PDF, out output, out reasonMessagePostProcess).ToArray();
+                result = pub.Publish(serialisedDoc, Publisher.FileFormat.XPS, out output, out reasonMessagePostProcess).ToArray();
                 // Only the first output document is returned. If there is no output, the result is
                 // null.
                 if (output != null && output.Any())
