@@ -7,8 +7,8 @@ namespace DRWPF.SydeRio
     /// </summary>
     public static partial class GenMethods
     {
-        /// <summary> r shifted right and down by the given amounts. </summary>
-        public static RectangleInt MoveRectangle(this RectangleInt r, int moveRight, int moveDown)
+        /// <summary> r shifted down, then right, by the given amounts (vertical first, as the arrangers pass them). </summary>
+        public static RectangleInt MoveRectangle(this RectangleInt r, int moveDown, int moveRight)
         {
             return new RectangleInt(r.X + moveRight, r.Y + moveDown, r.Width, r.Height);
         }
