@@ -1,3 +1,4 @@
+using DRWPF.ControlLibrary;
 using DRWPF.SydeRio;
 using Sanford.Multimedia.Midi;
 using System;
@@ -645,28 +646,57 @@ namespace DRWPF.Sound
             return b.MyMarks.Marks.LastOrDefault(a => SymbolAndEnumMethods.IsBarline(a.Marktype) && !GenMethods.BeatEquals(a.beat, .3f))?.Marktype;
         }
 
+        /// <summary>
+        /// The marks a volta bracket leaves on each bar it spans (MainControl.GenerateVolta_Unsafe
+        /// and Voice.GenerateRangingMark make them).
+        /// </summary>
+        private static readonly MarkType[] VoltaTypes = { MarkType.Volta, MarkType.VoltaStart, MarkType.VoltaBrack, MarkType.Volta_Standard, MarkType.Volta_OpenEnded };
+
         private static bool HoldsVolta(Bar b)
         {
-            return b.MyMarks.Marks.Any(a => a.Marktype == MarkType.Volta_Standard || a.Marktype == MarkType.Volta_OpenEnded)
+            return b.MyMarks.Marks.Any(a => VoltaTypes.Contains(a.Marktype))
                 || b.MyMarks.TextMarks.Any(a => a.TMType == TextMarkType.VoltaBracket);
+        }
+
+        /// <summary>A volta starts here: its number text is here, or its bracket's left bar is this bar.</summary>
+        private static bool VoltaStartsAt(Bar b)
+        {
+            return b.MyMarks.TextMarks.Any(a => a.TMType == TextMarkType.VoltaBracket)
+                || b.MyMarks.Marks.OfType<Mark_Ranging>().Any(a => VoltaTypes.Contains(a.Marktype) && a.Bar_Left == b);
         }
 
         /// <summary>
         /// The passes a volta bar is played on, from the numbers in the text of its bracket
-        /// ("1.", "1., 2."); null for a bar under no volta.
+        /// ("1.", "1., 2.", written in the fancy digits of TextMarkControl); a bracket with no
+        /// number is the n-th of its run of voltas and plays on pass n. Null for a bar under no
+        /// volta.
         /// </summary>
         private static List<int> GetVoltaPasses(Voice v, int barNo)
         {
-            for (int i = barNo; i >= 0 && HoldsVolta(v.Bars[i]); i--)
+            if (!HoldsVolta(v.Bars[barNo]))
             {
-                TextMark t = v.Bars[i].MyMarks.TextMarks.FirstOrDefault(a => a.TMType == TextMarkType.VoltaBracket);
-                if (t != null)
+                return null;
+            }
+            int start = barNo;
+            while (start > 0 && !VoltaStartsAt(v.Bars[start]) && HoldsVolta(v.Bars[start - 1]))
+            {
+                start--;
+            }
+            TextMark t = v.Bars[start].MyMarks.TextMarks.FirstOrDefault(a => a.TMType == TextMarkType.VoltaBracket);
+            List<int> passes = t == null ? new List<int>() : Regex.Matches(TextMarkControl.ConvertFromFancyNumbers(t.Text ?? ""), @"\d+").Cast<Match>().Select(a => int.Parse(a.Value)).ToList();
+            if (passes.Any())
+            {
+                return passes;
+            }
+            int n = 1;
+            for (int i = start - 1; i >= 0 && HoldsVolta(v.Bars[i]); i--)
+            {
+                if (VoltaStartsAt(v.Bars[i]))
                 {
-                    List<int> passes = Regex.Matches(t.Text ?? "", @"\d+").Cast<Match>().Select(a => int.Parse(a.Value)).ToList();
-                    return passes.Any() ? passes : new List<int>() { 1 };
+                    n++;
                 }
             }
-            return HoldsVolta(v.Bars[barNo]) ? new List<int>() { 1 } : null;
+            return new List<int>() { n };
         }
 
         private static bool VoltaFollowsForPass(Voice v, int afterBar, int endBarNoExclusive, int pass)
