@@ -16,10 +16,11 @@ namespace FenvaRo.Tests
         [Fact]
         public void RecordingIsRefusedInThisEdition()
         {
-            // As the start has it, an error logger is registered before MidiOutManager is made.
-            if (DRWPF.HighLevel.RegisteredManagers.instance.TryGetManager<ST.HighLevel.IErrorLogger>() == null)
-                DRWPF.HighLevel.RegisteredManagers.instance.Register<ST.HighLevel.IErrorLogger>(new DRWPF.HighLevel.ErrorLogger(null));
-            Assert.Throws<ArgumentException>(() => new MidiOutManager().TogglePlay(new Location_Doc_Short(), 0, 1, true));
+            // Made without its field initialisers: its List<PlayWriter> needs PlayWriter, which
+            // Mono can't set up once another test has failed to load Voice. The gate is the
+            // first thing TogglePlay does, before any field is read.
+            var midi = (MidiOutManager)System.Runtime.Serialization.FormatterServices.GetUninitializedObject(typeof(MidiOutManager));
+            Assert.Throws<ArgumentException>(() => midi.TogglePlay(new Location_Doc_Short(), 0, 1, true));
         }
     }
 }

@@ -650,11 +650,14 @@ namespace DRWPF.Sound
         /// The marks a volta bracket leaves on each bar it spans (MainControl.GenerateVolta_Unsafe
         /// and Voice.GenerateRangingMark make them).
         /// </summary>
-        private static readonly MarkType[] VoltaTypes = { MarkType.Volta, MarkType.VoltaStart, MarkType.VoltaBrack, MarkType.Volta_Standard, MarkType.Volta_OpenEnded };
+        private static bool IsVolta(MarkType mt)
+        {
+            return mt == MarkType.Volta || mt == MarkType.VoltaStart || mt == MarkType.VoltaBrack || mt == MarkType.Volta_Standard || mt == MarkType.Volta_OpenEnded;
+        }
 
         private static bool HoldsVolta(Bar b)
         {
-            return b.MyMarks.Marks.Any(a => VoltaTypes.Contains(a.Marktype))
+            return b.MyMarks.Marks.Any(a => IsVolta(a.Marktype))
                 || b.MyMarks.TextMarks.Any(a => a.TMType == TextMarkType.VoltaBracket);
         }
 
@@ -662,7 +665,7 @@ namespace DRWPF.Sound
         private static bool VoltaStartsAt(Bar b)
         {
             return b.MyMarks.TextMarks.Any(a => a.TMType == TextMarkType.VoltaBracket)
-                || b.MyMarks.Marks.OfType<Mark_Ranging>().Any(a => VoltaTypes.Contains(a.Marktype) && a.Bar_Left == b);
+                || b.MyMarks.Marks.OfType<Mark_Ranging>().Any(a => IsVolta(a.Marktype) && a.Bar_Left == b);
         }
 
         /// <summary>
