@@ -14,6 +14,7 @@ namespace FenvaRo.Tests
     /// template database in a temporary folder. Laying out and drawing pages needs WPF, which
     /// Mono lacks, so publishing is followed here up to the template lookup.
     /// </summary>
+    [Collection("database")]
     public class PublishingTests : IDisposable
     {
         readonly string folder = Path.Combine(Path.GetTempPath(), "FenvaRoPub" + Guid.NewGuid().ToString("N"));
@@ -26,7 +27,8 @@ namespace FenvaRo.Tests
 
         public void Dispose()
         {
-            Directory.Delete(folder, true);
+            if (Directory.Exists(folder))
+                Directory.Delete(folder, true);
         }
 
         [Fact]

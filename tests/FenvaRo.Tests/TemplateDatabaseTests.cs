@@ -11,6 +11,7 @@ namespace FenvaRo.Tests
     /// The template database through EntityQueries, on a real SQLite file that each test makes
     /// anew in a temporary folder.
     /// </summary>
+    [Collection("database")]
     public class TemplateDatabaseTests : IDisposable
     {
         const long BuiltIn = 1;
