@@ -41,6 +41,8 @@ namespace FenvaRo
 				Item("Copy", page.Copy),
 				Item("Paste", () => MC.Paste()),
 				Item("Delete", page.Delete),
+				Item("Hide From Published Score", () => Automation.SetPublishVisibility_AssumesAllSiblingsSelected(true, NoteModifyingPanel.Item2modify.Select(a => a.Item2).ToArray())),
+				Item("Show In Published Score", () => Automation.SetPublishVisibility_AssumesAllSiblingsSelected(false, NoteModifyingPanel.Item2modify.Select(a => a.Item2).ToArray())),
 				Item("Clear Bars", () => MC.ClearBars()),
 				Item("Remove Bars...", () => MC.RemoveBars(null))));
 			Children.Add(Menu("Insert",
@@ -83,6 +85,7 @@ namespace FenvaRo
 				Item("Show Or Hide All Voice Editors", () => MC.ToggleMusoEditorExpandedState())));
 			Children.Add(Menu("Tools",
 				Item("Bar Numbering...", () => MainControl.ChangeBarNumbering()),
+				Item("Play Click Tone", () => Session.SessionCurrent.MidiManager.PlayClickTone(true)),
 				Item("Options...", () => MainControl.LaunchSettingsWindow())));
 			Children.Add(Menu("Help",
 				Item("Help", () => GeneralMethods.OpenWebAddress(WebAddresses.Addr_Help_Wiki_Home, true)),
