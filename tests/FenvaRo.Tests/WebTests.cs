@@ -95,6 +95,29 @@ namespace FenvaRo.Tests
         }
 
         [Fact]
+        public async Task UpdateManager_RecordsEachAnsweredCheck_AndOffersANewerVersionWithItsLink()
+        {
+            var settings = new FakeSettings();
+            var windows = new FakeWindows();
+            var updates = new DRWPF.HighLevel.UpdateManager(api, settings, windows, new WebAddresses(Guid.NewGuid()));
+
+            await updates.CheckForUpdatesAsync(true, false);
+            Assert.True(settings.LastChecked > DateTime.Now.AddMinutes(-1));
+            Assert.Equal(new[] { DRWPF.ControlLibrary.Messages.CheckingForUpdates_UpToDate }, windows.Windows);
+
+            server.OfferedVersion = server::AppAndSiteShared.Version.Parse("1.4.1.0");
+            await updates.CheckForUpdatesAsync(false, true);
+            Assert.Equal(1, settings.Notifications);
+            Assert.StartsWith(Server.DownloadAddressBase, windows.Links[0]);
+
+            PointAtNothing();
+            settings.LastChecked = default(DateTime);
+            await updates.CheckForUpdatesAsync(false, false);
+            Assert.Equal(default(DateTime), settings.LastChecked);
+            Assert.Equal(2, windows.Windows.Count);
+        }
+
+        [Fact]
         public async Task StartupUpdateCheck_AsksOnlyWhenTheLastCheckIsADayOld()
         {
             var settings = new FakeSettings();
@@ -142,8 +165,9 @@ namespace FenvaRo.Tests
 
             public Task ShowMessageFromServerAsync(ApplicationMessage msg, string id) { Shown.Add(msg); return Task.CompletedTask; }
             public Task<YesNoWindowResponse> ShowYesNoWindowAsync(ushort messageID, string id) => throw new NotSupportedException();
-            public Task ShowMessageWindowAsync(string title, string content, string id) => throw new NotSupportedException();
-            public Task ShowMessageWindowAsync(string title, string content, string url, string linkText, string id) => throw new NotSupportedException();
+            public readonly List<string> Windows = new List<string>(), Links = new List<string>();
+            public Task ShowMessageWindowAsync(string title, string content, string id) { Windows.Add(content); return Task.CompletedTask; }
+            public Task ShowMessageWindowAsync(string title, string content, string url, string linkText, string id) { Windows.Add(content); Links.Add(url); return Task.CompletedTask; }
             public void ShowMessageWindow(string title, string content) => throw new NotSupportedException();
             public void ShowMessageWindow(string title, string content, Action onClose) => throw new NotSupportedException();
         }
@@ -165,11 +189,12 @@ namespace FenvaRo.Tests
         class FakeSettings : IAppSettingsManager
         {
             public DateTime LastChecked;
+            public int Notifications;
             public Task<DateTime> GetUpdateLastChecked() => Task.FromResult(LastChecked);
             public Task SetUpdateLastChecked(DateTime d) { LastChecked = d; return Task.CompletedTask; }
             public Task<int> GetNumberOfUpdateNotifications() => throw new NotSupportedException();
             public Task SetNumberOfUpdateNotifications_ASync(int n) => throw new NotSupportedException();
-            public Task IncrementNumberOfUpdateNotifications_ASync() => throw new NotSupportedException();
+            public Task IncrementNumberOfUpdateNotifications_ASync() { Notifications++; return Task.CompletedTask; }
             public Task<bool> GetRecentlyUpdatedOrInstalled() => throw new NotSupportedException();
             public Task<Version> GetLastKnownVersion() => throw new NotSupportedException();
             public Task UpdateLastKnownVersion_ASync() => throw new NotSupportedException();
