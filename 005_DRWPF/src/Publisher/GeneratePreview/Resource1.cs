@@ -1,3 +1,4 @@
+using DRWPF.SydeRio;
 using System.IO;
 
 namespace Publisher.GeneratePreview
@@ -7,21 +8,44 @@ namespace Publisher.GeneratePreview
     /// </summary>
     internal static class Resource1
     {
+        static byte[] templatePreviewMusic;
+
         /// <summary>
         /// The small score that template previews and icons are drawn with: a project file written
-        /// by the program (TemplatePreviewMusic.ptz).
+        /// by the program (TemplatePreviewMusic.ptz, when it ships as a resource), else written once
+        /// here: twelve bars for a flute and a cello.
         /// </summary>
         internal static byte[] TemplatePreviewMusic
         {
-            get { return GetBytes("Publisher.GeneratePreview.TemplatePreviewMusic.ptz"); }
+            get
+            {
+                if (templatePreviewMusic == null)
+                    templatePreviewMusic = GetBytes("Publisher.GeneratePreview.TemplatePreviewMusic.ptz") ?? WritePreviewMusic();
+                return templatePreviewMusic;
+            }
         }
 
         private static byte[] GetBytes(string resourceName)
         {
             using (Stream s = typeof(Resource1).Assembly.GetManifestResourceStream(resourceName))
+            {
+                if (s == null)
+                    return null;
+                using (MemoryStream ms = new MemoryStream())
+                {
+                    s.CopyTo(ms);
+                    return ms.ToArray();
+                }
+            }
+        }
+
+        private static byte[] WritePreviewMusic()
+        {
+            Session session = new Session(true);
+            Document_Silverlight doc = new Document_Silverlight(session, 12, null, new[] { new Instruction_MakeStave { Name = "Flute" }, new Instruction_MakeStave { Name = "Cello" } });
             using (MemoryStream ms = new MemoryStream())
             {
-                s.CopyTo(ms);
+                Serialisation.WriteProjectFile(session.Serialiser.SModel, doc, ms);
                 return ms.ToArray();
             }
         }
