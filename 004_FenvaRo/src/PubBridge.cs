@@ -45,7 +45,7 @@ namespace FenvaRo
             {
                 ExportedTemplate imported = ExportedTemplate.Deserialise(fileLoc);
                 if (imported == null)
-                    returnMe = TemplateSubmitMessage.UnexpectedIssue;
+                    returnMe = TemplateSubmitMessage.failure;
                 else
                 {
                     // Read-only templates keep their original author, because only editable
@@ -66,14 +66,14 @@ namespace FenvaRo
                     if (saveTemplateToDB)
                         returnMe = SubmitTemplate(false, imported.XML, tagIDs, allowOverwrite || imported.ForcesOverwriteUponImport, !imported.ReadOnly, imported.AuthorID, progressCallback);
                     else
-                        returnMe = TemplateSubmitMessage.SubmittedOK;
+                        returnMe = TemplateSubmitMessage.success;
                 }
                 read = imported;
             }
             catch
             {
                 read = null;
-                returnMe = TemplateSubmitMessage.UnexpectedIssue;
+                returnMe = TemplateSubmitMessage.failure;
             }
             return returnMe;
         }
@@ -81,7 +81,7 @@ namespace FenvaRo
         private TemplateSubmitMessage SubmitTemplate(bool quickSave, string xml, long[] tagIds, bool overwriteOfSameNameAllowed, bool deleteable, Guid authorID, Action<double> progressCallback)
         {
             IOManager.ExecuteOnUIThread(() => progressCallback(0));
-            TemplateSubmitMessage message = TemplateSubmitMessage.SubmittedOK;
+            TemplateSubmitMessage message = TemplateSubmitMessage.success;
 
             // An empty author ID falls back to the application's own ID, so every stored template
             // has an author.
@@ -95,7 +95,7 @@ namespace FenvaRo
                 // saved and the flag is returned with the message so far.
                 if (!overwriteOfSameNameAllowed && EntityQueries.GetTemplateOfSameName(generated.Name, authorID) != null)
                 {
-                    message |= TemplateSubmitMessage.NameAlreadyExistsAndOverWriteOff;
+                    message |= TemplateSubmitMessage.NAMEALREADYEXISTS;
                 }
                 else
                 {
@@ -126,13 +126,13 @@ namespace FenvaRo
 
                         // If either render produced nothing, the template is not saved.
                         if (icon == null || previews == null)
-                            message |= TemplateSubmitMessage.UnexpectedIssue;
+                            message |= TemplateSubmitMessage.failure;
                         else
                             message = EntityQueries.SaveOrUpdateTemplate(xml, tagIds, message, generated.Name, icon, previews, deleteable, authorID);
                     }
                     catch
                     {
-                        message |= TemplateSubmitMessage.UnexpectedIssue;
+                        message |= TemplateSubmitMessage.failure;
                     }
                 }
             }
@@ -214,18 +214,18 @@ namespace FenvaRo
         {
             // A distinct first page only counts when there is at least one other page. If that
             // first page carries no music, it is also tagged as a title page.
-            if (generated.Pages.Any(a => a.Key == Template_PageType.FirstPage) && generated.Pages.Count > 1)
+            if (generated.Pages.Any(a => a.Key == Template_PageType.FIRSTPAGE) && generated.Pages.Count > 1)
             {
                 tagIDs.Add(tags.First(a => a.HumanReadableName == "Diff First Page").ID);
-                if (!generated.Pages[Template_PageType.FirstPage].MusicOnThisPage)
+                if (!generated.Pages[Template_PageType.FIRSTPAGE].MusicOnThisPage)
                 {
                     tagIDs.Add(tags.First(a => a.HumanReadableName == "Title Page").ID);
                 }
             }
             
-            if (generated.Pages.Any(a => a.Key == Template_PageType.OddPages))
+            if (generated.Pages.Any(a => a.Key == Template_PageType.ODDPAGE))
             {
-                if (generated.Pages.Any(a => a.Key == Template_PageType.EvenPages))
+                if (generated.Pages.Any(a => a.Key == Template_PageType.EVENPAGE))
                 {
                     tagIDs.Add(tags.First(a => a.HumanReadableName == "Diff Even/Odd Pages").ID);
                 }
@@ -291,11 +291,11 @@ namespace FenvaRo
         {
             Cache_Template template = GetTemplate(templateID);
             byte[] resultDoc = null;
-            // An unknown template ID is reported as template not found, and no document is
+            // An unknown template ID is reported as commercial usage denied, and no document is
             // returned.
             if (template == null)
             {
-                result = new TupleMutable<PublishResult, string>[] { new TupleMutable<PublishResult, string> (PublishResult.TemplateNotFound, null) };
+                result = new TupleMutable<PublishResult, string>[] { new TupleMutable<PublishResult, string> (PublishResult.COMMERCIAL_USAGE_DENIED, null) };
             }
             else {
                 string xml = template.XML;

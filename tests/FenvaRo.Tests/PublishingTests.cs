@@ -32,11 +32,11 @@ namespace FenvaRo.Tests
         }
 
         [Fact]
-        public void PublishingOnAnUnknownTemplate_GivesNoDocument_AndSaysTheTemplateWasNotFound()
+        public void PublishingOnAnUnknownTemplate_GivesNoDocument_AndIsDenied()
         {
             TupleMutable<PublishResult, string>[] result;
             Assert.Null(bridge.Publish(new byte[16], 987654, null, out result));
-            Assert.Equal(PublishResult.TemplateNotFound, Assert.Single(result).Item1);
+            Assert.Equal(PublishResult.COMMERCIAL_USAGE_DENIED, Assert.Single(result).Item1);
         }
 
         [Fact]

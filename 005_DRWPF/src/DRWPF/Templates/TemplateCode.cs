@@ -22,7 +22,7 @@ namespace DRWPF.Templates
                 || !generated.Pages.Any(a => a.Value.MusicOnThisPage) || generated.Pages.SelectMany(a => a.Value.LabelItems).Select(a => a.DefaultText).Any(a => a != null && a.Length > 100))
             {
                 // The flag is OR'd in, so any flags the caller already set are kept.
-                legalMessages |= TemplateSubmitMessage.XMLIllegal;
+                legalMessages |= TemplateSubmitMessage.TemplateCode;
                 return false;
             }
 
