@@ -36,8 +36,7 @@ namespace FenvaRo
             DispatcherUnhandledException += (s, a) => { errorLogger.LogError_Syncronous(true, a.Exception, true, "Dispatcher"); };
             AppDomain.CurrentDomain.UnhandledException += (s, a) => errorLogger.LogError_Syncronous(true, a.ExceptionObject as Exception, true, "AppDomain");
 
-            ControlSettings.Setup(LoadControlSettings());
-            Session.SessionCurrent = new Session(true);
+            StartSession(LoadControlSettings());
             RegisteredManagers.instance.Register<ISafeActionAwareScheduler>(new SafeActionAwareScheduler(Dispatcher, Session.SessionCurrent.SafeActionHelper_Global));
             RegisteredManagers.instance.Register<IPublisherBridge>(new PubBridge());
             Session.SessionCurrent.MidiManager.ToString();
@@ -46,12 +45,24 @@ namespace FenvaRo
             MainWindow window = new MainWindow();
             MainWindow = window;
             window.CreatePage();
+            UndoHelper.mc = window.Page.MC;
             window.Show();
             Exit += (s, a) => SaveControlSettings();
 
             FirstDocument(window.Page, e.Args);
             if (RegisteredManagers.instance.GetManager<MasterSlaveInstanceAllocator>().IsMasterProcess)
                 Dispatcher.BeginInvoke(new Action(AfterStart), DispatcherPriority.ApplicationIdle);
+        }
+
+        /// <summary>
+        /// The session first (the control settings are set inside its safe actions), then the
+        /// settings, and the maker of each new bar's visual representation (guides split into eighths).
+        /// </summary>
+        public static void StartSession(ControlSettingsFile settings)
+        {
+            Session.SessionCurrent = new Session(true);
+            ControlSettings.Setup(settings);
+            GR.GRSetUp((section, bar) => new BarVisualRep(bar, DurationLengthType.Eighth));
         }
 
         /// <summary>

@@ -277,6 +277,7 @@ namespace DRWPF.ControlLibrary
                 dud, UndoLevel.EverythingSectionLevel, SafeActionType.FrontEnd_UnloadSectionInPreparation);
             Session.SessionCurrent.Doc.DeepDispose();         
             Session.SessionCurrent.Doc = null;
+            Session.SessionCurrent.LoadedSection = null;
             Session.SessionCurrent.SafeActionHelper_Global.DeRegisterSafeAction(dud);
             Session.SessionCurrent.SafeActionHelper_Global.NotifyDocUnloaded();
 
@@ -313,6 +314,7 @@ namespace DRWPF.ControlLibrary
                 UnsubscribeFromSection();
 
                 Session.SessionCurrent.Doc = ms;
+                Session.SessionCurrent.LoadedSection = ms.Sections[0];
 
                 SubscribeToSection();
 

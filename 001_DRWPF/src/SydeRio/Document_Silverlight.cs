@@ -91,7 +91,7 @@ namespace DRWPF.SydeRio
         public Document_Silverlight(Session currSession)
         {
 
-            s = new SettingsFile();
+            s = new SettingsFile(null);
             Sections = new List<Section>();
             SessionCurrent = currSession;
         }

@@ -101,8 +101,15 @@ namespace DRWPF.SydeRio
             return Session.SessionCurrent;
         }
 
+        /// <summary>
+        /// The session of the component's document where it has one (the publisher reads a
+        /// project in a session of its own), else the current one (a new voice has no parent yet).
+        /// </summary>
         public static Session GetSession(this IDocumentComponent me)
         {
+            for (IDocumentComponent cur = me; cur != null; cur = cur.GetParent())
+                if (cur is Document_Silverlight doc && doc.SessionCurrent != null)
+                    return doc.SessionCurrent;
             return Session.SessionCurrent;
         }
         /// <summary>

@@ -828,7 +828,9 @@ namespace DRWPF.SydeRio
         TIME_SIGNATURE = TimeSig,
         KEY_SIGNATURE = KeySignature,
         TimeSigSign = TimeSig,
-        BARLINE_NORMAL = Barline_Normal
+        BARLINE_NORMAL = Barline_Normal,
+        // The document outline leaves these out, as its other copy does the vertical lines.
+        upSBow = VerticalLine
     }
 
     public enum NoteDisplacement : byte
