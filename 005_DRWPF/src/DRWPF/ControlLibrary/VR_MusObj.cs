@@ -1428,9 +1428,8 @@ namespace DRWPF.ControlLibrary
 
         public Session GetSession()
         {
-            // This assumes the representation is a MusObj with a ParentBar; a placeholder of
-            // another type would throw here.
-            return (this.MusicRepresentation as MusObj).ParentBar.GetSession();
+            // A placeholder (an empty guide notehead) has no bar of its own: its container's bar.
+            return this.MusicRepresentation is MusObj mo ? mo.ParentBar.GetSession() : this.ParentContainer.b.GetSession();
         }
 
         public void HandleBubbledEvent(object mostRecentSender,

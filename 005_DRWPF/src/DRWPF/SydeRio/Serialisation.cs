@@ -98,7 +98,18 @@ namespace DRWPF.SydeRio
                         };
                         // A one-element array holding a default location is passed as the set of
                         // deserialised items, and the level is TIEDACCIDENTALDURETC.
-                        ExecutePostSerialisationMethods(me, new LocationDoc_Doc[1], UndoLevel.TIEDACCIDENTALDURETC, obj);
+                        // Inside one safe action, as a new document is built, so each voice
+                        // measures itself once its bars are ready.
+                        var dud = new SafeActionObjectDud();
+                        sess.SafeActionHelper_Global.RegisterSafeAction(dud, UndoLevel.DoNotAddToUndo, SafeActionType.XML_PostDeserialisationCleaning);
+                        try
+                        {
+                            ExecutePostSerialisationMethods(me, new LocationDoc_Doc[1], UndoLevel.TIEDACCIDENTALDURETC, obj);
+                        }
+                        finally
+                        {
+                            sess.SafeActionHelper_Global.DeRegisterSafeAction(dud);
+                        }
                         return me;
                     }
                     catch

@@ -275,7 +275,7 @@ namespace DRWPF.SydeRio
 
         public override void AddParentNotes(MusObj[] parentNotes, bool copyParentsStemDir)
         {
-            this.SetParent(parentNotes[0], copyParentsStemDir);
+            this.SetParent(parentNotes[0], copyParentsStemDir, true);
         }
         protected override void SetParent_Override(MusObj newParent, bool copyParentsStemDir, bool add2ParentsList = true)
         {
