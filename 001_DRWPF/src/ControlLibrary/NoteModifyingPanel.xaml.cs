@@ -91,7 +91,7 @@ namespace DRWPF.ControlLibrary
             if (item2modify_Notes.Select(a => a.Item2.SymbolType).Distinct().Count() > 1)
                 newName = "Many";
             else
-                newName = (Item2modify[0].Item2 is Rest ? "Rest32" : item2modify_Notes[0].Item2.SymbolType.ToString());
+                newName = (Item2modify[0].Item2 is Rest ? "Rest32" : item2modify_Notes[0].Item2.SymbolType.ToDeclaredName());
 
             var localCurrent = comboBox_Symbol.SelectedItem as ComboBoxItem;
             // Set SelectedItem only when it differs, since every change raises

@@ -1118,7 +1118,6 @@ namespace DRWPF.SydeRio
 			{
 				switch (note.SymbolType)
 				{
-					case Symbol.Quaver:
 					case Symbol.NoteBeamedQuaver:
 					case Symbol.RestQuaver:
 					case Symbol.NoteGraceQuaver:

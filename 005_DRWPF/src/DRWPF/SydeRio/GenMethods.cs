@@ -660,10 +660,11 @@ namespace DRWPF.SydeRio
             return one.Equals(two);
         }
 
-        /// <summary> The next value in declaration order, going round to the first after the last. </summary>
+        /// <summary> The next value in declaration order, going round to the first after the last.
+        /// Each value counts once, whatever other names it has. </summary>
         public static T GetNextEnum<T>(T current) where T : struct
         {
-            T[] values = (T[])Enum.GetValues(typeof(T));
+            T[] values = Enum.GetValues(typeof(T)).Cast<T>().Distinct().ToArray();
             int i = Array.IndexOf(values, current);
             return values[(i + 1) % values.Length];
         }
