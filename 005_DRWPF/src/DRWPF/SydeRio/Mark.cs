@@ -548,7 +548,7 @@ namespace DRWPF.SydeRio {
 				case MarkType.Shifter_Jump: return CopyRule.Strict;
 				case MarkType.TimeSig: return CopyRule.Strict;
 				case MarkType.Augmentation_Dot: return CopyRule.Strict;
-				case MarkType.Clef_Alto: case MarkType.Clef_Bass: case MarkType.Clef_Treble:
+				case MarkType.HiHatOpen: case MarkType.HiHatHalfOpen: case MarkType.HiHatClose:
 					return CopyRule.NotesOnly;
 				case MarkType.Accidental_DoubleFlat: return CopyRule.SameBeat;
 				// A vertical line on a grace note copies strictly. Otherwise only the beat must
@@ -576,7 +576,7 @@ namespace DRWPF.SydeRio {
 				case MarkType.Fermata: return CopyRule.Similar;
 				case MarkType.Pedal: return CopyRule.Similar;
 				case MarkType.Pedal_Release: return CopyRule.Similar;
-				case MarkType.Mordent: case MarkType.TrillOn: return CopyRule.NotesOnly;
+				case MarkType.StickingL: case MarkType.TrillOn: return CopyRule.NotesOnly;
 				case MarkType.Shifter_UpUp8: case MarkType.Shifter_DownDown8: case MarkType.Shifter_Up8: case MarkType.Shifter_Down8:
 					return CopyRule.NotesOnly;
 				case MarkType.Shifter_UpDown8: case MarkType.Shifter_UpDown8_BlackDashed: return CopyRule.Loose;
@@ -678,7 +678,7 @@ namespace DRWPF.SydeRio {
 				//in order of priority
 				case MarkType.Shifter_Jump: m.AutoArrangePriority = 112; break;
 				case MarkType.StopLetRing: m.AutoArrangePriority = 122; break;
-				case MarkType.Mordent: case MarkType.TrillOn:
+				case MarkType.StickingL: case MarkType.TrillOn:
 					m.AutoArrangePriority = 52; break;
 				case MarkType.Shifter_UpUp8: m.AutoArrangePriority = -(15 + 7); break;
 				case MarkType.Shifter_DownDown8: m.AutoArrangePriority = -(15 + 8); break;
@@ -713,7 +713,7 @@ namespace DRWPF.SydeRio {
 				case MarkType.Augmentation_Dot: m.AutoArrangePriority = 3; m.AutoArrangeMoveIfOverlapType_Horiz = argSelfType_X; break;
 				case MarkType.Label_ToCoda: case MarkType.Label_Coda: m.AutoArrangePriority = 60; break;
 				case MarkType.Label_DaCapoFine: case MarkType.Label_PlayFromCoda: m.AutoArrangePriority = 61; break;
-				case MarkType.Clef_Alto: case MarkType.Clef_Bass: case MarkType.Clef_Treble:
+				case MarkType.HiHatOpen: case MarkType.HiHatHalfOpen: case MarkType.HiHatClose:
 					m.AutoArrangePriority = 10;  break;
 				case MarkType.Accidental_DoubleFlat:
 					m.AutoArrangePriority = -15;
@@ -776,9 +776,9 @@ namespace DRWPF.SydeRio {
 
 		public static void SetAlignWithSameType(Mark m) {
 			switch (m.Marktype) {
-				// Only hairpin starts, clefs, mordents and trills line up with neighbouring marks
-				// of the same type.
-				case MarkType.DecrescendoBegin_: case MarkType.CrescendoBegin_: case MarkType.Clef_Alto: case MarkType.Clef_Bass: case MarkType.Clef_Treble: case MarkType.Mordent: case MarkType.TrillOn: m.AlignWithSameType = true; break;
+				// Only hairpin starts, hi-hat marks and sticking marks line up with neighbouring
+				// marks of the same type.
+				case MarkType.DecrescendoBegin_: case MarkType.CrescendoBegin_: case MarkType.HiHatOpen: case MarkType.HiHatHalfOpen: case MarkType.HiHatClose: case MarkType.StickingL: case MarkType.TrillOn: m.AlignWithSameType = true; break;
 				default: m.AlignWithSameType = false;break; } }
 
 		public static bool MarkTypesAreRelated(Mark m1, Mark m2) { return SymbolAndEnumMethods.MarkTypesAreRelated(m1.Marktype, m2.Marktype); }
@@ -865,7 +865,7 @@ namespace DRWPF.SydeRio {
 					if (aad == AutoArrangeDirection.AboveAndOffStem) readlinenumberhigh = 11;
 					else readlinenumberhigh = -1;
 					break;
-				case MarkType.Mordent: case MarkType.TrillOn:
+				case MarkType.StickingL: case MarkType.TrillOn:
 					if (aad == AutoArrangeDirection.AboveAndOffStem) readlinenumberhigh = 11; else readlinenumberhigh = 0;
 					break;
 				case MarkType.Pedal: readlinenumberhigh = -1; break;
@@ -880,7 +880,7 @@ namespace DRWPF.SydeRio {
 					if (aad == AutoArrangeDirection.AboveAndOffStem) readlinenumberhigh = 11; else readlinenumberhigh = 0;
 					break;
 				case MarkType.TimeSig: readlinenumberhigh = 5; break;
-				case MarkType.Clef_Alto: case MarkType.Clef_Bass: case MarkType.Clef_Treble:
+				case MarkType.HiHatOpen: case MarkType.HiHatHalfOpen: case MarkType.HiHatClose:
 				case MarkType.Arpeggiate:
 					if (aad == AutoArrangeDirection.AboveAndOffStem) readlinenumberhigh = 11; else readlinenumberhigh = 0;
 					break;
@@ -986,7 +986,7 @@ namespace DRWPF.SydeRio {
 				case MarkType.WIGGLY_GLISS_UP: case MarkType.WIGGLY_GLISS_DOWN: minLine = 5; maxLine = 5; break;
 				case MarkType.Label_PlayOptional: case MarkType.Label_PlayOnceOnly: case MarkType.Label_FineOptional: maxLine = -1; break;
 				case MarkType.ScaleOffDLow: case MarkType.ScaleOffDHigh: maxLine = -1; break;
-				case MarkType.Label_DalSegno: case MarkType.Mordent: case MarkType.TrillOn:
+				case MarkType.Label_DalSegno: case MarkType.StickingL: case MarkType.TrillOn:
 					// Above the stem and kept off the staff, these types start at 13 instead of
 					// the generic 10. PullOff and HammerON start at 11.
 					if (keepOffStave && aad == AutoArrangeDirection.AboveAndOffStem) { maxLine = maxLineDefault; minLine = 13; }
