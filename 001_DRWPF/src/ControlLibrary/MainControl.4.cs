@@ -24,8 +24,8 @@ namespace DRWPF.ControlLibrary
             this.beatPickerModeToDo_onbeatPicked_UndoLevel = UndoLevel.Zero;
             this.beatPickerModeToDo_onbeatPicked_SAT = SafeActionType.Automation_ToMusician_AddedSlurred;
             string tooltip;
-            // Trill and mordent are routed through the crescendo step.
-            if (mt == MarkType.Trill || mt == MarkType.Mordent)
+            // Crescendo and decrescendo are routed through the crescendo step.
+            if (mt == MarkType.Trill || mt == MarkType.Decrescendo)
             {
                 this.beatPickerModeToDo_onbeatPicked = (timing) =>
                 {
@@ -218,10 +218,10 @@ namespace DRWPF.ControlLibrary
                     }
                     else
                     {
-                        // A left-facing repeat becomes a plain dot at the row end.
+                        // A forward repeat becomes a plain barline at the row end.
                         if (mt == MarkType.DotsLeft)
                         {
-                            mt = MarkType.Dot;
+                            mt = MarkType.Barline_Normal;
                         }
                         else
                         {

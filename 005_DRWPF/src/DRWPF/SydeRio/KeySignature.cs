@@ -539,6 +539,14 @@ namespace DRWPF.SydeRio
             switch (prevClefmt)
             {
                 case MarkType.TrebleClefSign:
+                // The other treble clefs, the neutral (drum) clefs and TAB take the treble places.
+                case MarkType.ClefTreble8H:
+                case MarkType.ClefTreble8L:
+                case MarkType.ClefTreble15H:
+                case MarkType.ClefTreble15L:
+                case MarkType.ClefNeutral1:
+                case MarkType.ClefNeutral2:
+                case MarkType.ClefTAB:
                     return KSFlattensNotes ? (sbyte)10 : (sbyte)8;
 
                 case MarkType.BassClef18LSign:
@@ -549,13 +557,6 @@ namespace DRWPF.SydeRio
                     return KSFlattensNotes ? (sbyte)11 : (sbyte)9;
 
                 case MarkType.AltoClef22LSign:
-                case MarkType.TenorClef23LSign:
-                case MarkType.AltoClef21LSign:
-                case MarkType.TenorClef24LSign:
-                case MarkType.TenorClef26LSign:
-                case MarkType.AltoClef24LSign:
-                case MarkType.AltoClef23LSign:
-                case MarkType.TenorClef28LSign:
                     return KSFlattensNotes ? (sbyte)9 : (sbyte)7;
 
                 default:
@@ -572,6 +573,14 @@ namespace DRWPF.SydeRio
             switch (prevClefmt)
             {
                 case MarkType.TrebleClefSign:
+                // The other treble clefs, the neutral (drum) clefs and TAB take the treble places.
+                case MarkType.ClefTreble8H:
+                case MarkType.ClefTreble8L:
+                case MarkType.ClefTreble15H:
+                case MarkType.ClefTreble15L:
+                case MarkType.ClefNeutral1:
+                case MarkType.ClefNeutral2:
+                case MarkType.ClefTAB:
                     return 0;
 
                 case MarkType.BassClef18LSign:
@@ -582,13 +591,6 @@ namespace DRWPF.SydeRio
                     return KSFlattensNotes ? (sbyte)3 : (sbyte)1;
 
                 case MarkType.AltoClef22LSign:
-                case MarkType.TenorClef23LSign:
-                case MarkType.AltoClef21LSign:
-                case MarkType.TenorClef24LSign:
-                case MarkType.TenorClef26LSign:
-                case MarkType.AltoClef24LSign:
-                case MarkType.AltoClef23LSign:
-                case MarkType.TenorClef28LSign:
                     return KSFlattensNotes ? (sbyte)1 : (sbyte)(-1);
 
                 default:
