@@ -1508,7 +1508,7 @@ namespace DRWPF.SydeRio
         Original = Bar,
         NoUndo = NotUndoable,
         vMuso = Voice,
-        LocationDoc_Sect = Section,
+        LocationDoc_Sect = Voice,
         DSississeppi = NotUndoable,
         vSection = Section,
         vMuso2 = Musician,

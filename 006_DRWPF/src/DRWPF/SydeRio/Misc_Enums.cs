@@ -26,21 +26,24 @@ namespace DRWPF.SydeRio
         Publish,
         BlankSection,
         XamlPublication,
-        CrossDocCopyPaste,
-        NewUndoBase_NewEXstingStaveAdded,
-        NewStaveType,
-        IntraSesssion_UndoSystem,
         OGTfile_MUSELEM,
         OGTfile,
         Undo,
         ReloadedFromFile,
         PureDeserialise,
         CopyPaste,
-        UNDOSNAPSHOT,
-        FOREXPORT,
-        DURATECALC,
-        ALL,
         CLIPBOARD,
+        // The rules' names for the contexts above (SerialiserHelper_NoteList/MarkList): the whole
+        // document, a voice copied onto an existing stave or a new one (its marks, no notes), and
+        // a blank copy of a section (barlines, the opening clef and key).
+        ALL = None,
+        IntraSesssion_UndoSystem = None,
+        UNDOSNAPSHOT = Voice_CopyIntoSameMuso,
+        NewUndoBase_NewEXstingStaveAdded = Voice_CopyIntoSameMuso,
+        FOREXPORT = Voice_CopyIntoNewMuso,
+        NewStaveType = Voice_CopyIntoNewMuso,
+        DURATECALC = BlankSection,
+        CrossDocCopyPaste = BlankSection,
         // Other spellings of members above; each takes that member's value.
         Unknown = None,
         other = None
