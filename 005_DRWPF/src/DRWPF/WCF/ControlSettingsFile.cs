@@ -38,6 +38,7 @@ namespace DRWPF.WCF
             DoWithoutAsking_Confirm = new Dictionary<ushort, bool>();
             YesNoMessageBox_OptionalExtraCheckboxDef = new Dictionary<ushort, bool>();
             SimpleOptions_PRIVATE = new Dictionary<ushort, bool>();
+            AddMissingMessageKeys();
             ShowGuides = default_performance_alwaysShowAllGuides;
             performance_useTransitions = default_performance_useTransitions;
             if (copyFromOrNull != null)
@@ -158,6 +159,22 @@ namespace DRWPF.WCF
             //We didn't always have this setting - we don't map it to user settings files because they don't update and then users get left behind with null values
             if (YesNoMessageBox_OptionalExtraCheckboxDef == null)
                 YesNoMessageBox_OptionalExtraCheckboxDef = new Dictionary<ushort, bool>();
+            AddMissingMessageKeys();
+        }
+
+        /// <summary>
+        /// Every message key (the Messages.MsgKey_* constants) starts as Ask and not done without
+        /// asking, so the dialogs and the options window can index both dictionaries by any key.
+        /// </summary>
+        private void AddMissingMessageKeys()
+        {
+            foreach (var f in typeof(Messages).GetFields())
+                if (f.IsLiteral && f.Name.StartsWith("MsgKey_"))
+                {
+                    ushort key = (ushort)f.GetValue(null);
+                    if (!DoWithoutAsking_YesNo.ContainsKey(key)) DoWithoutAsking_YesNo.Add(key, YesNoWindowResponse.Ask);
+                    if (!DoWithoutAsking_Confirm.ContainsKey(key)) DoWithoutAsking_Confirm.Add(key, false);
+                }
         }
 
         public bool GetSimpleSetting(ushort key)
