@@ -151,10 +151,11 @@ namespace DRWPF.ControlLibrary
                 comboBox_SplitTupletInto.Items.Add(item);
             comboBox_SplitTupletInto.SelectionChanged += comboBox_SplitTupletInto_SelectionChanged;
 
-            // Normal (no roll), each roll tail type, and the mixed state.
+            // Normal (no roll), each roll a stem's roll tail can show (RollFromMusObj gives its
+            // target, or None when no stroke fits the note), and the mixed state.
             comboBox_Roll.Items.Add(new ComboBoxItem { Tag = "ManyRolls", Content = "Many", IsEnabled = false });
             comboBox_Roll.Items.Add(new ComboBoxItem { Tag = TailType.Normal, Content = "No roll" });
-            foreach (TailType tt in Enum.GetValues(typeof(TailType)).Cast<TailType>().Distinct().Where(a => a != TailType.Normal && Tail.TailTypeIsRoll(a)))
+            foreach (TailType tt in new[] { TailType.T_none, TailType.T_roll_T_8th, TailType.T_roll_T_16th, TailType.T_roll_T_32nd })
                 comboBox_Roll.Items.Add(new ComboBoxItem { Tag = tt, Content = tt.ToDeclaredName() });
 
             ToolBar tupletBar = new ToolBar();
