@@ -99,13 +99,13 @@ namespace DRWPF.ControlLibrary
 				if (d as System.Windows.Controls.MenuItem != null)
 				{
 					// Default removes the icon. Any other value looks up a path whose key is the
-					// enum name, for example "Warning" for a value named Warning. The geometry is
-					// cloned so each menu item holds its own copy.
+					// enum name, for example "Warning" for a value named Warning (none without art).
+					// The geometry is cloned so each menu item holds its own copy.
 					Path iconpath = safetype == SafeActionType.Default
 						? null
 						: new Path()
 						{
-							Data = PAC_Base.GetPathByKey(safetype.ToString()).Clone()
+							Data = PAC_Base.GetPathByKey(safetype.ToString())?.Clone()
 						};
 					(d as System.Windows.Controls.MenuItem).Icon = iconpath;
 				}

@@ -162,7 +162,7 @@ namespace DRWPF.ControlLibrary
     }
 
     /// <summary>
-    /// Retrieve path
+    /// Retrieve path; null (no geometry) for a key without art
     /// </summary>
     /// <param name="s"></param>
     /// <returns></returns>
@@ -175,7 +175,7 @@ namespace DRWPF.ControlLibrary
           InitialisePathDict();
         }
       }
-      return pathDict[s];
+      return pathDict.TryGetValue(s, out Geometry g) ? g : null;
     }
 
     /// <summary>
