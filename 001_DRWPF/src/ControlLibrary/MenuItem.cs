@@ -833,7 +833,12 @@ namespace DRWPF.ControlLibrary
                 }
                 else
                 {
-                    MenuBar onlyOneSearched = this.GetFirstParentOfType<MenuBar>(true);
+                    // A leaf lives in its parent's drop-down popup, whose visual tree ends at the
+                    // popup root, so the MenuBar is searched from the top-level item.
+                    MenuItem root = this;
+                    while (root.ParentMenuItem != null)
+                        root = root.ParentMenuItem;
+                    MenuBar onlyOneSearched = root.GetFirstParentOfType<MenuBar>(true);
 
                     if (onlyOneSearched == null)
                     {

@@ -18,15 +18,15 @@ namespace DRWPF.ControlLibrary
     {
 
         /// <summary>
-        /// Bounds relative to window, from top of window.
+        /// Bounds relative to window, from top of window. Measured through screen points, as an
+        /// element in a popup (a menu's drop-down) is in a visual tree apart from the window's.
         /// </summary>
         public static double GetDistFromTopToBottomOFScreen(this UIElement me)
         {
             FrameworkElement mainWin = Application.Current.MainWindow;
-            var ttv = mainWin.TransformToVisual(me);
 
             Point mainWinBottomInMeCoords = new();
-            mainWinBottomInMeCoords = ttv.Transform(new Point(0, mainWin.ActualHeight));
+            mainWinBottomInMeCoords = me.PointFromScreen(mainWin.PointToScreen(new Point(0, mainWin.ActualHeight)));
 
             return mainWinBottomInMeCoords.Y;
         }
