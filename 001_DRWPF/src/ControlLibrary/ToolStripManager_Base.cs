@@ -54,12 +54,5 @@ namespace DRWPF.ControlLibrary
 			// The only control is the floating window itself, which is null until Attach has run.
 			return new Control[] { win };
 		}
-
-		internal override void Attach(FloatableMiniWindow fmw, Toolstrip_Floatable par)
-		{
-			base.Attach(fmw, par);
-			// The window watches itself, so it hides while disabled and shows again when enabled.
-			fmw.ControlsToWatchForVisibility.Add(fmw);
-		}
 	}
 }
