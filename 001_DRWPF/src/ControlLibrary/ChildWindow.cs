@@ -7,8 +7,10 @@ using System.Windows.Input;
 namespace DRWPF.ControlLibrary
 {
 	/// <summary>
-	/// A Silverlight-style child window for WPF: shown without blocking over the main window, closed
-	/// by setting DialogResult, and pressing Enter presses the button a subclass registers as OK.
+	/// A Silverlight-style child window for WPF: shown without blocking the caller, but modal to the
+	/// main page (which takes no input while any child window is open), closed by setting
+	/// DialogResult (false when closed without one), and pressing Enter presses the button a
+	/// subclass registers as OK.
 	/// </summary>
 	public class ChildWindow : Window
 	{
@@ -62,6 +64,9 @@ namespace DRWPF.ControlLibrary
 
 		private bool closingByDialogResult;
 
+		// Child windows now open; the main page is disabled while there is any.
+		private static int openCount;
+
 		public ChildWindow()
 		{
 			WindowStartupLocation = WindowStartupLocation.CenterOwner;
@@ -76,6 +81,8 @@ namespace DRWPF.ControlLibrary
 			if (Owner == null && Application.Current != null && Application.Current.MainWindow != this && Application.Current.MainWindow.IsLoaded)
 				Owner = Application.Current.MainWindow;
 			IsOpen = true;
+			if (openCount++ == 0 && ChildWindowHelper.mainPage != null)
+				ChildWindowHelper.mainPage.IsEnabled = false;
 			base.Show();
 		}
 
@@ -119,6 +126,11 @@ namespace DRWPF.ControlLibrary
 		protected override void OnClosed(EventArgs e)
 		{
 			IsOpen = false;
+			if (dialogResult == null)
+				dialogResult = false;
+			// Enabled again before the Closed handlers run, which may focus the main page.
+			if (--openCount == 0 && ChildWindowHelper.mainPage != null)
+				ChildWindowHelper.mainPage.IsEnabled = true;
 			base.OnClosed(e);
 			Owner?.Activate();
 		}

@@ -248,8 +248,8 @@ namespace DRWPF.ControlLibrary {
             {
                 ConfirmationWindow cw = new ConfirmationWindow(18);
 
-                // DialogResult == false counts as cancelled; null, a window closed any other way,
-                // is not treated as a cancel here.
+                // DialogResult == false counts as cancelled, as does closing the window with its
+                // close box.
                 ChildWindowHelper.Show(cw, () =>
                         SetVoiceGroup_ConfirmationScreen(voicesOfNewNumber, voicesOfOld, cw.DialogResult == false), null);
             }
