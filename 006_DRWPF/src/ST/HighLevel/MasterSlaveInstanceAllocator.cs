@@ -5,12 +5,12 @@ namespace ST.HighLevel
 {
     /// <summary>
     /// The first running instance of the program is the master: it is the one that creates the
-    /// named system-wide mutex, whose handle it keeps until it is disposed or exits. Instances
-    /// started while a handle is open are slaves.
+    /// named mutex of the signed-in user's session, whose handle it keeps until it is disposed or
+    /// exits. Instances started while a handle is open are slaves.
     /// </summary>
     public sealed class MasterSlaveInstanceAllocator : IMasterSlaveInstanceAllocator, IDisposable
     {
-        private const string MutexName = @"Global\Pritezo_MasterInstance";
+        private const string MutexName = @"Local\Pritezo_MasterInstance";
 
         private readonly Mutex mutex;
 
