@@ -60,13 +60,9 @@ namespace DRWPF.ControlLibrary
 
         protected override void YesOrNoButtonClicked(object sender)
         {
-            // The No button (close message) schedules a shutdown. Any other sender opens the first
-            // WebLink button's address.
-            if (sender == NoButton)
-            {
-                scheduler.ScheduleShutdown();
-            }
-            else
+            // The No button (close message) only closes the message. Any other sender opens the
+            // first WebLink button's address.
+            if (sender != NoButton)
             {
                 GeneralMethods.OpenWebAddress(GetLinkButton(am).Link.ToString(), true);
             }
