@@ -140,10 +140,11 @@ namespace DRWPF.ControlLibrary
             foreach (var item in new[] { Many, o, o_2, o_1, x, x_2, x_1, triangle, triangle_2, triangle_1, Rest32, o_type, x_type, triangle_type, WholeType, HalfType, ShortType })
                 comboBox_Symbol.Items.Add(item);
 
-            // One item per tuplet type, tagged with its name, plus the mixed and custom states.
+            // One item per tuplet type that can be made (None, Hemi5 and Quaver2_nonTup have no
+            // grouping), tagged with its name, plus the mixed and custom states.
             comboBox_Expandable_TupletChoices.Items.Add(new ComboBoxItem { Tag = "ManyTuplets", Content = "Many", IsEnabled = false });
             comboBox_Expandable_TupletChoices.Items.Add(new ComboBoxItem { Tag = "CustomTuplet", Content = "Custom", IsEnabled = false });
-            foreach (string name in Enum.GetValues(typeof(TupletType.Type)).Cast<TupletType.Type>().Select(a => a.ToDeclaredName()).Distinct())
+            foreach (string name in Enum.GetValues(typeof(TupletType.Type)).Cast<TupletType.Type>().Except(new[] { TupletType.Type.None, TupletType.Type.Hemi5, TupletType.Type.Quaver2_nonTup }).Select(a => a.ToDeclaredName()).Distinct())
                 comboBox_Expandable_TupletChoices.Items.Add(new ComboBoxItem { Tag = name, Content = name });
             comboBox_Expandable_TupletChoices.SelectionChanged += comboBox_Expandable_TupletChoices_SelectionChanged;
 
@@ -151,10 +152,11 @@ namespace DRWPF.ControlLibrary
                 comboBox_SplitTupletInto.Items.Add(item);
             comboBox_SplitTupletInto.SelectionChanged += comboBox_SplitTupletInto_SelectionChanged;
 
-            // Normal (no roll), each roll tail type, and the mixed state.
+            // Normal (no roll), each roll a stem's roll tail can show (RollFromMusObj gives its
+            // target, or None when no stroke fits the note), and the mixed state.
             comboBox_Roll.Items.Add(new ComboBoxItem { Tag = "ManyRolls", Content = "Many", IsEnabled = false });
             comboBox_Roll.Items.Add(new ComboBoxItem { Tag = TailType.Normal, Content = "No roll" });
-            foreach (TailType tt in Enum.GetValues(typeof(TailType)).Cast<TailType>().Distinct().Where(a => a != TailType.Normal && Tail.TailTypeIsRoll(a)))
+            foreach (TailType tt in new[] { TailType.T_none, TailType.T_roll_T_8th, TailType.T_roll_T_16th, TailType.T_roll_T_32nd })
                 comboBox_Roll.Items.Add(new ComboBoxItem { Tag = tt, Content = tt.ToDeclaredName() });
 
             ToolBar tupletBar = new ToolBar();
