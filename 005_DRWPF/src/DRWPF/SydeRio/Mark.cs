@@ -677,7 +677,7 @@ namespace DRWPF.SydeRio {
 			switch (m.Marktype) {
 				//in order of priority
 				case MarkType.Shifter_Jump: m.AutoArrangePriority = 112; break;
-				case MarkType.StopLetRing: m.AutoArrangePriority = 122; break;
+				case MarkType.StopLetRing: case MarkType.LyricalDash: m.AutoArrangePriority = 122; break;
 				case MarkType.StickingL: case MarkType.TrillOn:
 					m.AutoArrangePriority = 52; break;
 				case MarkType.Shifter_UpUp8: m.AutoArrangePriority = -(15 + 7); break;
@@ -921,7 +921,7 @@ namespace DRWPF.SydeRio {
 				case MarkType.WIGGLY_GLISS_DOWN: readlinenumberhigh = 5; break;
 				case MarkType.ScaleOffDHigh: readlinenumberhigh = -1; break;
 				case MarkType.ScaleOffDLow: readlinenumberhigh = -1; break;
-				case MarkType.Shifter_Jump: case MarkType.StopLetRing: readlinenumberhigh = aad == AutoArrangeDirection.BelowAndOffStem ? (sbyte)-1 : (sbyte)11; break;
+				case MarkType.Shifter_Jump: case MarkType.StopLetRing: case MarkType.LyricalDash: readlinenumberhigh = aad == AutoArrangeDirection.BelowAndOffStem ? (sbyte)-1 : (sbyte)11; break;
 				case MarkType.LegatoBowSlur: if (aad == AutoArrangeDirection.AboveAndOffStem) readlinenumberhigh = 11; else readlinenumberhigh = -1; break;
 				default:
 					// Accidentals not listed by name default to line 5. Any other unlisted type

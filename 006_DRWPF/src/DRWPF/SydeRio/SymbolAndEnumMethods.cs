@@ -1239,6 +1239,34 @@ namespace DRWPF.SydeRio
                     return 240;
                 case MarkType.LyricalDash:
                     return 250;
+                // Names the code tests for but never makes; each is a class of its own.
+                case MarkType.ARPEGGIOBRACKET:
+                case MarkType.ARPEGGIOARROW:
+                case MarkType.REST:
+                case MarkType.b_drum_notesize_and_unbeamedrests:
+                case MarkType.NTrm:
+                case MarkType.G8:
+                case MarkType.Voicelabel:
+                case MarkType.NOTESTEM_UPDOWN:
+                case MarkType.NOTESTEM_DOWNUP:
+                case MarkType.CURVEDSTEM:
+                case MarkType.STRAIGHTSTEM:
+                case MarkType.UNDULATINGARROW:
+                case MarkType.GLISSANDO:
+                case MarkType.b_line:
+                case MarkType.b_dairesisonupperelement:
+                case MarkType.b_invtrillsharp:
+                case MarkType.b_trillnatur:
+                case MarkType.b_invtrillnatur:
+                case MarkType.ModulationMark:
+                case MarkType.TimeSig_Mensural_3Proportion:
+                case MarkType.TimeSig_Mensural_3Proportion_CutC:
+                case MarkType.Modulation_Metric_NotaPrimam:
+                case MarkType.ModulationMark_Hyper:
+                case MarkType.ModulationMark_Super:
+                case MarkType.NumberedTimeSig:
+                case MarkType.Text:
+                    return (short)(1000 + (int)m);
                 default:
                     throw new NotSupportedException("MarkType type not supported in this version");
             }
