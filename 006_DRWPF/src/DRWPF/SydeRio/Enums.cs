@@ -1370,22 +1370,6 @@ namespace DRWPF.SydeRio
         Roll_Buzz = 200, // Don't change these values. extra != actual place
         Roll_None = 1,      // Don't change these values. extra != actual place
         FlamStrike = 2,      // Don't change these values. extra != actual place
-        Undefined = 201,
-        On32CancellationState = 202,
-        Clipping32LevelsState = 203,
-        Normal = 204,
-        ConnectionOnlyDueToFlam = 205,
-        ConnectionOnlyDueToRoll = 206,
-        Left = 207,
-        T_notWH = 208,
-        T_packed = 209,
-        Roll = 210,
-        Nothing = 211,
-        FalgOrTail = 212,
-        BeamContinuation = 213,
-        BeamStart = 214,
-        upAndDown = 215,
-        diag8ths_Down = 216,
         // Other spellings of members above; each takes that member's value.
         Buzz = Roll_Buzz,
         None = T_None,
@@ -1396,7 +1380,7 @@ namespace DRWPF.SydeRio
         Eighth = T_Eighth,
         Sixteenth = T_Sixteenth,
         ThirtySecond = T_ThirtySecond,
-        T_none = T_None,
+        T_none = Roll_None,
         T_connected = T_Connected,
         T_flam_beam = FlamStrike,
         T_roll_T_8th = Roll_Eighth,
@@ -1405,6 +1389,25 @@ namespace DRWPF.SydeRio
         T_eighth = T_Eighth,
         T_sixteenth = T_Sixteenth,
         T_thirtysecond = T_ThirtySecond
+,
+        // The tail kinds the tail rules (Tail, VR_Tail, Stem) name: no tail on a crotchet or longer,
+        // the buzz and no-stroke rolls, and the kinds the stem and arranger look for.
+        T_notWH = T_None,
+        T_packed = Roll_Buzz,
+        ConnectionOnlyDueToFlam = Roll_Buzz,
+        ConnectionOnlyDueToRoll = Roll_None,
+        Undefined = Roll_None,
+        Normal = Roll_None,
+        Nothing = T_None,
+        On32CancellationState = T_Connected,
+        Clipping32LevelsState = T_ThirtySecond,
+        Left = T_Connected,
+        Roll = Roll_Eighth,
+        FalgOrTail = T_Eighth,
+        BeamContinuation = T_Connected,
+        BeamStart = T_Connected,
+        upAndDown = T_Eighth,
+        diag8ths_Down = T_Eighth
     }
 
     /// <summary>
