@@ -177,16 +177,6 @@ namespace DRWPF.SydeRio
         LeftOnly,
         RightOnly,
         Free,
-        AutoArrangeDirDefault,
-        Next,
-        Prev,
-        Since_Start,
-        Undefined_UserSpecified,
-        OnStaff_Horiz,
-        Split,
-        OnStaff,
-        BelowAndOffStem,
-        AboveAndOffStem,
         // Other spellings of members above; each takes that member's value.
         Up = UpOnly,
         Down = DownOnly,
@@ -200,6 +190,19 @@ namespace DRWPF.SydeRio
         Below = DownOnly,
         Left = LeftOnly,
         Right = RightOnly
+,
+        // The arrangers name the horizontal moves Next (stay), Prev (left) and Since_Start (right);
+        // the mark rules name the directions a voice's arrange settings give (ToAutoArrangeDirection).
+        AutoArrangeDirDefault = DontMove,
+        Next = DontMove,
+        Prev = LeftOnly,
+        Since_Start = RightOnly,
+        Undefined_UserSpecified = DontMove,
+        OnStaff_Horiz = DontMove,
+        Split = LeftOnly,
+        OnStaff = RightOnly,
+        BelowAndOffStem = DownOnly,
+        AboveAndOffStem = UpOnly
     }
 
     public enum BeamingRule : byte

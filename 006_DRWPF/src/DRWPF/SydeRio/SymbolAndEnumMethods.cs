@@ -1321,9 +1321,10 @@ namespace DRWPF.SydeRio
             {
                 // Found by enum name prefix, so a new barline type has to keep the Barline_ prefix
                 // or it will be missed. Names rather than values are read, because a value with
-                // other spellings may print as any of them; each value is listed once.
+                // other spellings may print as any of them; each value is listed once, and only
+                // barlines (other names of other marks may start the same way).
                 MarkType mt1 = (MarkType)Enum.Parse(typeof(MarkType), name);
-                if (name.StartsWith("barline", StringComparison.OrdinalIgnoreCase) && !result.Contains(mt1))
+                if (name.StartsWith("barline", StringComparison.OrdinalIgnoreCase) && mt1.IsBarline() && !result.Contains(mt1))
                 {
                     result.Add(mt1);
                 }
