@@ -189,8 +189,7 @@ namespace DRWPF.SydeRio
         Above = UpOnly,
         Below = DownOnly,
         Left = LeftOnly,
-        Right = RightOnly
-,
+        Right = RightOnly,
         // The arrangers name the horizontal moves Next (stay), Prev (left) and Since_Start (right);
         // the mark rules name the directions a voice's arrange settings give (ToAutoArrangeDirection).
         AutoArrangeDirDefault = DontMove,
@@ -1391,8 +1390,7 @@ namespace DRWPF.SydeRio
         T_roll_T_32nd = Roll_ThirtySecond,
         T_eighth = T_Eighth,
         T_sixteenth = T_Sixteenth,
-        T_thirtysecond = T_ThirtySecond
-,
+        T_thirtysecond = T_ThirtySecond,
         // The tail kinds the tail rules (Tail, VR_Tail, Stem) name: no tail on a crotchet or longer,
         // the buzz and no-stroke rolls, and the kinds the stem and arranger look for.
         T_notWH = T_None,
@@ -1580,8 +1578,7 @@ namespace DRWPF.SydeRio
         NoDependants = NoneRelated,
         All = AllDependents,
         None = NoneRelated,
-        Full = AllDependents
-,
+        Full = AllDependents,
         // The names the update rules use (MusObj: Full, Partial, ConstantOverXAxis; marks: All,
         // mutual only, none) and the updates passed to them: a move that carries its dependants,
         // the mutual marks only (to the host), or this object alone.

@@ -25,24 +25,27 @@ namespace DRWPF.SydeRio
         Voice_CopyIntoNewMuso,
         Publish,
         BlankSection,
-        XamlPublication,
-        CrossDocCopyPaste,
-        NewUndoBase_NewEXstingStaveAdded,
-        NewStaveType,
-        IntraSesssion_UndoSystem,
         OGTfile_MUSELEM,
-        OGTfile,
-        Undo,
         ReloadedFromFile,
-        PureDeserialise,
         CopyPaste,
-        UNDOSNAPSHOT,
-        FOREXPORT,
-        DURATECALC,
-        ALL,
-        CLIPBOARD,
         // Other spellings of members above; each takes that member's value.
         Unknown = None,
-        other = None
+        other = None,
+        // The serialisation helpers name the five contexts ALL (everything), CLIPBOARD (publish:
+        // notes too), UNDOSNAPSHOT (a voice for its own stave), FOREXPORT (a voice for a new stave)
+        // and DURATECALC (a blank section); the copies that set them use the names below.
+        ALL = None,
+        CLIPBOARD = Publish,
+        UNDOSNAPSHOT = Voice_CopyIntoSameMuso,
+        FOREXPORT = Voice_CopyIntoNewMuso,
+        DURATECALC = BlankSection,
+        XamlPublication = Publish,
+        CrossDocCopyPaste = BlankSection,
+        NewUndoBase_NewEXstingStaveAdded = Voice_CopyIntoSameMuso,
+        NewStaveType = Voice_CopyIntoNewMuso,
+        IntraSesssion_UndoSystem = None,
+        OGTfile = None,
+        Undo = None,
+        PureDeserialise = None
     }
 }
