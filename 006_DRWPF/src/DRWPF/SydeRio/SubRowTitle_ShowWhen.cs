@@ -9,12 +9,13 @@ namespace DRWPF.SydeRio
         EveryRow,
         StartOfEachPageAndStartOfSection,
         StartOfSection,
-        FirstTimelessStave,
-        PianoStaffLabel,
-        EndOfLineOrSection,
-        // Other spellings of members above; each takes that member's value.
+        // Other spellings of members above; each takes that member's value. The publisher's
+        // switch names every row PianoStaffLabel and each page or section start EndOfLineOrSection.
         Always = EveryRow,
         None = Never,
-        StartOfSectionOnly = StartOfSection
+        StartOfSectionOnly = StartOfSection,
+        PianoStaffLabel = EveryRow,
+        EndOfLineOrSection = StartOfEachPageAndStartOfSection,
+        FirstTimelessStave = StartOfEachPageAndStartOfSection
     }
 }
