@@ -153,10 +153,10 @@ namespace DRWPF.SydeRio
                                 {
                                     for (int i = 0; i < subV.Bars.Count; i++)
                                     {
-                                        // Only bars with no sync helper get a position calculator,
-                                        // since setting it up on an already synced bar overflowed
-                                        // the stack.
-                                        if (subV.Bars[i].PosX.syncHelper == null)
+                                        // Only bars with no sync helper (or no calculator yet, as a
+                                        // bar just read back) get a position calculator, since setting
+                                        // it up on an already synced bar overflowed the stack.
+                                        if (subV.Bars[i].PosX == null || subV.Bars[i].PosX.syncHelper == null)
                                         {
                                             // if already serialised with the voice it's part of, we get a StackOverflow for some reason
                                             // so only if not synced

@@ -1514,7 +1514,7 @@ namespace DRWPF.SydeRio
         Original = Bar,
         NoUndo = NotUndoable,
         vMuso = Voice,
-        LocationDoc_Sect = Voice,
+        LocationDoc_Sect = Bar,
         DSississeppi = NotUndoable,
         vSection = Section,
         vMuso2 = Musician,
