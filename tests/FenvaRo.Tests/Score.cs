@@ -10,7 +10,8 @@ namespace FenvaRo.Tests
     /// <summary>
     /// Makes documents as the program does, for the tests in the "Session" collection: installed
     /// (the install helper writes the AppID), the start's managers and session (App.StartSession),
-    /// then MainControl.NewDocFromNDW's steps: the document is built by MainControl.GenerateNewDocument
+    /// then File > New's steps: the old document is unloaded (SetDocument_Safe_Step1), and as
+    /// MainControl.NewDocFromNDW: the document is built by MainControl.GenerateNewDocument
     /// inside a safe action kept out of undo, then set as the loaded document with its first section.
     /// MainControl itself is a WPF control that the stand-ins can't build, so the document is set
     /// on the session as SetDocument_Safe_Step2 sets it.
@@ -34,14 +35,16 @@ namespace FenvaRo.Tests
 
         public static Document_Silverlight New(int bars, TimeSignature.TSType ts, params Instruction_MakeStave[] staves)
         {
+            Unfrozen();
             if (!started)
             {
                 Assembly.Load("InstallHelper1").EntryPoint.Invoke(null, new object[] { new[] { "install" } });
                 RegisteredManagers.Initialise();
+                App.StartSession(new ControlSettingsFile(null));
                 started = true;
             }
-            Unfrozen();
-            App.StartSession(new ControlSettingsFile(null));
+            else
+                MainControl.SetDocument_Safe_Step1();
             var dud = new SafeActionObjectDud();
             Session.SessionCurrent.SafeActionHelper_Global.RegisterSafeAction(dud, UndoLevel.DoNotAddToUndo, SafeActionType.NewDocumentDoNotAddToUndo);
             var doc = (Document_Silverlight)typeof(MainControl).GetMethod("GenerateNewDocument", BindingFlags.NonPublic | BindingFlags.Static, null,

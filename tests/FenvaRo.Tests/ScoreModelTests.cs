@@ -1,5 +1,8 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
+using System.Reflection;
 using DRWPF.ControlLibrary;
 using DRWPF.HighLevel;
 using DRWPF.SydeRio;
@@ -8,13 +11,87 @@ using Xunit;
 namespace FenvaRo.Tests
 {
     /// <summary>
-    /// The project file through the program's Session, Serialisation and IOManager. The model's
-    /// classes (Bar, MusObj, the safe-action helper, the drawing parameters) hold WPF types that
-    /// Mono cannot load, so reading a document back, editing and undoing are not run here; the
-    /// file's version rules, which are checked before any of them, are.
+    /// The score model through the program's own code (documents made as the start makes them, see
+    /// Score): new documents, notes, rests, ties and marks, the project file and undo.
     /// </summary>
+    [Collection("Session")]
     public class ScoreModelTests
     {
+        static IList<Bar> Bars(Document_Silverlight doc, int stave)
+        {
+            return doc.Sections[0].Music[stave].Music[0].Bars;
+        }
+
+        static string Notes(Bar b)
+        {
+            return string.Join(" ", b.MyNotes.Notes.Select(a => a.beat + ":" + a.line + ":" + (int)a.SymbolType));
+        }
+
+        [Fact]
+        public void NewDocument_FromTheNewDocumentWindowAndFromTheDefaults()
+        {
+            var doc = Score.New(2, TimeSignature.TSType.a3_4, new Instruction_MakeStave(), new Instruction_MakeStave());
+            Assert.Equal(2, doc.Sections[0].Music.Count);
+            foreach (Bar b in Bars(doc, 0).Concat(Bars(doc, 1)))
+            {
+                Assert.Same(b, b.parentVoice.Bars[b.BarNumber]);
+                Assert.Equal("1 2 3", string.Join(" ", b.MyNotes.Rests.Select(a => a.beat)));
+            }
+            Assert.Same(doc.Sections[0], Session.SessionCurrent.LoadedSection);
+
+            // The welcome page closed: SetDocument_Safe_Step2 loads the defaults inside a safe action.
+            var dud = new SafeActionObjectDud();
+            Session.SessionCurrent.SafeActionHelper_Global.RegisterSafeAction(dud, UndoLevel.EverythingSectionLevel, SafeActionType.FrontEnd_LoadDefaultSectionInAfterMaths);
+            var def = Document_Silverlight.FromDefaults();
+            Session.SessionCurrent.SafeActionHelper_Global.DeRegisterSafeAction(dud);
+            Assert.Equal(4, Bars(def, 0).Count);
+            Assert.Equal(TimeSignature.TSType.a4_4, Bars(def, 0)[0].TimeSig.MyType);
+            Assert.NotNull(def.S.PublishSettings);
+        }
+
+        [Fact]
+        public void NotesARestAndAMark_ThenSaveAndOpenGivesTheSameScore()
+        {
+            var doc = Score.New(2, TimeSignature.TSType.a4_4, new Instruction_MakeStave());
+            var bars = Bars(doc, 0);
+            sbyte c4 = PitchMethods.LineOfMiddleC_CMaj(bars[0].GetPrevClef(1));
+            Automation.AddNote(bars[0], 1, c4, Symbol.o);
+            Notehead from = Automation.AddNote(bars[0], 3, c4, Symbol.o);
+            Notehead to = Automation.AddNote(bars[1], 1, c4, Symbol.o);
+            Automation.ToHalfNoteEtc(new MusObj_NoteType[] { from, to }, Symbol.o_2, out _, out _);
+            Automation.ApplyMark(MarkType.Staccato, new MusObj_NoteType[] { from });
+
+            Assert.Equal("1:" + c4 + ":" + (int)Symbol.o + " 3:" + c4 + ":" + (int)Symbol.o_2, Notes(bars[0]));
+            Assert.Equal(new float[] { 2 }, bars[0].MyNotes.Rests.Select(a => a.beat));
+            Assert.Contains(from.AOIDeps_Marks, a => a.Marktype == MarkType.Staccato);
+
+            var file = new MemoryStream();
+            Serialisation.WriteProjectFile(Session.SessionCurrent.Serialiser.SModel, doc, file);
+            var read = IOManager.OpenProject_FromFile(Session.SessionCurrent, file.ToArray(), "x", null, out string failed);
+            Assert.Null(failed);
+            Assert.Equal(Notes(bars[0]), Notes(Bars(read, 0)[0]));
+            Assert.Equal(Notes(bars[1]), Notes(Bars(read, 0)[1]));
+            Assert.Contains(Bars(read, 0)[0].MyNotes.Notes[1].AOIDeps_Marks, a => a.Marktype == MarkType.Staccato);
+        }
+
+        [Fact]
+        public void Undo_RemovesTheNoteAddedInALaterBar_AndRedoPutsItBack()
+        {
+            var doc = Score.New(3, TimeSignature.TSType.a4_4, new Instruction_MakeStave(), new Instruction_MakeStave());
+            sbyte c4 = PitchMethods.LineOfMiddleC_CMaj(Bars(doc, 1)[0].GetPrevClef(1));
+            Session.SessionCurrent.Serialiser.ChangesMadeSinceLastSave = false;
+            Automation.AddNote(Bars(doc, 1)[2], 2, c4, Symbol.o);
+            Assert.True(Session.SessionCurrent.Serialiser.ChangesMadeSinceLastSave);
+            Assert.True(UndoHelper.UndoOperationsAvailable);
+
+            UndoHelper.Undo();
+            Assert.Empty(Bars(Session.SessionCurrent.Doc, 1)[2].MyNotes.Notes);
+            Assert.Equal(4, Bars(Session.SessionCurrent.Doc, 1)[2].MyNotes.Rests.Count);
+            UndoHelper.Redo();
+            Assert.Equal("2:" + c4 + ":" + (int)Symbol.o, Notes(Bars(Session.SessionCurrent.Doc, 1)[2]));
+            Assert.Same(Bars(Session.SessionCurrent.Doc, 1)[1].NextBar, Bars(Session.SessionCurrent.Doc, 1)[2]);
+        }
+
         static Document_Silverlight Read(Session sess, byte[] file, out string failedMessage)
         {
             return IOManager.OpenProject_FromFile(sess, file, "x", null, out failedMessage);

@@ -49,8 +49,9 @@ public partial class BarVisualRep : SafeActionObjectDud, IProtoSerialisable_Heir
         if (pass != 2) return;
         // Rests are inserted in pass 2 so that all notes and marks from pass 1 are already
         // registered with the bar. Otherwise NoteOrRestOnBeat would miss them and add duplicate
-        // rests.
-        if (context == SerialisationContext.Undo || context == SerialisationContext.PureDeserialise || context == SerialisationContext.ReloadedFromFile)
+        // rests. A voice copied for a new voice or stave, and a blank section, come without notes.
+        if (context == SerialisationContext.Undo || context == SerialisationContext.PureDeserialise || context == SerialisationContext.ReloadedFromFile
+            || context == SerialisationContext.Voice_CopyIntoSameMuso || context == SerialisationContext.Voice_CopyIntoNewMuso || context == SerialisationContext.BlankSection)
         {
             // Both rest insertions share one safe action, so the follow-up recalculation runs
             // once.
