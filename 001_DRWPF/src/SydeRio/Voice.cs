@@ -216,8 +216,8 @@ namespace DRWPF.SydeRio
 		{
 			if (pass == 0)
 			{
-				// Bars are relinked only at section level or higher, and the display is reattached
-				// only at line level or higher.
+				// Bars are relinked to a voice that was read itself (voice level or higher), and the
+				// display is reattached only at line level or higher.
 				if (level >= UndoLevel.LocationDoc_Sect)
 				{
 					PostBarDeserialised();
