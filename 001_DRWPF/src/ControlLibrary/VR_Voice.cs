@@ -199,8 +199,7 @@ namespace DRWPF.ControlLibrary
         {
             if (this.guideNoteRestrictionsInvalid) this.CalcGuideNoteMaxAndMin();
 
-            // Any direction other than None uses the stems-down limit, including an explicit Up
-            // direction.
+            // Down uses the stems-down limit; up (None is up) the stems-up limit.
             if (sd != StemDirection.None)
                 return guideNoteHighestAllowed_StemsDown;
             else

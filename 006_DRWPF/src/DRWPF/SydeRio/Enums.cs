@@ -1229,10 +1229,12 @@ namespace DRWPF.SydeRio
     {
         Up = 0,
         Down = 1,
-        None = 2,
-        DontCare = 3,
-        Auto = 4,
-        // Other spellings of members above; each takes that member's value.
+        // Other spellings of members above; each takes that member's value. A direction the code
+        // leaves open (None, DontCare, Auto) is read as up, as ToAutoArrangeDirection and the
+        // guide-note limits read every direction but Down.
+        None = Up,
+        DontCare = Up,
+        Auto = Up,
         StemDirUp = Up,
         up = Up,
         UP = Up
