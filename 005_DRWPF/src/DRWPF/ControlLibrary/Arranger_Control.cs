@@ -1028,6 +1028,7 @@ namespace DRWPF.ControlLibrary
                     switch ((m as TextMark).TMType)
                     {
                         case TextMarkType.NormalText:
+                        case TextMarkType.Volta:
                         case TextMarkType.Tie_Text:
                         case TextMarkType.Tuplet_TextNumber:
                             ret = 1;

@@ -127,8 +127,7 @@ namespace DRWPF.SydeRio
                 this.SetLine(lineTextIsOn, false, false, UpdateType.ToHost_ForceMoveChildren);
             }
 
-            // Each supported type gets a fixed arrange priority. Any other type throws, so this
-            // constructor only accepts these five.
+            // Each of the five types gets a fixed arrange priority.
             switch (TMType)
 	        {
                 case TextMarkType.blank:

@@ -1440,15 +1440,6 @@ namespace DRWPF.SydeRio
         Volta = 2,
         Free_Centred = 3,
         Lyrical = 4,
-        Circled = 5,
-        TrillLine = 6,
-        blank = 7,
-        smartTempo = 8,
-        multiMeasureRest = 9,
-        Right = 10,
-        Tie_Text = 11,
-        Tuplet_TextNumber = 12,
-        VerticalLine = 13,
         // Other spellings of members above; each takes that member's value.
         Normal = Free,
         VoltaBracket = Volta,
@@ -1459,6 +1450,19 @@ namespace DRWPF.SydeRio
         FreeText = Free,
         Text = Free,
         Lyrics = Lyrical
+,
+        // The text mark rules (TextMark, Arranger_Control) name the five kinds by their arrange
+        // priority: volta text highest, multi-bar-rest numbers centred, lyrics with their spacers,
+        // and the offsetting texts beside ranging marks.
+        Circled = Offsetting,
+        TrillLine = Volta,
+        blank = Offsetting,
+        smartTempo = Lyrical,
+        multiMeasureRest = Free_Centred,
+        Right = Offsetting,
+        Tie_Text = Offsetting,
+        Tuplet_TextNumber = Free_Centred,
+        VerticalLine = Lyrical
     }
 
     public enum TMAttribute : byte
