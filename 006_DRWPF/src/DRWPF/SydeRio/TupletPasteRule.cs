@@ -8,11 +8,13 @@ namespace DRWPF.SydeRio
         None,
         Full,
         BeamOverRests,
-        NothingToDo,
-        ShouldBeOrdinary,
-        MustMatch,
-        CreateNoCollide,
-        CreateWithCollide,
-        Default
+        // The names the paste (CopyHelper) and the copied item (CopyItem) use for the three: the
+        // target tuplet stays, becomes the copied automatic one, or takes the copied beaming.
+        NothingToDo = None,
+        Default = None,
+        ShouldBeOrdinary = Full,
+        CreateNoCollide = Full,
+        MustMatch = BeamOverRests,
+        CreateWithCollide = BeamOverRests
     }
 }
