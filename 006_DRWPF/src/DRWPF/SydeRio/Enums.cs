@@ -380,12 +380,6 @@ namespace DRWPF.SydeRio
         None,
         ForceSplit,
         CompoundTime,
-        Invisible,
-        Visible,
-        AllowDivide,
-        NeverBreak,
-        Default,
-        ForceSplitOK,
         // Other spellings of members above; each takes that member's value.
         FORCE_SPLIT = ForceSplit,
         DONT_FORCE_SPLIT = None,
@@ -393,8 +387,16 @@ namespace DRWPF.SydeRio
         On = ForceSplit,
         Off = None,
         MustForceSplit = ForceSplit,
-        ForceSplitNO = None,
-        none = None
+        none = None,
+        // TupletType's three answers: a forced split, the compound-time split of a group of three
+        // (ForceSplitNO), or no forced split; the voice's default and the tuplet panel use the rest.
+        ForceSplitNO = CompoundTime,
+        ForceSplitOK = None,
+        Invisible = None,
+        Visible = ForceSplit,
+        AllowDivide = ForceSplit,
+        NeverBreak = ForceSplit,
+        Default = None
     }
 
     /// <summary>
