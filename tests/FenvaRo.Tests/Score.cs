@@ -5,6 +5,9 @@ using DRWPF.HighLevel;
 using DRWPF.SydeRio;
 using DRWPF.WCF;
 
+// The tests share the process's session, settings, registry and database folder: one at a time.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace FenvaRo.Tests
 {
     /// <summary>
@@ -40,6 +43,9 @@ namespace FenvaRo.Tests
             {
                 Assembly.Load("InstallHelper1").EntryPoint.Invoke(null, new object[] { new[] { "install" } });
                 RegisteredManagers.Initialise();
+                // Other tests make their own master/slave allocators, and set control settings.
+                RegisteredManagers.instance.GetManager<ST.HighLevel.MasterSlaveInstanceAllocator>().Dispose();
+                typeof(ControlSettings).GetField("_S", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
                 App.StartSession(new ControlSettingsFile(null));
                 started = true;
             }

@@ -10,6 +10,7 @@ namespace FenvaRo.Tests
     /// The control settings that the yes/no and confirm dialogs and the options window index by
     /// message key.
     /// </summary>
+    [Collection("Session")]
     public class SettingsTests
     {
         [Fact]
@@ -23,6 +24,7 @@ namespace FenvaRo.Tests
             older.PreparePostDeser();
 
             Session.SessionCurrent = new Session(true);
+            typeof(ControlSettings).GetField("_S", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, null);
             ControlSettings.Setup(new ControlSettingsFile(null));
             foreach (var s in new[] { ControlSettings.S, older })
             {

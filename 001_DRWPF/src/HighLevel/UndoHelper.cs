@@ -438,7 +438,12 @@ namespace DRWPF.HighLevel
                     catch { };//ignore
                     #endregion
 
-                    undoRecording_Level = ul;
+                    // A recording opened with its items at a higher level (StartUndoState_HigherLevel:
+                    // a voice, all voices, a section) keeps that level when the safe actions that
+                    // follow start at their own, so each stream is read back at the level it was
+                    // serialised at.
+                    if (!undoRecording_suppressListen || undoRecording_Level == UndoLevel.notUndoable)
+                        undoRecording_Level = ul;
                     if (UndoRecording_Level == UndoLevel.notUndoable)
                     {
                         undoRecording_suppressListen = true;

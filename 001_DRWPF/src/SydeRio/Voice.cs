@@ -216,8 +216,8 @@ namespace DRWPF.SydeRio
 		{
 			if (pass == 0)
 			{
-				// Bars are relinked only at section level or higher, and the display is reattached
-				// only at line level or higher.
+				// Bars that were read (a single bar, as undo restores one, or more) are relinked to
+				// their voice, and the display is reattached only at line level or higher.
 				if (level >= UndoLevel.LocationDoc_Sect)
 				{
 					PostBarDeserialised();

@@ -380,12 +380,6 @@ namespace DRWPF.SydeRio
         None,
         ForceSplit,
         CompoundTime,
-        Invisible,
-        Visible,
-        AllowDivide,
-        NeverBreak,
-        Default,
-        ForceSplitOK,
         // Other spellings of members above; each takes that member's value.
         FORCE_SPLIT = ForceSplit,
         DONT_FORCE_SPLIT = None,
@@ -393,8 +387,16 @@ namespace DRWPF.SydeRio
         On = ForceSplit,
         Off = None,
         MustForceSplit = ForceSplit,
-        ForceSplitNO = None,
-        none = None
+        none = None,
+        // TupletType's three answers: a forced split, the compound-time split of a group of three
+        // (ForceSplitNO), or no forced split; the voice's default and the tuplet panel use the rest.
+        ForceSplitNO = CompoundTime,
+        ForceSplitOK = None,
+        Invisible = None,
+        Visible = ForceSplit,
+        AllowDivide = ForceSplit,
+        NeverBreak = ForceSplit,
+        Default = None
     }
 
     /// <summary>
@@ -1231,10 +1233,12 @@ namespace DRWPF.SydeRio
     {
         Up = 0,
         Down = 1,
-        None = 2,
-        DontCare = 3,
-        Auto = 4,
-        // Other spellings of members above; each takes that member's value.
+        // Other spellings of members above; each takes that member's value. A direction the code
+        // leaves open (None, DontCare, Auto) is read as up, as ToAutoArrangeDirection and the
+        // guide-note limits read every direction but Down.
+        None = Up,
+        DontCare = Up,
+        Auto = Up,
         StemDirUp = Up,
         up = Up,
         UP = Up
@@ -1440,15 +1444,6 @@ namespace DRWPF.SydeRio
         Volta = 2,
         Free_Centred = 3,
         Lyrical = 4,
-        Circled = 5,
-        TrillLine = 6,
-        blank = 7,
-        smartTempo = 8,
-        multiMeasureRest = 9,
-        Right = 10,
-        Tie_Text = 11,
-        Tuplet_TextNumber = 12,
-        VerticalLine = 13,
         // Other spellings of members above; each takes that member's value.
         Normal = Free,
         VoltaBracket = Volta,
@@ -1459,6 +1454,19 @@ namespace DRWPF.SydeRio
         FreeText = Free,
         Text = Free,
         Lyrics = Lyrical
+,
+        // The text mark rules (TextMark, Arranger_Control) name the five kinds by their arrange
+        // priority: volta text highest, multi-bar-rest numbers centred, lyrics with their spacers,
+        // and the offsetting texts beside ranging marks.
+        Circled = Offsetting,
+        TrillLine = Volta,
+        blank = Offsetting,
+        smartTempo = Lyrical,
+        multiMeasureRest = Free_Centred,
+        Right = Offsetting,
+        Tie_Text = Offsetting,
+        Tuplet_TextNumber = Free_Centred,
+        VerticalLine = Lyrical
     }
 
     public enum TMAttribute : byte
