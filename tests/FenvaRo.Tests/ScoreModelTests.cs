@@ -121,5 +121,46 @@ namespace FenvaRo.Tests
             Assert.Null(Read(sess, WithVersion(Serialisation.ProjectFileVersion, new byte[] { 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF }), out failed));
             Assert.Equal(Messages.ReadFile_Failed, failed);
         }
+
+        static void Picked(Action pick)
+        {
+            // As the bar and beat pickers run a pick: inside one safe action.
+            var dud = new SafeActionObjectDud();
+            Session.SessionCurrent.SafeActionHelper_Global.RegisterSafeAction(dud, UndoLevel.Zero, SafeActionType.BarlineStuffAndSpacing);
+            pick();
+            Session.SessionCurrent.SafeActionHelper_Global.DeRegisterSafeAction(dud);
+        }
+
+        static object Internal(Type t, string name, params object[] args)
+        {
+            try { return t.GetMethod(name, BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Static).Invoke(null, args); }
+            catch (TargetInvocationException e) { throw e.InnerException; }
+        }
+
+        [Fact]
+        public void BarlineClefTimeSignatureAndVolta_AsTheirPickersMakeThem()
+        {
+            var doc = Score.New(4, TimeSignature.TSType.a4_4, new Instruction_MakeStave(), new Instruction_MakeStave());
+            var sec = doc.Sections[0];
+
+            Picked(() => MainControl.ChangeBarline_BeatPicked(MarkType.Barline_Repeat_Back, Tuple.Create(Bars(doc, 0)[1].VR, 5f)));
+            foreach (int stave in new[] { 0, 1 })
+                Assert.Contains(Bars(doc, stave)[1].MyMarks.Marks, a => a.Marktype == MarkType.Barline_Repeat_Back);
+
+            Picked(() => Internal(typeof(Automation), "AddClef", MarkType.ClefBass, 2, 1f, false, sec.Music[1]));
+            Assert.Equal(MarkType.ClefBass, Bars(doc, 1)[2].GetPrevClef(2).Marktype);
+            Assert.NotEqual(MarkType.ClefBass, Bars(doc, 0)[2].GetPrevClef(2).Marktype);
+
+            MainControl.ChangeTimeSignature(new[] { Bars(doc, 0)[3].VR }, new TimeSignature(TimeSignature.TSType.a3_4), true);
+            foreach (int stave in new[] { 0, 1 })
+            {
+                Assert.Equal(TimeSignature.TSType.a3_4, Bars(doc, stave)[3].TimeSig.MyType);
+                Assert.Equal("1 2 3", string.Join(" ", Bars(doc, stave)[3].MyNotes.Rests.Select(a => a.beat)));
+            }
+
+            Picked(() => MainControl.GenerateVolta_Unsafe(2, 2));
+            foreach (int stave in new[] { 0, 1 })
+                Assert.Contains(Bars(doc, stave)[2].MyMarks.TextMarks, a => a.TMType == TextMarkType.Volta);
+        }
     }
 }
