@@ -35,8 +35,8 @@ namespace FenvaRo
 				Item("Export MIDI Loop...", ExportMidiLoop),
 				Item("Exit", () => Application.Current.MainWindow.Close())));
 			Children.Add(Menu("Edit",
-				Item("Undo", UndoHelper.Undo),
-				Item("Redo", UndoHelper.Redo),
+				Item("Undo", () => { if (UndoHelper.UndoOperationsAvailable) UndoHelper.Undo(); }),
+				Item("Redo", () => { if (UndoHelper.RedoOperationsAvailable) UndoHelper.Redo(); }),
 				Item("Cut", page.Cut),
 				Item("Copy", page.Copy),
 				Item("Paste", () => MC.Paste()),

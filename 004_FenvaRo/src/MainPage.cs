@@ -40,8 +40,8 @@ namespace FenvaRo
 			standardOperations.Attach(toolStrip);
 			standardOperations.button_Open.Click += (s, e) => OpenProject();
 			standardOperations.button_Save.Click += (s, e) => Session.SessionCurrent.IO.SaveProject(false);
-			standardOperations.button_Undo.Click += (s, e) => UndoHelper.Undo();
-			standardOperations.button_Redo.Click += (s, e) => UndoHelper.Redo();
+			standardOperations.button_Undo.Click += (s, e) => { if (UndoHelper.UndoOperationsAvailable) UndoHelper.Undo(); };
+			standardOperations.button_Redo.Click += (s, e) => { if (UndoHelper.RedoOperationsAvailable) UndoHelper.Redo(); };
 			standardOperations.button_Cut.Click += (s, e) => Cut();
 			standardOperations.button_Copy.Click += (s, e) => Copy();
 			standardOperations.button_Paste.Click += (s, e) => MC.Paste();
