@@ -44,11 +44,13 @@ namespace FenvaRo
 				Item("Hide From Published Score", () => Automation.SetPublishVisibility_AssumesAllSiblingsSelected(true, NoteModifyingPanel.Item2modify.Select(a => a.Item2).ToArray())),
 				Item("Show In Published Score", () => Automation.SetPublishVisibility_AssumesAllSiblingsSelected(false, NoteModifyingPanel.Item2modify.Select(a => a.Item2).ToArray())),
 				Item("Clear Bars", () => MC.ClearBars()),
-				Item("Remove Bars...", () => MC.RemoveBars(null))));
+				Item("Remove Bars...", () => MC.RemoveBars(null)),
+				Item("Delete Section", () => MC.DeleteSection_ASync())));
 			Children.Add(Menu("Insert",
 				Item("Bars...", () => MC.AddBars()),
 				Item("Stave", () => MC.AddMusician()),
 				Item("Section...", () => MC.AddSection()),
+				Item("Blank Copy Of This Section", () => MC.CopyBlankSection_ASync(true, null, true)),
 				Item("Drum Key", () => MC.AddDrumKey()),
 				Item("Time Signature...", () => MC.ChangeTimeSignature(null)),
 				Item("Key Signature...", () => MC.AddKS()),
@@ -80,6 +82,8 @@ namespace FenvaRo
 					Item("Lyrics", () => MC.AddTextMark(TextMarkType.Lyrical)))));
 			Children.Add(Menu("View",
 				Item("Go To Bar...", () => MC.GoToBar()),
+				Item("Previous Section", () => SwitchSection(-1)),
+				Item("Next Section", () => SwitchSection(1)),
 				Item("Zoom In", () => MC.ZoomIn()),
 				Item("Zoom Out", () => MC.ZoomOut()),
 				Item("Show Or Hide All Voice Editors", () => MC.ToggleMusoEditorExpandedState())));
@@ -91,6 +95,13 @@ namespace FenvaRo
 				Item("Help", () => GeneralMethods.OpenWebAddress(WebAddresses.Addr_Help_Wiki_Home, true)),
 				Item("Check For Updates", () => RegisteredManagers.instance.GetManager<IUpdateManager>().CheckForUpdatesAsync(true, true)),
 				Item("About", () => ChildWindowHelper.Show(new AboutWindow(RegisteredManagers.instance.GetManager<WebAddresses>()), "About"))));
+		}
+
+		void SwitchSection(int step)
+		{
+			int i = Session.SessionCurrent.Doc.Sections.IndexOf(Session.SessionCurrent.LoadedSection) + step;
+			if (i >= 0 && i < Session.SessionCurrent.Doc.Sections.Count)
+				MC.SetSection(i);
 		}
 
 		static MenuItem Item(string text, Action onClick)
