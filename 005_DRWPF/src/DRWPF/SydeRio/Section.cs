@@ -326,12 +326,15 @@ namespace DRWPF.SydeRio
 		/// Inserts noBars bars before bar insertAt (at the end when insertAt is the number of bars)
 		/// in every voice, in the time signature ts, or the one of the bar before (the first bar
 		/// when inserting at the start). Bars appended at the end take over the closing barline.
-		/// loc, where the user picked, is already reflected in insertAt.
+		/// A pick at bar insertAt's closing barline (Before or After it) inserts after that bar;
+		/// bars inserted at the start take over the first bar's clef.
 		/// </summary>
 		public void AddBars(int noBars, int insertAt, TimeSignature? ts, BeatPickerModeLocation loc = BeatPickerModeLocation.LeftOfRightBarline)
 		{
 			if (noBars <= 0)
 				return;
+			if (loc == BeatPickerModeLocation.Before || loc == BeatPickerModeLocation.After)
+				insertAt++;
 
 			Voice[] voices = GetAllVoices();
 			bool appendedAtEnd = insertAt == voices[0].Bars.Count;
@@ -377,6 +380,17 @@ namespace DRWPF.SydeRio
 				Voice v = b.parentVoice;
 				v.ParentMuso.SetupXPosCalculator(v.VoiceGroup, v, b.BarNumber);
 				GR.BarVRGenerator(this, b);
+				if (b.BarNumber == 0)
+				{
+					// The first bar must open with a clef, so the old first bar's moves to it. The
+					// clef in force there stays the same, so its removal updates no key signature.
+					Bar oldFirst = v.Bars[noBars];
+					Mark clef = oldFirst.MyMarks.Marks.First(a => a.Marktype.IsClef());
+					b.AddMark((Mark)clef.DeepClone(), false);
+					oldFirst.KeySigManager.suppressListening_Clefs = true;
+					oldFirst.RemoveMark(clef);
+					oldFirst.KeySigManager.suppressListening_Clefs = false;
+				}
 				b.KeySigManager.Setup();
 				b.GenerateBarlines(b.NextBar == null);
 			}
