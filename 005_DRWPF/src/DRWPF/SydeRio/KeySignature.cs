@@ -618,6 +618,7 @@ namespace DRWPF.SydeRio
             {
                 Registered = true;
                 ParentBar.KeySigManager.NotifyKSAdded(this);
+                ParentBar.InvalidateHighestLowestLegalLines();
             }
         }
 
@@ -628,6 +629,7 @@ namespace DRWPF.SydeRio
             if (Registered)
             {
                 oldParent.KeySigManager.NotifyKSRemoved(this);
+                oldParent.InvalidateHighestLowestLegalLines();
             }
             base.OnRemoveFromParentBarCompleted(oldParent);
         }
