@@ -145,9 +145,6 @@ namespace DRWPF.SydeRio
                     else tsMark.TimeSig = newTS;
                 }
 
-                // Reaching here means a time signature type change on a bar that already holds
-                // content, which is treated as an error; only empty bars are expected.
-                if (MyNotes.Any() || MyMarks.Any()) throw new Exception("Expected that bars sent to server are well formed - shouldn't need the TS changed, esp when they already have items in them?");
                 if (NextBar != null && NextBar.KeySigManager.GetKSType(1f) != prevKT)
                 {
                     KeySignature r = new KeySignature(1, prevKT, this.GetSession());
