@@ -84,8 +84,8 @@ namespace FenvaRo
 				Item("Go To Bar...", () => MC.GoToBar()),
 				Item("Previous Section", () => SwitchSection(-1)),
 				Item("Next Section", () => SwitchSection(1)),
-				Item("Zoom In", () => MC.ZoomIn()),
-				Item("Zoom Out", () => MC.ZoomOut()),
+				Item("Zoom In", () => { if (MC.ZoomIn_IsLegal) MC.ZoomIn(); }),
+				Item("Zoom Out", () => { if (MC.ZoomOut_IsLegal) MC.ZoomOut(); }),
 				Item("Show Or Hide All Voice Editors", () => MC.ToggleMusoEditorExpandedState())));
 			Children.Add(Menu("Tools",
 				Item("Bar Numbering...", () => MainControl.ChangeBarNumbering()),
