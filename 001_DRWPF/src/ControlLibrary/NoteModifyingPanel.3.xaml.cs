@@ -60,7 +60,7 @@ namespace DRWPF.ControlLibrary
             LayoutRoot.ToolBars.Add(markBar);
 
             ToolBar staveBar = new ToolBar();
-            staveBar.Items.Add(MakeCheckToggle("Include In Score", checkBox_includeInScore_CheckedChanged));
+            staveBar.Items.Add(checkBox_includeInScore = MakeCheckToggle("Include In Score", checkBox_includeInScore_CheckedChanged));
             staveBar.Items.Add(MakeClickToggle("Stave Bracket", toggle_StaveBracket_Click));
             staveBar.Items.Add(MakeClickToggle("Stave Brace", toggle_StaveBraceCurly_Click));
             LayoutRoot.ToolBars.Add(staveBar);

@@ -110,6 +110,7 @@ namespace DRWPF.ControlLibrary
         private readonly ComboBoxItem ShortType = new ComboBoxItem { Name = "ShortType", Content = "Short note" };
 
         private ToggleButton checkBox_Stem;
+        private ToggleButton checkBox_includeInScore;
         private Button button_AddGrace;
         private Button button_delete;
         private Button ButtonMoveUp;
@@ -339,6 +340,7 @@ namespace DRWPF.ControlLibrary
             UpDownFromMusObj();
             DeleteFromMusObj();
             MarkFromMusObj();
+            checkBox_includeInScore.IsChecked = Session.SessionCurrent.LoadedSection?.IncludeInPublication == true;
             suppressAllInternalEvents.RollBack();
 
             foreach (var w in registeredCommands.ToArray())
@@ -602,7 +604,7 @@ namespace DRWPF.ControlLibrary
         private void ToggleBracket(bool sqTrueCurlyFalse, bool add)
         {
             var staves = Item2modify.Select(a => a.Item2.ParentBar).Concat(item2Modify_Bars.Select(a => a.Item2))
-                .Select(a => a.parentVoice.ParentMuso).Distinct().ToArray();
+                .Select(a => a.parentVoice.ParentMuso).Distinct().OrderBy(a => a.MusicianNumber).ToArray();
             if (!staves.Any())
                 return;
             Section s = Session.SessionCurrent.LoadedSection;
