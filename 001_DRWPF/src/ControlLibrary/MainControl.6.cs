@@ -554,8 +554,8 @@ namespace DRWPF.ControlLibrary
         private AddBarsWindow AddBars_OnBeatPicked(int firstBarToInsertIsAt, BeatPickerModeLocation loc)
         {
             var abw = new AddBarsWindow();
-            var barsAtInsertion = Session.SessionCurrent.LoadedSection.Music[0].Music[0].Bars;
-            abw.timeSigPicker.SetTimeSig(barsAtInsertion[Math.Min(firstBarToInsertIsAt, barsAtInsertion.Count - 1)].TimeSig);
+            // The picker starts at the metre the new bars follow on from, as Section.AddBars does.
+            abw.timeSigPicker.SetTimeSig(Session.SessionCurrent.LoadedSection.Music[0].Music[0].Bars[Math.Max(firstBarToInsertIsAt - 1, 0)].TimeSig);
 
             abw.Show(() =>
             {

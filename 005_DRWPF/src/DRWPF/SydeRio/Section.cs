@@ -326,15 +326,13 @@ namespace DRWPF.SydeRio
 		/// Inserts noBars bars before bar insertAt (at the end when insertAt is the number of bars)
 		/// in every voice, in the time signature ts, or the one of the bar before (the first bar
 		/// when inserting at the start). Bars appended at the end take over the closing barline.
-		/// A pick at bar insertAt's closing barline (Before or After it) inserts after that bar;
-		/// bars inserted at the start take over the first bar's clef.
+		/// loc, where the user picked, is already reflected in insertAt. Bars inserted at the start
+		/// take over the first bar's clef.
 		/// </summary>
 		public void AddBars(int noBars, int insertAt, TimeSignature? ts, BeatPickerModeLocation loc = BeatPickerModeLocation.LeftOfRightBarline)
 		{
 			if (noBars <= 0)
 				return;
-			if (loc == BeatPickerModeLocation.Before || loc == BeatPickerModeLocation.After)
-				insertAt++;
 
 			Voice[] voices = GetAllVoices();
 			bool appendedAtEnd = insertAt == voices[0].Bars.Count;
