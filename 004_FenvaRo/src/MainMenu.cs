@@ -35,8 +35,8 @@ namespace FenvaRo
 				Item("Export MIDI Loop...", ExportMidiLoop),
 				Item("Exit", () => Application.Current.MainWindow.Close())));
 			Children.Add(Menu("Edit",
-				Item("Undo", UndoHelper.Undo),
-				Item("Redo", UndoHelper.Redo),
+				Item("Undo", () => { if (UndoHelper.UndoOperationsAvailable) UndoHelper.Undo(); }),
+				Item("Redo", () => { if (UndoHelper.RedoOperationsAvailable) UndoHelper.Redo(); }),
 				Item("Cut", page.Cut),
 				Item("Copy", page.Copy),
 				Item("Paste", () => MC.Paste()),
@@ -44,11 +44,13 @@ namespace FenvaRo
 				Item("Hide From Published Score", () => Automation.SetPublishVisibility_AssumesAllSiblingsSelected(true, NoteModifyingPanel.Item2modify.Select(a => a.Item2).ToArray())),
 				Item("Show In Published Score", () => Automation.SetPublishVisibility_AssumesAllSiblingsSelected(false, NoteModifyingPanel.Item2modify.Select(a => a.Item2).ToArray())),
 				Item("Clear Bars", () => MC.ClearBars()),
-				Item("Remove Bars...", () => MC.RemoveBars(null))));
+				Item("Remove Bars...", () => MC.RemoveBars(null)),
+				Item("Delete Section", () => MC.DeleteSection_ASync())));
 			Children.Add(Menu("Insert",
 				Item("Bars...", () => MC.AddBars()),
 				Item("Stave", () => MC.AddMusician()),
 				Item("Section...", () => MC.AddSection()),
+				Item("Blank Copy Of This Section", () => MC.CopyBlankSection_ASync(true, null, true)),
 				Item("Drum Key", () => MC.AddDrumKey()),
 				Item("Time Signature...", () => MC.ChangeTimeSignature(null)),
 				Item("Key Signature...", () => MC.AddKS()),
@@ -80,8 +82,10 @@ namespace FenvaRo
 					Item("Lyrics", () => MC.AddTextMark(TextMarkType.Lyrical)))));
 			Children.Add(Menu("View",
 				Item("Go To Bar...", () => MC.GoToBar()),
-				Item("Zoom In", () => MC.ZoomIn()),
-				Item("Zoom Out", () => MC.ZoomOut()),
+				Item("Previous Section", () => SwitchSection(-1)),
+				Item("Next Section", () => SwitchSection(1)),
+				Item("Zoom In", () => { if (MC.ZoomIn_IsLegal) MC.ZoomIn(); }),
+				Item("Zoom Out", () => { if (MC.ZoomOut_IsLegal) MC.ZoomOut(); }),
 				Item("Show Or Hide All Voice Editors", () => MC.ToggleMusoEditorExpandedState())));
 			Children.Add(Menu("Tools",
 				Item("Bar Numbering...", () => MainControl.ChangeBarNumbering()),
@@ -91,6 +95,13 @@ namespace FenvaRo
 				Item("Help", () => GeneralMethods.OpenWebAddress(WebAddresses.Addr_Help_Wiki_Home, true)),
 				Item("Check For Updates", () => RegisteredManagers.instance.GetManager<IUpdateManager>().CheckForUpdatesAsync(true, true)),
 				Item("About", () => ChildWindowHelper.Show(new AboutWindow(RegisteredManagers.instance.GetManager<WebAddresses>()), "About"))));
+		}
+
+		void SwitchSection(int step)
+		{
+			int i = Session.SessionCurrent.Doc.Sections.IndexOf(Session.SessionCurrent.LoadedSection) + step;
+			if (i >= 0 && i < Session.SessionCurrent.Doc.Sections.Count)
+				MC.SetSection(i);
 		}
 
 		static MenuItem Item(string text, Action onClick)

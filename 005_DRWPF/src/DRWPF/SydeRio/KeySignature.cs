@@ -620,6 +620,7 @@ namespace DRWPF.SydeRio
             {
                 Registered = true;
                 ParentBar.KeySigManager.NotifyKSAdded(this);
+                ParentBar.InvalidateHighestLowestLegalLines();
             }
         }
 
@@ -630,6 +631,7 @@ namespace DRWPF.SydeRio
             if (Registered)
             {
                 oldParent.KeySigManager.NotifyKSRemoved(this);
+                oldParent.InvalidateHighestLowestLegalLines();
             }
             base.OnRemoveFromParentBarCompleted(oldParent);
         }
