@@ -548,6 +548,17 @@ namespace DRWPF.SydeRio
 
         internal static void NotifySpacePressedWhileEditingLyrics(TextMark tm, KeyCombination kc)
         {
+            // Space moves on to the next syllable, '-' also leaves a dash to it. Once laid out, the
+            // next syllable in this voice is selected and its text box focused for typing.
+            TextMark next = AddOrGetTextMark_NextLyrical(tm, kc.key == System.Windows.Input.Key.OemMinus).FirstOrDefault(a => a.ParentBar.parentVoice == tm.ParentBar.parentVoice);
+            if (next != null)
+            {
+                System.Windows.Threading.Dispatcher.CurrentDispatcher.BeginInvoke(new Action(() =>
+                {
+                    ModeManager.SetMode(ProgMode.NormalMode);
+                    ModeManager.SetMode(ProgMode.TextEdit_MusObj, (next.VR as VR_TextMark).ControlGeneric.tb);
+                }), System.Windows.Threading.DispatcherPriority.Loaded);
+            }
         }
 
         private static TextMark[] AddOrGetTextMark_NextLyrical(TextMark last, bool dashToTms)
@@ -580,11 +591,10 @@ namespace DRWPF.SydeRio
 
                         foreach (TextMark cur in returnval)
                         {
-                            // This picks, from the existing group, the mark in cur's own voice,
-                            // which is cur itself, so the dash is drawn with cur at both ends.
-                            var inOtherVoice = returnval.First(a => a.ParentBar.parentVoice == cur.ParentBar.parentVoice);
+                            // The dash runs from the previous lyric in cur's own voice to cur.
+                            var inOtherVoice = last.syncBuddy == null ? last : last.syncBuddy.Items.First(a => a.ParentBar.parentVoice == cur.ParentBar.parentVoice);
 
-                            DashBetweenTextMarks_OneVoiceOnly(cur, inOtherVoice);
+                            DashBetweenTextMarks_OneVoiceOnly(inOtherVoice, cur);
                         }
                         Session.SessionCurrent.SafeActionHelper_Global.DeRegisterSafeAction(safeactionset);
                     }
