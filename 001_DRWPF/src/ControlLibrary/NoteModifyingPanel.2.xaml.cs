@@ -364,6 +364,14 @@ namespace DRWPF.ControlLibrary
 
         private void checkBox_forceBeam_CheckChanged(object sender, RoutedEventArgs e)
         {
+            // Checked beams each selected span over its rests; unchecked the beams break at rests.
+            BeamingRule rule = (sender as System.Windows.Controls.Primitives.ToggleButton).IsChecked == true ? BeamingRule.BeamOverRests : BeamingRule.Default;
+            Session.SessionCurrent.SafeActionHelper_Global.RegisterSafeAction(this, UndoLevel.NoteAttsEdited, SafeActionType.Tuplet_ForceBeam);
+            foreach (var a in GetTuplets(true))
+            {
+                a.Item1.ChangeTupletBeamingRule(a.Item2, rule);
+            }
+            Session.SessionCurrent.SafeActionHelper_Global.DeRegisterSafeAction(this);
         }
 
         #region Tails
