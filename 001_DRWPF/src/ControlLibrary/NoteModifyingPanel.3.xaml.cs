@@ -35,7 +35,10 @@ namespace DRWPF.ControlLibrary
             viewBar.Items.Add(MakeRepeatButton("Zoom In", Button_Toolstrip_ZoomIn_Click));
             viewBar.Items.Add(MakeClickToggle("Play", tog_Play_Click));
             viewBar.Items.Add(MakeClickToggle("Show Guides", tog_ShowGuides_Click));
-            viewBar.Items.Add(MakeClickToggle("Guides Follow Cursor", tog_GuidesFollowCursor_Click));
+            ToggleButton guidesFollowCursor = MakeClickToggle("Guides Follow Cursor", tog_GuidesFollowCursor_Click);
+            // Starts as the settings are: guides follow the cursor unless every guide is shown.
+            guidesFollowCursor.IsChecked = ControlSettings.S.ShowGuides != ShowGuidesType.All;
+            viewBar.Items.Add(guidesFollowCursor);
             LayoutRoot.ToolBars.Add(viewBar);
 
             ToolBar noteBar = new ToolBar();

@@ -571,8 +571,10 @@ namespace DRWPF.ControlLibrary
         /// </summary>
         private void tog_GuidesFollowCursor_Click(object sender, RoutedEventArgs e)
         {
+            var old = new DRWPF.WCF.ControlSettingsFile(ControlSettings.S);
             ControlSettings.S.ShowGuides = (sender as ToggleButton).IsChecked == true ? ShowGuidesType.Bar : ShowGuidesType.All;
-            ControlSettings.NotifySettingsChanged(null);
+            // With the old settings passed, every bar shows or hides its guides for the new value.
+            ControlSettings.NotifySettingsChanged(old);
         }
 
         /// <summary>
