@@ -555,8 +555,10 @@ namespace DRWPF.SydeRio
             {
                 System.Windows.Threading.Dispatcher.CurrentDispatcher.BeginInvoke(new Action(() =>
                 {
-                    ModeManager.SetMode(ProgMode.NormalMode);
-                    ModeManager.SetMode(ProgMode.TextEdit_MusObj, (next.VR as VR_TextMark).ControlGeneric.tb);
+                    TextMarkControl next_control = (next.VR as VR_TextMark).ControlGeneric;
+                    ModeManager.SetSelected(new[] { next.VR });
+                    next_control.tb.Focus();
+                    next_control.tb.SelectAll();
                 }), System.Windows.Threading.DispatcherPriority.Loaded);
             }
         }
