@@ -24,8 +24,8 @@ namespace DRWPF.ControlLibrary
             this.beatPickerModeToDo_onbeatPicked_UndoLevel = UndoLevel.Zero;
             this.beatPickerModeToDo_onbeatPicked_SAT = SafeActionType.Automation_ToMusician_AddedSlurred;
             string tooltip;
-            // Crescendo and decrescendo are routed through the crescendo step.
-            if (mt == MarkType.Trill || mt == MarkType.Decrescendo)
+            // Crescendos and decrescendos (and trill and mordent) are made by the crescendo step.
+            if (mt == MarkType.Trill || mt == MarkType.Mordent || mt == MarkType.Crescendo || mt == MarkType.Decrescendo)
             {
                 this.beatPickerModeToDo_onbeatPicked = (timing) =>
                 {
@@ -33,20 +33,11 @@ namespace DRWPF.ControlLibrary
                 };
                 tooltip = "Select the second beat of the mark";
             }
-            else if (mt == MarkType.SlurBracket)
+            else // Slurs, brackets and the other ranged marks
             {
                 this.beatPickerModeToDo_onbeatPicked = (timing) =>
                 {
                     this.AddSlurBracket_BeatPicked_Step2(mt, bcAndTimingPicked, new Tuple<BarVisualRep, float>(timing.Item1, timing.Item2));
-                };
-                tooltip = "Select the second beat of the mark";
-            }
-            else
-            {
-                // Other mark types get a handler that does nothing on the second pick.
-                this.beatPickerModeToDo_onbeatPicked = timing =>
-                {
-                    ;
                 };
                 tooltip = "Select the second beat of the mark";
             }
@@ -218,10 +209,10 @@ namespace DRWPF.ControlLibrary
                     }
                     else
                     {
-                        // A forward repeat becomes a plain barline at the row end.
+                        // A left-facing repeat becomes a plain dot at the row end.
                         if (mt == MarkType.DotsLeft)
                         {
-                            mt = MarkType.Barline_Normal;
+                            mt = MarkType.Dot;
                         }
                         else
                         {
@@ -417,21 +408,21 @@ namespace DRWPF.ControlLibrary
             }
 
             Automation.AddKSOrClef_DetermineSplitParameter(MarkType.Key, timing.Item1.b, barNoPicked, atPropTimePicked, out float atTime, out YesNoWindowResponse addClef, out int inBar, out bool splitPrevNoteOrRestIfSplitType);
-            // Asking means the user must be asked how to split; the answer comes back later
+            // Cancel here means the user must be asked how to split; the answer comes back later
             // through the callback.
-            if (addClef == YesNoWindowResponse.Asking)
+            if (addClef == YesNoWindowResponse.Cancel)
             {
                 Action<bool, MarkType, Tuple<BarVisualRep, float>, int, float, bool> callback = (_wasCancelled, _markType, _BarandTiming, _barNoToUse, _beatToUse, _splitPrevNoteOrRestIfSplitType) => this.AddKS_BeatPicked_Step2(_wasCancelled, mt, _BarandTiming, _barNoToUse, _beatToUse, _splitPrevNoteOrRestIfSplitType);
                 this.AddMarkOrClef_LaunchSplitQuestionWindow(MarkType.Key, timing, barNoPicked, atPropTimePicked, atTime, inBar, splitPrevNoteOrRestIfSplitType, callback);
             }
-            else if (addClef == YesNoWindowResponse.Yes)
+            else if (addClef == YesNoWindowResponse.No)
             {
                 AddKS_BeatPicked_Step2(false, mt, timing, barNoPicked, atPropTimePicked, true);
             }
-            else if (addClef == YesNoWindowResponse.No)
+            else if (addClef == YesNoWindowResponse.Yes)
             {
-                // As the split question's No, the key signature moves on to the next legal beat;
-                // when moving it is not allowed, Step2 is passed cancelled and only ends picker mode.
+                // When splitting the previous note or rest is not allowed, Step2 is passed
+                // cancelled and only ends picker mode.
                 AddKS_BeatPicked_Step2(!splitPrevNoteOrRestIfSplitType, mt, timing, barNoPicked, atTime, false);
             }
         }
