@@ -208,7 +208,7 @@ namespace DRWPF.Sound
                     //notify user
                     if (notifyOnError && Session.SessionCurrent != null && Session.SessionCurrent.Doc != null)
                     {//display msg
-                        if (MainControl.mc == null)
+                        if (MainControl.mc == null || !MainControl.mc.CheckAccess())
                         {
                             Action a = new Action(() => ChildWindowHelper.ShowMessageWindow("MIDI", msg));
                             BeginInvoke(a);
@@ -779,7 +779,7 @@ namespace DRWPF.Sound
                 }
                 finally
                 {
-                    if (MainControl.mc == null)
+                    if (MainControl.mc == null || !MainControl.mc.CheckAccess())
                     {
                         Action a = new Action(() => ModeManager.SetMode(ProgMode.ViewingClosed));
                         BeginInvoke(a);
