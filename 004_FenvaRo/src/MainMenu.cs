@@ -154,9 +154,9 @@ namespace FenvaRo
 			int[] barNos = Session.SessionCurrent.LoadedSection.Music[0].Music[0].Bars.Select(a => a.BarNumber).ToArray();
 			MC.StartBarPickerMode_Range(barNos, null, "Click the first bar of the loop\nEsc to cancel", "Click the last bar of the loop\nEsc to cancel", bars =>
 			{
-				MC.CancelBarPickerMode();
 				int first = bars.Min(a => a.b.BarNumber);
 				int endExclusive = bars.Max(a => a.b.BarNumber) + 1;
+				MC.CancelBarPickerMode();
 				Window_ExportMidiRepeat w = new Window_ExportMidiRepeat();
 				w.Show(() =>
 				{
