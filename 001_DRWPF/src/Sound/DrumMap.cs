@@ -99,14 +99,14 @@ namespace DRWPF.Sound
                 // The first key in map.Keys whose mark is on the note wins. If a note carries two
                 // marks that both have entries, the order of the keys decides which sound plays.
                 // This scan and the two below are linear over all keys.
-                mapKey = map.Keys.FirstOrDefault(a => a.Item1 == m.line && a.Item2 == m.SymbolType && a.Item3 != null && mts.Contains((MarkType)a.Item3));
+                mapKey = map.Keys.FirstOrDefault(a => a.Item1 == m.line && a.Item2 == m.SymbolType.ToShortEquiv() && a.Item3 != null && mts.Contains((MarkType)a.Item3));
             }
             if (mapKey == null)
             {
                 // Used for notes with no marks, and for notes whose marks have no entry. For
                 // example, line 0 with an X notehead and Accent5 has no entry, so it plays
                 // ClosedHiHat.
-                mapKey = map.Keys.FirstOrDefault(a => a.Item1 == m.line && a.Item2 == m.SymbolType && a.Item3 == null);
+                mapKey = map.Keys.FirstOrDefault(a => a.Item1 == m.line && a.Item2 == m.SymbolType.ToShortEquiv() && a.Item3 == null);
             }
             if (mapKey == null)
             {
