@@ -146,11 +146,12 @@ namespace DRWPF.Sound
             get { return barStarts.Select(a => a + 1 + passOffset).ToList(); }
         }
 
-        private byte Channel => V.settings.MidiChannel;
+        /// <summary>PercussiveDrumKit is no program: it selects the drum channel.</summary>
+        private byte Channel => V.settings.SendMidiInstrument && V.settings.MidiInstrument == GeneralMidiInstrument.PercussiveDrumKit ? (byte)Constants_Midi.MidiChannel_Drums : V.settings.MidiChannel;
 
         internal ChannelMessage GetInstrumentMessage()
         {
-            if (!V.settings.SendMidiInstrument)
+            if (!V.settings.SendMidiInstrument || V.settings.MidiInstrument == GeneralMidiInstrument.PercussiveDrumKit)
             {
                 return null;
             }
