@@ -208,8 +208,8 @@ namespace DRWPF.Sound
             }
 
             Notehead nh = m as Notehead;
-            // A note tied from an earlier note of this track sounds as part of that note.
-            if (nh == null || nh.GetTiedTo(Strictness.Ignore).Any(a => a.IsBefore(nh) && notes.FindIndex(0, index, n => n.M == a) >= 0))
+            // A note tied from a note of this or the previous bar played sounds as part of that note.
+            if (nh == null || nh.GetTiedTo(Strictness.Ignore).Any(a => a.IsBefore(nh) && Enumerable.Range(0, index).Any(j => notes[j].M == a && notes_BarMapIndex[j] + 1 >= notes_BarMapIndex[index])))
             {
                 return -1;
             }
@@ -220,7 +220,7 @@ namespace DRWPF.Sound
             {
                 Notehead next = cur.GetTiedTo(Strictness.Ignore).OfType<Notehead>().FirstOrDefault(a => cur.IsBefore(a));
                 int j = next == null ? -1 : notes.FindIndex(last + 1, a => a.M == next);
-                if (j < 0)
+                if (j < 0 || notes_BarMapIndex[j] > notes_BarMapIndex[last] + 1)
                 {
                     break;
                 }
