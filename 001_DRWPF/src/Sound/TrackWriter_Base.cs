@@ -569,8 +569,8 @@ namespace DRWPF.Sound
         #region Maps
 
         /// <summary>
-        /// The bar numbers in the order they are played: repeat barlines are played twice (once
-        /// more for each further volta), and volta bars only on the passes their bracket names.
+        /// The bar numbers in the order they are played: repeat barlines are played twice, one
+        /// under a volta each time its bar is played, and volta bars only on the passes their bracket names.
         /// </summary>
         internal static List<int> GenerateMap_Repeats(Voice v, int firstBar, int endBarNoExclusive, bool repeatsAllowed = true)
         {
@@ -606,7 +606,7 @@ namespace DRWPF.Sound
 
                 if (repeatsAllowed && RepeatEndsAt(v, i))
                 {
-                    bool jump = voltaPasses == null ? repeatEndsTaken.Add(i) : VoltaFollowsForPass(v, i, endBarNoExclusive, pass + 1);
+                    bool jump = voltaPasses != null || repeatEndsTaken.Add(i);
                     if (jump)
                     {
                         pass++;
@@ -701,18 +701,6 @@ namespace DRWPF.Sound
                 }
             }
             return new List<int>() { n };
-        }
-
-        private static bool VoltaFollowsForPass(Voice v, int afterBar, int endBarNoExclusive, int pass)
-        {
-            for (int i = afterBar + 1; i < endBarNoExclusive && HoldsVolta(v.Bars[i]); i++)
-            {
-                if (GetVoltaPasses(v, i).Contains(pass))
-                {
-                    return true;
-                }
-            }
-            return false;
         }
 
         /// <summary>
