@@ -37,6 +37,8 @@ namespace DRWPF.Sound
         private List<int> notes_BarMapIndex;
         private List<TimingWrapper<Mark>> marks;
         private List<float> barStarts;
+        /// <summary>The dynamic in force before the first bar of the bar map.</summary>
+        private int velocityAtStart;
         /// <summary>Added to the positions above to give those of the current pass.</summary>
         private float passOffset;
         /// <summary>Where the current pass starts: the start position, or a loop's first bar.</summary>
@@ -87,6 +89,7 @@ namespace DRWPF.Sound
             notes_BarMapIndex = allNotes.Select(a => a.Item2).ToList();
             marks = marks.OrderBy(a => a.BeatsSincePlaybackStart).ToList();
 
+            velocityAtStart = V.Bars.Take(nextBarMap.FirstOrDefault()).SelectMany(a => a.MyMarks.Marks.OrderBy(m => m.beat)).Select(a => DynamicVelocity(a.Marktype)).LastOrDefault(a => a != null) ?? Constants_Midi.mf;
             passOffset = -startFrom_sinceStartOfTrack;
             passStart = 0;
         }
@@ -275,25 +278,31 @@ namespace DRWPF.Sound
             return Math.Max(0, Math.Min(127, pitch));
         }
 
-        /// <summary>The velocity of the last dynamic mark of the voice at or before the position; mf before any.</summary>
+        /// <summary>The velocity of the last dynamic mark of the voice at or before the position; before any, the one in force before the bar map, or mf.</summary>
         private int GetVelocity(float beatsSincePlaybackStart)
         {
-            int velocity = Constants_Midi.mf;
+            int velocity = velocityAtStart;
             foreach (var m in marks)
             {
                 if ((m.BeatsSincePlaybackStart + passOffset).BeatLargerThan(beatsSincePlaybackStart))
                 {
                     break;
                 }
-                switch (m.M.Marktype)
-                {
-                    case MarkType.DynamicMark_p: velocity = Constants_Midi.p; break;
-                    case MarkType.DynamicMark_mf: velocity = Constants_Midi.mf; break;
-                    case MarkType.DynamicMark_f: velocity = Constants_Midi.f; break;
-                    case MarkType.DynamicMark_ff: velocity = Constants_Midi.ff; break;
-                }
+                velocity = DynamicVelocity(m.M.Marktype) ?? velocity;
             }
             return velocity;
+        }
+
+        private static int? DynamicVelocity(MarkType mt)
+        {
+            switch (mt)
+            {
+                case MarkType.DynamicMark_p: return Constants_Midi.p;
+                case MarkType.DynamicMark_mf: return Constants_Midi.mf;
+                case MarkType.DynamicMark_f: return Constants_Midi.f;
+                case MarkType.DynamicMark_ff: return Constants_Midi.ff;
+            }
+            return null;
         }
 
         #endregion
@@ -714,7 +723,8 @@ namespace DRWPF.Sound
         {
             Voice v = sec.Music[0].Music[0];
             var map = new SortedDictionary<float, int>();
-            int tempo = DefaultTempo;
+            // The last metronome marking before the first bar played sets the tempo at the start.
+            int tempo = v.Bars.Take(repeatMap.FirstOrDefault()).SelectMany(a => a.MyMarks.Marks.OrderBy(m => m.beat)).Where(a => a.Marktype == MarkType.MetronomeMarking).Select(a => GetTempo(a)).LastOrDefault(a => a != null) ?? DefaultTempo;
             map[1 + offset] = tempo;
 
             float barStart = 0;
