@@ -39,6 +39,7 @@ namespace DRWPF.Sound
         private List<float> barStarts;
         /// <summary>The dynamic in force before the first bar of the bar map.</summary>
         private int velocityAtStart;
+        private List<CrescendoMapEntry> crescendos;
         /// <summary>Added to the positions above to give those of the current pass.</summary>
         private float passOffset;
         /// <summary>Where the current pass starts: the start position, or a loop's first bar.</summary>
@@ -62,6 +63,7 @@ namespace DRWPF.Sound
             var allNotes = new List<Tuple<TimingWrapper<MusObj_NoteType>, int>>();
             marks = new List<TimingWrapper<Mark>>();
             barStarts = new List<float>();
+            var hairpins = new List<Tuple<CrescendoMapEntry, int>>();
 
             float barStart = 0;
             for (int k = 0; k < nextBarMap.Count; k++)
@@ -80,6 +82,11 @@ namespace DRWPF.Sound
                     allNotes.Add(new Tuple<TimingWrapper<MusObj_NoteType>, int>(new TimingWrapper<MusObj_NoteType>(n, pos), k));
                 }
                 marks.AddRange(b.MyMarks.Marks.Select(a => new TimingWrapper<Mark>(a, barStart + a.beat)));
+                // A hairpin is taken from its left bar, or from the first bar played when it began earlier.
+                hairpins.AddRange(b.MyMarks.Marks.OfType<Mark_Ranging>().Where(a => (a.Marktype == MarkType.Crescendo || a.Marktype == MarkType.Decrescendo) && (a.Bar_Left == b || k == 0)).Select(a => Tuple.Create(new CrescendoMapEntry()
+                {
+                    BeatsBetween = new Pair_Range_float(barStart - BarsLength(a.Bar_Left.BarNumber, b.BarNumber) + a.BeatFromInLeftBar, barStart + BarsLength(b.BarNumber, a.Bar_Right.BarNumber) + a.BeatToInRightBar)
+                }, a.Marktype == MarkType.Crescendo ? 1 : -1)));
 
                 barStart += b.TimeSig.noQuartersPerBar;
             }
@@ -90,6 +97,15 @@ namespace DRWPF.Sound
             marks = marks.OrderBy(a => a.BeatsSincePlaybackStart).ToList();
 
             velocityAtStart = V.Bars.Take(nextBarMap.FirstOrDefault()).SelectMany(a => a.MyMarks.Marks.OrderBy(m => m.beat)).Select(a => DynamicVelocity(a.Marktype)).LastOrDefault(a => a != null) ?? Constants_Midi.mf;
+            // A hairpin ramps from the velocity at its start to the dynamic at its end, or one dynamic step on.
+            crescendos = new List<CrescendoMapEntry>();
+            foreach (var h in hairpins.OrderBy(a => a.Item1.BeatsBetween.From))
+            {
+                int start = GetVelocity(h.Item1.BeatsBetween.From);
+                int? atEnd = marks.Where(a => a.BeatsSincePlaybackStart.BeatLargerThanOrEqual(h.Item1.BeatsBetween.To) && a.BeatsSincePlaybackStart.BeatSmallerThan(h.Item1.BeatsBetween.To + 1)).Select(a => DynamicVelocity(a.M.Marktype)).FirstOrDefault(a => a != null);
+                h.Item1.VelocitiesBetween = new Pair_Range_int(start, atEnd ?? Math.Max(Constants_Midi.ppp, Math.Min(Constants_Midi.fff, start + h.Item2 * (Constants_Midi.f - Constants_Midi.mf))));
+                crescendos.Add(h.Item1);
+            }
             passOffset = -startFrom_sinceStartOfTrack;
             passStart = 0;
         }
@@ -98,6 +114,11 @@ namespace DRWPF.Sound
         /// Index of the first note to write: the first one at or after the start position, or the
         /// first of the bar map for a pass that starts again from the first bar (a loop).
         /// </summary>
+        private float BarsLength(int fromBarNo, int toBarNoExclusive)
+        {
+            return V.Bars.Skip(fromBarNo).Take(toBarNoExclusive - fromBarNo).Sum(a => a.TimeSig.noQuartersPerBar);
+        }
+
         internal int GetIndexOfNote_First(bool fromStartOfFirstBar)
         {
             if (fromStartOfFirstBar)
@@ -238,6 +259,8 @@ namespace DRWPF.Sound
         {
             float start = notes[index].BeatsSincePlaybackStart;
             float end = GetEndOfBar_Unshifted(notes_BarMapIndex[index]);
+            // A caesura or breath mark ahead silences the note a little before it.
+            end = Math.Min(end, marks.Where(a => (a.M.Marktype == MarkType.Caesura || a.M.Marktype == MarkType.BreathMark) && (a.BeatsSincePlaybackStart - Constants_Midi.Caesuras_ShiftBackBy).BeatLargerThan(start)).Select(a => a.BeatsSincePlaybackStart - Constants_Midi.Caesuras_ShiftBackBy).DefaultIfEmpty(end).Min());
             for (int i = index + 1; i < notes.Count; i++)
             {
                 if (notes[i].BeatsSincePlaybackStart.BeatLargerThan(start))
@@ -259,7 +282,7 @@ namespace DRWPF.Sound
             }
 
             int pitch = GetMidiPitch(m.M);
-            int velocity = GetVelocity(m.BeatsSincePlaybackStart);
+            int velocity = GetVelocity(m.BeatsSincePlaybackStart - passOffset);
 
             var rtn = new MessagePlus<ChannelMessage>[1, 2];
             rtn[0, 0] = new MessagePlus<ChannelMessage>() { Msg = new ChannelMessage(ChannelCommand.NoteOn, Channel, pitch, velocity, true), pos = m.BeatsSincePlaybackStart, M = m.M, pos_Since_M = 0 };
@@ -278,19 +301,34 @@ namespace DRWPF.Sound
             return Math.Max(0, Math.Min(127, pitch));
         }
 
-        /// <summary>The velocity of the last dynamic mark of the voice at or before the position; before any, the one in force before the bar map, or mf.</summary>
-        private int GetVelocity(float beatsSincePlaybackStart)
+        /// <summary>
+        /// The velocity at a position of the first pass: that of the last dynamic mark of the voice at
+        /// or before it (before any, the one in force before the bar map, or mf), along a hairpin begun since.
+        /// </summary>
+        private int GetVelocity(float pos)
         {
             int velocity = velocityAtStart;
+            float setAt = float.MinValue;
             foreach (var m in marks)
             {
-                if ((m.BeatsSincePlaybackStart + passOffset).BeatLargerThan(beatsSincePlaybackStart))
+                if (m.BeatsSincePlaybackStart.BeatLargerThan(pos))
                 {
                     break;
                 }
-                velocity = DynamicVelocity(m.M.Marktype) ?? velocity;
+                int? v = DynamicVelocity(m.M.Marktype);
+                if (v != null)
+                {
+                    velocity = v.Value;
+                    setAt = m.BeatsSincePlaybackStart;
+                }
             }
-            return velocity;
+            CrescendoMapEntry c = crescendos.LastOrDefault(a => a.BeatsBetween.From.BeatLargerThanOrEqual(setAt) && a.BeatsBetween.From.BeatSmallerThanOrEqual(pos));
+            if (c == null)
+            {
+                return velocity;
+            }
+            float done = c.BeatsBetween.Length > 0 ? Math.Min(1, (pos - c.BeatsBetween.From) / c.BeatsBetween.Length) : 1;
+            return (int)Math.Round(c.VelocitiesBetween.From + c.VelocitiesBetween.Length_Exclusive * done);
         }
 
         private static int? DynamicVelocity(MarkType mt)
@@ -717,7 +755,8 @@ namespace DRWPF.Sound
         /// (offset is added to those counted from the first bar's beat 0). Tempo comes from the
         /// metronome markings of the section's first voice: the number of its text per minute, of
         /// the note value its MIDI data gives (4, a quarter, by default). A fermata slows the tempo
-        /// until the next note or rest by its MIDI data over FermataDenominatorMin.
+        /// until the next note or rest by its MIDI data over FermataDenominatorMin; a caesura slows the
+        /// Caesuras_ShiftBackBy before it, where the notes are silent, by its MIDI data over CaesuraMidiMin.
         /// </summary>
         internal static SortedDictionary<float, int> GenerateMap_Tempo(List<int> repeatMap, Section sec, bool fermatasChangeTempo = true, float offset = 0, bool playbackWillLoop = false)
         {
@@ -757,6 +796,12 @@ namespace DRWPF.Sound
                         };
                         map[change.beatsSinceStart_Fermata] = change.tempo_Fermata;
                         map[change.beatsSinceStart_FollowingBeat] = change.tempo_FollowingBeat;
+                    }
+                    else if (m.Marktype == MarkType.Caesura)
+                    {
+                        // The silence before a caesura lasts its MIDI data over CaesuraMidiMin times longer.
+                        map[pos - Constants_Midi.Caesuras_ShiftBackBy] = tempo * (m.GetMidiDataRaw() ?? Constants_Midi.CaesuraMidiDefault) / Constants_Midi.CaesuraMidiMin;
+                        map[pos] = tempo;
                     }
                 }
                 barStart += b.TimeSig.noQuartersPerBar;
