@@ -110,6 +110,7 @@ namespace DRWPF.ControlLibrary
                     a != cbi_instrument_none && a != cbi_instrument_percussion);
             else
                 comboBox_Instrument.SelectedItem = cbi_instrument_none;
+            num_transpose.Value = settings.MidiTranspose;
             // Linking is enabled only after both boxes hold their stored values, then run once so
             // that a stored percussion channel and a non-percussion instrument are brought into
             // line.
@@ -213,6 +214,7 @@ namespace DRWPF.ControlLibrary
             settings.Tuplets_SplitByDefault = checkbox_forceSplit.IsChecked == true;
             settings.HideStemsAndStandardTails = checkbox_hideStems.IsChecked == true;
             settings.AllowBarNumbers = cb_AllowBarNumbers.IsChecked == true;
+            settings.MidiTranspose = (sbyte)num_transpose.Value_NonNull;
 
             this.DialogResult = true;
         }
