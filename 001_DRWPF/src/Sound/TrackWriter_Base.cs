@@ -110,15 +110,15 @@ namespace DRWPF.Sound
             passStart = 0;
         }
 
-        /// <summary>
-        /// Index of the first note to write: the first one at or after the start position, or the
-        /// first of the bar map for a pass that starts again from the first bar (a loop).
-        /// </summary>
         private float BarsLength(int fromBarNo, int toBarNoExclusive)
         {
             return V.Bars.Skip(fromBarNo).Take(toBarNoExclusive - fromBarNo).Sum(a => a.TimeSig.noQuartersPerBar);
         }
 
+        /// <summary>
+        /// Index of the first note to write: the first one at or after the start position, or the
+        /// first of the bar map for a pass that starts again from the first bar (a loop).
+        /// </summary>
         internal int GetIndexOfNote_First(bool fromStartOfFirstBar)
         {
             if (fromStartOfFirstBar)
