@@ -37,6 +37,9 @@ namespace DRWPF.Sound
         private List<int> notes_BarMapIndex;
         private List<TimingWrapper<Mark>> marks;
         private List<float> barStarts;
+        /// <summary>The dynamic in force before the first bar of the bar map.</summary>
+        private int velocityAtStart;
+        private List<CrescendoMapEntry> crescendos;
         /// <summary>Added to the positions above to give those of the current pass.</summary>
         private float passOffset;
         /// <summary>Where the current pass starts: the start position, or a loop's first bar.</summary>
@@ -60,6 +63,7 @@ namespace DRWPF.Sound
             var allNotes = new List<Tuple<TimingWrapper<MusObj_NoteType>, int>>();
             marks = new List<TimingWrapper<Mark>>();
             barStarts = new List<float>();
+            var hairpins = new List<Tuple<CrescendoMapEntry, int>>();
 
             float barStart = 0;
             for (int k = 0; k < nextBarMap.Count; k++)
@@ -72,12 +76,17 @@ namespace DRWPF.Sound
                     float pos = barStart + n.beat;
                     if (n is Notehead_Grace)
                     {
-                        // Grace notes sound just before their beat, but not before their bar.
-                        pos = Math.Max(pos - Settings_Midi.GraceNotes_ShiftBackBy, barStart + 1);
+                        // Grace notes sound in their order just before their beat, but not before their bar.
+                        pos = Math.Max(barStart + new Location_Doc_Short(n).ActualBeat, barStart + 1);
                     }
                     allNotes.Add(new Tuple<TimingWrapper<MusObj_NoteType>, int>(new TimingWrapper<MusObj_NoteType>(n, pos), k));
                 }
                 marks.AddRange(b.MyMarks.Marks.Select(a => new TimingWrapper<Mark>(a, barStart + a.beat)));
+                // A hairpin is taken from its left bar, or from the first bar played when it began earlier.
+                hairpins.AddRange(b.MyMarks.Marks.OfType<Mark_Ranging>().Where(a => (a.Marktype == MarkType.Crescendo || a.Marktype == MarkType.Decrescendo) && (a.Bar_Left == b || k == 0)).Select(a => Tuple.Create(new CrescendoMapEntry()
+                {
+                    BeatsBetween = new Pair_Range_float(barStart - BarsLength(a.Bar_Left.BarNumber, b.BarNumber) + a.BeatFromInLeftBar, barStart + BarsLength(b.BarNumber, a.Bar_Right.BarNumber) + a.BeatToInRightBar)
+                }, a.Marktype == MarkType.Crescendo ? 1 : -1)));
 
                 barStart += b.TimeSig.noQuartersPerBar;
             }
@@ -87,8 +96,23 @@ namespace DRWPF.Sound
             notes_BarMapIndex = allNotes.Select(a => a.Item2).ToList();
             marks = marks.OrderBy(a => a.BeatsSincePlaybackStart).ToList();
 
+            velocityAtStart = V.Bars.Take(nextBarMap.FirstOrDefault()).SelectMany(a => a.MyMarks.Marks.OrderBy(m => m.beat)).Select(a => DynamicVelocity(a.Marktype)).LastOrDefault(a => a != null) ?? Constants_Midi.mf;
+            // A hairpin ramps from the velocity at its start to the dynamic at its end, or one dynamic step on.
+            crescendos = new List<CrescendoMapEntry>();
+            foreach (var h in hairpins.OrderBy(a => a.Item1.BeatsBetween.From))
+            {
+                int start = GetVelocity(h.Item1.BeatsBetween.From);
+                int? atEnd = marks.Where(a => a.BeatsSincePlaybackStart.BeatLargerThanOrEqual(h.Item1.BeatsBetween.To) && a.BeatsSincePlaybackStart.BeatSmallerThan(h.Item1.BeatsBetween.To + 1)).Select(a => DynamicVelocity(a.M.Marktype)).FirstOrDefault(a => a != null);
+                h.Item1.VelocitiesBetween = new Pair_Range_int(start, atEnd ?? Math.Max(Constants_Midi.ppp, Math.Min(Constants_Midi.fff, start + h.Item2 * (Constants_Midi.f - Constants_Midi.mf))));
+                crescendos.Add(h.Item1);
+            }
             passOffset = -startFrom_sinceStartOfTrack;
             passStart = 0;
+        }
+
+        private float BarsLength(int fromBarNo, int toBarNoExclusive)
+        {
+            return V.Bars.Skip(fromBarNo).Take(toBarNoExclusive - fromBarNo).Sum(a => a.TimeSig.noQuartersPerBar);
         }
 
         /// <summary>
@@ -146,11 +170,12 @@ namespace DRWPF.Sound
             get { return barStarts.Select(a => a + 1 + passOffset).ToList(); }
         }
 
-        private byte Channel => V.settings.MidiChannel;
+        /// <summary>PercussiveDrumKit is no program: it selects the drum channel.</summary>
+        private byte Channel => V.settings.SendMidiInstrument && V.settings.MidiInstrument == GeneralMidiInstrument.PercussiveDrumKit ? (byte)Constants_Midi.MidiChannel_Drums : V.settings.MidiChannel;
 
         internal ChannelMessage GetInstrumentMessage()
         {
-            if (!V.settings.SendMidiInstrument)
+            if (!V.settings.SendMidiInstrument || V.settings.MidiInstrument == GeneralMidiInstrument.PercussiveDrumKit)
             {
                 return null;
             }
@@ -207,8 +232,8 @@ namespace DRWPF.Sound
             }
 
             Notehead nh = m as Notehead;
-            // A note tied from an earlier note of this track sounds as part of that note.
-            if (nh == null || nh.GetTiedTo(Strictness.Ignore).Any(a => a.IsBefore(nh) && notes.FindIndex(0, index, n => n.M == a) >= 0))
+            // A note tied from a note of this or the previous bar played sounds as part of that note.
+            if (nh == null || nh.GetTiedTo(Strictness.Ignore).Any(a => a.IsBefore(nh) && Enumerable.Range(0, index).Any(j => notes[j].M == a && notes_BarMapIndex[j] + 1 >= notes_BarMapIndex[index])))
             {
                 return -1;
             }
@@ -219,7 +244,7 @@ namespace DRWPF.Sound
             {
                 Notehead next = cur.GetTiedTo(Strictness.Ignore).OfType<Notehead>().FirstOrDefault(a => cur.IsBefore(a));
                 int j = next == null ? -1 : notes.FindIndex(last + 1, a => a.M == next);
-                if (j < 0)
+                if (j < 0 || notes_BarMapIndex[j] > notes_BarMapIndex[last] + 1)
                 {
                     break;
                 }
@@ -234,6 +259,8 @@ namespace DRWPF.Sound
         {
             float start = notes[index].BeatsSincePlaybackStart;
             float end = GetEndOfBar_Unshifted(notes_BarMapIndex[index]);
+            // A caesura or breath mark ahead silences the note a little before it.
+            end = Math.Min(end, marks.Where(a => (a.M.Marktype == MarkType.Caesura || a.M.Marktype == MarkType.BreathMark) && (a.BeatsSincePlaybackStart - Constants_Midi.Caesuras_ShiftBackBy).BeatLargerThan(start)).Select(a => a.BeatsSincePlaybackStart - Constants_Midi.Caesuras_ShiftBackBy).DefaultIfEmpty(end).Min());
             for (int i = index + 1; i < notes.Count; i++)
             {
                 if (notes[i].BeatsSincePlaybackStart.BeatLargerThan(start))
@@ -255,7 +282,7 @@ namespace DRWPF.Sound
             }
 
             int pitch = GetMidiPitch(m.M);
-            int velocity = GetVelocity(m.BeatsSincePlaybackStart);
+            int velocity = GetVelocity(m.BeatsSincePlaybackStart - passOffset);
 
             var rtn = new MessagePlus<ChannelMessage>[1, 2];
             rtn[0, 0] = new MessagePlus<ChannelMessage>() { Msg = new ChannelMessage(ChannelCommand.NoteOn, Channel, pitch, velocity, true), pos = m.BeatsSincePlaybackStart, M = m.M, pos_Since_M = 0 };
@@ -274,25 +301,46 @@ namespace DRWPF.Sound
             return Math.Max(0, Math.Min(127, pitch));
         }
 
-        /// <summary>The velocity of the last dynamic mark of the voice at or before the position; mf before any.</summary>
-        private int GetVelocity(float beatsSincePlaybackStart)
+        /// <summary>
+        /// The velocity at a position of the first pass: that of the last dynamic mark of the voice at
+        /// or before it (before any, the one in force before the bar map, or mf), along a hairpin begun since.
+        /// </summary>
+        private int GetVelocity(float pos)
         {
-            int velocity = Constants_Midi.mf;
+            int velocity = velocityAtStart;
+            float setAt = float.MinValue;
             foreach (var m in marks)
             {
-                if ((m.BeatsSincePlaybackStart + passOffset).BeatLargerThan(beatsSincePlaybackStart))
+                if (m.BeatsSincePlaybackStart.BeatLargerThan(pos))
                 {
                     break;
                 }
-                switch (m.M.Marktype)
+                int? v = DynamicVelocity(m.M.Marktype);
+                if (v != null)
                 {
-                    case MarkType.DynamicMark_p: velocity = Constants_Midi.p; break;
-                    case MarkType.DynamicMark_mf: velocity = Constants_Midi.mf; break;
-                    case MarkType.DynamicMark_f: velocity = Constants_Midi.f; break;
-                    case MarkType.DynamicMark_ff: velocity = Constants_Midi.ff; break;
+                    velocity = v.Value;
+                    setAt = m.BeatsSincePlaybackStart;
                 }
             }
-            return velocity;
+            CrescendoMapEntry c = crescendos.LastOrDefault(a => a.BeatsBetween.From.BeatLargerThanOrEqual(setAt) && a.BeatsBetween.From.BeatSmallerThanOrEqual(pos));
+            if (c == null)
+            {
+                return velocity;
+            }
+            float done = c.BeatsBetween.Length > 0 ? Math.Min(1, (pos - c.BeatsBetween.From) / c.BeatsBetween.Length) : 1;
+            return (int)Math.Round(c.VelocitiesBetween.From + c.VelocitiesBetween.Length_Exclusive * done);
+        }
+
+        private static int? DynamicVelocity(MarkType mt)
+        {
+            switch (mt)
+            {
+                case MarkType.DynamicMark_p: return Constants_Midi.p;
+                case MarkType.DynamicMark_mf: return Constants_Midi.mf;
+                case MarkType.DynamicMark_f: return Constants_Midi.f;
+                case MarkType.DynamicMark_ff: return Constants_Midi.ff;
+            }
+            return null;
         }
 
         #endregion
@@ -568,8 +616,8 @@ namespace DRWPF.Sound
         #region Maps
 
         /// <summary>
-        /// The bar numbers in the order they are played: repeat barlines are played twice (once
-        /// more for each further volta), and volta bars only on the passes their bracket names.
+        /// The bar numbers in the order they are played: repeat barlines are played twice, one
+        /// under a volta each time its bar is played, and volta bars only on the passes their bracket names.
         /// </summary>
         internal static List<int> GenerateMap_Repeats(Voice v, int firstBar, int endBarNoExclusive, bool repeatsAllowed = true)
         {
@@ -605,7 +653,7 @@ namespace DRWPF.Sound
 
                 if (repeatsAllowed && RepeatEndsAt(v, i))
                 {
-                    bool jump = voltaPasses == null ? repeatEndsTaken.Add(i) : VoltaFollowsForPass(v, i, endBarNoExclusive, pass + 1);
+                    bool jump = voltaPasses != null || repeatEndsTaken.Add(i);
                     if (jump)
                     {
                         pass++;
@@ -702,30 +750,20 @@ namespace DRWPF.Sound
             return new List<int>() { n };
         }
 
-        private static bool VoltaFollowsForPass(Voice v, int afterBar, int endBarNoExclusive, int pass)
-        {
-            for (int i = afterBar + 1; i < endBarNoExclusive && HoldsVolta(v.Bars[i]); i++)
-            {
-                if (GetVoltaPasses(v, i).Contains(pass))
-                {
-                    return true;
-                }
-            }
-            return false;
-        }
-
         /// <summary>
         /// Tempo (microseconds per quarter note) by position, in the positions of the first pass
         /// (offset is added to those counted from the first bar's beat 0). Tempo comes from the
         /// metronome markings of the section's first voice: the number of its text per minute, of
         /// the note value its MIDI data gives (4, a quarter, by default). A fermata slows the tempo
-        /// until the next note or rest by its MIDI data over FermataDenominatorMin.
+        /// until the next note or rest by its MIDI data over FermataDenominatorMin; a caesura slows the
+        /// Caesuras_ShiftBackBy before it, where the notes are silent, by its MIDI data over CaesuraMidiMin.
         /// </summary>
         internal static SortedDictionary<float, int> GenerateMap_Tempo(List<int> repeatMap, Section sec, bool fermatasChangeTempo = true, float offset = 0, bool playbackWillLoop = false)
         {
             Voice v = sec.Music[0].Music[0];
             var map = new SortedDictionary<float, int>();
-            int tempo = DefaultTempo;
+            // The last metronome marking before the first bar played sets the tempo at the start.
+            int tempo = v.Bars.Take(repeatMap.FirstOrDefault()).SelectMany(a => a.MyMarks.Marks.OrderBy(m => m.beat)).Where(a => a.Marktype == MarkType.MetronomeMarking).Select(a => GetTempo(a)).LastOrDefault(a => a != null) ?? DefaultTempo;
             map[1 + offset] = tempo;
 
             float barStart = 0;
@@ -758,6 +796,12 @@ namespace DRWPF.Sound
                         };
                         map[change.beatsSinceStart_Fermata] = change.tempo_Fermata;
                         map[change.beatsSinceStart_FollowingBeat] = change.tempo_FollowingBeat;
+                    }
+                    else if (m.Marktype == MarkType.Caesura)
+                    {
+                        // The silence before a caesura lasts its MIDI data over CaesuraMidiMin times longer.
+                        map[pos - Constants_Midi.Caesuras_ShiftBackBy] = tempo * (m.GetMidiDataRaw() ?? Constants_Midi.CaesuraMidiDefault) / Constants_Midi.CaesuraMidiMin;
+                        map[pos] = tempo;
                     }
                 }
                 barStart += b.TimeSig.noQuartersPerBar;
