@@ -61,7 +61,8 @@ namespace DRWPF.ControlLibrary
             // Edits go to a deep copy, and the document's settings are replaced only when saving.
             sp = Session.SessionCurrent.Doc.S.PublishSettings.DeepClone() as Settings_Publish;
             IOManager.GetLegalTemplate(sp.TemplateID, this);
-            comboBox_RepositionTemplateTitles.SelectedItem = comboBox_RepositionTemplateTitles.Items_ComboBox_FirstByTag(sp.RepositionRule.ToString());
+            comboBox_RepositionTemplateTitles.SelectedItem = ControlHelperMethods.Items_ComboBox(comboBox_RepositionTemplateTitles).
+                First(a => sp.RepositionRule.Equals(Enum.Parse(typeof(RepositionTemplateTitles), a.Tag as string)));
             cb_stretchBars.IsChecked = sp.StretchBarWidths;
             comboBox_StretchLastRow.SelectedItem = ControlHelperMethods.Items_ComboBox(comboBox_StretchLastRow).
                 First(a => sp.StretchBarWidths_LastRow.ToString().Equals(a.Tag));
