@@ -8,7 +8,7 @@ using ST.Web;
 namespace DRWPF.HighLevel {
     /// <summary>
     /// The template look-ups of the views and windows. Each runs on a background thread through the
-    /// registered IPublisherBridge and hands its result to the caller's callback on the UI thread.
+    /// registered IPublisherBridge (the tags at once) and hands its result to the caller's callback on the UI thread.
     /// </summary>
     public partial class IOManager {
 
@@ -18,13 +18,14 @@ namespace DRWPF.HighLevel {
 
         /// <summary>
         /// All tags, auto tags too, since the view shows every tag family. A failed look-up gives the
-        /// view null.
+        /// view null. The tags are local, so they are read at once: the browser checks them straight
+        /// after it is made.
         /// </summary>
         public static void GetTags(TemplateView view) {
-            ExecuteOnBackgroundSTA(() => {
-                try { return PublisherBridge.GetAllTemplateTags(true); }
-                catch { return null; }
-            }, view.GetTagsCallback);
+            Cache_Tag[] tags;
+            try { tags = PublisherBridge.GetAllTemplateTags(true); }
+            catch { tags = null; }
+            view.GetTagsCallback(tags);
         }
 
         /// <summary>
