@@ -55,11 +55,9 @@ namespace DRWPF.ControlLibrary
 		public void SaveSettings()
 		{
 			section.IncludeInPublication = checkBox_IncludeSection.IsChecked == true;
-			if (SectionMoved)
-			{
-				section.ParentDoc.Sections.Remove(section);
-				section.ParentDoc.Sections.Insert(LocationInDoc, section);
-			}
+			// Every item is put back, moved or not: earlier moves may have shifted it.
+			section.ParentDoc.Sections.Remove(section);
+			section.ParentDoc.Sections.Insert(LocationInDoc, section);
 		}
 
 		private void Move(int by)
