@@ -142,7 +142,7 @@ namespace FenvaRo
 			if (ofd.ShowDialog() != true)
 				return;
 			ExportedTemplate read;
-			TemplateSubmitMessage result = new PubBridge().ImportTemplate(ofd.FileName, false, false, true, null, out read);
+			TemplateSubmitMessage result = new PubBridge().ImportTemplate(ofd.FileName, false, false, true, a => { }, out read);
 			ChildWindowHelper.ShowMessageWindow("Import Template", result.ToString());
 		}
 
