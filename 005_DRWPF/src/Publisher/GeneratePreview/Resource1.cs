@@ -1,3 +1,4 @@
+using DRWPF.ControlLibrary;
 using DRWPF.SydeRio;
 using System.IO;
 
@@ -42,7 +43,11 @@ namespace Publisher.GeneratePreview
         private static byte[] WritePreviewMusic()
         {
             Session session = new Session(true);
+            // Built inside a safe action kept out of undo, as MainControl.NewDocFromNDW builds one.
+            var nah = new SafeActionObjectDud();
+            session.SafeActionHelper_Global.RegisterSafeAction(nah, UndoLevel.DoNotAddToUndo, SafeActionType.NewDocumentDoNotAddToUndo);
             Document_Silverlight doc = new Document_Silverlight(session, 12, null, new[] { new Instruction_MakeStave { Name = "Flute" }, new Instruction_MakeStave { Name = "Cello" } });
+            session.SafeActionHelper_Global.DeRegisterSafeAction(nah);
             using (MemoryStream ms = new MemoryStream())
             {
                 Serialisation.WriteProjectFile(session.Serialiser.SModel, doc, ms);
