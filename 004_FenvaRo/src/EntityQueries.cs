@@ -102,7 +102,8 @@ namespace FenvaRo
 
         /// <summary>
         /// Overwrites the author's template of the same name if there is one, else adds a new
-        /// template; either way its tags become tagIds. previews are the first, even and odd page.
+        /// template; either way its tags become tagIds. previews are the first, even and odd page (the
+        /// last one given stands in for those missing).
         /// Returns the template's ID.
         /// </summary>
         public static long SaveOrUpdateTemplate_DB(string xml, long[] tagIds, string name, byte[] icon, byte[][] previews, bool deleteable, Guid authorID)
@@ -127,8 +128,8 @@ namespace FenvaRo
                 save.Parameters.AddWithValue("$date", DateTime.Now);
                 save.Parameters.AddWithValue("$icon", icon);
                 save.Parameters.AddWithValue("$first", previews[0]);
-                save.Parameters.AddWithValue("$even", previews[1]);
-                save.Parameters.AddWithValue("$odd", previews[2]);
+                save.Parameters.AddWithValue("$even", previews[Math.Min(1, previews.Length - 1)]);
+                save.Parameters.AddWithValue("$odd", previews[Math.Min(2, previews.Length - 1)]);
                 save.Parameters.AddWithValue("$deleteable", deleteable);
                 long ID = Convert.ToInt64(save.ExecuteScalar());
 

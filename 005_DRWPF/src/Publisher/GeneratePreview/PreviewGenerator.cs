@@ -15,7 +15,8 @@ using DRWPF.WCF;
 namespace Publisher.GeneratePreview
 {
     /// <summary>
-    /// Builds XPS preview pages, icons and per-font test sheets from template XML.
+    /// Builds PNG preview pages and icons (what the template viewers show) and XPS per-font test
+    /// sheets from template XML.
     /// </summary>
     public class PreviewGenerator
     {
@@ -40,7 +41,7 @@ namespace Publisher.GeneratePreview
                 }
                 publHolder.LabelText = labelText;
 
-                publisher.Publish(Resource1.TemplatePreviewMusic, publHolder, 3, 3, true, FileFormat.XPS, out _, out generatedFiles);
+                publisher.Publish(Resource1.TemplatePreviewMusic, publHolder, 3, 3, true, FileFormat.PNGZip, out _, out generatedFiles);
             }
 
             return generatedFiles;
@@ -68,7 +69,7 @@ namespace Publisher.GeneratePreview
                     kvpair.Item2 = Translation.ConvertTemplateItemKeyToText(kvpair.Item1);
             publHolder.LabelText = labelText;
 
-            publisher.Publish(Resource1.TemplatePreviewMusic, publHolder, 1, 1, false, FileFormat.XPS, out _, out var iconResults);
+            publisher.Publish(Resource1.TemplatePreviewMusic, publHolder, 1, 1, false, FileFormat.PNGZip, out _, out var iconResults);
 
             // This returns null when Publish produced no array. Any pages after the first are
             // dropped.
