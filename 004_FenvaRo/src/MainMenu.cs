@@ -132,9 +132,20 @@ namespace FenvaRo
 				if (xps != null)
 					ChildWindowHelper.Show(new DownloadPublishedFileWindow(Session.SessionCurrent.Doc.LastKnownFileName, xps), "DownloadPublishedFile");
 				else
-					ChildWindowHelper.ShowMessageWindow("Publish Failed", string.Join("\n", result?.Select(a => a.Item2).Where(a => a != null) ?? new string[0]));
+					ChildWindowHelper.ShowMessageWindow("Publish Failed", string.Join("\n", result?.Select(PublishResultMessage) ?? new string[0]));
 			});
 		}
+
+		/// <summary>
+		/// The message of one publish result; a bar too big for the template is named in its message.
+		/// </summary>
+		static string PublishResultMessage(TupleMutable<PublishResult, string> r) => r.Item1 switch
+		{
+			PublishResult.SizeTooSmallToPrintSingleElement => string.Format(Constants_WCFMessages.Msg_Publish_MusicDoesntFit, r.Item2),
+			PublishResult.NotEnoughPageTemplatesForContent => Constants_WCFMessages.Msg_Publish_TemplateTooSmall,
+			PublishResult.COMMERCIAL_USAGE_DENIED => Constants_WCFMessages.Msg_Publish_TemplateNotFound,
+			_ => r.Item2 ?? Constants_WCFMessages.Msg_UnexpectedProblem
+		};
 
 		void ImportTemplate()
 		{
