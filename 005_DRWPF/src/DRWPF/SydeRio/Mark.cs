@@ -880,6 +880,9 @@ namespace DRWPF.SydeRio {
 					if (aad == AutoArrangeDirection.AboveAndOffStem) readlinenumberhigh = 11; else readlinenumberhigh = 0;
 					break;
 				case MarkType.TimeSig: readlinenumberhigh = 5; break;
+				// A key signature starts on its default line (KeySignature.GetDefaultLine); the key
+				// signature picker's viewer asks for it here.
+				case MarkType.KeySignature: readlinenumberhigh = 0; break;
 				case MarkType.HiHatOpen: case MarkType.HiHatHalfOpen: case MarkType.HiHatClose:
 				case MarkType.Arpeggiate:
 					if (aad == AutoArrangeDirection.AboveAndOffStem) readlinenumberhigh = 11; else readlinenumberhigh = 0;
