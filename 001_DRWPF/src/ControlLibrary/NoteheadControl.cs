@@ -60,11 +60,12 @@ namespace DRWPF.ControlLibrary
         public override void GoToState(object state, VR_StateFamily fam)
         {
 
-            // Only notehead-type states change the drawn symbol, looked up by the state's string
-            // form; every other family goes to the base.
+            // Only notehead-type states change the drawn symbol, looked up by the symbol's first
+            // declared name (ToString may give any of its other names); every other family goes to
+            // the base.
             switch (fam)
             {
-                case VR_StateFamily.NoteheadType: SetSymbol(this, PAC_Base.GetPathByKey(state.ToString())); break;
+                case VR_StateFamily.NoteheadType: SetSymbol(this, PAC_Base.GetPathByKey(((System.Enum)state).ToDeclaredName())); break;
                 default: base.GoToState(state, fam); break;
             }
         }
