@@ -208,11 +208,12 @@ namespace DRWPF.SydeRio
     {
         Standard = 0,
         BeamOverRests = 1,
-        SOS_NOBEAM = 2,
-        Single_Beat = 3,
-        SplitByMusObjects = 4,
-        // Other spellings of members above; each takes that member's value.
-        Default = Standard
+        // Other spellings of members above; each takes that member's value. The beaming the time
+        // signature, new tuplets and a forced split ask for breaks at rests (Bar.2's stem groups).
+        Default = Standard,
+        SOS_NOBEAM = Standard,
+        Single_Beat = Standard,
+        SplitByMusObjects = Standard
     }
 
     public enum BeatPickerModeLocation : byte
