@@ -1248,15 +1248,18 @@ namespace DRWPF.SydeRio
         None,
         Loose,
         Strict,
-        LegalToGenerate,
-        MustBeTechnicallyTiedDirectly,
-        NeedNotBeTechnicallyTie,
-        External,
-        IsTechnicalTie,
-        ignoreExistingAccidental,
         // Other spellings of members above; each takes that member's value.
         Ignore = None,
-        Lax = Loose
+        Lax = Loose,
+        // The tie tests' names: a tie that need not be technical counts every tie mark (None);
+        // external ties and accidental carrying skip the same-beat checks (Loose); the rest test
+        // a technical tie (Strict).
+        NeedNotBeTechnicallyTie = None,
+        External = Loose,
+        ignoreExistingAccidental = Loose,
+        LegalToGenerate = Strict,
+        MustBeTechnicallyTiedDirectly = Strict,
+        IsTechnicalTie = Strict
     }
 
     /// <summary>
