@@ -1350,14 +1350,16 @@ namespace DRWPF.SydeRio
         Connect = 1,
         PartialR2L = 2,
         PartialL2R = 3,
-        UniConnLine = 4,
-        StraightConnLine = 5,
-        StraightHookLine = 6,
-        Joiner = 7,
-        Splitter = 8,
-        NonCapped = 9,
         // Other spellings of members above; each takes that member's value.
-        None = Invisible
+        None = Invisible,
+        // The tail control and the tail's duration rule name the lines by where they reach: the
+        // whole way (both stems), or only the left or only the right stem.
+        UniConnLine = Connect,
+        NonCapped = Connect,
+        StraightConnLine = PartialL2R,
+        Joiner = PartialL2R,
+        StraightHookLine = PartialR2L,
+        Splitter = PartialR2L
     }
 
     public delegate void AOIRecalc_EventHandler(EventArgs_AOIsNeedRecalculating e);
