@@ -877,11 +877,13 @@ namespace DRWPF.SydeRio
         None,
         Shorten,
         Round,
-        Undefined,
-        Fail,
-        Approximate,
-        Drop,
-        WhenAdded
+        // The note and rest generators' names: a length that does not split fails (None), is
+        // rounded to the nearest legal lengths (Round), or its remainder is dropped (Shorten).
+        Undefined = None,
+        Fail = None,
+        Approximate = Round,
+        WhenAdded = Round,
+        Drop = Shorten
     }
 
     public enum RepositionTemplateTitles : byte
