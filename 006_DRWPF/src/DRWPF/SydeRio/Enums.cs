@@ -455,9 +455,9 @@ namespace DRWPF.SydeRio
     {
         Left = 0,
         Right = 1,
-        LeftTuplet = 2,
         // Other spellings of members above; each takes that member's value.
-        left = Left
+        left = Left,
+        LeftTuplet = Left
     }
 
     /// <summary>
@@ -854,10 +854,10 @@ namespace DRWPF.SydeRio
         Unmoved = 0,
         Displaced = 1,
         DisplacedBack = 2,
-        Both = 3,
         // Other spellings of members above; each takes that member's value.
         None = Unmoved,
-        Forwards = Displaced
+        Forwards = Displaced,
+        Both = DisplacedBack
     }
 
     /// <summary>
