@@ -869,7 +869,8 @@ namespace DRWPF.SydeRio
         None = 0x0,
         NonLastPages = 0x1,
         LastPage = 0x2,
-        Tall = 0x4
+        // The settings' default for stretching rows: every page.
+        Tall = NonLastPages | LastPage
     }
 
     public enum QuantiseMethod
