@@ -80,7 +80,8 @@ namespace DRWPF.ControlLibrary
 		TwoTuplets,
 		Bar,
 		All,
-		Nothing
+		// The guides' name for showing the hovered tuplet alone.
+		Nothing = OneTuplet
 	}
     public enum StartAction
     {
