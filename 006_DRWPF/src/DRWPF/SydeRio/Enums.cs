@@ -1480,11 +1480,14 @@ namespace DRWPF.SydeRio
     {
         None = 0,
         IsBarNumber = 0b1,
-        ChordText_Autogen = 2,
-        Voltas = 3,
-        forceThisTextAsBarNumber = 4,
         // Other spellings of members above; each takes that member's value.
-        AutoBarNumber = IsBarNumber
+        AutoBarNumber = IsBarNumber,
+        // The names the text controls and rules use for the bar-number attribute: the automatic
+        // bar number is generated (not hit-testable), counts as bar number text and is not
+        // deletable.
+        ChordText_Autogen = IsBarNumber,
+        Voltas = IsBarNumber,
+        forceThisTextAsBarNumber = IsBarNumber
     }
 
     /// <summary>
