@@ -265,15 +265,16 @@ namespace DRWPF.SydeRio
         Item_WithParents = 3,
         Attribute = 4,
         // Other names the code uses for the rules above; each takes that rule's value.
-        // Notes, rests and text are clipboard items; stems, tails and marks owned by notes go with
-        // their parents; ties and other marks are copied with the notes they join (CopyHelper).
+        // Notes, rests, text and the bar's own marks (barlines, clefs, key signatures, fermatas,
+        // codas: Similar) are clipboard items; stems, tails and marks on notes go with their
+        // parents; ties and slurs (SameBeat) are copied with the notes they join (CopyHelper).
         Permitted = Item,
         MusObject = Item_WithParents,
         EnforceSelfStemDirection = Item_WithParents,
-        Strict = Attribute,
+        Strict = Item_WithParents,
         NotesOnly = Item_WithParents,
-        SameBeat = Item_WithParents,
-        Similar = Item_WithParents,
+        SameBeat = Attribute,
+        Similar = Item,
         Loose = Attribute,
         StandardExcDoc = Item,
         clone = Item,
