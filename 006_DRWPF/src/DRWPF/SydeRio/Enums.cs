@@ -208,11 +208,12 @@ namespace DRWPF.SydeRio
     {
         Standard = 0,
         BeamOverRests = 1,
-        SOS_NOBEAM = 2,
-        Single_Beat = 3,
-        SplitByMusObjects = 4,
-        // Other spellings of members above; each takes that member's value.
-        Default = Standard
+        // Other spellings of members above; each takes that member's value. The beaming the time
+        // signature, new tuplets and a forced split ask for breaks at rests (Bar.2's stem groups).
+        Default = Standard,
+        SOS_NOBEAM = Standard,
+        Single_Beat = Standard,
+        SplitByMusObjects = Standard
     }
 
     public enum BeatPickerModeLocation : byte
@@ -264,15 +265,16 @@ namespace DRWPF.SydeRio
         Item_WithParents = 3,
         Attribute = 4,
         // Other names the code uses for the rules above; each takes that rule's value.
-        // Notes, rests and text are clipboard items; stems, tails and marks owned by notes go with
-        // their parents; ties and other marks are copied with the notes they join (CopyHelper).
+        // Notes, rests, text and the bar's own marks (barlines, clefs, key signatures, fermatas,
+        // codas: Similar) are clipboard items; stems, tails and marks on notes go with their
+        // parents; ties and slurs (SameBeat) are copied with the notes they join (CopyHelper).
         Permitted = Item,
         MusObject = Item_WithParents,
         EnforceSelfStemDirection = Item_WithParents,
-        Strict = Attribute,
+        Strict = Item_WithParents,
         NotesOnly = Item_WithParents,
-        SameBeat = Item_WithParents,
-        Similar = Item_WithParents,
+        SameBeat = Attribute,
+        Similar = Item,
         Loose = Attribute,
         StandardExcDoc = Item,
         clone = Item,
@@ -454,9 +456,9 @@ namespace DRWPF.SydeRio
     {
         Left = 0,
         Right = 1,
-        LeftTuplet = 2,
         // Other spellings of members above; each takes that member's value.
-        left = Left
+        left = Left,
+        LeftTuplet = Left
     }
 
     /// <summary>
@@ -855,10 +857,10 @@ namespace DRWPF.SydeRio
         Unmoved = 0,
         Displaced = 1,
         DisplacedBack = 2,
-        Both = 3,
         // Other spellings of members above; each takes that member's value.
         None = Unmoved,
-        Forwards = Displaced
+        Forwards = Displaced,
+        Both = DisplacedBack
     }
 
     /// <summary>
@@ -870,7 +872,8 @@ namespace DRWPF.SydeRio
         None = 0x0,
         NonLastPages = 0x1,
         LastPage = 0x2,
-        Tall = 0x4
+        // The settings' default for stretching rows: every page.
+        Tall = NonLastPages | LastPage
     }
 
     public enum QuantiseMethod
@@ -878,11 +881,13 @@ namespace DRWPF.SydeRio
         None,
         Shorten,
         Round,
-        Undefined,
-        Fail,
-        Approximate,
-        Drop,
-        WhenAdded
+        // The note and rest generators' names: a length that does not split fails (None), is
+        // rounded to the nearest legal lengths (Round), or its remainder is dropped (Shorten).
+        Undefined = None,
+        Fail = None,
+        Approximate = Round,
+        WhenAdded = Round,
+        Drop = Shorten
     }
 
     public enum RepositionTemplateTitles : byte
@@ -1249,15 +1254,18 @@ namespace DRWPF.SydeRio
         None,
         Loose,
         Strict,
-        LegalToGenerate,
-        MustBeTechnicallyTiedDirectly,
-        NeedNotBeTechnicallyTie,
-        External,
-        IsTechnicalTie,
-        ignoreExistingAccidental,
         // Other spellings of members above; each takes that member's value.
         Ignore = None,
-        Lax = Loose
+        Lax = Loose,
+        // The tie tests' names: a tie that need not be technical counts every tie mark (None);
+        // external ties and accidental carrying skip the same-beat checks (Loose); the rest test
+        // a technical tie (Strict).
+        NeedNotBeTechnicallyTie = None,
+        External = Loose,
+        ignoreExistingAccidental = Loose,
+        LegalToGenerate = Strict,
+        MustBeTechnicallyTiedDirectly = Strict,
+        IsTechnicalTie = Strict
     }
 
     /// <summary>
@@ -1348,14 +1356,16 @@ namespace DRWPF.SydeRio
         Connect = 1,
         PartialR2L = 2,
         PartialL2R = 3,
-        UniConnLine = 4,
-        StraightConnLine = 5,
-        StraightHookLine = 6,
-        Joiner = 7,
-        Splitter = 8,
-        NonCapped = 9,
         // Other spellings of members above; each takes that member's value.
-        None = Invisible
+        None = Invisible,
+        // The tail control and the tail's duration rule name the lines by where they reach: the
+        // whole way (both stems), or only the left or only the right stem.
+        UniConnLine = Connect,
+        NonCapped = Connect,
+        StraightConnLine = PartialL2R,
+        Joiner = PartialL2R,
+        StraightHookLine = PartialR2L,
+        Splitter = PartialR2L
     }
 
     public delegate void AOIRecalc_EventHandler(EventArgs_AOIsNeedRecalculating e);
@@ -1473,11 +1483,14 @@ namespace DRWPF.SydeRio
     {
         None = 0,
         IsBarNumber = 0b1,
-        ChordText_Autogen = 2,
-        Voltas = 3,
-        forceThisTextAsBarNumber = 4,
         // Other spellings of members above; each takes that member's value.
-        AutoBarNumber = IsBarNumber
+        AutoBarNumber = IsBarNumber,
+        // The names the text controls and rules use for the bar-number attribute: the automatic
+        // bar number is generated (not hit-testable), counts as bar number text and is not
+        // deletable.
+        ChordText_Autogen = IsBarNumber,
+        Voltas = IsBarNumber,
+        forceThisTextAsBarNumber = IsBarNumber
     }
 
     /// <summary>
