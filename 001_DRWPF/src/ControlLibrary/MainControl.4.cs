@@ -408,21 +408,21 @@ namespace DRWPF.ControlLibrary
             }
 
             Automation.AddKSOrClef_DetermineSplitParameter(MarkType.Key, timing.Item1.b, barNoPicked, atPropTimePicked, out float atTime, out YesNoWindowResponse addClef, out int inBar, out bool splitPrevNoteOrRestIfSplitType);
-            // Cancel here means the user must be asked how to split; the answer comes back later
+            // Asking means the user must be asked how to split; the answer comes back later
             // through the callback.
-            if (addClef == YesNoWindowResponse.Cancel)
+            if (addClef == YesNoWindowResponse.Asking)
             {
                 Action<bool, MarkType, Tuple<BarVisualRep, float>, int, float, bool> callback = (_wasCancelled, _markType, _BarandTiming, _barNoToUse, _beatToUse, _splitPrevNoteOrRestIfSplitType) => this.AddKS_BeatPicked_Step2(_wasCancelled, mt, _BarandTiming, _barNoToUse, _beatToUse, _splitPrevNoteOrRestIfSplitType);
                 this.AddMarkOrClef_LaunchSplitQuestionWindow(MarkType.Key, timing, barNoPicked, atPropTimePicked, atTime, inBar, splitPrevNoteOrRestIfSplitType, callback);
             }
-            else if (addClef == YesNoWindowResponse.No)
+            else if (addClef == YesNoWindowResponse.Yes)
             {
                 AddKS_BeatPicked_Step2(false, mt, timing, barNoPicked, atPropTimePicked, true);
             }
-            else if (addClef == YesNoWindowResponse.Yes)
+            else if (addClef == YesNoWindowResponse.No)
             {
-                // When splitting the previous note or rest is not allowed, Step2 is passed
-                // cancelled and only ends picker mode.
+                // As the split question's No, the key signature moves on to the next legal beat;
+                // when moving it is not allowed, Step2 is passed cancelled and only ends picker mode.
                 AddKS_BeatPicked_Step2(!splitPrevNoteOrRestIfSplitType, mt, timing, barNoPicked, atTime, false);
             }
         }
