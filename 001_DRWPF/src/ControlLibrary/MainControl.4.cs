@@ -24,8 +24,8 @@ namespace DRWPF.ControlLibrary
             this.beatPickerModeToDo_onbeatPicked_UndoLevel = UndoLevel.Zero;
             this.beatPickerModeToDo_onbeatPicked_SAT = SafeActionType.Automation_ToMusician_AddedSlurred;
             string tooltip;
-            // Crescendos and decrescendos (and trill and mordent) are made by the crescendo step.
-            if (mt == MarkType.Trill || mt == MarkType.Mordent || mt == MarkType.Crescendo || mt == MarkType.Decrescendo)
+            // Trill (a crescendo), mordent and decrescendo are routed through the crescendo step.
+            if (mt == MarkType.Trill || mt == MarkType.Mordent || mt == MarkType.Decrescendo)
             {
                 this.beatPickerModeToDo_onbeatPicked = (timing) =>
                 {
@@ -33,11 +33,20 @@ namespace DRWPF.ControlLibrary
                 };
                 tooltip = "Select the second beat of the mark";
             }
-            else // Slurs, brackets and the other ranged marks
+            else if (mt == MarkType.SlurBracket)
             {
                 this.beatPickerModeToDo_onbeatPicked = (timing) =>
                 {
                     this.AddSlurBracket_BeatPicked_Step2(mt, bcAndTimingPicked, new Tuple<BarVisualRep, float>(timing.Item1, timing.Item2));
+                };
+                tooltip = "Select the second beat of the mark";
+            }
+            else
+            {
+                // Other mark types get a handler that does nothing on the second pick.
+                this.beatPickerModeToDo_onbeatPicked = timing =>
+                {
+                    ;
                 };
                 tooltip = "Select the second beat of the mark";
             }

@@ -178,7 +178,6 @@ namespace DRWPF.ControlLibrary
         {
             return mt == MarkType.MetronomeMarking || mt == MarkType.DaCapo || mt == MarkType.DALFines
                || mt == MarkType.Comment || mt == MarkType.TempoText || mt == MarkType.Fine
-               || mt == MarkType.BreathMark || mt == MarkType.Caesura || mt == MarkType.Segno || mt == MarkType.Coda
                || mt.MarkTypesAreRelated(MarkType.ToCoda) || mt == MarkType.FermataTempoChange;
         }
 
