@@ -172,8 +172,8 @@ namespace DRWPF.SydeRio
 
     /// <summary>
     /// If the note already sounds with the wanted accidental, an explicit mark is removed only when
-    /// the note would read the same without it. A natural is delegated to the key-signature path,
-    /// and other types replace or add a mark.
+    /// the note would read the same without it. None (no accidental asked for) takes the key
+    /// signature's accidental or a natural, and other types replace or add a mark.
     /// </summary>
     private void ApplyAccidental_Unsafe(
       MusObj_NoteType nh,
@@ -187,7 +187,7 @@ namespace DRWPF.SydeRio
           return;
         this.RemoveMark(markOfAccidental, true);
       }
-      else if (accidentalOrNone == MarkType.Natural)
+      else if (accidentalOrNone == MarkType.None)
         this.ApplyAccidentalOfKeySignature(nh);
       else
       {
@@ -208,9 +208,8 @@ namespace DRWPF.SydeRio
     {
       this.VR.StartSafeAction(new UndoLevel?(default(UndoLevel)), SafeActionType.Unspecified);
       KeySignature prevKs = this.GetPrevKS(nh.beat, null);
-      // When the key signature covers this line, its accidental is applied; otherwise Unknown,
-      // meaning no accidental.
-      this.ApplyAccidental_Unsafe(nh, ((IEnumerable<sbyte>) prevKs.AccidentalLines).Contains<sbyte>(nh.line) ? prevKs.Accidental : MarkType.Unknown, false);
+      // When the key signature covers this line, its accidental is applied; otherwise a natural.
+      this.ApplyAccidental_Unsafe(nh, ((IEnumerable<sbyte>) prevKs.AccidentalLines).Contains<sbyte>(nh.line) ? prevKs.Accidental : MarkType.Natural, false);
       this.VR.EndSafeAction();
     }
 
@@ -332,7 +331,7 @@ namespace DRWPF.SydeRio
           return ((IEnumerable<Mark>) array).First<Mark>((Func<Mark, bool>) (a => a.GetParent_LeftMost() is Notehead)).Marktype;
         return GenMethods.Max<Mark, byte>(array, a => (a.GetParent_LeftMost() as Notehead_Grace).GnOrder).Marktype;
       }
-      return prevKsExlcusive != null && ((IEnumerable<sbyte>) prevKsExlcusive.AccidentalLines).Contains<sbyte>(line) ? prevKsExlcusive.Accidental : MarkType.Unknown;
+      return prevKsExlcusive != null && ((IEnumerable<sbyte>) prevKsExlcusive.AccidentalLines).Contains<sbyte>(line) ? prevKsExlcusive.Accidental : MarkType.Natural;
     }
 
     /// <summary>
