@@ -553,13 +553,13 @@ namespace DRWPF.SydeRio
             TextMark next = AddOrGetTextMark_NextLyrical(tm, kc.key == System.Windows.Input.Key.OemMinus).FirstOrDefault(a => a.ParentBar.parentVoice == tm.ParentBar.parentVoice);
             if (next != null)
             {
-                System.Windows.Threading.Dispatcher.CurrentDispatcher.BeginInvoke(new Action(() =>
+                System.Windows.Threading.Dispatcher.CurrentDispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Loaded, new Action(() =>
                 {
                     TextMarkControl next_control = (next.VR as VR_TextMark).ControlGeneric;
                     ModeManager.SetSelected(new[] { next.VR });
                     next_control.tb.Focus();
                     next_control.tb.SelectAll();
-                }), System.Windows.Threading.DispatcherPriority.Loaded);
+                }));
             }
         }
 
