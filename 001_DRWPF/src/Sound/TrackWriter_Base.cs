@@ -349,7 +349,7 @@ namespace DRWPF.Sound
 
         /// <summary>
         /// The channel messages of the voice's marks from (inclusive) to (exclusive): the sustain
-        /// pedal, and MIDI marks with their MIDI data.
+        /// pedal (a MIDI mark's data is its tempo, which the tempo map reads).
         /// </summary>
         internal void WriteMarkMessages(float from, float to, Action<MessagePlus<MidiMessage_Base>, TimingWrapper<Mark>> write)
         {
@@ -377,14 +377,6 @@ namespace DRWPF.Sound
                     return new ChannelMessage(ChannelCommand.Controller, Channel, Controller_SustainPedal, 127, true);
                 case MarkType.PedalUp:
                     return CreatePedalOffMessage();
-                case MarkType.MIDI:
-                    // The data is a short message as a device takes it: status, then data 1 and 2.
-                    int? raw = m.GetMidiDataRaw();
-                    if (raw == null)
-                    {
-                        return null;
-                    }
-                    return new ChannelMessage((ChannelCommand)(raw.Value & 0xF0), Channel, (raw.Value >> 8) & 0x7F, (raw.Value >> 16) & 0x7F, true);
             }
             return null;
         }
