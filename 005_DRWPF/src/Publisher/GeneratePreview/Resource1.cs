@@ -43,11 +43,12 @@ namespace Publisher.GeneratePreview
         private static byte[] WritePreviewMusic()
         {
             Session session = new Session(true);
-            // Built inside a safe action kept out of undo, as MainControl.NewDocFromNDW builds one.
+            // Built inside a safe action kept out of undo, as MainControl.NewDocFromNDW builds one (a
+            // new voice, with no parent yet, measures itself in the current session).
             var nah = new SafeActionObjectDud();
-            session.SafeActionHelper_Global.RegisterSafeAction(nah, UndoLevel.DoNotAddToUndo, SafeActionType.NewDocumentDoNotAddToUndo);
+            Session.SessionCurrent.SafeActionHelper_Global.RegisterSafeAction(nah, UndoLevel.DoNotAddToUndo, SafeActionType.NewDocumentDoNotAddToUndo);
             Document_Silverlight doc = new Document_Silverlight(session, 12, null, new[] { new Instruction_MakeStave { Name = "Flute" }, new Instruction_MakeStave { Name = "Cello" } });
-            session.SafeActionHelper_Global.DeRegisterSafeAction(nah);
+            Session.SessionCurrent.SafeActionHelper_Global.DeRegisterSafeAction(nah);
             using (MemoryStream ms = new MemoryStream())
             {
                 Serialisation.WriteProjectFile(session.Serialiser.SModel, doc, ms);
