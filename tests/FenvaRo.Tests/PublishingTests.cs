@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Linq;
+using System.Reflection;
 using DRWPF.HighLevel;
 using DRWPF.SydeRio;
 using DRWPF.Templates;
@@ -12,7 +14,9 @@ namespace FenvaRo.Tests
     /// <summary>
     /// The publisher bridge as the start registers it (a PubBridge as the IPublisherBridge), on a
     /// template database in a temporary folder. Laying out and drawing pages needs WPF, which
-    /// Mono lacks, so publishing is followed here up to the template lookup.
+    /// Mono lacks, so publishing is followed here up to the template lookup; an import stops at
+    /// its progress report (Mono's Dispatcher has no Invoke(Action)), so its store is run here as
+    /// the import calls it.
     /// </summary>
     [Collection("database")]
     public class PublishingTests : IDisposable
@@ -50,6 +54,36 @@ namespace FenvaRo.Tests
             Assert.NotEqual(TemplateSubmitMessage.SubmittedOK, result);
             Assert.Null(args[5]);
             File.Delete(file);
+        }
+   
+        [Fact]
+        public void PlainA4_IsDrawnOnAnA4Page()
+        {
+            // The Drawer draws a page CanvasSize/6 device-independent units (1/96 inch) large.
+            var page = TemplateCode.GenerateTemplate(EntityQueries.GetTemplateXML(1)).Pages.Single().Value;
+            Assert.Equal(210 / 25.4 * 96, page.CanvasSize.Width / 6d, 1d);
+            Assert.Equal(297 / 25.4 * 96, page.CanvasSize.Height / 6d, 1d);
+        }
+
+        [Fact]
+        public void ImportedTemplate_WithFewerPreviewsThanPageKinds_IsStored()
+        {
+            byte[] icon = { 1 }, preview = { 2 };
+            Assert.Equal(TemplateSubmitMessage.SubmittedOK, EntityQueries.SaveOrUpdateTemplate("<T/>", new long[0], TemplateSubmitMessage.SubmittedOK, "T", icon, new[] { preview }, true, Guid.NewGuid()));
+            Template_DB saved = EntityQueries.GetTemplates_DB(EntityQueries.SearchForTemplates("T", null, true, Guid.Empty)).Single(a => a.TemplateName == "T");
+            Assert.Equal(new[] { icon, preview, preview, preview }, new[] { saved.Icon, saved.PreviewFirstPage, saved.PreviewEvenPages, saved.PreviewOddPages });
+        }
+
+        [Fact]
+        public void TemplatePreviewMusic_IsWrittenAsAProjectOfTwelveBarsForFluteAndCello()
+        {
+            Score.New(1, TimeSignature.TSType.a4_4, new Instruction_MakeStave());
+            var music = (byte[])typeof(EntityQueries).Assembly.GetType("Publisher.GeneratePreview.Resource1")
+                .GetProperty("TemplatePreviewMusic", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            string failed;
+            Section read = IOManager.OpenProject_FromFile(Session.SessionCurrent, music, null, null, out failed).Sections[0];
+            Assert.Equal(new[] { "Flute", "Cello" }, read.Music.Select(a => a.Name));
+            Assert.All(read.Music, a => Assert.Equal(12, a.Music[0].Bars.Count));
         }
     }
 }
