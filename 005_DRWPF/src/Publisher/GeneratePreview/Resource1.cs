@@ -42,13 +42,14 @@ namespace Publisher.GeneratePreview
 
         private static byte[] WritePreviewMusic()
         {
-            Session session = new Session(true);
-            // Built inside a safe action kept out of undo, as MainControl.NewDocFromNDW builds one (a
-            // new voice, with no parent yet, measures itself in the current session).
+            // Built in the current session inside a safe action kept out of undo, as
+            // MainControl.NewDocFromNDW builds a document (a new voice, with no parent yet, measures
+            // itself in the current session).
+            Session session = Session.SessionCurrent;
             var nah = new SafeActionObjectDud();
-            Session.SessionCurrent.SafeActionHelper_Global.RegisterSafeAction(nah, UndoLevel.DoNotAddToUndo, SafeActionType.NewDocumentDoNotAddToUndo);
+            session.SafeActionHelper_Global.RegisterSafeAction(nah, UndoLevel.DoNotAddToUndo, SafeActionType.NewDocumentDoNotAddToUndo);
             Document_Silverlight doc = new Document_Silverlight(session, 12, null, new[] { new Instruction_MakeStave { Name = "Flute" }, new Instruction_MakeStave { Name = "Cello" } });
-            Session.SessionCurrent.SafeActionHelper_Global.DeRegisterSafeAction(nah);
+            session.SafeActionHelper_Global.DeRegisterSafeAction(nah);
             using (MemoryStream ms = new MemoryStream())
             {
                 Serialisation.WriteProjectFile(session.Serialiser.SModel, doc, ms);
