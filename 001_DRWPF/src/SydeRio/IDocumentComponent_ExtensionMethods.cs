@@ -98,7 +98,7 @@ namespace DRWPF.SydeRio
         }
         public static Session GetSession(this IDocumentComponentSurrogate me)
         {
-            return Session.SessionCurrent;
+            return me.MusicRepresentation.GetSession();
         }
 
         /// <summary>
