@@ -66,6 +66,25 @@ namespace FenvaRo.Tests
             Assert.Equal(2, Session.SessionCurrent.CopyHelper_Global.Clipboard.Count);
         }
 
+        /// <summary>As the beat picker runs its second pick: inside the pick's safe action.</summary>
+        static void Picked(Action pick)
+        {
+            var dud = new SafeActionObjectDud();
+            Session.SessionCurrent.SafeActionHelper_Global.RegisterSafeAction(dud, UndoLevel.Zero, SafeActionType.Automation_ToMusician_AddedSlurred);
+            pick();
+            Session.SessionCurrent.SafeActionHelper_Global.DeRegisterSafeAction(dud);
+        }
+
+        [Fact]
+        public void Crescendo_OverThePickedBeats_IsMadeAndArranged()
+        {
+            var bars = Bars(Score.New(2, TimeSignature.TSType.a4_4, new Instruction_MakeStave()));
+            // Insert > Marks > Crescendo: AddCrescendo_BeatPicked_Step2 for the two picked beats.
+            Picked(() => Voice.GenerateCrescendo(MarkType.Crescendo, 2, 3, bars[0], bars[1], out _));
+            var cresc = bars[1].MyMarks.Marks.OfType<Mark_Ranging>().Single(a => a.Marktype == MarkType.Crescendo);
+            Assert.Equal(new object[] { bars[0], 2f, 3f }, new object[] { cresc.Bar_Left, cresc.BeatFromInLeftBar, cresc.BeatToInRightBar });
+        }
+
         [Fact]
         public void SpaceInALyric_MakesTheNextSyllable_AndMinusLeavesADashToIt()
         {

@@ -575,6 +575,9 @@ namespace DRWPF.SydeRio
         ModulationMark_Super,
         NumberedTimeSig,
         Text,
+        // Hairpins that dock to a parent (VR_Mark_Base); the crescendos Add Crescendo makes have none.
+        CrescendoHairpin,
+        DecrescendoHairpin,
         // Other spellings of members above; each takes that member's value.
         Clef_TrebleStave = ClefTreble,
         Mordent = MordentUpper,
@@ -606,8 +609,6 @@ namespace DRWPF.SydeRio
         Striped = Barline_Striped,
         Double_Striped = Barline_Double_Striped,
         TIMESIG = TimeSig,
-        CrescendoHairpin = Crescendo,
-        DecrescendoHairpin = Decrescendo,
         NoteDot = Dot_dur,
         FlatAccidental = Flat,
         DoubleFlatAccidental = FlatDouble,

@@ -1266,6 +1266,8 @@ namespace DRWPF.SydeRio
                 case MarkType.ModulationMark_Super:
                 case MarkType.NumberedTimeSig:
                 case MarkType.Text:
+                case MarkType.CrescendoHairpin:
+                case MarkType.DecrescendoHairpin:
                     return (short)(1000 + (int)m);
                 default:
                     throw new NotSupportedException("MarkType type not supported in this version");
