@@ -209,7 +209,7 @@ namespace DRWPF.SydeRio
       this.VR.StartSafeAction(new UndoLevel?(default(UndoLevel)), SafeActionType.Unspecified);
       KeySignature prevKs = this.GetPrevKS(nh.beat, null);
       // When the key signature covers this line, its accidental is applied; otherwise a natural.
-      this.ApplyAccidental_Unsafe(nh, ((IEnumerable<sbyte>) prevKs.AccidentalLines).Contains<sbyte>(nh.line) ? prevKs.Accidental : MarkType.Natural, false);
+      this.ApplyAccidental_Unsafe(nh, ((IEnumerable<sbyte>) prevKs.AccidentalLines).Contains<sbyte>(nh.line) ? prevKs.Accidental : MarkType.Unknown, false);
       this.VR.EndSafeAction();
     }
 
@@ -331,7 +331,7 @@ namespace DRWPF.SydeRio
           return ((IEnumerable<Mark>) array).First<Mark>((Func<Mark, bool>) (a => a.GetParent_LeftMost() is Notehead)).Marktype;
         return GenMethods.Max<Mark, byte>(array, a => (a.GetParent_LeftMost() as Notehead_Grace).GnOrder).Marktype;
       }
-      return prevKsExlcusive != null && ((IEnumerable<sbyte>) prevKsExlcusive.AccidentalLines).Contains<sbyte>(line) ? prevKsExlcusive.Accidental : MarkType.Natural;
+      return prevKsExlcusive != null && ((IEnumerable<sbyte>) prevKsExlcusive.AccidentalLines).Contains<sbyte>(line) ? prevKsExlcusive.Accidental : MarkType.Unknown;
     }
 
     /// <summary>

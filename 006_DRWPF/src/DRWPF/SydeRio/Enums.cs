@@ -747,7 +747,7 @@ namespace DRWPF.SydeRio
         DoublebarLine_Leading = Barline_Double,
         DotsLeft = Barline_Repeat_Forward,
         Plainsymbol = None,
-        Unknown = None,
+        Unknown = Natural,
         Clef_DrumStave = ClefNeutral1,
         ClefKey = ClefNeutral1,
         Clef_Tenor = ClefAlto,
