@@ -66,6 +66,18 @@ namespace FenvaRo.Tests
             Assert.Equal(2, Session.SessionCurrent.CopyHelper_Global.Clipboard.Count);
         }
 
+        [Fact]
+        public void TheFDynamic_IsAMarkBesideTheAccent()
+        {
+            var bar = Bars(Score.New(1, TimeSignature.TSType.a4_4, new Instruction_MakeStave()))[0];
+            Notehead n = Automation.AddNote(bar, 1, PitchMethods.LineOfMiddleC_CMaj(bar.GetPrevClef(1)), Symbol.o);
+            // The note panel's Accent and f toggles (Mark2MusObj).
+            Automation.ApplyMark(MarkType.Accent, new MusObj_NoteType[] { n });
+            Automation.ApplyMark(MarkType.DynamicMark_f, new MusObj_NoteType[] { n });
+            Assert.Single(n.AOIDeps_Marks, a => a.Marktype == MarkType.Accent);
+            Assert.Single(n.AOIDeps_Marks, a => a.Marktype == MarkType.DynamicMark_f);
+        }
+
         /// <summary>As the beat picker runs its second pick: inside the pick's safe action.</summary>
         static void Picked(Action pick)
         {

@@ -689,6 +689,7 @@ namespace DRWPF.SydeRio {
 				case MarkType.Label_DalSegnoFine: m.AutoArrangePriority = 31; break;
 				case MarkType.Label_DalSegno: m.AutoArrangePriority = 30; break;
 				case MarkType.Arpeggiate: m.AutoArrangePriority = 18; break;
+				case MarkType.DynamicMark_p: case MarkType.DynamicMark_mf: case MarkType.DynamicMark_f: case MarkType.DynamicMark_ff: m.AutoArrangePriority = 18; break;
 				case MarkType.Arpeggiate_Down: m.AutoArrangePriority = 20; break;
 				case MarkType.CrescendoBegin_: case MarkType.DecrescendoBegin_:
 					m.AutoArrangePriority = 250; break;

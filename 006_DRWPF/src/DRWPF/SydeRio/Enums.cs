@@ -578,6 +578,11 @@ namespace DRWPF.SydeRio
         // Hairpins that dock to a parent (VR_Mark_Base); the crescendos Add Crescendo makes have none.
         CrescendoHairpin,
         DecrescendoHairpin,
+        // The dynamics the note panel's p and f toggles put on notes (p with mf, f with ff); playback reads them.
+        DynamicMark_p,
+        DynamicMark_mf,
+        DynamicMark_f,
+        DynamicMark_ff,
         // Other spellings of members above; each takes that member's value.
         Clef_TrebleStave = ClefTreble,
         Mordent = MordentUpper,
@@ -834,7 +839,7 @@ namespace DRWPF.SydeRio
         Percussion_toe_accident = LyricalDash,
         MMRB = LyricalDash,
         // The marks Add Mark makes (AddStandAloneMark: tempo as MIDI data, pause, breath, pedal, line
-        // drop, repeat bar), the accent-type dynamics the note panel toggles, hairpins and lyric dashes.
+        // drop, repeat bar), hairpins and lyric dashes.
         MetronomeMarking = MIDI,
         FermataTempoChange = Caesura,
         Fine = BreathMark,
@@ -843,10 +848,6 @@ namespace DRWPF.SydeRio
         DaCapo = DoNotDropLine,
         DALFines = RepeatBar,
         EndOfSystem = DropLine,
-        DynamicMark_p = AntiAccent,
-        DynamicMark_mf = Tenuto,
-        DynamicMark_f = Accent,
-        DynamicMark_ff = MarcatoStrong,
         _7_Dynamic_ppm = Crescendo,
         Dynamic = LyricalDash,
         // The document outline leaves these out, as its other copy does the vertical lines.

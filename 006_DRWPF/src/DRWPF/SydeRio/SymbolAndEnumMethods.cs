@@ -711,6 +711,10 @@ namespace DRWPF.SydeRio
                 case MarkType.Staccatissimo:
                 case MarkType.Tenuto:
                 case MarkType.SnapPizzicato:
+                case MarkType.DynamicMark_p:
+                case MarkType.DynamicMark_mf:
+                case MarkType.DynamicMark_f:
+                case MarkType.DynamicMark_ff:
                     return true;
                 default:
                     return false;
@@ -1239,6 +1243,11 @@ namespace DRWPF.SydeRio
                     return 240;
                 case MarkType.LyricalDash:
                     return 250;
+                case MarkType.DynamicMark_p:
+                case MarkType.DynamicMark_mf:
+                case MarkType.DynamicMark_f:
+                case MarkType.DynamicMark_ff:
+                    return 260;
                 // Names the code tests for but never makes; each is a class of its own.
                 case MarkType.ARPEGGIOBRACKET:
                 case MarkType.ARPEGGIOARROW:
