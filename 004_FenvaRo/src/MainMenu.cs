@@ -68,7 +68,7 @@ namespace FenvaRo
 					Item("Final", () => MC.ChangeBarline(MarkType.Barline_Last))),
 				Item("Volta", () => MC.AddVolta()),
 				Menu("Marks",
-					Item("Slur", () => MC.AddSlurBracketCresc(MarkType.Slur)),
+					Item("Slur", SlurSelectedNotes),
 					Item("Crescendo", () => MC.AddSlurBracketCresc(MarkType.Crescendo)),
 					Item("Decrescendo", () => MC.AddSlurBracketCresc(MarkType.Decrescendo)),
 					Item("Fermata", () => MC.AddFermata(new NullableOrDefault<int>(true))),
@@ -102,6 +102,20 @@ namespace FenvaRo
 			int i = Session.SessionCurrent.Doc.Sections.IndexOf(Session.SessionCurrent.LoadedSection) + step;
 			if (i >= 0 && i < Session.SessionCurrent.Doc.Sections.Count)
 				MC.SetSection(i);
+		}
+
+		/// <summary>
+		/// A slur joins notes (its curve docks on them, VR_Mark_Ranging_Tie): the selected notes of
+		/// each voice are slurred as the marks tool strip's Slur does (AddSlurBracketCresc's beat
+		/// picks would make one without notes).
+		/// </summary>
+		internal static void SlurSelectedNotes()
+		{
+			var dud = new SafeActionObjectDud();
+			Session.SessionCurrent.SafeActionHelper_Global.RegisterSafeAction(dud, UndoLevel.Unlimited, SafeActionType.ToggleMarkOnNote);
+			foreach (var voice in NoteModifyingPanel.Item2modify.Select(a => a.Item2).OfType<Notehead>().Distinct().GroupBy(a => a.ParentBar.parentVoice))
+				Automation.SlurNotes(voice.OrderBy(a => a, Comparers.LocComparer).ToArray());
+			Session.SessionCurrent.SafeActionHelper_Global.DeRegisterSafeAction(dud);
 		}
 
 		static MenuItem Item(string text, Action onClick)
