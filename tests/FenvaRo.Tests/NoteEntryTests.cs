@@ -67,6 +67,37 @@ namespace FenvaRo.Tests
         }
 
         [Fact]
+        public void TheFDynamic_IsAMarkBesideTheAccent()
+        {
+            var bar = Bars(Score.New(1, TimeSignature.TSType.a4_4, new Instruction_MakeStave()))[0];
+            Notehead n = Automation.AddNote(bar, 1, PitchMethods.LineOfMiddleC_CMaj(bar.GetPrevClef(1)), Symbol.o);
+            // The note panel's Accent and f toggles (Mark2MusObj).
+            Automation.ApplyMark(MarkType.Accent, new MusObj_NoteType[] { n });
+            Automation.ApplyMark(MarkType.DynamicMark_f, new MusObj_NoteType[] { n });
+            Assert.Single(n.AOIDeps_Marks, a => a.Marktype == MarkType.Accent);
+            Assert.Single(n.AOIDeps_Marks, a => a.Marktype == MarkType.DynamicMark_f);
+        }
+
+        /// <summary>As the beat picker runs its second pick: inside the pick's safe action.</summary>
+        static void Picked(Action pick)
+        {
+            var dud = new SafeActionObjectDud();
+            Session.SessionCurrent.SafeActionHelper_Global.RegisterSafeAction(dud, UndoLevel.Zero, SafeActionType.Automation_ToMusician_AddedSlurred);
+            pick();
+            Session.SessionCurrent.SafeActionHelper_Global.DeRegisterSafeAction(dud);
+        }
+
+        [Fact]
+        public void Crescendo_OverThePickedBeats_IsMadeAndArranged()
+        {
+            var bars = Bars(Score.New(2, TimeSignature.TSType.a4_4, new Instruction_MakeStave()));
+            // Insert > Marks > Crescendo: AddCrescendo_BeatPicked_Step2 for the two picked beats.
+            Picked(() => Voice.GenerateCrescendo(MarkType.Crescendo, 2, 3, bars[0], bars[1], out _));
+            var cresc = bars[1].MyMarks.Marks.OfType<Mark_Ranging>().Single(a => a.Marktype == MarkType.Crescendo);
+            Assert.Equal(new object[] { bars[0], 2f, 3f }, new object[] { cresc.Bar_Left, cresc.BeatFromInLeftBar, cresc.BeatToInRightBar });
+        }
+
+        [Fact]
         public void SpaceInALyric_MakesTheNextSyllable_AndMinusLeavesADashToIt()
         {
             var bars = Bars(Score.New(1, TimeSignature.TSType.a4_4, new Instruction_MakeStave()));
