@@ -162,5 +162,22 @@ namespace FenvaRo.Tests
             foreach (int stave in new[] { 0, 1 })
                 Assert.Contains(Bars(doc, stave)[2].MyMarks.TextMarks, a => a.TMType == TextMarkType.Volta);
         }
+
+        [Fact]
+        public void RemoveBars_TakesTheBarFromEveryStave_AndRenumbersTheRest()
+        {
+            var doc = Score.New(4, TimeSignature.TSType.a4_4, new Instruction_MakeStave(), new Instruction_MakeStave());
+            sbyte c4 = PitchMethods.LineOfMiddleC_CMaj(Bars(doc, 0)[0].GetPrevClef(1));
+            Automation.AddNote(Bars(doc, 0)[2], 1, c4, Symbol.o);
+            MainControl.RemoveBars_SafeUndoable(new[] { Bars(doc, 0)[1] });
+            foreach (int stave in new[] { 0, 1 })
+            {
+                var bars = Bars(doc, stave);
+                Assert.Equal(new[] { 0, 1, 2 }, bars.Select(a => a.BarNumber));
+                Assert.Same(bars[1], bars[0].NextBar);
+                Assert.Same(bars[2], bars[1].NextBar);
+            }
+            Assert.Single(Bars(doc, 0)[1].MyNotes.Notes);
+        }
     }
 }
