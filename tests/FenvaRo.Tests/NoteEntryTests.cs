@@ -6,6 +6,7 @@ using DRWPF.ControlLibrary;
 using DRWPF.HighLevel;
 using DRWPF.SydeRio;
 using Xunit;
+using static FenvaRo.Tests.Score;
 
 namespace FenvaRo.Tests
 {
@@ -16,17 +17,6 @@ namespace FenvaRo.Tests
     [Collection("Session")]
     public class NoteEntryTests
     {
-        static IList<Bar> Bars(Document_Silverlight doc)
-        {
-            return doc.Sections[0].Music[0].Music[0].Bars;
-        }
-
-        static object Internal(Type t, string name, params object[] args)
-        {
-            try { return t.GetMethod(name, BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, args); }
-            catch (TargetInvocationException e) { System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(e.InnerException).Throw(); throw; }
-        }
-
         [Fact]
         public void CopyThenPaste_PutsTheNotesWithTheirMarkAtThePickedBeat()
         {
@@ -41,10 +31,7 @@ namespace FenvaRo.Tests
             // As MainControl.Paste's beat pick runs CopyHelper.Paste: inside the picker's safe action,
             // the one voice's items pasted at the picked bar and beat (Paste then selects them in the
             // note panel, a WPF control the stand-ins can't build).
-            var dud = new SafeActionObjectDud();
-            Session.SessionCurrent.SafeActionHelper_Global.RegisterSafeAction(dud, 0, SafeActionType.NoActivityIndependent);
-            ch.Paste_Sub(bars[1], 3, ch.Clipboard.ToArray());
-            Session.SessionCurrent.SafeActionHelper_Global.DeRegisterSafeAction(dud);
+            Picked(() => ch.Paste_Sub(bars[1], 3, ch.Clipboard.ToArray()));
 
             Assert.Equal("3:" + c4 + " 4:" + (c4 - 2), string.Join(" ", bars[1].MyNotes.Notes.Select(a => a.beat + ":" + a.line)));
             Assert.Contains(bars[1].MyNotes.Notes[0].AOIDeps_Marks, a => a.Marktype == MarkType.Staccato);
@@ -76,15 +63,6 @@ namespace FenvaRo.Tests
             Automation.ApplyMark(MarkType.DynamicMark_f, new MusObj_NoteType[] { n });
             Assert.Single(n.AOIDeps_Marks, a => a.Marktype == MarkType.Accent);
             Assert.Single(n.AOIDeps_Marks, a => a.Marktype == MarkType.DynamicMark_f);
-        }
-
-        /// <summary>As the beat picker runs its second pick: inside the pick's safe action.</summary>
-        static void Picked(Action pick)
-        {
-            var dud = new SafeActionObjectDud();
-            Session.SessionCurrent.SafeActionHelper_Global.RegisterSafeAction(dud, UndoLevel.Zero, SafeActionType.Automation_ToMusician_AddedSlurred);
-            pick();
-            Session.SessionCurrent.SafeActionHelper_Global.DeRegisterSafeAction(dud);
         }
 
         [Fact]

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Reflection;
 using DRWPF.ControlLibrary;
 using DRWPF.HighLevel;
@@ -60,6 +61,31 @@ namespace FenvaRo.Tests
             Session.SessionCurrent.LoadedSection = doc.Sections[0];
             typeof(UndoHelper).GetMethod("NotifyDocLoaded", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
             return doc;
+        }
+
+        public static IList<Bar> Bars(Document_Silverlight doc, int stave = 0)
+        {
+            return doc.Sections[0].Music[stave].Music[0].Bars;
+        }
+
+        /// <summary>
+        /// As the bar and beat pickers run a pick: inside one safe action.
+        /// </summary>
+        public static void Picked(Action pick)
+        {
+            var dud = new SafeActionObjectDud();
+            Session.SessionCurrent.SafeActionHelper_Global.RegisterSafeAction(dud, UndoLevel.Zero, SafeActionType.BarlineStuffAndSpacing);
+            pick();
+            Session.SessionCurrent.SafeActionHelper_Global.DeRegisterSafeAction(dud);
+        }
+
+        /// <summary>
+        /// A static method of the program's that the tests can't see (Mono reads no friend assemblies).
+        /// </summary>
+        public static object Internal(Type t, string name, params object[] args)
+        {
+            try { return t.GetMethod(name, BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Static).Invoke(null, args); }
+            catch (TargetInvocationException e) { System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(e.InnerException).Throw(); throw; }
         }
     }
 }

@@ -7,6 +7,7 @@ using DRWPF.ControlLibrary;
 using DRWPF.HighLevel;
 using DRWPF.SydeRio;
 using Xunit;
+using static FenvaRo.Tests.Score;
 
 namespace FenvaRo.Tests
 {
@@ -17,11 +18,6 @@ namespace FenvaRo.Tests
     [Collection("Session")]
     public class ScoreModelTests
     {
-        static IList<Bar> Bars(Document_Silverlight doc, int stave)
-        {
-            return doc.Sections[0].Music[stave].Music[0].Bars;
-        }
-
         static string Notes(Bar b)
         {
             return string.Join(" ", b.MyNotes.Notes.Select(a => a.beat + ":" + a.line + ":" + (int)a.SymbolType));
@@ -120,21 +116,6 @@ namespace FenvaRo.Tests
 
             Assert.Null(Read(sess, WithVersion(Serialisation.ProjectFileVersion, new byte[] { 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF }), out failed));
             Assert.Equal(Messages.ReadFile_Failed, failed);
-        }
-
-        static void Picked(Action pick)
-        {
-            // As the bar and beat pickers run a pick: inside one safe action.
-            var dud = new SafeActionObjectDud();
-            Session.SessionCurrent.SafeActionHelper_Global.RegisterSafeAction(dud, UndoLevel.Zero, SafeActionType.BarlineStuffAndSpacing);
-            pick();
-            Session.SessionCurrent.SafeActionHelper_Global.DeRegisterSafeAction(dud);
-        }
-
-        static object Internal(Type t, string name, params object[] args)
-        {
-            try { return t.GetMethod(name, BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Static).Invoke(null, args); }
-            catch (TargetInvocationException e) { throw e.InnerException; }
         }
 
         [Fact]

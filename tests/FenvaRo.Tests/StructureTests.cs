@@ -62,7 +62,7 @@ namespace FenvaRo.Tests
         public void BlankCopyOfTheSection_ThenSwitchingToIt_KeepsTheUndoHistory()
         {
             var doc = Score.New(2, TimeSignature.TSType.a4_4, new Instruction_MakeStave());
-            Bar bar = doc.Sections[0].Music[0].Music[0].Bars[1];
+            Bar bar = Score.Bars(doc)[1];
             Automation.AddNote(bar, 1, PitchMethods.LineOfMiddleC_CMaj(bar.GetPrevClef(1)), Symbol.o);
 
             // As CopyBlankSection_Sub, then SetSection.
@@ -87,7 +87,7 @@ namespace FenvaRo.Tests
         public void KeySignature_InsideANote_AsksWhetherToSplit_AndOtherwiseGoesOnToTheNextNote()
         {
             var doc = Score.New(3, TimeSignature.TSType.a4_4, new Instruction_MakeStave());
-            Bar bar = doc.Sections[0].Music[0].Music[0].Bars[1];
+            Bar bar = Score.Bars(doc)[1];
             Notehead n = Automation.AddNote(bar, 1, PitchMethods.LineOfMiddleC_CMaj(bar.GetPrevClef(1)), Symbol.o);
             Automation.ToHalfNoteEtc(new MusObj_NoteType[] { n }, Symbol.o_2, out _, out _);
 
