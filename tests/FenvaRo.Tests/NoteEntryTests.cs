@@ -12,30 +12,38 @@ namespace FenvaRo.Tests
 {
     /// <summary>
     /// Note entry through the program's own code (documents made as the start makes them, see
-    /// Score): copy, cut and paste, and lyrics.
+    /// Score): copy, cut and paste, the note panel's marks, ties and symbols, and lyrics.
     /// </summary>
     [Collection("Session")]
     public class NoteEntryTests
     {
         [Fact]
-        public void CopyThenPaste_PutsTheNotesWithTheirMarkAtThePickedBeat()
+        public void CopyThenPaste_OfNotesWithAnAccidentalOnTwoStaves_PastesEveryNoteAtThePickedBeat()
         {
-            var bars = Bars(Score.New(2, TimeSignature.TSType.a4_4, new Instruction_MakeStave()));
-            sbyte c4 = PitchMethods.LineOfMiddleC_CMaj(bars[0].GetPrevClef(1));
-            Notehead n1 = Automation.AddNote(bars[0], 1, c4, Symbol.o);
-            Automation.AddNote(bars[0], 2, (sbyte)(c4 - 2), Symbol.o);
-            Automation.ApplyMark(MarkType.Staccato, new MusObj_NoteType[] { n1 });
-
+            var doc = Score.New(2, TimeSignature.TSType.a4_4, new Instruction_MakeStave(), new Instruction_MakeStave());
+            var copied = new List<MusObj>();
+            foreach (Bar b in new[] { Bars(doc, 0)[0], Bars(doc, 1)[0] })
+            {
+                sbyte c4 = PitchMethods.LineOfMiddleC_CMaj(b.GetPrevClef(1));
+                Notehead n1 = Automation.AddNote(b, 1, (sbyte)(c4 - 3), Symbol.o);
+                Automation.AddNote(b, 2, (sbyte)(c4 - 4), Symbol.o);
+                Automation.ApplyMark(MarkType.Sharp, new MusObj_NoteType[] { n1 });
+                Automation.ApplyMark(MarkType.Staccato, new MusObj_NoteType[] { n1 });
+                copied.AddRange(b.MyNotes.Notes);
+            }
             CopyHelper ch = Session.SessionCurrent.CopyHelper_Global;
-            ch.Copy(bars[0].MyNotes.Notes.ToArray());
-            // As MainControl.Paste's beat pick runs CopyHelper.Paste: inside the picker's safe action,
-            // the one voice's items pasted at the picked bar and beat (Paste then selects them in the
-            // note panel, a WPF control the stand-ins can't build).
-            Picked(() => ch.Paste_Sub(bars[1], 3, ch.Clipboard.ToArray()));
+            ch.Copy(copied);
+            // As CopyHelper.Paste at the picked bar 2, beat 3: each voice's items pasted from the
+            // stave picked down (Paste then selects them in the note panel, which the stand-ins can't build).
+            Picked(() => { foreach (var v in ch.Clipboard.GroupBy(a => a.VoiceIndex)) ch.Paste_Sub(Bars(doc, v.Key)[1], 3, v.ToArray()); });
 
-            Assert.Equal("3:" + c4 + " 4:" + (c4 - 2), string.Join(" ", bars[1].MyNotes.Notes.Select(a => a.beat + ":" + a.line)));
-            Assert.Contains(bars[1].MyNotes.Notes[0].AOIDeps_Marks, a => a.Marktype == MarkType.Staccato);
-            Assert.Equal(2, bars[0].MyNotes.Notes.Count);
+            foreach (int stave in new[] { 0, 1 })
+            {
+                var src = Bars(doc, stave)[0].MyNotes.Notes; var pasted = Bars(doc, stave)[1].MyNotes.Notes;
+                Assert.Equal(src.Select(a => a.GetPitch()), pasted.Select(a => a.GetPitch()));
+                Assert.Equal("3 4", string.Join(" ", pasted.Select(a => a.beat)));
+                Assert.Equal(new[] { MarkType.Sharp, MarkType.Staccato }.OrderBy(a => a), pasted[0].AOIDeps_Marks.Select(a => a.Marktype).Where(a => a != MarkType.LedgerLines).OrderBy(a => a));
+            }
         }
 
         [Fact]
@@ -54,15 +62,48 @@ namespace FenvaRo.Tests
         }
 
         [Fact]
-        public void TheFDynamic_IsAMarkBesideTheAccent()
+        public void TheMarksToolStripsPToggle_PutsOnlyP_BesideTheAccent()
+        {
+            var bar = Bars(Score.New(1, TimeSignature.TSType.a4_4, new Instruction_MakeStave()))[0];
+            Notehead n = Automation.AddNote(bar, 1, (sbyte)(PitchMethods.LineOfMiddleC_CMaj(bar.GetPrevClef(1)) - 2), Symbol.o);
+            // The note panel (a WPF control the stand-ins can't build) with the note selected; each
+            // toggle runs Mark2MusObj's steps: Accent its own, p then mf.
+            var panel = (NoteModifyingPanel)System.Runtime.Serialization.FormatterServices.GetUninitializedObject(typeof(NoteModifyingPanel));
+            typeof(NoteModifyingPanel).GetField("item2modify_Notes", BindingFlags.NonPublic | BindingFlags.Instance)
+                .SetValue(panel, new List<Tuple<VR_Notehead, MusObj_NoteType>> { Tuple.Create(n.VR as VR_Notehead, (MusObj_NoteType)n) });
+            NoteModifyingPanel.Item2modify.Add(Tuple.Create(n.VR, (MusObj)n));
+            try
+            {
+                foreach (MarkType step in new[] { MarkType.Accent, MarkType.DynamicMark_p, MarkType.DynamicMark_mf })
+                    Picked(() => typeof(NoteModifyingPanel).GetMethod("Mark2MusObj_SubMethod", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(panel, new object[] { step }));
+            }
+            finally { NoteModifyingPanel.Item2modify.Clear(); }
+            Assert.Equal(new[] { MarkType.Accent, MarkType.DynamicMark_p }.OrderBy(a => a), n.AOIDeps_Marks.Select(a => a.Marktype).Where(a => a != MarkType.LedgerLines).OrderBy(a => a));
+        }
+
+        [Fact]
+        public void TheTieToggle_OnTwoChords_TiesEqualPitchesOnly()
+        {
+            var bar = Bars(Score.New(1, TimeSignature.TSType.a4_4, new Instruction_MakeStave()))[0];
+            sbyte c4 = PitchMethods.LineOfMiddleC_CMaj(bar.GetPrevClef(1));
+            var chords = new[] { 1, 2 }.SelectMany(beat => new[] { c4, (sbyte)(c4 - 2) }.Select(line => Automation.AddNote(bar, beat, line, Symbol.o))).ToArray();
+            // toggle_Tie_Click with both chords selected runs Automation.TieNotes, which ties each
+            // note to the partner this gives (the tie's control, TieViewer, can't be made here).
+            var sorted = chords.OrderBy(a => a, Comparers.LocComparer).ToArray();
+            var pairs = sorted.SelectMany(a => ((Notehead[])Internal(typeof(Automation), "Tie_GetNotesToTieTo", a, sorted, false, Strictness.NeedNotBeTechnicallyTie)).Select(b => a.line - b.line));
+            Assert.Equal(new[] { 0, 0 }, pairs);
+        }
+
+        [Fact]
+        public void TheNotePanelsRestItem_TurnsTheNoteIntoARest()
         {
             var bar = Bars(Score.New(1, TimeSignature.TSType.a4_4, new Instruction_MakeStave()))[0];
             Notehead n = Automation.AddNote(bar, 1, PitchMethods.LineOfMiddleC_CMaj(bar.GetPrevClef(1)), Symbol.o);
-            // The note panel's Accent and f toggles (Mark2MusObj).
-            Automation.ApplyMark(MarkType.Accent, new MusObj_NoteType[] { n });
-            Automation.ApplyMark(MarkType.DynamicMark_f, new MusObj_NoteType[] { n });
-            Assert.Single(n.AOIDeps_Marks, a => a.Marktype == MarkType.Accent);
-            Assert.Single(n.AOIDeps_Marks, a => a.Marktype == MarkType.DynamicMark_f);
+            // As the symbol combo's SelectionChanged: the item's Name parsed to a Symbol, then SetSymbol.
+            var made = new List<VR_Notehead>();
+            Automation.SetSymbol(new MusObj_NoteType[] { n }, (Symbol)Enum.Parse(typeof(Symbol), "Rest32", true), ref made, out _);
+            Assert.Empty(bar.MyNotes.Notes);
+            Assert.Contains(bar.MyNotes.Rests, a => a.beat == 1);
         }
 
         [Fact]

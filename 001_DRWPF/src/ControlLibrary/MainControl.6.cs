@@ -435,7 +435,7 @@ namespace DRWPF.ControlLibrary
 
         private void SetToolTip_WithPicture(MarkType mtype, String message)
         {
-            SetToolTip_WithPicture(PAC_Base.GetPathByKey(mtype.ToString()), mtype.ToString(), message);
+            SetToolTip_WithPicture(PAC_Base.GetPathByKey(mtype.ToDeclaredName()), mtype.ToDeclaredName(), message);
         }
 
         private void SetToolTip_WithPicture(Geometry image, String knownKeyBaseForImage, string message)

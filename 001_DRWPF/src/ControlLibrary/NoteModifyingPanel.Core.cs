@@ -157,7 +157,7 @@ namespace DRWPF.ControlLibrary
             // target, or None when no stroke fits the note), and the mixed state.
             comboBox_Roll.Items.Add(new ComboBoxItem { Tag = "ManyRolls", Content = "Many", IsEnabled = false });
             comboBox_Roll.Items.Add(new ComboBoxItem { Tag = TailType.Normal, Content = "No roll" });
-            foreach (TailType tt in new[] { TailType.T_none, TailType.T_roll_T_8th, TailType.T_roll_T_16th, TailType.T_roll_T_32nd })
+            foreach (TailType tt in new[] { TailType.T_roll_T_8th, TailType.T_roll_T_16th, TailType.T_roll_T_32nd })
                 comboBox_Roll.Items.Add(new ComboBoxItem { Tag = tt, Content = tt.ToDeclaredName() });
 
             ToolBar tupletBar = new ToolBar();

@@ -73,7 +73,7 @@ namespace DRWPF.ControlLibrary
         private void Attach(Template_PageType tpt)
         {
             curTpt = tpt;
-            tb_pageType.Text = GenMethods.InsertSpacesBeforeCapitalsAndNumbers(tpt.ToString()) + ":";
+            tb_pageType.Text = GenMethods.InsertSpacesBeforeCapitalsAndNumbers(tpt.ToDeclaredName()) + ":";
 
             byte[] img;
             switch (tpt)

@@ -331,7 +331,7 @@ namespace DRWPF.ControlLibrary
                     Mark2MusObj_SubMethod_Remove(markAddOrRemove, curr);
                 }
             }
-            else
+            else if (markAddOrRemove != MarkType.DynamicMark_mf && markAddOrRemove != MarkType.DynamicMark_ff) //mf and ff are only removed with p and f
                 Automation.ApplyMark(markAddOrRemove, listNHL);
         }
 

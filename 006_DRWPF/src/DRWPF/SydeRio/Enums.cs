@@ -600,8 +600,8 @@ namespace DRWPF.SydeRio
         Dot = Dot_dur,
         BarLine = Barline_Normal,
         Key = KeySignature,
-        flat = Flat,
-        sharp = Sharp,
+        flat = Sharp,
+        sharp = Flat,
         BarlineFinal = Barline_Last,
         NormalBarline = Barline_Normal,
         RepeatBarLine_End = Barline_Repeat_Back,
@@ -644,8 +644,8 @@ namespace DRWPF.SydeRio
         PositiveDot = Dot_dur,
         Hairpin_Diminuendo = Decrescendo,
         DotFollowing = Dot_dur,
-        flat2 = FlatDouble,
-        sharp2 = SharpDouble,
+        flat2 = SharpDouble,
+        sharp2 = FlatDouble,
         BarlineRepeatEnd = Barline_Repeat_Back,
         MultimeasureRest_aBar = MultiMeasuredRest,
         Symbol_DotDuration = Dot_dur,
@@ -1259,10 +1259,10 @@ namespace DRWPF.SydeRio
         // Other spellings of members above; each takes that member's value.
         Ignore = None,
         Lax = Loose,
-        // The tie tests' names: a tie that need not be technical counts every tie mark (None);
-        // external ties and accidental carrying skip the same-beat checks (Loose); the rest test
-        // a technical tie (Strict).
-        NeedNotBeTechnicallyTie = None,
+        // The tie tests' names: a tie that need not be technical, external ties and accidental
+        // carrying skip the same-beat checks but keep the pitch (Loose); the rest test a
+        // technical tie (Strict).
+        NeedNotBeTechnicallyTie = Loose,
         External = Loose,
         ignoreExistingAccidental = Loose,
         LegalToGenerate = Strict,
@@ -1296,7 +1296,7 @@ namespace DRWPF.SydeRio
         // Voice.NoteDurationIsIllegal list them), the drum noteheads, and the note-panel buttons.
         WholeNote = o_1,
         HalfNote = o_2,
-        Rest = Rest4,
+        Rest = Rest32,
         NoteOrChordOrRest = o,
         Quaver = Rest16,
         NoteBeamedQuaver = o,
@@ -1465,8 +1465,7 @@ namespace DRWPF.SydeRio
         NormalText = Free,
         FreeText = Free,
         Text = Free,
-        Lyrics = Lyrical
-,
+        Lyrics = Lyrical,
         // The text mark rules (TextMark, Arranger_Control) name the five kinds by their arrange
         // priority: volta text highest, multi-bar-rest numbers centred, lyrics with their spacers,
         // and the offsetting texts beside ranging marks.
