@@ -39,6 +39,16 @@ namespace FenvaRo.Tests
 
         public static Document_Silverlight New(int bars, TimeSignature.TSType ts, params Instruction_MakeStave[] staves)
         {
+            return Load(() => (Document_Silverlight)typeof(MainControl).GetMethod("GenerateNewDocument", BindingFlags.NonPublic | BindingFlags.Static, null,
+                new[] { typeof(TimeSignature.TSType), typeof(int), typeof(Instruction_MakeStave[]) }, null).Invoke(null, new object[] { ts, bars, staves }));
+        }
+
+        /// <summary>
+        /// The document build makes, loaded as File > New loads its document (build may also be
+        /// Document_Silverlight.FromDefaults, as SetDocument_Safe_Step2 builds the defaults).
+        /// </summary>
+        public static Document_Silverlight Load(Func<Document_Silverlight> build)
+        {
             Unfrozen();
             if (!started)
             {
@@ -54,8 +64,7 @@ namespace FenvaRo.Tests
                 MainControl.SetDocument_Safe_Step1();
             var dud = new SafeActionObjectDud();
             Session.SessionCurrent.SafeActionHelper_Global.RegisterSafeAction(dud, UndoLevel.DoNotAddToUndo, SafeActionType.NewDocumentDoNotAddToUndo);
-            var doc = (Document_Silverlight)typeof(MainControl).GetMethod("GenerateNewDocument", BindingFlags.NonPublic | BindingFlags.Static, null,
-                new[] { typeof(TimeSignature.TSType), typeof(int), typeof(Instruction_MakeStave[]) }, null).Invoke(null, new object[] { ts, bars, staves });
+            var doc = build();
             Session.SessionCurrent.SafeActionHelper_Global.DeRegisterSafeAction(dud);
             Session.SessionCurrent.Doc = doc;
             Session.SessionCurrent.LoadedSection = doc.Sections[0];

@@ -35,14 +35,16 @@ namespace FenvaRo.Tests
             }
             Assert.Same(doc.Sections[0], Session.SessionCurrent.LoadedSection);
 
-            // The welcome page closed: SetDocument_Safe_Step2 loads the defaults inside a safe action.
-            var dud = new SafeActionObjectDud();
-            Session.SessionCurrent.SafeActionHelper_Global.RegisterSafeAction(dud, UndoLevel.EverythingSectionLevel, SafeActionType.FrontEnd_LoadDefaultSectionInAfterMaths);
-            var def = Document_Silverlight.FromDefaults();
-            Session.SessionCurrent.SafeActionHelper_Global.DeRegisterSafeAction(dud);
+            // The welcome page closed: SetDocument_Safe_Step2 loads the defaults, unchanged (no undo
+            // error), and undo works afterwards.
+            var def = Score.Load(Document_Silverlight.FromDefaults);
             Assert.Equal(4, Bars(def, 0).Count);
             Assert.Equal(TimeSignature.TSType.a4_4, Bars(def, 0)[0].TimeSig.MyType);
             Assert.NotNull(def.S.PublishSettings);
+            Assert.False(Session.SessionCurrent.Serialiser.ChangesMadeSinceLastSave);
+            Automation.AddNote(Bars(def, 0)[1], 2, PitchMethods.LineOfMiddleC_CMaj(Bars(def, 0)[1].GetPrevClef(1)), Symbol.o);
+            UndoHelper.Undo();
+            Assert.Empty(Bars(Session.SessionCurrent.Doc, 0)[1].MyNotes.Notes);
         }
 
         [Fact]

@@ -290,11 +290,11 @@ namespace DRWPF.ControlLibrary
         /// </summary>
         public void SetDocument_Safe_Step2()
         {
-            Session.SessionCurrent.SafeActionHelper_Global.RegisterSafeAction(this,
-                UndoLevel.EverythingSectionLevel, SafeActionType.FrontEnd_LoadDefaultSectionInAfterMaths);
-            SetDocument_Safe_Step2(Document_Silverlight.FromDefaults());
-            Session.SessionCurrent.SafeActionHelper_Global.DeRegisterSafeAction(this);
-            UndoHelper.NotifyDocLoaded();
+            var nah = new SafeActionObjectDud();
+            Session.SessionCurrent.SafeActionHelper_Global.RegisterSafeAction(nah, UndoLevel.DoNotAddToUndo, SafeActionType.NewDocumentDoNotAddToUndo);
+            var defaults = Document_Silverlight.FromDefaults();
+            Session.SessionCurrent.SafeActionHelper_Global.DeRegisterSafeAction(nah);
+            SetDocument_Safe_Step2(defaults);
         }
 
         /// <summary>
