@@ -78,7 +78,7 @@ namespace DRWPF.ControlLibrary
 
 		public new void Show()
 		{
-			if (Owner == null && Application.Current != null && Application.Current.MainWindow != this && Application.Current.MainWindow.IsLoaded)
+			if (Owner == null && Application.Current != null && Application.Current.MainWindow != this && Application.Current.MainWindow.IsVisible)
 				Owner = Application.Current.MainWindow;
 			IsOpen = true;
 			if (openCount++ == 0 && ChildWindowHelper.mainPage != null)
