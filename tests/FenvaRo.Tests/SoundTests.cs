@@ -54,8 +54,11 @@ namespace FenvaRo.Tests
             for (int i = 0; i < 3; i++)
                 Note(v2[i], 1, (sbyte)(c4 - 2), Symbol.o_1);
             sec.ChangeBarlineOrCreate(1, LeftOrRight.Right, MarkType.Barline_Repeat_Back);
-            var marks = (List<Mark>)Call(typeof(Automation), null, "AddStandaloneMark", MarkType.MetronomeMarking, v1[0], 1f, false, new[] { v1[0] }, null);
-            v1[0].AddTextMark(new TextMark("= 90", TextMarkType.smartTempo, 0, marks[0].beat, marks[0], Session.SessionCurrent));
+            // As Insert > Marks > Metronome Marking's beat pick (AddStandaloneMark_BeatPicked) makes it,
+            // with the default MIDI data 4; then its text edited.
+            var marks = (List<Mark>)Call(typeof(Automation), null, "AddStandaloneMark", MarkType.MetronomeMarking, v1[0], 1f, true,
+                Score.Internal(typeof(Automation), "AddStandAloneMark_GetBarsToAddTo", v1[0].VR, MarkType.MetronomeMarking), 4);
+            marks[0].AOIDeps_TextMarks.Single().Text = "= 90";
         }
 
         /// <summary>A note as the program enters one: the short symbol, then its length.</summary>
@@ -192,6 +195,19 @@ namespace FenvaRo.Tests
             DRWPF.ControlLibrary.MainControl.GenerateVolta_Unsafe(2, 2);
             // |: C |1., 2. D :|3. E | F
             Assert.Equal(new byte[] { 60, 62, 60, 62, 60, 64, 65 }, Export(1, out _, 4)[0].Where(a => a.Item2 == 0x90).Select(a => a.Item3[0]));
+        }
+
+        [Fact]
+        public void GraceNotesBeforeBeat1OfALaterBarSoundBeforeTheBeat()
+        {
+            var bars = NewScore(2, new Instruction_MakeStave()).Music[0].Music[0].Bars;
+            Note(bars[0], 1, C4(bars[0]), Symbol.o_1);
+            Notehead e = Note(bars[1], 1, (sbyte)(C4(bars[0]) - 2), Symbol.o_1);
+            // The note panel's Add Grace, twice.
+            for (int i = 0; i < 2; i++)
+                DRWPF.ControlLibrary.BarVisualRep.PerformASafeAction(new[] { e }, a => a.ParentBar.VR, a => a.ParentBar.GenerateGraceNote(a), UndoLevel.Undo5, SafeActionType.AddGrace);
+            // Beat 1 of bar 2 is tick 120; each grace sounds an eighth of a beat (3 ticks).
+            Assert.Equal("+60@24 -60@114 +64@114 -64@117 +64@117 -64@120 +64@120 -64@216", Notes(Export(1, out _, 2)[0]));
         }
 
         [Fact]

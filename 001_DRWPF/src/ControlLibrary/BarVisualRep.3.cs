@@ -142,6 +142,9 @@ namespace DRWPF.ControlLibrary
                     // Marks that are neither clefs nor key signatures go through the bar, which
                     // decides how each type is placed.
                     b.AddMark(res, splitNotesIfSplitType);
+                    // A metronome marking carries its tempo as a text of its own (TrackWriter_Base.GetTempo).
+                    if (mt == MarkType.MetronomeMarking)
+                        b.AddTextMark(new TextMark("<Text>", TextMarkType.smartTempo, b.parentVoice.DefLine4TextAndVoltaBrackets, res.beat, res, this.GetSession()));
                 }
             }
 

@@ -1472,8 +1472,8 @@ namespace DRWPF.SydeRio
         // and the offsetting texts beside ranging marks.
         Circled = Offsetting,
         TrillLine = Volta,
-        blank = Offsetting,
-        smartTempo = Lyrical,
+        blank = Lyrical,
+        smartTempo = Offsetting,
         multiMeasureRest = Free_Centred,
         Right = Offsetting,
         Tie_Text = Offsetting,
