@@ -76,8 +76,8 @@ namespace DRWPF.Sound
                     float pos = barStart + n.beat;
                     if (n is Notehead_Grace)
                     {
-                        // Grace notes sound in their order just before their beat, but not before their bar.
-                        pos = Math.Max(barStart + new Location_Doc_Short(n).ActualBeat, barStart + 1);
+                        // Grace notes sound in their order just before their beat, but not before the first bar played.
+                        pos = Math.Max(barStart + new Location_Doc_Short(n).ActualBeat, k == 0 ? barStart + 1 : 0);
                     }
                     allNotes.Add(new Tuple<TimingWrapper<MusObj_NoteType>, int>(new TimingWrapper<MusObj_NoteType>(n, pos), k));
                 }
