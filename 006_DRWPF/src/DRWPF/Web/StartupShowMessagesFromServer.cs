@@ -48,7 +48,7 @@ namespace DRWPF.Web
                 if (!record.ShouldShow(info))
                     continue;
 
-                // Counted before it is shown, since a message's button can close the program.
+                // Counted before it is shown, so the view is kept even if the program is closed while it is open.
                 record = record.AddView();
                 if (i >= 0) records[i] = record;
                 else records.Add(record);
