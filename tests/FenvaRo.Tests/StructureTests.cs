@@ -104,5 +104,90 @@ namespace FenvaRo.Tests
             Assert.Equal("1 3 4", string.Join(" ", bar.MyNotes.Notes.Concat<MusObj_NoteType>(bar.MyNotes.Rests).Select(a => a.beat).OrderBy(a => a)));
             Assert.Equal(KeySigType.G_e, bar.NextBar.KeySigManager.GetKSType(1));
         }
+
+        /// <summary>
+        /// MainControl's picked-beat handlers with the split question answered as stored (the
+        /// window's "don't ask again"); the control is an empty shell, as picker mode is off.
+        /// </summary>
+        static MainControl Mc => (MainControl)System.Runtime.Serialization.FormatterServices.GetUninitializedObject(typeof(MainControl));
+
+        static void Answer(YesNoWindowResponse r)
+        {
+            Messages.SetDoWithoutAsking_YesNo(Messages.MsgKey_MoveMarkOrSplitNoteType, r, null);
+        }
+
+        static string NotesAndRests(Bar b)
+        {
+            return string.Join(" ", b.MyNotes.Notes.Select(a => "n" + a.beat).Concat(b.MyNotes.Rests.Select(a => "r" + a.beat)));
+        }
+
+        [Fact]
+        public void YesToTheSplit_KeyOverAHalfNoteAndClefInsideARest_CutThemAtTheMark_AndUndoRestoresTheBar()
+        {
+            var doc = Score.New(3, TimeSignature.TSType.a4_4, new Instruction_MakeStave());
+            Bar bar = Score.Bars(doc)[1];
+            Notehead n = Automation.AddNote(bar, 3, PitchMethods.LineOfMiddleC_CMaj(bar.GetPrevClef(1)), Symbol.o);
+            Automation.ToHalfNoteEtc(new MusObj_NoteType[] { n }, Symbol.o_2, out _, out _);
+            Answer(YesNoWindowResponse.Yes);
+            try
+            {
+                Mc.AddKS_BeatPicked(KeySigType.G_e, Tuple.Create(bar.VR, 4f));
+                Assert.Equal("n3 n4 r1 r2", NotesAndRests(bar));
+                Assert.Equal(KeySigType.G_e, bar.KeySigManager.GetKSType(4));
+                UndoHelper.Undo();
+                Assert.Equal("n3 r1 r2", NotesAndRests(Score.Bars(Session.SessionCurrent.Doc)[1]));
+
+                Bar bar2 = Score.Bars(Session.SessionCurrent.Doc)[2];
+                Mc.AddClef_BeatPicked(MarkType.ClefBass, Tuple.Create(bar2.VR, 2.5f));
+                Assert.Equal("r1 r2 r2.5 r3 r4", NotesAndRests(bar2));
+                Assert.Equal(MarkType.ClefBass, bar2.GetPrevClef(2.5f).Marktype);
+                UndoHelper.Undo();
+                Assert.Equal("r1 r2 r3 r4", NotesAndRests(Score.Bars(Session.SessionCurrent.Doc)[2]));
+            }
+            finally { Answer(YesNoWindowResponse.Ask); }
+        }
+
+        [Fact]
+        public void StoredNoToTheSplit_MovesTheKeyOnToTheNextBar()
+        {
+            var doc = Score.New(3, TimeSignature.TSType.a4_4, new Instruction_MakeStave());
+            Bar bar = Score.Bars(doc)[1];
+            Notehead n = Automation.AddNote(bar, 1, PitchMethods.LineOfMiddleC_CMaj(bar.GetPrevClef(1)), Symbol.o);
+            Automation.ToHalfNoteEtc(new MusObj_NoteType[] { n }, Symbol.o_1, out _, out _);
+            Answer(YesNoWindowResponse.No);
+            try { Mc.AddKS_BeatPicked(KeySigType.G_e, Tuple.Create(bar.VR, 2f)); }
+            finally { Answer(YesNoWindowResponse.Ask); }
+
+            Assert.Equal(KeySigType.C_a, bar.KeySigManager.GetKSType(4));
+            Assert.Equal(KeySigType.G_e, bar.NextBar.KeySigManager.GetKSType(1));
+        }
+
+        [Fact]
+        public void AddBars_AtTheStartOfAGMajorStave_KeepG()
+        {
+            var doc = Score.New(2, TimeSignature.TSType.a4_4, new Instruction_MakeStave());
+            Mc.AddKS_BeatPicked(KeySigType.G_e, Tuple.Create(Score.Bars(doc)[0].VR, 1f));
+            AddBars(1, 0, BeatPickerModeLocation.StartOfFirstThirdOfFirstBar);
+            Assert.Equal(new[] { KeySigType.G_e, KeySigType.G_e, KeySigType.G_e }, Score.Bars(doc).Select(a => a.KeySigManager.GetKSType(1)).ToArray());
+            Assert.Single(Score.Bars(doc).SelectMany(a => a.MyMarks.Marks.OfType<KeySignature>()));
+        }
+
+        [Fact]
+        public void IncludeInScore_CountsAsAChange_AndIsAnUndoStepOfTheSection()
+        {
+            var doc = Score.New(1, TimeSignature.TSType.a4_4, new Instruction_MakeStave());
+            Session.SessionCurrent.Serialiser.ChangesMadeSinceLastSave = false;
+            // The panel's handler, on an empty shell of the panel (the stand-ins can't lay out its
+            // toolbars) with its suppression flag; the stand-ins' toggle reads unchecked.
+            var panel = System.Runtime.Serialization.FormatterServices.GetUninitializedObject(typeof(NoteModifyingPanel));
+            typeof(NoteModifyingPanel).GetField("suppressAllInternalEvents", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(panel, new SuppressionStateHolder(false));
+            typeof(NoteModifyingPanel).GetMethod("checkBox_includeInScore_CheckedChanged", BindingFlags.NonPublic | BindingFlags.Instance)
+                .Invoke(panel, new object[] { new System.Windows.Controls.Primitives.ToggleButton(), null });
+            Assert.False(doc.Sections[0].IncludeInPublication);
+            Assert.True(Session.SessionCurrent.Serialiser.ChangesMadeSinceLastSave);
+            // Undo puts back the section's stored state; restoring it reloads the section into
+            // MainControl, which the stand-ins can't build.
+            Assert.Equal(UndoLevel.vSection, UndoHelper.PeekNextUndo);
+        }
     }
 }

@@ -432,7 +432,7 @@ namespace DRWPF.ControlLibrary
             {
                 // As the split question's No, the key signature moves on to the next legal beat;
                 // when moving it is not allowed, Step2 is passed cancelled and only ends picker mode.
-                AddKS_BeatPicked_Step2(!splitPrevNoteOrRestIfSplitType, mt, timing, barNoPicked, atTime, false);
+                AddKS_BeatPicked_Step2(!splitPrevNoteOrRestIfSplitType, mt, timing, inBar, atTime, false);
             }
         }
         private void AddKS_BeatPicked_Step2(bool cancelled, KeySigType mt, Tuple<BarVisualRep, float> timing, int barNo, float beat, bool splitPrevNoteOrRest)

@@ -71,7 +71,7 @@ namespace DRWPF.ControlLibrary
             {
                 // "No" without a legal move turns into a cancel. Nothing is inserted, and beat
                 // picker mode still ends in Step2.
-                AddClef_BeatPicked_Step2(!legalToMoveMark, mt, timing, currBarNo, beatToUse, false);
+                AddClef_BeatPicked_Step2(!legalToMoveMark, mt, timing, barNoIfNotSplitting, beatToUse, false);
             }
         }
 

@@ -64,8 +64,8 @@ namespace DRWPF.ControlLibrary
 
             ToolBar staveBar = new ToolBar();
             staveBar.Items.Add(checkBox_includeInScore = MakeCheckToggle("Include In Score", checkBox_includeInScore_CheckedChanged));
-            staveBar.Items.Add(MakeClickToggle("Stave Bracket", toggle_StaveBracket_Click));
-            staveBar.Items.Add(MakeClickToggle("Stave Brace", toggle_StaveBraceCurly_Click));
+            staveBar.Items.Add(toggle_StaveBracket = MakeClickToggle("Stave Bracket", toggle_StaveBracket_Click));
+            staveBar.Items.Add(toggle_StaveBrace = MakeClickToggle("Stave Brace", toggle_StaveBraceCurly_Click));
             LayoutRoot.ToolBars.Add(staveBar);
 
             Content = LayoutRoot;

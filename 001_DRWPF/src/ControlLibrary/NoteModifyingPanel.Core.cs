@@ -111,6 +111,8 @@ namespace DRWPF.ControlLibrary
 
         private ToggleButton checkBox_Stem;
         private ToggleButton checkBox_includeInScore;
+        private ToggleButton toggle_StaveBracket;
+        private ToggleButton toggle_StaveBrace;
         private Button button_AddGrace;
         private Button button_delete;
         private Button ButtonMoveUp;
@@ -343,6 +345,8 @@ namespace DRWPF.ControlLibrary
             DeleteFromMusObj();
             MarkFromMusObj();
             checkBox_includeInScore.IsChecked = Session.SessionCurrent.LoadedSection?.IncludeInPublication == true;
+            toggle_StaveBracket.IsChecked = Session.SessionCurrent.LoadedSection?.Music.Any(a => a.Settings.BracketedToPrevStave_Sq) == true;
+            toggle_StaveBrace.IsChecked = Session.SessionCurrent.LoadedSection?.Music.Any(a => a.Settings.BracketedToPrevStave_Curly) == true;
             suppressAllInternalEvents.RollBack();
 
             foreach (var w in registeredCommands.ToArray())
@@ -588,7 +592,13 @@ namespace DRWPF.ControlLibrary
         {
             if (suppressAllInternalEvents.Suppress)
                 return;
-            Session.SessionCurrent.LoadedSection.IncludeInPublication = (sender as ToggleButton).IsChecked == true;
+            // Kept in the project file, so recorded as an undo step of the section (which also
+            // counts as a change), as the section records its bar numbering.
+            Section s = Session.SessionCurrent.LoadedSection;
+            UndoHelper.StartUndoState_HigherLevel_Section(s, SafeActionType.IncludeInScoreChange);
+            Session.SessionCurrent.SafeActionHelper_Global.RegisterSafeAction(s, null, SafeActionType.IncludeInScoreChange);
+            s.IncludeInPublication = (sender as ToggleButton).IsChecked == true;
+            Session.SessionCurrent.SafeActionHelper_Global.DeRegisterSafeAction(s);
         }
 
         private void toggle_StaveBracket_Click(object sender, RoutedEventArgs e)
@@ -612,10 +622,13 @@ namespace DRWPF.ControlLibrary
             if (!staves.Any())
                 return;
             Section s = Session.SessionCurrent.LoadedSection;
+            UndoHelper.StartUndoState_HigherLevel_Section(s, SafeActionType.BraceStave);
+            Session.SessionCurrent.SafeActionHelper_Global.RegisterSafeAction(s, null, SafeActionType.BraceStave);
             if (add)
                 s.AddBracket(sqTrueCurlyFalse, staves);
             else
                 s.RemoveBracket(sqTrueCurlyFalse, staves, true);
+            Session.SessionCurrent.SafeActionHelper_Global.DeRegisterSafeAction(s);
         }
 
         #endregion

@@ -327,7 +327,7 @@ namespace DRWPF.SydeRio
 		/// in every voice, in the time signature ts, or the one of the bar before (the first bar
 		/// when inserting at the start). Bars appended at the end take over the closing barline.
 		/// loc, where the user picked, is already reflected in insertAt. Bars inserted at the start
-		/// take over the first bar's clef.
+		/// take over the first bar's clef and opening key signature.
 		/// </summary>
 		public void AddBars(int noBars, int insertAt, TimeSignature? ts, BeatPickerModeLocation loc = BeatPickerModeLocation.LeftOfRightBarline)
 		{
@@ -390,6 +390,10 @@ namespace DRWPF.SydeRio
 					oldFirst.KeySigManager.suppressListening_Clefs = false;
 				}
 				b.KeySigManager.Setup();
+				// The opening key signature moves with the clef: set on the new first bar, it
+				// replaces the C major that Setup put there and the old first bar's becomes surplus.
+				Mark ks = b.BarNumber == 0 ? v.Bars[noBars].MyMarks.Marks.FirstOrDefault(a => a is KeySignature && a.beat.BeatSmallerThan(1)) : null;
+				if (ks != null) { b.AddMark((Mark)ks.DeepClone(), false); v.Bars[noBars].RemoveMark(ks); }
 				b.GenerateBarlines(b.NextBar == null);
 			}
 			// A bar whose time signature now differs from the one before it shows it.
