@@ -179,7 +179,13 @@ namespace FenvaRo
 				return;
 			ExportedTemplate read;
 			TemplateSubmitMessage result = new PubBridge().ImportTemplate(ofd.FileName, false, false, true, a => { }, out read);
-			ChildWindowHelper.ShowMessageWindow("Import Template", result.ToString());
+			ChildWindowHelper.ShowMessageWindow("Import Template", result switch
+			{
+				TemplateSubmitMessage.SubmittedOK => Constants_WCFMessages.Msg_TemplateSubmitOK,
+				TemplateSubmitMessage.NameAlreadyExistsAndOverWriteOff => Constants_WCFMessages.Msg_TemplateNameAlreadExists,
+				TemplateSubmitMessage.XMLIllegal => Constants_WCFMessages.Msg_TemplateSubmitXMLIllegal,
+				_ => Constants_WCFMessages.Msg_TemplateSubmitFailed
+			});
 		}
 
 		/// <summary>

@@ -80,6 +80,8 @@ namespace FenvaRo
 
         private TemplateSubmitMessage SubmitTemplate(bool quickSave, string xml, long[] tagIds, bool overwriteOfSameNameAllowed, bool deleteable, Guid authorID, Action<double> progressCallback)
         {
+            // The preview music is built here in the editor's session, never on the render threads below.
+            _ = Publisher.GeneratePreview.Resource1.TemplatePreviewMusic;
             IOManager.ExecuteOnUIThread(() => progressCallback(0));
             TemplateSubmitMessage message = TemplateSubmitMessage.success;
 

@@ -2,6 +2,9 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
+using System.Threading.Tasks;
+using DRWPF.ControlLibrary;
 using DRWPF.HighLevel;
 using DRWPF.SydeRio;
 using DRWPF.Templates;
@@ -66,6 +69,14 @@ namespace FenvaRo.Tests
         }
 
         [Fact]
+        public void PlainA4_IsSeededWithTheTagsAnImportGivesIt()
+        {
+            var plain = TemplateCode.GenerateTemplate(EntityQueries.GetTemplateXML(1));
+            var tags = (long[])bridge.GetType().GetMethod("ProcessTags", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(bridge, new object[] { new long[0], plain });
+            Assert.Equal(EntityQueries.GetTagsOfTemplate(1).Select(a => a.ID).OrderBy(a => a), tags.OrderBy(a => a));
+        }
+
+        [Fact]
         public void ImportedTemplate_WithFewerPreviewsThanPageKinds_IsStored()
         {
             byte[] icon = { 1 }, preview = { 2 };
@@ -84,6 +95,31 @@ namespace FenvaRo.Tests
             Section read = IOManager.OpenProject_FromFile(Session.SessionCurrent, music, null, null, out failed).Sections[0];
             Assert.Equal(new[] { "Flute", "Cello" }, read.Music.Select(a => a.Name));
             Assert.All(read.Music, a => Assert.Equal(12, a.Music[0].Bars.Count));
+        }
+
+        /// <summary>
+        /// An import runs to its progress report (Mono stops it there), then its icon and previews are
+        /// rendered on two threads at once as SubmitTemplate starts them: only the caller builds in the
+        /// editor's session, and the session's safe actions end.
+        /// </summary>
+        [Fact]
+        public void ImportRenders_OnTwoThreads_LeaveTheEditorsSessionToTheCaller()
+        {
+            Score.New(1, TimeSignature.TSType.a4_4, new Instruction_MakeStave());
+            bridge.GetType().Assembly.GetType("Publisher.GeneratePreview.Resource1").GetField("templatePreviewMusic", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+            SafeActionHelper sah = Session.SessionCurrent.SafeActionHelper_Global;
+            var builders = new System.Collections.Concurrent.ConcurrentBag<Thread>();
+            EventHandler started = (s, e) => builders.Add(Thread.CurrentThread);
+            sah.SafeActionsStarted += started;
+            string xml = EntityQueries.GetTemplateXML(1);
+            Action<double> prog = p => { };
+            Assert.ThrowsAny<Exception>(() => bridge.GetType().GetMethod("SubmitTemplate", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(bridge, new object[] { false, xml, new long[0], true, true, Guid.Empty, prog }));
+            object[][] args = { new object[] { xml, prog, null }, new object[] { false, xml, null, prog } };
+            Task[] renders = new[] { "SubmitTemplate_MakeIcon", "SubmitTemplate_MakePreview" }.Select((m, i) => Task.Run(() => { try { Score.Internal(bridge.GetType(), m, args[i]); } catch { } })).ToArray();
+            Task.WaitAll(renders);
+            sah.SafeActionsStarted -= started;
+            Assert.All(builders, t => Assert.Same(Thread.CurrentThread, t));
+            Assert.False(sah.SafeActionInProgress);
         }
     }
 }

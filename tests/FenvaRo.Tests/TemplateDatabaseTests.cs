@@ -55,7 +55,6 @@ namespace FenvaRo.Tests
             Assert.False(builtIn.Deleteable);
             Assert.Equal(Guid.Empty, builtIn.AuthorID);
             Assert.Contains("<Name>Plain A4</Name>", EntityQueries.GetTemplateXML(BuiltIn));
-            Assert.Equal(new[] { "All Pages Identical", "Portrait", "A4", "Medium-Sized Notes" }.OrderBy(a => a), EntityQueries.GetTagsOfTemplate(BuiltIn).Select(a => a.HumanReadableName).OrderBy(a => a));
         }
 
         [Fact]

@@ -250,6 +250,9 @@ namespace DRWPF.ControlLibrary
             sp.ConvertEmptyBarsToSemiBreveRests = cb_convertToWholeNote.IsChecked == true;
             sp.SimplifyRestsInCompoundTimeSignatures = cb_simplifyRestGroupings.IsChecked == true;
             sp.ConnectBarlines = ConnectBarlineOption_FromCBI(combo_connectBarlines.SelectedItem as ComboBoxItem);
+            sp.ClefAndKeySigAtStartOfEachRow = cb_repeatClefs.IsChecked == true;
+            sp.ShowSharedMarks = SharedMarksBarlineOption_FromCBI(combo_sharedMarks.SelectedItem as ComboBoxItem);
+            sp.StretchRowsSpacing = (PageType_Alt)(comboBox_StretchRowsVertically.SelectedItem as ComboBoxItem).Tag;
             Session.SessionCurrent.Doc.S.PublishSettings = sp;
             Trace.Params.Ignore_3 = true;
             Session.SessionCurrent.SafeActionHelper_Global.DeRegisterSafeAction(this);

@@ -51,7 +51,7 @@ INSERT INTO Tag (ID, HumanReadableName, Automated, Family) VALUES
     (34, 'Very Large Notes', 1, 3);
 
 -- The built-in template: one A4 page of music within plain margins, no labels, stored as
--- Template.Scale(6) stores an A4 page at 96 dpi (the Drawer draws each page at CanvasSize/6). It has no
+-- Template.Scale(6) leaves an A4 page at 96 dpi (the Drawer draws each page at CanvasSize/6). It has no
 -- author (an empty ID) and cannot be deleted. Its icon and previews are a blank page.
 INSERT INTO Template (ID, TemplateName, XML, AuthorID, DateModified, Icon, PreviewFirstPage, PreviewEvenPages, PreviewOddPages, Deleteable) VALUES
     (1, 'Plain A4',
@@ -63,7 +63,7 @@ INSERT INTO Template (ID, TemplateName, XML, AuthorID, DateModified, Icon, Previ
     X'89504E470D0A1A0A0000000D494844520000008D000000C80800000000F0A03DA60000008D4944415478DAEDCE41110000080320FBA758536DE1ED01099834996C0F1B1B1B1B1B1B1B1B1B1B1B1B1B1B1B1B1B1B1B1B1B1B1B1B1B1B1B1B1B1B1B1B1B1B1B1B1B1B1B1B1B1B1B1B1B1B1B1B1B1B1B1B1B1B1B1B1B1B1B1B1B1B1B1B1B1B1B1B1B1B1B1B1B1B1B1B1B1B1B1B1B1B1B1B1B1B1B1B1B1B1B1B1B1B1B1B1B1B1B1B1B1B1B1B1B1B1B9BF74D93037066C4931B91F2030000000049454E44AE426082',
     0);
 
--- Its auto tags: All Pages Identical, Portrait, A4, Medium-Sized Notes.
-INSERT INTO TemplateByTag (TemplateID, TagID) VALUES (1, 13), (1, 21), (1, 24), (1, 32);
+-- Its auto tags: All Pages Identical, Portrait, A4, Very Large Notes.
+INSERT INTO TemplateByTag (TemplateID, TagID) VALUES (1, 13), (1, 21), (1, 24), (1, 34);
 
 PRAGMA user_version = 1;
