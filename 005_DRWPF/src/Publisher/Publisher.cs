@@ -25,12 +25,6 @@ namespace Publisher
         [ThreadStatic]
         private static List<string> warnings;
 
-        /// <summary>
-        /// Held while a publish reads, lays out and draws its document: every session's safe actions drive
-        /// the program's one undo engine (UndoHelper), so two publishes at once (a template's icon and
-        /// previews) would break its recording.
-        /// </summary>
-        private static readonly object publishing = new object();
         private readonly Action<double> progressCallback;
         private readonly IErrorLogger errorLogger;
         private Document_Publish docPublish;
@@ -74,7 +68,6 @@ namespace Publisher
             output = null;
             reason = null;
             warnings = new List<string>();
-            System.Threading.Monitor.Enter(publishing);
             try
             {
                 // The document is read in a session of its own, drawn with the template's sizes.
@@ -115,7 +108,6 @@ namespace Publisher
             }
             finally
             {
-                System.Threading.Monitor.Exit(publishing);
                 results.AddRange(warnings.Select(a => new TupleMutable<PublishResult, string>(PublishResult.Warning, a)));
                 warnings = null;
             }
