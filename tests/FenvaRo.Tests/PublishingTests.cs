@@ -120,6 +120,7 @@ namespace FenvaRo.Tests
             sah.SafeActionsStarted -= started;
             Assert.All(builders, t => Assert.Same(Thread.CurrentThread, t));
             Assert.False(sah.SafeActionInProgress);
+            Assert.False(UndoHelper.Undo_RecordingATM || UndoHelper.UndoOperationsAvailable);
         }
     }
 }

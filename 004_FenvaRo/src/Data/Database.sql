@@ -50,8 +50,8 @@ INSERT INTO Tag (ID, HumanReadableName, Automated, Family) VALUES
     (33, 'Large Notes', 1, 3),
     (34, 'Very Large Notes', 1, 3);
 
--- The built-in template: one A4 page of music within plain margins, no labels, stored as
--- Template.Scale(6) leaves an A4 page at 96 dpi (the Drawer draws each page at CanvasSize/6). It has no
+-- The built-in template: one A4 page of music within plain margins, no labels, stored at
+-- Template.Scale(6), so that the Drawer, which draws each page at CanvasSize/6, gives an A4 page at 96 dpi. It has no
 -- author (an empty ID) and cannot be deleted. Its icon and previews are a blank page.
 INSERT INTO Template (ID, TemplateName, XML, AuthorID, DateModified, Icon, PreviewFirstPage, PreviewEvenPages, PreviewOddPages, Deleteable) VALUES
     (1, 'Plain A4',

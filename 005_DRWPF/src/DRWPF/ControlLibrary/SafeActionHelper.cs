@@ -81,6 +81,8 @@ namespace DRWPF.ControlLibrary
 
         public void RegisterSafeAction(ISafeActionObject carryingOutSafeActions, UndoLevel? ul = null, SafeActionType sat = SafeActionType.NotSet)
         {
+            // Undo records the editor's session only; another session (the publisher's) has no level.
+            if (sess != Session.SessionCurrent) ul = null;
             lock (this)
             {
                 if (!endingSafeActions)
@@ -293,7 +295,7 @@ namespace DRWPF.ControlLibrary
                     foreach (var notifee in RegisteredForNotification_Static.ToArray())
                         notifee.NotifySafeActionsAllCompleted(this);
 
-                    UndoHelper.NotifyAllSafeActionsCompleted();
+                    if (sess == Session.SessionCurrent) UndoHelper.NotifyAllSafeActionsCompleted();
 
                     // Distinct is needed because RequestMeasurePermission may queue the same
                     // element many times within one batch.
