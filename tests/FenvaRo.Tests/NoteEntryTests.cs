@@ -114,6 +114,9 @@ namespace FenvaRo.Tests
             Picked(() => Voice.GenerateCrescendo(MarkType.Crescendo, 2, 3, bars[0], bars[1], out _));
             var cresc = bars[1].MyMarks.Marks.OfType<Mark_Ranging>().Single(a => a.Marktype == MarkType.Crescendo);
             Assert.Equal(new object[] { bars[0], 2f, 3f }, new object[] { cresc.Bar_Left, cresc.BeatFromInLeftBar, cresc.BeatToInRightBar });
+            // Edit > Delete of its start text takes the whole crescendo.
+            MainControl.DeleteItems(bars[0].MyMarks.TextMarks.ToArray(), true);
+            Assert.Empty(bars.SelectMany(b => b.MyMarks.Marks.OfType<Mark_Ranging>().Cast<MusObj>().Concat(b.MyMarks.TextMarks)));
         }
 
         [Fact]
@@ -132,6 +135,56 @@ namespace FenvaRo.Tests
             Internal(typeof(Automation), "NotifySpacePressedWhileEditingLyrics", first, new KeyCombination { key = System.Windows.Input.Key.OemMinus });
             var dash = bars[0].MyMarks.Marks.OfType<Mark_Ranging>().Single(a => a.Marktype == MarkType.TextMarkDash);
             Assert.Equal(new[] { 1f, 2f }, new[] { dash.BeatFromInLeftBar, dash.BeatToInRightBar });
+        }
+
+        static IEnumerable<TextMark> Lyrics(Voice v)
+        {
+            return v.Bars.SelectMany(b => b.MyMarks.TextMarks.Where(a => a.TMType == TextMarkType.Lyrical).OrderBy(a => a.beat));
+        }
+
+        [Fact]
+        public void DeletingOneSyllable_ByTheNotePanelOrEditDelete_LeavesTheRestOfTheLine_InEachVoice()
+        {
+            foreach (int voices in new[] { 1, 2 })
+                foreach (bool editDelete in new[] { false, true })
+                {
+                    var stave = Score.New(2, TimeSignature.TSType.a4_4, new Instruction_MakeStave { NoVoices = voices }).Sections[0].Music[0];
+                    Voice v = stave.Music[0];
+                    for (int i = 0; i < 5; i++)
+                        Automation.AddNote(v.Bars[i / 4], i % 4 + 1, PitchMethods.LineOfMiddleC_CMaj(v.Bars[0].GetPrevClef(1)), Symbol.o);
+                    // Insert > Text > Lyrics at beat 1, then "Hap" '-' "py" Space "birth" '-' "day" Space "to"
+                    // typed, the text box handing each Space and '-' on.
+                    TextMark tm = null;
+                    Picked(() => tm = ((TextMark[])Internal(typeof(Automation), "AddTextMark_AssumesLegal", TextMarkType.Lyrical, v.Bars[0].VR, 1f))[0]);
+                    foreach (string s in "Hap- py birth- day".Split(' '))
+                    {
+                        tm.Text = s.TrimEnd('-');
+                        Internal(typeof(Automation), "NotifySpacePressedWhileEditingLyrics", tm, new KeyCombination { key = s.EndsWith("-") ? System.Windows.Input.Key.OemMinus : System.Windows.Input.Key.Space });
+                        tm = Lyrics(v).SkipWhile(a => a != tm).ElementAt(1);
+                    }
+                    tm.Text = "to";
+                    // "birth" clicked: the note panel selects it with its siblings (SetItem2modify); then
+                    // the panel's Delete (Delete_Sub) or Edit > Delete (MainPage.Delete).
+                    foreach (VR_MusObj vr in NoteModifyingPanel.GetSiblings(Lyrics(v).ElementAt(2).VR))
+                        NoteModifyingPanel.Item2modify.Add(Tuple.Create(vr, (MusObj)vr.MusicRepresentation));
+                    try
+                    {
+                        if (editDelete)
+                            ((FenvaRo.MainPage)System.Runtime.Serialization.FormatterServices.GetUninitializedObject(typeof(FenvaRo.MainPage))).Delete();
+                        else
+                        {
+                            // Delete_Sub's steps, the panel's safe action a dud.
+                            var panel = new SafeActionObjectDud();
+                            Session.SessionCurrent.SafeActionHelper_Global.RegisterSafeAction(panel, UndoLevel.Unlimited, SafeActionType.DeleteMusicItemUpdateDR);
+                            MainControl.DeleteItems(NoteModifyingPanel.Item2modify.Select(a => a.Item2).Where(a => MainControl.Legal2Delete(a)).ToArray(), false);
+                            Session.SessionCurrent.SafeActionHelper_Global.DeRegisterSafeAction(panel);
+                        }
+                    }
+                    finally { NoteModifyingPanel.Item2modify.Clear(); }
+                    Assert.All(stave.Music, a => Assert.Equal("Hap py day to", string.Join(" ", Lyrics(a).Select(b => b.Text))));
+                    UndoHelper.Undo();
+                    Assert.All(Session.SessionCurrent.Doc.Sections[0].Music[0].Music, a => Assert.Equal("Hap py birth day to", string.Join(" ", Lyrics(a).Select(b => b.Text))));
+                }
         }
     }
 }

@@ -144,7 +144,7 @@ namespace DRWPF.ControlLibrary
                     b.AddMark(res, splitNotesIfSplitType);
                     // A metronome marking carries its tempo as a text of its own (TrackWriter_Base.GetTempo).
                     if (mt == MarkType.MetronomeMarking)
-                        b.AddTextMark(new TextMark("<Text>", TextMarkType.smartTempo, b.parentVoice.DefLine4TextAndVoltaBrackets, res.beat, res, this.GetSession()));
+                        b.AddTextMark(new TextMark("<Text>", TextMarkType.Offsetting, b.parentVoice.DefLine4TextAndVoltaBrackets, res.beat, res, this.GetSession()));
                 }
             }
 

@@ -287,8 +287,8 @@ namespace DRWPF.ControlLibrary
         {
             return items.SelectMany(vr =>
             {
-                if (vr.MusicRepresentation is TextMark tm && tm.syncBuddy != null)
-                    return tm.syncBuddy.Items.Select(a => a.VR);
+                if (vr.MusicRepresentation is TextMark tm)
+                    return tm.syncBuddy != null ? tm.syncBuddy.Items.Select(a => a.VR) : new[] { vr };
                 if (vr.MusicRepresentation is MusObj_MarkType m)
                     return m.GetMutualAOIDependants_MarkType_All().Select(a => a.VR);
                 return new[] { vr };

@@ -1471,8 +1471,8 @@ namespace DRWPF.SydeRio
         // and the offsetting texts beside ranging marks.
         Circled = Offsetting,
         TrillLine = Volta,
-        blank = Lyrical,
-        smartTempo = Offsetting,
+        blank = Offsetting,
+        smartTempo = Lyrical,
         multiMeasureRest = Free_Centred,
         Right = Offsetting,
         Tie_Text = Offsetting,
