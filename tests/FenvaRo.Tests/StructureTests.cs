@@ -173,6 +173,17 @@ namespace FenvaRo.Tests
         }
 
         [Fact]
+        public void RepeatStart_AtTheEndOfTheLastBar_LeavesABarline_ThatFinalReplaces()
+        {
+            Bar last = Score.Bars(Score.New(2, TimeSignature.TSType.a4_4, new Instruction_MakeStave()))[1];
+            // The spot ChangeBarline_GetBeats offers at the end of the bar, as the picker runs it.
+            Score.Picked(() => MainControl.ChangeBarline_BeatPicked(MarkType.Barline_Repeat_Forward, Tuple.Create(last.VR, last.TimeSig.EndOfBar)));
+            Assert.Equal(MarkType.Barline_Normal, last.GetRightBarline().Marktype);
+            Score.Picked(() => MainControl.ChangeBarline_BeatPicked(MarkType.Barline_Last, Tuple.Create(last.VR, last.TimeSig.EndOfBar)));
+            Assert.Equal(MarkType.Barline_Last, last.GetRightBarline().Marktype);
+        }
+
+        [Fact]
         public void IncludeInScore_CountsAsAChange_AndIsAnUndoStepOfTheSection()
         {
             var doc = Score.New(1, TimeSignature.TSType.a4_4, new Instruction_MakeStave());

@@ -218,7 +218,8 @@ namespace DRWPF.ControlLibrary
                     }
                     else
                     {
-                        // A left-facing repeat becomes a plain dot at the row end.
+                        // DotsLeft, the repeat end, suits the row end and never gets here; a repeat
+                        // start is split below as the other unsuited barlines are.
                         if (mt == MarkType.DotsLeft)
                         {
                             mt = MarkType.Dot;

@@ -345,8 +345,10 @@ namespace DRWPF.ControlLibrary
             DeleteFromMusObj();
             MarkFromMusObj();
             checkBox_includeInScore.IsChecked = Session.SessionCurrent.LoadedSection?.IncludeInPublication == true;
-            toggle_StaveBracket.IsChecked = Session.SessionCurrent.LoadedSection?.Music.Any(a => a.Settings.BracketedToPrevStave_Sq) == true;
-            toggle_StaveBrace.IsChecked = Session.SessionCurrent.LoadedSection?.Music.Any(a => a.Settings.BracketedToPrevStave_Curly) == true;
+            // Checked when the selected staves lie in one bracket (brace) of the section.
+            var staves = SelectedStaves;
+            toggle_StaveBracket.IsChecked = staves.Any() && Session.SessionCurrent.LoadedSection?.GetStaveBracketRanges(true).Any(r => staves.All(a => r.WithinRange_Incl(a.MusicianNumber))) == true;
+            toggle_StaveBrace.IsChecked = staves.Any() && Session.SessionCurrent.LoadedSection?.GetStaveBracketRanges(false).Any(r => staves.All(a => r.WithinRange_Incl(a.MusicianNumber))) == true;
             suppressAllInternalEvents.RollBack();
 
             foreach (var w in registeredCommands.ToArray())
@@ -612,13 +614,18 @@ namespace DRWPF.ControlLibrary
         }
 
         /// <summary>
+        /// The staves of the selected items and bars, top first.
+        /// </summary>
+        private Musician_Silverlight[] SelectedStaves => Item2modify.Select(a => a.Item2.ParentBar).Concat(item2Modify_Bars.Select(a => a.Item2))
+            .Select(a => a.parentVoice.ParentMuso).Distinct().OrderBy(a => a.MusicianNumber).ToArray();
+
+        /// <summary>
         /// Brackets (or braces) together the staves of the selected items and bars, or removes
         /// their bracket.
         /// </summary>
         private void ToggleBracket(bool sqTrueCurlyFalse, bool add)
         {
-            var staves = Item2modify.Select(a => a.Item2.ParentBar).Concat(item2Modify_Bars.Select(a => a.Item2))
-                .Select(a => a.parentVoice.ParentMuso).Distinct().OrderBy(a => a.MusicianNumber).ToArray();
+            var staves = SelectedStaves;
             if (!staves.Any())
                 return;
             Section s = Session.SessionCurrent.LoadedSection;

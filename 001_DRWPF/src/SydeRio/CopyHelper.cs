@@ -604,7 +604,11 @@ namespace DRWPF.SydeRio
                 if (curAtt.Item is MusObjPlaceHolder_Mark)
                 {
                     MusObjPlaceHolder_Mark asMarkPh = curAtt.Item as MusObjPlaceHolder_Mark;
-                    if (asMarkPh.Marktype.IsAccidental()) { continue; } //SetPitch_Unsafe has given the note its accidental
+                    //SetPitch_Unsafe has given the note its accidental
+                    if (asMarkPh.Marktype.IsAccidental())
+                    {
+                        continue;
+                    }
 
                     //If there's already one here, skip
                     if (asMarkPh.Marktype.IsSharedByAllNotesOnSameBeat())

@@ -390,10 +390,17 @@ namespace DRWPF.SydeRio
 					oldFirst.KeySigManager.suppressListening_Clefs = false;
 				}
 				b.KeySigManager.Setup();
-				// The opening key signature moves with the clef: set on the new first bar, it
-				// replaces the C major that Setup put there and the old first bar's becomes surplus.
-				Mark ks = b.BarNumber == 0 ? v.Bars[noBars].MyMarks.Marks.FirstOrDefault(a => a is KeySignature && a.beat.BeatSmallerThan(1)) : null;
-				if (ks != null) { b.AddMark((Mark)ks.DeepClone(), false); v.Bars[noBars].RemoveMark(ks); }
+				if (b.BarNumber == 0)
+				{
+					// The opening key signature moves with the clef: set on the new first bar, it
+					// replaces the C major that Setup put there and the old first bar's becomes surplus.
+					Mark ks = v.Bars[noBars].MyMarks.Marks.FirstOrDefault(a => a is KeySignature && a.beat.BeatSmallerThan(1));
+					if (ks != null)
+					{
+						b.AddMark((Mark)ks.DeepClone(), false);
+						v.Bars[noBars].RemoveMark(ks);
+					}
+				}
 				b.GenerateBarlines(b.NextBar == null);
 			}
 			// A bar whose time signature now differs from the one before it shows it.

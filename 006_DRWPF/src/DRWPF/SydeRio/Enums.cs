@@ -750,7 +750,7 @@ namespace DRWPF.SydeRio
         BarlineDottedDouble = Barline_Double_Striped,
         BarLine_Leading = Barline_Normal,
         DoublebarLine_Leading = Barline_Double,
-        DotsLeft = Barline_Repeat_Forward,
+        DotsLeft = Barline_Repeat_Back,
         Plainsymbol = None,
         Unknown = Natural,
         Clef_DrumStave = ClefNeutral1,
