@@ -71,13 +71,14 @@ namespace FenvaRo.Tests
         }
 
         /// <summary>
-        /// MidiGenerator's sequence for bars 0 to 2, saved and read back: the header, and per track
-        /// its events as (tick, status, data), meta events with status 0xFF00 + their type.
+        /// MidiGenerator's sequence for bars firstBar to noBars - 1 (0 to 2), saved and read back: the
+        /// header, and per track its events as (tick, status, data), meta events with status 0xFF00
+        /// + their type.
         /// </summary>
-        static List<List<Tuple<int, int, byte[]>>> Export(int noRepeats, out byte[] header, int noBars = 3)
+        static List<List<Tuple<int, int, byte[]>>> Export(int noRepeats, out byte[] header, int noBars = 3, int firstBar = 0)
         {
             var gen = new MidiGenerator();
-            Call(typeof(MidiGenerator), gen, "GenerateMidi_Inner", 0, noBars, noRepeats);
+            Call(typeof(MidiGenerator), gen, "GenerateMidi_Inner", firstBar, noBars, noRepeats);
             var file = new MemoryStream();
             ((Sequence)typeof(MidiGenerator).GetField("s", All).GetValue(gen)).Save(file);
             byte[] b = file.ToArray();
@@ -195,6 +196,21 @@ namespace FenvaRo.Tests
             DRWPF.ControlLibrary.MainControl.GenerateVolta_Unsafe(2, 2);
             // |: C |1., 2. D :|3. E | F
             Assert.Equal(new byte[] { 60, 62, 60, 62, 60, 64, 65 }, Export(1, out _, 4)[0].Where(a => a.Item2 == 0x90).Select(a => a.Item3[0]));
+        }
+
+        [Fact]
+        public void ALoopStartingOnASecondEndingBarPlaysIt()
+        {
+            Section sec = NewScore(6, new Instruction_MakeStave());
+            var bars = sec.Music[0].Music[0].Bars;
+            for (int i = 0; i < 6; i++)
+                Note(bars[i], 1, (sbyte)(C4(bars[0]) - i), Symbol.o_1);
+            sec.ChangeBarlineOrCreate(0, LeftOrRight.Right, MarkType.Barline_Repeat_Forward);
+            sec.ChangeBarlineOrCreate(2, LeftOrRight.Right, MarkType.Barline_Repeat_Back);
+            DRWPF.ControlLibrary.MainControl.GenerateVolta_Unsafe(2, 2);
+            DRWPF.ControlLibrary.MainControl.GenerateVolta_Unsafe(3, 3);
+            // C |: D |1. E :|2. F | G | A; Export MIDI Loop of bars 4-6, twice.
+            Assert.Equal(new byte[] { 65, 67, 69, 65, 67, 69 }, Export(2, out _, 6, 3)[0].Where(a => a.Item2 == 0x90).Select(a => a.Item3[0]));
         }
 
         [Fact]

@@ -147,6 +147,42 @@ namespace FenvaRo.Tests
             finally { Answer(YesNoWindowResponse.Ask); }
         }
 
+        static Pitch[] Pitches(Bar b)
+        {
+            return b.MyNotes.Notes.OrderBy(a => a.beat).ThenByDescending(a => a.line).Select(a => a.GetPitch()).ToArray();
+        }
+
+        [Fact]
+        public void YesToTheSplit_UnderAKey_EachCutPartKeepsThePitchItWasCutFrom()
+        {
+            // F4 and A4 (a smaller Pitch is higher).
+            Pitch f = Pitch._4_f, a = f - 4;
+            var doc = Score.New(3, TimeSignature.TSType.a4_4, new Instruction_MakeStave());
+            Bar bar = Score.Bars(doc)[1];
+            sbyte f4 = (sbyte)(PitchMethods.LineOfMiddleC_CMaj(bar.GetPrevClef(1)) - 3);
+            Automation.ToHalfNoteEtc(new MusObj_NoteType[] { Automation.AddNote(bar, 3, f4, Symbol.o) }, Symbol.o_2, out _, out _);
+            Answer(YesNoWindowResponse.Yes);
+            try
+            {
+                // An F4 half note with nothing after the key.
+                Mc.AddKS_BeatPicked(KeySigType.G_e, Tuple.Create(bar.VR, 4f));
+                Assert.Equal(new[] { f, f }, Pitches(bar));
+                UndoHelper.Undo();
+                Assert.Equal(new[] { f }, Pitches(Score.Bars(Session.SessionCurrent.Doc)[1]));
+
+                // A chord F4+A4 with an F4 after it.
+                Bar bar2 = Score.Bars(Session.SessionCurrent.Doc)[2];
+                Automation.AddNote(bar2, 2, f4, Symbol.o);
+                Automation.AddNote(bar2, 2, (sbyte)(f4 - 2), Symbol.o);
+                Automation.AddNote(bar2, 3, f4, Symbol.o);
+                Mc.AddKS_BeatPicked(KeySigType.G_e, Tuple.Create(bar2.VR, 2.5f));
+                Assert.Equal(new[] { f, a, f, a, f }, Pitches(bar2));
+                UndoHelper.Undo();
+                Assert.Equal(new[] { f, a, f }, Pitches(Score.Bars(Session.SessionCurrent.Doc)[2]));
+            }
+            finally { Answer(YesNoWindowResponse.Ask); }
+        }
+
         [Fact]
         public void StoredNoToTheSplit_MovesTheKeyOnToTheNextBar()
         {

@@ -615,7 +615,8 @@ namespace DRWPF.Sound
         {
             var map = new List<int>();
             int repeatStart = firstBar;
-            int pass = 1;
+            // A start under a volta starts on the first pass its bracket names, so that bar is played.
+            int pass = GetVoltaPasses(v, firstBar)?.Min() ?? 1;
             var repeatEndsTaken = new HashSet<int>();
             bool jumpedHere = false;
 

@@ -909,7 +909,6 @@ namespace DRWPF.SydeRio
 			// Cache the previous state of objects/KS
 			KeySignature prevKS = this.GetPrevKS(KS2Add.beat, KS2Add);
             Tuple<MusObj_NoteType, Pitch>[] transposedMap;
-			Pitch splitNotePitch;
 			bool breakNoteIntoTwo;
 
 			// Pitches are retained only when there is an earlier key signature of a different type
@@ -923,7 +922,6 @@ namespace DRWPF.SydeRio
 				if (breakNoteIntoTwo)
 				{
 					MusObj_NoteType noteLastBeforeKS = MyNotes.Last((a) => (GenMethods.BeatSmallerThan(a.beat, KS2Add.beat) && ((a is Notehead) || (a is Rest))));
-					splitNotePitch = PitchMethods.GetPitch(noteLastBeforeKS);
 					// A rest before the key signature is not split unless rests are being
 					// transposed.
 					if ((noteLastBeforeKS is Rest) && !transposeRests)
@@ -931,15 +929,10 @@ namespace DRWPF.SydeRio
 						breakNoteIntoTwo = false;
 					}
 				}
-				else
-				{
-					splitNotePitch = default(Pitch);
-				}
 			}
 			else
 			{
 				transposedMap = null;
-				splitNotePitch = default(Pitch);
 				breakNoteIntoTwo = false;
 			}
 
@@ -947,14 +940,15 @@ namespace DRWPF.SydeRio
 			// transpose
 			AddMark(KS2Add, splitNotesIfMarkIsSplittingType);
 
-			if ((transposedMap != null) && transposedMap.Any())
+			if (transposedMap != null)
 			{
 				if (breakNoteIntoTwo)
 				{
 					// The split is bounded by the first transposed object's beat, but only when
-					// that object lies in this bar. Otherwise the bound runs to the end of the
-					// bar.
-					float maxBeat = (transposedMap[0].Item1.ParentBar == this) ? transposedMap[0].Item1.beat : float.PositiveInfinity;
+					// that object lies in this bar. Otherwise the bound is the next key change in
+					// this bar, or the end of the bar.
+					KeySigManager.GetNextKSChange(KS2Add.beat, out int nextKSBar, out float nextKSBeat);
+					float maxBeat = (transposedMap.Any() && (transposedMap[0].Item1.ParentBar == this)) ? transposedMap[0].Item1.beat : ((nextKSBar == BarNumber) ? nextKSBeat : float.PositiveInfinity);
 					IEnumerable<MusObj_NoteType> onSameBeat = MyNotes.FindAll_BeatBetweenExclusive(KS2Add.beat, maxBeat);
 					// ^ Use MaxBeat as maxBeat to stop music from replacing other notes in the bar that shouldn't be replaced
 
@@ -968,9 +962,9 @@ namespace DRWPF.SydeRio
 					{
 						onSameBeat = onSameBeat.Where((a) => (a is Notehead || a is Notehead_Grace));
 					} // ?(uses transposedMap as determiner of objects to be replaced and which are treated as tone modifiers)
-					// The objects between the key signature and that bound take the pitch of the
-					// note that was split.
-					SetPitches(onSameBeat.Select((a) => (new Tuple<MusObj_NoteType, Pitch>(a, splitNotePitch))).ToArray());
+					// Each object between the key signature and that bound takes the pitch of the
+					// note it was cut from, the last one on its line before the key signature.
+					SetPitches(onSameBeat.Select((a) => (new Tuple<MusObj_NoteType, Pitch>(a, PitchMethods.GetPitch(MyNotes.Last((b) => (GenMethods.BeatSmallerThan(b.beat, KS2Add.beat) && (b.line == a.line))))))).ToArray());
 				}
 
 				// The retained-pitch map is applied after the key signature is in place. Applying
