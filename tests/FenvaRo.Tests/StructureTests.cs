@@ -121,18 +121,25 @@ namespace FenvaRo.Tests
             return string.Join(" ", b.MyNotes.Notes.Select(a => "n" + a.beat).Concat(b.MyNotes.Rests.Select(a => "r" + a.beat)));
         }
 
+        static Pitch[] Pitches(Bar b)
+        {
+            return b.MyNotes.Notes.OrderBy(a => a.beat).ThenByDescending(a => a.line).Select(a => a.GetPitch()).ToArray();
+        }
+
         [Fact]
         public void YesToTheSplit_KeyOverAHalfNoteAndClefInsideARest_CutThemAtTheMark_AndUndoRestoresTheBar()
         {
             var doc = Score.New(3, TimeSignature.TSType.a4_4, new Instruction_MakeStave());
             Bar bar = Score.Bars(doc)[1];
-            Notehead n = Automation.AddNote(bar, 3, PitchMethods.LineOfMiddleC_CMaj(bar.GetPrevClef(1)), Symbol.o);
+            // An F4 half note, nothing after the key.
+            Notehead n = Automation.AddNote(bar, 3, (sbyte)(PitchMethods.LineOfMiddleC_CMaj(bar.GetPrevClef(1)) - 3), Symbol.o);
             Automation.ToHalfNoteEtc(new MusObj_NoteType[] { n }, Symbol.o_2, out _, out _);
             Answer(YesNoWindowResponse.Yes);
             try
             {
                 Mc.AddKS_BeatPicked(KeySigType.G_e, Tuple.Create(bar.VR, 4f));
                 Assert.Equal("n3 n4 r1 r2", NotesAndRests(bar));
+                Assert.Equal(new[] { Pitch._4_f, Pitch._4_f }, Pitches(bar));
                 Assert.Equal(KeySigType.G_e, bar.KeySigManager.GetKSType(4));
                 UndoHelper.Undo();
                 Assert.Equal("n3 r1 r2", NotesAndRests(Score.Bars(Session.SessionCurrent.Doc)[1]));
@@ -147,36 +154,22 @@ namespace FenvaRo.Tests
             finally { Answer(YesNoWindowResponse.Ask); }
         }
 
-        static Pitch[] Pitches(Bar b)
-        {
-            return b.MyNotes.Notes.OrderBy(a => a.beat).ThenByDescending(a => a.line).Select(a => a.GetPitch()).ToArray();
-        }
-
         [Fact]
-        public void YesToTheSplit_UnderAKey_EachCutPartKeepsThePitchItWasCutFrom()
+        public void YesToTheSplit_OfAChordUnderAKey_EachCutNoteKeepsThePitchItWasCutFrom()
         {
             // F4 and A4 (a smaller Pitch is higher).
             Pitch f = Pitch._4_f, a = f - 4;
-            var doc = Score.New(3, TimeSignature.TSType.a4_4, new Instruction_MakeStave());
-            Bar bar = Score.Bars(doc)[1];
+            Bar bar = Score.Bars(Score.New(3, TimeSignature.TSType.a4_4, new Instruction_MakeStave()))[2];
             sbyte f4 = (sbyte)(PitchMethods.LineOfMiddleC_CMaj(bar.GetPrevClef(1)) - 3);
-            Automation.ToHalfNoteEtc(new MusObj_NoteType[] { Automation.AddNote(bar, 3, f4, Symbol.o) }, Symbol.o_2, out _, out _);
+            // A chord F4+A4 with an F4 after it.
+            Automation.AddNote(bar, 2, f4, Symbol.o);
+            Automation.AddNote(bar, 2, (sbyte)(f4 - 2), Symbol.o);
+            Automation.AddNote(bar, 3, f4, Symbol.o);
             Answer(YesNoWindowResponse.Yes);
             try
             {
-                // An F4 half note with nothing after the key.
-                Mc.AddKS_BeatPicked(KeySigType.G_e, Tuple.Create(bar.VR, 4f));
-                Assert.Equal(new[] { f, f }, Pitches(bar));
-                UndoHelper.Undo();
-                Assert.Equal(new[] { f }, Pitches(Score.Bars(Session.SessionCurrent.Doc)[1]));
-
-                // A chord F4+A4 with an F4 after it.
-                Bar bar2 = Score.Bars(Session.SessionCurrent.Doc)[2];
-                Automation.AddNote(bar2, 2, f4, Symbol.o);
-                Automation.AddNote(bar2, 2, (sbyte)(f4 - 2), Symbol.o);
-                Automation.AddNote(bar2, 3, f4, Symbol.o);
-                Mc.AddKS_BeatPicked(KeySigType.G_e, Tuple.Create(bar2.VR, 2.5f));
-                Assert.Equal(new[] { f, a, f, a, f }, Pitches(bar2));
+                Mc.AddKS_BeatPicked(KeySigType.G_e, Tuple.Create(bar.VR, 2.5f));
+                Assert.Equal(new[] { f, a, f, a, f }, Pitches(bar));
                 UndoHelper.Undo();
                 Assert.Equal(new[] { f, a, f }, Pitches(Score.Bars(Session.SessionCurrent.Doc)[2]));
             }

@@ -218,8 +218,7 @@ namespace DRWPF.ControlLibrary
                     }
                     else
                     {
-                        // DotsLeft, the repeat end, suits the row end and never gets here; a repeat
-                        // start is split below as the other unsuited barlines are.
+                        // A left-facing repeat becomes a plain dot at the row end.
                         if (mt == MarkType.DotsLeft)
                         {
                             mt = MarkType.Dot;

@@ -909,6 +909,7 @@ namespace DRWPF.SydeRio
 			// Cache the previous state of objects/KS
 			KeySignature prevKS = this.GetPrevKS(KS2Add.beat, KS2Add);
             Tuple<MusObj_NoteType, Pitch>[] transposedMap;
+			Pitch splitNotePitch;
 			bool breakNoteIntoTwo;
 
 			// Pitches are retained only when there is an earlier key signature of a different type
@@ -922,6 +923,7 @@ namespace DRWPF.SydeRio
 				if (breakNoteIntoTwo)
 				{
 					MusObj_NoteType noteLastBeforeKS = MyNotes.Last((a) => (GenMethods.BeatSmallerThan(a.beat, KS2Add.beat) && ((a is Notehead) || (a is Rest))));
+					splitNotePitch = PitchMethods.GetPitch(noteLastBeforeKS);
 					// A rest before the key signature is not split unless rests are being
 					// transposed.
 					if ((noteLastBeforeKS is Rest) && !transposeRests)
@@ -929,10 +931,15 @@ namespace DRWPF.SydeRio
 						breakNoteIntoTwo = false;
 					}
 				}
+				else
+				{
+					splitNotePitch = default(Pitch);
+				}
 			}
 			else
 			{
 				transposedMap = null;
+				splitNotePitch = default(Pitch);
 				breakNoteIntoTwo = false;
 			}
 
