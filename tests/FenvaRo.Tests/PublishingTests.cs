@@ -122,5 +122,47 @@ namespace FenvaRo.Tests
             Assert.False(sah.SafeActionInProgress);
             Assert.False(UndoHelper.Undo_RecordingATM || UndoHelper.UndoOperationsAvailable);
         }
+
+        /// <summary>
+        /// The first stave's bars as page.row, laid out as File > Publish lays out the editor's
+        /// document on Plain A4 (PubBridge.Publish: the project file published in a session of its
+        /// own); under Mono the publish stops at drawing, after the rows are made.
+        /// </summary>
+        static string[] PublishedRows()
+        {
+            var file = new MemoryStream();
+            Serialisation.WriteProjectFile(Session.SessionCurrent.Serialiser.SModel, Session.SessionCurrent.Doc, file);
+            using (var pub = new Publisher.Publisher(EntityQueries.GetTemplateXML(1), null, null))
+            {
+                pub.Publish(file.ToArray(), Publisher.FileFormat.XPS, out _, out _);
+                var laidOut = (Document_Silverlight)typeof(Publisher.Publisher).GetField("docPublish", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(pub);
+                return Score.Bars(laidOut).Select(a => a.PageNo + "." + a.RowNo).ToArray();
+            }
+        }
+
+        [Fact]
+        public void DoNotDropLine_KeepsItsBarOnARowWithTheNext_UntilEditDeleteTakesIt()
+        {
+            var doc = Score.New(40, TimeSignature.TSType.a4_4, new Instruction_MakeStave(), new Instruction_MakeStave());
+            string[] before = PublishedRows();
+            // Plain A4 gives rows of 6 bars here, so bar 6 ends the first row.
+            Assert.Equal(new[] { 6, 6, 6, 6, 6, 6, 4 }, before.GroupBy(a => a).Select(a => a.Count()));
+
+            // Insert > Marks > Do Not Drop Line, the end of bar 6 picked.
+            var mc = System.Runtime.Serialization.FormatterServices.GetUninitializedObject(typeof(MainControl));
+            Score.Picked(() => typeof(MainControl).GetMethod("AddStandaloneMark_BeatPicked", BindingFlags.NonPublic | BindingFlags.Instance)
+                .Invoke(mc, new object[] { MarkType.DoNotDropLine, Tuple.Create(Score.Bars(doc)[5].VR, 5f), new NullableOrDefault<int>(true) }));
+            string[] joined = PublishedRows();
+            Assert.Equal(joined[5], joined[6]);
+
+            // Edit > Delete of the mark, selected in both staves; undo brings it back.
+            foreach (Mark mark in new[] { 0, 1 }.SelectMany(s => Score.Bars(doc, s)[5].MyMarks.Marks.Where(a => a.Marktype == MarkType.DoNotDropLine)))
+                NoteModifyingPanel.Item2modify.Add(Tuple.Create(mark.VR, (MusObj)mark));
+            try { ((FenvaRo.MainPage)System.Runtime.Serialization.FormatterServices.GetUninitializedObject(typeof(FenvaRo.MainPage))).Delete(); }
+            finally { NoteModifyingPanel.Item2modify.Clear(); }
+            Assert.Equal(before, PublishedRows());
+            UndoHelper.Undo();
+            Assert.Equal(joined, PublishedRows());
+        }
     }
 }

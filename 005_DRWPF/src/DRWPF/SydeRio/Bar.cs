@@ -208,6 +208,7 @@ namespace DRWPF.SydeRio
                 {
 					this.PostMusObjDeserialised_1(m);
 				}
+				this.RowEndAllowed = !this.MyMarks.Marks.Any(a => a.Marktype == MarkType.DoNotDropLine);
 				foreach (MusObj_NoteType n in this.MyNotes)
                 {
 					this.PostMusObjDeserialised_1(n);
@@ -1147,6 +1148,7 @@ namespace DRWPF.SydeRio
 				// No row may end after a bar holding a repeat-two-bars mark.
 				this.rowEndAllowed_Repeat2BarsMark = false;
 			}
+			if (mark2Add.Marktype == MarkType.DoNotDropLine) { this.RowEndAllowed = false; }
 
 			//Add to parentbar
 			bool prevSuppVal = mark2Add.suppressAOICalculations;

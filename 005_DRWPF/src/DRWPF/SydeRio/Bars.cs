@@ -191,6 +191,7 @@ namespace DRWPF.SydeRio
                         rowEndAllowed_Repeat2BarsMark = true;
                     }
                 }
+                if (asMarkType == MarkType.DoNotDropLine) { RowEndAllowed = !MyMarks.Marks.Any(a => a.Marktype == MarkType.DoNotDropLine); }
                 if (asMarkType == MarkType.EndOfMultiMeasureRestSign)
                 {//Re-adds the invisible barnumbers
                     // The mark covered a count of bars; one less than that is given back to the
