@@ -142,6 +142,34 @@ namespace FenvaRo.Tests
             return v.Bars.SelectMany(b => b.MyMarks.TextMarks.Where(a => a.TMType == TextMarkType.Lyrical).OrderBy(a => a.beat));
         }
 
+        /// <summary>
+        /// Insert > Text > Lyrics at the beat, then the words typed, the text box handing each
+        /// Space and '-' on: "Hap- py" is "Hap" '-' "py".
+        /// </summary>
+        internal static void TypeLyrics(Bar bar, float beat, string words)
+        {
+            TextMark tm = null;
+            Picked(() => tm = ((TextMark[])Internal(typeof(Automation), "AddTextMark_AssumesLegal", TextMarkType.Lyrical, bar.VR, beat))[0]);
+            string[] ws = words.Split(' ');
+            for (int i = 0; ; i++)
+            {
+                tm.Text = ws[i].TrimEnd('-');
+                if (i == ws.Length - 1)
+                    return;
+                Internal(typeof(Automation), "NotifySpacePressedWhileEditingLyrics", tm, new KeyCombination { key = ws[i].EndsWith("-") ? System.Windows.Input.Key.OemMinus : System.Windows.Input.Key.Space });
+                tm = Lyrics(bar.parentVoice).SkipWhile(a => a != tm).ElementAt(1);
+            }
+        }
+
+        /// <summary>
+        /// The voice's lyric line written as TypeLyrics takes it: a '-' after each syllable a dash starts at.
+        /// </summary>
+        internal static string Line(Voice v)
+        {
+            return string.Join(" ", Lyrics(v).Select(a => a.Text + (a.ParentBar.MyMarks.Marks.OfType<Mark_Ranging>()
+                .Any(d => d.Marktype == MarkType.TextMarkDash && d.Bar_Left == a.ParentBar && d.BeatFromInLeftBar == a.beat) ? "-" : "")));
+        }
+
         [Fact]
         public void DeletingOneSyllable_ByTheNotePanelOrEditDelete_LeavesTheRestOfTheLine_InEachVoice()
         {
@@ -152,17 +180,7 @@ namespace FenvaRo.Tests
                     Voice v = stave.Music[0];
                     for (int i = 0; i < 5; i++)
                         Automation.AddNote(v.Bars[i / 4], i % 4 + 1, PitchMethods.LineOfMiddleC_CMaj(v.Bars[0].GetPrevClef(1)), Symbol.o);
-                    // Insert > Text > Lyrics at beat 1, then "Hap" '-' "py" Space "birth" '-' "day" Space "to"
-                    // typed, the text box handing each Space and '-' on.
-                    TextMark tm = null;
-                    Picked(() => tm = ((TextMark[])Internal(typeof(Automation), "AddTextMark_AssumesLegal", TextMarkType.Lyrical, v.Bars[0].VR, 1f))[0]);
-                    foreach (string s in "Hap- py birth- day".Split(' '))
-                    {
-                        tm.Text = s.TrimEnd('-');
-                        Internal(typeof(Automation), "NotifySpacePressedWhileEditingLyrics", tm, new KeyCombination { key = s.EndsWith("-") ? System.Windows.Input.Key.OemMinus : System.Windows.Input.Key.Space });
-                        tm = Lyrics(v).SkipWhile(a => a != tm).ElementAt(1);
-                    }
-                    tm.Text = "to";
+                    TypeLyrics(v.Bars[0], 1, "Hap- py birth- day to");
                     // "birth" clicked: the note panel selects it with its siblings (SetItem2modify); then
                     // the panel's Delete (Delete_Sub) or Edit > Delete (MainPage.Delete).
                     foreach (VR_MusObj vr in NoteModifyingPanel.GetSiblings(Lyrics(v).ElementAt(2).VR))
@@ -185,6 +203,43 @@ namespace FenvaRo.Tests
                     UndoHelper.Undo();
                     Assert.All(Session.SessionCurrent.Doc.Sections[0].Music[0].Music, a => Assert.Equal("Hap py birth day to", string.Join(" ", Lyrics(a).Select(b => b.Text))));
                 }
+        }
+
+        [Fact]
+        public void ClearBarsOfBar1_OrEditDeleteOfOneDash_LeavesTheRestOfTheLyricLine_AndUndoBringsItBack()
+        {
+            const string line = "Al- le- lu- ia sing- ing prais- es to the high- est";
+            foreach (bool clear in new[] { true, false })
+            {
+                var stave = Score.New(3, TimeSignature.TSType.a4_4, new Instruction_MakeStave { NoVoices = 2 }).Sections[0].Music[0];
+                Voice v = stave.Music[0];
+                for (int i = 0; i < 12; i++)
+                    Automation.AddNote(v.Bars[i / 4], i % 4 + 1, PitchMethods.LineOfMiddleC_CMaj(v.Bars[0].GetPrevClef(1)), Symbol.o);
+                TypeLyrics(v.Bars[0], 1, line);
+                if (clear)
+                {
+                    // Edit > Clear Bars of bar 1 in both voices: MainControl.ClearBars' steps with the
+                    // flags it sets (it registers itself, which the stand-ins can't compare).
+                    Bar[] bs = stave.Music.Select(a => a.Bars[0]).ToArray();
+                    var dud = new SafeActionObjectDud();
+                    Session.SessionCurrent.SafeActionHelper_Global.RegisterSafeAction(dud, 0, SafeActionType.ChangeNote2Yield);
+                    foreach (Bar b in bs)
+                        MainControl.ClearBar(b, false, GenMethods.ContainsAll(bs, b.GetBarsToBeMarried()), true, false, false);
+                    Session.SessionCurrent.SafeActionHelper_Global.DeRegisterSafeAction(dud);
+                    Assert.All(stave.Music, a => Assert.Equal("sing- ing prais- es to the high- est", Line(a)));
+                }
+                else
+                {
+                    // The dash Al-le clicked (the note panel selects its siblings), then Edit > Delete.
+                    foreach (VR_MusObj vr in NoteModifyingPanel.GetSiblings(v.Bars[0].MyMarks.Marks.OfType<Mark_Ranging>().First(a => a.BeatFromInLeftBar == 1).VR))
+                        NoteModifyingPanel.Item2modify.Add(Tuple.Create(vr, (MusObj)vr.MusicRepresentation));
+                    try { ((FenvaRo.MainPage)System.Runtime.Serialization.FormatterServices.GetUninitializedObject(typeof(FenvaRo.MainPage))).Delete(); }
+                    finally { NoteModifyingPanel.Item2modify.Clear(); }
+                    Assert.Equal("Al le- lu- ia sing- ing prais- es to the high- est", Line(v));
+                }
+                UndoHelper.Undo();
+                Assert.All(Session.SessionCurrent.Doc.Sections[0].Music[0].Music, a => Assert.Equal(line, Line(a)));
+            }
         }
     }
 }

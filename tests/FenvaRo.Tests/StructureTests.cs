@@ -229,5 +229,31 @@ namespace FenvaRo.Tests
             // MainControl, which the stand-ins can't build.
             Assert.Equal(UndoLevel.vSection, UndoHelper.PeekNextUndo);
         }
+
+        [Fact]
+        public void RemoveBars_UnderALyricLine_EndsTheDashIntoTheBar_KeepsTheOtherSyllables_AndUndoGivesTheLineBack()
+        {
+            Voice v = Score.New(3, TimeSignature.TSType.a4_4, new Instruction_MakeStave()).Sections[0].Music[0].Music[0];
+            for (int i = 0; i < 12; i++)
+                Automation.AddNote(v.Bars[i / 4], i % 4 + 1, PitchMethods.LineOfMiddleC_CMaj(v.Bars[0].GetPrevClef(1)), Symbol.o);
+            NoteEntryTests.TypeLyrics(v.Bars[0], 3, "a- b- c- d- e- f- g h");
+
+            MainControl.RemoveBars_SafeUndoable(new[] { v.Bars[1] });
+            Assert.Equal("a- b- g h", NoteEntryTests.Line(v));
+            // The dash b-c is ended in bar 1, as a crescendo into the bar is, and stays in the group of its line.
+            Mark_Ranging dash = v.Bars[0].MyMarks.Marks.OfType<Mark_Ranging>().Single(a => a.beat == 4);
+            Assert.Same(v.Bars[0], dash.Bar_Right);
+            Assert.All(v.Bars.SelectMany(b => b.MyMarks.TextMarks), a => Assert.Contains(a, dash.GetMutualAOIDependants_MarkType_All()));
+
+            // A voice-level undo asks UndoHelper.mc (App.Start sets it) for the stave's editor: a
+            // MainControl shell showing none.
+            MainControl mc = Mc;
+            FieldInfo editors = typeof(MainControl).GetField("generator_editors", BindingFlags.NonPublic | BindingFlags.Instance);
+            editors.SetValue(mc, Activator.CreateInstance(editors.FieldType, new object[] { null }));
+            UndoHelper.mc = mc;
+            try { UndoHelper.Undo(); }
+            finally { UndoHelper.mc = null; }
+            Assert.Equal("a- b- c- d- e- f- g h", NoteEntryTests.Line(Score.Bars(Session.SessionCurrent.Doc)[0].parentVoice));
+        }
     }
 }

@@ -281,7 +281,8 @@ namespace DRWPF.ControlLibrary
 
         /// <summary>
         /// The items with the items that belong with them: a mark's mutual dependants (the same mark
-        /// in the other voices of its stave) and a text mark's synced copies.
+        /// in the other voices of its stave), a lyric dash's pieces (its mutual group is its whole
+        /// lyric line) and a text mark's synced copies.
         /// </summary>
         public static IEnumerable<VR_MusObj> GetSiblings(IEnumerable<VR_MusObj> items)
         {
@@ -289,6 +290,8 @@ namespace DRWPF.ControlLibrary
             {
                 if (vr.MusicRepresentation is TextMark tm)
                     return tm.syncBuddy != null ? tm.syncBuddy.Items.Select(a => a.VR) : new[] { vr };
+                if (vr.MusicRepresentation is Mark_Ranging d && d.Marktype == MarkType.TextMarkDash)
+                    return d.GetMutualAOIDependants_MarkType_All().OfType<Mark_Ranging>().Where(a => a.Bar_Left == d.Bar_Left && a.BeatFromInLeftBar == d.BeatFromInLeftBar).Select(a => a.VR);
                 if (vr.MusicRepresentation is MusObj_MarkType m)
                     return m.GetMutualAOIDependants_MarkType_All().Select(a => a.VR);
                 return new[] { vr };

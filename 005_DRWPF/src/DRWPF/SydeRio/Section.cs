@@ -646,7 +646,8 @@ namespace DRWPF.SydeRio
 		        var rangings =
 			        curr.MyMarks.Where(a => a is Mark_Ranging)
 			            .Select(a => (Mark_Ranging) a).Where(a => a.Bar_Left != curr && a.Bar_Right == curr)
-			            .Select(a => a.GetMutualAOIDependants_MarkType_All().ToArray()).ToArray();
+			            // A lyric dash's mutual group is its whole lyric line: it takes the pieces of that one dash.
+			            .Select(a => a.GetMutualAOIDependants_MarkType_All().Where(b => a.Marktype != MarkType.TextMarkDash || b is Mark_Ranging r && r.Bar_Left == a.Bar_Left && r.BeatFromInLeftBar == a.BeatFromInLeftBar).ToArray()).ToArray();
 
 
 		        foreach (MusObj_MarkType[] mutualsGroup in rangings)
@@ -673,6 +674,8 @@ namespace DRWPF.SydeRio
 			        }
 
 
+			        // The rest of a lyric dash's line is unlinked with it, and linked again with the new piece.
+			        MusObj_MarkType[] line = first.GetMutualAOIDependants_MarkType_All().Except(mutualsGroup).ToArray();
 			        MusObj_MarkType.BreakMutuallyDependentGroup_Safe(first);
 
 			        TextMark tm = mutualsGroup.OfType<TextMark>().Where(a => a.ParentBar == first.Bar_Right)
@@ -728,7 +731,7 @@ namespace DRWPF.SydeRio
 				        }
 			        }
 
-			        MusObj_MarkType.MakeMutuallyDependent(newList, false, false);
+			        MusObj_MarkType.MakeMutuallyDependent(newList.Concat(line), false, false);
 			        if (toTm != null)
 				        oldBarBefore.AddTextMark(toTm);
 			        oldBarBefore.AddMark(mr, false);
