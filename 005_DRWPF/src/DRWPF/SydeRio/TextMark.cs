@@ -273,6 +273,13 @@ namespace DRWPF.SydeRio
         {
             syncBuddy = null;
         }
+
+        public override void Dispose()
+        {
+            // A disposed text leaves its sync group, which lets go of the last copy left.
+            syncBuddy?.Remove(this);
+            base.Dispose();
+        }
         #endregion
 
         protected override bool GetIsHideModeExemptOverride()
