@@ -241,5 +241,37 @@ namespace FenvaRo.Tests
                 Assert.All(Session.SessionCurrent.Doc.Sections[0].Music[0].Music, a => Assert.Equal(line, Line(a)));
             }
         }
+
+        /// <summary>
+        /// Insert > Text > Text at the beat, then the text typed: a free text gets spacers from its bar on.
+        /// </summary>
+        internal static TextMark AddFreeText(Bar bar, float beat, string text)
+        {
+            TextMark tm = null;
+            Picked(() => tm = ((TextMark[])Internal(typeof(Automation), "AddTextMark_AssumesLegal", TextMarkType.Free, bar.VR, beat))[0]);
+            tm.Text = text;
+            return tm;
+        }
+
+        /// <summary>Each bar's texts, then a '+' for each text spacer.</summary>
+        internal static string Texts(Voice v)
+        {
+            return string.Join(" ", v.Bars.Select(b => string.Concat(b.MyMarks.TextMarks.Select(a => a.Text)) + new string('+', b.MyMarks.Marks.Count(a => a.Marktype == MarkType.None_Spacer))));
+        }
+
+        [Fact]
+        public void EditDeleteOfAFreeText_TakesItsSpacers_AndUndoGivesThemBack()
+        {
+            Voice v = Score.New(2, TimeSignature.TSType.a4_4, new Instruction_MakeStave()).Sections[0].Music[0].Music[0];
+            TextMark tm = AddFreeText(v.Bars[0], 2, "dolce");
+            Assert.Equal("dolce+ +", Texts(v));
+            foreach (VR_MusObj vr in NoteModifyingPanel.GetSiblings(tm.VR))
+                NoteModifyingPanel.Item2modify.Add(Tuple.Create(vr, (MusObj)vr.MusicRepresentation));
+            try { ((FenvaRo.MainPage)System.Runtime.Serialization.FormatterServices.GetUninitializedObject(typeof(FenvaRo.MainPage))).Delete(); }
+            finally { NoteModifyingPanel.Item2modify.Clear(); }
+            Assert.Equal(" ", Texts(v));
+            UndoHelper.Undo();
+            Assert.Equal("dolce+ +", Texts(Score.Bars(Session.SessionCurrent.Doc)[0].parentVoice));
+        }
     }
 }

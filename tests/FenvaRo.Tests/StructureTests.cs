@@ -255,5 +255,15 @@ namespace FenvaRo.Tests
             finally { UndoHelper.mc = null; }
             Assert.Equal("a- b- c- d- e- f- g h", NoteEntryTests.Line(Score.Bars(Session.SessionCurrent.Doc)[0].parentVoice));
         }
+
+        [Fact]
+        public void RemoveBars_OfTheBarHoldingAText_TakesItsSpacersInTheLaterBars()
+        {
+            Voice v = Score.New(4, TimeSignature.TSType.a4_4, new Instruction_MakeStave()).Sections[0].Music[0].Music[0];
+            NoteEntryTests.AddFreeText(v.Bars[1], 3, "dolce espressivo");
+            Assert.Equal(" dolce espressivo+ + +", NoteEntryTests.Texts(v));
+            MainControl.RemoveBars_SafeUndoable(new[] { v.Bars[1] });
+            Assert.Equal("  ", NoteEntryTests.Texts(v));
+        }
     }
 }

@@ -309,9 +309,9 @@ namespace DRWPF.SydeRio
 
         internal bool GetShouldDeleteMutualsUponDeepDispose()
         {
-            // A blank text always deletes its mutuals. A smart tempo deletes them only when no
-            // dependant TextMark remains.
-            if (TMType == TextMarkType.blank)
+            // A blank text, and a free text (its spacers), always deletes its mutuals. A smart
+            // tempo deletes them only when no dependant TextMark remains.
+            if (TMType == TextMarkType.blank || TMType == TextMarkType.Free)
             {
                 return true;
             }
