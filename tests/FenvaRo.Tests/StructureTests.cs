@@ -265,5 +265,30 @@ namespace FenvaRo.Tests
             MainControl.RemoveBars_SafeUndoable(new[] { v.Bars[1] });
             Assert.Equal("  ", NoteEntryTests.Texts(v));
         }
+
+        /// <summary>Each bar's volta brackets and numbers in every voice.</summary>
+        static string Voltas(Document_Silverlight doc)
+        {
+            return string.Join(" ", doc.Sections[0].GetAllVoices().SelectMany(v => v.Bars).Select(b => b.MyMarks.Marks.Count(a => a.Marktype.MarkTypesAreRelated(MarkType.VoltaBrack))
+                + "" + b.MyMarks.TextMarks.Count(a => a.TMType == TextMarkType.VoltaBracket)));
+        }
+
+        [Fact]
+        public void EditDeleteOfAVoltaInStave1_RemovesItFromEveryStave_AndUndoGivesItBack()
+        {
+            var doc = Score.New(4, TimeSignature.TSType.a4_4, new Instruction_MakeStave(), new Instruction_MakeStave());
+            Score.Picked(() => MainControl.ChangeBarline_BeatPicked(MarkType.Barline_Repeat_Back, Tuple.Create(Score.Bars(doc)[1].VR, 5f)));
+            Score.Picked(() => MainControl.GenerateVolta_Unsafe(1, 1));
+            Score.Picked(() => MainControl.GenerateVolta_Unsafe(2, 2));
+            Assert.Equal("00 11 11 00 00 11 11 00", Voltas(doc));
+            // Volta 1's bracket in stave 1 clicked (the note panel selects its siblings), then Edit > Delete.
+            foreach (VR_MusObj vr in NoteModifyingPanel.GetSiblings(Score.Bars(doc)[1].MyMarks.Marks.First(a => a is Mark_Ranging).VR))
+                NoteModifyingPanel.Item2modify.Add(Tuple.Create(vr, (MusObj)vr.MusicRepresentation));
+            try { ((FenvaRo.MainPage)System.Runtime.Serialization.FormatterServices.GetUninitializedObject(typeof(FenvaRo.MainPage))).Delete(); }
+            finally { NoteModifyingPanel.Item2modify.Clear(); }
+            Assert.Equal("00 00 11 00 00 00 11 00", Voltas(doc));
+            UndoHelper.Undo();
+            Assert.Equal("00 11 11 00 00 11 11 00", Voltas(Session.SessionCurrent.Doc));
+        }
     }
 }

@@ -282,7 +282,8 @@ namespace DRWPF.ControlLibrary
         /// <summary>
         /// The items with the items that belong with them: a mark's mutual dependants (the same mark
         /// in the other voices of its stave), a lyric dash's pieces (its mutual group is its whole
-        /// lyric line) and a text mark's synced copies.
+        /// lyric line), a text mark's synced copies and a volta's bracket and number in every voice
+        /// of the section (a volta is one mark of the section).
         /// </summary>
         public static IEnumerable<VR_MusObj> GetSiblings(IEnumerable<VR_MusObj> items)
         {
@@ -292,6 +293,9 @@ namespace DRWPF.ControlLibrary
                     return tm.syncBuddy != null ? tm.syncBuddy.Items.Select(a => a.VR) : new[] { vr };
                 if (vr.MusicRepresentation is Mark_Ranging d && d.Marktype == MarkType.TextMarkDash)
                     return d.GetMutualAOIDependants_MarkType_All().OfType<Mark_Ranging>().Where(a => a.Bar_Left == d.Bar_Left && a.BeatFromInLeftBar == d.BeatFromInLeftBar).Select(a => a.VR);
+                if (vr.MusicRepresentation is Mark_Ranging v && v.Marktype.MarkTypesAreRelated(MarkType.VoltaBrack))
+                    return v.ParentBar.GetParentSection().GetAllBarsOfNumber(v.ParentBar.BarNumber).SelectMany(b => b.MyMarks.Marks.Where(a => a.Marktype.MarkTypesAreRelated(MarkType.VoltaBrack)))
+                        .SelectMany(a => a.GetMutualAOIDependants_MarkType_All()).Select(a => a.VR);
                 if (vr.MusicRepresentation is MusObj_MarkType m)
                     return m.GetMutualAOIDependants_MarkType_All().Select(a => a.VR);
                 return new[] { vr };
