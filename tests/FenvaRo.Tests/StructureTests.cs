@@ -231,6 +231,29 @@ namespace FenvaRo.Tests
         }
 
         [Fact]
+        public void RemoveBars_OfTheBarAHairpinStartsIn_DropsItInBothVoices_AndUndoGivesItBack()
+        {
+            var stave = Score.New(4, TimeSignature.TSType.a4_4, new Instruction_MakeStave { NoVoices = 2 }).Sections[0].Music[0];
+            // Insert > Marks > Crescendo from bar 2 beat 4 to bar 3 beat 1, in both voices, their texts synced.
+            Bar[] bars = stave.Music[0].Bars.ToArray();
+            Score.Picked(() => typeof(MainControl).GetMethod("AddCrescendo_BeatPicked_Step2", BindingFlags.NonPublic | BindingFlags.Instance)
+                .Invoke(Mc, new object[] { MarkType.Crescendo, Tuple.Create(bars[1].VR, 4f), Tuple.Create(bars[2].VR, 1f) }));
+            Func<Voice, int> hairpin = a => a.Bars.Sum(b => b.MyMarks.Marks.OfType<Mark_Ranging>().Count() + b.MyMarks.TextMarks.Count);
+            Assert.All(stave.Music, a => Assert.Equal(4, hairpin(a)));
+
+            MainControl.RemoveBars_SafeUndoable(new[] { bars[1] });
+            Assert.All(stave.Music, a => Assert.Equal(new[] { 3, 0 }, new[] { a.Bars.Count, hairpin(a) }));
+
+            MainControl mc = Mc;
+            FieldInfo editors = typeof(MainControl).GetField("generator_editors", BindingFlags.NonPublic | BindingFlags.Instance);
+            editors.SetValue(mc, Activator.CreateInstance(editors.FieldType, new object[] { null }));
+            UndoHelper.mc = mc;
+            try { UndoHelper.Undo(); }
+            finally { UndoHelper.mc = null; }
+            Assert.All(Session.SessionCurrent.Doc.Sections[0].Music[0].Music, a => Assert.Equal(new[] { 4, 4 }, new[] { a.Bars.Count, hairpin(a) }));
+        }
+
+        [Fact]
         public void RemoveBars_UnderALyricLine_EndsTheDashIntoTheBar_KeepsTheOtherSyllables_AndUndoGivesTheLineBack()
         {
             Voice v = Score.New(3, TimeSignature.TSType.a4_4, new Instruction_MakeStave()).Sections[0].Music[0].Music[0];

@@ -748,7 +748,8 @@ namespace DRWPF.SydeRio
 				// that bar's own disposal.
 				Bar WillBeDisposedIn = musObj_MarkType.ParentBar; //don't put ParentBar inside the loops!
 				if (!musObj_MarkType.IsDisposed && WillBeDisposedIn.BarNumber != currB.BarNumber)
-					mutualsGroup.ForEach(
+					// Disposing one member may dispose its partners with it, so those are skipped.
+					mutualsGroup.Where(a => !a.IsDisposed).ForEach(
 						a =>
 						{
 							Bar WillBeDisposedInInner = a.ParentBar;
