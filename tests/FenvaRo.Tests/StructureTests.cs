@@ -230,6 +230,20 @@ namespace FenvaRo.Tests
             Assert.Equal(UndoLevel.vSection, UndoHelper.PeekNextUndo);
         }
 
+        /// <summary>
+        /// A voice-level undo asks UndoHelper.mc (App.Start sets it) for the stave's editor: a
+        /// MainControl shell showing none.
+        /// </summary>
+        static void UndoAllVoices()
+        {
+            MainControl mc = Mc;
+            FieldInfo editors = typeof(MainControl).GetField("generator_editors", BindingFlags.NonPublic | BindingFlags.Instance);
+            editors.SetValue(mc, Activator.CreateInstance(editors.FieldType, new object[] { null }));
+            UndoHelper.mc = mc;
+            try { UndoHelper.Undo(); }
+            finally { UndoHelper.mc = null; }
+        }
+
         [Fact]
         public void RemoveBars_OfTheBarAHairpinStartsIn_DropsItInBothVoices_AndUndoGivesItBack()
         {
@@ -244,12 +258,7 @@ namespace FenvaRo.Tests
             MainControl.RemoveBars_SafeUndoable(new[] { bars[1] });
             Assert.All(stave.Music, a => Assert.Equal(new[] { 3, 0 }, new[] { a.Bars.Count, hairpin(a) }));
 
-            MainControl mc = Mc;
-            FieldInfo editors = typeof(MainControl).GetField("generator_editors", BindingFlags.NonPublic | BindingFlags.Instance);
-            editors.SetValue(mc, Activator.CreateInstance(editors.FieldType, new object[] { null }));
-            UndoHelper.mc = mc;
-            try { UndoHelper.Undo(); }
-            finally { UndoHelper.mc = null; }
+            UndoAllVoices();
             Assert.All(Session.SessionCurrent.Doc.Sections[0].Music[0].Music, a => Assert.Equal(new[] { 4, 4 }, new[] { a.Bars.Count, hairpin(a) }));
         }
 
@@ -267,15 +276,19 @@ namespace FenvaRo.Tests
             Mark_Ranging dash = v.Bars[0].MyMarks.Marks.OfType<Mark_Ranging>().Single(a => a.beat == 4);
             Assert.Same(v.Bars[0], dash.Bar_Right);
             Assert.All(v.Bars.SelectMany(b => b.MyMarks.TextMarks), a => Assert.Contains(a, dash.GetMutualAOIDependants_MarkType_All()));
+            // The dash f-g went with its syllable f: no piece is left in bar 2 (was 3) pointing at the removed
+            // bar, and the score saves and reopens with the line as it reads, each dash running forwards.
+            Action<Voice> dashesInTheScore = a => Assert.All(a.Bars.SelectMany(b => b.MyMarks.Marks.OfType<Mark_Ranging>()), d => Assert.True(a.Bars.Contains(d.Bar_Left)
+                && a.Bars.Contains(d.Bar_Right) && (d.Bar_Left.BarNumber < d.Bar_Right.BarNumber || d.BeatFromInLeftBar < d.BeatToInRightBar)));
+            dashesInTheScore(v);
+            var file = new System.IO.MemoryStream();
+            Serialisation.WriteProjectFile(Session.SessionCurrent.Serialiser.SModel, Session.SessionCurrent.Doc, file);
+            Voice read = IOManager.OpenProject_FromFile(Session.SessionCurrent, file.ToArray(), "x", null, out string failed).Sections[0].Music[0].Music[0];
+            Assert.Null(failed);
+            Assert.Equal("a- b- g h", NoteEntryTests.Line(read));
+            dashesInTheScore(read);
 
-            // A voice-level undo asks UndoHelper.mc (App.Start sets it) for the stave's editor: a
-            // MainControl shell showing none.
-            MainControl mc = Mc;
-            FieldInfo editors = typeof(MainControl).GetField("generator_editors", BindingFlags.NonPublic | BindingFlags.Instance);
-            editors.SetValue(mc, Activator.CreateInstance(editors.FieldType, new object[] { null }));
-            UndoHelper.mc = mc;
-            try { UndoHelper.Undo(); }
-            finally { UndoHelper.mc = null; }
+            UndoAllVoices();
             Assert.Equal("a- b- c- d- e- f- g h", NoteEntryTests.Line(Score.Bars(Session.SessionCurrent.Doc)[0].parentVoice));
         }
     }

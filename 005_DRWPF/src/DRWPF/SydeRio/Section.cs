@@ -536,9 +536,10 @@ namespace DRWPF.SydeRio
 	        protected void RemoveBars_Sub3_Rangings_FromBar(ref List<TextMark> newLTMs, Bar curr)
 	        {
 		        var rangings = curr.MyMarks.Marks.OfType<Mark_Ranging>()
-		            .Where(a => SymbolAndEnumMethods.IsStandalone(a.Marktype) && !SymbolAndEnumMethods.DeletesWithMutualTextMark(a.Marktype))
+		            .Where(a => SymbolAndEnumMethods.IsStandalone(a.Marktype) && (!SymbolAndEnumMethods.DeletesWithMutualTextMark(a.Marktype) || a.Marktype == MarkType.TextMarkDash))
 		            .Where(a => a.Bar_Left == curr && a.Bar_Right != curr)
-		            .Select(a => a.GetMutualAOIDependants_MarkType_All().ToArray()).ToArray();
+		            // A lyric dash's mutual group is its whole lyric line: it takes the pieces of that one dash.
+		            .Select(a => a.GetMutualAOIDependants_MarkType_All().Where(b => a.Marktype != MarkType.TextMarkDash || b is Mark_Ranging r && r.Bar_Left == a.Bar_Left && r.BeatFromInLeftBar == a.BeatFromInLeftBar).ToArray()).ToArray();
 
 		        foreach (MusObj_MarkType[] mutualsGroup in rangings)
 		        {
@@ -568,8 +569,8 @@ namespace DRWPF.SydeRio
 
 
 			        // The range would shrink to nothing inside the next bar, so the whole group is
-			        // dropped instead of being rebuilt.
-			        if (barAfter == first.Bar_Right && first.BeatToInRightBar.BeatEquals(beatTo)) //range contained within a single bar - nothing to recalc
+			        // dropped instead of being rebuilt; a lyric dash goes with its syllable in the removed bar.
+			        if (first.Marktype == MarkType.TextMarkDash || barAfter == first.Bar_Right && first.BeatToInRightBar.BeatEquals(beatTo)) //range contained within a single bar - nothing to recalc
 			        {
 				        DisposeMutualsGroup(curr, mutualsGroup);
 				        continue;
