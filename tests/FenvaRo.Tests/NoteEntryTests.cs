@@ -241,5 +241,38 @@ namespace FenvaRo.Tests
                 Assert.All(Session.SessionCurrent.Doc.Sections[0].Music[0].Music, a => Assert.Equal(line, Line(a)));
             }
         }
+
+        [Fact]
+        public void QuarterTripletsInBar2_UnderALyricLine_MoveOnlyTheDashesOfTheMovedSyllables()
+        {
+            Voice v = Score.New(3, TimeSignature.TSType.a4_4, new Instruction_MakeStave()).Sections[0].Music[0].Music[0];
+            for (int i = 0; i < 12; i++)
+                Automation.AddNote(v.Bars[i / 4], i % 4 + 1, PitchMethods.LineOfMiddleC_CMaj(v.Bars[0].GetPrevClef(1)), Symbol.o);
+            TypeLyrics(v.Bars[0], 1, "a- b- c- d- e- f- g- h- i- j- k- l");
+            // Bar 2's notes selected, then the note panel's tuplet choice (its SelectionChanged):
+            // each of their tuplets set to quarter triplets, which re-snaps the syllables by SetBeat.
+            Bar b2 = v.Bars[1];
+            Picked(() => { foreach (TupletType t in b2.MyNotes.Notes.Select(a => a.GetTupType()).Distinct((m, n) => m.Equals(n, true, true, false)).ToArray())
+                typeof(BarVisualRep).GetMethod("ChangeTupletType", BindingFlags.NonPublic | BindingFlags.Instance, null, new[] { typeof(TupletType), typeof(TupletType.Type) }, null).Invoke(b2.VR, new object[] { t, TupletType.Type.Quarter3 }); });
+            // Each dash piece still runs from its own syllable to the next.
+            TextMark[] syl = Lyrics(v).ToArray();
+            Assert.Equal("a- b- c- d- e- f- g- h- i- j- k- l", Line(v));
+            Assert.All(v.Bars.SelectMany(b => b.MyMarks.Marks.OfType<Mark_Ranging>()), d => Assert.Contains(syl.Zip(syl.Skip(1), (l, r) => Tuple.Create(l, r)),
+                p => p.Item1.ParentBar == d.Bar_Left && p.Item1.beat == d.BeatFromInLeftBar && p.Item2.ParentBar == d.Bar_Right && p.Item2.beat == d.BeatToInRightBar));
+        }
+
+        [Fact]
+        public void MinusOnASyllableOfALineWithDashes_AddsItsOneDashToTheNext()
+        {
+            var bar = Bars(Score.New(2, TimeSignature.TSType.a4_4, new Instruction_MakeStave()))[0];
+            for (int i = 0; i < 4; i++)
+                Automation.AddNote(bar, i + 1, PitchMethods.LineOfMiddleC_CMaj(bar.GetPrevClef(1)), Symbol.o);
+            TypeLyrics(bar, 1, "a- b c d");
+            // '-' on c, whose next syllable d exists, twice.
+            for (int i = 0; i < 2; i++)
+                Internal(typeof(Automation), "NotifySpacePressedWhileEditingLyrics", Lyrics(bar.parentVoice).ElementAt(2), new KeyCombination { key = System.Windows.Input.Key.OemMinus });
+            Assert.Equal("a- b c- d", Line(bar.parentVoice));
+            Assert.Equal(2, bar.MyMarks.Marks.OfType<Mark_Ranging>().Count());
+        }
     }
 }

@@ -254,7 +254,9 @@ namespace DRWPF.SydeRio
         internal override void OnBeatChanged(float old, UpdateType u)
         {
 
-            IEnumerable<Mark_Ranging> deps = GetMutualAOIDependants_MarkType_All().Where(a => a is Mark_Ranging).Select(a => a as Mark_Ranging);
+            // A lyric dash's mutual group is its whole lyric line: only the pieces of this one dash share its start.
+            IEnumerable<Mark_Ranging> deps = GetMutualAOIDependants_MarkType_All().Where(a => a is Mark_Ranging).Select(a => a as Mark_Ranging)
+                .Where(a => Marktype != MarkType.TextMarkDash || a.Bar_Left == Bar_Left && a.BeatFromInLeftBar.Equals(old));
 
             // Only the left end of the whole range is shared. Dependants update only when this
             // mark sits in the left bar and its old start beat was that shared start.
@@ -275,7 +277,9 @@ namespace DRWPF.SydeRio
         internal override void OnBeatToChanged(float old, UpdateType u)
         {
 
-            IEnumerable<Mark_Ranging> deps = GetMutualAOIDependants_MarkType_All().OfType<Mark_Ranging>();
+            // A lyric dash's mutual group is its whole lyric line: only the pieces of this one dash share its end.
+            IEnumerable<Mark_Ranging> deps = GetMutualAOIDependants_MarkType_All().OfType<Mark_Ranging>()
+                .Where(a => Marktype != MarkType.TextMarkDash || a.Bar_Left == Bar_Left && a.BeatFromInLeftBar == BeatFromInLeftBar);
 
             // This mirrors OnBeatChanged for the right end. The new end beat is copied to the
             // dependants and, for some mark types, to the right text mark.

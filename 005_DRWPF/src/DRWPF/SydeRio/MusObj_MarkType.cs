@@ -238,7 +238,7 @@ namespace DRWPF.SydeRio
             if (a.ParentBar == ParentBar)
             {
                 if (a.beat.BeatEquals(old))
-                    a.SetBeat(beat, true, u);
+                    a.SetBeat(beat_to, true, u);
             }
         }
 
