@@ -586,7 +586,7 @@ namespace DRWPF.SydeRio
 
                     // The dash is added only when the previous lyric has none yet, so pressing the
                     // key again doesn't stack dashes.
-                    if (dashToTms && !last.GetAllAOIDependants().OfType<Mark_Ranging>().Where(a => a.Marktype == MarkType.TextMarkDash).Any())
+                    if (dashToTms && !last.GetAllAOIDependants().OfType<Mark_Ranging>().Where(a => a.Marktype == MarkType.TextMarkDash && a.Bar_Left == last.ParentBar && a.BeatFromInLeftBar == last.beat).Any())
                     {
                         var safeactionset = new SafeActionObjectDud();
                         Session.SessionCurrent.SafeActionHelper_Global.RegisterSafeAction(safeactionset, UndoLevel.FollowSafeActions, SafeActionType.AddAuto_AddTextMark_Auto);
