@@ -255,5 +255,24 @@ namespace FenvaRo.Tests
             finally { UndoHelper.mc = null; }
             Assert.Equal("a- b- c- d- e- f- g h", NoteEntryTests.Line(Score.Bars(Session.SessionCurrent.Doc)[0].parentVoice));
         }
+
+        [Fact]
+        public void ChangeTimeSignatureOfBar2To3_4_UnderALyricLine_CutsOnlyTheSyllableOnBeat4WithItsDash_AndUndoGivesItBack()
+        {
+            const string line = "a- b- c- d- e- f- g- h- i- j- k- l";
+            Voice v = Score.New(3, TimeSignature.TSType.a4_4, new Instruction_MakeStave()).Sections[0].Music[0].Music[0];
+            for (int i = 0; i < 12; i++)
+                Automation.AddNote(v.Bars[i / 4], i % 4 + 1, PitchMethods.LineOfMiddleC_CMaj(v.Bars[0].GetPrevClef(1)), Symbol.o);
+            NoteEntryTests.TypeLyrics(v.Bars[0], 1, line);
+
+            MainControl.ChangeTimeSignature(new[] { v.Bars[1].VR }, new TimeSignature(TimeSignature.TSType.a3_4), true);
+            Assert.Equal("a- b- c- d- e- f- g- i- j- k- l", NoteEntryTests.Line(v));
+            // The dash g-h is ended in bar 2, as a crescendo is; h-i's piece in bar 3 went with h.
+            Assert.Same(v.Bars[1], v.Bars[1].MyMarks.Marks.OfType<Mark_Ranging>().Single(a => a.beat == 3).Bar_Right);
+            Assert.Equal(3, v.Bars[2].MyMarks.Marks.OfType<Mark_Ranging>().Count());
+
+            UndoHelper.Undo();
+            Assert.Equal(line, NoteEntryTests.Line(Score.Bars(Session.SessionCurrent.Doc)[0].parentVoice));
+        }
     }
 }

@@ -191,8 +191,8 @@ namespace DRWPF.SydeRio
                 else if (curMark is TextMark)
                 {
                     // A text mark linked to a ranging mark in this bar is kept, so the pair is not
-                    // split apart.
-                    if (curMark.GetMutualAOIDependants_MarkType().Any(a => a is Mark_Ranging && a.ParentBar == this)) mustDel = false;
+                    // split apart. A lyric dash's mutual group is its whole line: a syllable goes by its own beat.
+                    if (curMark.GetMutualAOIDependants_MarkType().Any(a => a is Mark_Ranging r && r.Marktype != MarkType.TextMarkDash && a.ParentBar == this)) mustDel = false;
                     else mustDel = curMark.beat.BeatLargerThanOrEqual(newThresh);
                 }
                 else mustDel = curMark.beat.BeatLargerThanOrEqual(newThresh);

@@ -155,7 +155,10 @@ namespace DRWPF.SydeRio
             // One safe action wraps all mutual dependants, which may sit in other bars or layers,
             // so they are changed together; each is removed through its own parent bar.
             if (safeAction) { VR.StartSafeAction(UndoLevel.Original, SafeActionType.DestructiveChanges); }//Multiple parallel layers are all changed simulataneously
-            foreach (var a in asMR.GetMutualAOIDependants_MarkType_All().ToArray()) { if (!a.IsDisposed) { a.ParentBar.RemoveItem(a, true); } }
+            // A lyric line is one mutual group: a syllable takes its own dash, a dash its own pieces (same left bar and start beat).
+            Mark_Ranging d = asMR as Mark_Ranging;
+            bool lyric = d != null ? d.Marktype == MarkType.TextMarkDash : asMR is TextMark t && t.TMType == TextMarkType.Lyrical;
+            foreach (var a in asMR.GetMutualAOIDependants_MarkType_All().Where(a => !lyric || a == asMR || a is Mark_Ranging r && r.Bar_Left == (d?.Bar_Left ?? asMR.ParentBar) && r.BeatFromInLeftBar == (d?.BeatFromInLeftBar ?? asMR.beat)).ToArray()) { if (!a.IsDisposed) { a.ParentBar.RemoveItem(a, true); } }
             if (safeAction) { VR.EndSafeAction(); }
         }
         public void RemoveItem(MusObj removeAllInstancsOfMe, bool disposeItem) { RemoveItem(removeAllInstancsOfMe, disposeItem, false); }
