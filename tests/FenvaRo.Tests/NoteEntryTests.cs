@@ -206,17 +206,28 @@ namespace FenvaRo.Tests
         }
 
         [Fact]
-        public void ClearBarsOfBar1_OrEditDeleteOfOneDash_LeavesTheRestOfTheLyricLine_AndUndoBringsItBack()
+        public void ClearBarsOfBar1_AlsoAfterAnUndoInVoice1_OrEditDeleteOfOneDash_LeavesTheRestOfTheLyricLine_AndUndoBringsItBack()
         {
             const string line = "Al- le- lu- ia sing- ing prais- es to the high- est";
-            foreach (bool clear in new[] { true, false })
+            foreach (int job in new[] { 0, 1, 2 })
             {
                 var stave = Score.New(3, TimeSignature.TSType.a4_4, new Instruction_MakeStave { NoVoices = 2 }).Sections[0].Music[0];
                 Voice v = stave.Music[0];
                 for (int i = 0; i < 12; i++)
                     Automation.AddNote(v.Bars[i / 4], i % 4 + 1, PitchMethods.LineOfMiddleC_CMaj(v.Bars[0].GetPrevClef(1)), Symbol.o);
                 TypeLyrics(v.Bars[0], 1, line);
-                if (clear)
+                if (job == 2)
+                {
+                    // Voice 1's first note clicked, Edit > Delete, then Undo: voice 1's bar 1 is rebuilt,
+                    // and voice 2's syllables must no longer be synced with its old ones.
+                    MusObj note = v.Bars[0].MyNotes.OfType<Notehead>().First();
+                    NoteModifyingPanel.Item2modify.Add(Tuple.Create(note.VR, note));
+                    try { ((FenvaRo.MainPage)System.Runtime.Serialization.FormatterServices.GetUninitializedObject(typeof(FenvaRo.MainPage))).Delete(); }
+                    finally { NoteModifyingPanel.Item2modify.Clear(); }
+                    UndoHelper.Undo();
+                    stave = Session.SessionCurrent.Doc.Sections[0].Music[0];
+                }
+                if (job != 1)
                 {
                     // Edit > Clear Bars of bar 1 in both voices: MainControl.ClearBars' steps with the
                     // flags it sets (it registers itself, which the stand-ins can't compare).
@@ -240,34 +251,6 @@ namespace FenvaRo.Tests
                 UndoHelper.Undo();
                 Assert.All(Session.SessionCurrent.Doc.Sections[0].Music[0].Music, a => Assert.Equal(line, Line(a)));
             }
-        }
-
-        [Fact]
-        public void ClearBarsOfBar1_AfterEditDeleteOfAVoice1NoteAndUndo_ClearsBothVoicesLyrics()
-        {
-            const string line = "Al- le- lu- ia sing- ing prais- es to the high- est";
-            var stave = Score.New(3, TimeSignature.TSType.a4_4, new Instruction_MakeStave { NoVoices = 2 }).Sections[0].Music[0];
-            Voice v = stave.Music[0];
-            for (int i = 0; i < 12; i++)
-                Automation.AddNote(v.Bars[i / 4], i % 4 + 1, PitchMethods.LineOfMiddleC_CMaj(v.Bars[0].GetPrevClef(1)), Symbol.o);
-            TypeLyrics(v.Bars[0], 1, line);
-            // Voice 1's first note clicked, Edit > Delete, then Undo (voice 1's bar 1 is rebuilt).
-            MusObj note = v.Bars[0].MyNotes.OfType<Notehead>().First();
-            NoteModifyingPanel.Item2modify.Add(Tuple.Create(note.VR, note));
-            try { ((FenvaRo.MainPage)System.Runtime.Serialization.FormatterServices.GetUninitializedObject(typeof(FenvaRo.MainPage))).Delete(); }
-            finally { NoteModifyingPanel.Item2modify.Clear(); }
-            UndoHelper.Undo();
-            // Edit > Clear Bars of bar 1 in both voices, as in the test above.
-            stave = Session.SessionCurrent.Doc.Sections[0].Music[0];
-            Bar[] bs = stave.Music.Select(a => a.Bars[0]).ToArray();
-            var dud = new SafeActionObjectDud();
-            Session.SessionCurrent.SafeActionHelper_Global.RegisterSafeAction(dud, 0, SafeActionType.ChangeNote2Yield);
-            foreach (Bar b in bs)
-                MainControl.ClearBar(b, false, GenMethods.ContainsAll(bs, b.GetBarsToBeMarried()), true, false, false);
-            Session.SessionCurrent.SafeActionHelper_Global.DeRegisterSafeAction(dud);
-            Assert.All(stave.Music, a => Assert.Equal("sing- ing prais- es to the high- est", Line(a)));
-            UndoHelper.Undo();
-            Assert.All(Session.SessionCurrent.Doc.Sections[0].Music[0].Music, a => Assert.Equal(line, Line(a)));
         }
 
         /// <summary>
