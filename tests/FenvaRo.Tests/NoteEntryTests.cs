@@ -317,5 +317,39 @@ namespace FenvaRo.Tests
             Assert.Equal("a- b c- d", Line(bar.parentVoice));
             Assert.Equal(2, bar.MyMarks.Marks.OfType<Mark_Ranging>().Count());
         }
+
+        [Fact]
+        public void MinusOnASyllableOfATwoVoiceLine_AfterOpenOrUndo_AddsTheNextSyllableInEachVoice_SyncedWithItsCopy()
+        {
+            foreach (bool open in new[] { true, false })
+            {
+                Voice v = Score.New(2, TimeSignature.TSType.a4_4, new Instruction_MakeStave { NoVoices = 2 }).Sections[0].Music[0].Music[0];
+                for (int i = 0; i < 4; i++)
+                    Automation.AddNote(v.Bars[0], i + 1, PitchMethods.LineOfMiddleC_CMaj(v.Bars[0].GetPrevClef(1)), Symbol.o);
+                TypeLyrics(v.Bars[0], 1, "a- b c");
+                if (open)
+                {
+                    // File > Save, then File > Open of that file.
+                    var file = new System.IO.MemoryStream();
+                    Serialisation.WriteProjectFile(Session.SessionCurrent.Serialiser.SModel, Session.SessionCurrent.Doc, file);
+                    Score.Load(() => IOManager.OpenProject_FromFile(Session.SessionCurrent, file.ToArray(), "x", null, out string failed));
+                }
+                else
+                {
+                    // Voice 1's first note clicked, Edit > Delete, then Undo.
+                    MusObj note = v.Bars[0].MyNotes.OfType<Notehead>().First();
+                    NoteModifyingPanel.Item2modify.Add(Tuple.Create(note.VR, note));
+                    try { ((FenvaRo.MainPage)System.Runtime.Serialization.FormatterServices.GetUninitializedObject(typeof(FenvaRo.MainPage))).Delete(); }
+                    finally { NoteModifyingPanel.Item2modify.Clear(); }
+                    UndoHelper.Undo();
+                }
+                var voices = Session.SessionCurrent.Doc.Sections[0].Music[0].Music;
+                // "c" clicked in voice 1, '-' pressed, then "d" typed into the new syllable.
+                Internal(typeof(Automation), "NotifySpacePressedWhileEditingLyrics", Lyrics(voices[0]).ElementAt(2), new KeyCombination { key = System.Windows.Input.Key.OemMinus });
+                Lyrics(voices[0]).ElementAt(3).Text = "d";
+                Assert.All(voices, a => Assert.Equal("a- b c- d", Line(a)));
+                Assert.All(voices, a => Assert.Equal(2, a.Bars[0].MyMarks.Marks.Count(m => m.Marktype == MarkType.TextMarkDash)));
+            }
+        }
     }
 }

@@ -67,7 +67,8 @@ namespace DRWPF.SydeRio
         [ProtoMember(3, OverwriteList = true, IsPacked=true)]
         public int[] Ser_SynchedTextMarks
         {
-            get { return new int[] { };}
+            // The UIDs of this text's synced copies; Ser_HookupSync links them again on load.
+            get { return syncBuddy == null ? new int[] { } : syncBuddy.Items.Where(a => a != this).Select(a => a.UID).ToArray(); }
             set { _ser_SynchedTextMarks = value; }
         }
 
@@ -229,8 +230,28 @@ namespace DRWPF.SydeRio
             }
         }
 
+        /// <summary>
+        /// Joins the copies saved in Ser_SynchedTextMarks, found by UID in the bars of this bar's
+        /// number in the section. A copy given new UIDs (a copied voice or section) is not linked
+        /// to the texts it was copied from.
+        /// </summary>
         private void Ser_HookupSync()
         {
+            if (syncBuddy == null && _ser_SynchedTextMarks != null && !GetSession().Serialiser.AssignNewUIDs.Suppress)
+            {
+                var copies = ParentBar.GetParentSection().GetAllBarsOfNumber(ParentBar.BarNumber).SelectMany(b => b.MyMarks.TextMarks).Where(a => _ser_SynchedTextMarks.Contains(a.UID)).ToList();
+                var helper = copies.Select(a => a.syncBuddy).FirstOrDefault(a => a != null);
+                if (helper != null)
+                {
+                    helper.Add(this);
+                    syncBuddy = helper;
+                }
+                else if (copies.Any())
+                {
+                    Sync(copies.Concat(new[] { this }));
+                }
+            }
+            _ser_SynchedTextMarks = null;
         }
 
         #region Sync
