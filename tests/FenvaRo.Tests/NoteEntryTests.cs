@@ -286,22 +286,31 @@ namespace FenvaRo.Tests
         }
 
         [Fact]
-        public void QuarterTripletsInBar2_UnderALyricLine_MoveOnlyTheDashesOfTheMovedSyllables()
+        public void QuarterTripletsInBar2_AndBack_UnderALyricLine_InOneVoiceOrTwo_KeepEachSyllableOnItsNote_AndMoveOnlyTheDashesOfTheMovedSyllables()
         {
-            Voice v = Score.New(3, TimeSignature.TSType.a4_4, new Instruction_MakeStave()).Sections[0].Music[0].Music[0];
-            for (int i = 0; i < 12; i++)
-                Automation.AddNote(v.Bars[i / 4], i % 4 + 1, PitchMethods.LineOfMiddleC_CMaj(v.Bars[0].GetPrevClef(1)), Symbol.o);
-            TypeLyrics(v.Bars[0], 1, "a- b- c- d- e- f- g- h- i- j- k- l");
-            // Bar 2's notes selected, then the note panel's tuplet choice (its SelectionChanged):
-            // each of their tuplets set to quarter triplets, which re-snaps the syllables by SetBeat.
-            Bar b2 = v.Bars[1];
-            Picked(() => { foreach (TupletType t in b2.MyNotes.Notes.Select(a => a.GetTupType()).Distinct((m, n) => m.Equals(n, true, true, false)).ToArray())
-                typeof(BarVisualRep).GetMethod("ChangeTupletType", BindingFlags.NonPublic | BindingFlags.Instance, null, new[] { typeof(TupletType), typeof(TupletType.Type) }, null).Invoke(b2.VR, new object[] { t, TupletType.Type.Quarter3 }); });
-            // Each dash piece still runs from its own syllable to the next.
-            TextMark[] syl = Lyrics(v).ToArray();
-            Assert.Equal("a- b- c- d- e- f- g- h- i- j- k- l", Line(v));
-            Assert.All(v.Bars.SelectMany(b => b.MyMarks.Marks.OfType<Mark_Ranging>()), d => Assert.Contains(syl.Zip(syl.Skip(1), (l, r) => Tuple.Create(l, r)),
-                p => p.Item1.ParentBar == d.Bar_Left && p.Item1.beat == d.BeatFromInLeftBar && p.Item2.ParentBar == d.Bar_Right && p.Item2.beat == d.BeatToInRightBar));
+            foreach (int voices in new[] { 1, 2 })
+            {
+                Voice v = Score.New(3, TimeSignature.TSType.a4_4, new Instruction_MakeStave { NoVoices = voices }).Sections[0].Music[0].Music[0];
+                for (int i = 0; i < 12; i++)
+                    Automation.AddNote(v.Bars[i / 4], i % 4 + 1, PitchMethods.LineOfMiddleC_CMaj(v.Bars[0].GetPrevClef(1)), Symbol.o);
+                TypeLyrics(v.Bars[0], 1, "a- b- c- d- e- f- g- h- i- j- k- l");
+                // Bar 2's notes selected, then the note panel's tuplet choice (its SelectionChanged):
+                // each of their tuplets set to quarter triplets, then back to none; the syllables are re-snapped by SetBeat.
+                Bar b2 = v.Bars[1];
+                foreach (TupletType.Type type in new[] { TupletType.Type.Quarter3, TupletType.Type.nonTuplet })
+                {
+                    Picked(() => { foreach (TupletType t in b2.MyNotes.Notes.Select(a => a.GetTupType()).Distinct((m, n) => m.Equals(n, true, true, false)).ToArray())
+                        typeof(BarVisualRep).GetMethod("ChangeTupletType", BindingFlags.NonPublic | BindingFlags.Instance, null, new[] { typeof(TupletType), typeof(TupletType.Type) }, null).Invoke(b2.VR, new object[] { t, type }); });
+                    // The change is made (not refused), each syllable stays on a note of its bar, and each
+                    // dash piece still runs from its own syllable to the next.
+                    Assert.All(b2.MyNotes.Notes, n => Assert.Equal(type == TupletType.Type.Quarter3 ? type : TupletType.Type.Quarter1_nonTup, n.GetTupType().ToTupletType()));
+                    TextMark[] syl = Lyrics(v).ToArray();
+                    Assert.Equal("a- b- c- d- e- f- g- h- i- j- k- l", Line(v));
+                    Assert.All(syl, s => Assert.Contains(s.ParentBar.MyNotes.Notes, n => n.beat.BeatEquals(s.beat)));
+                    Assert.All(v.Bars.SelectMany(b => b.MyMarks.Marks.OfType<Mark_Ranging>()), d => Assert.Contains(syl.Zip(syl.Skip(1), (l, r) => Tuple.Create(l, r)),
+                        p => p.Item1.ParentBar == d.Bar_Left && p.Item1.beat == d.BeatFromInLeftBar && p.Item2.ParentBar == d.Bar_Right && p.Item2.beat == d.BeatToInRightBar));
+                }
+            }
         }
 
         [Fact]

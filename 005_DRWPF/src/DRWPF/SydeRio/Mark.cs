@@ -534,10 +534,11 @@ namespace DRWPF.SydeRio {
 			return IsStandalone_BeatShifted(mt, beat, aad); }
 		public static bool IsStandalone_BeatShifted(MarkType mt, float beat, AutoArrangeDirection aad) {
 			// Only standalone types on or split across the staff are shifted, and only at or after
-			// beat 1 once the offset is added. Fermatas, bow slurs and barlines are never shifted.
+			// beat 1 once the offset is added. Fermatas, bow slurs and barlines are never shifted, nor
+			// lyric dashes, made on their syllable's own beat (Automation.DashBetweenTextMarks_OneVoiceOnly).
 			if (SymbolAndEnumMethods.IsStandalone(mt) && (aad == AutoArrangeDirection.OnStaff_Horiz || aad == AutoArrangeDirection.Split || aad == AutoArrangeDirection.OnStaff))
 			{
-				if ((beat + 0.0011000001f).BeatLargerThanOrEqual(1) && mt != MarkType.Fermata && mt != MarkType.LegatoBowSlur)
+				if ((beat + 0.0011000001f).BeatLargerThanOrEqual(1) && mt != MarkType.Fermata && mt != MarkType.LegatoBowSlur && mt != MarkType.TextMarkDash)
 					return !SymbolAndEnumMethods.IsBarline(mt);
 			}
 			return false;
