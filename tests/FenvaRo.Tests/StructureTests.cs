@@ -293,6 +293,28 @@ namespace FenvaRo.Tests
         }
 
         [Fact]
+        public void RemoveBars_OfTheBarALyricDashEndsIn_WithBarsInsertedInsideIt_EndsTheDashIntoTheBarBefore_AndUndoGivesThemBack()
+        {
+            Voice v = Score.New(6, TimeSignature.TSType.a4_4, new Instruction_MakeStave()).Sections[0].Music[0].Music[0];
+            for (int i = 0; i < 24; i++)
+                Automation.AddNote(v.Bars[i / 4], i % 4 + 1, PitchMethods.LineOfMiddleC_CMaj(v.Bars[0].GetPrevClef(1)), Symbol.o);
+            NoteEntryTests.TypeLyrics(v.Bars[0], 1, "a b c d e f g blow- ing x");
+            // Two bars inserted before bar 3: the dash runs from bar 2 into bar 5, with no piece in the new bars.
+            AddBars(2, 2, BeatPickerModeLocation.StartOfThirdOfFirstBar);
+
+            MainControl.RemoveBars_SafeUndoable(new[] { v.Bars[3], v.Bars[4] });
+            Assert.Equal(6, v.Bars.Count);
+            Assert.Equal("a b c d e f g blow-", NoteEntryTests.Line(v));
+            // The piece in bar 2 is kept and, with the new one in bar 3, ends in bar 3, as a crescendo's pieces do.
+            Assert.All(v.Bars.SelectMany(b => b.MyMarks.Marks.OfType<Mark_Ranging>()), d => Assert.Same(v.Bars[2], d.Bar_Right));
+
+            UndoAllVoices();
+            Voice undone = Score.Bars(Session.SessionCurrent.Doc)[0].parentVoice;
+            Assert.Equal(8, undone.Bars.Count);
+            Assert.Equal("a b c d e f g blow- ing x", NoteEntryTests.Line(undone));
+        }
+
+        [Fact]
         public void RemoveBars_OfTheBarHoldingAText_TakesItsSpacersInTheLaterBars()
         {
             Voice v = Score.New(4, TimeSignature.TSType.a4_4, new Instruction_MakeStave()).Sections[0].Music[0].Music[0];
