@@ -230,16 +230,22 @@ namespace FenvaRo.Tests
             Assert.Equal(UndoLevel.vSection, UndoHelper.PeekNextUndo);
         }
 
+        /// <summary>A MainControl shell showing no stave's editor.</summary>
+        static MainControl McShowingNoEditors()
+        {
+            MainControl mc = Mc;
+            FieldInfo editors = typeof(MainControl).GetField("generator_editors", BindingFlags.NonPublic | BindingFlags.Instance);
+            editors.SetValue(mc, Activator.CreateInstance(editors.FieldType, new object[] { null }));
+            return mc;
+        }
+
         /// <summary>
         /// A voice-level undo asks UndoHelper.mc (App.Start sets it) for the stave's editor: a
         /// MainControl shell showing none.
         /// </summary>
         static void UndoAllVoices()
         {
-            MainControl mc = Mc;
-            FieldInfo editors = typeof(MainControl).GetField("generator_editors", BindingFlags.NonPublic | BindingFlags.Instance);
-            editors.SetValue(mc, Activator.CreateInstance(editors.FieldType, new object[] { null }));
-            UndoHelper.mc = mc;
+            UndoHelper.mc = McShowingNoEditors();
             try { UndoHelper.Undo(); }
             finally { UndoHelper.mc = null; }
         }
@@ -344,6 +350,29 @@ namespace FenvaRo.Tests
 
             UndoHelper.Undo();
             Assert.Equal(line, NoteEntryTests.Line(Score.Bars(Session.SessionCurrent.Doc)[0].parentVoice));
+        }
+
+        [Fact]
+        public void DeleteVoice_OfAStavesFirstVoice_HandsItsRepeatBarlinesToTheNextVoice_AndMidiStillPlaysTheRepeat()
+        {
+            var doc = Score.New(4, TimeSignature.TSType.a4_4, new Instruction_MakeStave { NoVoices = 2 }, new Instruction_MakeStave());
+            foreach (Bar b in doc.Sections[0].GetAllVoices().SelectMany(a => a.Bars))
+                Automation.AddNote(b, 1, (sbyte)(PitchMethods.LineOfMiddleC_CMaj(b.GetPrevClef(1)) - b.BarNumber), Symbol.o);
+            Bar[] bars = Score.Bars(doc).ToArray();
+            Score.Picked(() => MainControl.ChangeBarline_BeatPicked(MarkType.Barline_Repeat_Forward, Tuple.Create(bars[0].VR, bars[0].TimeSig.EndOfBar)));
+            Score.Picked(() => MainControl.ChangeBarline_BeatPicked(MarkType.Barline_Repeat_Back, Tuple.Create(bars[2].VR, bars[2].TimeSig.EndOfBar)));
+
+            // As ConfirmDelete_WindowClosed on stave 1's voice 1 (the stand-ins give its control no editor above it).
+            Musician_Silverlight stave = doc.Sections[0].Music[0];
+            var dud = new SafeActionObjectDud();
+            UndoHelper.StartUndoState_HigherLevel_Muso(stave, SafeActionType.DeleteVoice);
+            Helper.RegisterSafeAction(dud, null, SafeActionType.DeleteVoice);
+            VoiceEditorControl2.DeleteVoiceManually_Unsafe(stave.Music[0], null, McShowingNoEditors());
+            Helper.DeRegisterSafeAction(dud);
+
+            Assert.Equal(new[] { MarkType.Barline_Repeat_Forward, MarkType.Barline_Repeat_Back }, new[] { 0, 2 }.Select(a => stave.Music[0].Bars[a].GetRightBarline().Marktype).ToArray());
+            // C |: D | E :| F, in both voices left.
+            Assert.All(SoundTests.Export(1, out _, 4), t => Assert.Equal(new byte[] { 60, 62, 64, 62, 64, 65 }, t.Where(a => (a.Item2 & 0xF0) == 0x90).Select(a => a.Item3[0])));
         }
     }
 }

@@ -555,6 +555,18 @@ namespace DRWPF.SydeRio
 			// The parent is notified and then cleared last.
 			_isDisposed = true;
 			this.GetSession().DeregisterUID(this.VoiceNumber);
+			// A stave's barlines live in its first voice only, so when the first voice is deleted
+			// the voice that becomes first takes each bar's barlines from it before its bars go
+			// (an undo's voice swap puts the voice straight back, so hands on nothing).
+			if (this.ParentMuso.Music.Count > 1 && this.ParentMuso.Music[0] == this && !UndoHelper.UndoOrRedoInProgress)
+				foreach (Bar b in this.ParentMuso.Music[1].Bars)
+				{
+					b.VR.StartSafeAction(UndoLevel.Bar, SafeActionType.InternalOnly);
+					b.GetRightBarline().Marktype = Bars[b.BarNumber].GetRightBarline().Marktype;
+					if (b.GetLeftBarline() != null)
+						b.GetLeftBarline().Marktype = Bars[b.BarNumber].GetLeftBarline().Marktype;
+					b.VR.EndSafeAction();
+				}
 			for (int i = Bars.Count - 1; i >= 0; i--)
 			{
 				Bars[i].Dispose();
