@@ -314,6 +314,22 @@ namespace FenvaRo.Tests
         }
 
         [Fact]
+        public void QuarterTripletsInBar2_AndBack_KeepTheSharpOfItsNote_AndItsMidiPitch()
+        {
+            Bar b2 = Bars(Score.New(2, TimeSignature.TSType.a4_4, new Instruction_MakeStave()))[1];
+            Notehead d5 = Automation.AddNote(b2, 2, (sbyte)(PitchMethods.LineOfMiddleC_CMaj(b2.GetPrevClef(1)) - 8), Symbol.o);
+            Automation.ApplyMark(MarkType.Sharp, new MusObj_NoteType[] { d5 });
+            // The note panel's tuplet choice as in the lyric test above; its note is taken out and added back.
+            foreach (TupletType.Type type in new[] { TupletType.Type.Quarter3, TupletType.Type.nonTuplet })
+            {
+                Picked(() => { foreach (TupletType t in b2.MyNotes.Notes.Select(a => a.GetTupType()).Distinct((m, n) => m.Equals(n, true, true, false)).ToArray())
+                    typeof(BarVisualRep).GetMethod("ChangeTupletType", BindingFlags.NonPublic | BindingFlags.Instance, null, new[] { typeof(TupletType), typeof(TupletType.Type) }, null).Invoke(b2.VR, new object[] { t, type }); });
+                Assert.Contains(d5.AOIDeps_Marks, a => a.Marktype == MarkType.Sharp);
+                Assert.Equal(new byte[] { 75 }, SoundTests.Export(1, out _, 2)[0].Where(a => a.Item2 == 0x90).Select(a => a.Item3[0]));
+            }
+        }
+
+        [Fact]
         public void MinusOnASyllableOfALineWithDashes_AddsItsOneDashToTheNext()
         {
             var bar = Bars(Score.New(2, TimeSignature.TSType.a4_4, new Instruction_MakeStave()))[0];

@@ -75,7 +75,7 @@ namespace FenvaRo.Tests
         /// header, and per track its events as (tick, status, data), meta events with status 0xFF00
         /// + their type.
         /// </summary>
-        static List<List<Tuple<int, int, byte[]>>> Export(int noRepeats, out byte[] header, int noBars = 3, int firstBar = 0)
+        internal static List<List<Tuple<int, int, byte[]>>> Export(int noRepeats, out byte[] header, int noBars = 3, int firstBar = 0)
         {
             var gen = new MidiGenerator();
             Call(typeof(MidiGenerator), gen, "GenerateMidi_Inner", firstBar, noBars, noRepeats);
