@@ -328,15 +328,24 @@ namespace FenvaRo.Tests
         }
 
         [Fact]
-        public void MinusOnASyllableOfATwoVoiceLine_AfterOpenOrUndo_AddsTheNextSyllableInEachVoice_SyncedWithItsCopy()
+        public void MinusOnASyllableOfATwoVoiceLine_AfterOpenOrUndo_OrAddVoice_AddsTheNextSyllableInEachVoice_SyncedWithItsCopy()
         {
-            foreach (bool open in new[] { true, false })
+            foreach (int job in new[] { 0, 1, 2 })
             {
-                Voice v = Score.New(2, TimeSignature.TSType.a4_4, new Instruction_MakeStave { NoVoices = 2 }).Sections[0].Music[0].Music[0];
+                Voice v = Score.New(2, TimeSignature.TSType.a4_4, new Instruction_MakeStave { NoVoices = job == 2 ? 1 : 2 }).Sections[0].Music[0].Music[0];
                 for (int i = 0; i < 4; i++)
                     Automation.AddNote(v.Bars[0], i + 1, PitchMethods.LineOfMiddleC_CMaj(v.Bars[0].GetPrevClef(1)), Symbol.o);
                 TypeLyrics(v.Bars[0], 1, "a- b c");
-                if (open)
+                if (job == 2)
+                {
+                    // The musician editor's Add Voice on the one-voice stave (AddVoice_Sub's steps).
+                    var dud = new SafeActionObjectDud();
+                    UndoHelper.StartUndoState_HigherLevel_Muso(v.ParentMuso, SafeActionType.MusicianEditor_AddVoice);
+                    Session.SessionCurrent.SafeActionHelper_Global.RegisterSafeAction(dud, null, SafeActionType.MusicianEditor_AddVoice);
+                    v.ParentMuso.GenerateVoice(-1, TimeSignature.TSType.C, null, null, StaveType.Single);
+                    Session.SessionCurrent.SafeActionHelper_Global.DeRegisterSafeAction(dud);
+                }
+                else if (job == 0)
                 {
                     // File > Save, then File > Open of that file.
                     var file = new System.IO.MemoryStream();
@@ -353,9 +362,10 @@ namespace FenvaRo.Tests
                     UndoHelper.Undo();
                 }
                 var voices = Session.SessionCurrent.Doc.Sections[0].Music[0].Music;
-                // "c" clicked in voice 1, '-' pressed, then "d" typed into the new syllable.
-                Internal(typeof(Automation), "NotifySpacePressedWhileEditingLyrics", Lyrics(voices[0]).ElementAt(2), new KeyCombination { key = System.Windows.Input.Key.OemMinus });
-                Lyrics(voices[0]).ElementAt(3).Text = "d";
+                // "c" clicked in voice 1 (in the added voice 2 after Add Voice), '-' pressed, then "d" typed into the new syllable.
+                Voice typed = voices[job == 2 ? 1 : 0];
+                Internal(typeof(Automation), "NotifySpacePressedWhileEditingLyrics", Lyrics(typed).ElementAt(2), new KeyCombination { key = System.Windows.Input.Key.OemMinus });
+                Lyrics(typed).ElementAt(3).Text = "d";
                 Assert.All(voices, a => Assert.Equal("a- b c- d", Line(a)));
                 Assert.All(voices, a => Assert.Equal(2, a.Bars[0].MyMarks.Marks.Count(m => m.Marktype == MarkType.TextMarkDash)));
             }
