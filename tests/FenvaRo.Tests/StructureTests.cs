@@ -328,6 +328,26 @@ namespace FenvaRo.Tests
         }
 
         [Fact]
+        public void InsertStave_OnAScoreWithAVolta_GivesTheNewStaveTheVoltaWithItsNumber_LinkedToStave1s()
+        {
+            var doc = Score.New(4, TimeSignature.TSType.a4_4, new Instruction_MakeStave());
+            Score.Picked(() => MainControl.GenerateVolta_Unsafe(1, 1));
+            // Insert > Stave: AddMusician_Sub's steps, its safe action a dud.
+            var dud = new SafeActionObjectDud();
+            UndoHelper.StartUndoState_HigherLevel(UndoLevel.EverythingDocLevel, new[] { doc.Sections[0].GetLocationDoc_Doc() }, SafeActionType.AddMusician);
+            Helper.RegisterSafeAction(dud, null, SafeActionType.AddMusician);
+            Mc.AddMusicians_US(1, 1, 0, default(TimeSignature.TSType), null);
+            Helper.DeRegisterSafeAction(dud);
+            Assert.Equal("00 11 00 00 00 11 00 00", Voltas(doc));
+            // The volta's number in stave 1 clicked (the note panel selects its copies), then Edit > Delete.
+            foreach (VR_MusObj vr in NoteModifyingPanel.GetSiblings(Score.Bars(doc)[1].MyMarks.TextMarks.Single().VR))
+                NoteModifyingPanel.Item2modify.Add(Tuple.Create(vr, (MusObj)vr.MusicRepresentation));
+            try { ((FenvaRo.MainPage)System.Runtime.Serialization.FormatterServices.GetUninitializedObject(typeof(FenvaRo.MainPage))).Delete(); }
+            finally { NoteModifyingPanel.Item2modify.Clear(); }
+            Assert.Equal("00 10 00 00 00 10 00 00", Voltas(doc));
+        }
+
+        [Fact]
         public void ChangeTimeSignatureOfBar2To3_4_UnderALyricLine_CutsOnlyTheSyllableOnBeat4WithItsDash_AndUndoGivesItBack()
         {
             const string line = "a- b- c- d- e- f- g- h- i- j- k- l";

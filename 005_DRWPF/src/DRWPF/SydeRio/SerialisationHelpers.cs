@@ -336,8 +336,8 @@ namespace DRWPF.SydeRio
                     break;
                 case SerialisationContext.FOREXPORT:
                     // For export, anything that is not a Mark is cast to TextMark, and only plain
-                    // TEXT marks are kept.
-                    result = (MusObj_MarkType m) => (m is Mark m2) ? (m2.Marktype.ShouldAppearInEveryStave() || AlwaysCopy(m2)) : ((m as TextMark).TMType == TextMarkType.TEXT);
+                    // TEXT marks and volta numbers (kept with their brackets) are kept.
+                    result = (MusObj_MarkType m) => (m is Mark m2) ? (m2.Marktype.ShouldAppearInEveryStave() || AlwaysCopy(m2)) : ((m as TextMark).TMType == TextMarkType.TEXT || (m as TextMark).TMType == TextMarkType.Volta);
                     break;
                 case SerialisationContext.DURATECALC:
                     // For duration calculation only Marks are kept, and they must pass AlwaysCopy

@@ -233,13 +233,14 @@ namespace DRWPF.SydeRio
         /// <summary>
         /// Joins the copies saved in Ser_SynchedTextMarks, found by UID in the bars of this bar's
         /// number in the section. A copy given new UIDs (a copied voice or section) is not linked
-        /// to the texts it was copied from, save a voice copied into its own stave (Add Voice): in
-        /// pass 1 each of its texts still carries the UID of the text it was copied from, and joins it.
+        /// to the texts it was copied from, save a voice copied into its own stave (Add Voice) and a
+        /// volta number copied for a new stave (Add Stave): in pass 1 each such copy still carries
+        /// the UID of the text it was copied from, and joins it.
         /// </summary>
         private void Ser_HookupSync()
         {
             var ser = GetSession().Serialiser;
-            var uids = !ser.AssignNewUIDs.Suppress ? _ser_SynchedTextMarks : ser.Context == SerialisationContext.Voice_CopyIntoSameMuso ? new[] { UID } : null;
+            var uids = !ser.AssignNewUIDs.Suppress ? _ser_SynchedTextMarks : ser.Context == SerialisationContext.Voice_CopyIntoSameMuso || ser.Context == SerialisationContext.Voice_CopyIntoNewMuso && TMType == TextMarkType.Volta ? new[] { UID } : null;
             if (syncBuddy == null && uids != null)
             {
                 var copies = ParentBar.GetParentSection().GetAllBarsOfNumber(ParentBar.BarNumber).SelectMany(b => b.MyMarks.TextMarks).Where(a => a != this && uids.Contains(a.UID)).ToList();
