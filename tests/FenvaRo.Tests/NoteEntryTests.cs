@@ -162,6 +162,28 @@ namespace FenvaRo.Tests
         }
 
         /// <summary>
+        /// A new score of quarter notes in voice 1 of one stave, and the words typed from bar 1's beat.
+        /// </summary>
+        internal static Voice LyricLine(int noBars, float beat, string words, int voices = 1)
+        {
+            Voice v = Score.New(noBars, TimeSignature.TSType.a4_4, new Instruction_MakeStave { NoVoices = voices }).Sections[0].Music[0].Music[0];
+            for (int i = 0; i < 4 * noBars; i++)
+                Automation.AddNote(v.Bars[i / 4], i % 4 + 1, PitchMethods.LineOfMiddleC_CMaj(v.Bars[0].GetPrevClef(1)), Symbol.o);
+            TypeLyrics(v.Bars[0], beat, words);
+            return v;
+        }
+
+        /// <summary>
+        /// The bar's notes selected, then the note panel's tuplet choice (its SelectionChanged): each
+        /// of their tuplets set to the type.
+        /// </summary>
+        static void ChooseTuplet(Bar bar, TupletType.Type type)
+        {
+            Picked(() => { foreach (TupletType t in bar.MyNotes.Notes.Select(a => a.GetTupType()).Distinct((m, n) => m.Equals(n, true, true, false)).ToArray())
+                typeof(BarVisualRep).GetMethod("ChangeTupletType", BindingFlags.NonPublic | BindingFlags.Instance, null, new[] { typeof(TupletType), typeof(TupletType.Type) }, null).Invoke(bar.VR, new object[] { t, type }); });
+        }
+
+        /// <summary>
         /// The voice's lyric line written as TypeLyrics takes it: a '-' after each syllable a dash starts at.
         /// </summary>
         internal static string Line(Voice v)
@@ -290,17 +312,12 @@ namespace FenvaRo.Tests
         {
             foreach (int voices in new[] { 1, 2 })
             {
-                Voice v = Score.New(3, TimeSignature.TSType.a4_4, new Instruction_MakeStave { NoVoices = voices }).Sections[0].Music[0].Music[0];
-                for (int i = 0; i < 12; i++)
-                    Automation.AddNote(v.Bars[i / 4], i % 4 + 1, PitchMethods.LineOfMiddleC_CMaj(v.Bars[0].GetPrevClef(1)), Symbol.o);
-                TypeLyrics(v.Bars[0], 1, "a- b- c- d- e- f- g- h- i- j- k- l");
-                // Bar 2's notes selected, then the note panel's tuplet choice (its SelectionChanged):
-                // each of their tuplets set to quarter triplets, then back to none; the syllables are re-snapped by SetBeat.
+                Voice v = LyricLine(3, 1, "a- b- c- d- e- f- g- h- i- j- k- l", voices);
+                // Bar 2 to quarter triplets, then back to none; the syllables are re-snapped by SetBeat.
                 Bar b2 = v.Bars[1];
                 foreach (TupletType.Type type in new[] { TupletType.Type.Quarter3, TupletType.Type.nonTuplet })
                 {
-                    Picked(() => { foreach (TupletType t in b2.MyNotes.Notes.Select(a => a.GetTupType()).Distinct((m, n) => m.Equals(n, true, true, false)).ToArray())
-                        typeof(BarVisualRep).GetMethod("ChangeTupletType", BindingFlags.NonPublic | BindingFlags.Instance, null, new[] { typeof(TupletType), typeof(TupletType.Type) }, null).Invoke(b2.VR, new object[] { t, type }); });
+                    ChooseTuplet(b2, type);
                     // The change is made (not refused), each syllable stays on a note of its bar, and each
                     // dash piece still runs from its own syllable to the next.
                     Assert.All(b2.MyNotes.Notes, n => Assert.Equal(type == TupletType.Type.Quarter3 ? type : TupletType.Type.Quarter1_nonTup, n.GetTupType().ToTupletType()));
@@ -319,11 +336,10 @@ namespace FenvaRo.Tests
             Bar b2 = Bars(Score.New(2, TimeSignature.TSType.a4_4, new Instruction_MakeStave()))[1];
             Notehead d5 = Automation.AddNote(b2, 2, (sbyte)(PitchMethods.LineOfMiddleC_CMaj(b2.GetPrevClef(1)) - 8), Symbol.o);
             Automation.ApplyMark(MarkType.Sharp, new MusObj_NoteType[] { d5 });
-            // The note panel's tuplet choice as in the lyric test above; its note is taken out and added back.
+            // The tuplet change takes its note out and adds it back.
             foreach (TupletType.Type type in new[] { TupletType.Type.Quarter3, TupletType.Type.nonTuplet })
             {
-                Picked(() => { foreach (TupletType t in b2.MyNotes.Notes.Select(a => a.GetTupType()).Distinct((m, n) => m.Equals(n, true, true, false)).ToArray())
-                    typeof(BarVisualRep).GetMethod("ChangeTupletType", BindingFlags.NonPublic | BindingFlags.Instance, null, new[] { typeof(TupletType), typeof(TupletType.Type) }, null).Invoke(b2.VR, new object[] { t, type }); });
+                ChooseTuplet(b2, type);
                 Assert.Contains(d5.AOIDeps_Marks, a => a.Marktype == MarkType.Sharp);
                 Assert.Equal(new byte[] { 75 }, SoundTests.Export(1, out _, 2)[0].Where(a => a.Item2 == 0x90).Select(a => a.Item3[0]));
             }

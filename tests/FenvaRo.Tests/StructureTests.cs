@@ -271,10 +271,7 @@ namespace FenvaRo.Tests
         [Fact]
         public void RemoveBars_UnderALyricLine_EndsTheDashIntoTheBar_KeepsTheOtherSyllables_AndUndoGivesTheLineBack()
         {
-            Voice v = Score.New(3, TimeSignature.TSType.a4_4, new Instruction_MakeStave()).Sections[0].Music[0].Music[0];
-            for (int i = 0; i < 12; i++)
-                Automation.AddNote(v.Bars[i / 4], i % 4 + 1, PitchMethods.LineOfMiddleC_CMaj(v.Bars[0].GetPrevClef(1)), Symbol.o);
-            NoteEntryTests.TypeLyrics(v.Bars[0], 3, "a- b- c- d- e- f- g h");
+            Voice v = NoteEntryTests.LyricLine(3, 3, "a- b- c- d- e- f- g h");
 
             MainControl.RemoveBars_SafeUndoable(new[] { v.Bars[1] });
             Assert.Equal("a- b- g h", NoteEntryTests.Line(v));
@@ -301,10 +298,7 @@ namespace FenvaRo.Tests
         [Fact]
         public void RemoveBars_OfTheBarALyricDashEndsIn_WithBarsInsertedInsideIt_EndsTheDashIntoTheBarBefore_AndUndoGivesThemBack()
         {
-            Voice v = Score.New(6, TimeSignature.TSType.a4_4, new Instruction_MakeStave()).Sections[0].Music[0].Music[0];
-            for (int i = 0; i < 24; i++)
-                Automation.AddNote(v.Bars[i / 4], i % 4 + 1, PitchMethods.LineOfMiddleC_CMaj(v.Bars[0].GetPrevClef(1)), Symbol.o);
-            NoteEntryTests.TypeLyrics(v.Bars[0], 1, "a b c d e f g blow- ing x");
+            Voice v = NoteEntryTests.LyricLine(6, 1, "a b c d e f g blow- ing x");
             // Two bars inserted before bar 3: the dash runs from bar 2 into bar 5, with no piece in the new bars.
             AddBars(2, 2, BeatPickerModeLocation.StartOfThirdOfFirstBar);
 
@@ -379,10 +373,7 @@ namespace FenvaRo.Tests
         public void ChangeTimeSignatureOfBar2To3_4_UnderALyricLine_CutsOnlyTheSyllableOnBeat4WithItsDash_AndUndoGivesItBack()
         {
             const string line = "a- b- c- d- e- f- g- h- i- j- k- l";
-            Voice v = Score.New(3, TimeSignature.TSType.a4_4, new Instruction_MakeStave()).Sections[0].Music[0].Music[0];
-            for (int i = 0; i < 12; i++)
-                Automation.AddNote(v.Bars[i / 4], i % 4 + 1, PitchMethods.LineOfMiddleC_CMaj(v.Bars[0].GetPrevClef(1)), Symbol.o);
-            NoteEntryTests.TypeLyrics(v.Bars[0], 1, line);
+            Voice v = NoteEntryTests.LyricLine(3, 1, line);
 
             MainControl.ChangeTimeSignature(new[] { v.Bars[1].VR }, new TimeSignature(TimeSignature.TSType.a3_4), true);
             Assert.Equal("a- b- c- d- e- f- g- i- j- k- l", NoteEntryTests.Line(v));

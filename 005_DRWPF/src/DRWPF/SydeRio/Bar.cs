@@ -596,7 +596,8 @@ namespace DRWPF.SydeRio
 				}
 
 				// For a new note, destroy existing AOI dependants (that are not notes) ...
-				// Find all marks dependent on this beat, and remove them, but not an accidental: a tuplet change re-adds its notes, pitch and all
+				// Find all marks dependent on this beat, and remove them
+				// (not an accidental: a tuplet change re-adds its notes, pitch and all)
                 
 				foreach (Mark a in (note2Add.AOIDeps_Marks.Where((cmpMe) => (!(cmpMe is TextMark) && !cmpMe.Marktype.IsAccidental())).ToArray()))
 				{

@@ -241,7 +241,8 @@ namespace DRWPF.SydeRio
             beatToInRightBar = R_Beat;
 
             // The visual only picks up new ends through RefreshPosXEvents. Without it the drawing
-            // keeps the old positions. A lyric dash's visual is a simple mark's, with no ends to refresh.
+            // keeps the old positions.
+            // A lyric dash's visual is a simple mark's, with no ends to refresh.
             if (VR is VR_Mark_Ranging)
             {
                 ((VR as VR_Mark_Ranging)).RefreshPosXEvents();
