@@ -107,6 +107,25 @@ namespace FenvaRo.Tests
         }
 
         [Fact]
+        public void EditDeleteOfTheUpperNoteOfAChordOnBeat1_LeavesTheLowerNote_AndUndoGivesItBack()
+        {
+            var bar = Bars(Score.New(1, TimeSignature.TSType.a4_4, new Instruction_MakeStave()))[0];
+            sbyte c4 = PitchMethods.LineOfMiddleC_CMaj(bar.GetPrevClef(1));
+            for (int beat = 2; beat <= 4; beat++)
+                Automation.AddNote(bar, beat, (sbyte)(c4 - 5), Symbol.o);
+            Automation.AddNote(bar, 1, (sbyte)(c4 - 7), Symbol.o);
+            MusObj e5 = Automation.AddNote(bar, 1, (sbyte)(c4 - 9), Symbol.o);
+            // E5 clicked, then Edit > Delete.
+            NoteModifyingPanel.Item2modify.Add(Tuple.Create(e5.VR, e5));
+            try { ((FenvaRo.MainPage)System.Runtime.Serialization.FormatterServices.GetUninitializedObject(typeof(FenvaRo.MainPage))).Delete(); }
+            finally { NoteModifyingPanel.Item2modify.Clear(); }
+            Func<IEnumerable<byte>> beat1 = () => SoundTests.Export(1, out _, 1)[0].Where(a => a.Item2 == 0x90).GroupBy(a => a.Item1).First().Select(a => a.Item3[0]).OrderBy(a => a);
+            Assert.Equal(new byte[] { 72 }, beat1());
+            UndoHelper.Undo();
+            Assert.Equal(new byte[] { 72, 76 }, beat1());
+        }
+
+        [Fact]
         public void Crescendo_OverThePickedBeats_IsMadeAndArranged()
         {
             var bars = Bars(Score.New(2, TimeSignature.TSType.a4_4, new Instruction_MakeStave()));

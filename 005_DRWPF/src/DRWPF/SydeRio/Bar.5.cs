@@ -377,10 +377,10 @@ namespace DRWPF.SydeRio
         internal StemDirection GetStemDirection(float timing) => GetStemDirection(GetTupletAtBeat(timing));
         internal StemDirection GetStemDirection(TupletType timing) => stemDirectionMap[timing];
         /// <summary>
-        /// This returns the first entry in key order whose start is before the timing, which is the
-        /// earliest such tuplet. It throws if there is none.
+        /// This returns the first entry in key order whose start is on or before the timing, which is the
+        /// earliest such tuplet: on a bar's first beat, the tuplet that beat is in.
         /// </summary>
-        public StemDirection GetStemDirection_Prior(float timing) => stemDirectionMap.First(a => GenMethods.BeatSmallerThan(a.Key.timingStartOn, timing)).Value;
+        public StemDirection GetStemDirection_Prior(float timing) => stemDirectionMap.First(a => GenMethods.BeatSmallerThanOrEqual(a.Key.timingStartOn, timing)).Value;
 
         //--------------------------------------------------------------------
         // Stubs for boundaries
