@@ -369,14 +369,7 @@ namespace FenvaRo.Tests
                     Automation.AddNote(v.Bars[0], i + 1, PitchMethods.LineOfMiddleC_CMaj(v.Bars[0].GetPrevClef(1)), Symbol.o);
                 TypeLyrics(v.Bars[0], 1, "a- b c");
                 if (job == 2)
-                {
-                    // The musician editor's Add Voice on the one-voice stave (AddVoice_Sub's steps).
-                    var dud = new SafeActionObjectDud();
-                    UndoHelper.StartUndoState_HigherLevel_Muso(v.ParentMuso, SafeActionType.MusicianEditor_AddVoice);
-                    Session.SessionCurrent.SafeActionHelper_Global.RegisterSafeAction(dud, null, SafeActionType.MusicianEditor_AddVoice);
-                    v.ParentMuso.GenerateVoice(-1, TimeSignature.TSType.C, null, null, StaveType.Single);
-                    Session.SessionCurrent.SafeActionHelper_Global.DeRegisterSafeAction(dud);
-                }
+                    AddVoice(v);
                 else if (job == 0)
                 {
                     // File > Save, then File > Open of that file.
@@ -401,6 +394,29 @@ namespace FenvaRo.Tests
                 Assert.All(voices, a => Assert.Equal("a- b c- d", Line(a)));
                 Assert.All(voices, a => Assert.Equal(2, a.Bars[0].MyMarks.Marks.Count(m => m.Marktype == MarkType.TextMarkDash)));
             }
+        }
+
+        /// <summary>The musician editor's Add Voice on the voice's stave (AddVoice_Sub's steps).</summary>
+        static void AddVoice(Voice v)
+        {
+            var dud = new SafeActionObjectDud();
+            UndoHelper.StartUndoState_HigherLevel_Muso(v.ParentMuso, SafeActionType.MusicianEditor_AddVoice);
+            Session.SessionCurrent.SafeActionHelper_Global.RegisterSafeAction(dud, null, SafeActionType.MusicianEditor_AddVoice);
+            v.ParentMuso.GenerateVoice(-1, TimeSignature.TSType.C, null, null, StaveType.Single);
+            Session.SessionCurrent.SafeActionHelper_Global.DeRegisterSafeAction(dud);
+        }
+
+        [Fact]
+        public void AddVoice_OnAOneVoiceStaveWithAMetronomeMarking_GivesTheNewVoiceTheLyricsButNotTheMarkingOrItsTempo()
+        {
+            Voice v = LyricLine(2, 1, "a- b c");
+            // Insert > Marks > Metronome Marking picked at 1:1 (AddStandaloneMark_BeatPicked with its default 4), "= 120" typed.
+            Picked(() => ((List<Mark>)Internal(typeof(Automation), "AddStandaloneMark", MarkType.MetronomeMarking, v.Bars[0], 1f, true,
+                Internal(typeof(Automation), "AddStandAloneMark_GetBarsToAddTo", v.Bars[0].VR, MarkType.MetronomeMarking), 4))[0].AOIDeps_TextMarks.Single().Text = "= 120");
+            AddVoice(v);
+            var voices = v.ParentMuso.Music;
+            Assert.Equal(new[] { 1, 0 }, voices.Select(a => a.Bars[0].MyMarks.Marks.Count(m => m.Marktype == MarkType.MetronomeMarking)));
+            Assert.Equal(new[] { "= 120abc ", "abc " }, voices.Select(Texts));
         }
     }
 }

@@ -332,7 +332,8 @@ namespace DRWPF.SydeRio
                 case SerialisationContext.UNDOSNAPSHOT:
                     // In undo snapshots every non-Mark passes; Marks pass only if they appear on
                     // every stave, on every stave of this muso, or AlwaysCopy accepts them.
-                    result = (MusObj_MarkType m) => !(m is Mark) || (m is Mark m2 && (m2.Marktype.ShouldAppearInEveryStave() || m2.Marktype.ShouldAppearInEveryStave_OfThisMusoOnly() || AlwaysCopy(m2)));
+                    // A text whose parent is a Mark (a metronome marking's tempo) passes only with it.
+                    result = (MusObj_MarkType m) => !((m as Mark ?? m.Parent) is Mark m2) || (m2.Marktype.ShouldAppearInEveryStave() || m2.Marktype.ShouldAppearInEveryStave_OfThisMusoOnly() || AlwaysCopy(m2));
                     break;
                 case SerialisationContext.FOREXPORT:
                     // For export, anything that is not a Mark is cast to TextMark, and only plain
