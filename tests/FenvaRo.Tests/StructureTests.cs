@@ -324,6 +324,22 @@ namespace FenvaRo.Tests
             Assert.Equal("  ", NoteEntryTests.Texts(v));
         }
 
+        [Fact]
+        public void RemoveBars_OfABarOpeningWithABassClef_KeepsTheClefForTheNextBar_AndUndoGivesTheBarBack()
+        {
+            var doc = Score.New(4, TimeSignature.TSType.a4_4, new Instruction_MakeStave());
+            Mc.AddClef_BeatPicked(MarkType.ClefBass, Tuple.Create(Score.Bars(doc)[2].VR, 1f));
+
+            MainControl.RemoveBars_SafeUndoable(new[] { Score.Bars(doc)[2] });
+            Assert.Equal(3, Score.Bars(doc).Count);
+            Assert.Equal(MarkType.ClefBass, Score.Bars(doc)[2].GetPrevClef(1).Marktype);
+
+            UndoAllVoices();
+            Bar bar3 = Score.Bars(Session.SessionCurrent.Doc)[2];
+            Assert.Equal(4, bar3.parentVoice.Bars.Count);
+            Assert.Contains(bar3.MyMarks.Marks, a => a.Marktype == MarkType.ClefBass && a.beat.BeatEquals(0.1f));
+        }
+
         /// <summary>Each bar's volta brackets and numbers in every voice.</summary>
         static string Voltas(Document_Silverlight doc)
         {

@@ -1291,6 +1291,7 @@ namespace DRWPF.SydeRio
             // has to be cut loose from them before it is used.
             var toRet = (MusObj) this.MemberwiseClone();
             toRet.NullifyEventHandlers();
+            toRet.BeatChanged = null;
 
                 // visual rep doesnt really get cloned, first it is no longer connected to the new destination, also it too would have to be cloned which would
                 // cause a copy of the object to be taking place between the original object and its iORVR, which then in turn causes his dependnats to be copied too,
