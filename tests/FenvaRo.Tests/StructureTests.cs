@@ -349,17 +349,22 @@ namespace FenvaRo.Tests
             Assert.Equal("00 11 11 00 00 11 11 00", Voltas(Session.SessionCurrent.Doc));
         }
 
+        /// <summary>Insert > Stave: AddMusician_Sub's steps, its safe action a dud.</summary>
+        static void InsertStave()
+        {
+            var dud = new SafeActionObjectDud();
+            UndoHelper.StartUndoState_HigherLevel(UndoLevel.EverythingDocLevel, new[] { Session.SessionCurrent.LoadedSection.GetLocationDoc_Doc() }, SafeActionType.AddMusician);
+            Helper.RegisterSafeAction(dud, null, SafeActionType.AddMusician);
+            Mc.AddMusicians_US(1, 1, 0, default(TimeSignature.TSType), null);
+            Helper.DeRegisterSafeAction(dud);
+        }
+
         [Fact]
         public void InsertStave_OnAScoreWithAVolta_GivesTheNewStaveTheVoltaWithItsNumber_LinkedToStave1s()
         {
             var doc = Score.New(4, TimeSignature.TSType.a4_4, new Instruction_MakeStave());
             Score.Picked(() => MainControl.GenerateVolta_Unsafe(1, 1));
-            // Insert > Stave: AddMusician_Sub's steps, its safe action a dud.
-            var dud = new SafeActionObjectDud();
-            UndoHelper.StartUndoState_HigherLevel(UndoLevel.EverythingDocLevel, new[] { doc.Sections[0].GetLocationDoc_Doc() }, SafeActionType.AddMusician);
-            Helper.RegisterSafeAction(dud, null, SafeActionType.AddMusician);
-            Mc.AddMusicians_US(1, 1, 0, default(TimeSignature.TSType), null);
-            Helper.DeRegisterSafeAction(dud);
+            InsertStave();
             Assert.Equal("00 11 00 00 00 11 00 00", Voltas(doc));
             // The volta's number in stave 1 clicked (the note panel selects its copies), then Edit > Delete.
             foreach (VR_MusObj vr in NoteModifyingPanel.GetSiblings(Score.Bars(doc)[1].MyMarks.TextMarks.Single().VR))
@@ -367,6 +372,23 @@ namespace FenvaRo.Tests
             try { ((FenvaRo.MainPage)System.Runtime.Serialization.FormatterServices.GetUninitializedObject(typeof(FenvaRo.MainPage))).Delete(); }
             finally { NoteModifyingPanel.Item2modify.Clear(); }
             Assert.Equal("00 10 00 00 00 10 00 00", Voltas(doc));
+        }
+
+        [Fact]
+        public void InsertStave_ThenEditUndo_KeepsTheRedoEntryThroughTheDocumentsUnload()
+        {
+            Score.New(4, TimeSignature.TSType.a4_4, new Instruction_MakeStave(), new Instruction_MakeStave());
+            InsertStave();
+            // Edit > Undo reloads the document: the redo entry is read as the reload's safe action
+            // starts on the unloaded document. The stand-ins can't carry MainControl's
+            // SetDocument_Safe_Step2, so the undo then fails and its state is cleared after.
+            bool? redoAfterUnload = null;
+            EventHandler started = (s, e) => { if (Session.SessionCurrent.Doc == null) redoAfterUnload = UndoHelper.RedoOperationsAvailable; };
+            Helper.SafeActionsStarted += started;
+            UndoHelper.mc = McShowingNoEditors();
+            try { UndoHelper.Undo(); }
+            finally { UndoHelper.mc = null; Helper.SafeActionsStarted -= started; Helper.NotifyDocUnloaded(); UndoHelper.NotifyAllSafeActionsCompleted(); }
+            Assert.True(redoAfterUnload);
         }
 
         [Fact]

@@ -1266,11 +1266,15 @@ namespace DRWPF.HighLevel
         private static void UndoRedo_Inner_Doc(SafeActionType sat, UndoOperation item)
         {
             string currFilePath = Session.SessionCurrent.Doc.LastKnownFilePath;
+            // The document is unloaded inside this not-undoable safe action, so the unload starts
+            // no undo state of its own, which would clear the redo history.
+            SafeActionObjectDud sad = new SafeActionObjectDud();
+            Session.SessionCurrent.SafeActionHelper_Global.RegisterSafeAction(sad, UndoLevel.notUndoable, sat);
             MainControl.SetDocument_Safe_Step1();
             MemoryStream ms = item.ms;
 
             ms.Position = 0;
-            SafeActionObjectDud sad = new SafeActionObjectDud();
+            // The unload dropped the open safe action, so it is registered again for the reload.
             Session.SessionCurrent.SafeActionHelper_Global.RegisterSafeAction(sad, UndoLevel.notUndoable, sat);
             string fn;
             bool isRedirected;
