@@ -349,17 +349,22 @@ namespace FenvaRo.Tests
             Assert.Equal("00 11 11 00 00 11 11 00", Voltas(Session.SessionCurrent.Doc));
         }
 
-        [Fact]
-        public void InsertStave_OnAScoreWithAVolta_GivesTheNewStaveTheVoltaWithItsNumber_LinkedToStave1s()
+        /// <summary>Insert > Stave: AddMusician_Sub's steps, its safe action a dud.</summary>
+        static void InsertStave(Document_Silverlight doc)
         {
-            var doc = Score.New(4, TimeSignature.TSType.a4_4, new Instruction_MakeStave());
-            Score.Picked(() => MainControl.GenerateVolta_Unsafe(1, 1));
-            // Insert > Stave: AddMusician_Sub's steps, its safe action a dud.
             var dud = new SafeActionObjectDud();
             UndoHelper.StartUndoState_HigherLevel(UndoLevel.EverythingDocLevel, new[] { doc.Sections[0].GetLocationDoc_Doc() }, SafeActionType.AddMusician);
             Helper.RegisterSafeAction(dud, null, SafeActionType.AddMusician);
             Mc.AddMusicians_US(1, 1, 0, default(TimeSignature.TSType), null);
             Helper.DeRegisterSafeAction(dud);
+        }
+
+        [Fact]
+        public void InsertStave_OnAScoreWithAVolta_GivesTheNewStaveTheVoltaWithItsNumber_LinkedToStave1s()
+        {
+            var doc = Score.New(4, TimeSignature.TSType.a4_4, new Instruction_MakeStave());
+            Score.Picked(() => MainControl.GenerateVolta_Unsafe(1, 1));
+            InsertStave(doc);
             Assert.Equal("00 11 00 00 00 11 00 00", Voltas(doc));
             // The volta's number in stave 1 clicked (the note panel selects its copies), then Edit > Delete.
             foreach (VR_MusObj vr in NoteModifyingPanel.GetSiblings(Score.Bars(doc)[1].MyMarks.TextMarks.Single().VR))
@@ -367,6 +372,17 @@ namespace FenvaRo.Tests
             try { ((FenvaRo.MainPage)System.Runtime.Serialization.FormatterServices.GetUninitializedObject(typeof(FenvaRo.MainPage))).Delete(); }
             finally { NoteModifyingPanel.Item2modify.Clear(); }
             Assert.Equal("00 10 00 00 00 10 00 00", Voltas(doc));
+        }
+
+        [Fact]
+        public void InsertStave_CopyingAStavesSecondVoice_GivesTheNewStaveThatStavesRepeatBarlines()
+        {
+            var doc = Score.New(4, TimeSignature.TSType.a4_4, new Instruction_MakeStave { NoVoices = 2 });
+            Bar[] bars = Score.Bars(doc).ToArray();
+            Score.Picked(() => MainControl.ChangeBarline_BeatPicked(MarkType.Barline_Repeat_Forward, Tuple.Create(bars[0].VR, bars[0].TimeSig.EndOfBar)));
+            Score.Picked(() => MainControl.ChangeBarline_BeatPicked(MarkType.Barline_Repeat_Back, Tuple.Create(bars[1].VR, bars[1].TimeSig.EndOfBar)));
+            InsertStave(doc);
+            Assert.Equal(new[] { MarkType.Barline_Repeat_Forward, MarkType.Barline_Repeat_Back }, Score.Bars(doc, 1).Take(2).Select(b => b.GetRightBarline().Marktype).ToArray());
         }
 
         [Fact]

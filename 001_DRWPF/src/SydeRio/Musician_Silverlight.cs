@@ -291,6 +291,17 @@ namespace DRWPF.SydeRio
                     // The clone keeps the source's clef, so the clef chosen for this musician is
                     // added to bar 0 of the first voice only.
                     v.Bars[0].AddMark(new Mark(c, 0, IDocumentComponent_ExtensionMethods.GetSession(this), v.settings), false);
+                    // A stave's barlines live in its first voice only, so a copy of a later voice
+                    // takes each bar's barlines from that stave's first voice.
+                    if (v2.ParentMuso.Music[0] != v2)
+                        foreach (Bar b in v.Bars)
+                        {
+                            b.VR.StartSafeAction(UndoLevel.Bar, SafeActionType.InternalOnly);
+                            b.GetRightBarline().Marktype = v2.ParentMuso.Music[0].Bars[b.BarNumber].GetRightBarline().Marktype;
+                            if (b.GetLeftBarline() != null)
+                                b.GetLeftBarline().Marktype = v2.ParentMuso.Music[0].Bars[b.BarNumber].GetLeftBarline().Marktype;
+                            b.VR.EndSafeAction();
+                        }
                 }
                 else if (v2.settings.MidiChannel == 9)
                 {
