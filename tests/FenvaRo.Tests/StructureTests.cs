@@ -408,6 +408,17 @@ namespace FenvaRo.Tests
         }
 
         [Fact]
+        public void InsertStave_CopyingAStavesSecondVoice_GivesTheNewStaveThatStavesRepeatBarlines()
+        {
+            var doc = Score.New(4, TimeSignature.TSType.a4_4, new Instruction_MakeStave { NoVoices = 2 });
+            Bar[] bars = Score.Bars(doc).ToArray();
+            Score.Picked(() => MainControl.ChangeBarline_BeatPicked(MarkType.Barline_Repeat_Forward, Tuple.Create(bars[0].VR, bars[0].TimeSig.EndOfBar)));
+            Score.Picked(() => MainControl.ChangeBarline_BeatPicked(MarkType.Barline_Repeat_Back, Tuple.Create(bars[1].VR, bars[1].TimeSig.EndOfBar)));
+            InsertStave();
+            Assert.Equal(new[] { MarkType.Barline_Repeat_Forward, MarkType.Barline_Repeat_Back }, Score.Bars(doc, 1).Take(2).Select(b => b.GetRightBarline().Marktype).ToArray());
+        }
+
+        [Fact]
         public void ChangeTimeSignatureOfBar2To3_4_UnderALyricLine_CutsOnlyTheSyllableOnBeat4WithItsDash_AndUndoGivesItBack()
         {
             const string line = "a- b- c- d- e- f- g- h- i- j- k- l";
