@@ -107,6 +107,26 @@ namespace FenvaRo.Tests
         }
 
         [Fact]
+        public void TheNotePanelsShortHeadType_SetsAHalfNoteBackToAQuarter_ThatPlaysOneBeat_AndUndoGivesTheHalfBack()
+        {
+            var bar = Bars(Score.New(2, TimeSignature.TSType.a4_4, new Instruction_MakeStave()))[0];
+            Automation.AddNote(bar, 1, (sbyte)(PitchMethods.LineOfMiddleC_CMaj(bar.GetPrevClef(1)) - 7), Symbol.o);
+            // The head type items Half, then Short, as Symbol2MusObj runs them: ToHalfNoteEtc inside
+            // the panel's safe action (a dud).
+            foreach (Symbol s in new[] { Symbol.NoteheadHalf, Symbol.NoteheadRound })
+            {
+                var panel = new SafeActionObjectDud();
+                Session.SessionCurrent.SafeActionHelper_Global.RegisterSafeAction(panel, UndoLevel.Undo5, SafeActionType.SetSymbolFromNoteModifyingPanel);
+                Automation.ToHalfNoteEtc(bar.MyNotes.Notes.ToArray(), s, out _, out _);
+                Session.SessionCurrent.SafeActionHelper_Global.DeRegisterSafeAction(panel);
+            }
+            Assert.Equal(Symbol.o, bar.MyNotes.Notes.Single(a => a.beat == 1).SymbolType);
+            Assert.Equal("+72@24 -72@48", SoundTests.Notes(SoundTests.Export(1, out _, 1)[0]));
+            UndoHelper.Undo();
+            Assert.Equal(Symbol.NoteheadHalf, Bars(Session.SessionCurrent.Doc)[0].MyNotes.Notes.Single().SymbolType);
+        }
+
+        [Fact]
         public void Crescendo_OverThePickedBeats_IsMadeAndArranged()
         {
             var bars = Bars(Score.New(2, TimeSignature.TSType.a4_4, new Instruction_MakeStave()));

@@ -109,7 +109,7 @@ namespace FenvaRo.Tests
             return tracks;
         }
 
-        static string Notes(List<Tuple<int, int, byte[]>> track)
+        internal static string Notes(List<Tuple<int, int, byte[]>> track)
         {
             return string.Join(" ", track.Where(a => (a.Item2 & 0xE0) == 0x80).Select(a => ((a.Item2 & 0xF0) == 0x90 ? "+" : "-") + a.Item3[0] + "@" + a.Item1));
         }

@@ -983,6 +983,7 @@ namespace DRWPF.SydeRio
                         NpleofEighths = true;
                         break;
                     }
+                case Type.Hemi5:
                 case Type.Half5:
                     {
                         groupsOf = 2;
@@ -1008,6 +1009,7 @@ namespace DRWPF.SydeRio
                         break;
                     }
                 // Quarters
+                case Type.Quaver2_nonTup:
                 case Type.Quarter1_nonTup:
                     {
                         groupsOf = 4;
