@@ -143,11 +143,11 @@ namespace DRWPF.ControlLibrary
             foreach (var item in new[] { Many, o, o_2, o_1, x, x_2, x_1, triangle, triangle_2, triangle_1, Rest32, o_type, x_type, triangle_type, WholeType, HalfType, ShortType })
                 comboBox_Symbol.Items.Add(item);
 
-            // One item per tuplet type that can be made (None has no grouping; Hemi5 and Quaver2_nonTup
-            // share Half5's and Quarter1_nonTup's), tagged with its name, plus the mixed and custom states.
+            // One item per tuplet type that can be made (None has no grouping), tagged with its
+            // name, plus the mixed and custom states.
             comboBox_Expandable_TupletChoices.Items.Add(new ComboBoxItem { Tag = "ManyTuplets", Content = "Many", IsEnabled = false });
             comboBox_Expandable_TupletChoices.Items.Add(new ComboBoxItem { Tag = "CustomTuplet", Content = "Custom", IsEnabled = false });
-            foreach (string name in Enum.GetValues(typeof(TupletType.Type)).Cast<TupletType.Type>().Except(new[] { TupletType.Type.None, TupletType.Type.Hemi5, TupletType.Type.Quaver2_nonTup }).Select(a => a.ToDeclaredName()).Distinct())
+            foreach (string name in Enum.GetValues(typeof(TupletType.Type)).Cast<TupletType.Type>().Except(new[] { TupletType.Type.None }).Select(a => a.ToDeclaredName()).Distinct())
                 comboBox_Expandable_TupletChoices.Items.Add(new ComboBoxItem { Tag = name, Content = name });
             comboBox_Expandable_TupletChoices.SelectionChanged += comboBox_Expandable_TupletChoices_SelectionChanged;
 

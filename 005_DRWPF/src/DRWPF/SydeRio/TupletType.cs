@@ -203,11 +203,11 @@ namespace DRWPF.SydeRio
             Half9,
             Quarter9,
             Eighth9,
-            Hemi5,
-            Quaver2_nonTup,
             nonTuplet,
             // Other spellings of members above; each takes that member's value.
             Quaver2 = Eighth2,
+            Hemi5 = Half5,
+            Quaver2_nonTup = Quarter1_nonTup,
             NONE = None
         }
 
@@ -983,7 +983,6 @@ namespace DRWPF.SydeRio
                         NpleofEighths = true;
                         break;
                     }
-                case Type.Hemi5:
                 case Type.Half5:
                     {
                         groupsOf = 2;
@@ -1009,7 +1008,6 @@ namespace DRWPF.SydeRio
                         break;
                     }
                 // Quarters
-                case Type.Quaver2_nonTup:
                 case Type.Quarter1_nonTup:
                     {
                         groupsOf = 4;
