@@ -203,11 +203,11 @@ namespace DRWPF.SydeRio
             Half9,
             Quarter9,
             Eighth9,
-            Hemi5,
-            Quaver2_nonTup,
             nonTuplet,
             // Other spellings of members above; each takes that member's value.
             Quaver2 = Eighth2,
+            Hemi5 = Half5,
+            Quaver2_nonTup = Quarter1_nonTup,
             NONE = None
         }
 
