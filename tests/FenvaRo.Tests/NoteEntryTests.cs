@@ -402,5 +402,21 @@ namespace FenvaRo.Tests
                 Assert.All(voices, a => Assert.Equal(2, a.Bars[0].MyMarks.Marks.Count(m => m.Marktype == MarkType.TextMarkDash)));
             }
         }
+
+        [Fact]
+        public void SpaceOnTheLastSyllableIntoTheNextBar_ThenUndoAndRedo_SavesAFileThatOpens_WithTheNewSyllable()
+        {
+            Voice v = LyricLine(4, 1, "a- b c- d e f- g h i- j k l");
+            // "l" (3:4) clicked and Space pressed: a syllable at 4:1; then Edit > Undo and Edit > Redo.
+            Internal(typeof(Automation), "NotifySpacePressedWhileEditingLyrics", Lyrics(v).Last(), new KeyCombination { key = System.Windows.Input.Key.Space });
+            UndoHelper.Undo();
+            UndoHelper.Redo();
+            // File > Save, then File > Open of that file.
+            var file = new System.IO.MemoryStream();
+            Serialisation.WriteProjectFile(Session.SessionCurrent.Serialiser.SModel, Session.SessionCurrent.Doc, file);
+            v = Bars(Score.Load(() => IOManager.OpenProject_FromFile(Session.SessionCurrent, file.ToArray(), "x", null, out string failed) ?? throw new Exception(failed)))[0].parentVoice;
+            Assert.Equal("a- b c- d e f- g h i- j k l <Text>", Line(v));
+            Assert.Equal(1f, v.Bars[3].MyMarks.TextMarks.Single().beat);
+        }
     }
 }

@@ -673,6 +673,8 @@ namespace DRWPF.HighLevel
                             List<Tuple<UndoState, LocationDoc_Doc>> relatedBars = GetRelatedBars(ops.Select(a => a.loc).ToArray(), UndoRecording_Level);
                             //Now add these to the ops
                             ops = ops.Concat(relatedBars.Select(a => new UndoOperation { level = UndoRecording_Level, loc = a.Item2, ms = a.Item1.ms })).ToArray();
+                            // The ops keep the related bars' pre-edit bytes; their cache is brought up to date as the recorded bars' is.
+                            relatedBars.ForEach(a => UpdateUndoStates(UndoRecording_Level, a.Item2));
                         }
 
                         UndoStep step = new UndoStep
