@@ -331,17 +331,21 @@ namespace FenvaRo.Tests
         }
 
         [Fact]
-        public void QuarterTripletsInBar2_AndBack_KeepTheSharpOfItsNote_AndItsMidiPitch()
+        public void QuarterTripletsInBar2_AndBack_KeepTheStaccatoOfANote_AndBothSharpsOfAMovedChord_AndTheirMidiPitches()
         {
             Bar b2 = Bars(Score.New(2, TimeSignature.TSType.a4_4, new Instruction_MakeStave()))[1];
-            Notehead d5 = Automation.AddNote(b2, 2, (sbyte)(PitchMethods.LineOfMiddleC_CMaj(b2.GetPrevClef(1)) - 8), Symbol.o);
-            Automation.ApplyMark(MarkType.Sharp, new MusObj_NoteType[] { d5 });
-            // The tuplet change takes its note out and adds it back.
+            sbyte d5 = (sbyte)(PitchMethods.LineOfMiddleC_CMaj(b2.GetPrevClef(1)) - 8);
+            Notehead n1 = Automation.AddNote(b2, 1, d5, Symbol.o);
+            Automation.ApplyMark(MarkType.Staccato, new MusObj_NoteType[] { n1 });
+            // A D#5+F#5 chord a semiquaver in, which the triplets move to 1 1/6 and back.
+            foreach (sbyte line in new[] { d5, (sbyte)(d5 - 2) })
+                Automation.ApplyMark(MarkType.Sharp, new MusObj_NoteType[] { Automation.AddNote(b2, 1.25f, line, Symbol.o) });
+            // The tuplet change takes its notes out and adds them back.
             foreach (TupletType.Type type in new[] { TupletType.Type.Quarter3, TupletType.Type.nonTuplet })
             {
                 ChooseTuplet(b2, type);
-                Assert.Contains(d5.AOIDeps_Marks, a => a.Marktype == MarkType.Sharp);
-                Assert.Equal(new byte[] { 75 }, SoundTests.Export(1, out _, 2)[0].Where(a => a.Item2 == 0x90).Select(a => a.Item3[0]));
+                Assert.Contains(n1.AOIDeps_Marks, a => a.Marktype == MarkType.Staccato);
+                Assert.Equal(new byte[] { 74, 78, 75 }, SoundTests.Export(1, out _, 2)[0].Where(a => a.Item2 == 0x90).Select(a => a.Item3[0]));
             }
         }
 

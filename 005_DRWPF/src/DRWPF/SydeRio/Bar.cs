@@ -597,9 +597,9 @@ namespace DRWPF.SydeRio
 
 				// For a new note, destroy existing AOI dependants (that are not notes) ...
 				// Find all marks dependent on this beat, and remove them
-				// (not an accidental: a tuplet change re-adds its notes, pitch and all)
+				// (only its ledger lines and dots, which the add remakes: a tuplet change re-adds its notes, marks and all)
                 
-				foreach (Mark a in (note2Add.AOIDeps_Marks.Where((cmpMe) => (!(cmpMe is TextMark) && !cmpMe.Marktype.IsAccidental())).ToArray()))
+				foreach (Mark a in (note2Add.AOIDeps_Marks.Where((cmpMe) => (cmpMe.Marktype == MarkType.LedgerLine || cmpMe.Marktype == MarkType.DotFollowing)).ToArray()))
 				{
 					a.DeepDispose();
 				}

@@ -98,7 +98,8 @@ namespace DRWPF.SydeRio
                 // Matches all marks on the same beat; the linear search relies on marks with equal
                 // beats being stored next to each other.
                 var al = MyMarks.Marks.FindAll_AssumeMatchingAreTogether_Linear(a => GenMethods.BeatEquals(a.beat, mark2Add.beat));
-                var dudTwins = al.Where(a => a != mark2Add && SymbolAndEnumMethods.MarkTypesAreRelated(a.Marktype, mark2Add.Marktype)).ToArray();
+                // An accidental is a twin only on the same line and grace order, as AccidentalAboutToBeAdded takes it.
+                var dudTwins = al.Where(a => a != mark2Add && SymbolAndEnumMethods.MarkTypesAreRelated(a.Marktype, mark2Add.Marktype) && (!SymbolAndEnumMethods.IsAccidental(mark2Add.Marktype) || (a.line == mark2Add.line && a.GnOrder == mark2Add.GnOrder))).ToArray();
                 // Set for the first bar of the voice while its opening key signature is disposed,
                 // and cleared again once the twins are gone, so that deletion is treated as a
                 // replacement.
