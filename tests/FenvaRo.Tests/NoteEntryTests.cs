@@ -116,9 +116,7 @@ namespace FenvaRo.Tests
             Automation.AddNote(bar, 1, (sbyte)(c4 - 7), Symbol.o);
             MusObj e5 = Automation.AddNote(bar, 1, (sbyte)(c4 - 9), Symbol.o);
             // E5 clicked, then Edit > Delete.
-            NoteModifyingPanel.Item2modify.Add(Tuple.Create(e5.VR, e5));
-            try { ((FenvaRo.MainPage)System.Runtime.Serialization.FormatterServices.GetUninitializedObject(typeof(FenvaRo.MainPage))).Delete(); }
-            finally { NoteModifyingPanel.Item2modify.Clear(); }
+            EditDelete(new[] { e5.VR });
             Func<IEnumerable<byte>> beat1 = () => SoundTests.Export(1, out _, 1)[0].Where(a => a.Item2 == 0x90).GroupBy(a => a.Item1).First().Select(a => a.Item3[0]).OrderBy(a => a);
             Assert.Equal(new byte[] { 72 }, beat1());
             UndoHelper.Undo();
@@ -282,9 +280,7 @@ namespace FenvaRo.Tests
                     // Voice 1's first note clicked, Edit > Delete, then Undo: voice 1's bar 1 is rebuilt,
                     // and voice 2's syllables must no longer be synced with its old ones.
                     MusObj note = v.Bars[0].MyNotes.OfType<Notehead>().First();
-                    NoteModifyingPanel.Item2modify.Add(Tuple.Create(note.VR, note));
-                    try { ((FenvaRo.MainPage)System.Runtime.Serialization.FormatterServices.GetUninitializedObject(typeof(FenvaRo.MainPage))).Delete(); }
-                    finally { NoteModifyingPanel.Item2modify.Clear(); }
+                    EditDelete(new[] { note.VR });
                     UndoHelper.Undo();
                     stave = Session.SessionCurrent.Doc.Sections[0].Music[0];
                 }
@@ -303,10 +299,7 @@ namespace FenvaRo.Tests
                 else
                 {
                     // The dash Al-le clicked (the note panel selects its siblings), then Edit > Delete.
-                    foreach (VR_MusObj vr in NoteModifyingPanel.GetSiblings(v.Bars[0].MyMarks.Marks.OfType<Mark_Ranging>().First(a => a.BeatFromInLeftBar == 1).VR))
-                        NoteModifyingPanel.Item2modify.Add(Tuple.Create(vr, (MusObj)vr.MusicRepresentation));
-                    try { ((FenvaRo.MainPage)System.Runtime.Serialization.FormatterServices.GetUninitializedObject(typeof(FenvaRo.MainPage))).Delete(); }
-                    finally { NoteModifyingPanel.Item2modify.Clear(); }
+                    EditDelete(NoteModifyingPanel.GetSiblings(v.Bars[0].MyMarks.Marks.OfType<Mark_Ranging>().First(a => a.BeatFromInLeftBar == 1).VR));
                     Assert.Equal("Al le- lu- ia sing- ing prais- es to the high- est", Line(v));
                 }
                 UndoHelper.Undo();
@@ -325,6 +318,15 @@ namespace FenvaRo.Tests
             return tm;
         }
 
+        /// <summary>The items clicked (as the note panel holds them), then Edit > Delete (MainPage.Delete).</summary>
+        internal static void EditDelete(IEnumerable<VR_MusObj> selected)
+        {
+            foreach (VR_MusObj vr in selected)
+                NoteModifyingPanel.Item2modify.Add(Tuple.Create(vr, (MusObj)vr.MusicRepresentation));
+            try { ((FenvaRo.MainPage)System.Runtime.Serialization.FormatterServices.GetUninitializedObject(typeof(FenvaRo.MainPage))).Delete(); }
+            finally { NoteModifyingPanel.Item2modify.Clear(); }
+        }
+
         /// <summary>Each bar's texts, then a '+' for each text spacer.</summary>
         internal static string Texts(Voice v)
         {
@@ -337,10 +339,7 @@ namespace FenvaRo.Tests
             Voice v = Score.New(2, TimeSignature.TSType.a4_4, new Instruction_MakeStave()).Sections[0].Music[0].Music[0];
             TextMark tm = AddFreeText(v.Bars[0], 2, "dolce");
             Assert.Equal("dolce+ +", Texts(v));
-            foreach (VR_MusObj vr in NoteModifyingPanel.GetSiblings(tm.VR))
-                NoteModifyingPanel.Item2modify.Add(Tuple.Create(vr, (MusObj)vr.MusicRepresentation));
-            try { ((FenvaRo.MainPage)System.Runtime.Serialization.FormatterServices.GetUninitializedObject(typeof(FenvaRo.MainPage))).Delete(); }
-            finally { NoteModifyingPanel.Item2modify.Clear(); }
+            EditDelete(NoteModifyingPanel.GetSiblings(tm.VR));
             Assert.Equal(" ", Texts(v));
             UndoHelper.Undo();
             Assert.Equal("dolce+ +", Texts(Score.Bars(Session.SessionCurrent.Doc)[0].parentVoice));
@@ -424,9 +423,7 @@ namespace FenvaRo.Tests
                 {
                     // Voice 1's first note clicked, Edit > Delete, then Undo.
                     MusObj note = v.Bars[0].MyNotes.OfType<Notehead>().First();
-                    NoteModifyingPanel.Item2modify.Add(Tuple.Create(note.VR, note));
-                    try { ((FenvaRo.MainPage)System.Runtime.Serialization.FormatterServices.GetUninitializedObject(typeof(FenvaRo.MainPage))).Delete(); }
-                    finally { NoteModifyingPanel.Item2modify.Clear(); }
+                    EditDelete(new[] { note.VR });
                     UndoHelper.Undo();
                 }
                 var voices = Session.SessionCurrent.Doc.Sections[0].Music[0].Music;

@@ -156,10 +156,7 @@ namespace FenvaRo.Tests
             Assert.Equal(joined[5], joined[6]);
 
             // Edit > Delete of the mark, selected in both staves; undo brings it back.
-            foreach (Mark mark in new[] { 0, 1 }.SelectMany(s => Score.Bars(doc, s)[5].MyMarks.Marks.Where(a => a.Marktype == MarkType.DoNotDropLine)))
-                NoteModifyingPanel.Item2modify.Add(Tuple.Create(mark.VR, (MusObj)mark));
-            try { ((FenvaRo.MainPage)System.Runtime.Serialization.FormatterServices.GetUninitializedObject(typeof(FenvaRo.MainPage))).Delete(); }
-            finally { NoteModifyingPanel.Item2modify.Clear(); }
+            NoteEntryTests.EditDelete(new[] { 0, 1 }.SelectMany(s => Score.Bars(doc, s)[5].MyMarks.Marks.Where(a => a.Marktype == MarkType.DoNotDropLine)).Select(a => a.VR));
             Assert.Equal(before, PublishedRows());
             UndoHelper.Undo();
             Assert.Equal(joined, PublishedRows());

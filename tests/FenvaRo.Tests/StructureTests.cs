@@ -356,10 +356,7 @@ namespace FenvaRo.Tests
             Score.Picked(() => MainControl.GenerateVolta_Unsafe(2, 2));
             Assert.Equal("00 11 11 00 00 11 11 00", Voltas(doc));
             // Volta 1's bracket in stave 1 clicked (the note panel selects its siblings), then Edit > Delete.
-            foreach (VR_MusObj vr in NoteModifyingPanel.GetSiblings(Score.Bars(doc)[1].MyMarks.Marks.First(a => a is Mark_Ranging).VR))
-                NoteModifyingPanel.Item2modify.Add(Tuple.Create(vr, (MusObj)vr.MusicRepresentation));
-            try { ((FenvaRo.MainPage)System.Runtime.Serialization.FormatterServices.GetUninitializedObject(typeof(FenvaRo.MainPage))).Delete(); }
-            finally { NoteModifyingPanel.Item2modify.Clear(); }
+            NoteEntryTests.EditDelete(NoteModifyingPanel.GetSiblings(Score.Bars(doc)[1].MyMarks.Marks.First(a => a is Mark_Ranging).VR));
             Assert.Equal("00 00 11 00 00 00 11 00", Voltas(doc));
             UndoHelper.Undo();
             Assert.Equal("00 11 11 00 00 11 11 00", Voltas(Session.SessionCurrent.Doc));
@@ -383,10 +380,7 @@ namespace FenvaRo.Tests
             InsertStave();
             Assert.Equal("00 11 00 00 00 11 00 00", Voltas(doc));
             // The volta's number in stave 1 clicked (the note panel selects its copies), then Edit > Delete.
-            foreach (VR_MusObj vr in NoteModifyingPanel.GetSiblings(Score.Bars(doc)[1].MyMarks.TextMarks.Single().VR))
-                NoteModifyingPanel.Item2modify.Add(Tuple.Create(vr, (MusObj)vr.MusicRepresentation));
-            try { ((FenvaRo.MainPage)System.Runtime.Serialization.FormatterServices.GetUninitializedObject(typeof(FenvaRo.MainPage))).Delete(); }
-            finally { NoteModifyingPanel.Item2modify.Clear(); }
+            NoteEntryTests.EditDelete(NoteModifyingPanel.GetSiblings(Score.Bars(doc)[1].MyMarks.TextMarks.Single().VR));
             Assert.Equal("00 10 00 00 00 10 00 00", Voltas(doc));
         }
 

@@ -294,14 +294,7 @@ namespace DRWPF.SydeRio
                     // A stave's barlines live in its first voice only, so a copy of a later voice
                     // takes each bar's barlines from that stave's first voice.
                     if (v2.ParentMuso.Music[0] != v2)
-                        foreach (Bar b in v.Bars)
-                        {
-                            b.VR.StartSafeAction(UndoLevel.Bar, SafeActionType.InternalOnly);
-                            b.GetRightBarline().Marktype = v2.ParentMuso.Music[0].Bars[b.BarNumber].GetRightBarline().Marktype;
-                            if (b.GetLeftBarline() != null)
-                                b.GetLeftBarline().Marktype = v2.ParentMuso.Music[0].Bars[b.BarNumber].GetLeftBarline().Marktype;
-                            b.VR.EndSafeAction();
-                        }
+                        v.TakeBarlinesFrom(v2.ParentMuso.Music[0]);
                 }
                 else if (v2.settings.MidiChannel == 9)
                 {

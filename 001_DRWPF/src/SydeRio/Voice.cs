@@ -547,6 +547,19 @@ namespace DRWPF.SydeRio
 			}
 		}
 
+		/// <summary>Each bar takes its right and left barline types from the bar of its number in the given voice.</summary>
+		internal void TakeBarlinesFrom(Voice first)
+		{
+			foreach (Bar b in Bars)
+			{
+				b.VR.StartSafeAction(UndoLevel.Bar, SafeActionType.InternalOnly);
+				b.GetRightBarline().Marktype = first.Bars[b.BarNumber].GetRightBarline().Marktype;
+				if (b.GetLeftBarline() != null)
+					b.GetLeftBarline().Marktype = first.Bars[b.BarNumber].GetLeftBarline().Marktype;
+				b.VR.EndSafeAction();
+			}
+		}
+
 		/// <summary>Dispose of this voice and its holdings.</summary>
 		public void Dispose()
 		{
@@ -559,14 +572,7 @@ namespace DRWPF.SydeRio
 			// the voice that becomes first takes each bar's barlines from it before its bars go
 			// (an undo's voice swap puts the voice straight back, so hands on nothing).
 			if (this.ParentMuso.Music.Count > 1 && this.ParentMuso.Music[0] == this && !UndoHelper.UndoOrRedoInProgress)
-				foreach (Bar b in this.ParentMuso.Music[1].Bars)
-				{
-					b.VR.StartSafeAction(UndoLevel.Bar, SafeActionType.InternalOnly);
-					b.GetRightBarline().Marktype = Bars[b.BarNumber].GetRightBarline().Marktype;
-					if (b.GetLeftBarline() != null)
-						b.GetLeftBarline().Marktype = Bars[b.BarNumber].GetLeftBarline().Marktype;
-					b.VR.EndSafeAction();
-				}
+				this.ParentMuso.Music[1].TakeBarlinesFrom(this);
 			for (int i = Bars.Count - 1; i >= 0; i--)
 			{
 				Bars[i].Dispose();
