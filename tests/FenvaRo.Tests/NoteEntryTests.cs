@@ -87,11 +87,20 @@ namespace FenvaRo.Tests
             var bar = Bars(Score.New(1, TimeSignature.TSType.a4_4, new Instruction_MakeStave()))[0];
             sbyte c4 = PitchMethods.LineOfMiddleC_CMaj(bar.GetPrevClef(1));
             var chords = new[] { 1, 2 }.SelectMany(beat => new[] { c4, (sbyte)(c4 - 2) }.Select(line => Automation.AddNote(bar, beat, line, Symbol.o))).ToArray();
-            // toggle_Tie_Click with both chords selected runs Automation.TieNotes, which ties each
-            // note to the partner this gives (the tie's control, TieViewer, can't be made here).
-            var sorted = chords.OrderBy(a => a, Comparers.LocComparer).ToArray();
-            var pairs = sorted.SelectMany(a => ((Notehead[])Internal(typeof(Automation), "Tie_GetNotesToTieTo", a, sorted, false, Strictness.NeedNotBeTechnicallyTie)).Select(b => a.line - b.line));
-            Assert.Equal(new[] { 0, 0 }, pairs);
+            // toggle_Tie_Click with both chords selected: Automation.TieNotes inside the panel's safe action.
+            var dud = new SafeActionObjectDud();
+            Session.SessionCurrent.SafeActionHelper_Global.RegisterSafeAction(dud, UndoLevel.Unlimited, SafeActionType.ToggleMarkOnNote);
+            Internal(typeof(Automation), "TieNotes", new object[] { chords });
+            Session.SessionCurrent.SafeActionHelper_Global.DeRegisterSafeAction(dud);
+            // MIDI plays each tied pair as one half note.
+            Assert.Equal("+64@24 +60@24 -64@72 -60@72", SoundTests.Notes(SoundTests.Export(1, out _, 1)[0]));
+            // File > Save, then File > Open of that file.
+            var file = new System.IO.MemoryStream();
+            Serialisation.WriteProjectFile(Session.SessionCurrent.Serialiser.SModel, Session.SessionCurrent.Doc, file);
+            var notes = Bars(Score.Load(() => IOManager.OpenProject_FromFile(Session.SessionCurrent, file.ToArray(), "x", null, out string failed) ?? throw new Exception(failed)))[0]
+                .MyNotes.Notes.OfType<Notehead>().OrderBy(a => a, Comparers.LocComparer).ToArray();
+            var ties = notes.SelectMany(a => notes.Where(b => b.beat > a.beat && a.IsTiedTo(b, Strictness.NeedNotBeTechnicallyTie)).Select(b => a.line - b.line));
+            Assert.Equal(new[] { 0, 0 }, ties);
         }
 
         [Fact]

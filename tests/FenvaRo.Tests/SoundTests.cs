@@ -38,8 +38,7 @@ namespace FenvaRo.Tests
         /// <summary>
         /// Three bars. Violin: C4 halves on beats 1 and 3 of bar 1 and beat 1 of bar 2, an E4 half
         /// on beat 3, a G4 whole in bar 3; a repeat barline ends bar 2 and a metronome marking of
-        /// 90 opens bar 1. Flute: an E4 whole in each bar. (No tie: a tie's control, TieViewer,
-        /// draws into its XAML parts, which the stand-ins don't make.)
+        /// 90 opens bar 1. Flute: an E4 whole in each bar.
         /// </summary>
         static void BuildScore()
         {

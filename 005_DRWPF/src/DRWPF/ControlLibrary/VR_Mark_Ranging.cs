@@ -322,6 +322,8 @@ namespace DRWPF.ControlLibrary
                 case MarkType.MMRB:
                 case MarkType.RepeatBar:
                 case MarkType.TextmarkSpacer:
+                case MarkType.Tie:
+                case MarkType.Slur:
                     break;
                 default:
                     // Any mark type not listed here is rejected, so a new type must be added to
