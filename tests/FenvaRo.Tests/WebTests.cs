@@ -2,6 +2,7 @@ extern alias server;
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Threading.Tasks;
 using AppAndSiteShared.ApiV2;
@@ -140,6 +141,26 @@ namespace FenvaRo.Tests
             // ErrorLogger appends the report to its log file on this exception.
             PointAtNothing();
             await Assert.ThrowsAsync<System.Net.Http.HttpRequestException>(() => api.ReportError("report 2"));
+        }
+
+        [Fact]
+        public void ErrorReports_ThatCantBeSent_AreSavedOnceEach_AndRideOnceWithTheNextThatIsSent()
+        {
+            // The program's logger (RegisteredManagers makes it with the APIProvider), from an empty log.
+            string log = (string)Score.Internal(typeof(DRWPF.HighLevel.ErrorLogger), "GetErrorFileLocation", false);
+            File.Delete(log);
+            var logger = new DRWPF.HighLevel.ErrorLogger(api);
+            int Times(string text, int n) => text.Split(new[] { "Exception Message: probe " + n + Environment.NewLine }, StringSplitOptions.None).Length - 1;
+
+            PointAtNothing();
+            Assert.False(logger.LogError_Syncronous(false, new Exception("probe 1"), true, "probe"));
+            Assert.False(logger.LogError_Syncronous(false, new Exception("probe 2"), true, "probe"));
+            Assert.Equal(new[] { 1, 1 }, new[] { 1, 2 }.Select(n => Times(File.ReadAllText(log), n)));
+
+            Environment.SetEnvironmentVariable(WebRequests.ServiceAddressVariable, server.BaseAddress);
+            Assert.True(logger.LogError_Syncronous(false, new Exception("probe 3"), true, "probe"));
+            Assert.Equal(new[] { 1, 1, 1 }, new[] { 1, 2, 3 }.Select(n => Times(server.ErrorReports.Single(), n)));
+            Assert.False(File.Exists(log));
         }
 
         [Fact]

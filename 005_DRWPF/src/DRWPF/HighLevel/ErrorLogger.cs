@@ -424,6 +424,7 @@ namespace DRWPF.HighLevel {
             
             // Sending happens only when it is requested and a provider exists. Otherwise succeeded
             // is false, and the report falls through to the local file.
+            int reportLength = b.Length; // what follows (the saved log) is sent, never saved again
             if(elp.sendTrueSaveFalse && apiProvider != null) {
 
                 // The lock covers read, send and delete together, so a report appended by another
@@ -487,7 +488,7 @@ namespace DRWPF.HighLevel {
                         using StreamWriter sw = File.AppendText(GetErrorFileLocation(true));
                         sw.WriteLine("");
                         sw.WriteLine(DateTime.UtcNow.ToString());
-                        sw.Write(b.ToString());
+                        sw.Write(b.ToString(0, reportLength));
                     }
                 }catch{
                     return false; // tried to log, failed
