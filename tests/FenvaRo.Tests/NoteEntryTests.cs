@@ -94,10 +94,7 @@ namespace FenvaRo.Tests
             Session.SessionCurrent.SafeActionHelper_Global.DeRegisterSafeAction(dud);
             // MIDI plays each tied pair as one half note.
             Assert.Equal("+64@24 +60@24 -64@72 -60@72", SoundTests.Notes(SoundTests.Export(1, out _, 1)[0]));
-            // File > Save, then File > Open of that file.
-            var file = new System.IO.MemoryStream();
-            Serialisation.WriteProjectFile(Session.SessionCurrent.Serialiser.SModel, Session.SessionCurrent.Doc, file);
-            var notes = Bars(Score.Load(() => IOManager.OpenProject_FromFile(Session.SessionCurrent, file.ToArray(), "x", null, out string failed) ?? throw new Exception(failed)))[0]
+            var notes = Bars(SaveThenOpen())[0]
                 .MyNotes.Notes.OfType<Notehead>().OrderBy(a => a, Comparers.LocComparer).ToArray();
             var ties = notes.SelectMany(a => notes.Where(b => b.beat > a.beat && a.IsTiedTo(b, Strictness.NeedNotBeTechnicallyTie)).Select(b => a.line - b.line));
             Assert.Equal(new[] { 0, 0 }, ties);
@@ -423,10 +420,7 @@ namespace FenvaRo.Tests
                     AddVoice(v);
                 else if (job == 0)
                 {
-                    // File > Save, then File > Open of that file.
-                    var file = new System.IO.MemoryStream();
-                    Serialisation.WriteProjectFile(Session.SessionCurrent.Serialiser.SModel, Session.SessionCurrent.Doc, file);
-                    Score.Load(() => IOManager.OpenProject_FromFile(Session.SessionCurrent, file.ToArray(), "x", null, out string failed));
+                    SaveThenOpen();
                 }
                 else
                 {
@@ -476,10 +470,7 @@ namespace FenvaRo.Tests
             Internal(typeof(Automation), "NotifySpacePressedWhileEditingLyrics", Lyrics(v).Last(), new KeyCombination { key = System.Windows.Input.Key.Space });
             UndoHelper.Undo();
             UndoHelper.Redo();
-            // File > Save, then File > Open of that file.
-            var file = new System.IO.MemoryStream();
-            Serialisation.WriteProjectFile(Session.SessionCurrent.Serialiser.SModel, Session.SessionCurrent.Doc, file);
-            v = Bars(Score.Load(() => IOManager.OpenProject_FromFile(Session.SessionCurrent, file.ToArray(), "x", null, out string failed) ?? throw new Exception(failed)))[0].parentVoice;
+            v = Bars(SaveThenOpen())[0].parentVoice;
             Assert.Equal("a- b c- d e f- g h i- j k l <Text>", Line(v));
             Assert.Equal(1f, v.Bars[3].MyMarks.TextMarks.Single().beat);
         }

@@ -72,6 +72,14 @@ namespace FenvaRo.Tests
             return doc;
         }
 
+        /// <summary>File > Save, then File > Open of that file: the document opened.</summary>
+        public static Document_Silverlight SaveThenOpen()
+        {
+            var file = new System.IO.MemoryStream();
+            Serialisation.WriteProjectFile(Session.SessionCurrent.Serialiser.SModel, Session.SessionCurrent.Doc, file);
+            return Load(() => IOManager.OpenProject_FromFile(Session.SessionCurrent, file.ToArray(), "x", null, out string failed) ?? throw new Exception(failed));
+        }
+
         public static IList<Bar> Bars(Document_Silverlight doc, int stave = 0)
         {
             return doc.Sections[0].Music[stave].Music[0].Bars;
