@@ -203,12 +203,18 @@ public abstract class PritezoCommandAsync<TArgs> : PritezoCommand
 		if (CanExecute(null))
 		{
 			// Refreshing after each flag change disables bound controls for the run and enables
-			// them after; an exception in the body leaves executing true.
+			// them after, even when the body throws.
 			executing = true;
 			RefreshLegality();
-			await Execute_InnerAsync(arguments).ConfigureAwait(continueOnCapturedContext);
-			executing = false;
-			RefreshLegality();
+			try
+			{
+				await Execute_InnerAsync(arguments).ConfigureAwait(continueOnCapturedContext);
+			}
+			finally
+			{
+				executing = false;
+				RefreshLegality();
+			}
 		}
 	}
 
