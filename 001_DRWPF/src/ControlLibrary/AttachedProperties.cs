@@ -44,7 +44,7 @@ namespace DRWPF.ControlLibrary
 		}
 		public static void SetMILeftIconWidth(DependencyObject d, Object value)
 		{
-			d.SetValue(MILeftIconWidthProperty, value);
+			d.SetValue(MILeftIconWidthProperty, value is string ? Double.Parse(value as string, NumberStyles.Number, CultureInfo.InvariantCulture) : value);
 		}
 
 		/// <summary>
