@@ -277,10 +277,12 @@ namespace DRWPF.ControlLibrary
 
             this.suppressAlignStemTopsForGuidesOnly = orig;
 
-            // First throws if the placeholder has no stem dependant. Placeholders for stalkless
-            // symbols therefore need care here.
-            this.AlignStemTops_Request(vrmalp.MusicRepresentation.
-                GetAllAOIDependants_Yield().First(a => a is MusObjPlaceHolder_Stem).beat, true);
+            // Placeholders for stalkless symbols have no stem dependant, so alignment is skipped
+            // for them.
+            var stemPlaceHolder = vrmalp.MusicRepresentation.
+                GetAllAOIDependants_Yield().FirstOrDefault(a => a is MusObjPlaceHolder_Stem);
+            if (stemPlaceHolder != null)
+                this.AlignStemTops_Request(stemPlaceHolder.beat, true);
 
             EndSafeAction();
         }
