@@ -188,10 +188,10 @@ namespace DRWPF.ControlLibrary
                     // save time - clean up anything that's been updated
                     var currstem = stemDetails[i];
                     currstem.Stemm.VR.suppressAOIRequestsAndCalcs.RollBack();
-                    // CalcAOI runs only when some standard tail on the stem fails
+                    // CalcAOI runs only when some standard tail on the stem passes
                     // UpdateStemAOIIfTrue, so stems whose tails were left unchanged skip the
                     // recalculation.
-                    if (currstem.Stemm.GetAllTails<TTail>().Where(a => Tail.TailTypeIsStandardType(a.TType)).Any(b => !UpdateStemAOIIfTrue(existingStandardTails, b, currstem.Stemm)))
+                    if (currstem.Stemm.GetAllTails<TTail>().Where(a => Tail.TailTypeIsStandardType(a.TType)).Any(b => UpdateStemAOIIfTrue(existingStandardTails, b, currstem.Stemm)))
                         currstem.Stemm.VR.CalcAOI();
                 }
 
