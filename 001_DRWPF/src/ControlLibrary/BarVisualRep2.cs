@@ -52,8 +52,8 @@ namespace DRWPF.ControlLibrary
             LineZeroPos = lineZero;
             Top = aoiItop; Bottom = aoiIbottom;
 
-            // This assumes ParentVR is set, unlike the null-checked call above.
-            if (width_LastCalculated != b.PosX.RightLastSentOut)
+            // Like the call above, this is skipped when ParentVR is not set.
+            if (width_LastCalculated != b.PosX.RightLastSentOut && ParentVR != null)
             {
                 ParentVR.InvalidateSize();
             }
