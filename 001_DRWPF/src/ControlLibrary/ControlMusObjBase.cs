@@ -84,7 +84,8 @@ namespace DRWPF.ControlLibrary
             // The aforementioned steps caused flicker
             if (temp == State_Focus.ActivatedAndNotFocussed && !IsAllowedNotActivatedFocusState)
             {
-                temp = State_Focus.ActivatedAndNotFocussed;
+                SetFocusColour(this, PAC.Brush_NotActivatedMusObj);
+                return;
             }
 
             SetFocusColour(this, PAC.FocussedStateToBrush(temp));
