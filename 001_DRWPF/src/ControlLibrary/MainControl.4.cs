@@ -246,7 +246,7 @@ namespace DRWPF.ControlLibrary
             if (barNo != 0 && GenMethods.BeatSmallerThanOrEqual(timingIn, 1f))
             {
                 // If the previous bar has a visual control, the spot is moved to the end of that
-                // bar; otherwise it stays on this bar's end.
+                // bar; otherwise it stays on this bar's start.
                 if (barNoIn.PrevBar.VR.control != null)
                 {
                     // Inter bar... show on previous Bar
@@ -256,7 +256,7 @@ namespace DRWPF.ControlLibrary
                 }
                 else
                 {
-                    timing = barNoIn.TimeSig.EndOfBar;
+                    timing = timingIn;
                 }
             }
             else
