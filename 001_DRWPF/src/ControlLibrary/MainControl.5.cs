@@ -439,6 +439,7 @@ namespace DRWPF.ControlLibrary
 			{
 				ChildWindowHelper.Show(new ConfirmationWindow(12), "StartBarPickerMode");
 				CancelBarPickerMode();
+				ModeManager.SetMode(ProgMode.Normal, null);
 				return false;
 			}
 			// The mode value and handlers are set only after a legal bar is found, so the early
