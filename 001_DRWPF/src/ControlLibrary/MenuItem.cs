@@ -800,7 +800,7 @@ namespace DRWPF.ControlLibrary
             // when focus leaves both it and its descendants.
             if (this == MenuItem.focussedMI && focusedElement != this)
             {
-                if (focusedElement == null || !this.GetAllDeps(a => items).Contains(focusedElement) )
+                if (focusedElement == null || !this.GetAllDeps(a => a.items).Contains(focusedElement) )
                 {
                     MenuItem.RequestCollapse(this);
                 }
