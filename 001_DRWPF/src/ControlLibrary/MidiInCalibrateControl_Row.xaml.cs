@@ -7,6 +7,7 @@ namespace DRWPF.ControlLibrary
     {
         public MidiInCalibrateControl_Row()
         {
+            InitializeComponent();
         }
 
         /// <summary>
