@@ -144,7 +144,7 @@ namespace DRWPF.ControlLibrary
         {
             return Parent;
         }
-        public bool IsAOIDependent { get { return this.IsAOIDependent; } }
+        public bool IsAOIDependent { get { return this.Parent != null; } }
         public bool IsAOIChild { get; set; }
 
         public override string ToString()
