@@ -42,7 +42,7 @@ namespace DRWPF.ControlLibrary
                 Session.SessionCurrent.SafeActionHelper_Global.RegisterSafeAction(this, UndoLevel.NoteAttsEdited, SafeActionType.TupForceSplitChanged);
 
                 var suppressForce = suppressAllTupletFromMusObjMethods;
-                suppressAllTupletFromMusObjMethods = suppressForce;
+                suppressAllTupletFromMusObjMethods = true;
 
                 // Each flag is saved and restored rather than reset, so an outer suppression that
                 // was already active survives this edit.
