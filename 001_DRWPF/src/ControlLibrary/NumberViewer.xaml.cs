@@ -45,8 +45,7 @@ namespace DRWPF.ControlLibrary
 			NumberViewer nView = d as NumberViewer;
 			if (nView != null)
 			{
-				// Existing paths take the new colour, but digits made later by SetNumber start
-				// black and keep that until the fill changes again.
+				// Existing paths take the new colour; digits made later by SetNumber take it too.
 				foreach (Path path in nView._paths)
 					path.Fill.SetValue(SolidColorBrush.ColorProperty, e.NewValue);
 			}
@@ -67,6 +66,12 @@ namespace DRWPF.ControlLibrary
 		{
 			InitializeComponent();
 			SetNumber(number, P);
+		}
+
+		private Color DigitFill()
+		{
+			Color fill = GetFill(this);
+			return fill == default(Color) ? Colors.Black : fill;
 		}
 
 		/// <summary>
@@ -94,7 +99,7 @@ namespace DRWPF.ControlLibrary
 			{
 				// Add in the tens digit.
 				int tensPlace = num.Value / 10;
-				Path path = GenMethods_Silverlight.GeneratePath(PAC_Base.GetPathByKey("Num" + tensPlace), Colors.Black);
+				Path path = GenMethods_Silverlight.GeneratePath(PAC_Base.GetPathByKey("Num" + tensPlace), DigitFill());
 				path.Margin = new Thickness(0, 0, P.ts_DistBetweenDigits, 0);
 				sp.Children.Add(path);
 				_paths.Add(path);
@@ -103,7 +108,7 @@ namespace DRWPF.ControlLibrary
 			int digit = num.Value % 10;
 			// Nothing checks the upper bound, so a value of 100 or more would look up a tens key
 			// of two digits.
-			Path path2 = GenMethods_Silverlight.GeneratePath(PAC_Base.GetPathByKey("Num" + digit), Colors.Black);
+			Path path2 = GenMethods_Silverlight.GeneratePath(PAC_Base.GetPathByKey("Num" + digit), DigitFill());
 			sp.Children.Add(path2);
 			_paths.Add(path2);
 			return;
