@@ -58,9 +58,9 @@ namespace DRWPF.ControlLibrary
 		{
 			get
 			{
-				// When nulls are allowed and the value is null, reading Value.Value throws instead
-				// of falling back.
-				if (IsAllowedNull || Value.HasValue)
+				// Returns the current value when one is set, whether or not nulls are allowed;
+				// otherwise falls back below.
+				if (Value.HasValue)
 					return Value.Value;
 				// Falls back to Minimum, then Maximum, then zero, so a null value with no limits
 				// reads as 0.
