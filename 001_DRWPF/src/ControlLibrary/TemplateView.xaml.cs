@@ -150,7 +150,7 @@ namespace DRWPF.ControlLibrary
             string searchString = textBox_Search.Text;
             // With "All tags" checked an empty array is sent, which becomes null below, so the
             // search is not filtered by tag.
-            long[] checkedTagIds = checkbox_AllTags.IsChecked == true ? new long[0] : checkbox_Tags.Where(a => a.IsChecked == true).Select(a => (long)a.Tag).ToArray();
+            long[] checkedTagIds = checkbox_AllTags.IsChecked == true || checkbox_Tags == null ? new long[0] : checkbox_Tags.Where(a => a.IsChecked == true).Select(a => (long)a.Tag).ToArray();
             // Cached thumbnails belong to the previous result set and are cleared before the new
             // search starts.
             cachedThumbnails.Clear();
