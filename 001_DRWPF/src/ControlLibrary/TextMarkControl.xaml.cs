@@ -80,7 +80,7 @@ namespace DRWPF.ControlLibrary
             tb.TextChanged += tb_TextChanged;
             tb.PreviewKeyDown += tb_PreviewKeyDown;
 
-            tb.IsHitTestVisible = VR.MRGeneric.AdditionalAttribute !=
+            tb.IsHitTestVisible = VR == null || VR.MRGeneric.AdditionalAttribute !=
                             TMAttribute.ChordText_Autogen;
 
             base.OnApplyTemplate();
