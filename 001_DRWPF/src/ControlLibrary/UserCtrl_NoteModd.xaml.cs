@@ -223,9 +223,9 @@ namespace DRWPF.ControlLibrary
 
                 listMks.AddRange(deleting);
                 // Pitches only need retaining if any collected or deleted clef differs in type or
-                // line from the clef before the span; each group overwrites this result, so the
-                // last group decides.
-                retainPitchesReq = !listMks.All(a => a.line == prevClef.line && a.Marktype == prevClef.Marktype);
+                // line from the clef before the span; once any group needs it, the result stays
+                // true.
+                retainPitchesReq = retainPitchesReq || !listMks.All(a => a.line == prevClef.line && a.Marktype == prevClef.Marktype);
             }
             return retainPitchesReq;
         }
