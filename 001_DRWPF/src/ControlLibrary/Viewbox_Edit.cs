@@ -44,6 +44,10 @@ namespace DRWPF.ControlLibrary
                 // Scale makes the sum of child heights fill the available height, for example
                 // children totalling 120 in a height of 240 give a scale of 2. With no content the
                 // scale stays 1.
+                if (availableSize.Height == Double.PositiveInfinity)
+                {
+                    availableSize.Height = maxSize;
+                }
                 scale = 0 == maxSize
                     ? 1
                     : availableSize.Height / maxSize;
@@ -66,6 +70,10 @@ namespace DRWPF.ControlLibrary
                     maxSize += child.DesiredSize.Width;
                 }
 
+                if (availableSize.Width == Double.PositiveInfinity)
+                {
+                    availableSize.Width = maxSize;
+                }
                 scale = 0 == maxSize
                     ? 1
                     : availableSize.Width / maxSize;
