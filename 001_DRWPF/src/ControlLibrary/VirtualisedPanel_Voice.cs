@@ -277,7 +277,7 @@ namespace DRWPF.ControlLibrary
 
                 // The staff lines run from the first visible bar's left edge to the right edge of
                 // the last bar, one unit short. Example: left 40, right 540 gives a width of 499.
-                var widthForCalc = rightOfLastBar - 1 - leftOfLastBar;
+                var widthForCalc = Math.Max(rightOfLastBar - 1 - leftOfLastBar, 0);
                 foreach (var staffLine in this.staffLines)
                 {
                     staffLine.Width = widthForCalc;
@@ -430,6 +430,10 @@ namespace DRWPF.ControlLibrary
                     ix += 2;
                 }
                 
+            }
+            if (this.VR == null)
+            {
+                return DesiredSize;
             }
             // The clip uses values stored by ArrangeMe, so ArrangeMe must run before this arrange
             // for the clip height to be current.
@@ -606,10 +610,14 @@ namespace DRWPF.ControlLibrary
                 Math.Min(lPs.IndexOf(a =>
                         a > 0
                     ) - 1, lPs.Length - 1);
-            if (firstNotInExtendedViewport < 0)
+            if (firstNotInExtendedViewport < -1)
             {
                 firstNotInExtendedViewport =
                     Math.Max(VR.GetItemsCount() - 1, 0);
+            }
+            else if (firstNotInExtendedViewport < 0)
+            {
+                firstNotInExtendedViewport = 0;
             }
             var firstVisibleFound = firstNotInExtendedViewport;
 
