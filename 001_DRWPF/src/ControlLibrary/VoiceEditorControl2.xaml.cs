@@ -503,7 +503,7 @@ namespace DRWPF.ControlLibrary {
 
                     ChildWindowHelper.Show(notify, () =>
                             SetVoiceGroup_Step3(voicesOfNewNumber[0].VoiceGroup, voicesOfNewNumber, voicesOfOld,
-                               notify.changeTupletsOfSingleVoice, notify.DialogResult.Value), null);
+                               notify.changeTupletsOfSingleVoice, notify.DialogResult == true), null);
                 }
                 else //no clash
                     SetVoiceGroup_Step3(voicesOfNewNumber[0].VoiceGroup, voicesOfNewNumber, voicesOfOld, true, true);
