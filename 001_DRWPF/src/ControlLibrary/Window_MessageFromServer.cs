@@ -32,11 +32,11 @@ namespace DRWPF.ControlLibrary
             string linkText = GetLinkButton(am)?.text;
             // The first CloseMessage button supplies the No text. The first ConnectServer button
             // supplies the Yes text, and the Yes button is enabled only if that button exists.
-            string theOneThatClosesTheMessAndDoesNOTConnect = am.buttons.FirstOrDefault((a) =>
+            string theOneThatClosesTheMessAndDoesNOTConnect = am.buttons?.FirstOrDefault((a) =>
             {
                 return a.OnClick == AppAndSiteShared.Messaging.ApplicationMessageButtonInformation.ButtonAction.CloseMessage;
             })?.text;
-            string YesText = am.buttons.FirstOrDefault((a) =>
+            string YesText = am.buttons?.FirstOrDefault((a) =>
             {
                 return a.OnClick == AppAndSiteShared.Messaging.ApplicationMessageButtonInformation.ButtonAction.ConnectServer;
 
@@ -64,7 +64,11 @@ namespace DRWPF.ControlLibrary
             // first WebLink button's address.
             if (sender != NoButton)
             {
-                GeneralMethods.OpenWebAddress(GetLinkButton(am).Link.ToString(), true);
+                var linkButton = GetLinkButton(am);
+                if (linkButton != null)
+                {
+                    GeneralMethods.OpenWebAddress(linkButton.Link.ToString(), true);
+                }
             }
             // The base handler runs after the action is taken.
             base.YesOrNoButtonClicked(sender);
