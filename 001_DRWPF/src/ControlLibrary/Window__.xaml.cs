@@ -9,6 +9,7 @@ namespace DRWPF.ControlLibrary
     {
         public Window__()
         {
+            InitializeComponent();
         }
 
 
