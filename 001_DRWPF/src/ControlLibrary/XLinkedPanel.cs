@@ -297,7 +297,7 @@ namespace DRWPF.ControlLibrary
             catch (Exception ex)
             {
                 //Measure is called before the controltemplate is applied so VisualTreeHelper wont help here.
-                this.GetFirstParentOfType<MainControl>(true).NotifyCrashDuringLayout(ex);
+                this.GetFirstParentOfType<MainControl>(true)?.NotifyCrashDuringLayout(ex);
                 // After reporting the crash, a fixed 100 by 100 size is returned so that layout
                 // can go on.
                 return new Size(100, 100);
