@@ -585,6 +585,7 @@ namespace DRWPF.HighLevel
 
                 if (wasGood)
                 {
+                    undoRecording_Level = UndoRecording_Level;
                     _undoRecording_Level_Override = null; //Does not persist... see doco
                     #region Debug Code
                     try
@@ -994,6 +995,7 @@ namespace DRWPF.HighLevel
             ClearRedos();
 
             suppressUpdateUndoStates = false;
+            NotifyDocLoaded();
         }
 
         private static void UndoInner(UndoStep uos)
@@ -1284,7 +1286,8 @@ namespace DRWPF.HighLevel
             if (isRedirected || doc == null)
             {
                 LogUndoErrorForUndoBugHunt("UndoRedo_Inner_doc Unexpected: file couldn't be opened", sat);
-                return;
+                Session.SessionCurrent.SafeActionHelper_Global.DeRegisterSafeAction(sad);
+                throw new InvalidOperationException("UndoRedo_Inner_doc: file couldn't be opened");
             }
 
             //Do a full load. This means we play nice with the SessionCurrent.Serialiser
