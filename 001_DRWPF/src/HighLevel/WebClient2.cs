@@ -121,7 +121,7 @@ namespace DRWPF.HighLevel
 		public string Post(string url, Dictionary<string, string> toPost)
 		{
 			string parameters = PreparePostString(toPost);
-			this.Headers.Add("Content-Type", "application/x-www-form-urlencoded");
+			this.Headers["Content-Type"] = "application/x-www-form-urlencoded";
 
 			//Create our request and set it up appropriately.
 			WebRequest request = this.GetWebRequest(new Uri(url));
