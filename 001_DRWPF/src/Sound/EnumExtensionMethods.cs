@@ -9,6 +9,7 @@ namespace DRWPF.Sound {
             // When c is NoteOn it compares greater than any other command, so note-on events sort
             // after others at the same moment.
             if (c == ChannelCommand.NoteOn) return 1;
+            if (c2 == ChannelCommand.NoteOn) return -1;
             return c.CompareTo(c2);
         }
     }
