@@ -109,6 +109,7 @@ namespace DRWPF.Sound
         {
             lock (this)
             {
+                deviceStat &= ~JavaLoadedStatus.FlawedDevice;
                 if (!NotifyUserIfJavascriptConnFailedOrBrowserDumb(false, notifyUserOnFail, false))
                 {
                     return false;
@@ -586,6 +587,7 @@ namespace DRWPF.Sound
         {
             var allMessages = new List<MessagePlus<ChannelMessage>>();
             bool wasBarWritten = false;
+            bool rewinding = repeatNoTimes != 0 && pws.Any() && !pws[0].BarsLeftToWrite();
 
             for (int i = 0; i < pws.Count; i++)
             {
@@ -596,6 +598,11 @@ namespace DRWPF.Sound
                 BufferPlayBack_Sub(temp, i == 0, out wasBarWritten, out messages, out metronomeMessagesOnly);
 
                 allMessages.AddRange(messages);
+            }
+
+            if (rewinding)
+            {
+                repeatNoTimes--;
             }
 
             if (wasBarWritten)
@@ -646,7 +653,6 @@ namespace DRWPF.Sound
             if (!pws.BarsLeftToWrite() && repeatNoTimes != 0)
             {
                 pws.Rewind();
-                repeatNoTimes--;
             }
 
             messages = new List<MessagePlus<ChannelMessage>>();
@@ -677,7 +683,7 @@ namespace DRWPF.Sound
                     sortOrderAsBytes = 0;
                 }
 
-                if (t1.Msg != null && t2.Msg != null)
+                else if (t1.Msg != null && t2.Msg != null)
                 {
                     sortOrderAsBytes = t1.Msg.SubSortOrder.CompareTo(t2.Msg.SubSortOrder);
                 }
