@@ -91,10 +91,9 @@ namespace DRWPF.SydeRio
             {
                 float realBeat = GenMethods.Closest(legalBeatSpots, curMark.Loc.ActualBeat);
 
-                // Both arguments are realBeat, so this test holds on every call and
-                // useClosestLegalBeat never blocks the add; any beat legal for this bar is used as
-                // returned by Closest.
-                if (GenMethods.BeatEquals(realBeat, realBeat) || !useClosestLegalBeat)
+                // The mark is added when the requested beat is itself legal, or when
+                // useClosestLegalBeat allows it to move to the beat returned by Closest.
+                if (GenMethods.BeatEquals(realBeat, curMark.Loc.ActualBeat) || useClosestLegalBeat)
                 {
                     if (curMark.Mt.IsClef() || curMark.Mt == MarkType.KeySignature)
                     {
