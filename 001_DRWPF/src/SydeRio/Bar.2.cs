@@ -34,13 +34,13 @@ namespace DRWPF.SydeRio
                     vr.VR.StartSafeAction(UndoLevel.Temporary);
                 }
 
-                // The key signature is looked up once, from the first note's bar and beat, and
-                // reused for every note in the map. Notes under a different key signature would
-                // still be pitched against this one.
+                // The key signature is looked up for each note, from that note's own bar and beat,
+                // so every note is pitched against the key signature in force where it sits.
                 var prevKS = modifiedBars[0].GetPrevKS(map[0].Item1.beat); //Start the ball rolling.
                 for (int i = 0; i < map.Length; i++)
                 {
                     var a = map[i];
+                    prevKS = a.Item1.ParentBar.GetPrevKS(a.Item1.beat);
                     var line = PitchMethods.Pitch2Line(a.Item1.ParentBar.GetPrevClef(a.Item1.beat), a.Item2, prevKS);
                     a.Item1.SetLine(line);
 
@@ -249,7 +249,7 @@ namespace DRWPF.SydeRio
             {
                 NotifyAccidentalChanged_AddMark2Subsequent(timing, gnOrder, line, old, true);
                 if (GetPrevAccidental(timing, gnOrder, line) == newMt)
-                    MyMarks.Marks.First(a => a.Marktype.IsAccidental() && a.BeatOn(timing, gnOrder)).DeepDispose();
+                    MyMarks.Marks.First(a => a.Marktype.IsAccidental() && a.line == line && a.BeatOn(timing, gnOrder)).DeepDispose();
             }
         }
 
@@ -364,6 +364,8 @@ namespace DRWPF.SydeRio
                 else
                     stopAtBeat = nextKSChange;
             }
+            else if (BeatEquals(nextKSChange, -1))
+                stopAtBeat = nextClefChange.beat;
             else
                 stopAtBeat = Math.Min(nextClefChange.beat, nextKSChange);
 
