@@ -441,8 +441,8 @@ namespace DRWPF.SydeRio
 
         public StemDirection GetStemDirection_Prior(float timing)
         {
-            // First throws if no tuplet starts before the timing.
-            return stemDirectionMap.First(a => a.Key.timingStartOn.BeatSmallerThan(timing)).Value;
+            // Last throws if no tuplet starts before the timing.
+            return stemDirectionMap.Last(a => a.Key.timingStartOn.BeatSmallerThan(timing)).Value;
         }
 
         #endregion
