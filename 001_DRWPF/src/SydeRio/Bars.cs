@@ -108,12 +108,13 @@ namespace DRWPF.SydeRio
                             IEnumerable<Rest> allRests = from a in curB.MyNotes.Rests where GenMethods.BeatLargerThan(a.beat, lastNoteAdded.beat) && GenMethods.BeatSmallerThan(a.beat, desiredEndOfLastNote) select a;
                             // allRests is a lazy query over the bar, so it is re-evaluated on
                             // every pass. Each new note replaces a rest, which is what lets the
-                            // loop finish. The null check guards against a request that fails to
-                            // make a note.
+                            // loop finish. A request that fails to make a note gives back the
+                            // previous note, which ends the loop.
                             while (allRests.Any())
                             {
+                                Notehead prevNoteAdded = lastNoteAdded;
                                 lastNoteAdded = GenerateNotes_CreateNote(line, curB, made, newDur_StemD, lastNoteAdded, allRests.First(), retainExistingNoteDurations, lastNoteAdded, ref notesCreatedToRetainDurs);
-                                if (lastNoteAdded == null) break;
+                                if (lastNoteAdded == null || ReferenceEquals(lastNoteAdded, prevNoteAdded)) break;
                             }
                         }
                     }
@@ -510,9 +511,9 @@ namespace DRWPF.SydeRio
 
             // dur_Real here holds the tuplet duration from GetBeatTupDuration_TupletLimited,
             // despite the name, so it is compared with a tuplet limit.
-            if (dur_Real > maxAllowedDur_Note_Tup)
+            if (dur_Real > dur_Tup)
             {
-                float DurRemaining = dur_Real - maxAllowedDur_Note_Tup;
+                float DurRemaining = dur_Real - dur_Tup;
                 // Beat positions are built up in double and rounded, so float error does not pile
                 // up across many rests. Each new rest begins at the end of the one before it.
                 double lastBeatRoundDouble = Math.Round(note.beat, 5);
