@@ -97,10 +97,11 @@ namespace DRWPF.SydeRio
                     // topmost voice of the same muso is kept. That voice is the lowest VoiceIndex
                     // among the selected non-mark items, or the mark's own voice if there are
                     // none. This stops a mutual mark from being pasted once per voice.
+                    syncBuds = syncBuds.Where(a => mo.Contains(a)).ToArray();
                     if (syncBuds.Count() >= 2) //If there are 2 of them in the selecction
                     {
                         Voice takeFromVoice = mo.Where(a => !(a is MusObj_MarkType) && a.ParentBar.parentVoice.ParentMuso == cur.ParentBar.parentVoice.ParentMuso).Select(a => a.ParentBar.parentVoice).Min_Safe(a => true, a => a.GetLocationDoc_Doc().VoiceIndex);
-                        if (takeFromVoice == null) { takeFromVoice = cur.ParentBar.parentVoice; }
+                        if (takeFromVoice == null || !syncBuds.Any(a => a.ParentBar.parentVoice == takeFromVoice)) { takeFromVoice = cur.ParentBar.parentVoice; }
 
                         IEnumerable<MusObj_MarkType> toRemove = syncBuds.Where(a => a.ParentBar.parentVoice != takeFromVoice);
                         remove.AddRange(toRemove);
