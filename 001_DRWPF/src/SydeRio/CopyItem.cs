@@ -108,7 +108,7 @@ namespace DRWPF.SydeRio
                         // Only tuplets already in the bar that overlap the proposed one matter,
                         // and all of them must be automatic ones that may be rebuilt.
                         var overlaps = b.VR.GetTuplets().Where(a => a.OverlapsTuplet(target)).ToArray();
-                        if (
+                        if (overlaps.Length > 0 &&
                             overlaps.All(a => b.TupletIsAuto(a)))
                         {
                             // The affected span runs from the first overlapping tuplet's start to
