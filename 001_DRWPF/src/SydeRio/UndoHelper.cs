@@ -176,7 +176,15 @@ namespace DRWPF.SydeRio
             // While start listening is suppressed, no higher-level snapshot is taken.
             if (undoStart_suppressListen.Suppress) { return; }
             // start undo
-            StartUndoState_IfLegal(ul, Enumerable.Empty<LocationDoc_Doc>(),false);
+            if (!StartUndoState_IfLegal(ul, Enumerable.Empty<LocationDoc_Doc>(),false)
+                && undoRecording_Level == UndoLevel.Bar && ul != UndoLevel.Bar)
+            {
+                // A bar-level recording in progress is raised to the requested level; its bar
+                // entries give way to the higher-level snapshots taken below.
+                foreach (Tuple<UndoState, LocationDoc_Doc> t in undoRecording_States) { UpdateUndoStates(UndoLevel.Bar, t.Item2); }
+                undoRecording_States.Clear();
+                undoRecording_Level = ul;
+            }
             // add higher-level undo items
             foreach (LocationDoc_Doc l in Items2AddToUndo)
             {
