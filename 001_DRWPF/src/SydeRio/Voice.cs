@@ -466,7 +466,7 @@ namespace DRWPF.SydeRio
 			this.SetArrangeSettings(s.Mark_KeepOffStave.ToArray(), s.MarkAADs.ToArray());
 			bool stemDirectionHasChanged = GenMethods.NullableEquals(s.stemDirection, this.settings.defStemDirection);
 			this.SetStemDirection(s.stemDirection);
-			if (forceMusObjUpdatesForThisVoice)
+			if (forceMusObjUpdatesForThisVoice && !stemDirectionHasChanged)
 			{
 				this.SetAllStemDirsToDefault();
 			}
