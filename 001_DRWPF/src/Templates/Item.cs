@@ -253,7 +253,7 @@ namespace DRWPF.Templates
         }
         internal void SetText(string newText)
         {
-            if ( (_text == null && newText != null) || (!this._text.Equals(newText)))
+            if (!String.Equals(_text, newText))
             {
                 // The text is copied, not shared with the caller. The visual is told afterwards so
                 // it can keep the same centre at the new width.
@@ -294,6 +294,8 @@ namespace DRWPF.Templates
             // font, key and position are re-set, before the clone gets its own visual, with a
             // control only if the original had one.
             TemplateItem newTI = (TemplateItem)this.MemberwiseClone();
+            newTI.LocationXChanged = null;
+            newTI.LocationYChanged = null;
 
             newTI.VR = null;
             newTI.SetFont(this._fontNonZoom.Family, this._fontNonZoom.Weight, this._fontNonZoom.Style, FontEmSize, this.FontNonZoom.Underline);
@@ -414,7 +416,7 @@ namespace DRWPF.Templates
         }
         internal void RefreshCanvas()
         {
-            SetCentreX(CentreX_Control);
+            SetCentreX(CentreX_Control, true);
             SetCanvasTop(CanvasTop);
         }
         private void SetCanvasTop(double top)
