@@ -244,7 +244,7 @@ namespace Launcher
 				columnsFromTo.From = 0;
 			}
 
-			// Sized by the whole input, so rows before From stay null.
+			// Sized by the whole input, so entries past the requested rows stay null.
 			int[][] allvals = new int[rowsCount][];
 			int currentRow = 0;
 			int currentCol = 0;
@@ -260,7 +260,7 @@ namespace Launcher
 				int toCol = System.Math.Min(columnsFromTo.To, singleRows.Length - 1);
 				int fromCol = System.Math.Min(columnsFromTo.From, singleRows.Length - 1);
 
-				allvals[rows] = new int[toCol - fromCol + 1];
+				allvals[currentRow] = new int[toCol - fromCol + 1];
 
 				for (int cols = fromCol; cols <= toCol; cols++)
 				{
@@ -310,7 +310,7 @@ namespace Launcher
 				int toCol = System.Math.Min(columnsFromTo.To, singleRows.Length - 1);
 				int fromCol = System.Math.Min(columnsFromTo.From, singleRows.Length - 1);
 
-				allvals[rows] = new string[toCol - fromCol + 1];
+				allvals[currentRow] = new string[toCol - fromCol + 1];
 
 				for (int cols = fromCol; cols <= toCol; cols++)
 				{
@@ -328,7 +328,7 @@ namespace Launcher
 			{
 				System.Collections.Generic.List<string[]> nonblanks = new System.Collections.Generic.List<string[]>(allvals.Length);
 
-				for (int i = 0; i < allvals.Length; i++)
+				for (int i = 0; i < currentRow; i++)
 				{
 					bool add = true;
 
