@@ -50,9 +50,9 @@ namespace Launcher
 
         public byte[] Post(string url, string preparedPost)
         {
-            // Headers.Add on the shared collection makes this header persist for later requests
+            // Setting the header on the shared collection makes it persist for later requests
             // made with the same client.
-            Headers.Add("Content-Type", "application/x-www-form-urlencoded");
+            Headers["Content-Type"] = "application/x-www-form-urlencoded";
             var req = GetWebRequest(new Uri(url));
             req.Method = "POST";
             var ASCIIEncoder = Encoding.ASCII;
