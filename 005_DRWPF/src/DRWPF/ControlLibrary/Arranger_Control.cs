@@ -103,6 +103,9 @@ namespace DRWPF.ControlLibrary
         // for not being marked).
         private void SelectBarsToArrange_Sub(ref List<Bar>[] bars, bool removeNotMarkedBars)
         {
+            // Each voice is taken from its first bar before the unmarked bars are dropped, which can
+            // leave a voice with no bar.
+            Voice[] origVoices = bars.Where(a => a.Any()).Select(a => a[0].parentVoice).ToArray();
             for (int v = 0; v < bars.Length; v++)
             {
                 BarVisualRep[] brs = bars[v].Select(a => a.VR).ToArray();
@@ -112,12 +115,9 @@ namespace DRWPF.ControlLibrary
 
             // Same-numbered bars are pulled in from the other voices, so a bar number is either
             // arranged in every voice or in none.
-            if (bars.Length > 1 && bars[0].Any())
+            if (bars.Length > 1 && bars.Any(a => a.Any()))
             {
                 List<Bar>[] origBars = bars.Select(a => a.ToList()).ToArray();
-                // This takes each voice from its first bar, so every voice list must be non-empty
-                // here. Only bars[0] is checked.
-                Voice[] origVoices = bars.Select(a => a[0].parentVoice).ToArray();
                 int[] barNos = bars.SelectMany(a => a).Select(a => a.BarNumber).Distinct().ToArray();
                 bars = origVoices.Select(v => v.Bars.Where(b => barNos.Contains(b.BarNumber)).ToList()).ToArray();
                 // If the union added bars, the selection runs again without the unmarked filter,
@@ -359,7 +359,7 @@ namespace DRWPF.ControlLibrary
             else
             {
                 int aaMove2Return = 0;
-                bool mustSitAboveAllItemsWithSmallerAAPs = MustSitAboveAllItemsWithSmallerAAPs(aOIs2Arrange[0].MusicRepresentation);
+                bool mustSitAboveAllItemsWithSmallerAAPs = MustSitAboveAllItemsWithSmallerAAPs(aOIs2Arrange.Length > 0 ? aOIs2Arrange[0].MusicRepresentation : curr_move.MusicRepresentation);
                 foreach (RectangleInt aOI2Compare in aOIsRelevant)
                 {
                     int mCompareVert = this.AutoArrangeNoteOrMark_Vertical_singular(aoiToArrange, dir, aOI2Compare, mustSitAboveAllItemsWithSmallerAAPs);
@@ -493,7 +493,7 @@ namespace DRWPF.ControlLibrary
                     mutualAOIRects = mutualAOIRects.OrderByDescending(a => a.Value.Right);
                     break;
                 case AutoArrangeDirection.right:
-                    mutualAOIRects = mutualAOIRects.OrderBy(a => a.Value.Top);
+                    mutualAOIRects = mutualAOIRects.OrderBy(a => a.Value.Left);
                     break;
             }
             // Standalone mutual priorities are not pushed away from their own mutual dependents.
@@ -1168,7 +1168,7 @@ namespace DRWPF.ControlLibrary
 
         public void AutoArrangeSingleItem(VR_MusObj[] moveAwayFrom, VR_MusObj curr_move, ref RectangleInt aoiToArrange)
         {
-            Bar[] bars = moveAwayFrom.Select(a => a.ParentContainer.b).Distinct().ToArray();
+            Bar[] bars = moveAwayFrom.Select(a => a.ParentContainer.b).Concat(new Bar[] { curr_move.ParentContainer.b }).Distinct().ToArray();
             AlreadyArranged = bars.ToDictionary(a => a, a => new List<VR_MusObj>());
             AlreadyArranged_Horiz = bars.ToDictionary(a => a, a => new Dictionary<VR_MusObj, RectangleInt>());
             AlreadyArranged_Vert = bars.ToDictionary(a => a, a => new Dictionary<VR_MusObj, RectangleInt>());
