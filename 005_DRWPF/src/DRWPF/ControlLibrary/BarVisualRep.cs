@@ -1642,7 +1642,7 @@ namespace DRWPF.ControlLibrary
             // Returns false only when the tail still has the same parent and type as before, no
             // old tail of this stem was disposed, and none of its old tails moved to another
             // parent.
-            if (a.GetParentLeft() != par || (matchingPrevState != null && matchingPrevState.Item2 == a.TType))
+            if (matchingPrevState != null && a.GetParentLeft() == matchingPrevState.Item3 && matchingPrevState.Item2 == a.TType)
             {
                 if (!existingStandardTails.Any(b => b.Item1.IsDisposed && b.Item3 == par))
                 {
