@@ -167,8 +167,8 @@ namespace DRWPF.ControlLibrary
             if(!this.txt_TopOfCapital.ContainsKey(currFontObj)) {
                 Typeface t; float f; FormattedText ft;
                 this.SetFormattedText("M", largeFont, gnSize, out t, out f, out ft);                
-                var val = ft.Baseline - t.CapsHeight;
-                txt_TopOfCapital.Add(currFontObj, val*f);
+                var val = ft.Baseline - t.CapsHeight * f;
+                txt_TopOfCapital.Add(currFontObj, val);
             }
 
             return this.txt_TopOfCapital[currFontObj];
