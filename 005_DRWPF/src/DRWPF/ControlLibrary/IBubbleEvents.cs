@@ -28,14 +28,15 @@ namespace DRWPF.ControlLibrary
             var bubbleParent = sender as IBubbleGetParent;
             while (bubbleParent != null) {
                 
-                bubbleParent = bubbleParent.GetBubbleParent() as IBubbleGetParent;
+                var parentObject = bubbleParent.GetBubbleParent();
                 // Every handler receives the first sender, not the object that passed the event
                 // up.
-                var ME_Handler = bubbleParent as ICustomRoutedEventBubbler<T>;
+                var ME_Handler = parentObject as ICustomRoutedEventBubbler<T>;
                 if (ME_Handler != null) {
                     ME_Handler.HandleBubbledEvent(sender, args);
                     if (args.Handled) { return; }
                 }
+                bubbleParent = parentObject as IBubbleGetParent;
                
 
 
