@@ -75,9 +75,9 @@ namespace DRWPF.ControlLibrary
         public static void PathData_StrChanged(Object sender,
               DependencyPropertyChangedEventArgs thing)
         {
-            // A null new value (clearing the string) reaches Geometry.Parse with null; the
-            // geometry property is not cleared by any other path here.
-            SetPathData(sender as UIElement, Geometry.Parse(thing.NewValue as String));
+            // A null new value (clearing the string) passes through and clears the geometry
+            // property as well.
+            SetPathData(sender as UIElement, thing.NewValue);
         }
 
         // For radiobuttons that do Y/N/Maybe style
@@ -118,7 +118,7 @@ namespace DRWPF.ControlLibrary
         public static void PathData_Checked_StrChanged(Object sender,
               DependencyPropertyChangedEventArgs thing)
         {
-            SetPathData_Checked(sender as UIElement, Geometry.Parse(thing.NewValue as String));
+            SetPathData_Checked(sender as UIElement, thing.NewValue);
         }
 
         /// <summary>
@@ -171,7 +171,7 @@ namespace DRWPF.ControlLibrary
         public static void PathData_Indeterminate_StrChanged(Object sender,
               DependencyPropertyChangedEventArgs thing)
         {
-            SetPathData_Indeterminate(sender as UIElement, Geometry.Parse(thing.NewValue as String));
+            SetPathData_Indeterminate(sender as UIElement, thing.NewValue);
         }
 
         /// <summary>
@@ -222,7 +222,7 @@ namespace DRWPF.ControlLibrary
         public static void PathData_All_StrChanged(Object sender,
               DependencyPropertyChangedEventArgs thing)
         {
-            SetPathData_All(sender as UIElement, Geometry.Parse(thing.NewValue as String));
+            SetPathData_All(sender as UIElement, ConvertToGeom(thing.NewValue));
         }
 
         //////////////////////////////////////////////////////////////////
@@ -442,11 +442,11 @@ namespace DRWPF.ControlLibrary
                 new PropertyMetadata(true));
 
         /// <summary>
-        /// ConvertToGeom passes non-strings through unchanged, so a Boolean is stored as given.
+        /// Strings are parsed as Boolean text; other values, such as a Boolean, are stored as given.
         /// </summary>
         public static void SetHasCloseButton(UIElement element, Object value)
         {
-            element.SetValue(HasCloseButtonProperty, (ConvertToGeom(value)));
+            element.SetValue(HasCloseButtonProperty, (value is String ? (Object)Boolean.Parse(value as String) : value));
         }
 
         public static bool GetHasCloseButton(UIElement element)
