@@ -113,9 +113,10 @@ namespace DRWPF.ControlLibrary
             {
                 return mrng.Bar_Right;
             }
-            // Assumes a non-ranging representation is a Mark; anything else gives a null reference
-            // at the next line.
+            // A representation that is not a Mark (such as a text mark) uses the control's own bar.
             Mark mrk = cont.MusicRepresentation as Mark;
+            if (mrk == null)
+                return cont.ParentContainer.b;
             MusObj rDirectlyOverlapped = mrk.GetParent_RightMost();
             if (rDirectlyOverlapped != null)
                 return rDirectlyOverlapped.ParentBar;
