@@ -102,7 +102,7 @@ namespace DRWPF.ControlLibrary
                         // int.MaxValue means the first increment wraps to int.MinValue in
                         // unchecked arithmetic, which puts the overflow at the very start.
                         this._safeActionNumber++;
-                        this.CurrAction = sat;
+                        this._currAction = sat;
                         ForceLogAction(sat);
                     }
                     // An undo state is opened only by the outermost registration. Nested
@@ -309,7 +309,7 @@ namespace DRWPF.ControlLibrary
 
                     // This is set only after all the end work has run, so Completed is raised
                     // after the bars are laid out and the deferred measures are invalidated.
-                    endingSafeActions = false;  this.CurrAction = SafeActionType.UserAction;
+                    endingSafeActions = false;  this._currAction = SafeActionType.NotSet; this.CurrAction = SafeActionType.UserAction;
                 }
             }
         }
