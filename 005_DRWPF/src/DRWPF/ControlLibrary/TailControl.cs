@@ -98,6 +98,8 @@ namespace DRWPF.ControlLibrary
     /// </summary>
     private static void SetConnTailProportionalWidth(Rectangle r, TailConnectedLineState t)
     {
+      if (r == null)
+        return;
       switch (t)
       {
         case TailConnectedLineState.Filled:
