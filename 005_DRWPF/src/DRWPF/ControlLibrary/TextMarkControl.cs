@@ -173,8 +173,9 @@ namespace DRWPF.ControlLibrary
       // ° ======= 5 Carriage Returns ======= °
       while (origString.Count(c => c.Equals('\r')) > 5)
       {
-        // The last '\r' is removed each pass, so the first five line breaks are kept.
-        origString = origString.Remove(origString.LastIndexOf('\r'), 1);
+        // The last '\r' and any '\n' after it are removed each pass, so the first five line breaks are kept.
+        int lastCr = origString.LastIndexOf('\r');
+        origString = origString.Remove(lastCr, (lastCr + 1 < origString.Length && origString[lastCr + 1] == '\n') ? 2 : 1);
       }
       // ° ======= New lines ======= °
       StringBuilder sb = new StringBuilder(origString);
