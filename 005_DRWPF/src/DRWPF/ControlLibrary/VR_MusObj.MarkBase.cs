@@ -59,14 +59,14 @@ namespace DRWPF.ControlLibrary
                 this._DockToParent = DockToParentMode.DockToParent;
             else
             {
-                // This dereferences musobjOrNull, so this constructor needs a non-null music
-                // object despite the name.
-                _DockToParent = (musobjOrNull.Marktype.IsStandalone()) ? DockToParentMode.Standalone : DockToParentMode.AutoArrange;
+                // The mark type is read through MRGeneric, so a null music object with a
+                // placeholder is supported.
+                _DockToParent = (MRGeneric.Marktype.IsStandalone()) ? DockToParentMode.Standalone : DockToParentMode.AutoArrange;
             }
 
 
 
-            if (musobjOrNull.Marktype.IsStandalone())
+            if (MRGeneric.Marktype.IsStandalone())
             {
                 IsAutomaticallyGenerated = false;
             }
