@@ -787,7 +787,7 @@ namespace DRWPF.ControlLibrary
                 this.aRBackLog = null;
             }
 
-            this.GoToState(State_Focus.ActivatedAndNotFocussed, VR_StateFamily.Selected);
+            this.GoToState((object)this.IsFocussed, VR_StateFamily.Selected);
         }
 
         protected void RefreshStateAndAOI(bool invalidateAOI)
