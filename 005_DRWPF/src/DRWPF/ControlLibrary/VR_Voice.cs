@@ -277,7 +277,7 @@ namespace DRWPF.ControlLibrary
 
             // Each bar's height below its line zero is added to the shared line zero, and the
             // tallest result wins.
-            bottom = vrs.Max(a => linez2 + (((int)a.Bottom - (int)a.Top) - a.LineZeroPos) * Zoom);
+            bottom = vrs.Length == 0 ? 0 : vrs.Max(a => linez2 + (((int)a.Bottom - (int)a.Top) - a.LineZeroPos) * Zoom);
 
 
             float halfThickness = (float)(GetSession().P.StaffLineWidth * Zoom / 2);
