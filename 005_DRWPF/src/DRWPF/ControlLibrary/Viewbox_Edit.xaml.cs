@@ -100,6 +100,8 @@ namespace DRWPF.ControlLibrary
                 // With no children or zero total height the scale stays at 1, which avoids
                 // dividing by zero. An available height of 100 over children totalling 400 gives a
                 // scale of 0.25.
+                if (Double.IsPositiveInfinity(availableSize.Height))
+                    availableSize.Height = totalPosition;
                 scale = totalPosition == 0 ? 1 : availableSize.Height/totalPosition;
                 // An infinite width cannot be returned as a desired size, so the widest child's
                 // unscaled width is used instead.
@@ -117,6 +119,8 @@ namespace DRWPF.ControlLibrary
                 }
                 // This is the same rule along the width. The scale is 1 when the children have no
                 // width.
+                if (Double.IsPositiveInfinity(availableSize.Width))
+                    availableSize.Width = maxWidth;
                 scale = maxWidth == 0 ? 1 : availableSize.Width/maxWidth;
                 if (availableSize.Height == Double.PositiveInfinity)
                     availableSize.Height = totalPosition;
