@@ -63,6 +63,7 @@ namespace DRWPF.ControlLibrary
         /// this order for z-order and for finding the last bar.
         /// </summary>
         readonly SortedDictionary<int, BarControl> _children_Ordered = new SortedDictionary<int, BarControl>();
+        readonly Dictionary<BarControl, RecyclableHighlight<BarControl>> _highlights = new Dictionary<BarControl, RecyclableHighlight<BarControl>>();
         ItemControlGenerator<BarControl, Bar> generator;
 
 
@@ -314,6 +315,7 @@ namespace DRWPF.ControlLibrary
                             bool hasBeenCreated_highlight;
 
                             var childHighlight = generator_BarHighlights.GetOrGenerateNext(child, out hasBeenCreated_highlight);
+                            _highlights[child] = childHighlight;
                             if (hasBeenCreated_highlight)
                             {
                                 AddObj(childHighlight);
@@ -353,7 +355,7 @@ namespace DRWPF.ControlLibrary
 
             // The staff line width spans from the leftmost to the rightmost position, less one
             // unit.
-            double totalWidth = rightmostPosition - 1 - leftmostPosition;
+            double totalWidth = Math.Max(0, rightmostPosition - 1 - leftmostPosition);
 
             foreach (var line in staffLines)
             {
@@ -420,6 +422,12 @@ namespace DRWPF.ControlLibrary
                     var dX = xArr[modifier];
 
                     ArrangeChild(child, finalViewportSize, dX, out var bottomOfRect);
+
+                    if (_highlights.TryGetValue(child, out var highlight))
+                    {
+                        double highlightHeight = child.DesiredSize.Height * Zoom;
+                        highlight.r.Arrange(new Rect(dX, bottomOfRect - highlightHeight, child.DesiredSize.Width, highlightHeight));
+                    }
                 }
 
 
@@ -542,6 +550,10 @@ namespace DRWPF.ControlLibrary
         private void RemoveObj(RecyclableHighlight<BarControl> cur)
         {
             Children.Remove(cur.r);
+
+            var highlightKey = _highlights.FirstOrDefault(a => Equals(a.Value, cur)).Key;
+            if (highlightKey != null)
+                _highlights.Remove(highlightKey);
            
             cur.r.RenderTransform = null;
         }
