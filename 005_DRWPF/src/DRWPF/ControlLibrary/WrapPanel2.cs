@@ -135,15 +135,16 @@ namespace DRWPF.ControlLibrary {
                     finalDeterminedSize = false;
                     uvStart += lineSize.Indirect;
                     lineSize = childSize;
+                    lineStart = i;
 
                     if (childSize.Direct > panelSize.Direct) {
-                        // The pre-increment makes i skip the oversized child, which is arranged
-                        // alone on its own line. The new lineStart then points past it.
-                        ArrangeLine( i, ++i, uvSize, uvStart, childSize.Indirect );
+                        // The oversized child is arranged alone on its own line. The new
+                        // lineStart then points past it.
+                        ArrangeLine( i, i + 1, uvSize, uvStart, childSize.Indirect );
                         uvStart += lineSize.Indirect;
                         lineSize = new OrientedSize( o );
+                        lineStart = i + 1;
                     }
-                    lineStart = i;
                 } else {
                     lineSize.Direct += childSize.Direct;
                     lineSize.Indirect = Math.Max( lineSize.Indirect, childSize.Indirect );
