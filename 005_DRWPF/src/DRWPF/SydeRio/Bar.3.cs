@@ -499,7 +499,7 @@ namespace DRWPF.SydeRio
             }
             // possClef differs from curClef, so the change happens at the clef in this bar that
             // follows it.
-            changeOccursOnBeat = possClef.beat;
+            changeOccursOnBeat = previousClef.beat;
             return true;
         }
 
