@@ -390,7 +390,7 @@ namespace DRWPF.SydeRio
         }
         internal void CarryOutSafeActionToDo(SafeActionTasks toDo)
         {
-            foreach (var a in GenMethods.Distinct(SafeActionToDos.Where(a => a.Key == toDo), (a, b) => a.Key == b.Key && ((a.Value is MusObj && b.Value is MusObj && ((MusObj)a.Value).Equals((MusObj)b.Value)) || a.Value != b.Value)).ToArray())
+            foreach (var a in GenMethods.Distinct(SafeActionToDos.Where(a => a.Key == toDo), (a, b) => a.Key == b.Key && ((a.Value is MusObj && b.Value is MusObj && ((MusObj)a.Value).Equals((MusObj)b.Value)) || object.Equals(a.Value, b.Value))).ToArray())
             {
                 PerformToDo(toDo, a.Value);
             }
@@ -521,7 +521,7 @@ namespace DRWPF.SydeRio
             // Breaks include the bar end; every break but the last starts a span to fill, and
             // half-note rests are joined afterwards.
             float[] breaks = GetTimingBreaks(true, true, true);
-            for (int i = 0; i < breaks.Length - 1; i++) { allInserted = allInserted && InsertRests_Sub(breaks[i], null, null); }
+            for (int i = 0; i < breaks.Length - 1; i++) { allInserted = InsertRests_Sub(breaks[i], null, null) && allInserted; }
             JoinHalfNoteRests();
             return allInserted;
         }
