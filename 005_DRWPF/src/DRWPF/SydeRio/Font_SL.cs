@@ -388,9 +388,9 @@ namespace DRWPF.SydeRio
             // Only exact Bold counts as bold; SemiBold, ExtraBold and the rest use the regular
             // values.
             bool isBold = this.Weight == FontWeights.Bold;
-            // This matches the full Source string, so families built with the symbol prefix never
-            // match a case and use the default branch.
-            switch (this.Family.Source)
+            // This matches the Source string without the symbol prefix, so prefixed families
+            // match their named case.
+            switch (FontFamily_RemoveExtraSymbols(this.Family.Source))
             {
                 case "Abril Fatface":
                     // Cap heights are given as a fraction of the em size. Example: 0.73 at Size 20
@@ -413,7 +413,7 @@ namespace DRWPF.SydeRio
 
         internal double GetLineSpacingOfBottomLine()
         {
-            switch (this.Family.Source)
+            switch (FontFamily_RemoveExtraSymbols(this.Family.Source))
             {
                 case "Abril Fatface":
                     return 1.31;
