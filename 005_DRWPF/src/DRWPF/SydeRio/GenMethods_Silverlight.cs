@@ -108,8 +108,8 @@ namespace DRWPF.SydeRio
                 IInputElement mouseOver = Mouse.DirectlyOver as IInputElement;
                 if (mouseOver == null) return false;
                 if (mouseOver is T) return true;
-                // This walk goes through the visual tree only.
-                return (mouseOver as DependencyObject).GetFirstParentOfType<T>() != null;
+                // This walk goes through the visual tree, or the logical tree for content elements.
+                return (mouseOver as DependencyObject).GetFirstParentOfType<T>(mouseOver is Visual || mouseOver is System.Windows.Media.Media3D.Visual3D) != null;
             }
 
             public static T GetControlTypeUnderCursor<T>() where T : DependencyObject
