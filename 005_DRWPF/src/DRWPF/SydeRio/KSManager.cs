@@ -299,7 +299,7 @@ namespace DRWPF.SydeRio
                 }
                 else
                 {  // this is one we want removed with the side effect of changing rests, because it was done by setting the clef combo and removing this KS.
-                    var beforeOld = GetKSType_BeforeBeat(ks.beat);
+                    var beforeOld = (b.PrevBar == null && !map.Keys.Any(a => a.BeatSmallerThan(ks.beat))) ? KeySigType.Cmaj0B0H : GetKSType_BeforeBeat(ks.beat);
 
                     // A key signature removed by its clef is not unmapped here; the clef
                     // regenerates one of the right type, or none, which comes back through
