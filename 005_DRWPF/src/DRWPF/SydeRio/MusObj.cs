@@ -280,7 +280,7 @@ namespace DRWPF.SydeRio
                 var sh = new SerialiserHelper_NoteList ();
                 // With no list, or no session to reach, the context is given as Unknown, so the
                 // getter does not walk up to the document for an empty list.
-                sh.PrepareForReading(_AOIDependents_Note, _AOIDependents_Note == null? SerialisationContext.Unknown : this.GetSession().Serialiser.Context);
+                sh.PrepareForReading(_AOIDependents_Note, _AOIDependents_Note == null || this.ParentBar == null? SerialisationContext.Unknown : this.GetSession().Serialiser.Context);
                 return sh ;
             }
             set {
@@ -1280,6 +1280,8 @@ namespace DRWPF.SydeRio
         {
             SortingParameterChangeCompleted = null;
             SortingParameterToBeChanged = null;
+            BeatChanged = null;
+            LineChanged = null;
         }
 
         #endregion ;
@@ -1343,6 +1345,7 @@ namespace DRWPF.SydeRio
                     {
                         case MusObjType.Note:
                         case MusObjType.GraceNote:
+                        case MusObjType.Rest:
                             this.AddAOIDependent ( item , false ) ;
                             break;
 
@@ -1354,12 +1357,11 @@ namespace DRWPF.SydeRio
                             (item as Tail).SetParents( this, false);
                             break;
 
-                        case MusObjType.Rest:
                         case MusObjType.Mark:
                         case MusObjType.Text:
 
                         default:
-                            // Rest, Mark and Text items cannot sit in a note-dependant list; one
+                            // Mark and Text items cannot sit in a note-dependant list; one
                             // appearing here throws.
                             throw new NotSupportedException ( "MusObj not supported in this version");
                     }
