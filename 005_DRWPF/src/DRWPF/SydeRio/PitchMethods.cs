@@ -172,8 +172,8 @@ namespace DRWPF.SydeRio
         {
             Pitch[] maltiples = PitchMethods_Base.SimplePitch2Pitches(nextPitchOfThisType);
             // This walks from the highest octave down and returns the first line above aboveLine.
-            // Index 0 is never tried.
-            for (int mIndx = maltiples.Length - 1; mIndx > 0; mIndx--)
+            // Every octave down to index 0 is tried.
+            for (int mIndx = maltiples.Length - 1; mIndx >= 0; mIndx--)
             {
                 sbyte line = Pitch2Line(Clef, maltiples[mIndx], k);
 
