@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using System.Windows.Controls;
 
 using GenMethods = DRWPF.SydeRio.GenMethods;
@@ -53,7 +54,7 @@ namespace DRWPF.SydeRio
                 //Creating the column
                 ColumnDefinition cd = new ColumnDefinition();
                 cd.MinWidth =( beatDiffAhead ) * distBetweenQuarters;
-                ColumnDefinitions.Add(cd);
+                ColumnDefinitions.Insert(ColumnDefinitions.IndexOf(Columns[before]) + 1, cd);
                 Columns.Add(beat, cd);
         }
 
@@ -66,7 +67,7 @@ namespace DRWPF.SydeRio
         }
         public ColumnDefinition GetColumn(float beat) { return Columns[beat]; }
 
-        public int GetColumnIndex(float beat) { return Columns.Keys.IndexOf(a => a.BeatEquals(beat)); }
+        public int GetColumnIndex(float beat) { int index = Columns.Keys.IndexOf(a => a.BeatEquals(beat)); return index < 0 ? index : ColumnDefinitions.IndexOf(Columns.Values.ElementAt(index)); }
 
         public void SetColumnMinWidthSafe(float beat, double width)
         {
