@@ -62,9 +62,9 @@ namespace DRWPF.SydeRio
         public IDeepCloneable DeepClone()
         {
             var rv = this.MemberwiseClone() as SettingsFile;
-            // Throws if PublishSettings is null, as it is after the parameterless constructor when
+            // PublishSettings stays null if it is null, as it is after the parameterless constructor when
             // nothing was deserialized into it.
-            rv.PublishSettings = this.PublishSettings.DeepClone() as Settings_Publish;
+            rv.PublishSettings = this.PublishSettings == null ? null : this.PublishSettings.DeepClone() as Settings_Publish;
             return rv;
         }
     }
