@@ -1231,7 +1231,7 @@ namespace DRWPF.SydeRio
 							output.Add(new Pair_Range_int(thisStart, thisStop));
 						thisStart = i;
 					}
-					else if (i == Music.Count - 1)
+					else if (i == endAtMusoInclusive)
 					{
 						int thisStop = i;
 						if ((thisStop - thisStart) > 0)
