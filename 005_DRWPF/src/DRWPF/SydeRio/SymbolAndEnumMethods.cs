@@ -272,7 +272,7 @@ namespace DRWPF.SydeRio
                     SymbolDuration = 1f;
                     break;
                 case Symbol.Rest8:
-                    SymbolDuration = 1f;
+                    SymbolDuration = 0.5f;
                     break;
                 default:
                     SymbolDuration = defDuration; //in other symbol like "o", "x", "/", "|", "o/" and "x/" and "off", the real duration itself is stored                   
@@ -325,7 +325,7 @@ namespace DRWPF.SydeRio
                     SymbolDuration = 1f;
                     break;
                 case Symbol.Rest8:
-                    SymbolDuration = 1f;
+                    SymbolDuration = 0.5f;
                     break;
                 default:
                     SymbolDuration = defDur; //in other symbol like "o", "x", "/", "|", "o/" and "x/" and "off", the real duration itself is stored                   
