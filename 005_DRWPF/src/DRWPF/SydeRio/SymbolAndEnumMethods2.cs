@@ -37,9 +37,11 @@ namespace DRWPF.SydeRio
 
             do
             {
-                // Max throws if no legal duration fits, such as when the remainder is below 0.125
+                // Stop when no legal duration fits, such as when the remainder is below 0.125
                 // but still above zero by the beat tolerance.
-                var rd1 = legalDs.Where(a => a.Beat1SmallerThanOrEqual(tupRestDuration)).Max();
+                var fits = legalDs.Where(a => a.Beat1SmallerThanOrEqual(tupRestDuration)).ToList();
+                if (fits.Count == 0) break;
+                var rd1 = fits.Max();
                 matchingTupDurations.Add(rd1);
                 restDurs.Add(Duration2NoteSymbol_Tup(rd1, note.SymbolType));
                 tupRestDuration -= rd1;
