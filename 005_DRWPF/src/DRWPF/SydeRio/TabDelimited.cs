@@ -62,9 +62,9 @@ namespace DRWPF.SydeRio
                     {
                         try
                         {
-                            // Convert.ToSingle follows the current culture, so "1.5" reads
-                            // differently where the comma is the decimal mark.
-                            output[i] = Convert.ToSingle(substrings[column2Read]);
+                            // Parsing uses the invariant culture, so "1.5" reads the same way
+                            // on every machine.
+                            output[i] = Convert.ToSingle(substrings[column2Read], CultureInfo.InvariantCulture);
                         }
                         catch
                         {
@@ -208,10 +208,10 @@ namespace DRWPF.SydeRio
             {
                 lineSplit = file[i].Split(tabSplit);
                 // Rows can have different lengths, so each row gets its own column count. A row
-                // with only one cell gives a one-element array.
+                // with no cells in the requested range gives an empty array.
                 int columnsEnd = Math.Min(columnsFromTo.To, lineSplit.Length - 1);
-                int columnsStart = Math.Min(columnsFromTo.From, lineSplit.Length - 1);
-                allVars[allVars_line] = new int[columnsEnd - columnsStart + 1];
+                int columnsStart = columnsFromTo.From;
+                allVars[allVars_line] = new int[Math.Max(0, columnsEnd - columnsStart + 1)];
                 for (int j = columnsStart; j <= columnsEnd; j++)
                 {
                     // Parsing uses the invariant culture, so the same file reads the same way on
@@ -264,7 +264,7 @@ namespace DRWPF.SydeRio
             if (removeBlankLines | removeCommentedLines)
             {
                 List<string[]> allVars_removedBlanks = new List<string[]>(allVars.Length);
-                for (int i = 0; i < allVars.Length; i++)
+                for (int i = 0; i < allVars_line; i++)
                 {
                     bool addLine = true;
                     if (removeBlankLines) { addLine = allVars[i][0].Length > 0; }
