@@ -198,7 +198,7 @@ namespace DRWPF.SydeRio
 
         public override string ToString()
         {
-            return this.MyType.ToString().Substring(1).Replace('_', '/');
+            return TopNumber.ToString(CultureInfo.InvariantCulture) + "/" + BottomNumber.ToString(CultureInfo.InvariantCulture);
         }
 
         internal Dictionary<float, TupletType> ToTuplets(float startAt, VoiceSettings vs)
@@ -305,17 +305,19 @@ namespace DRWPF.SydeRio
                     totalTupLengthDividedByDurationLengthTup = (next - startAt) / durationLengthTup;
 
                     // The tolerance of 0.001 absorbs float error in fractional beats.
-                    if (totalTupLengthDividedByDurationLengthTup % 1f <= 0.001f && totalTupLengthDividedByDurationLengthTup >= 1f)
+                    if (Math.Abs(totalTupLengthDividedByDurationLengthTup - (float)Math.Round(totalTupLengthDividedByDurationLengthTup)) <= 0.001f && Math.Round(totalTupLengthDividedByDurationLengthTup) >= 1.0)
                     {
                         break;
                     }
                     else
                     {
+                        if (groupBy > byte.MaxValue / 2)
+                            throw new Exception("No note type divides the span into a whole number of notes");
                         groupBy *= 2;
                     }
                 }
 
-                notesPerTuplet = (byte)totalTupLengthDividedByDurationLengthTup;
+                notesPerTuplet = (byte)Math.Round(totalTupLengthDividedByDurationLengthTup);
 
                 //Get the length of that timing break.
                 beatLength = (next - startAt);
