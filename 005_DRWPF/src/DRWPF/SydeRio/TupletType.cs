@@ -269,14 +269,15 @@ namespace DRWPF.SydeRio
             this._groupsOf = groupzOf;
             this._groupedIn = groupdIn;
             this._totalLengthReal = totalTupletLengthInQuarters;
-            // The TimeSignature and VoiceSettings arguments are not read here. forceSplit is
-            // stored as passed, without the legality check.
+            // The VoiceSettings argument is not read here. forceSplit is checked against the
+            // bar's time signature below.
             this._isATuplet = !GenMethods.BeatEquals(GenMethods.DurationType2DurationTup(this._groupsOf) * this._groupedIn, totalTupletLengthInQuarters);
 
             this.timingStartOn = startBeat;
             this._beaming = beamingRule;
 
-            this.forceSplit = forceTupSplit;
+            this.forceSplit = ForceSplitOption.ForceSplitOK;
+            this.forceSplit = this.Legal2ForceSplit(tsOfBarToDetermineWhetherForceSplitIsLegal, forceTupSplit);
         }
 
         public TupletType(byte groupzOf, byte groupdIn, float totalTupletLengthInQuarters, float startBeat, ForceSplitOption forceTupSplit, bool isTSDefaultForBarWithBottomNumber8OR16, BeamingRule beamingRule = 0)
@@ -610,9 +611,9 @@ namespace DRWPF.SydeRio
         /// <returns>Returns a new tuplet type, adjusted as best possible to match the previous timing signature</returns>
         public TupletType Convert2NewTS(TimeSignature newTS, TimeSignature oldTS, float beatOfMusObj, VoiceSettings parVoiceSettings)
         {
-            // Converts as if the stored real length were a tuplet duration, then requires the
-            // result to end by the new bar's last timing break.
-            if (this.timingStartOn + TupletType.TupletDuration2RealDuration(this._totalLengthReal, this, true) <= newTS.TimingBreaks[newTS.TimingBreaks.Length - 1])
+            // Requires the tuplet, using its stored real length, to end by the new bar's last
+            // timing break.
+            if (this.timingStartOn + this._totalLengthReal <= newTS.TimingBreaks[newTS.TimingBreaks.Length - 1])
             {
                 // if base time signature, convert to time signature that ocntains tuplet. otherwise just return unchanged
                 if (this.IsStandardBeatInTS(oldTS))
