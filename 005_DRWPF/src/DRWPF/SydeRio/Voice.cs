@@ -1181,7 +1181,7 @@ namespace DRWPF.SydeRio
                 }
             }
 
-            if (lastIndex >= 0)
+            if (lastIndex >= 0 && text.Substring(0, lastIndex + 1) != ".")
             {
                 removedNum = float.Parse(text.Substring(0, lastIndex + 1), CultureInfo.InvariantCulture);
                 text = text.Substring(lastIndex + 1);
