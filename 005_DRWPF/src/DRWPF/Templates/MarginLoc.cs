@@ -61,12 +61,13 @@ namespace DRWPF.Templates
 
         public void Scale(float scaleBy)
         {
-            // The order matters because Value is scaled after it was clamped. With min 10, max 40,
-            // value 30 and a scale of 0.5, max becomes 20 (value clamps to 20), min becomes 5, and
-            // value becomes 10 rather than 15.
+            // Value is scaled from its value before the range changes, so it is clamped only once.
+            // With min 10, max 40, value 30 and a scale of 0.5, max becomes 20, min becomes 5, and
+            // value becomes 15.
+            var scaledValue = (int)Math.Round(scaleBy * Value);
             MaxValue = (int)Math.Round(scaleBy * MaxValue);
             MinValue = (int)Math.Round(scaleBy * MinValue);
-            Value = (int)Math.Round(scaleBy * Value);
+            Value = scaledValue;
         }
 
         public IDeepCloneable DeepClone()
