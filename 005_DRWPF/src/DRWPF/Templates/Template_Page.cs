@@ -191,9 +191,15 @@ namespace DRWPF.Templates
         [OnDeserialized]
         public void DeserialisationFinished(StreamingContext context)
         {
-            // Passing _canvasSize back through the full setup validates it and rebuilds the music
-            // area from the restored items and margins.
-            Template_PageCommon(Ser_Items, Ser_MarginLWidth, Ser_MarginRWidth, Ser_MarginBottomWidth, Ser_MarginTopWidth, Ser_MarginBottomWidth_FromText, Ser_MarginTopWidth_FromText, _canvasSize, Ser_MusicOnPage, false);
+            // Passing _canvasSize back through the full setup validates it and, when music is on,
+            // rebuilds the music area from the restored items and margins.
+            dpi = 96;
+            if (!Ser_MusicOnPage)
+            {
+                suppressSetMusicAreaMethods = true;
+                MusicLocation = new RectangleInt(0, 0, 1, 1);
+            }
+            Template_PageCommon(Ser_Items, Ser_MarginLWidth, Ser_MarginRWidth, Ser_MarginBottomWidth, Ser_MarginTopWidth, Ser_MarginBottomWidth_FromText, Ser_MarginTopWidth_FromText, _canvasSize, Ser_MusicOnPage, !Ser_MusicOnPage);
         }
 
         private void SetMargins(int marginL_Width, int marginR_Width, int marginBottom_Width, int marginTop_Width, int marginBottom_Width_FromText, int marginTop_Width_FromText)
@@ -272,10 +278,10 @@ namespace DRWPF.Templates
                     var pairedLarger = GenMethods.MinWithCriteria_AssumeSortedFromSmallestToLargest(largerNums, a => a > pairedSmall);
                     // Example with a top margin position of 50, a bottom margin position of 950
                     // and one item spanning 200 to 300: the sorted starts are [50, 300] and the
-                    // sorted ends are [200, 950]. From 50 the first end is 200, and the next start
-                    // (300) lies past it, so the band is clear and the gap is 150. From 300 the
+                    // sorted ends are [200, 950]. From 50 the first end is 200, and no item covers
+                    // the space just below 50, so the band is clear and the gap is 150. From 300 the
                     // first end is 950, giving 650, which wins.
-                    if (c0 < smallerNums.Length - 1 && !(smallerNums[c0 + 1] > pairedLarger)) //If the next element in the smaller array is not past the matching element in the larger array, the gap is not clear, so skip this calculation.
+                    if (smallerNums.Count(a => a <= pairedSmall) != largerNums.Count(a => a <= pairedSmall) + 1) //If any item still covers the space just below the chosen start, the gap is not clear, so skip this calculation.
                     {
                         continue;
                     }
