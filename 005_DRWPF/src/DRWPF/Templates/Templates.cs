@@ -539,6 +539,7 @@ namespace DRWPF.Templates
             }
             key = uniqueKey;
             _text = defTxt;
+            _defaultText = defTxt;
 
             // The location must be set before GenerateLabel, because the new VR copies
             // LocationTopCentre while VR is still null and the default fields are read.
@@ -598,7 +599,7 @@ namespace DRWPF.Templates
         internal void SetText(string newText)
         {
             // Text is replaced and the VR notified only when the text actually changes.
-            if ((_text == null && newText != null) || !_text.Equals(newText))
+            if (!string.Equals(_text, newText))
             {
                 _text = string.Copy(newText);
                 if (VR != null)
