@@ -159,6 +159,12 @@ namespace DRWPF.WCF
             //We didn't always have this setting - we don't map it to user settings files because they don't update and then users get left behind with null values
             if (YesNoMessageBox_OptionalExtraCheckboxDef == null)
                 YesNoMessageBox_OptionalExtraCheckboxDef = new Dictionary<ushort, bool>();
+
+            // Empty dictionaries are not written to the file, so they read back as null.
+            if (SimpleOptions_PRIVATE == null)
+                SimpleOptions_PRIVATE = new Dictionary<ushort, bool>();
+            if (DoWithoutAsking_Confirm == null)
+                DoWithoutAsking_Confirm = new Dictionary<ushort, bool>();
             AddMissingMessageKeys();
         }
 
