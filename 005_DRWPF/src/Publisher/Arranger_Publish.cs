@@ -50,8 +50,13 @@ namespace Publisher
                 }
             }
 
-            // Only sections with at least one music entry are kept, so this assumes one exists; a
-            // document whose sections all have empty music throws here.
+            // Only sections with at least one music entry are kept; a document whose sections all
+            // have empty music has nothing to prepare.
+            if (sections.Count == 0)
+            {
+                return;
+            }
+
             var firstSec = sections[0];
             if (firstSec.ConnectStavesWithLeftBarline)
             {
@@ -77,6 +82,13 @@ namespace Publisher
             (List<TupleMutable<PublishResult, string>> errors, bool hideLeftBarlines, int stopAtPage, int printPagesToEvenIfBlank)
         {
             progressCallback(0);
+
+            if (sections.Count == 0)
+            {
+                errors.Add(new TupleMutable<PublishResult, string>(PublishResult.UnexpectedIssue, null));
+                abortDrawing = true;
+                return false;
+            }
 
             int currRow = 0;
             var groupedBars = GetBarNumbersGrouped();
