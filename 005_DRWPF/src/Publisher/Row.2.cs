@@ -274,7 +274,7 @@ namespace Publisher
                 // If the content grew upward, for example with the top 12 higher, the whole
                 // sub-row moves down 12 so its top stays put.
                 int shiftDownThisMuch = maintainSameSubRowTopIfpushDown ? oldTop - Bounds.Top : 0;
-                int extHeight = this.Bounds.Bottom - oldBottom;
+                int extHeight = this.Bounds.Bottom + shiftDownThisMuch - oldBottom;
                 ShiftDown(shiftDownThisMuch, extHeight);
             }
         }
