@@ -166,7 +166,7 @@ namespace Publisher
         /// </summary>
         internal Row(int marginLeft, int marginRight, int distanceBetweenLines, int rowNumber, RowDetails rd, int topLineZeroPos, int distBetweenSubRows, Session s)
         {
-            this.RowCommon(marginLeft, marginRight, distanceBetweenLines, rowNumber, rd, topLineZeroPos, distBetweenSubRows, new TemplateItem[0], null, s);
+            this.RowCommon(marginLeft, marginRight, distanceBetweenLines, rowNumber, rd, topLineZeroPos, distBetweenSubRows, null, null, s);
         }
 
         internal Row(int marginLeft, int marginRight, int distanceBetweenLines, int rowNumber, RowDetails rd, int topLineZeroPos, int distBetweenSubRows, TemplateItem[] subRowMarginText, Section sect)
