@@ -92,8 +92,9 @@ namespace Publisher
 
             // Each voice is measured in the width left after the space reserved for titles and
             // brackets.
-            foreach (VirtualisedPanel_Voice child in voicePanels)
-                child.MeasureMe(new Size(availableSize.Width - arrange_spaceToLeaveForTextAndBrackets, availableSize.Height), 0, 0);
+            if (voicePanels != null)
+                foreach (VirtualisedPanel_Voice child in voicePanels)
+                    child.MeasureMe(new Size(availableSize.Width - arrange_spaceToLeaveForTextAndBrackets, availableSize.Height), 0, 0);
             
             // The reported size comes from the music model's bounds, not from the children's
             // desired sizes.
@@ -114,12 +115,15 @@ namespace Publisher
             // This aligns every voice on line zero. The voice with the largest LineZeroPos sits at
             // y 0 and the others are pushed down by the difference. With 30 and 12, the offsets
             // are 0 and 18, so both line zeros land at y 30.
-            float voiceZeroEndY = voicePanels.Max(a => a.VR.LineZeroPos);
-            foreach (VirtualisedPanel_Voice rep in voicePanels)
+            if (voicePanels != null && voicePanels.Length > 0)
             {
-                float thisY = voiceZeroEndY - rep.VR.LineZeroPos;
-                //this might not be pixel aligned, but we can't do anything about that at the moment.
-                rep.Arrange(new Rect(arrange_spaceToLeaveForTextAndBrackets, thisY, rep.DesiredSize.Width, rep.DesiredSize.Height));
+                float voiceZeroEndY = voicePanels.Max(a => a.VR.LineZeroPos);
+                foreach (VirtualisedPanel_Voice rep in voicePanels)
+                {
+                    float thisY = voiceZeroEndY - rep.VR.LineZeroPos;
+                    //this might not be pixel aligned, but we can't do anything about that at the moment.
+                    rep.Arrange(new Rect(arrange_spaceToLeaveForTextAndBrackets, thisY, rep.DesiredSize.Width, rep.DesiredSize.Height));
+                }
             }
 
             
