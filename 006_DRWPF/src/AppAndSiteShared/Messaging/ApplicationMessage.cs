@@ -34,8 +34,8 @@ namespace AppAndSiteShared.Messaging
 		public bool Validate()
 		{
 			// Requires one to three buttons with distinct OnClick values and none flagged as
-			// dangerous; throws if buttons is null.
-			return ((buttons.Length != 0) && (buttons.Length < 4))
+			// dangerous; returns false if buttons is null or contains a null entry.
+			return (buttons != null) && buttons.All(a => a != null) && ((buttons.Length != 0) && (buttons.Length < 4))
 				&& (buttons.Select(a => a.OnClick).Distinct().Count() == buttons.Length)
 				&& (buttons.All(a => a?.ContainsDangerousLink != true));
 		}
