@@ -83,9 +83,8 @@ namespace AppAndSiteShared.Messaging
 				object o = serialiser.Deserialize(r);
 				if (o == null) throw new InvalidOperationException();
 				var ret = (List<ApplicationMessageInfo>)o;
-				// A null entry or msg throws NullReferenceException, which the Try wrapper does
-				// not catch.
-				if (ret.Any(a => !a.msg.Validate())) throw new InvalidOperationException("Failed validation");
+				// A null entry or msg fails validation.
+				if (ret.Any(a => a?.msg?.Validate() != true)) throw new InvalidOperationException("Failed validation");
 				return ret;
 			}
 		}
