@@ -235,7 +235,7 @@ namespace DRWPF.ControlLibrary
         /// <summary>
         /// Missing some overloads for object? type, but hoping untouch function of c# can handle the discrimination and use the secific T type in these cases.
         /// </summary>
-        public static ComboBoxItem Items_ComboBox_FirstByTag(this ComboBox cb, string tag) => cb.Items.Cast<ComboBoxItem>().First(a => a.Tag.Equals(tag));
+        public static ComboBoxItem Items_ComboBox_FirstByTag(this ComboBox cb, string tag) => cb.Items.Cast<ComboBoxItem>().First(a => Equals(a.Tag, tag));
 
         /// <summary>
         /// Discriminates between null refrence and null Tag by unsure if I can rely on that yet.
@@ -271,10 +271,9 @@ namespace DRWPF.ControlLibrary
         }
 
         /// <summary>
-        /// a.Tag.Equals throws NullReferenceException when any item scanned before a match has a
-        /// null Tag.
+        /// The static Equals compares tags so that items with a null Tag do not throw.
         /// </summary>
-        public static ComboBoxItem Items_ComboBox_FirstByTagOrDefault(this ComboBox cb, object tag) => cb.Items.Cast<ComboBoxItem>().FirstOrDefault(a => a.Tag.Equals(tag));
+        public static ComboBoxItem Items_ComboBox_FirstByTagOrDefault(this ComboBox cb, object tag) => cb.Items.Cast<ComboBoxItem>().FirstOrDefault(a => Equals(a.Tag, tag));
 
         public static ComboBoxItem Items_ComboBox_FirstByContent(this ComboBox cb, string content) => cb.Items.Cast<ComboBoxItem>().First(a => a.Content is string a1 && a1.Equals(content));
 
