@@ -59,7 +59,7 @@ namespace DRWPF.ControlLibrary
                 case MarkType.ClefBass:
                     return new Size(2765, 3200);
                 case MarkType.ClefBass8H:
-                    return new Size(4000, 2601);
+                    return new Size(2601, 4000);
                 case MarkType.ClefBass8L:
                     return new Size(2614, 4000);
                 case MarkType.ClefBass15H:
