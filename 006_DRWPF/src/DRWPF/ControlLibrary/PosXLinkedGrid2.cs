@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using DRWPF.SydeRio;
@@ -55,8 +56,8 @@ namespace DRWPF.ControlLibrary
 
             var col = new ColumnDefinition();
             col.MinWidth = endBeatInterval * distBetweenQuarters;
-            // The column is appended, so grid index follows insertion order, not beat order.
-            ColumnDefinitions.Add(col);
+            // The column is inserted right after its lower neighbour, so grid index follows beat order.
+            ColumnDefinitions.Insert(ColumnDefinitions.IndexOf(Columns[startBeat]) + 1, col);
             Columns.Add(beat, col);
         }
 
@@ -80,7 +81,8 @@ namespace DRWPF.ControlLibrary
 
         public int GetColumnIndex(float beat)
         {
-            return GenMethods.IndexOf(Columns.Keys, a => GenMethods.BeatEquals(a, beat));
+            int index = GenMethods.IndexOf(Columns.Keys, a => GenMethods.BeatEquals(a, beat));
+            return index < 0 ? index : ColumnDefinitions.IndexOf(Columns.Values.ElementAt(index));
         }
 
         /// <summary>
