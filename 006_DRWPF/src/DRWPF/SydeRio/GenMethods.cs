@@ -423,7 +423,7 @@ namespace DRWPF.SydeRio
             // With StringSplitOptions.None, text ending in a line break yields a trailing empty
             // entry, and only that one is dropped. An empty input gives one empty entry and so
             // returns an empty array.
-            if (str.Last().Equals(string.Empty))
+            if (str.Length > 0 && str.Last().Equals(string.Empty))
             {
                 string[] strWolast = new string[str.Length - 1];
                 Array.ConstrainedCopy(str, 0, strWolast, 0, strWolast.Length);
