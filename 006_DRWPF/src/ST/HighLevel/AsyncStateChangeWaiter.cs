@@ -13,7 +13,7 @@ public abstract class AsyncStateChangeWaiter
 
 	protected AsyncStateChangeWaiter()
 	{
-		allDone = new TaskCompletionSource<bool>();
+		allDone = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
 	}
 
 	protected static Task<bool> AwaitState(Func<AsyncStateChangeWaiter> makeWaiter)
