@@ -72,9 +72,16 @@ public class SafeActionAwareScheduler : ISafeActionAwareScheduler
 		var blocker = new TaskCompletionSource<T?>();
 		ScheduleForIdle_UIThread(() => dispatcher.Invoke(async () =>
 		{
-			var done = await t().ConfigureAwait(false); //Note: task runs on UI thread
-			// Set only on success; if t throws, the task returned to the caller never completes.
-			blocker.SetResult(done);
+			try
+			{
+				var done = await t().ConfigureAwait(false); //Note: task runs on UI thread
+				// Completes with the result, or with the exception if t throws.
+				blocker.SetResult(done);
+			}
+			catch (Exception ex)
+			{
+				blocker.SetException(ex);
+			}
 		}), true);
 		return await blocker.Task.ConfigureAwait(false);
 	}
@@ -101,18 +108,23 @@ public class SafeActionAwareScheduler : ISafeActionAwareScheduler
 	{
 		lock(lockObj)
 		{
-			// While a safe action is running nothing is dequeued; the items wait for
-			// SafeActionsCompleted to requeue the drain.
-			if(safeActionNotifier.SafeActionInProgress == false)
+			try
 			{
-				// Actions run under the lock; one that enqueues more is picked up in this same
-				// loop, and one that throws leaves the flag set and stops all later draining.
-				while(cq.TryDequeue(out var action))
-					action();
+				// While a safe action is running nothing is dequeued; the items wait for
+				// SafeActionsCompleted to requeue the drain.
+				if(safeActionNotifier.SafeActionInProgress == false)
+				{
+					// Actions run under the lock; one that enqueues more is picked up in this same
+					// loop, and one that throws ends this drain but the flag is still cleared.
+					while(cq.TryDequeue(out var action))
+						action();
+				}
 			}
-
-			// and now reopen for buiziness
-			queuedWithDispatcher = false;
+			finally
+			{
+				// and now reopen for buiziness
+				queuedWithDispatcher = false;
+			}
 		}
 	}
 }
