@@ -38,9 +38,9 @@ namespace ST.Web
         {
             try
             {
-                // Wait is called inside try, so if it throws, finally still releases a semaphore
-                // this call never acquired. It is a blocking wait inside an async method.
-                semaphore.Wait();
+                // WaitAsync is called inside try, so if it throws, finally still releases a semaphore
+                // this call never acquired.
+                await semaphore.WaitAsync();
 
                 if (!IsActive)
                     return new List<ApplicationMessageInfo>();
