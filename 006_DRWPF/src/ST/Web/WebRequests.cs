@@ -59,7 +59,7 @@ public static class WebRequests
 		semaphore.Wait();
 		try
 		{
-			var t = PostAsync_NotThreadsafe(address, data);
+			var t = Task.Run(() => PostAsync_NotThreadsafe(address, data));
 			t.Wait();
 			return t.Result;
 		}
@@ -74,7 +74,7 @@ public static class WebRequests
 	/// </summary>
 	public static HttpResponseMessage Post(string address, string data, IEnumerable<KeyValuePair<string, string>>? headers = null)
 	{
-		var t = PostAsync(address, data, headers);
+		var t = Task.Run(() => PostAsync(address, data, headers));
 		t.Wait();
 		return t.Result;
 	}
