@@ -223,9 +223,15 @@ public abstract class PritezoCommandAsync<TArgs> : PritezoCommand
 		executing = true;
 		RefreshLegality();
 		// Blocks the calling thread until the async body ends, with no arguments.
-		Execute_InnerAsync().Wait();
-		executing = false;
-		RefreshLegality();
+		try
+		{
+			Execute_InnerAsync().Wait();
+		}
+		finally
+		{
+			executing = false;
+			RefreshLegality();
+		}
 	}
 }
 /// <summary>
