@@ -202,6 +202,17 @@ namespace FenvaRo.Tests
         }
 
         [Fact]
+        public void RepeatStart_PickedAtTheStartOfABar_GoesOnItsLeftBarline()
+        {
+            var bars = Score.Bars(Score.New(3, TimeSignature.TSType.a4_4, new Instruction_MakeStave()));
+            // The spot ChangeBarline_GetBeats offers at the start of bar 2, whose previous bar shows no control:
+            // the barline between bars 1 and 2.
+            Score.Picked(() => MainControl.ChangeBarline_BeatPicked(MarkType.Barline_Repeat_Forward, Tuple.Create(bars[1].VR, MainControl.ChangeBarline_GetBeats(bars[1].VR)[0])));
+            Assert.Equal(MarkType.Barline_Repeat_Forward, bars[0].GetRightBarline().Marktype);
+            Assert.Equal(MarkType.Barline_Normal, bars[1].GetRightBarline().Marktype);
+        }
+
+        [Fact]
         public void RepeatStart_AtTheEndOfTheLastBar_LeavesABarline_ThatFinalReplaces()
         {
             Bar last = Score.Bars(Score.New(2, TimeSignature.TSType.a4_4, new Instruction_MakeStave()))[1];
