@@ -208,10 +208,10 @@ namespace DRWPF.ControlLibrary
             where TTail : class, IMusObjPlaceHolder_TailExtension, IMusObjPlaceHolder_NoteType, IMusObjPlaceHolder
         {
             var quickcheck = existingStandardTails.FirstOrDefault(b => b.Item1 == a);
-            // A tail whose left parent changed, or an existing tail whose type did not change,
-            // counts as unchanged unless a disposed or reparented tail belonged to this stem.
-            if ((object)a.GetParentLeft() != par ||
-                (quickcheck != null && quickcheck.Item2 == a.TType))
+            // An existing tail with the same left parent and type as before counts as unchanged
+            // unless a disposed or reparented tail belonged to this stem.
+            if (quickcheck != null && (object)a.GetParentLeft() == quickcheck.Item3 &&
+                quickcheck.Item2 == a.TType)
             {
                 if (!existingStandardTails.Any(b => b.Item1.IsDisposed && b.Item3 == par))
                     return existingStandardTails.Any(b => b.Item3 == par && (object)b.Item1.GetParentLeft() != b.Item3);
