@@ -140,6 +140,10 @@ namespace DRWPF.ControlLibrary
 
         private static void SetConnTailProportionalWidth(Rectangle r, TailConnectedLineState t)
         {
+            if (r == null)
+            {
+                return;
+            }
             // UniConnLine spans all three columns; StraightConnLine takes only the first,
             // StraightHookLine only the last. Any other state leaves the rectangle where it was.
             if (t == TailConnectedLineState.UniConnLine)
