@@ -28,9 +28,9 @@ namespace DRWPF.ControlLibrary
              new PropertyMetadata(OnFillChanged));
         public static void SetFill(UIElement element, Color value) { element.SetValue(FillProperty, value); }
         public static Color GetFill(UIElement element) { return (Color)element.GetValue(FillProperty); }
+        Color DigitFill() { Color fill = GetFill(this); return fill == default(Color) ? Colors.Black : fill; }
         /// <summary>
-        /// Recolours each existing digit's brush in place, so digits added later start black until
-        /// Fill is set again.
+        /// Recolours each existing digit's brush in place; digits added later take Fill too.
         /// </summary>
         static void OnFillChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
@@ -61,14 +61,14 @@ namespace DRWPF.ControlLibrary
                 // glyph Num7.
                 if (num >= 10)
                 {///undisplayed leading zeroes
-                    Path p3 = (Path)GenMethods_Silverlight.GeneratePath(PAC_Base.GetPathByKey("Num" + (num.Value / 10)), Colors.Black);
+                    Path p3 = (Path)GenMethods_Silverlight.GeneratePath(PAC_Base.GetPathByKey("Num" + (num.Value / 10)), DigitFill());
                     // The gap goes on the right of the tens digit only.
                     p3.Margin = new Thickness(0, 0, P.ts_DistBetweenDigits, 0);//add gap between numbers
                     sp.Children.Add(p3);
                     _paths.Add(p3);
                 }
                 // Only the last digit is drawn below 100: for 123 the tens glyph would be Num12.
-                Path p1 = (Path)GenMethods_Silverlight.GeneratePath(PAC_Base.GetPathByKey("Num" + (num.Value % 10)), Colors.Black);
+                Path p1 = (Path)GenMethods_Silverlight.GeneratePath(PAC_Base.GetPathByKey("Num" + (num.Value % 10)), DigitFill());
                 sp.Children.Add(p1);
                 _paths.Add(p1);
             }
