@@ -258,7 +258,7 @@ public static class WebRequests
 	/// </summary>
 	public static ReadResponse UploadDataReadResponse(string address, string data)
 	{
-		var t = UploadDataReadResponseAsync(address, data);
+		var t = Task.Run(() => UploadDataReadResponseAsync(address, data));
 		t.Wait();
 		return t.Result;
 	}
@@ -268,7 +268,7 @@ public static class WebRequests
 	/// </summary>
 	public static ReadResponse UploadDataReadResponse(string address, byte[] data)
 	{
-		var t = PostReadResponseAsync(address, data);
+		var t = Task.Run(() => PostReadResponseAsync(address, data));
 		t.Wait();
 		return t.Result;
 	}
