@@ -101,7 +101,7 @@ namespace DRWPF.SydeRio
                 {
                     try
                     {
-                        output = Convert.ToSingle(substrings[column2Read]);
+                        output = Convert.ToSingle(substrings[column2Read], CultureInfo.InvariantCulture);
                     }
                     catch
                     {
