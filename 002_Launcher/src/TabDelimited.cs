@@ -65,9 +65,9 @@ namespace Launcher
 
 						try
 						{
-							// Convert.ToSingle uses the current culture, so "1.5" can fail to
-							// parse where the decimal separator is a comma.
-							allvals[i] = System.Convert.ToSingle(tokVal[column2Read]);
+							// Parsing uses the invariant culture, so "1.5" reads the same way on
+							// every machine.
+							allvals[i] = System.Convert.ToSingle(tokVal[column2Read], System.Globalization.CultureInfo.InvariantCulture);
 						}
 						catch
 						{
@@ -109,7 +109,7 @@ namespace Launcher
 
 					try
 					{
-						allvals = System.Convert.ToSingle(tokVal[column2Read]);
+						allvals = System.Convert.ToSingle(tokVal[column2Read], System.Globalization.CultureInfo.InvariantCulture);
 					}
 					catch
 					{
@@ -256,11 +256,11 @@ namespace Launcher
 				string[] singleRows = allRows[rows].Split(tab);
 
 				// Column bounds are clamped per row, so short rows yield fewer values; a row with
-				// a single cell gives a one-element array.
+				// no cells in the requested range gives an empty array.
 				int toCol = System.Math.Min(columnsFromTo.To, singleRows.Length - 1);
-				int fromCol = System.Math.Min(columnsFromTo.From, singleRows.Length - 1);
+				int fromCol = columnsFromTo.From;
 
-				allvals[currentRow] = new int[toCol - fromCol + 1];
+				allvals[currentRow] = new int[System.Math.Max(0, toCol - fromCol + 1)];
 
 				for (int cols = fromCol; cols <= toCol; cols++)
 				{
