@@ -171,6 +171,38 @@ namespace FenvaRo.Tests
         }
 
         [Fact]
+        public void LoopedPlaybackRepeatsEveryVoice()
+        {
+            var sec = NewScore(1, new Instruction_MakeStave(), new Instruction_MakeStave());
+            foreach (var m in sec.Music)
+                Note(m.Music[0].Bars[0], 1, C4(m.Music[0].Bars[0]), Symbol.o_1);
+            if (DRWPF.HighLevel.RegisteredManagers.instance.TryGetManager<ST.HighLevel.IErrorLogger>() == null)
+                DRWPF.HighLevel.RegisteredManagers.instance.Register<ST.HighLevel.IErrorLogger>(new DRWPF.HighLevel.ErrorLogger(null));
+            // As MidiOutManager.Play sets up bar 1 played twice (one repeat): a PlayWriter for each
+            // voice, then buffering as the timer's refills do until no writer has bars left.
+            var player = new MidiOutManager();
+            typeof(MidiOutManager).GetField("repeatNoTimes", All).SetValue(player, 1);
+            var from = new Location_Doc_Short { barNum = 0, Beat = 1 };
+            var maps = new object[] { from, 1, true, true, null, null, null };
+            typeof(MidiOutManager).GetMethod("Play_GetMaps", All).Invoke(null, maps);
+            Type pwType = typeof(MidiOutManager).Assembly.GetType("DRWPF.Sound.PlayWriter");
+            var pws = (IList)typeof(MidiOutManager).GetField("pw", All).GetValue(player);
+            foreach (Voice v in (Voice[])maps[4])
+            {
+                object pw = Activator.CreateInstance(pwType, All, null, new[] { v, maps[6], maps[5], from.ActualBeat, true }, null);
+                Call(pwType, pw, "PrepareForWriting");
+                pws.Add(pw);
+            }
+            for (int i = 0; i < 4; i++)
+                Call(typeof(MidiOutManager), player, "BufferPlayBack", pws);
+
+            var noteOns = ((IEnumerable)typeof(MidiOutManager).GetField("messageQueue", All).GetValue(player)).Cast<object>()
+                .Select(a => (ChannelMessage)a.GetType().GetProperty("Msg", All).GetValue(a)).Where(a => a?.Command == ChannelCommand.NoteOn);
+            // Each voice's whole note sounds on both passes.
+            Assert.Equal(new[] { 2, 2 }, new[] { 0, 1 }.Select(c => noteOns.Count(a => a.MidiChannel == c)));
+        }
+
+        [Fact]
         public void DrumVoicePlaysTheDrumOfEachNoteheadOnItsLine()
         {
             var bars = NewScore(2, new Instruction_MakeStave { StaveType = StaveType.Drum }).Music[0].Music[0].Bars;
