@@ -119,12 +119,11 @@ namespace DRWPF.SydeRio
         bar.SuppressAccidentalRefresh.Suppress = true;
         bar.VR.StartSafeAction(new UndoLevel?(default(UndoLevel)), SafeActionType.Unspecified);
       }
-      // One key signature, taken at the first item's beat, is used for the whole map. Callers that
-      // reach past a later key change get that first signature for every item.
-      KeySignature prevKs = array[0].GetPrevKS(map[0].Item1.beat, null);
+      // Each item is pitched against the key signature in force at its own bar and beat.
       for (int index = 0; index < map.Length; ++index)
       {
         Tuple<MusObj_NoteType, Pitch> tuple = map[index];
+        KeySignature prevKs = tuple.Item1.ParentBar.GetPrevKS(tuple.Item1.beat, null);
         sbyte line = PitchMethods.Pitch2Line(tuple.Item1.ParentBar.GetPrevClef(tuple.Item1.beat, null, false), tuple.Item2, prevKs);
         tuple.Item1.SetLine(line);
         MarkType accidentalRequired = PitchMethods.GetAccidentalRequired(tuple.Item2, prevKs);
@@ -293,7 +292,7 @@ namespace DRWPF.SydeRio
       // deleted.
       if (this.GetPrevAccidental(timing, gnOrder, line) != newMt)
         return;
-      ((IEnumerable<Mark>) this.MyMarks.Marks).First<Mark>((Func<Mark, bool>) (a => a.Marktype.IsAccidental() && a.BeatOn(timing, gnOrder))).DeepDispose();
+      ((IEnumerable<Mark>) this.MyMarks.Marks).First<Mark>((Func<Mark, bool>) (a => a.Marktype.IsAccidental() && a.line == line && a.BeatOn(timing, gnOrder))).DeepDispose();
     }
 
     public void NotifyAccidentalRemoved(Mark m)
@@ -380,7 +379,7 @@ namespace DRWPF.SydeRio
       float num = this.KeySigManager.GetNextKSChange_ThisBarOnly(timing);
       float getUntilExclusive;
       if (changeExclusive != null)
-        getUntilExclusive = Math.Min(changeExclusive.beat, num);
+        getUntilExclusive = !num.BeatEquals(-1f) ? Math.Min(changeExclusive.beat, num) : changeExclusive.beat;
       else
         getUntilExclusive = !num.BeatEquals(-1f) ? num : float.PositiveInfinity;
       MusObj_NoteType nextNoteOrGrace;
