@@ -47,6 +47,20 @@ namespace FenvaRo.Tests
         }
 
         [Fact]
+        public void ASharp_InABarWithALaterClefChange_LeavesTheNextNoteOnItsLineAnF()
+        {
+            var doc = Score.New(1, TimeSignature.TSType.a4_4, new Instruction_MakeStave());
+            Bar bar = Bars(doc)[0];
+            sbyte f4 = (sbyte)(PitchMethods.LineOfMiddleC_CMaj(bar.GetPrevClef(1)) - 3);
+            Notehead n1 = Automation.AddNote(bar, 1, f4, Symbol.o);
+            Automation.AddNote(bar, 2, f4, Symbol.o);
+            // A bass clef picked at beat 3 (the bar's rest), then the sharp on the first F.
+            Picked(() => Internal(typeof(Automation), "AddClef", MarkType.ClefBass, 0, 3f, false, doc.Sections[0].Music[0]));
+            Automation.ApplyMark(MarkType.Sharp, new MusObj_NoteType[] { n1 });
+            Assert.Equal(new[] { Pitch._4_fSharp, Pitch._4_f }, bar.MyNotes.Notes.OrderBy(a => a.beat).Select(a => a.GetPitch()).ToArray());
+        }
+
+        [Fact]
         public void Cut_RemovesTheNotesAndKeepsThemToPaste()
         {
             var bars = Bars(Score.New(1, TimeSignature.TSType.a4_4, new Instruction_MakeStave()));
