@@ -377,10 +377,10 @@ namespace DRWPF.SydeRio
         internal StemDirection GetStemDirection(float timing) => GetStemDirection(GetTupletAtBeat(timing));
         internal StemDirection GetStemDirection(TupletType timing) => stemDirectionMap[timing];
         /// <summary>
-        /// This returns the first entry in key order whose start is on or before the timing, which is the
-        /// earliest such tuplet: on a bar's first beat, the tuplet that beat is in.
+        /// This returns the last entry in key order whose start is on or before the timing: the
+        /// nearest such tuplet, the one the timing is in.
         /// </summary>
-        public StemDirection GetStemDirection_Prior(float timing) => stemDirectionMap.First(a => GenMethods.BeatSmallerThanOrEqual(a.Key.timingStartOn, timing)).Value;
+        public StemDirection GetStemDirection_Prior(float timing) => stemDirectionMap.Last(a => GenMethods.BeatSmallerThanOrEqual(a.Key.timingStartOn, timing)).Value;
 
         //--------------------------------------------------------------------
         // Stubs for boundaries
