@@ -215,10 +215,10 @@ namespace DRWPF.SydeRio
             var firstRestIsFlat = note is Rest;
 
             // Split
-            if (currDur > maxAllowedDur_Note_Tup)
+            if (currDur > correDur)
             {
                 // Difference between nominal and actual duration of note
-                float durToAdd = currDur - maxAllowedDur_Note_Tup;
+                float durToAdd = currDur - correDur;
 
                 double currentTiming = Math.Round(note.beat, 5);
                 // Each pass adds one rest after the shortened note or the previous rest. The next
