@@ -397,12 +397,13 @@ namespace DRWPF.SydeRio
                             IEnumerable<Rest> allRests = from a in curB.MyNotes.Rests where GenMethods.BeatLargerThan(a.beat, lastNoteAdded.beat) && GenMethods.BeatSmallerThan(a.beat, desiredEndOfLastNote) select a;
                             // allRests is a lazy query over the bar, so it is re-evaluated on
                             // every pass. Each new note replaces a rest, which is what lets the
-                            // loop finish. The null check guards against a request that fails to
-                            // make a note.
+                            // loop finish. A request that fails to make a note gives back the
+                            // previous note, which ends the loop.
                             while (allRests.Any())
                             {
+                                Notehead prevNoteAdded = lastNoteAdded;
                                 lastNoteAdded = GenerateNotes_CreateNote(line, curB, made, newDur_StemD, lastNoteAdded, allRests.First(), retainExistingNoteDurations, lastNoteAdded, ref notesCreatedToRetainDurs);
-                                if (lastNoteAdded == null) break;
+                                if (lastNoteAdded == null || ReferenceEquals(lastNoteAdded, prevNoteAdded)) break;
                             }
                         }
                     }
