@@ -61,6 +61,21 @@ namespace FenvaRo.Tests
         }
 
         [Fact]
+        public void TheNotePanelsStemDown_OnAC4_IsKeptInTheFileThatOpens()
+        {
+            var bar = Bars(Score.New(1, TimeSignature.TSType.a4_4, new Instruction_MakeStave()))[0];
+            Notehead n = Automation.AddNote(bar, 1, PitchMethods.LineOfMiddleC_CMaj(bar.GetPrevClef(1)), Symbol.o);
+            StemDirection flipped = n.StemDirection == StemDirection.Up ? StemDirection.Down : StemDirection.Up;
+            // The stem check box changed with the note selected: Stem2MusObj inside the panel's safe action (a dud).
+            var dud = new SafeActionObjectDud();
+            Session.SessionCurrent.SafeActionHelper_Global.RegisterSafeAction(dud, UndoLevel.Undo5, SafeActionType.Stem);
+            bar.VR.ChangeStemDirOfNoteAndGuides_Safe(flipped, bar.VR.GetTupletType(1));
+            Session.SessionCurrent.SafeActionHelper_Global.DeRegisterSafeAction(dud);
+            Assert.Equal(flipped, n.StemDirection);
+            Assert.Equal(flipped, Bars(SaveThenOpen())[0].MyNotes.Notes.Single().StemDirection);
+        }
+
+        [Fact]
         public void Cut_RemovesTheNotesAndKeepsThemToPaste()
         {
             var bars = Bars(Score.New(1, TimeSignature.TSType.a4_4, new Instruction_MakeStave()));
