@@ -306,6 +306,14 @@ namespace DRWPF.HighLevel
                         || undoRecording_States.Count != 1
                         || UndoRecording_Level != UndoLevel.vControlSettings))
                         LogUndoErrorForUndoBugHunt("Not started OK!", ul);
+                    // A bar-level recording in progress is raised to the requested level; its bar
+                    // entries give way to the higher-level snapshots taken below.
+                    if (!resultOK && UndoRecording_Level == UndoLevel.vVoice && ul != UndoLevel.vVoice)
+                    {
+                        undoRecording_States.ForEach(a => UpdateUndoStates(UndoLevel.vVoice, a.Item2));
+                        undoRecording_States.Clear();
+                        undoRecording_Level = ul;
+                    }
 
                     foreach (LocationDoc_Doc l in Items2AddToUndo)
                     {
