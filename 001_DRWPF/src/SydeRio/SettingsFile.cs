@@ -51,8 +51,8 @@ namespace DRWPF.SydeRio
         {
             SettingsFile ret = (SettingsFile)MemberwiseClone();
             // MemberwiseClone shares the PublishSettings reference, so it is cloned separately; a
-            // null PublishSettings throws here.
-            ret.PublishSettings = this.PublishSettings.DeepClone() as Settings_Publish;
+            // null PublishSettings stays null.
+            ret.PublishSettings = this.PublishSettings == null ? null : this.PublishSettings.DeepClone() as Settings_Publish;
             return ret;
         }
     }
