@@ -117,7 +117,7 @@ namespace DRWPF.SydeRio
                 IInputElement mouseOver = Mouse.DirectlyOver as IInputElement;
                 if (mouseOver == null) return null;
                 if (mouseOver is T) return mouseOver as T;
-                return (mouseOver as DependencyObject).GetFirstParentOfType<T>();
+                return (mouseOver as DependencyObject).GetFirstParentOfType<T>(mouseOver is Visual || mouseOver is System.Windows.Media.Media3D.Visual3D);
             }
         #endregion
 
