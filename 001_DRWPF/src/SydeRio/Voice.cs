@@ -1222,7 +1222,7 @@ namespace DRWPF.SydeRio
 				}
 			}
 
-			if (endIndex >= 0)
+			if (endIndex >= 0 && text.Substring(0, endIndex + 1) != ".")
 			{
 				removedNum = float.Parse(text.Substring(0, endIndex + 1), CultureInfo.InvariantCulture);
 				text = text.Substring(endIndex + 1);
