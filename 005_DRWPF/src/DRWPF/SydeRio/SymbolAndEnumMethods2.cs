@@ -108,7 +108,7 @@ namespace DRWPF.SydeRio
                     rVal = 1;
                     break;
                 case Symbol.Long_Rest:
-                    rVal = 1;
+                    rVal = .5f;
                     break;
                 default:
                     rVal = defDuration;
