@@ -124,9 +124,9 @@ namespace DRWPF.SydeRio
                 // Greedy split: each pass takes the largest candidate that still fits. For example
                 // 2.75 beats gives 2 (Rest2), then 0.75 (Rest8), then nothing remains.
                 var potentialRestValues = possibleDurations.Where(a => a.Beat1SmallerThanOrEqual(tupRestDuration));
-                // Max() throws on an empty sequence, so a remaining duration below 1/8 beat,
-                // including zero or a negative value, throws here. A caller has to pass at least
-                // one thirty-second.
+                // The split stops when a remaining duration below 1/8 beat, including zero or a
+                // negative value, leaves no candidate.
+                if (!potentialRestValues.Any()) break;
                 float maxValue = potentialRestValues.Max();
                 // matchingTupDurations lines up index for index with the returned symbols, so a
                 // caller can tell a dotted match (for example 0.75) from a plain one sharing the
