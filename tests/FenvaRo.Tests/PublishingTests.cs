@@ -77,6 +77,17 @@ namespace FenvaRo.Tests
         }
 
         [Fact]
+        public void TemplateWithALabelWithoutDefaultText_IsLegal()
+        {
+            // Plain A4 with one label whose default text was saved as null, checked as an import checks it.
+            string label = "<Items><TemplateItem><DefTxt i:nil=\"true\" /><Font xmlns:d5p1=\"http://schemas.datacontract.org/2004/07/DRWPF.SydeRio\"><d5p1:Fam>Times New Roman</d5p1:Fam>"
+                + "<d5p1:I>false</d5p1:I><d5p1:Size>40</d5p1:Size><d5p1:U>false</d5p1:U><d5p1:Weight>1</d5p1:Weight></Font><Key>Composer</Key><TopCentre>2000,100</TopCentre></TemplateItem></Items>";
+            TemplateSubmitMessage message = TemplateSubmitMessage.success;
+            Assert.True(TemplateCode.CheckTemplateXMLLegal(EntityQueries.GetTemplateXML(1).Replace("<Items />", label), ref message, out Template read));
+            Assert.Null(read.Pages.Single().Value.LabelItems.Single().Text);
+        }
+
+        [Fact]
         public void ImportedTemplate_WithFewerPreviewsThanPageKinds_IsStored()
         {
             byte[] icon = { 1 }, preview = { 2 };
