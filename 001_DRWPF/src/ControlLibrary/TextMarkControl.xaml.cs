@@ -248,7 +248,8 @@ namespace DRWPF.ControlLibrary
             while (origString.Count(a => { return a.Equals('\r'); }) > 5)
             {
                 // Remove the last line break
-                origString = origString.Remove(origString.LastIndexOf('\r'), 1);
+                int lastCr = origString.LastIndexOf('\r');
+                origString = origString.Remove(lastCr, (lastCr + 1 < origString.Length && origString[lastCr + 1] == '\n') ? 2 : 1);
             }
 
             StringBuilder sb = new StringBuilder(origString);
