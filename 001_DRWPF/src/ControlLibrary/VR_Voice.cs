@@ -397,9 +397,8 @@ namespace DRWPF.ControlLibrary
                 lineZero = 0;
 
             var lineZero2 = lineZero;
-            // Max throws on an empty voice despite the guard above. Bottom is the deepest bar
-            // extent below the shared line-zero.
-            bottom = music.Max((a) => lineZero2 + (a.Bottom - a.Top - a.LineZeroPos) * Zoom);
+            // Bottom is the deepest bar extent below the shared line-zero, 0 for an empty voice.
+            bottom = music.Length == 0 ? 0 : music.Max((a) => lineZero2 + (a.Bottom - a.Top - a.LineZeroPos) * Zoom);
 
             // StaveDraw
             var sp = IDocumentComponent_ExtensionMethods.GetSession(this).P;
