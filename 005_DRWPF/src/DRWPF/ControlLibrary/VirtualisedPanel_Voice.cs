@@ -396,7 +396,7 @@ namespace DRWPF.ControlLibrary
 
         protected override Size ArrangeOverride(Size finalViewportSize)
         {
-            if (!VR.GetSession().SafeActionHelper_Global.RequestMeasurePermission(this, true))
+            if (VR == null || !VR.GetSession().SafeActionHelper_Global.RequestMeasurePermission(this, true))
                 return DesiredSize;
 
             double filler = 0;
