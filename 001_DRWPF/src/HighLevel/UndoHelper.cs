@@ -306,6 +306,14 @@ namespace DRWPF.HighLevel
                         || undoRecording_States.Count != 1
                         || UndoRecording_Level != UndoLevel.vControlSettings))
                         LogUndoErrorForUndoBugHunt("Not started OK!", ul);
+                    // A bar-level recording in progress is raised to the requested level; its bar
+                    // entries give way to the higher-level snapshots taken below.
+                    if (!resultOK && UndoRecording_Level == UndoLevel.vVoice && ul != UndoLevel.vVoice)
+                    {
+                        undoRecording_States.ForEach(a => UpdateUndoStates(UndoLevel.vVoice, a.Item2));
+                        undoRecording_States.Clear();
+                        undoRecording_Level = ul;
+                    }
 
                     foreach (LocationDoc_Doc l in Items2AddToUndo)
                     {
@@ -585,6 +593,7 @@ namespace DRWPF.HighLevel
 
                 if (wasGood)
                 {
+                    undoRecording_Level = UndoRecording_Level;
                     _undoRecording_Level_Override = null; //Does not persist... see doco
                     #region Debug Code
                     try
@@ -994,6 +1003,7 @@ namespace DRWPF.HighLevel
             ClearRedos();
 
             suppressUpdateUndoStates = false;
+            NotifyDocLoaded();
         }
 
         private static void UndoInner(UndoStep uos)
@@ -1284,7 +1294,8 @@ namespace DRWPF.HighLevel
             if (isRedirected || doc == null)
             {
                 LogUndoErrorForUndoBugHunt("UndoRedo_Inner_doc Unexpected: file couldn't be opened", sat);
-                return;
+                Session.SessionCurrent.SafeActionHelper_Global.DeRegisterSafeAction(sad);
+                throw new InvalidOperationException("UndoRedo_Inner_doc: file couldn't be opened");
             }
 
             //Do a full load. This means we play nice with the SessionCurrent.Serialiser

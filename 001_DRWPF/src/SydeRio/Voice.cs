@@ -466,7 +466,7 @@ namespace DRWPF.SydeRio
 			this.SetArrangeSettings(s.Mark_KeepOffStave.ToArray(), s.MarkAADs.ToArray());
 			bool stemDirectionHasChanged = GenMethods.NullableEquals(s.stemDirection, this.settings.defStemDirection);
 			this.SetStemDirection(s.stemDirection);
-			if (forceMusObjUpdatesForThisVoice)
+			if (forceMusObjUpdatesForThisVoice && !stemDirectionHasChanged)
 			{
 				this.SetAllStemDirsToDefault();
 			}
@@ -1222,7 +1222,7 @@ namespace DRWPF.SydeRio
 				}
 			}
 
-			if (endIndex >= 0)
+			if (endIndex >= 0 && text.Substring(0, endIndex + 1) != ".")
 			{
 				removedNum = float.Parse(text.Substring(0, endIndex + 1), CultureInfo.InvariantCulture);
 				text = text.Substring(endIndex + 1);

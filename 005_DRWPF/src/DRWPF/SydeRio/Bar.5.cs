@@ -215,10 +215,10 @@ namespace DRWPF.SydeRio
             var firstRestIsFlat = note is Rest;
 
             // Split
-            if (currDur > maxAllowedDur_Note_Tup)
+            if (currDur > correDur)
             {
                 // Difference between nominal and actual duration of note
-                float durToAdd = currDur - maxAllowedDur_Note_Tup;
+                float durToAdd = currDur - correDur;
 
                 double currentTiming = Math.Round(note.beat, 5);
                 // Each pass adds one rest after the shortened note or the previous rest. The next
@@ -377,10 +377,10 @@ namespace DRWPF.SydeRio
         internal StemDirection GetStemDirection(float timing) => GetStemDirection(GetTupletAtBeat(timing));
         internal StemDirection GetStemDirection(TupletType timing) => stemDirectionMap[timing];
         /// <summary>
-        /// This returns the first entry in key order whose start is on or before the timing, which is the
-        /// earliest such tuplet: on a bar's first beat, the tuplet that beat is in.
+        /// This returns the last entry in key order whose start is on or before the timing: the
+        /// nearest such tuplet, the one the timing is in.
         /// </summary>
-        public StemDirection GetStemDirection_Prior(float timing) => stemDirectionMap.First(a => GenMethods.BeatSmallerThanOrEqual(a.Key.timingStartOn, timing)).Value;
+        public StemDirection GetStemDirection_Prior(float timing) => stemDirectionMap.Last(a => GenMethods.BeatSmallerThanOrEqual(a.Key.timingStartOn, timing)).Value;
 
         //--------------------------------------------------------------------
         // Stubs for boundaries

@@ -59,7 +59,7 @@ public static class WebRequests
 		semaphore.Wait();
 		try
 		{
-			var t = PostAsync_NotThreadsafe(address, data);
+			var t = Task.Run(() => PostAsync_NotThreadsafe(address, data));
 			t.Wait();
 			return t.Result;
 		}
@@ -74,7 +74,7 @@ public static class WebRequests
 	/// </summary>
 	public static HttpResponseMessage Post(string address, string data, IEnumerable<KeyValuePair<string, string>>? headers = null)
 	{
-		var t = PostAsync(address, data, headers);
+		var t = Task.Run(() => PostAsync(address, data, headers));
 		t.Wait();
 		return t.Result;
 	}
@@ -258,7 +258,7 @@ public static class WebRequests
 	/// </summary>
 	public static ReadResponse UploadDataReadResponse(string address, string data)
 	{
-		var t = UploadDataReadResponseAsync(address, data);
+		var t = Task.Run(() => UploadDataReadResponseAsync(address, data));
 		t.Wait();
 		return t.Result;
 	}
@@ -268,7 +268,7 @@ public static class WebRequests
 	/// </summary>
 	public static ReadResponse UploadDataReadResponse(string address, byte[] data)
 	{
-		var t = PostReadResponseAsync(address, data);
+		var t = Task.Run(() => PostReadResponseAsync(address, data));
 		t.Wait();
 		return t.Result;
 	}
