@@ -129,7 +129,7 @@ namespace DRWPF.ControlLibrary
 					// The last generated voice may not be the last of its musician. The remaining
 					// slots get the minimum editor height so the editor can be measured with no
 					// NaN gaps after the cut.
-					if (i == lastVisibleIndexPlus1 && music.IndexOf(v) < tallestOfEachRow[curRow].Length - 1) //Bug2232
+					if (i == lastVisibleIndexPlus1 && music.IndexOf(v) < tallestOfEachRow[curRow].Length - 1)
 					{
 						for (var x = music.IndexOf(v) + 1; x < music.Count; x++)
 						{
