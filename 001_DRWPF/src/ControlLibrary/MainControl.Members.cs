@@ -43,7 +43,7 @@ namespace DRWPF.ControlLibrary
         {
             // Without a level given, the mode's end is recorded at the level it falls back on
             // when none was set.
-            return StartBarPickerMode(newMode, multipleClicksAllowed, UndoLevel.DSississeppi);
+            return StartBarPickerMode(newMode, multipleClicksAllowed, UndoLevel.NotUndoable);
         }
 
         private bool StartBeatPickerMode(BeatPickerMode bpm)

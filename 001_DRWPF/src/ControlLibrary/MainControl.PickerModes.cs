@@ -84,15 +84,15 @@ namespace DRWPF.ControlLibrary
 			// level would throw there.
 			if (beatPickerModeToDo_onBeatChanged == null)
 			{
-				this.beatPickerModeToDo_onBeatChanged_UndoLevel = UndoLevel.DSississeppi;
+				this.beatPickerModeToDo_onBeatChanged_UndoLevel = UndoLevel.NotUndoable;
 			}
 			if (this.beatPickerModeToDo_onbeatPicked == null)
 			{
-				this.beatPickerModeToDo_onbeatPicked_UndoLevel = UndoLevel.DSississeppi;
+				this.beatPickerModeToDo_onbeatPicked_UndoLevel = UndoLevel.NotUndoable;
 			}
 			if (this.beatPickerModeToDo_onModeEnded == null)
 			{
-				this.beatPickerModeToDo_onModeEnded_UndoLevel = UndoLevel.DSississeppi;
+				this.beatPickerModeToDo_onModeEnded_UndoLevel = UndoLevel.NotUndoable;
 			}
 			this._beatPickerModeCurrent = bpm;
 			this.beatOrBarPicker_MultiplePicksAllowed = multipleClicksAreAllowed;
@@ -180,7 +180,7 @@ namespace DRWPF.ControlLibrary
 			this.suppress_CancelBeatOrBarPickerMode = true;
 			if (!this.beatPickerModeToDo_onModeEnded_UndoLevel.HasValue)
 			{
-				beatPickerModeToDo_onModeEnded_UndoLevel = UndoLevel.DSississeppi;
+				beatPickerModeToDo_onModeEnded_UndoLevel = UndoLevel.NotUndoable;
 			}
 			// The ended callback runs inside a safe action registered here and deregistered near
 			// the end of this method, so the callback and the cleanup that follows form one
@@ -402,13 +402,13 @@ namespace DRWPF.ControlLibrary
 		}
 		private void BeatPickerMode_SetOnModeEndedToClearToolTip()
 		{
-			this.beatPickerModeToDo_onModeEnded_UndoLevel = UndoLevel.DSississeppi;
+			this.beatPickerModeToDo_onModeEnded_UndoLevel = UndoLevel.NotUndoable;
 			this.beatPickerModeToDo_onModeEnded_SAT = SafeActionType.Helper_AutoUndo;
 			this.beatPickerModeToDo_onModeEnded = bvr => this.SetToolTip(null);
 		}
 		private void BarPickerMode_SetOnModeEndedToClearToolTip()
 		{
-			this.barPickerModeToDo_onModeEnded_UndoLevel = UndoLevel.DSississeppi;
+			this.barPickerModeToDo_onModeEnded_UndoLevel = UndoLevel.NotUndoable;
 			this.barPickerModeToDo_onModeEnded_SAT = SafeActionType.Helper_AutoUndo;
 			this.barPickerModeToDo_onModeEnded = selectedBar => this.SetToolTip(null);
 		}
@@ -471,7 +471,7 @@ namespace DRWPF.ControlLibrary
 			// can still be registered.
 			if (!this.barPickerModeToDo_onModeEnded_UndoLevel.HasValue)
 			{
-				this.barPickerModeToDo_onModeEnded_UndoLevel = UndoLevel.DSississeppi;
+				this.barPickerModeToDo_onModeEnded_UndoLevel = UndoLevel.NotUndoable;
 				errorLogger?.LogError_NonFatal(null, false, true, "KNOWN ISSUE #196405 PREVENTED; barPickerModeToDo_onModeEnded_UndoLevel was null");
 			}
 			Session.SessionCurrent.SafeActionHelper_Global.RegisterSafeAction(this, this.barPickerModeToDo_onModeEnded_UndoLevel.Value, this.barPickerModeToDo_onModeEnded_SAT);

@@ -1537,7 +1537,6 @@ namespace DRWPF.SydeRio
         NoUndo = NotUndoable,
         vMuso = Voice,
         LocationDoc_Sect = Bar,
-        DSississeppi = NotUndoable,
         vSection = Section,
         vMuso2 = Musician,
         vUserPrefSwitch = SectionSwitched,
