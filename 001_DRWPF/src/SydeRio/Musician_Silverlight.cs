@@ -319,22 +319,22 @@ namespace DRWPF.SydeRio
         {
             // The name is only consulted while the musician has no voices; once voices exist, the
             // last voice's MIDI channel decides.
-            bool isDrumine = ParentSection.SectionType == SectionType.DRDrumsLayout || this.GetNameIndicatesToUseDrums() && !Music.Any();
+            bool isDrum = ParentSection.SectionType == SectionType.DRDrumsLayout || this.GetNameIndicatesToUseDrums() && !Music.Any();
 
-            if (!isDrumine)
+            if (!isDrum)
             {
                 if (Music.Any())
                 {
                     // Channel 9 marks a drum stave, matching the channel CalcMidiChannel assigns
                     // for drums.
-                    isDrumine = Music.Last().GetVoiceSettings().MidiChannel.Equals(9);
+                    isDrum = Music.Last().GetVoiceSettings().MidiChannel.Equals(9);
                 }
                 else
                 {
-                    isDrumine = false;
+                    isDrum = false;
                 }
             }
-            return isDrumine ? StaveType.Drum : StaveType.TrebleOrBass;
+            return isDrum ? StaveType.Drum : StaveType.TrebleOrBass;
 
         }
 
@@ -397,13 +397,13 @@ namespace DRWPF.SydeRio
 
         private static GeneralMidiInstrument? CalcInstrumentBasedOnStaveName(String staveName)
         {
-            string strungoo;
+            string reducedName;
 
 
-            GeneralMidiInstrument? inst = CalcInstrumentBaseOnStaveName_MatchEnum(staveName, out strungoo);
+            GeneralMidiInstrument? inst = CalcInstrumentBaseOnStaveName_MatchEnum(staveName, out reducedName);
             // The nickname table is tried only after the exact enum match fails, and only when the
             // name reduced to a non-empty string.
-            if (strungoo != null)
+            if (reducedName != null)
             {
                 if (inst == null)
                 {
@@ -411,7 +411,7 @@ namespace DRWPF.SydeRio
                     // digits with no spaces, so "Bass Guitar" reaches "bassguitar" and
                     // "Double-Bass" reaches "doublebass". The keys must therefore stay lowercase
                     // with no spaces or punctuation.
-                    Dictionary<string, GeneralMidiInstrument> booPoo = new Dictionary<string, GeneralMidiInstrument>(StringComparer.InvariantCulture)
+                    Dictionary<string, GeneralMidiInstrument> nicknames = new Dictionary<string, GeneralMidiInstrument>(StringComparer.InvariantCulture)
                 {
                     { "piano", GeneralMidiInstrument.AcousticGrandPiano },// Piano :3
                     { "bass", GeneralMidiInstrument.AcousticBass },
@@ -431,9 +431,9 @@ namespace DRWPF.SydeRio
                     {"doublebass",GeneralMidiInstrument.AcousticBass },
                     {"tympani",GeneralMidiInstrument.Timpani }
                 };
-                    if (booPoo.ContainsKey(strungoo))
+                    if (nicknames.ContainsKey(reducedName))
                     {
-                        inst = booPoo[strungoo];
+                        inst = nicknames[reducedName];
                     }
                 }
             }
@@ -470,7 +470,7 @@ namespace DRWPF.SydeRio
                 }
                 else
                 {
-                    GeneralMidiInstrument? booPoo = null;
+                    GeneralMidiInstrument? match = null;
                     Array Matches = Enum.GetValues(typeof(GeneralMidiInstrument));
                     // The whole enum is scanned and the last match wins; with a case-insensitive
                     // comparison, enum names differing only in case would resolve to the later
@@ -482,10 +482,10 @@ namespace DRWPF.SydeRio
                         // underscores can never match here.
                         if (value.ToString().Equals(nom, StringComparison.InvariantCultureIgnoreCase))
                         {
-                            booPoo = (GeneralMidiInstrument)value;
+                            match = (GeneralMidiInstrument)value;
                         }
                     }
-                    return booPoo;
+                    return match;
                 }
             }
         }
