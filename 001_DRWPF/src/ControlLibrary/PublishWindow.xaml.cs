@@ -168,16 +168,16 @@ namespace DRWPF.ControlLibrary
             }
             foreach (TupleMutable<string, string> field in legalTemplateValue.Fields)
             {
-                TextBlock denomo = new TextBlock() { Text = Translation.ConvertTemplateItemKeyToText(field.Item1), Tag = "field", HorizontalAlignment = HorizontalAlignment.Center };
+                TextBlock fieldLabel = new TextBlock() { Text = Translation.ConvertTemplateItemKeyToText(field.Item1), Tag = "field", HorizontalAlignment = HorizontalAlignment.Center };
                 string curKey = field.Item1;
-                TextBox numerator = new TextBox() { Tag = "field" + curKey, HorizontalAlignment = HorizontalAlignment.Stretch };
+                TextBox fieldText = new TextBox() { Tag = "field" + curKey, HorizontalAlignment = HorizontalAlignment.Stretch };
                 var LTB = sp.LabelText?.FirstOrDefault(a => a.Item1.Equals(curKey));
                 // A saved non-blank value for the key wins. Failing that, the field is left empty
                 // if this is the template already stored in the settings, and only a newly chosen
                 // template supplies its default text.
-                numerator.Text = LTB != null && !string.IsNullOrWhiteSpace(LTB.Item2) ? LTB.Item2 : sp.TemplateID == legalTemplateValue.TemplateID ? "" : field.Item2 ?? "";
-                autoGrid1.Children.Add(denomo);
-                autoGrid1.Children.Add(numerator);
+                fieldText.Text = LTB != null && !string.IsNullOrWhiteSpace(LTB.Item2) ? LTB.Item2 : sp.TemplateID == legalTemplateValue.TemplateID ? "" : field.Item2 ?? "";
+                autoGrid1.Children.Add(fieldLabel);
+                autoGrid1.Children.Add(fieldText);
             }
         }
 
