@@ -152,11 +152,11 @@ namespace DRWPF.ControlLibrary
             {
                 // Undoes the earlier shift, so the split refresh uses the beat the caller asked
                 // for. For example, 2 shifted to 1.9989 becomes 2 again.
-                float dylabeat = res.IsStandalone_BeatShifted() ? 0.0011000001f : 0;
+                float unshift = res.IsStandalone_BeatShifted() ? 0.0011000001f : 0;
                 // A splitting mark at the very start of the bar (beat below 1 after restoring the
                 // shift) triggers no split refresh.
-                if (GenMethods.BeatLargerThanOrEqual(res.beat+dylabeat, 1))
-                    RefreshSplitInto(GetTupletType(res.beat + dylabeat));
+                if (GenMethods.BeatLargerThanOrEqual(res.beat+unshift, 1))
+                    RefreshSplitInto(GetTupletType(res.beat + unshift));
             }
 
             EndSafeAction();
@@ -265,8 +265,8 @@ namespace DRWPF.ControlLibrary
             bool orig = this.suppressAlignStemTopsForGuidesOnly;
             this.suppressAlignStemTopsForGuidesOnly = true;
 
-            var vrmalp=(sender as NoteheadControl).M;
-            var rep = vrmalp.MusicRepresentation;
+            var clicked=(sender as NoteheadControl).M;
+            var rep = clicked.MusicRepresentation;
             LocationY loc = rep.GetLocationY();
             var s = (rep as IMusObjPlaceHolder_NoteType).SymbolType;
             // The new note keeps the placeholder's beat, position, stem direction and symbol.
@@ -279,7 +279,7 @@ namespace DRWPF.ControlLibrary
 
             // Placeholders for stalkless symbols have no stem dependant, so alignment is skipped
             // for them.
-            var stemPlaceHolder = vrmalp.MusicRepresentation.
+            var stemPlaceHolder = clicked.MusicRepresentation.
                 GetAllAOIDependants_Yield().FirstOrDefault(a => a is MusObjPlaceHolder_Stem);
             if (stemPlaceHolder != null)
                 this.AlignStemTops_Request(stemPlaceHolder.beat, true);
