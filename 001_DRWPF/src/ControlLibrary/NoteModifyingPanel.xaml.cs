@@ -346,12 +346,12 @@ namespace DRWPF.ControlLibrary
             TupletType.Type asTtype =
                     (TupletType.Type)Enum.Parse(typeof(TupletType.Type), newTupTypeString, false);
 
-            bool symassup = suppressSymbolSelectionChangedEvent;
+            bool symbolsuppress = suppressSymbolSelectionChangedEvent;
             suppressSymbolSelectionChangedEvent = true;
             bool tupfromobjsuppress = suppressAllTupletFromMusObjMethods;
             // The tuplet refresh suppression is set to the symbol flag's saved value, not simply
             // to true.
-            suppressAllTupletFromMusObjMethods = symassup;
+            suppressAllTupletFromMusObjMethods = symbolsuppress;
             bool stemsuppress = suppressStemFromMusObj;
 
             if (Session.SessionCurrent.Doc.S.forceWholeNoteStemsUp)
@@ -365,7 +365,7 @@ namespace DRWPF.ControlLibrary
                 foreach (var b in a.Select(m => m.GetTupType()).Distinct((m, n) => m.Equals(n, true, true, false)).ToArray())
                     acc |= a.Key.VR.ChangeTupletType(b, asTtype);
 
-            suppressSymbolSelectionChangedEvent = symassup;
+            suppressSymbolSelectionChangedEvent = symbolsuppress;
             suppressAllTupletFromMusObjMethods = tupfromobjsuppress;
             suppressStemFromMusObj = stemsuppress;
 
