@@ -130,9 +130,9 @@ namespace DRWPF.ControlLibrary
         /// </summary>
         public static float GetBeatRangingTo(this IRangingControl cont)
         {
-            if (cont.MusicRepresentation is Mark_Ranging mrrng)
+            if (cont.MusicRepresentation is Mark_Ranging rangingMark)
             {
-                return mrrng.BeatToInRightBar;
+                return rangingMark.BeatToInRightBar;
             }
             if (cont.MusicRepresentation is Mark mrk)
             {
