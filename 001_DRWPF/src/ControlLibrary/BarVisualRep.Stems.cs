@@ -319,9 +319,9 @@ namespace DRWPF.ControlLibrary
             // contains that stem, so the list shrinks every pass and the loop ends.
             while (stems.Any())
             {
-                foreach (var splinter in AlignStemTops(stems[0]))
+                foreach (var alignedStem in AlignStemTops(stems[0]))
                 {
-                    stems.Remove(splinter);
+                    stems.Remove(alignedStem);
                 }
             }
 
