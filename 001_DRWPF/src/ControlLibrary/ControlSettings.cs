@@ -96,10 +96,10 @@ namespace DRWPF.ControlLibrary
         /// Sets up this Cerebro. You should have to call this function only
         /// once in the lifespan of <see cref="DRWPF.WCF.ControlSettingsFile">Settings</see> .
         /// </summary>
-        /// <param name="cerebroSpinalFluid"></param>
-        public static void Setup(ControlSettingsFile cerebroSpinalFluid)
+        /// <param name="settingsFile"></param>
+        public static void Setup(ControlSettingsFile settingsFile)
         {
-            SetSettings(cerebroSpinalFluid, undoable: false);
+            SetSettings(settingsFile, undoable: false);
         }
         #endregion
 
