@@ -93,8 +93,8 @@ namespace DRWPF.ControlLibrary
         {
             if (!SuppressTailGeneration)
             {
-                var stemsAndRests_Biscuit = b.GetTupletGroup_NotesAndRestsOnly(tupT);
-                b.SetDotted(stemsAndRests_Biscuit);
+                var stemsAndRests = b.GetTupletGroup_NotesAndRestsOnly(tupT);
+                b.SetDotted(stemsAndRests);
                 foreach (var stemDetails_Old in b.GetStemsGrouped_NonGrace(tupT))
                 {
                     StemGroup<Stem> stemDetails;
