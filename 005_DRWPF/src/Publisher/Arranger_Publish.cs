@@ -594,7 +594,7 @@ namespace Publisher
             var rts = true;
 
             // The widest with-stub area is used, since every subrow in the row must fit.
-            var getWidthMaxWithoutEndBarlone = rect2Fit_withEndStub.Max(a => a.AOI.r.Width);
+            var widthMax_withEndStub = rect2Fit_withEndStub.Max(a => a.AOI.r.Width);
 
             while (true)
             {
@@ -604,7 +604,7 @@ namespace Publisher
                     //not already flagged for dropping row
                     !(forceDropRow | forceDropPage)
                     //fits
-                    && !(currRowAOI_NoStub.r.Right + getWidthMaxWithoutEndBarlone > currMusArea.Right))
+                    && !(currRowAOI_NoStub.r.Right + widthMax_withEndStub > currMusArea.Right))
                 {
                     break;
                 }
@@ -629,7 +629,7 @@ namespace Publisher
                         }
 
                         //recalc w/ new postY
-                        getWidthMaxWithoutEndBarlone = rect2Fit_withEndStub.Max(a => a.AOI.r.Width);
+                        widthMax_withEndStub = rect2Fit_withEndStub.Max(a => a.AOI.r.Width);
 
                         forceDropRow = false;
                         continue;
@@ -950,11 +950,11 @@ namespace Publisher
                                 var firstBar = bars[0];
                                 XPosCalculator2 getPosX = firstBar.PosX;
 
-                                var croccySandwich = getPosX.PosOfRightBarline +
+                                var stretchTo = getPosX.PosOfRightBarline +
                                                      (int)System.Math.Round(getPosX.TSOfParentBar.noQuartersPerBar *
                                                                             extraQPerNoQ);
 
-                                getPosX.syncHelper.ForceStretchTo = croccySandwich;
+                                getPosX.syncHelper.ForceStretchTo = stretchTo;
                                 // Running total of the widest right edge across subrows for this
                                 // bar position; it is used to work out any rounding left over at
                                 // the last bar.
