@@ -17,7 +17,7 @@ namespace DRWPF.SydeRio
     {
       // Filter for what a clef shift moves: child objects follow their parent, standalone marks
       // and text stay where they are, and rests move only when transposeRests is set.
-      Func<MusObj, bool> func = (Func<MusObj, bool>) (a =>
+      Func<MusObj, bool> func = a =>
       {
         if (a.IsAOIChild || excludedFromTransposition != null && excludedFromTransposition.Contains<MusObj>(a))
           return false;
@@ -26,14 +26,14 @@ namespace DRWPF.SydeRio
         if (a is TextMark)
           return false;
         return transposeRests || !(a is Rest);
-      });
+      };
       this.VR.StartSafeAction(new UndoLevel?(default(UndoLevel)), SafeActionType.Unspecified);
       this.SuppressAccidentalRefresh.Suppress = true;
       // Only objects attached inside this bar's beat range are shifted; excluded, child, rest
       // (unless requested) and text items keep their line. Suppression stops each SetLine from
       // re-running the accidental refresh mid-loop.
-      foreach (MusObj musObj in ((IEnumerable<MusObj>) this.GetAOIDependents_BeatsRangeBetween(beatsFromInclusive, beatsToInclusive)).Where<MusObj>(func))
-        musObj.SetLine((sbyte) ((int) musObj.line + addThisManyLines));
+      foreach (MusObj musObj in this.GetAOIDependents_BeatsRangeBetween(beatsFromInclusive, beatsToInclusive).Where<MusObj>(func))
+        musObj.SetLine((sbyte) (musObj.line + addThisManyLines));
       // Rollback comes before EndSafeAction so the suppression is lifted inside the same undo
       // step.
       this.SuppressAccidentalRefresh.RollBack();
@@ -48,7 +48,7 @@ namespace DRWPF.SydeRio
       Mark KS2BChanged,
       bool includeRests)
     {
-      return ((IEnumerable<MusObj_NoteType>) this.GetItemsAffectedByClefOrKSChange(KS2BChanged, includeRests)).Select<MusObj_NoteType, Tuple<MusObj_NoteType, Pitch>>((Func<MusObj_NoteType, Tuple<MusObj_NoteType, Pitch>>) (a => new Tuple<MusObj_NoteType, Pitch>(a, PitchMethods.GetPitch(a)))).ToArray<Tuple<MusObj_NoteType, Pitch>>();
+      return this.GetItemsAffectedByClefOrKSChange(KS2BChanged, includeRests).Select<MusObj_NoteType, Tuple<MusObj_NoteType, Pitch>>(a => new Tuple<MusObj_NoteType, Pitch>(a, PitchMethods.GetPitch(a))).ToArray<Tuple<MusObj_NoteType, Pitch>>();
     }
 
     /// <summary>
@@ -88,18 +88,18 @@ namespace DRWPF.SydeRio
         float currBeatFrom = barNumber == this.BarNumber ? item2Change.beat : 1f;
         float currBeatTo = barNumber == untilBarNumber ? untilBeat : float.PositiveInfinity;
         Bar bar = this.parentVoice.Bars[barNumber];
-        IEnumerable<Notehead> source = ((IEnumerable<Notehead>) bar.MyNotes.Notes).Where<Notehead>((Func<Notehead, bool>) (a => a.beat.BeatLargerThanOrEqual(currBeatFrom) && a.beat.BeatSmallerThan(currBeatTo)));
+        IEnumerable<Notehead> source = bar.MyNotes.Notes.Where<Notehead>(a => a.beat.BeatLargerThanOrEqual(currBeatFrom) && a.beat.BeatSmallerThan(currBeatTo));
         // For a key signature change, notes tied back to something before the change are skipped,
         // because a tie carries the earlier pitch across.
         if (item2Change is KeySignature)
-          source = source.Where<Notehead>((Func<Notehead, bool>) (cur => !((IEnumerable<INoteheadOrGracenote>) cur.GetTiedTo_Chain(Strictness.Strict)).Any<INoteheadOrGracenote>((Func<INoteheadOrGracenote, bool>) (a => a.IsBefore(this, item2Change.beat)))));
-        items.AddRange((IEnumerable<MusObj_NoteType>) source);
-        items.AddRange((IEnumerable<MusObj_NoteType>) bar.MyNotes.GraceNotes.Where<Notehead_Grace>((Func<Notehead_Grace, bool>) (a => a.beat.BeatLargerThanOrEqual(currBeatFrom) && a.beat.BeatSmallerThan(currBeatTo))));
+          source = source.Where<Notehead>(cur => !cur.GetTiedTo_Chain(Strictness.Strict).Any<INoteheadOrGracenote>(a => a.IsBefore(this, item2Change.beat)));
+        items.AddRange(source);
+        items.AddRange(bar.MyNotes.GraceNotes.Where<Notehead_Grace>(a => a.beat.BeatLargerThanOrEqual(currBeatFrom) && a.beat.BeatSmallerThan(currBeatTo)));
         if (includeRests)
-          items.AddRange((IEnumerable<MusObj_NoteType>) bar.MyNotes.Rests.Where<Rest>((Func<Rest, bool>) (a => a.beat.BeatLargerThanOrEqual(currBeatFrom) && a.beat.BeatSmallerThan(currBeatTo))));
+          items.AddRange(bar.MyNotes.Rests.Where<Rest>(a => a.beat.BeatLargerThanOrEqual(currBeatFrom) && a.beat.BeatSmallerThan(currBeatTo)));
       }
       // Items are added per kind and per bar, so they are sorted by beat at the end.
-      items.Sort((IComparer<MusObj_NoteType>) Comparers.BeatComparer_M);
+      items.Sort(Comparers.BeatComparer_M);
       return items;
     }
 
@@ -109,9 +109,9 @@ namespace DRWPF.SydeRio
     /// </summary>
     internal static void SetPitches(Tuple<MusObj_NoteType, Pitch>[] map)
     {
-      if (!((IEnumerable<Tuple<MusObj_NoteType, Pitch>>) map).Any<Tuple<MusObj_NoteType, Pitch>>())
+      if (!map.Any<Tuple<MusObj_NoteType, Pitch>>())
         return;
-      Bar[] array = map.Select<Tuple<MusObj_NoteType, Pitch>, Bar>((Func<Tuple<MusObj_NoteType, Pitch>, Bar>) (a => a.Item1.ParentBar)).Distinct<Bar>().ToArray<Bar>();
+      Bar[] array = map.Select<Tuple<MusObj_NoteType, Pitch>, Bar>(a => a.Item1.ParentBar).Distinct<Bar>().ToArray<Bar>();
       // Every bar involved is suppressed and opened as a safe action first, so that accidental
       // changes in one bar do not trigger refreshes while other bars are being rewritten.
       foreach (Bar bar in array)
@@ -156,7 +156,7 @@ namespace DRWPF.SydeRio
     /// </summary>
     public bool Legal2AddAccidentalsToBar()
     {
-      return ((IEnumerable<Bar>) this.parentVoice.ParentMuso.GetMarriedBars(this)).Count<Bar>() < 2;
+      return this.parentVoice.ParentMuso.GetMarriedBars(this).Count<Bar>() < 2;
     }
 
     public bool Legal2AddAccidental(MusObj_NoteType m, MarkType accidental2Add)
@@ -208,7 +208,7 @@ namespace DRWPF.SydeRio
       this.VR.StartSafeAction(new UndoLevel?(default(UndoLevel)), SafeActionType.Unspecified);
       KeySignature prevKs = this.GetPrevKS(nh.beat, null);
       // When the key signature covers this line, its accidental is applied; otherwise a natural.
-      this.ApplyAccidental_Unsafe(nh, ((IEnumerable<sbyte>) prevKs.AccidentalLines).Contains<sbyte>(nh.line) ? prevKs.Accidental : MarkType.Unknown, false);
+      this.ApplyAccidental_Unsafe(nh, prevKs.AccidentalLines.Contains<sbyte>(nh.line) ? prevKs.Accidental : MarkType.Unknown, false);
       this.VR.EndSafeAction();
     }
 
@@ -218,7 +218,7 @@ namespace DRWPF.SydeRio
     /// </summary>
     public void AccidentalAboutToBeAdded(Mark accid)
     {
-      ((IEnumerable<Mark>) ((IEnumerable<Mark>) this.MyMarks.Marks).Where<Mark>((Func<Mark, bool>) (a => a.line == accid.line && a.Marktype.IsAccidental() && a.beat.BeatEquals(accid.beat) && (int) a.GnOrder == (int) accid.GnOrder)).ToArray<Mark>()).ForEach<Mark>((Action<Mark>) (a => a.DeepDispose()));
+      this.MyMarks.Marks.Where<Mark>(a => a.line == accid.line && a.Marktype.IsAccidental() && a.beat.BeatEquals(accid.beat) && a.GnOrder == accid.GnOrder).ToArray<Mark>().ForEach<Mark>(a => a.DeepDispose());
     }
 
     /// <summary>
@@ -252,7 +252,7 @@ namespace DRWPF.SydeRio
 
     private Mark GetAccidentalMark(MusObj_NoteType m)
     {
-      return ((IEnumerable<Mark>) m.AOIDeps_Marks).FirstOrDefault<Mark>((Func<Mark, bool>) (a => a.Marktype.IsAccidental()));
+      return m.AOIDeps_Marks.FirstOrDefault<Mark>(a => a.Marktype.IsAccidental());
     }
 
     /// <summary>
@@ -264,7 +264,7 @@ namespace DRWPF.SydeRio
       if (this.SuppressAccidentalRefresh.Suppress)
         return;
       this.SuppressAccidentalRefresh.Suppress = true;
-      Mark mark = ((IEnumerable<Mark>) nh.AOIDeps_Marks).FirstOrDefault<Mark>((Func<Mark, bool>) (a => a.Marktype.IsAccidental()));
+      Mark mark = nh.AOIDeps_Marks.FirstOrDefault<Mark>(a => a.Marktype.IsAccidental());
       if (mark != null)
       {
         mark.DeepDispose();
@@ -292,7 +292,7 @@ namespace DRWPF.SydeRio
       // deleted.
       if (this.GetPrevAccidental(timing, gnOrder, line) != newMt)
         return;
-      ((IEnumerable<Mark>) this.MyMarks.Marks).First<Mark>((Func<Mark, bool>) (a => a.Marktype.IsAccidental() && a.line == line && a.BeatOn(timing, gnOrder))).DeepDispose();
+      this.MyMarks.Marks.First<Mark>(a => a.Marktype.IsAccidental() && a.line == line && a.BeatOn(timing, gnOrder)).DeepDispose();
     }
 
     public void NotifyAccidentalRemoved(Mark m)
@@ -322,15 +322,15 @@ namespace DRWPF.SydeRio
     {
       KeySignature prevKsExlcusive = this.GetPrevKS_Exlcusive(timing, null);
       float keySigBeat = prevKsExlcusive == null ? 0.0f : prevKsExlcusive.beat;
-      IEnumerable<IGrouping<float, Mark>> source = ((IEnumerable<Mark>) this.MyMarks.Marks).Where<Mark>((Func<Mark, bool>) (a => a.beat.BeatLargerThan(keySigBeat) && a.BeatB4(timing, gnOrderExclusive) && a.Marktype.IsAccidental() && (int) a.line == (int) line)).GroupBy<Mark, float>((Func<Mark, float>) (a => a.beat));
-      Mark[] array = source.Any<IGrouping<float, Mark>>() ? source.Last<IGrouping<float, Mark>>().ToArray<Mark>() : (Mark[]) null;
-      if (array != null && ((IEnumerable<Mark>) array).Any<Mark>())
+      IEnumerable<IGrouping<float, Mark>> source = this.MyMarks.Marks.Where<Mark>(a => a.beat.BeatLargerThan(keySigBeat) && a.BeatB4(timing, gnOrderExclusive) && a.Marktype.IsAccidental() && a.line == line).GroupBy<Mark, float>(a => a.beat);
+      Mark[] array = source.Any<IGrouping<float, Mark>>() ? source.Last<IGrouping<float, Mark>>().ToArray<Mark>() : null;
+      if (array != null && array.Any<Mark>())
       {
-        if (((IEnumerable<Mark>) array).Any<Mark>((Func<Mark, bool>) (a => a.GetParent_LeftMost() is Notehead)))
-          return ((IEnumerable<Mark>) array).First<Mark>((Func<Mark, bool>) (a => a.GetParent_LeftMost() is Notehead)).Marktype;
+        if (array.Any<Mark>(a => a.GetParent_LeftMost() is Notehead))
+          return array.First<Mark>(a => a.GetParent_LeftMost() is Notehead).Marktype;
         return GenMethods.Max<Mark, byte>(array, a => (a.GetParent_LeftMost() as Notehead_Grace).GnOrder).Marktype;
       }
-      return prevKsExlcusive != null && ((IEnumerable<sbyte>) prevKsExlcusive.AccidentalLines).Contains<sbyte>(line) ? prevKsExlcusive.Accidental : MarkType.Unknown;
+      return prevKsExlcusive != null && prevKsExlcusive.AccidentalLines.Contains<sbyte>(line) ? prevKsExlcusive.Accidental : MarkType.Unknown;
     }
 
     /// <summary>
@@ -384,9 +384,9 @@ namespace DRWPF.SydeRio
         getUntilExclusive = !num.BeatEquals(-1f) ? num : float.PositiveInfinity;
       MusObj_NoteType nextNoteOrGrace;
       if (timingIsExclusive)
-        this.Accidentals_GetNotesAndGrace_ExclusiveExclusive(timing, timing_gnOrder, line, getUntilExclusive, (byte) 0, mustNotMatch, out nextNoteOrGrace);
+        this.Accidentals_GetNotesAndGrace_ExclusiveExclusive(timing, timing_gnOrder, line, getUntilExclusive, 0, mustNotMatch, out nextNoteOrGrace);
       else
-        this.Accidentals_GetNotesAndGrace_Exclusive(timing, timing_gnOrder, line, getUntilExclusive, (byte) 0, mustNotMatch, out nextNoteOrGrace);
+        this.Accidentals_GetNotesAndGrace_Exclusive(timing, timing_gnOrder, line, getUntilExclusive, 0, mustNotMatch, out nextNoteOrGrace);
       return nextNoteOrGrace;
     }
 
@@ -399,7 +399,7 @@ namespace DRWPF.SydeRio
       MusObj_NoteType mustNotMatch,
       out MusObj_NoteType nextNoteOrGrace)
     {
-      nextNoteOrGrace = ((IEnumerable<MusObj_NoteType>) this.MyNotes).FirstOrDefault<MusObj_NoteType>((Func<MusObj_NoteType, bool>) (a =>
+      nextNoteOrGrace = this.MyNotes.FirstOrDefault<MusObj_NoteType>(a =>
       {
         if (a is Notehead || a is Notehead_Grace)
         {
@@ -407,7 +407,7 @@ namespace DRWPF.SydeRio
             return a != mustNotMatch;
         }
         return false;
-      }));
+      });
     }
 
     private void Accidentals_GetNotesAndGrace_Exclusive(
@@ -419,7 +419,7 @@ namespace DRWPF.SydeRio
       MusObj_NoteType mustNotMatch,
       out MusObj_NoteType nextNoteOrGrace)
     {
-      nextNoteOrGrace = ((IEnumerable<MusObj_NoteType>) this.MyNotes).FirstOrDefault<MusObj_NoteType>((Func<MusObj_NoteType, bool>) (a =>
+      nextNoteOrGrace = this.MyNotes.FirstOrDefault<MusObj_NoteType>(a =>
       {
         if (a is Notehead || a is Notehead_Grace)
         {
@@ -427,7 +427,7 @@ namespace DRWPF.SydeRio
             return a != mustNotMatch;
         }
         return false;
-      }));
+      });
     }
   }
 }
