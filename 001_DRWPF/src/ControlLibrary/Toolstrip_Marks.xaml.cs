@@ -93,16 +93,16 @@ namespace DRWPF.ControlLibrary
             }
             // Starting ranks are even and two apart; each click subtracts one, so a clicked button
             // moves ahead of later ones in the stack panel when the children are moved back there.
-            OrderInSP[(UIElement)toggle_Sharp] = -20;
-            OrderInSP[(UIElement)toggle_Natural] = -18;
-            OrderInSP[(UIElement)toggle_Flat] = -16;
-            OrderInSP[(UIElement)toggle_Accent] = -14;
-            OrderInSP[(UIElement)toggle_Staccato] = -12;
-            OrderInSP[(UIElement)toggle_Tenuto] = -10;
-            OrderInSP[(UIElement)toggle_Slur] = -8;
-            OrderInSP[(UIElement)toggle_Tie] = -6;
-            OrderInSP[(UIElement)toggle_HiHatOpen] = -4;
-            OrderInSP[(UIElement)toggle_HiHatClose] = -2;
+            OrderInSP[toggle_Sharp] = -20;
+            OrderInSP[toggle_Natural] = -18;
+            OrderInSP[toggle_Flat] = -16;
+            OrderInSP[toggle_Accent] = -14;
+            OrderInSP[toggle_Staccato] = -12;
+            OrderInSP[toggle_Tenuto] = -10;
+            OrderInSP[toggle_Slur] = -8;
+            OrderInSP[toggle_Tie] = -6;
+            OrderInSP[toggle_HiHatOpen] = -4;
+            OrderInSP[toggle_HiHatClose] = -2;
             // Starts with the buttons in the stack panel, ordered by their stack panel rank.
             TransferChildren(this.popup_childrenHolder, this.sp);
         }
