@@ -204,7 +204,7 @@ namespace DRWPF.ControlLibrary {
              *  rather the entire DRWPF Desktop Window. As setting the VoiceGroup will eventually cause visuals to move
              *  and other properties to sync in OTHER editors, the visuals will not move.
              * */
-            if (CatchKnownIssue8748b())
+            if (CatchMissingOrDisposedVoice())
                 return;
 
             // Reselecting the current group does nothing, and no undo state is opened.
@@ -550,7 +550,7 @@ namespace DRWPF.ControlLibrary {
              * 
              * Also still unsure as to why the _v being deleted is null.
              * */
-            if (CatchKnownIssue8748b())
+            if (CatchMissingOrDisposedVoice())
                 return;
 
             // Deleting the musician's last voice deletes the whole musician instead, so a musician
@@ -577,7 +577,7 @@ namespace DRWPF.ControlLibrary {
 
         private void ConfirmDelete_WindowClosed()
         {
-            if (CatchKnownIssue8748b())
+            if (CatchMissingOrDisposedVoice())
                 return;
 
             UndoHelper.StartUndoState_HigherLevel_Muso(
@@ -591,7 +591,7 @@ namespace DRWPF.ControlLibrary {
             Session.SessionCurrent.SafeActionHelper_Global.DeRegisterSafeAction(this);
         }
 
-        private bool CatchKnownIssue8748b()
+        private bool CatchMissingOrDisposedVoice()
         {
             // Guards every action that reaches into _v or its musician: when the voice or musician
             // is missing or disposed, the action is logged and abandoned.
@@ -654,7 +654,7 @@ namespace DRWPF.ControlLibrary {
 
         private void Button_Settings_Click(object sender, RoutedEventArgs e)
         {
-            if (CatchKnownIssue8748b())
+            if (CatchMissingOrDisposedVoice())
                 return;
 
             SettingsButtonClicked();
