@@ -113,7 +113,7 @@ namespace DRWPF.ControlLibrary
             {
                 return mrng.Bar_Right;
             }
-            // A representation that is not a Mark (such as a text mark) uses the control's own bar.
+            // A representation that is not a Mark (such as a tail) uses the control's own bar.
             Mark mrk = cont.MusicRepresentation as Mark;
             if (mrk == null)
                 return cont.ParentContainer.b;
