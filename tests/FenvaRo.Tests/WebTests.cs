@@ -180,6 +180,14 @@ namespace FenvaRo.Tests
                 Assert.Equal(new Guid((string)k.GetValue("AppID")), new WindowsRegistrySettingsManager(new FakeLogger()).GetApplicationID(false));
         }
 
+        [Fact]
+        public void PostBody_KeepsAnAmpersandOrEqualsInsideItsValue()
+        {
+            var values = new Dictionary<string, string> { { "title", "Rock & roll = 100% fun+" }, { "n", "2" } };
+            var body = (string)Score.Internal(typeof(WebRequests).Assembly.GetType("DRWPF.HighLevel.WebClient2"), "PreparePostString", values);
+            Assert.Equal(values, body.Split('&').Select(f => f.Split('=')).ToDictionary(f => System.Net.WebUtility.UrlDecode(f[0]), f => System.Net.WebUtility.UrlDecode(f[1])));
+        }
+
         class FakeWindows : IChildWindowManager
         {
             public readonly List<ApplicationMessage> Shown = new List<ApplicationMessage>();

@@ -127,7 +127,7 @@ namespace DRWPF.HighLevel
 			WebRequest request = this.GetWebRequest(new Uri(url));
 			request.Method = "POST";
 
-			// Body bytes are ASCII, so characters outside ASCII are not sent as written.
+			// Body bytes are ASCII; PreparePostString has already percent-encoded any other character.
 			byte[] data = ASCIIEncoding.ASCII.GetBytes(parameters);
 			//Obviously we're going to write to the request, and we can write to it through the Stream given object by the GetRequestStream method.
 			request.GetRequestStream().Write(data, 0, data.Length);
@@ -166,12 +166,11 @@ namespace DRWPF.HighLevel
 					first = true;
 				}
 
-				// Keys and values are appended unescaped, so any '&' or '=' inside them changes
-				// how the body is parsed. For { a:1, b:2 } the result is "a=1&b=2", and an empty
-				// dictionary gives "".
-				post.Append(pair.Key);
+				// Keys and values are URL-encoded, so an '&' or '=' inside them stays part of the
+				// value. For { a:1, b:2 } the result is "a=1&b=2", and an empty dictionary gives "".
+				post.Append(WebUtility.UrlEncode(pair.Key));
 				post.Append("=");
-				post.Append(pair.Value);
+				post.Append(WebUtility.UrlEncode(pair.Value));
 			}
 
 			return post.ToString();
