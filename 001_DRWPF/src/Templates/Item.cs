@@ -329,7 +329,7 @@ namespace DRWPF.Templates
         private TextBlock _control;
         internal TextBlock Control { get { return _control; } }
         internal readonly TemplateItem Parent;
-        private double _canvasTop = 1, _canvasLeft = 1;
+        private double _canvasTop = 1, _canvasLeft = 1, _canvasBottom;
         public double CanvasTop { get { return _canvasTop; } }
         public double CanvasLeft { get { return _canvasLeft; } }
 
@@ -421,11 +421,12 @@ namespace DRWPF.Templates
         }
         private void SetCanvasTop(double top)
         {
-            // TopOrBottomChanged fires only when the top really changes. Font changes that alter
-            // the height do not raise it.
-            var eventOccurs = !(_canvasTop == top);
+            // TopOrBottomChanged fires only when the top or the bottom really changes, so a font
+            // change that alters the height raises it too.
+            var eventOccurs = !(_canvasTop == top && _canvasBottom == top + GetHeight());
 
             _canvasTop = top;
+            _canvasBottom = top + GetHeight();
 
             if (_control != null)
                 Canvas.SetTop(_control, top);
