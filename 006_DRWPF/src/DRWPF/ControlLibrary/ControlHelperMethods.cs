@@ -184,17 +184,17 @@ namespace DRWPF.ControlLibrary
         /// <param name="topL"> Top L MUST be Global Position (ControlLibrary.GetBounds(with relative to window)</param>
         public static void MoveInGrid(UIElement u, Point topL)
         {
-            // The margin is shifted so its Left and Top equal topL, and Right and Bottom move by
-            // the same amount. For example, a margin of (10,5,10,5) with topL (30,20) becomes
-            // (30,20,30,20).
+            // The margin is shifted so its Left and Top equal topL, and Right and Bottom shrink by
+            // the same amount, so the element keeps its size. For example, a margin of
+            // (10,5,10,5) with topL (30,20) becomes (30,20,-10,-10).
             Thickness curM = (Thickness)u.GetValue(FrameworkElement.MarginProperty);
             Thickness old = curM;
             double diffX = topL.X - curM.Left;
             double diffY = topL.Y - curM.Top;
             curM.Left += diffX;
-            curM.Right += diffX;
+            curM.Right -= diffX;
             curM.Top += diffY;
-            curM.Bottom += diffY;
+            curM.Bottom -= diffY;
 
             // Setting the value only when it changed avoids a needless layout pass.
             if (!curM.Equals(old))
