@@ -177,18 +177,24 @@ namespace FenvaRo.Tests
         }
 
         [Fact]
-        public void StoredNoToTheSplit_MovesTheKeyOnToTheNextBar()
+        public void StoredNoToTheSplit_MovesTheKeyOrClefOnToTheNextBar()
         {
             var doc = Score.New(3, TimeSignature.TSType.a4_4, new Instruction_MakeStave());
             Bar bar = Score.Bars(doc)[1];
             Notehead n = Automation.AddNote(bar, 1, PitchMethods.LineOfMiddleC_CMaj(bar.GetPrevClef(1)), Symbol.o);
             Automation.ToHalfNoteEtc(new MusObj_NoteType[] { n }, Symbol.o_1, out _, out _);
             Answer(YesNoWindowResponse.No);
-            try { Mc.AddKS_BeatPicked(KeySigType.G_e, Tuple.Create(bar.VR, 2f)); }
+            try
+            {
+                Mc.AddKS_BeatPicked(KeySigType.G_e, Tuple.Create(bar.VR, 2f));
+                Mc.AddClef_BeatPicked(MarkType.ClefBass, Tuple.Create(bar.VR, 2f));
+            }
             finally { Answer(YesNoWindowResponse.Ask); }
 
             Assert.Equal(KeySigType.C_a, bar.KeySigManager.GetKSType(4));
             Assert.Equal(KeySigType.G_e, bar.NextBar.KeySigManager.GetKSType(1));
+            Assert.DoesNotContain(bar.MyMarks.Marks, a => a.Marktype == MarkType.ClefBass);
+            Assert.Equal(MarkType.ClefBass, bar.NextBar.GetPrevClef(1).Marktype);
         }
 
         [Fact]
