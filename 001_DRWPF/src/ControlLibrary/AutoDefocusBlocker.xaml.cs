@@ -45,7 +45,7 @@ namespace DRWPF.ControlLibrary
             callbackOnDefocus = _callbackOnDefocus;
             // Re-attaching the same control only swaps the callback, so handlers are not
             // subscribed twice.
-            if (con == this.intItem)
+            if (con == this.intItem || (con is TextMarkControl && (con as TextMarkControl).tb == this.intItem))
                 return;
 
             // A TextMarkControl is tracked through its inner tb, so focus loss and bounds come
