@@ -8,7 +8,7 @@ using System.Windows.Automation.Provider;
 
 namespace DRWPF.ControlLibrary.AutomationPeers
 {
-	class MenuItemAutomationPeer : FrameworkElementAutomationPeer, IInvokeProvider
+	class MenuItemAutomationPeer : FrameworkElementAutomationPeer, IInvokeProvider, IExpandCollapseProvider, IToggleProvider
 	{
 		MenuItem mi;
 		public MenuItemAutomationPeer(MenuItem menui) : base(menui) { mi = menui; }
@@ -55,6 +55,21 @@ namespace DRWPF.ControlLibrary.AutomationPeers
 			if (!IsEnabled()) throw new ElementNotEnabledException();
 			mi.Automation_Click();
 		}
+		#endregion
+		#region IExpandCollapseProvider members
+		// Expanding and collapsing go the ways a click and a focus loss do.
+		void IExpandCollapseProvider.Expand() { MenuItem.RequestExpand(mi); }
+		void IExpandCollapseProvider.Collapse() { MenuItem.RequestCollapse(mi); }
+		ExpandCollapseState IExpandCollapseProvider.ExpandCollapseState { get { return mi.IsExpanded ? ExpandCollapseState.Expanded : ExpandCollapseState.Collapsed; } }
+		#endregion
+		#region IToggleProvider members
+		// Toggling clicks the item, as a user does.
+		void IToggleProvider.Toggle()
+		{
+			if (!IsEnabled()) throw new ElementNotEnabledException();
+			mi.Automation_Click();
+		}
+		ToggleState IToggleProvider.ToggleState { get { return mi.Checked == true ? ToggleState.On : mi.Checked == false ? ToggleState.Off : ToggleState.Indeterminate; } }
 		#endregion
 	}
 }
