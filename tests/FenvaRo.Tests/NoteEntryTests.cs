@@ -61,6 +61,20 @@ namespace FenvaRo.Tests
         }
 
         [Fact]
+        public void ANaturalF_UnderAKeyOfCMajorAfterGMajor_KeepsItsPitch_AndANewNoteOnItsLineIsAnF()
+        {
+            var bars = Bars(Score.New(3, TimeSignature.TSType.a4_4, new Instruction_MakeStave()));
+            sbyte f4 = (sbyte)(PitchMethods.LineOfMiddleC_CMaj(bars[0].GetPrevClef(1)) - 3);
+            Picked(() => Internal(typeof(Automation), "AddKeySignature", KeySigType.G_e, bars[0], 0, 1f, false));
+            Notehead n = Automation.AddNote(bars[1], 1, f4, Symbol.o);
+            Automation.ApplyMark(MarkType.Natural, new MusObj_NoteType[] { n });
+            // Insert > Key signature: C major at bar 2 (its naturals stand on G major's F line).
+            Picked(() => Internal(typeof(Automation), "AddKeySignature", KeySigType.C_a, bars[1], 1, 1f, false));
+            Notehead n3 = Automation.AddNote(bars[2], 1, f4, Symbol.o);
+            Assert.Equal(new[] { Pitch._4_f, Pitch._4_f }, new[] { n.GetPitch(), n3.GetPitch() });
+        }
+
+        [Fact]
         public void TheNotePanelsStemDown_OnAC4_IsKeptInTheFileThatOpens()
         {
             var bar = Bars(Score.New(1, TimeSignature.TSType.a4_4, new Instruction_MakeStave()))[0];

@@ -616,7 +616,7 @@ namespace DRWPF.SydeRio
         TIMESIG = TimeSig,
         NoteDot = Dot_dur,
         FlatAccidental = Flat,
-        DoubleFlatAccidental = FlatDouble,
+        DoubleFlatAccidental = Natural,
         SharpAccidental = Sharp,
         KeySignatureSign = KeySignature,
         natural = Natural,
