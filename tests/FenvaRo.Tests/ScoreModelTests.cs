@@ -90,6 +90,16 @@ namespace FenvaRo.Tests
             Assert.Same(Bars(Session.SessionCurrent.Doc, 1)[1].NextBar, Bars(Session.SessionCurrent.Doc, 1)[2]);
         }
 
+        [Fact]
+        public void CloneList_Deep_GivesCopiesOfTheRests_NotTheRestsThemselves()
+        {
+            var doc = Score.New(1, TimeSignature.TSType.a4_4, new Instruction_MakeStave());
+            var rests = Bars(doc, 0)[0].MyNotes.Rests;
+            Rest[] copies = GenMethods_More.CloneList_Deep(rests);
+            Assert.Equal(rests.Select(a => a.beat), copies.Select(a => a.beat));
+            Assert.All(copies, a => Assert.DoesNotContain(a, rests));
+        }
+
         static Document_Silverlight Read(Session sess, byte[] file, out string failedMessage)
         {
             return IOManager.OpenProject_FromFile(sess, file, "x", null, out failedMessage);

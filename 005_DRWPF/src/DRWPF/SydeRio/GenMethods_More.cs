@@ -175,7 +175,7 @@ public static class GenMethods_More
             T[] returnValue = new T[deepCloneMe.Count()];
             for (int listitem = 0; listitem < returnValue.Length; listitem++)
             {
-                returnValue[listitem] = deepCloneMe.ElementAt(listitem);
+                returnValue[listitem] = (T)deepCloneMe.ElementAt(listitem).DeepClone();
             }
             return returnValue;
         }
