@@ -100,6 +100,19 @@ namespace FenvaRo.Tests
             Assert.All(copies, a => Assert.DoesNotContain(a, rests));
         }
 
+        [Fact]
+        public void ReplacingARestInTheRests_ReplacesItInTheBarsSortedNotes()
+        {
+            var doc = Score.New(1, TimeSignature.TSType.a4_4, new Instruction_MakeStave());
+            var notes = Bars(doc, 0)[0].MyNotes;
+            Rest old = notes.Rests[0], with = (Rest)old.DeepClone();
+            notes.Rests[0] = with;
+            Assert.True(notes.Contains(with));
+            Assert.False(notes.Contains(old));
+            notes.Rests[0] = old;
+            Assert.True(notes.Contains(old));
+        }
+
         static Document_Silverlight Read(Session sess, byte[] file, out string failedMessage)
         {
             return IOManager.OpenProject_FromFile(sess, file, "x", null, out failedMessage);

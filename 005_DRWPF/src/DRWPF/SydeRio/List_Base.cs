@@ -59,17 +59,16 @@ namespace DRWPF.SydeRio
                     break;
 
 
-                // On reset we remove then re-add
+                // On reset or replace we remove then re-add
                 case System.Collections.Specialized.NotifyCollectionChangedAction.Reset:
-                    // A reset takes its item sets from the event args. The sorted view is rebuilt
-                    // only from the OldItems and NewItems those args carry.
+                case System.Collections.Specialized.NotifyCollectionChangedAction.Replace:
+                    // A reset or replace takes its item sets from the event args. The sorted view is
+                    // rebuilt only from the OldItems and NewItems those args carry.
                     ItemsRemoved(e);
                     ItemsAdded(e);
                     break;
 
-                case System.Collections.Specialized.NotifyCollectionChangedAction.Replace:
-                // Replace and Move leave ByBeat unchanged. Only Add, Remove and Reset keep it in
-                // sync.
+                // Move leaves ByBeat unchanged: the list holds the same items.
                 case System.Collections.Specialized.NotifyCollectionChangedAction.Move:
                     break;
             }
