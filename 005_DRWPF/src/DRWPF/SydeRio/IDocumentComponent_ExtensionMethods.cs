@@ -55,18 +55,18 @@ namespace DRWPF.SydeRio
                 var undo = me.GetUndoLevel();
                 switch (undo)
                 {
-                    // The level names the parent, so a child of a document gets a bar number. Each
-                    // level fills the slot one step below its name.
-                    case UndoLevel.Document:
+                    // The level names the component itself, so a bar gets a bar number and a
+                    // section a section index.
+                    case UndoLevel.Bar:
                         ret.BarNumber = loc;
                         break;
-                    case UndoLevel.Musician:
+                    case UndoLevel.Voice:
                         ret.VoiceIndex = loc;
                         break;
-                    case UndoLevel.Section:
+                    case UndoLevel.Musician:
                         ret.MusicianNumber = loc;
                         break;
-                    case UndoLevel.Voice:
+                    case UndoLevel.Section:
                         ret.SectionIndex = loc;
                         break;
                     default:
