@@ -1451,8 +1451,8 @@ namespace DRWPF.SydeRio
         }
 
         /// <summary>
-        /// Picks barlines by name, not by IsBarline: only names that start with "Barline", ignoring
-        /// case, are kept, so BarlineDashed is kept and UpBarline is not.
+        /// Picks barlines by IsBarline, not by name: most barline names (UpBarline, DoubleBarline,
+        /// ToCodaBarline) do not start with "Barline".
         /// </summary>
         public static List<MarkType> GetMarkTypesBarlineTypes()
         {
@@ -1460,7 +1460,7 @@ namespace DRWPF.SydeRio
             foreach (int item in SiverlightBridgingExtensions.GetValues(typeof(MarkType)))
             {
                 MarkType m = (MarkType)item;
-                if (m.ToString().StartsWith("Barline", StringComparison.OrdinalIgnoreCase))
+                if (m.IsBarline())
                 {
                     list.Add(m);
                 }
