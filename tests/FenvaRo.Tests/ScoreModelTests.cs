@@ -185,5 +185,22 @@ namespace FenvaRo.Tests
             }
             Assert.Single(Bars(doc, 0)[1].MyNotes.Notes);
         }
+
+        [Fact]
+        public void AStaveNameEdit_StartedWhileAVoiceNamesBumpIsPending_RunsTheOldBumpOnce_AndANestedSafeActionThenRunsItsOwn()
+        {
+            Score.New(1, TimeSignature.TSType.a4_4, new Instruction_MakeStave());
+            var net = Session.SessionCurrent.SafeActionHelper_SafetyNet;
+            var ran = new List<string>();
+            // Each text box's NotifyEditStart arms its bump around opening its undo state; the voice name's edit never ended.
+            foreach (string box in new[] { "voice name", "stave name" })
+            {
+                net.SetBumpAction_Step1(() => ran.Add(box), SafeActionType.StaveNameTextBoxUndoWrapper);
+                net.SetBumpAction_Step2();
+            }
+            // A safe action registered inside another offers the pending bump, which runs and is cleared.
+            Picked(() => { var dud = new SafeActionObjectDud(); Session.SessionCurrent.SafeActionHelper_Global.RegisterSafeAction(dud, null, SafeActionType.ToggleMarkOnNote); Session.SessionCurrent.SafeActionHelper_Global.DeRegisterSafeAction(dud); });
+            Assert.Equal(new[] { "voice name", "stave name" }, ran);
+        }
     }
 }

@@ -52,15 +52,12 @@ namespace DRWPF.SydeRio
             bumpSuppressed = true;
             if(endActionBump != null)
             {
-                // If a bump is already pending, that old action runs and stays stored. The new
-                // action ac is dropped.
+                // If a bump is already pending, that old action runs first. The new action ac
+                // then takes its place.
                 endActionBump();
             }
-            else
-            {
-                endActionBump = ac;
-                endActionBump_ActionType = sat;
-            }            
+            endActionBump = ac;
+            endActionBump_ActionType = sat;
         }
         public void SetBumpAction_Step2()
         {
