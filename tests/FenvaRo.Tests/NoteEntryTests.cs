@@ -451,6 +451,20 @@ namespace FenvaRo.Tests
         }
 
         [Fact]
+        public void ALyricDashsStemDirection_SetWithoutItsDependants_LeavesItsSyllablesDirections()
+        {
+            Voice v = LyricLine(1, 1, "a- b");
+            var dash = v.Bars[0].MyMarks.Marks.OfType<Mark_Ranging>().Single();
+            StemDirection[] before = Lyrics(v).Select(a => a.StemDirection).ToArray();
+            StemDirection flipped = dash.StemDirection == StemDirection.Up ? StemDirection.Down : StemDirection.Up;
+            // As Mark_Ranging.SetTM takes a percussion mark's direction from its text: this mark only, then its AOI.
+            typeof(Mark).GetMethod("SetStemDir", BindingFlags.NonPublic | BindingFlags.Instance, null, new[] { typeof(StemDirection), typeof(bool), typeof(bool), typeof(bool), typeof(UpdateType) }, null)
+                .Invoke(dash, new object[] { flipped, false, true, false, UpdateType.File_IO });
+            Assert.Equal(flipped, dash.StemDirection);
+            Assert.Equal(before, Lyrics(v).Select(a => a.StemDirection).ToArray());
+        }
+
+        [Fact]
         public void MinusOnASyllableOfATwoVoiceLine_AfterOpenOrUndo_OrAddVoice_AddsTheNextSyllableInEachVoice_SyncedWithItsCopy()
         {
             foreach (int job in new[] { 0, 1, 2 })
