@@ -321,9 +321,9 @@ namespace DRWPF.SydeRio
             // Dependants, when asked for, are told not to update their own AOIs here. This object's
             // SetAOI further down handles the AOIs in a single pass.
             if (setSDOfDependants)
-                SafeAOIDependantAction(uForAOIAndSD,
-                                       (a) => a.SetStemDir(newSD, setSDOfDependants, false, false, uForAOIAndSD),
-                                       (a) => a.SetStemDir(newSD, setSDOfDependants, false, false, UpdateType.All_MutuallyDependant_Only));
+            SafeAOIDependantAction(uForAOIAndSD,
+                                   (a) => a.SetStemDir(newSD, setSDOfDependants, false, false, uForAOIAndSD),
+                                   (a) => a.SetStemDir(newSD, setSDOfDependants, false, false, UpdateType.All_MutuallyDependant_Only));
             
 
             if (updateThisAOI)

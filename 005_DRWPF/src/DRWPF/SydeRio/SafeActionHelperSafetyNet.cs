@@ -55,9 +55,14 @@ namespace DRWPF.SydeRio
                 // If a bump is already pending, that old action runs first. The new action ac
                 // then takes its place.
                 endActionBump();
+                endActionBump = ac;
+                endActionBump_ActionType = sat;
             }
-            endActionBump = ac;
-            endActionBump_ActionType = sat;
+            else
+            {
+                endActionBump = ac;
+                endActionBump_ActionType = sat;
+            }            
         }
         public void SetBumpAction_Step2()
         {
